@@ -1,0 +1,11 @@
+namespace Connector {
+	/// <summary>
+	/// Categories for connector failures.
+	/// </summary>
+	public enum ConnectorExceptionCode {
+		Timeout,
+		Processing,
+		CommandError,
+		Fatal
+	}
+}

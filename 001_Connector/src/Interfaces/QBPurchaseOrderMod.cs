@@ -1,0 +1,23 @@
+using System.Runtime.Serialization;
+
+namespace Connector.Interfaces
+{
+    /// <summary>
+    /// Identifies the purchase order by RefNumber; Memo is the only field this contract changes.
+    /// </summary>
+    [DataContract]
+    public class QBPurchaseOrderMod
+    {
+        [DataMember]
+        public string RefNumber { get; set; }
+        [DataMember]
+        public string Memo { get; set; }
+        
+    }
+
+    public class PurchaseOrderModResult : QBResultBase
+    {
+        public string TxnID { get; set; }
+        public string RefNumber { get; set; }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Runtime.Remoting;
+using System.EnterpriseServices;
+using System.ComponentModel;
+using Bridevel.Data;
+
+namespace Bridevel.DataLogic
+{
+	/// <summary>
+	/// Provides Access to Transaction Objects from Remote Clients
+	/// </summary>
+	[EditorBrowsable(EditorBrowsableState.Never)]
+	public sealed class RemoteTransactionServicer : RemoteServicer, IDataTransaction
+	{
+		private IDataTransaction obj;
+
+		public RemoteTransactionServicer()
+		{
+		}
+
+		public DataSet Prepare(string databaseInstanceName, AdditionalRelatedColumn[] additionalRelatedColumns)
+		{
+			string[] instanceArray = databaseInstanceName.Split('\t');
+			PreInitialize(instanceArray[0], instanceArray[1]);
+			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return obj.Prepare(instanceArray[1] + ";" + instanceArray[0], additionalRelatedColumns);
+		}
+
+		public DataSet Save(string databaseInstanceName, DataSet inputDataSet)
+		{
+			string[] instanceArray = databaseInstanceName.Split('\t');
+			PreInitialize(instanceArray[0], instanceArray[1]);
+			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return obj.Save(instanceArray[1] + ";" + instanceArray[0], inputDataSet);
+		}
+
+		public object[] QueryRelatedData(string databaseInstanceName, string tableName, string sqlCommand, string additionalWhereClause, object[] parameters)
+		{
+			string[] instanceArray = databaseInstanceName.Split('\t');
+			PreInitialize(instanceArray[0], instanceArray[1]);
+			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return obj.QueryRelatedData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, additionalWhereClause, parameters);
+		}
+
+		public DataSet QueryData(string databaseInstanceName, string tableName, string sqlCommand, object[] parameters, DataSet dataSet)
+		{
+			string[] instanceArray = databaseInstanceName.Split('\t');
+			PreInitialize(instanceArray[0], instanceArray[1]);
+			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return obj.QueryData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, parameters, dataSet);
+		}
+	}
+}

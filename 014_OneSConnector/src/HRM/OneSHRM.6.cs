@@ -1,0 +1,54 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Connector;
+using Connector.Interfaces;
+using Connector.Entities;
+
+namespace OneSConnector.HRM
+{
+    public static partial class OneSHRM
+    {
+
+        /// <summary>
+        /// Returns one schedule per employee code, the one with the latest period; records earlier
+        /// than one already seen are ignored.
+        /// </summary>
+        public static IDictionary<string, Entities.HRM.EmployeeWorkSchedule> GetEmployeesWorkSchedule(IOneSConnection connection)
+        {
+
+            System.Collections.Generic.Dictionary<string, Entities.HRM.EmployeeWorkSchedule> dictionary = new System.Collections.Generic.Dictionary<string, Entities.HRM.EmployeeWorkSchedule>();
+
+            var result = connection.Connection.РегистрыСведений.ГрафикРаботыСотрудников.Выбрать();
+
+            // Each call moves to the next register record and returns false when none remain.
+            while (result.Следующий() == true)
+            {
+
+                var newSchedule = new Entities.HRM.EmployeeWorkSchedule()
+                {
+                    Code = result.Сотрудник.Код?.Trim(),
+                    Period = result.Период,
+                    WorkScheduleName = result.ГрафикРаботы?.Наименование,
+                    WorkCalendarName = result.ГрафикРаботы?.ПроизводственныйКалендарь?.Наименование
+                };
+                string employeeCode = newSchedule.Code;
+                Entities.HRM.EmployeeWorkSchedule employeeWorkSchedule;
+
+                // A null employee code makes TryGetValue throw ArgumentNullException, ending the
+                // whole read.
+                if (dictionary.TryGetValue(employeeCode, out employeeWorkSchedule))
+                {
+
+                    // Strictly greater, so when two records share the same period the one read
+                    // first is kept.
+                    if (newSchedule.Period > employeeWorkSchedule.Period)
+                        dictionary[employeeCode] = newSchedule;
+                }
+                else
+                    dictionary.Add(employeeCode, newSchedule);
+            }
+            return dictionary;
+        }
+    }
+}

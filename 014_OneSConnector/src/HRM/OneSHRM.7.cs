@@ -1,0 +1,6 @@
+namespace OneSConnector.HRM
+{
+    public static partial class OneSHRM
+    {
+    }
+}

@@ -1,0 +1,106 @@
+using Connector;
+using Connector.Interfaces;
+using Connector.OneSServices;
+using Connector.Services;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OneSConnector.Enums;
+
+namespace OneSConnector
+{
+    abstract public partial class OneSProviderService : IOneSProvider, IOneSHRMProvider
+    {
+        const int MinYear = 2000;
+
+
+        internal string FindContractorAgreementCode(IOneSConnection connection, dynamic contractor, string agreementPrefix)
+        {
+            // An empty contractor reference returns null before any query is made.
+            if (OneSExtentions.IsEmptyRef(contractor))
+                return null;
+
+            List<AgreementInfo> agreementInfos = new List<AgreementInfo>();
+
+            dynamic pustayaSsilka = connection.Connection.Справочники.ДоговорыКонтрагентов.ПустаяСсылка();
+
+            // The empty reference is passed as the parent and the contractor as the owner, so the
+            // selection walks that contractor's contracts.
+            dynamic result = connection.Connection.Справочники.ДоговорыКонтрагентов.Выбрать(pustayaSsilka, contractor);
+            try
+            {
+                while (result.Следующий() == true)
+                {
+                    dynamic cur = result;
+
+
+                    var deleted = cur.ПометкаУдаления;
+                    var date = cur.Дата;
+                    try
+                    {
+                        if (deleted == true)
+                            continue;
+                        agreementInfos.Add(new AgreementInfo
+                        {
+                            Id = cur.Код.ToString(),
+                            Name = cur.Наименование.ToString(),
+                            Date = date as DateTime?
+                        });
+                    }
+                    finally
+                    {
+                        // The COM values read for this row are cleared whether or not the row is
+                        // skipped.
+                        deleted = null;
+                        date = null;
+                    }
+
+                }
+            }
+            finally
+            {
+                result = null;
+                pustayaSsilka = null;
+            }
+
+
+            AgreementInfo result1 = null;
+
+            if (!string.IsNullOrEmpty(agreementPrefix))
+            {
+                var arr = agreementPrefix.Split(';');
+                foreach (var prefix in arr)
+                {
+                    // This is a substring match, not a true prefix. Prefixes are tried in their
+                    // listed order, and the first one with any match decides.
+                    List<AgreementInfo> agreements = agreementInfos.Where(x => x.Name.IndexOf(prefix, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                    if (agreements.Any())
+                    {
+                        // Null dates sort first, so Last picks the latest dated contract. An
+                        // undated one is picked only if every match is undated.
+                        result1 = agreements.OrderBy(m => m.Date).Last();
+                        break;
+                    }
+                }
+            }
+            else
+            {
+                result1 = agreementInfos.OrderBy(m => m.Date).LastOrDefault();
+            }
+
+
+            if (result1 != null)
+            {
+                // A year below MinYear counts as no date, which covers the empty dates stored in
+                // 1C.
+                if (!result1.Date.HasValue || result1.Date.Value.Year < MinYear)
+                    throw new Exception("У договора " + result1.Name + " с Id " + result1.Id + " не проставлена дата");
+
+            }
+            // Returns null when there are no contracts or no prefix matches.
+            return result1?.Id;
+        }
+
+
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace TalraVan.DataContract
+{
+    /// <summary>
+    /// What to do when waiting for data times out. The members carry no EnumMember attribute.
+    /// </summary>
+    [DataContract]
+    public enum WaitForDataTimeoutAction
+    {
+        Approve,
+        ReturnToErrorStep,
+    }
+}

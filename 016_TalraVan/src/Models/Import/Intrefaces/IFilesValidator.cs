@@ -1,0 +1,15 @@
+using System;
+using CsvHelper;
+
+namespace TalraVan.Models.Import.Intrefaces
+{
+    /// <summary>
+    /// CheckFiles relies on the reference counts gathered by earlier CheckLine calls.
+    /// </summary>
+    interface IFilesValidator
+    {
+        void CheckLine(CsvReader reader, int line, Action<string> log);
+
+        void CheckFiles(string csvPath, Action<string> log);
+    }
+}

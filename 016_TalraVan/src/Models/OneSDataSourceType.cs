@@ -1,0 +1,15 @@
+using System.Runtime.Serialization;
+
+namespace TalraVan.Models
+{
+    /// <summary>
+    /// Whether the data source is reached through a path or through a server.
+    /// </summary>
+    public enum OneSDataSourceType
+    {
+        [EnumMember]
+        Path,
+        [EnumMember]
+        Server
+    }
+}

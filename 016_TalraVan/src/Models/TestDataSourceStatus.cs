@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace TalraVan.Models
+{
+    /// <summary>
+    /// Outcome of testing a data source. Valid is 0 and the others follow in order.
+    /// </summary>
+    [DataContract]
+    public enum TestDataSourceStatus
+    {
+        [EnumMember]
+        Valid = 0,
+        [EnumMember]
+        NotInstalled,
+        [EnumMember]
+        Failed,
+        [EnumMember]
+        TimeoutExceeded
+    }
+}

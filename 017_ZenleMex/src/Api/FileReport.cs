@@ -1,0 +1,8 @@
+namespace ZenleMex.Api
+{
+    public class FileReport
+    {
+        public string FileName;
+        public byte[] Data;
+    }
+}

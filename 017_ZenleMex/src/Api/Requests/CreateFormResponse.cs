@@ -1,0 +1,14 @@
+using TalraVan.Models;
+using TalraVan.Models.PyrusApi;
+
+
+namespace ZenleMex.Api.Requests
+{
+    /// <summary>
+    /// Reply carrying the task created from a form.
+    /// </summary>
+    public class CreateFormResponse : ApiResponseBase
+    {
+        public TaskWithNotes TaskWithNotes { get; set; }
+    }
+}

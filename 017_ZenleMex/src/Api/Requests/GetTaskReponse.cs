@@ -1,0 +1,14 @@
+using TalraVan.Models;
+using TalraVan.Models.PyrusApi;
+
+
+namespace ZenleMex.Api.Requests
+{
+    /// <summary>
+    /// Reply wrapping a single task with its notes.
+    /// </summary>
+    public class GetTaskReponse : ApiResponseBase
+    {
+        public TaskWithNotes TaskWithNotes { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using Bridevel.DataLogic;
+using Bridevel.Remoting;
+
+namespace Bridevel.Vmfg.Financials
+{
+	/// <summary>
+	/// The CostServiceReceipts serviced component.
+	/// </summary>
+	internal class CostServiceReceiptsServicedComponent : ServicedTransaction
+	{
+        /// <summary>
+        /// Points the serviced component at the same data transaction the business component uses.
+        /// </summary>
+        public override Type DataObjectType
+        {
+            get { return typeof(CostServiceReceiptsDataTransaction); }
+        }
+        
+        public CostServiceReceiptsServicedComponent() { }
+	}
+}

@@ -1,0 +1,35 @@
+#pragma warning disable 1591
+
+namespace Bridevel.Vmfg.Inventory
+{
+    using System;
+    using Microsoft.VisualBasic;
+    using Bridevel.Baseline;
+    using Bridevel.Baseline.Metadata;
+    using Bridevel.BusinessLogic;
+    using Bridevel.Data;
+    using Bridevel.DataLogic;
+
+    /// <summary>
+    /// Serviced component for manipulating PhysicalCount data documents.
+    /// </summary>
+    internal class PhysicalCountServicedComponent : ServicedDocument
+    {
+        //--
+        #region Public Properties ----------------------
+        
+        /// <summary>
+        /// Gets the type of data document class associated with this serviced component.
+        /// </summary>
+        /// <value></value>
+        /// <returns>The type of data documant associated with this serviced component.</returns>
+        public override Type DataObjectType
+        {
+            // Must name the same data document type as PhysicalCount.DataObjectType.
+            get { return typeof(PhysicalCountDataDocument); }
+        }
+
+        #endregion
+        //--
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.EnterpriseServices;
+using Bridevel.Data;
+using Bridevel.DataLogic;
+using Bridevel.BusinessLogic;
+
+
+namespace Bridevel.Vmfg.Shared
+{
+    /// <summary>
+    /// Represents a serviced class.
+    /// </summary>
+    internal class VmfgSyncBodServicedComponent : ServicedDocument
+    {
+        /// <summary>
+        /// Uses the same data document type as VmfgSyncBod so both sides share one schema.
+        /// </summary>
+        public override Type DataObjectType { get { return typeof(VmfgSyncBodDataDocument); } }
+
+        public VmfgSyncBodServicedComponent() { }
+    }
+}
