@@ -6,6 +6,11 @@ namespace Connector {
 		Timeout,
 		Processing,
 		CommandError,
-		Fatal
+		Fatal,
+
+		/// <summary>
+		/// no free connector process within the wait time (= Timeout)
+		/// </summary>
+		ConnectorProcessIsBusy = Timeout
 	}
 }

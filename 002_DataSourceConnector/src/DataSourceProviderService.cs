@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
 using System.Data.OleDb;
+using System.IO;
 using System.Linq;
 using Connector;
 using Connector.Data;
@@ -27,7 +28,7 @@ namespace DataSourceConnector
 
 		public string[] GetOdbcDriverNames()
 		{
-			// Returns null, not an empty array, when the ODBC Drivers key is missing.
+			// Returns null, not an empty array, when neither the ODBC Drivers key nor odbcinst.ini (unixODBC) is found.
 			using (var localMachineRegistryKey = Registry.LocalMachine)
 			using (var odbcDriversRegistryKey = localMachineRegistryKey.OpenSubKey(@"SOFTWARE\ODBC\ODBCINST.INI\ODBC Drivers"))
 			{
@@ -36,6 +37,12 @@ namespace DataSourceConnector
 					return odbcDriversRegistryKey.GetValueNames();
 				}
 			}
+
+			// unixODBC (no registry): the driver sections of odbcinst.ini
+			var odbcInstIni = Path.Combine(Environment.GetEnvironmentVariable("ODBCSYSINI") ?? "/etc", "odbcinst.ini");
+			if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(odbcInstIni))
+				return File.ReadAllLines(odbcInstIni).Select(l => l.Trim()).Where(l => l.StartsWith("[") && l.EndsWith("]"))
+					.Select(l => l.Trim('[', ']').Trim()).Where(n => n != "ODBC" && n != "ODBC Drivers").ToArray();
 
 			return null;
 		}
@@ -546,7 +553,7 @@ namespace DataSourceConnector
 
 		private static string[] BuildWorksheets(DbConnection connection)
 		{
-			using (var table = connection.GetSchema(@"Tables"))
+			using (var table = GetSchema(connection, @"Tables"))
 			{
 				return table.Rows.Cast<DataRow>().Select(row => row[@"TABLE_NAME"].ToString()).ToArray();
 			}
@@ -554,9 +561,9 @@ namespace DataSourceConnector
 
 		private static void ParseSchema(DbConnection connection, string worksheetName, SchemaResult result)
 		{
-			using (var tables = connection.GetSchema(@"Tables"))
+			using (var tables = GetSchema(connection, @"Tables"))
 			{
-				using (var columns = connection.GetSchema(@"Columns"))
+				using (var columns = GetSchema(connection, @"Columns"))
 				{
 					// When the schema has no tables, TableName and Columns stay unset and the
 					// result still reports success.
@@ -573,6 +580,28 @@ namespace DataSourceConnector
 							.ToArray();
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Mono's OdbcConnection has no metadata collections (GetSchema throws ArgumentNullException
+		/// "xmlStream"); the ODBC path then reads the standard INFORMATION_SCHEMA views.
+		/// </summary>
+		private static DataTable GetSchema(DbConnection connection, string collectionName)
+		{
+			try
+			{
+				return connection.GetSchema(collectionName);
+			}
+			catch (ArgumentNullException) when (connection is OdbcConnection)
+			{
+				var query = collectionName == @"Tables"
+					? @"SELECT table_name AS ""TABLE_NAME"" FROM information_schema.tables WHERE table_schema NOT IN ('information_schema', 'pg_catalog') ORDER BY table_name"
+					: @"SELECT table_name AS ""TABLE_NAME"", column_name AS ""COLUMN_NAME"" FROM information_schema.columns WHERE table_schema NOT IN ('information_schema', 'pg_catalog') ORDER BY table_name, ordinal_position";
+				var table = new DataTable(collectionName);
+				using (var dataAdapter = new OdbcDataAdapter(query, (OdbcConnection)connection))
+					dataAdapter.Fill(table);
+				return table;
 			}
 		}
 

@@ -122,7 +122,8 @@ namespace Connector.Client
 			// build output three levels up.
 			var assemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-			var productionLocation = Path.Combine(assemblyLocation, $"{name}.exe");
+			// Names and the fallback path are written with '\'; on Linux the separator is '/'.
+			var productionLocation = Path.Combine(assemblyLocation, $"{name}.exe".Replace('\\', Path.DirectorySeparatorChar));
 
 			if (File.Exists(productionLocation))
 				return productionLocation;
@@ -130,7 +131,7 @@ namespace Connector.Client
 			// A path containing "Release" picks that project's Release folder, otherwise Debug.
 			var isDebug = assemblyLocation.Contains("Release");
 
-			var location = Path.Combine(assemblyLocation, "..\\..\\..\\" + name + "\\bin\\" + (isDebug ? "Release" : "Debug") + $"\\{name}.exe");
+			var location = Path.Combine(assemblyLocation, ("..\\..\\..\\" + name + "\\bin\\" + (isDebug ? "Release" : "Debug") + $"\\{name}.exe").Replace('\\', Path.DirectorySeparatorChar));
 
 			if (File.Exists(location))
 				return location;

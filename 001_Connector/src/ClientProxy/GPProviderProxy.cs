@@ -56,6 +56,26 @@ namespace Connector.ClientProxy
             // The async form uses the same operation name and arguments as GetPMNextVoucherNumber.
             return await CallServiceWithCancellationAsync<GP_NextVoucherResult>(cancellationToken, "GetPMNextVoucherNumber", new object[] { connectionString });
         }
+
+        public GP_NextReceiptResult GetNextPOPReceiptNumber(string connectionString)
+        {
+            return CallService<GP_NextReceiptResult>("GetNextPOPReceiptNumber", new object[] { connectionString });
+        }
+
+        public async Task<GP_NextReceiptResult> GetNextPOPReceiptNumberAsync(string connectionString, CancellationToken cancellationToken)
+        {
+            return await CallServiceWithCancellationAsync<GP_NextReceiptResult>(cancellationToken, "GetNextPOPReceiptNumber", new object[] { connectionString });
+        }
+
+        public GP_ProviderResult CreateMatchInvoiceTransactionEntity(string connectionString, GP_POPEnterMatchInvoiceType transaction)
+        {
+            return CallService<GP_ProviderResult>("CreateMatchInvoiceTransactionEntity", new object[] { connectionString, transaction });
+        }
+
+        public async Task<GP_ProviderResult> CreateMatchInvoiceTransactionEntityAsync(string connectionString, GP_POPEnterMatchInvoiceType transaction, CancellationToken cancellationToken)
+        {
+            return await CallServiceWithCancellationAsync<GP_ProviderResult>(cancellationToken, "CreateMatchInvoiceTransactionEntity", new object[] { connectionString, transaction });
+        }
         
     }
 }

@@ -28,6 +28,24 @@ namespace Connector.Interfaces {
 		/// <summary>
 		///		Индивидуальные предприниматели
 		/// </summary>
-		IndividualEntrepreneur = 5
+		IndividualEntrepreneur = 5,
+
+		// Other spellings read by callers (same values). Employee and Supplier are the legal-form
+		// labels of the contractor switch (014 OneSProviderService.15) beside Person.
+		Unknown = None,
+		Company = Separate,
+		OutletDivision = Separate,
+		UL = Organization,
+		LegalPerson = Organization,
+		LegalEntity = Organization,
+		Supplier = Organization,
+		FL = PrivatePerson,
+		NaturalPerson = PrivatePerson,
+		PhysicalPerson = PrivatePerson,
+		Person = PrivatePerson,
+		PB = IndividualEntrepreneur,
+		SoleProprietor = IndividualEntrepreneur,
+		Ip = IndividualEntrepreneur,
+		Employee = IndividualEntrepreneur
 	}
 }

@@ -24,6 +24,16 @@ namespace Connector.Interfaces {
 		/// <summary>
 		///		Иное
 		/// </summary>
-		Other = 4
+		Other = 4,
+
+		// Other spellings read by callers (same values).
+		Unknown = None,
+		Inspection = Nalog,
+		TaxAuthority = Nalog,
+		Funds = FSS,
+		SocialSecurity = FSS,
+		Pensions = PFR,
+		PensionFund = PFR,
+		Others = Other
 	}
 }

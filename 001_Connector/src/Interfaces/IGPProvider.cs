@@ -8,6 +8,8 @@ namespace Connector.Interfaces {
 		GP_ProviderResult TestConnection(string connectionString);
 		GP_NextVoucherResult GetPMNextVoucherNumber(string connectionString);
 		GP_ProviderResult CreatePMTransactionEntity(string connectionString, GP_PMTransactionType transaction);
+		GP_NextReceiptResult GetNextPOPReceiptNumber(string connectionString);
+		GP_ProviderResult CreateMatchInvoiceTransactionEntity(string connectionString, GP_POPEnterMatchInvoiceType transaction);
 	}
 
 
@@ -17,5 +19,7 @@ namespace Connector.Interfaces {
 	public interface IGPProviderAsync : IGPProvider {
 		Task<GP_NextVoucherResult> GetPMNextVoucherNumberAsync(string connectionString, System.Threading.CancellationToken cancellationToken);
 		Task<GP_ProviderResult> CreatePMTransactionEntityAsync(string connectionString, GP_PMTransactionType transaction, System.Threading.CancellationToken cancellationToken);
+		Task<GP_NextReceiptResult> GetNextPOPReceiptNumberAsync(string connectionString, System.Threading.CancellationToken cancellationToken);
+		Task<GP_ProviderResult> CreateMatchInvoiceTransactionEntityAsync(string connectionString, GP_POPEnterMatchInvoiceType transaction, System.Threading.CancellationToken cancellationToken);
 	}
 }

@@ -2,10 +2,10 @@ using System;
 
 namespace Connector.Interfaces {
 	/// <summary>
-	/// Connection is typed as object, so callers must cast it. Disposing releases whatever it
+	/// Connection is the COM connection, used late-bound (dynamic). Disposing releases whatever it
 	/// holds.
 	/// </summary>
 	public interface IOneSConnection: IDisposable {
-		object Connection { get; }
+		dynamic Connection { get; }
 	}
 }

@@ -1,4 +1,3 @@
-using Connector.QB.OSR;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

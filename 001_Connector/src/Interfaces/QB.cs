@@ -10,7 +10,9 @@ namespace Connector.Interfaces
     {
         LorlerexLink = 0,
         InvoiceNumber = 1,
-        None = 2
+        None = 2,
+        WebTaskLink = LorlerexLink,
+        InvoiceNumberTextField = InvoiceNumber
     }
 
     /// <summary>
@@ -49,7 +51,16 @@ namespace Connector.Interfaces
         [EnumMember]
         ItemService = 13,
         [EnumMember]
-        UnitOfMeasure = 14
+        UnitOfMeasure = 14,
+        [EnumMember]
+        Currency = 15,
+        [EnumMember]
+        OtherName = 16,
+
+        // Other spellings read by callers (same values, outside the data contract).
+        Term = Terms,
+        Item = Items,
+        SalesTax = ItemSalesTax
     }
     #endregion
 
@@ -83,7 +94,57 @@ namespace Connector.Interfaces
         [EnumMember]
         TooBusy = 10,
         [EnumMember]
-        CompanyFileInSingleUserMode = 11
+        CompanyFileInSingleUserMode = 11,
+        [EnumMember]
+        NoError = 12,
+        [EnumMember]
+        InvalidXML = 13,
+        [EnumMember]
+        InvalidAppID = 14,
+        [EnumMember]
+        InvalidTicket = 15,
+        [EnumMember]
+        QBVersionMismatch = 16,
+        [EnumMember]
+        BufferSizeExceeded = 17,
+        [EnumMember]
+        UnknownUserWhileAutoLogin = 18,
+        [EnumMember]
+        PasswordProtectedCompanyFile = 19,
+        [EnumMember]
+        PortIsBusy = 20,
+        [EnumMember]
+        OperationTimedOut = 21,
+        [EnumMember]
+        DocumentAlreadyExists = 22,
+        [EnumMember]
+        InvalidNetworkObject = 23,
+        [EnumMember]
+        ConnectorOutOfDate = 24,
+
+        // Other spellings read by the connector (018) and the service (015-017); same values, so
+        // a code sent by the connector reads as the same condition (outside the data contract).
+        Unknown = Error,
+        QuickBooks = Error,
+        QBGeneralError = Error,
+        NoConnection = CannotConnect,
+        QBNotRunning = CannotConnect,
+        ConnectionError = CannotConnect,
+        CompanyFileNotOpen = FileNotOpen,
+        AnotherQuickBooksRunning = MultipleInstancesRunning,
+        PermissionDenied = NoAccess,
+        NoPermissionToQBFile = NoAccess,
+        QBApprovalDenied = NoAccess,
+        WrongFileNameOrDesktopEditionRunning = CompanyFileAlreadyOpen,
+        ModalDialog = ShowModalDialog,
+        NoAccessToCompanyFile = FileOpenTimeout,
+        TimeoutCompanyFileOpening = FileOpenTimeout,
+        ExceptionWithMessage = ProcessRequestError,
+        ProcessorError = ProcessRequestError,
+        QBAccessRevokedOrServerImosedOnTheConnection = NoAccess,
+        QuickBooksBusy = TooBusy,
+        ConnectorProcessIsBusy = TooBusy,
+        SingleUserMode = CompanyFileInSingleUserMode
     }
 
     public static class QBTypesDecimals

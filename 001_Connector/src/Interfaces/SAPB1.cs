@@ -9,7 +9,9 @@ namespace Connector.Interfaces
     /// Values start at 1, so default(SAP_POType), which is 0, matches neither member. Check for it
     /// wherever an unset value can arrive.
     /// </summary>
-    public enum SAP_POType { ThreeWayMatch = 1, TwoWayMatch = 2 }
+    public enum SAP_POType { ThreeWayMatch = 1, TwoWayMatch = 2,
+        // Other spellings read by callers: GR-based lines (receipt history) and plain PO lines.
+        Unknown = ThreeWayMatch, UnknownReceiptHistory = ThreeWayMatch, PO = TwoWayMatch }
     #endregion
 
     #region SAP B1 Provider

@@ -15,19 +15,33 @@ namespace Connector.Interfaces
         [EnumMember]
         SqlServer = 1,
         [EnumMember]
-        Oracle = 2
+        Oracle = 2,
+
+        // Other spellings read by callers (same values, outside the data contract).
+        Config = DatabaseConfig,
+        Registered = DatabaseConfig,
+        DbOleDB = DatabaseConfig,
+        SQLServer = SqlServer,
+        MsSql = SqlServer
     }
 
     public enum OneSDataFileType
     {
         File = 0,
-        Server = 1
+        Server = 1,
+        ClientServer = Server
     }
 
     public enum InfVInvoicePayStatus
     {
         Hold = 0,
-        Pay = 1
+        Pay = 1,
+
+        // Other spellings read by callers (same values).
+        onhold = Hold,
+        readytobepaid = Pay,
+        Posted = Pay,
+        PayerAccount = Pay
     }
 
     [DataContract]
@@ -42,7 +56,15 @@ namespace Connector.Interfaces
         [EnumMember]
         Site = 3,
         [EnumMember]
-        Part = 4
+        Part = 4,
+        [EnumMember]
+        PaymentMethod = 5,
+
+        // Other spellings read by callers (same values, outside the data contract).
+        Vendors = Vendor,
+        Accounts = Account,
+        Sites = Site,
+        Parts = Part
     }
 
     #region Enum
@@ -56,7 +78,21 @@ namespace Connector.Interfaces
         NotInstalled = 1,
         CannotConnect = 2,
         SEHException = 3,
-        Error = 4
+        Error = 4,
+        ActAlreadyExists = 5,
+
+        // Other spellings read by callers (same values).
+        None = OK,
+        NoError = OK,
+        Ok = OK,
+        Success = OK,
+        NotFoundCOMConnector = NotInstalled,
+        NotFoundOneSInstance = NotInstalled,
+        ConnectorNotInstalledForLink = NotInstalled,
+        ServerNotConnected = CannotConnect,
+        ConnectionFailed = CannotConnect,
+        InnerServerError = SEHException,
+        UnknownError = Error
     }
 
     public enum MergeOperation
