@@ -1734,7 +1734,7 @@ values (
                 if (parts.Length > 1)
                 {
                     // name stored as '~'-separated parts in reverse order
-                    text = string.Join(" ", parts.Reverse().Select(m => m.Trim()));
+                    text = string.Join(" ", Enumerable.Reverse(parts).Select(m => m.Trim()));
                 }
             }
             return text;

@@ -16,6 +16,11 @@ namespace TalraVan.DataContract
         /// Reported when polling gives up before the operation finishes.
         /// </summary>
         [EnumMember]
-        TimeoutExceeded
+        TimeoutExceeded,
+        // Other names callers use for the same values. An operation given up before it finished reads as cancelled.
+        Started = InProgress,
+        Success = Completed,
+        Canceled = TimeoutExceeded,
+        Cancelled = TimeoutExceeded,
     }
 }

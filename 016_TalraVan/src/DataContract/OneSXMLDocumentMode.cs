@@ -14,6 +14,10 @@ namespace TalraVan.DataContract
         [EnumMember]
         ToComment,
         [EnumMember]
-        ToFormField
+        ToFormField,
+        // Other names callers use for the same values.
+        FormField = ToFormField,
+        Field = ToFormField,
+        Note = ToComment,
     }
 }

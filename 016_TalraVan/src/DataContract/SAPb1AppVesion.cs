@@ -11,6 +11,11 @@ namespace TalraVan.DataContract
         [EnumMember]
         v9,
         [EnumMember]
-        v10
+        v10,
+        // Other names callers use for the same values. An unknown version reads as the default, v9.
+        SAPB1Version9 = v9,
+        UnknownVersion = v9,
+        SAPB1Version10 = v10,
+        B1UP10_0 = v10,
     }
 }

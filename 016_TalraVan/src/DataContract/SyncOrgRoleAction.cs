@@ -18,5 +18,13 @@ namespace TalraVan.DataContract
         ChangeUnblock = 4,
         [EnumMember]
         AddNewMembers = 5,
+        // Other names callers use for the same values. NoChange is the unset value 0.
+        NoChange = 0,
+        InSPStorageRole = NoChange,
+        Create = Add,
+        Update = Change,
+        DeleteLocal = Block,
+        Restore = ChangeUnblock,
+        UpdateLocal = AddNewMembers,
     }
 }

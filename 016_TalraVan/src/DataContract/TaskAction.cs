@@ -13,6 +13,9 @@ namespace TalraVan.DataContract
         // Summary:
         //     Close task
         Close = 1,
-
+        // Other names callers use for the same values.
+        NoAction = DoNothing,
+        CloseTask = Close,
+        ChangeStatus = Close,
     }
 }

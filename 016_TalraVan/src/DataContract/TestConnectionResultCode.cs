@@ -11,6 +11,12 @@ namespace TalraVan.DataContract
         [EnumMember]
         OK,
         [EnumMember]
-        Failed
+        Failed,
+        // Other names callers use for the same values.
+        Ok = OK,
+        Success = OK,
+        Normal = OK,
+        ConnectionError = Failed,
+        WrongSetting = Failed,
     }
 }

@@ -19,5 +19,9 @@ namespace TalraVan.DataContract
         LoginFailed = 2,
         [EnumMember]
         eConnectFailed = 3,
+        // Other names callers use for the same values.
+        Success = OK,
+        WrongSetting = Failed,
+        ConnectionError = ConnectFailed,
     }
 }

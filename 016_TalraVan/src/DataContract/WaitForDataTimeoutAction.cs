@@ -10,5 +10,8 @@ namespace TalraVan.DataContract
     {
         Approve,
         ReturnToErrorStep,
+        // Other names callers use for the same values.
+        ReturnOnError = ReturnToErrorStep,
+        CancelTask = ReturnToErrorStep,
     }
 }

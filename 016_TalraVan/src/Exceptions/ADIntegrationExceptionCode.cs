@@ -20,5 +20,18 @@ namespace TalraVan.Exceptions
         FailADScan = 11,
         SyncGroupNotFound = 12,
         FailGetOrgRoles = 13,
+        // Other names callers use for the same values.
+        NoError = None,
+        UnexpectedError = Error,
+        ConnectionError = FailGetSettings,
+        NotConnected = NotLogged,
+        MappingIsNotSet = NotMapped,
+        NotActiveDirectory = NotADAccount,
+        NotActiveDirectoryDomain = NotInDomain,
+        GetOrgMembersFailed = FailGetOrgMembers,
+        ADScanFailed = FailADScan,
+        FailedGetUsersFromDomain = FailADScan,
+        SomeOfSelectedGroupsNotFound = SyncGroupNotFound,
+        FailedGetRolesFromLorlerex = FailGetOrgRoles,
     }
 }

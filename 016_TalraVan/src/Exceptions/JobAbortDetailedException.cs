@@ -9,6 +9,6 @@ namespace TalraVan.Exceptions
     {
         private readonly List<string> _errors;
 
-        public JobAbortDetailedException(string message, List<string> errors) : base(message, null) { _errors = errors; }
+        public JobAbortDetailedException(string message, List<string> errors) : base(message, (System.Exception)null) { _errors = errors; }
     }
 }

@@ -7,6 +7,8 @@ namespace TalraVan.Logging
     {
         System = 0,
         Form = 1,
-        Catalog = 2
+        Catalog = 2,
+        // Other names callers use for the same values.
+        Library = System,
     }
 }

@@ -56,6 +56,25 @@ namespace TalraVan.Models
         /// Last member: new catalog types go after this one to keep the existing numbers.
         /// </summary>
         [EnumMember]
-        UnitOfMeasure
+        UnitOfMeasure,
+        // QuickBooks catalogs that CatalogManager reads; appended, so earlier numbers stay.
+        [EnumMember]
+        Currencies,
+        [EnumMember]
+        OtherNames,
+        // Other names callers use for the same values.
+        Classes = Class,
+        Contractors = Contractor,
+        ExternalContractors = Contractor,
+        Customers = Customer,
+        Employees = Employee,
+        GLCodes = GLCode,
+        InventoryItems = Items,
+        ItemServices = ItemService,
+        PayrollItemWages = PayrollItemWage,
+        Projects = Project,
+        SalesReps = SalesRep,
+        TaxCodes = SalesTaxCode,
+        Vendors = Vendor,
     }
 }

@@ -31,5 +31,12 @@ namespace TalraVan.Models
         /// </summary>
         [EnumMember]
         SAPB1,
+        // Other names callers use for the same values.
+        None = Default,
+        GPCatalog = GreatPlains,
+        QuickBooksCatalog = QuickBooks,
+        SAPCatalog = SAP,
+        OneSCatalog = OneS,
+        SAPB1Catalog = SAPB1,
     }
 }

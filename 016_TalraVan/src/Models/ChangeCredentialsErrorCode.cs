@@ -19,6 +19,9 @@ namespace TalraVan.Models
         [EnumMember]
         ServerFailure,
         [EnumMember]
-        InvalidCredentials
+        InvalidCredentials,
+        // Other names callers use for the same values.
+        NoAnswerFromServer = ServerFailure,
+        ServerNotFound = Failure,
     }
 }

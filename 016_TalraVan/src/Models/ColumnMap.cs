@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using TalraVan.Models.Database;
+using TalraVan.Models.Import;
 using TalraVan.Models.LorlerexApi;
 using TalraVan.Utils;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using TalraVan.Models.Import;
 
 namespace TalraVan.Models
 {

@@ -9,13 +9,15 @@ namespace TalraVan.Models
         public string Description { get; private set; }
         public string FieldCode { get; private set; }
         public bool IsRequired { get; private set; }
+        public string DataName { get; private set; }
+        public bool LinkMax { get; private set; }
 
 
         /// <summary>
         /// An empty table name means a header field; the default description then is just the field
         /// name, otherwise "Table: Field".
         /// </summary>
-        public ExtSourceField(string table, string tableField, string description = null, string code = null, bool isRequired = false)
+        public ExtSourceField(string table, string tableField, string description = null, string code = null, bool isRequired = false, string dataName = null, bool linkMax = false)
         {
             // Table and field may be empty but not null.
             Table = table ?? throw new ArgumentNullException(nameof(table));
@@ -23,6 +25,8 @@ namespace TalraVan.Models
             Description = description ?? ((table.Length > 0 ? $"{table}: " : "") + tableField);
             FieldCode = code;
             IsRequired = isRequired;
+            DataName = dataName;
+            LinkMax = linkMax;
         }
     }
 

@@ -88,5 +88,64 @@ namespace TalraVan.Models
         Unknown7 = 37,
         [EnumMember]
         Unknown8 = 38,
+        // Other names callers use for the same values.
+        Text = String,
+        ShortText = String,
+        Numeric = Number,
+        Numeral = Number,
+        Integer = Number,
+        Percentage = Number,
+        Amount = Money,
+        Price = Money,
+        Currency = Money,
+        Datetime = DateTime,
+        datetime = DateTime,
+        DueDateTime = DateTime,
+        Cost = ProjectId,
+        Person = UserId,
+        date = Date,
+        CreationDate = CreateTaskDate,
+        date_time = CreateTaskDate,
+        Print = CreateTaskDate,
+        DueDate = TaskDueDate,
+        due_date = TaskDueDate,
+        Duration = TaskDueDate,
+        ApprovalDate = ApproveTaskDate,
+        auditor = ApproveTaskDate,
+        ApprovalMark = ApproveTaskUser,
+        Author = CreateTaskUser,
+        time = Time,
+        Label = Note,
+        Footnote = Note,
+        FullText = Note,
+        CheckMark = Checkmark,
+        StepId = TaskStep,
+        File = Files,
+        Attachment = Files,
+        catalog = Catalog,
+        Catalog7 = Catalog,
+        AutoNumber = RowNumber,
+        Section = Divider,
+        Radio = RadioButton,
+        Hyperlink = FormLink,
+        // Values no other member stands for (not sent by the cloud service).
+        [EnumMember]
+        Unknown = -1,
+        None = Unknown,
+        [EnumMember]
+        Table = 100,
+        ItemsList = Table,
+        [EnumMember]
+        Barcode = 101,
+        [EnumMember]
+        qrCode = 102,
+        [EnumMember]
+        Freeze = 103,
+        [EnumMember]
+        QBDataSource = 104,
+        [EnumMember]
+        AddressBlock = 105,
+        [EnumMember]
+        SharedLocation = 106,
     }
 }

@@ -16,6 +16,12 @@ namespace TalraVan.Models
         [EnumMember(Value = "en-US")]
         EnglishUS,
         [EnumMember(Value = "en-GB")]
-        EnglishGB
+        EnglishGB,
+        // Other names callers use for the same values.
+        ru = Russian,
+        RU = Russian,
+        en = EnglishUS,
+        us = EnglishUS,
+        uk = EnglishGB,
     }
 }

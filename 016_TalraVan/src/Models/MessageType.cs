@@ -12,6 +12,9 @@ namespace TalraVan.Models
         None = 0,
         Info = 1,
         Warning = 2,
-        Error = 3
+        Error = 3,
+        // Other names callers use for the same values.
+        Warn = Warning,
+        Log = Info,
     }
 }

@@ -10,6 +10,9 @@ namespace TalraVan.Models
         [EnumMember]
         Path,
         [EnumMember]
-        Server
+        Server,
+        // Other names callers use for the same values.
+        DatabaseFile = Path,
+        DatabaseServer = Server,
     }
 }

@@ -43,6 +43,34 @@ namespace TalraVan.Models
         /// New types go after this member to keep the existing numbers.
         /// </summary>
         [EnumMember]
-        PurchaseOrderMod
+        PurchaseOrderMod,
+        // Other names callers use for the same values.
+        AddBill = Bill,
+        BillToBePaid = VendorCredit,
+        AddVendorCredit = VendorCredit,
+        ARInvoice = Invoice,
+        AddInvoice = Invoice,
+        AddCreditMemo = CreditMemo,
+        AddPurchaseOrder = PurchaseOrder,
+        PurchaseOrderCsv = PurchaseOrder,
+        AddInvoiceAndCheckDuplicate = InvoiceDuplicate,
+        CheckInvoiceDuplicate = InvoiceDuplicate,
+        AddCreditMemoAndCheckDuplicate = CreditMemoDuplicate,
+        CheckCreditMemoDuplicate = CreditMemoDuplicate,
+        CheckVendorCreditDuplicate = VendorCreditDuplicate,
+        CheckBillDuplicate = BillDuplicate,
+        BillSetPaidStatus = BillPaidStatus,
+        CheckBillPaidStatus = BillPaidStatus,
+        AddTimesheet = Timesheet,
+        QBExportTimesheet = Timesheet,
+        AddSalesOrder = SalesOrder,
+        AddEstimate = Estimate,
+        EstimateChanging = EstimateMod,
+        ModifyEstimate = EstimateMod,
+        SalesOrderChanging = SalesOrderMod,
+        ModSalesOrder = SalesOrderMod,
+        ModifySalesOrder = SalesOrderMod,
+        PurchaseOrderChanging = PurchaseOrderMod,
+        ModifyPurchaseOrder = PurchaseOrderMod,
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
+using TalraVan.Models.Import;
 
 namespace TalraVan.Models
 {

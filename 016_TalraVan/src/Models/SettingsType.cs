@@ -17,5 +17,8 @@ namespace TalraVan.Models
         Form = 2,
         [EnumMember]
         Catalog = 3,
+        // Other names callers use for the same values.
+        Forms = Form,
+        Catalogs = Catalog,
     }
 }

@@ -1,5 +1,3 @@
-using LorlerexAPI;
-using LorlerexAPI.Help;
 using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Logging;

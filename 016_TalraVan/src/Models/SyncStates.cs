@@ -7,7 +7,10 @@ namespace TalraVan.Models
     public enum SyncAction
     {
         Start,
-        Stop
+        Stop,
+        // Other names callers use for the same values.
+        Sync = Start,
+        NotSyncronize = Stop,
     }
 
     /// <summary>
@@ -16,6 +19,9 @@ namespace TalraVan.Models
     public enum SyncState
     {
         Disabled,
-        Enabled
+        Enabled,
+        // Other names callers use for the same values.
+        Unactivated = Disabled,
+        Activated = Enabled,
     }
 }

@@ -15,6 +15,11 @@ namespace TalraVan.Models
         [EnumMember]
         Failed,
         [EnumMember]
-        TimeoutExceeded
+        TimeoutExceeded,
+        // Other names callers use for the same values.
+        Success = Valid,
+        Successful = Valid,
+        ConnectorNotInstalled = NotInstalled,
+        TimedOut = TimeoutExceeded,
     }
 }

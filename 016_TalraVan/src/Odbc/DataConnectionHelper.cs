@@ -6,7 +6,7 @@ using TalraVan.Logging;
 using TalraVan.Models;
 using TalraVan.Resources;
 using TalraVan.Utils;
-using TalraVan.Utils.Extensions;
+using static TalraVan.Utils.Extensions;
 using System;
 using System.Data;
 using System.Data.Odbc;

@@ -57,6 +57,42 @@ namespace TalraVan.Odbc
 		InfV,
 
 		[Description("CSV file")]
-		CSV
+		CSV,
+		// Other names callers use for the same values; each carries its target's description, since
+		// ToString of a shared value may give any of its names.
+		[Description("CSV file")]
+		Csv = CSV,
+		[Description("CSV file")]
+		CsvFile = CSV,
+		[Description("CSV file")]
+		ExportToCsv = CSV,
+		[Description("Dorveren VISUAL")]
+		DorverenV = InfV,
+		[Description("Microsoft Dynamics SL")]
+		DynSL = SL,
+		[Description("MySQL Server")]
+		MySQLODBC = MySql,
+		[Description("MySQL Server")]
+		MySeries = MySql,
+		[Description("Universal ODBC")]
+		Odbc = UniversalOdbc,
+		[Description("Universal OleDb")]
+		OleDb = UniversalOleDb,
+		[Description("Oracle SQL Server")]
+		Oracle = OracleSql,
+		[Description("Oracle SQL Server")]
+		OraDB = OracleSql,
+		[Description("PostgreSQL")]
+		PostgreSQLODBC = PostgreSQL,
+		[Description("Web Service")]
+		CData = Custom,
+		[Description("Microsoft Excel files (*.xls, *.xlsx)")]
+		ExcelDriver = Excel,
+		[Description("QuickBooks")]
+		QODBC = QuickBooks,
+		[Description("QuickBooks")]
+		LorlerexODBC = QuickBooks,
+		[Description("1C")]
+		OneSV8NativeQuery = OneS,
 	}
 }

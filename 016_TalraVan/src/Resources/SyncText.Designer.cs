@@ -2692,5 +2692,137 @@ namespace TalraVan.Resources {
                 return ResourceManager.GetString("ZipFileFailed", resourceCulture);
             }
         }
+        
+        public static string Attention {
+            get {
+                return ResourceManager.GetString("Attention", resourceCulture);
+            }
+        }
+        
+        public static string CatalogParametersAreWrong {
+            get {
+                return ResourceManager.GetString("CatalogParametersAreWrong", resourceCulture);
+            }
+        }
+        
+        public static string ContinueQuestion {
+            get {
+                return ResourceManager.GetString("ContinueQuestion", resourceCulture);
+            }
+        }
+        
+        public static string ExportFileTransformError {
+            get {
+                return ResourceManager.GetString("ExportFileTransformError", resourceCulture);
+            }
+        }
+        
+        public static string ExportTaskSuccessful {
+            get {
+                return ResourceManager.GetString("ExportTaskSuccessful", resourceCulture);
+            }
+        }
+        
+        public static string FailedToResetApproversAtSteps {
+            get {
+                return ResourceManager.GetString("FailedToResetApproversAtSteps", resourceCulture);
+            }
+        }
+        
+        public static string FileTransformCsvNotFound {
+            get {
+                return ResourceManager.GetString("FileTransformCsvNotFound", resourceCulture);
+            }
+        }
+        
+        public static string FileTransformFieldNotFoundInFile {
+            get {
+                return ResourceManager.GetString("FileTransformFieldNotFoundInFile", resourceCulture);
+            }
+        }
+        
+        public static string FileTransformInternalError {
+            get {
+                return ResourceManager.GetString("FileTransformInternalError", resourceCulture);
+            }
+        }
+        
+        public static string GP_InvoiceFieldNotFound {
+            get {
+                return ResourceManager.GetString("GP_InvoiceFieldNotFound", resourceCulture);
+            }
+        }
+        
+        public static string GP_ItemIdFieldNotFound {
+            get {
+                return ResourceManager.GetString("GP_ItemIdFieldNotFound", resourceCulture);
+            }
+        }
+        
+        public static string GP_ItemQtyReceiptNotFound {
+            get {
+                return ResourceManager.GetString("GP_ItemQtyReceiptNotFound", resourceCulture);
+            }
+        }
+        
+        public static string GP_POMatchingError {
+            get {
+                return ResourceManager.GetString("GP_POMatchingError", resourceCulture);
+            }
+        }
+        
+        public static string GP_VendorNotFound {
+            get {
+                return ResourceManager.GetString("GP_VendorNotFound", resourceCulture);
+            }
+        }
+        
+        public static string ImportDirecoryEnumerateError {
+            get {
+                return ResourceManager.GetString("ImportDirecoryEnumerateError", resourceCulture);
+            }
+        }
+        
+        public static string ImportFileNotFound {
+            get {
+                return ResourceManager.GetString("ImportFileNotFound", resourceCulture);
+            }
+        }
+        
+        public static string ImportIncorrectCSV {
+            get {
+                return ResourceManager.GetString("ImportIncorrectCSV", resourceCulture);
+            }
+        }
+        
+        public static string ImportSpareFile {
+            get {
+                return ResourceManager.GetString("ImportSpareFile", resourceCulture);
+            }
+        }
+        
+        public static string SAP_DocumentIsReversed {
+            get {
+                return ResourceManager.GetString("SAP_DocumentIsReversed", resourceCulture);
+            }
+        }
+        
+        public static string SAP_DocumentNotFound {
+            get {
+                return ResourceManager.GetString("SAP_DocumentNotFound", resourceCulture);
+            }
+        }
+        
+        public static string SupportTaskCaption {
+            get {
+                return ResourceManager.GetString("SupportTaskCaption", resourceCulture);
+            }
+        }
+        
+        public static string WindowsTimeSync {
+            get {
+                return ResourceManager.GetString("WindowsTimeSync", resourceCulture);
+            }
+        }
     }
 }

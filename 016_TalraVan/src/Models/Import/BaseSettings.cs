@@ -1,5 +1,4 @@
 using TalraVan.DataContract;
-using TalraVan.Helpers;
 using TalraVan.Models.Import;
 using TalraVan.Resources;
 using System;

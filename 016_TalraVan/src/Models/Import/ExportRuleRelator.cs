@@ -30,5 +30,8 @@ namespace TalraVan.Models.Import
 		/// </summary>
 		[EnumMember]
 		NotNull,
+		// Other names callers use for the same values; Any is used for a null condition value, which only an empty value matches.
+		Any = Null,
+		Equal = Equals,
 	}
 }

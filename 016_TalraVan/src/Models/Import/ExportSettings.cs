@@ -229,8 +229,8 @@ namespace TalraVan.Models.Import
             // invalid-path characters.
             if (_invalid == null)
             {
-                _invalid = new HashSet<char>(Path.GetInvalidFileNameChars());
-                _invalid.UnionWith(Path.GetInvalidPathChars());
+                _invalid = new HashSet<char>(System.IO.Path.GetInvalidFileNameChars());
+                _invalid.UnionWith(System.IO.Path.GetInvalidPathChars());
             }
 
             StringBuilder safeFileName = new StringBuilder();

@@ -111,7 +111,7 @@ namespace TalraVan.Models.Import
                 // One exception covers both missing and spare files, after all of them have been
                 // logged.
                 if (_checkFails)
-                    throw new JobAbortException(SyncText.ImportIncorrectCSV, null);
+                    throw new JobAbortException(SyncText.ImportIncorrectCSV, (Exception)null);
             }
         }
     }

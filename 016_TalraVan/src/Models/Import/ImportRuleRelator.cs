@@ -19,5 +19,8 @@ namespace TalraVan.Models.Import
 		EqualsLower,
 		[EnumMember]
 		NotNull,
+		// Other names callers use for the same values.
+		Any = True,
+		Equal = Equals,
 	}
 }

@@ -33,6 +33,9 @@ namespace TalraVan.Models.Import
         public bool UseTaskIdSearch { get; set; } = false;
 
         [DataMember(EmitDefaultValue = false)]
+        public bool StrongFileValidation { get; set; } = false;
+
+        [DataMember(EmitDefaultValue = false)]
         public int? CoordinatorId { get; set; } = null;
 
         [DataMember(EmitDefaultValue = false)]

@@ -7,6 +7,9 @@ namespace TalraVan.Models.Import
 	public enum SAPB1PONumberSource
 	{
 		MasterPO,
-		DocNum
+		DocNum,
+		// Other names callers use for the same values.
+		J_SAP_Field = MasterPO,
+		J_DocEntry = DocNum,
 	}
 }

@@ -8,6 +8,10 @@ namespace TalraVan.Models.Import
 		None,
 		Success,
 		Failed,
-		Crashed
+		Crashed,
+		// Other names callers use for the same values. A run with some failed lines counts as failed.
+		Ok = Success,
+		Error = Failed,
+		Warning = Failed,
 	}
 }

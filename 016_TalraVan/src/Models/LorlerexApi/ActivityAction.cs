@@ -14,6 +14,8 @@ namespace TalraVan.Models.LorlerexApi
 		Complete,
 		MarkAsDuplicate,
 		MarkAsIrrelevant,
-		Reopen
+		Reopen,
+		// Other names callers use for the same values.
+		CloseTask = Complete,
 	}
 }

@@ -14,6 +14,9 @@ namespace TalraVan.Models.LorlerexApi
 		Approved,
 		Rejected,
 		Revoked,
-		Acknowledged
+		Acknowledged,
+		// Other names callers use for the same values.
+		Abstained = Waiting,
+		ApprovedWithCorrection = Approved,
 	}
 }

@@ -17,6 +17,8 @@ namespace TalraVan.Models.LorlerexApi
 		Checked = 1,
 
 		[EnumMember(Value = "Unchecked")]
-		Unchecked = 2
+		Unchecked = 2,
+		// Other names callers use for the same values.
+		check = Checked,
 	}
 }

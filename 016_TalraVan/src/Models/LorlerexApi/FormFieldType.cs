@@ -41,5 +41,23 @@ namespace TalraVan.Models.LorlerexApi
 		Divider,
 		RadioButton,
 		FormLink,
+		// Other names callers use for the same values.
+		MultilineText = Text,
+		text = Text,
+		Money = Decimal,
+		Price = Decimal,
+		Contact = Person,
+		Table = Title,
+		CreateDate = CreationDate,
+		DueDateTime = DueDate,
+		DateTime = Date,
+		Status = ActivityStatus,
+		Like = Note,
+		CheckMark = Checkmark,
+		Approval = ApprovalStep,
+		Step = ApprovalStep,
+		File = Files,
+		MultipleChoice = RadioButton,
+		FormsLink = FormLink,
 	}
 }

@@ -16,6 +16,9 @@ namespace TalraVan.Models.LorlerexApi
 		[EnumMember(Value = "Open")]
 		Open = 0,
 		[EnumMember(Value = "Closed")]
-		Closed = 1
+		Closed = 1,
+		// Other names callers use for the same values.
+		Work = Open,
+		Done = Closed,
 	}
 }
