@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.IO;
 
+using Bridevel;
+
 using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;

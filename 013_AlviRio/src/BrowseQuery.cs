@@ -3,7 +3,6 @@ using System.Data;
 using System.ComponentModel;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
-using Bridevel.Infrastructure;
 
 namespace AlviRio
 {
@@ -122,10 +121,10 @@ namespace AlviRio
       if (commandText == null || commandText.Length == 0 || databaseInstanceName == null || databaseInstanceName.Length == 0)
         return;
       if (DesignMode)
-        Data.Dbms.OpenLocal(databaseInstanceName, databaseInstanceName, databaseInstanceName);
+        Bridevel.Data.Dbms.OpenLocal(databaseInstanceName, databaseInstanceName, databaseInstanceName);
       // The new result is fetched before the old one is disposed, so a failing query leaves the
       // previous data in place.
-      Data.DataSet dataSet = ((IDataQueryService)CreateDataObject()).Execute(SessionInstanceName(databaseInstanceName), commandText, startRecord, maxRecords);
+      Bridevel.Data.DataSet dataSet = ((IDataQueryService)CreateDataObject()).Execute(SessionInstanceName(databaseInstanceName), commandText, startRecord, maxRecords);
       if (this.dataSet != null)
         this.dataSet.Dispose();
       this.dataSet = dataSet;
@@ -150,13 +149,13 @@ namespace AlviRio
 
     // IDataQueryService methods
 
-    public Data.DataSet Execute(string databaseInstanceName, string sqlCommand, int startRecord, int maxRecords) {
+    public Bridevel.Data.DataSet Execute(string databaseInstanceName, string sqlCommand, int startRecord, int maxRecords) {
 
-      Data.DataSet dataSet = new Data.DataSet();
+      Bridevel.Data.DataSet dataSet = new Bridevel.Data.DataSet();
 
       this.databaseInstanceName = databaseInstanceName;
 
-      Data.Query query = NewQuery();
+      Bridevel.Data.Query query = NewQuery();
 
       try {
         query.Prepare(sqlCommand);
@@ -171,7 +170,7 @@ namespace AlviRio
       return dataSet;
     }
 
-    Data.DataSet IDataQueryService.Execute(string databaseInstanceName, Data.DataSet dataSet, string tableName
+    Bridevel.Data.DataSet IDataQueryService.Execute(string databaseInstanceName, Bridevel.Data.DataSet dataSet, string tableName
       , string sqlCommand, object[] parameterValues, int startRecord, int maxRecords) {
       // Only the simple overload is supported; the parameterised form always throws.
       throw new NotSupportedException();

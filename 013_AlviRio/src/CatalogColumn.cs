@@ -110,7 +110,7 @@ namespace AlviRio
         string table = dataRow.ToString("TABLE_NAME");
         DataTable dataTable = (DataTable)dataRow.Table.DataSet.Tables["CATALOG_ENTRY"];
         DataTable enumTable = (DataTable)dataRow.Table.DataSet.Tables["CATALOG_ENTRY_ENUM"];
-        Data.Dataspace ds = null;
+        Bridevel.Data.Dataspace ds = null;
         // The BRIDEVEL dataspace is looked up under its own name; any other dataspace is looked up
         // under the current database instance.
         if (dataspaceName == "BRIDEVEL")
@@ -125,7 +125,7 @@ namespace AlviRio
         if (tbl == null)
           throw new Exception("Table " + table + " not found");
 
-        foreach (Data.Column column in tbl.Columns) {
+        foreach (Bridevel.Data.Column column in tbl.Columns) {
           DataRow entryRow = (DataRow)dataTable.NewRow();
           entryRow["DATASPACE_NAME"] = dataspaceName;
           entryRow["TABLE_NAME"] = table;

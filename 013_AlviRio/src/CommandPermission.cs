@@ -53,8 +53,8 @@ namespace AlviRio
 
     // *** Factory methods ***
 
-    public virtual Data.DataRow NewCommandPermissionRow(string roleName, string instanceName, string commandID) {
-      Data.DataRow dataRow = (Data.DataRow)Tables["COMMAND_PERMISSION"].NewRow();
+    public virtual Bridevel.Data.DataRow NewCommandPermissionRow(string roleName, string instanceName, string commandID) {
+      Bridevel.Data.DataRow dataRow = (Bridevel.Data.DataRow)Tables["COMMAND_PERMISSION"].NewRow();
       dataRow["ROLE_NAME"] = roleName;
       dataRow["INSTANCE_NAME"] = instanceName;
       dataRow["COMMAND_ID"] = commandID;

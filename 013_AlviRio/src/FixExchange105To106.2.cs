@@ -5,7 +5,6 @@ using System.ComponentModel;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
 
-using Bridevel.Security;
 
 namespace AlviRio
 {

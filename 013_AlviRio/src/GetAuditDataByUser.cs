@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Bridevel.Reports;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
 using Bridevel.Data;

@@ -6,10 +6,6 @@ namespace AlviRio
     using System.Runtime.CompilerServices;
 
     using Bridevel.Data;
-    using Bridevel.Collections;
-    using Bridevel.Files;
-    using Bridevel.Utility;
-    using Bridevel.Forms;
     using Bridevel.BusinessLogic;
     using Bridevel.DataLogic;
 

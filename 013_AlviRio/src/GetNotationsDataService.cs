@@ -4,7 +4,6 @@ namespace AlviRio
   using System.ComponentModel;
   using System.Collections;
   using AlviRio;
-  using Bridevel.Security;
   using Bridevel.Data;
   using Bridevel.DataLogic;
 

@@ -7,7 +7,6 @@ namespace AlviRio
     using System.IO;
     
     using Bridevel.Data;
-    using Bridevel.Utility;
     using Bridevel.BusinessLogic;
     using Bridevel.DataLogic;
 

@@ -5,7 +5,6 @@ namespace AlviRio
     using System.ComponentModel;
     
     using Bridevel.Data;
-    using Bridevel.Utility;
     using Bridevel.BusinessLogic;
     using Bridevel.DataLogic;
 

@@ -1039,8 +1039,8 @@ namespace AlviRio
             // BRIDEVEL maps to "AlviRio.*"; other types are inserted title-cased, for
             // example "Bridevel.Vfin.Shared.GeneralQuery".
             return (IGeneralQuery)Dbms.CreateObject(
-                "Bridevel" + (instanceType.ToUpper() == "BRIDEVEL" ? "" : "." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower()) + ".Shared.GeneralQuery",
-                Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
+                (instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : "Bridevel." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + ".Shared") + ".GeneralQuery",
+                instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
                 instanceType.ToUpper(),
                 new object[] { instanceName });
         }
@@ -1048,8 +1048,8 @@ namespace AlviRio
         public static IBusinessDocument GetSiteObject(string instanceType, string instanceName)
         {
             return (IBusinessDocument)Dbms.CreateObject(
-                "Bridevel" + (instanceType.ToUpper() == "BRIDEVEL" ? "" : "." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower()) + ".Shared.Site",
-                Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
+                (instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : "Bridevel." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + ".Shared") + ".Site",
+                instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
                 instanceType.ToUpper(),
                 new object[] { instanceName });
         }
@@ -1057,8 +1057,8 @@ namespace AlviRio
         public static IBusinessDocument GetEntityObject(string instanceType, string instanceName)
         {
             return (IBusinessDocument)Dbms.CreateObject(
-                "Bridevel" + (instanceType.ToUpper() == "BRIDEVEL" ? "" : "." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower()) + ".Shared.Entity",
-                Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
+                (instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : "Bridevel." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + ".Shared") + ".Entity",
+                instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
                 instanceType.ToUpper(),
                 new object[] { instanceName });
         }
@@ -1066,8 +1066,8 @@ namespace AlviRio
         public static ISetting GetSettingObject(string instanceType, string instanceName)
         {
             return (ISetting)Dbms.CreateObject(
-                "Bridevel" + (instanceType.ToUpper() == "BRIDEVEL" ? "" : "." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower()) + ".Shared.Setting",
-                Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
+                (instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : "Bridevel." + Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + ".Shared") + ".Setting",
+                instanceType.ToUpper() == "BRIDEVEL" ? "AlviRio" : Char.ToUpper(instanceType[0]) + instanceType.Substring(1).ToLower() + "Shared",
                 instanceType.ToUpper(),
                 new object[] { instanceName });
         }

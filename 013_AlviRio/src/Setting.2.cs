@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.EnterpriseServices;
 using System.ComponentModel;
+using Bridevel;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using System.EnterpriseServices;
+using Bridevel;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;

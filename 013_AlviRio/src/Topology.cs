@@ -78,7 +78,7 @@ namespace AlviRio
 		{
 			// ENTITY is keyed by ID, and SITE is its child table linked through ENTITY_ID with
 			// SITE_ID as its own key.
-			DataTable instanceTable = DeclareTable("BRIDEVEL", "ENTITY", "ID");
+			TableDefinition instanceTable = DeclareTable("BRIDEVEL", "ENTITY", "ID");
 			instanceTable.AddChildTable("SITE", "ENTITY_ID", "SITE_ID");
 		}
 		

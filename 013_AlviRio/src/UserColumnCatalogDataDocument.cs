@@ -1,6 +1,6 @@
 using System;
 using Bridevel.BusinessLogic;
-using Bridevel.ComponentModel;
+using Bridevel;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using Bridevel.BusinessLogic;
-using Bridevel.ComponentModel;
+using Bridevel;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 using DataColumn = Bridevel.Data.DataColumn;

@@ -3,7 +3,6 @@ using System.IO;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.EnterpriseServices;
 using Bridevel.Vmfg.Shared;
 using Bridevel.Vmfg.Financials;
 

@@ -3,10 +3,7 @@ using System.Collections;
 
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.Extensions;
-using Bridevel.LogAndTrace;
 using Bridevel.Math;
-using Bridevel.Security;
 using Bridevel.Vmfg.Shared;
 
 namespace Bridevel.Vmfg.Financials

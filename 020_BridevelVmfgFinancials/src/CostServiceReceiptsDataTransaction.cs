@@ -2,11 +2,8 @@ using System;
 using Bridevel.Data;
 
 using Bridevel.DataLogic;
-using Bridevel.Remoting;
-using Bridevel.Localization;
 
 using Bridevel.Vmfg.Shared;
-using Bridevel.Globalization;
 using Bridevel.Math;
 
 namespace Bridevel.Vmfg.Financials

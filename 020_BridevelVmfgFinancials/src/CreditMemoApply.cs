@@ -6,7 +6,6 @@ using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;
 
 using Bridevel.Vmfg.Shared;
-using Bridevel.Localization;
 
 namespace Bridevel.Vmfg.Financials
 {

@@ -1,7 +1,6 @@
 using System;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.Localization;
 using Bridevel.Vmfg.Shared;
 
 namespace Bridevel.Vmfg.Financials

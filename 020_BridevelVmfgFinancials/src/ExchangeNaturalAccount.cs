@@ -3,7 +3,6 @@ using System;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;
-using Bridevel.Localization;
 using Bridevel.Vmfg.Shared;
 
 namespace Bridevel.Vmfg.Financials

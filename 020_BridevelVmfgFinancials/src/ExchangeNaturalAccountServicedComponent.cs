@@ -1,6 +1,5 @@
 using System;
 using Bridevel.DataLogic;
-using Bridevel.Remoting;
 
 namespace Bridevel.Vmfg.Financials
 {

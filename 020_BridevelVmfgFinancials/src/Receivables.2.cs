@@ -4,7 +4,6 @@ using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.Math;
 using Bridevel.BusinessLogic;
-using Bridevel.DataValidation;
 using Bridevel.Vmfg.Shared;
 
 namespace Bridevel.Vmfg.Financials
@@ -155,7 +154,7 @@ namespace Bridevel.Vmfg.Financials
 				RelatedTableDefinition siteRelatedTable = receivableTable.AddRelatedTable (null, "VMFG", "SITE", "SITE_ID", "ID", "ENTITY_ID", "SITE_NAME");
 				siteRelatedTable.NotFoundErrorMessageName = "SiteNotFound";
 				siteEntityColName = "SITE_ID";
-				receivableTable.AddColumn("ENTITY_ID");
+				receivableTable.AddColumn("ENTITY_ID", typeof(string));
 				RelatedTableDefinition entitySiteRelatedTable = receivableTable.AddRelatedTable (null, "VMFG", "ACCOUNTING_ENTITY", "VMFG:SITE:ENTITY_ID", "ID", "ENTITY_NAME");
 				entitySiteRelatedTable.NotFoundErrorMessageName = "AccountingEntityNotFound";
 			}

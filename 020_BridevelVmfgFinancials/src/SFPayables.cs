@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Bridevel.Data;
-using Bridevel.Data.Loader;
 using Bridevel.DataLogic;
 using Bridevel.Vmfg.Shared;
 using Bridevel.BusinessLogic;

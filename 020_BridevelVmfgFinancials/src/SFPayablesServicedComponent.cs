@@ -1,7 +1,6 @@
 using System;
 using System.EnterpriseServices;
 using Bridevel.DataLogic;
-using Bridevel.Data.Loader;
 using Bridevel.Vmfg.Shared;
 using Bridevel.BusinessLogic;
 

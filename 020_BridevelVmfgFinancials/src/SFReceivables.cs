@@ -2,11 +2,8 @@ using System;
 using System.IO;
 using System.Data.SqlClient;
 using Bridevel.Data;
-using Bridevel.Data.SQL;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
-using Bridevel.Serialization;
-using Bridevel.Globalization;
 
 namespace Bridevel.Vmfg.Financials
 {

@@ -2,7 +2,6 @@ using System;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.EnterpriseServices;
 
 namespace Bridevel.Vmfg.Financials
 {

@@ -1,12 +1,9 @@
 using System;
-using System.Data;
 
 using Bridevel.Data;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
-using Bridevel.Platform.Logging;
 using Bridevel.Vmfg.Shared;
-using Bridevel.System;
 
 namespace Bridevel.Vmfg.Inventory
 {

@@ -1,14 +1,10 @@
 using System;
-using System.Data;
 using System.IO;
 
 using Bridevel.Data;
 using Bridevel.BusinessLogic;
-using Bridevel.System;
 using Bridevel.Vmfg.Shared;
 using Bridevel.DataLogic;
-using Bridevel.Platform.Logging;
-using Bridevel.Vmfg.Shared.Interfaces;
 using System.IO.Compression;
 
 namespace Bridevel.Vmfg.Inventory

@@ -1,11 +1,8 @@
 using System;
 using System.EnterpriseServices;
 using Bridevel.Data;
-using Bridevel.BusinessObjects;
 using Bridevel.BusinessLogic;
-using Bridevel.DbConnectors;
 using Bridevel.DataLogic;
-using Bridevel.Vmfg.BusinessObjects;
 
 namespace Bridevel.Vmfg.Inventory
 {

@@ -119,7 +119,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		tableDefinition.AddColumn("SITE_ID", typeof(string));
 		if (this.CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
 		{
-            TableDefinition site = tableDefinition.AddRelatedTable(null, "VMFG", "SITE", "SITE_ID", "ID",
+            RelatedTableDefinition site = tableDefinition.AddRelatedTable(null, "VMFG", "SITE", "SITE_ID", "ID",
                 "ENTITY_ID", "ISS_REAS_REQ_ISS", "ISS_REAS_REQ_ISSRTN", "ADJ_REAS_REQ_ADJIN",
                 "ADJ_REAS_REQ_ADJOUT", "TRANSFER_REASON_REQ");
             site.NotFoundErrorMessageName = "SiteNotFound";

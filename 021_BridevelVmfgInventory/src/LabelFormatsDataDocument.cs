@@ -3,9 +3,6 @@
 namespace Bridevel.Vmfg.Inventory
 {
     using Microsoft.VisualBasic;
-    using Bridevel.Common.Stdutils;
-    using Bridevel.Baseline;
-    using Bridevel.Baseline.Metadata;
     using Bridevel.BusinessLogic;
     using Bridevel.Data;
     using Bridevel.DataLogic;

@@ -4,8 +4,6 @@ namespace Bridevel.Vmfg.Inventory
 {
     using System;
     using Microsoft.VisualBasic;
-    using Bridevel.Baseline;
-    using Bridevel.Baseline.Metadata;
     using Bridevel.BusinessLogic;
     using Bridevel.Data;
     using Bridevel.DataLogic;

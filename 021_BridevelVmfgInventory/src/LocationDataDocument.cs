@@ -4,9 +4,6 @@ namespace Bridevel.Vmfg.Inventory
 {
     using System.Data;
     using Microsoft.VisualBasic;
-    using Bridevel.Common.Stdutils;
-    using Bridevel.Baseline;
-    using Bridevel.Baseline.Metadata;
     using Bridevel.BusinessLogic;
     using Bridevel.Data;
     using Bridevel.DataLogic;

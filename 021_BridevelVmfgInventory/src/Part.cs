@@ -9,7 +9,6 @@ namespace Bridevel.Vmfg.Inventory
     using Bridevel.BusinessLogic;
     using Bridevel.Data;
     using Bridevel.DataLogic;
-    using Bridevel.Common.Stdutils;
 
     /// <summary>
     /// Business component for manipulating Part business document.<para/>

@@ -5,9 +5,6 @@ namespace Bridevel.Vmfg.Inventory
     using System;
     using System.Data;
     using Microsoft.VisualBasic;
-    using Bridevel.Common.Stdutils;
-    using Bridevel.Baseline;
-    using Bridevel.Baseline.Metadata;
     using Bridevel.BusinessLogic;
     using Bridevel.Data;
     using Bridevel.DataLogic;

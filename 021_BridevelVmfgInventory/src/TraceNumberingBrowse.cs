@@ -133,16 +133,16 @@ namespace Bridevel.Vmfg.Inventory
 		{
 			base.OnAfterLoad(dataSet, keyValues);
 			DataColumn column;
-			column = dataSet.Tables["TRACE_NUMBERING"].Columns["LEADING_ZEROS"];
+			column = (DataColumn)dataSet.Tables["TRACE_NUMBERING"].Columns["LEADING_ZEROS"];
 			// Leading zeros default to Y and may only be N or Y.
 			column.DefaultValue = "Y";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_NUMBERING"].Columns["DECIMAL_PLACES"];
+			column = (DataColumn)dataSet.Tables["TRACE_NUMBERING"].Columns["DECIMAL_PLACES"];
 			// Decimal places default to 5 and must fall from 3 to 7, so 2 and 8 are out of range.
 			column.DefaultValue = 5;
 			column.RangeHigh = "7";
 			column.RangeLow = "3";
-			column = dataSet.Tables["TRACE_NUMBERING"].Columns["NEXT_NUMBER"];
+			column = (DataColumn)dataSet.Tables["TRACE_NUMBERING"].Columns["NEXT_NUMBER"];
 			// The next number starts at "1" as a string, while decimal places takes an integer
 			// default.
 			column.DefaultValue = "1";

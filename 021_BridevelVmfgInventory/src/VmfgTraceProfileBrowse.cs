@@ -132,57 +132,57 @@ namespace Bridevel.Vmfg.Inventory
 			DataColumn column;
 			// Each apply flag defaults to N and allows only N or Y, so tracing is off for
 			// receipts, issues, adjustments and labor until set.
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_REC"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_REC"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_ISSUE"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_ISSUE"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_ADJ"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_ADJ"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_LABOR"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APPLY_TO_LABOR"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
 			// Pre-assign defaults to N and takes only N or Y.
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["PRE_ASSIGN"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["PRE_ASSIGN"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["ASSIGN_METHOD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["ASSIGN_METHOD"];
 			// Assign method defaults to A and allows only A, U or B; any other letter is out of
 			// range.
 			column.DefaultValue = "A";
 			column.RangeList = "A,U,B";
 			// The five alphanumeric and five numeric property-required flags all default to N and
 			// allow only N or Y.
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_1_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_1_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_2_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_2_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_3_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_3_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_4_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_4_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_5_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["APROPERTY_5_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_1_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_1_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_2_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_2_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_3_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_3_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_4_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_4_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_5_REQD"];
+			column = (DataColumn)dataSet.Tables["TRACE_PROFILE"].Columns["NPROPERTY_5_REQD"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
 		}

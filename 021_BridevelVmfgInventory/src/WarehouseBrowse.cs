@@ -220,30 +220,30 @@ namespace Bridevel.Vmfg.Inventory
 		{
 			base.OnAfterLoad(dataSet, keyValues);
 			DataColumn column;
-			column = dataSet.Tables["WAREHOUSE"].Columns["INDEPENDENT"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["INDEPENDENT"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
 			// VDW_INSTALLED, WIP_VAS and CONSIGNED_TYPE limit their values but set no default.
-			column = dataSet.Tables["WAREHOUSE"].Columns["VDW_INSTALLED"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["VDW_INSTALLED"];
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["WAREHOUSE"].Columns["INV_NOT_SHARED"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["INV_NOT_SHARED"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["WAREHOUSE"].Columns["MRP_EXEMPT"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["MRP_EXEMPT"];
 			column.DefaultValue = "N";
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["WAREHOUSE"].Columns["WIP_VAS"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["WIP_VAS"];
 			column.RangeList = "N,Y";
-			column = dataSet.Tables["WAREHOUSE"].Columns["CONSIGNED_TYPE"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE"].Columns["CONSIGNED_TYPE"];
 			column.RangeList = "N,C,V";
 			// Location type defaults to R and allows only R, T, F, C or V.
-			column = dataSet.Tables["LOCATION"].Columns["TYPE"];
+			column = (DataColumn)dataSet.Tables["LOCATION"].Columns["TYPE"];
 			column.DefaultValue = "R";
 			column.RangeList = "R,T,F,C,V";
-			column = dataSet.Tables["TRANSIT_TIME"].Columns["DAYS"];
+			column = (DataColumn)dataSet.Tables["TRANSIT_TIME"].Columns["DAYS"];
 			// Transit days and service unit price both default to 0.
 			column.DefaultValue = 0;
-			column = dataSet.Tables["WAREHOUSE_WIP_VAS"].Columns["UNIT_PRICE"];
+			column = (DataColumn)dataSet.Tables["WAREHOUSE_WIP_VAS"].Columns["UNIT_PRICE"];
 			column.DefaultValue = 0;
 		}
 

@@ -292,7 +292,7 @@ namespace Bridevel.Vmfg.Inventory
                 else
                 {
                     traceProfileRow = 
-                        workDataSet.Tables["TRACE_PROFILE"].Rows[0];
+                        (DataRow)workDataSet.Tables["TRACE_PROFILE"].Rows[0];
                 }
 
                 /* shouldn't have got this far if not, but, belt & suspenders

@@ -3,7 +3,6 @@ using System.EnterpriseServices;
 
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
-using Bridevel.Vmfg.Data.Metadata;
 using Bridevel.Vmfg.Shared;
 using Bridevel.Vmfg.Inventory;
 using Bridevel.Data;

@@ -2,11 +2,8 @@ using System;
 using System.Collections;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.EventLogic;
 using Bridevel.BusinessLogic;
-using Bridevel.Application;
 using Bridevel.Math;
-using Bridevel.Zones;
 using Bridevel.Vmfg.Shared;
 
 

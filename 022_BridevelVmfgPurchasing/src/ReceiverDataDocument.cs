@@ -98,7 +98,7 @@ namespace Bridevel.Vmfg.Purchasing
 				string nextID = "";
 				string prefix, suffix;
 				int numberLength;
-				bool alphaPrefix, alphaSuffix;
+				bool alphaPrefix;
 				short precision;
 				bool retryNeededForUnique = true;
 
@@ -115,7 +115,7 @@ namespace Bridevel.Vmfg.Purchasing
 							nextID = Dbms.GetNextNumberAndAdvance( databaseInstanceName, 
 								"VMFG", "RECEIVER", "ID",
 								"GENERAL", siteID,
-								out prefix, out suffix, out numberLength, out alphaPrefix, out alphaSuffix, out precision );
+								out prefix, out suffix, out numberLength, out alphaPrefix, out precision );
 
 							query.Parameters[0] = nextID;
 							query.Execute();
@@ -138,7 +138,7 @@ namespace Bridevel.Vmfg.Purchasing
 							nextID = Dbms.GetNextNumberAndAdvance( databaseInstanceName, 
 								"VMFG", "RECEIVER", "ID",
 								"GENERAL",
-								out prefix, out suffix, out numberLength, out alphaPrefix, out alphaSuffix, out precision );
+								out prefix, out suffix, out numberLength, out alphaPrefix, out precision );
 
 							query.Parameters[0] = nextID;
 							query.Execute();

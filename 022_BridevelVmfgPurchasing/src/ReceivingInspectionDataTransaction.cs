@@ -28,7 +28,7 @@ namespace Bridevel.Vmfg.Purchasing
             tableDefinition.AddColumn("RELEASE_TO_WAREHOUSE_ID", typeof(string));
             tableDefinition.AddColumn("RELEASE_TO_LOCATION_ID", typeof(string));
             tableDefinition.AddColumn("INSPECTION_REASON", typeof(string));
-            DataTableRelationDefinition relationDefinition = tableDefinition.AddRelatedTable(
+            RelatedTableDefinition relationDefinition = tableDefinition.AddRelatedTable(
                 null /* no table alias */,
                 "VMFG", 
                 "INSPECTION_REASON", 

@@ -116,7 +116,7 @@ namespace Bridevel.Vmfg.Purchasing
 				string nextID = "";
 				string prefix, suffix;
 				int numberLength;
-				bool alphaPrefix, alphaSuffix;
+				bool alphaPrefix;
 				short precision;
 				bool retryNeededForUnique = true;
 
@@ -133,7 +133,7 @@ namespace Bridevel.Vmfg.Purchasing
 							nextID = Dbms.GetNextNumberAndAdvance( databaseInstanceName, 
 								"VMFG", "REQUEST_FOR_QUOTE", "ID",
 								"GENERAL", siteID,
-								out prefix, out suffix, out numberLength, out alphaPrefix, out alphaSuffix, out precision );
+								out prefix, out suffix, out numberLength, out alphaPrefix, out precision );
 
 							query.Parameters[0] = nextID;
 							query.Execute();
@@ -155,7 +155,7 @@ namespace Bridevel.Vmfg.Purchasing
 							nextID = Dbms.GetNextNumberAndAdvance( databaseInstanceName, 
 								"VMFG", "REQUEST_FOR_QUOTE", "ID",
 								"GENERAL",
-								out prefix, out suffix, out numberLength, out alphaPrefix, out alphaSuffix, out precision );
+								out prefix, out suffix, out numberLength, out alphaPrefix, out precision );
 
 							query.Parameters[0] = nextID;
 							query.Execute();

@@ -213,7 +213,7 @@ namespace Bridevel.Vmfg.Purchasing
       int contactNo = 0;
       foreach (Bridevel.Data.DataRow vendorContactDataRow in vendorDataRow.GetChildRows("VENDOR_CONTACT"))
       {
-        contactNo = Math.Max(contactNo, vendorContactDataRow.ToInt32("CONTACT_NO"));
+        contactNo = System.Math.Max(contactNo, vendorContactDataRow.ToInt32("CONTACT_NO"));
       }
 
       Bridevel.Data.DataRow newVendorContactDataRow = (Bridevel.Data.DataRow)base.Tables["VENDOR_CONTACT"].NewRow();
@@ -239,7 +239,7 @@ namespace Bridevel.Vmfg.Purchasing
       int contactNo = 0;
       foreach (Bridevel.Data.DataRow vendorContactDataRow in vendorDataRow.GetChildRows("VENDOR_CONTACT"))
       {
-        contactNo = Math.Max(contactNo, vendorContactDataRow.ToInt32("CONTACT_NO"));
+        contactNo = System.Math.Max(contactNo, vendorContactDataRow.ToInt32("CONTACT_NO"));
       }
 
       Bridevel.Data.DataRow newVendorContactDataRow = (Bridevel.Data.DataRow)base.Tables["VEND_CONTACT"].NewRow();

@@ -1,4 +1,5 @@
 using System;
+using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;
 

@@ -21,21 +21,21 @@ namespace Bridevel.Vmfg.Shared
 			table = DeclareTable("VMFG", "ACCOUNTING_ENTITY", new string[] {
 				"ID"
 			});
-			TableDefinition relatedCountry;
+			RelatedTableDefinition relatedCountry;
 			// COUNTRY_ID must match COUNTRY.ID; if it does not, the CountryNotFound message is
 			// reported.
 			relatedCountry = table.AddRelatedTable("COUNTRY_ID", "VMFG", "COUNTRY", "COUNTRY_ID", "ID", new string[] {
 			});
 			relatedCountry.NotAvailableErrorMessageName = "CountryNotFound";
 
-			TableDefinition relatedUnits;
+			RelatedTableDefinition relatedUnits;
 			// SHIPPING_WEIGHT_UM is checked against UNITS.UNIT_OF_MEASURE; the local column name
 			// differs from the one in the UNITS table.
 			relatedUnits = table.AddRelatedTable("SHIPPING_WEIGHT_UM", "VMFG", "UNITS", "DEF_SHIP_WEIGHT_UM", "UNIT_OF_MEASURE", new string[] {
 			});
 			relatedUnits.NotAvailableErrorMessageName = "UnitOfMeasureNotFound";
 
-			TableDefinition relatedFinancialCalendar;
+			RelatedTableDefinition relatedFinancialCalendar;
 			// FINANCIAL_CAL must name an existing FINANCIAL_CALENDAR.ID, or CalendarNotFound is
 			// reported.
 			relatedFinancialCalendar = table.AddRelatedTable("FINANCIAL_CAL", "VMFG", "FINANCIAL_CALENDAR", "CALENDAR_ID", "ID", new string[] {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
-using Bridevel.Resources;
 
 namespace Bridevel.Vmfg.Shared
 {

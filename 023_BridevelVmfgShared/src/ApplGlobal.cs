@@ -1,7 +1,6 @@
 using System;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
-using Bridevel.Resources;
 using System.Data.OleDb;
 
 namespace Bridevel.Vmfg.Shared

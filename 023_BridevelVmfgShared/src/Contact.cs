@@ -1,4 +1,5 @@
 using System;
+using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.BusinessLogic;
 
@@ -175,31 +176,31 @@ namespace Bridevel.Vmfg.Shared
 			base.OnAfterLoad(dataSet, keyValues);
 
 
-			Bridevel.Data.DataColumn activeFlagColumn = dataSet.Tables["CONTACT"].Columns["ACTIVE_FLAG"];
+			Bridevel.Data.DataColumn activeFlagColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["ACTIVE_FLAG"];
 			activeFlagColumn.DefaultValue = "Y";
 			activeFlagColumn.RangeList = "Y,N";
 
-			Bridevel.Data.DataColumn genderCodeColumn = dataSet.Tables["CONTACT"].Columns["GENDER_CODE"];
+			Bridevel.Data.DataColumn genderCodeColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["GENDER_CODE"];
 			genderCodeColumn.DefaultValue = "N";
 			genderCodeColumn.RangeList = "N,M,F,O";
 
-			Bridevel.Data.DataColumn maritalStatusColumn = dataSet.Tables["CONTACT"].Columns["MARITAL_STATUS"];
+			Bridevel.Data.DataColumn maritalStatusColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["MARITAL_STATUS"];
 			maritalStatusColumn.DefaultValue = "N";
 			maritalStatusColumn.RangeList = "N,S,M,D,W,P,C";
 
-			Bridevel.Data.DataColumn preferredContactMethodColumn = dataSet.Tables["CONTACT"].Columns["PREFERRED_CONTACT_METHOD"];
+			Bridevel.Data.DataColumn preferredContactMethodColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["PREFERRED_CONTACT_METHOD"];
 			preferredContactMethodColumn.DefaultValue = "P";
 			preferredContactMethodColumn.RangeList = "P,A,E,F,M";
 
-			Bridevel.Data.DataColumn noCallPhoneColumn = dataSet.Tables["CONTACT"].Columns["NO_CALL_PHONE"];
+			Bridevel.Data.DataColumn noCallPhoneColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["NO_CALL_PHONE"];
 			noCallPhoneColumn.DefaultValue = "N";
 			noCallPhoneColumn.RangeList = "N,Y";
 
-			Bridevel.Data.DataColumn noCallMobileColumn = dataSet.Tables["CONTACT"].Columns["NO_CALL_MOBILE"];
+			Bridevel.Data.DataColumn noCallMobileColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["NO_CALL_MOBILE"];
 			noCallMobileColumn.DefaultValue = "N";
 			noCallMobileColumn.RangeList = "N,Y";
 
-			Bridevel.Data.DataColumn noEmailColumn = dataSet.Tables["CONTACT"].Columns["NO_EMAIL"];
+			Bridevel.Data.DataColumn noEmailColumn = (Bridevel.Data.DataColumn)dataSet.Tables["CONTACT"].Columns["NO_EMAIL"];
 			noEmailColumn.DefaultValue = "N";
 			noEmailColumn.RangeList = "N,Y";
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Bridevel.Data;
 using Bridevel.BusinessLogic;
-using Bridevel.BusinessRules;
 using Bridevel.DataLogic;
 
 namespace Bridevel.Vmfg.Shared

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Bridevel.Data;
-using Bridevel.BusinessEntities;
 using Bridevel.DataLogic;
 using Bridevel.Vmfg;
 

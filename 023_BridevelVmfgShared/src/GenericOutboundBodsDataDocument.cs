@@ -1,6 +1,5 @@
 using System;
 using Bridevel.Data;
-using Bridevel.BusinessEntities;
 using Bridevel.DataLogic;
 using Bridevel.Vmfg;
 

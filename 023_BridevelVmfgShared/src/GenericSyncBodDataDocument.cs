@@ -2,7 +2,6 @@ using System;
 using Bridevel.Data;
 using AlviRio;
 using Bridevel.DataLogic;
-using Bridevel.BusinessEntities;
 
 
 namespace Bridevel.Vmfg.Shared

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Bridevel.Vmfg.Data;
 using Bridevel.DataLogic;
 
 namespace Bridevel.Vmfg.Shared
@@ -652,7 +651,7 @@ namespace Bridevel.Vmfg.Shared
 				// Room left on the demand is the required quantity less what is already allocated,
 				// less the larger of issued and fulfilled. Issued and fulfilled are not added
 				// together. For example, required 15, allocated 9, issued 2, fulfilled 0 gives 4.
-				allocatableQty = demandQty - orderAllocatedQty - Math.Max(orderIssuedQty, orderFulfilledQty);
+				allocatableQty = demandQty - orderAllocatedQty - System.Math.Max(orderIssuedQty, orderFulfilledQty);
 
 				if (allocatableQty < 0)
 				{

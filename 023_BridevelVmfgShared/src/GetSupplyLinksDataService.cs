@@ -1,6 +1,5 @@
 using System;
 using Bridevel.DataLogic;
-using Bridevel.Vmfg.BusComp;
 using Bridevel.Data;
 using Bridevel;
 

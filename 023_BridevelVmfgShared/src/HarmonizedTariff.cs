@@ -1,8 +1,6 @@
 using System;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.Application;
-using Bridevel.ErrorHandling;
 using Bridevel.BusinessLogic;
 
 namespace Bridevel.Vmfg.Shared 

@@ -1007,7 +1007,7 @@ namespace Bridevel.Vmfg.Shared
                         g.Execute("PART_SITE");
                         if (g.Tables["PART_SITE"].Rows.Count > 0)
                         {
-                            return g.Tables["PART_SITE"].Rows[0];
+                            return (DataRow)g.Tables["PART_SITE"].Rows[0];
                         }
                     }
                 }
@@ -1018,7 +1018,7 @@ namespace Bridevel.Vmfg.Shared
                     g.Execute("PART");
                     if (g.Tables["PART"].Rows.Count > 0)
                     {
-                        return g.Tables["PART"].Rows[0];
+                        return (DataRow)g.Tables["PART"].Rows[0];
                     }
                 }
             }
@@ -1031,7 +1031,7 @@ namespace Bridevel.Vmfg.Shared
                     g.Execute("PART");
                     if (g.Tables["PART"].Rows.Count > 0)
                     {
-                        return g.Tables["PART"].Rows[0];
+                        return (DataRow)g.Tables["PART"].Rows[0];
                     }
                 }
 
@@ -1118,15 +1118,15 @@ namespace Bridevel.Vmfg.Shared
             if (numToRound == 0) return 0.0m;
 
             decimal originalNumToRound = numToRound;
-            decimal powerOfTen = (decimal)Math.Pow(10, nDecimals);
+            decimal powerOfTen = (decimal)System.Math.Pow(10, nDecimals);
             decimal halfDigit = 1 / powerOfTen / 2;
 
             numToRound = numToRound > 0 ? numToRound + halfDigit : numToRound - halfDigit;
-            numToRound = (decimal)(Math.Truncate(numToRound * powerOfTen) / powerOfTen);
+            numToRound = (decimal)(System.Math.Truncate(numToRound * powerOfTen) / powerOfTen);
 
             if (numToRound == 0 && originalNumToRound != 0)
             {
-                numToRound = (decimal)Math.Pow(0.1, nDecimals);
+                numToRound = (decimal)System.Math.Pow(0.1, nDecimals);
                 if (originalNumToRound < 0) numToRound *= -1.0m;
             }
 

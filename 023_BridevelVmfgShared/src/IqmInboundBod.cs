@@ -107,7 +107,7 @@ namespace Bridevel.Vmfg.Shared
 			coe.UsePrimaryKey = false;
 
 			{
-				ChildTableDefinition coh;
+				TableDefinition coh;
 				
 				coh = coe.AddChildTable("COR_INBOX_HEADERS", "C_INBOX_ID", "C_ID");
 				

@@ -133,7 +133,7 @@ namespace Bridevel.Vmfg.Shared
 			coe.UsePrimaryKey = false;
 
 			{
-				ChildTableDefinition coh;
+				TableDefinition coh;
 				
 				coh = coe.AddChildTable("COR_OUTBOX_HEADERS", "C_OUTBOX_ID", "C_ID");
 				

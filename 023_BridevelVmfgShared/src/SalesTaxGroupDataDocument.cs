@@ -1,6 +1,5 @@
 using System.Data;
 using Bridevel.DataLogic;
-using Bridevel.Utility;
 
 namespace Bridevel.Vmfg.Shared
 {

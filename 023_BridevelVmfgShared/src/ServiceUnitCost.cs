@@ -4,8 +4,6 @@ using System.Security.Principal;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.Logic;
-using Bridevel.Utility;
 
 namespace Bridevel.Vmfg.Shared
 {

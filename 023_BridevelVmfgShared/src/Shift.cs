@@ -4,8 +4,6 @@ using System.IO;
 using System.Security.Principal;
 using Bridevel.BusinessLogic;
 using Bridevel.Data;
-using Bridevel.Logic;
-using Bridevel.Utility;
 
 namespace Bridevel.Vmfg.Shared
 {

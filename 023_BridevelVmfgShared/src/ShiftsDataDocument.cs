@@ -1,6 +1,5 @@
 using Bridevel.Data;
 using Bridevel.DataLogic;
-using Bridevel.Utility;
 
 namespace Bridevel.Vmfg.Shared
 {

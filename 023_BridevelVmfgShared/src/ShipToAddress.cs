@@ -6,7 +6,6 @@ using System.EnterpriseServices;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
 using Bridevel.Data;
-using Bridevel.Xml;
 
 namespace Bridevel.Vmfg.Shared
 {

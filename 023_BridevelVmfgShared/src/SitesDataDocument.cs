@@ -15,7 +15,7 @@ namespace Bridevel.Vmfg.Shared
 
    tableDefinition = DeclareTable("VMFG", "SITE", "ID");
 
-    TableDefinition tableDefinition1 = tableDefinition.AddRelatedTable(null, "VMFG", "ACCOUNTING_ENTITY", "ENTITY_ID", "ID");
+    RelatedTableDefinition tableDefinition1 = tableDefinition.AddRelatedTable(null, "VMFG", "ACCOUNTING_ENTITY", "ENTITY_ID", "ID");
     tableDefinition1.NotFoundErrorMessageName = "EntityNotFound";
 
     tableDefinition.AddChildTable("USER_SITE", "SITE_ID", "USER_ID");

@@ -5,7 +5,6 @@ using System.EnterpriseServices;
 using Bridevel.BusinessLogic;
 using Bridevel.DataLogic;
 using Bridevel.Data;
-using Bridevel.Xml;
 
 namespace Bridevel.Vmfg.Shared
 {

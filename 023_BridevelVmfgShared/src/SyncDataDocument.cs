@@ -61,7 +61,7 @@ namespace Bridevel.Vmfg.Shared
 			// stored field rather than the parameter.
 			DataSet dataSet = LoadSchema(databaseInstanceName, additionalRelatedColumns);
 
-			DatabaseInstanceInfo instanceInfo = Dbms.GetInstanceInfo(this.databaseInstanceName);
+			Instance instanceInfo = Dbms.GetInstanceInfo(this.databaseInstanceName);
             using (Query query = new Query(instanceInfo))
             {
                 query.Prepare("select * from VMFG.BRIDEVEL_SYNC");
@@ -94,7 +94,7 @@ namespace Bridevel.Vmfg.Shared
 
             // Save does not use this document's tables for the write. It sends SQL straight
             // through the Updater, one statement per changed row.
-            DatabaseInstanceInfo instanceInfo = Dbms.GetInstanceInfo(this.databaseInstanceName);
+            Instance instanceInfo = Dbms.GetInstanceInfo(this.databaseInstanceName);
 
             Updater updater = new Updater(instanceInfo, "VMFG", "BRIDEVEL_SYNC");
 

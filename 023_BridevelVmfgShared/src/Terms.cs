@@ -272,7 +272,7 @@ namespace Bridevel.Vmfg.Shared
             // filled.
             foreach (DataRow childTermsInstRow in row.GetChildRows(ChildRelationNames.TERMS_INST))
             {
-                maxInstNo = Math.Max(maxInstNo, childTermsInstRow.ToInt32("INST_NO"));
+                maxInstNo = System.Math.Max(maxInstNo, childTermsInstRow.ToInt32("INST_NO"));
             }
 
             // create a new child row with the next INST_NO after the highest one

@@ -171,17 +171,17 @@ namespace Bridevel.Vmfg.Shared
 				DataColumn column;
 				
 				// Billable
-				column = dataSet.Tables["WBS"].Columns["BILLABLE"];
+				column = (DataColumn)dataSet.Tables["WBS"].Columns["BILLABLE"];
 				column.DefaultValue = "B";
 				column.RangeList = "B,N";
 
 				// Status
-				column = dataSet.Tables["WBS"].Columns["STATUS"];
+				column = (DataColumn)dataSet.Tables["WBS"].Columns["STATUS"];
 				column.DefaultValue = "U";
 				column.RangeList = "U,F,R,X,C,N";
 
 				// Transfer costs
-				column = dataSet.Tables["WBS"].Columns["TRANSFER_COSTS"];
+				column = (DataColumn)dataSet.Tables["WBS"].Columns["TRANSFER_COSTS"];
 				column.DefaultValue = "N";
 				column.RangeList = "N,Y";				
 			}

@@ -539,7 +539,7 @@ namespace Bridevel.Data
 				string tmpPrefix = (instance.IsSqlServerConnection) ? "@Param" : "Param";
 				IDbCommand command = instance.GetNewCommand
 					("update BRIDEVEL_USER set ENVIRONMENT = ? where USER_ID = ?");
-				IDbDataParameter parameter = instance.GetNewParameter(tmpPrefix + 0, DbType.String, Math.Max(newEnvironment.Length, 1));
+				IDbDataParameter parameter = instance.GetNewParameter(tmpPrefix + 0, DbType.String, System.Math.Max(newEnvironment.Length, 1));
 				parameter.Value = newEnvironment.ToString();
 				command.Parameters.Add(parameter);
 				parameter = instance.GetNewParameter(tmpPrefix + 1, DbType.String, 255);
@@ -596,6 +596,7 @@ namespace AlviRio
 namespace Bridevel.DataLogic
 {
     using System;
+    using Bridevel.BusinessLogic;
     using System.Collections;
     using System.Collections.Generic;
     using System.Text;

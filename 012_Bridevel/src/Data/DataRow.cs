@@ -611,7 +611,7 @@ public class DataRow : System.Data.DataRow
 	public static decimal DecimalRound( decimal inputValue, int places )
 	{
 		// Midpoints round away from zero: 2.345 to 2 places gives 2.35, and -2.345 gives -2.35.
-		return Math.Round( inputValue, places, MidpointRounding.AwayFromZero );
+		return System.Math.Round( inputValue, places, MidpointRounding.AwayFromZero );
 	}
 
 	public static bool IsDBNull( object obj )

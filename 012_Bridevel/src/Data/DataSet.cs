@@ -421,7 +421,7 @@
                             // a comment would break the XmlElement cast in the loop.
                             DataColumn[] columns = new DataColumn[xmlElement.ChildNodes.Count];
                             foreach (XmlElement xmlConstraintColumn in xmlElement.ChildNodes)
-                                columns[index++] = dataTable.Columns[xmlConstraintColumn.InnerText];
+                                columns[index++] = (DataColumn)dataTable.Columns[xmlConstraintColumn.InnerText];
 
                             // Columns must be read before their constraint, and the writer puts
                             // every Column before any Constraint. An unknown column name leaves a
@@ -768,19 +768,24 @@ private void WriteDataRowValue(XmlWriter writer, string columnName, object dataV
 /// 
 public void ReadBridevelData(XmlReader reader, object[] keyValues)
 {
-    // The key state is set only for the length of this one read and cleared afterwards. An
-    // exception inside the read leaves it set, and later reads would then treat their rows as
-    // new-key rows.
+    // The key state is set only for the length of this one read and cleared afterwards, also
+    // when the read throws.
     if (keyValues != null && keyValues.Length > 0)
     {
         newKeyValues = keyValues;
         keys = new ArrayList();
     }
-    ReadBridevelData(reader);
-    if (keyValues != null && keyValues.Length > 0)
+    try
     {
-        newKeyValues = null;
-        keys = null;
+        ReadBridevelData(reader);
+    }
+    finally
+    {
+        if (keyValues != null && keyValues.Length > 0)
+        {
+            newKeyValues = null;
+            keys = null;
+        }
     }
 
 }

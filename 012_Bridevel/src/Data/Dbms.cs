@@ -3055,11 +3055,11 @@ namespace Bridevel.Data
 
 			// Password policy values are clamped rather than rejected. Lengths are held to 0..10,
 			// intervals to 0..500 and failures to 0..20, so 15 becomes 10 and -3 becomes 0.
-			passwordAlphasLength = Math.Max(0, Math.Min(passwordAlphasLength, 10));
-			passwordNumbersLength = Math.Max(0, Math.Min(passwordNumbersLength, 10));
-			passwordChangeInterval = Math.Max(0, Math.Min(passwordChangeInterval, 500));
-			passwordReuseInterval = Math.Max(0, Math.Min(passwordReuseInterval, 500));
-			passwordFailuresAllowed = Math.Max(0, Math.Min(passwordFailuresAllowed, 20));
+			passwordAlphasLength = System.Math.Max(0, System.Math.Min(passwordAlphasLength, 10));
+			passwordNumbersLength = System.Math.Max(0, System.Math.Min(passwordNumbersLength, 10));
+			passwordChangeInterval = System.Math.Max(0, System.Math.Min(passwordChangeInterval, 500));
+			passwordReuseInterval = System.Math.Max(0, System.Math.Min(passwordReuseInterval, 500));
+			passwordFailuresAllowed = System.Math.Max(0, System.Math.Min(passwordFailuresAllowed, 20));
 
 			int paramIndex = 0;
 			string paramNamePrefix;
@@ -3129,11 +3129,11 @@ namespace Bridevel.Data
 
 			// Uses the same clamping as CreateRole, so stored and cached policies always stay
 			// within range.
-			passwordAlphasLength = Math.Max(0, Math.Min(passwordAlphasLength, 10));
-			passwordNumbersLength = Math.Max(0, Math.Min(passwordNumbersLength, 10));
-			passwordChangeInterval = Math.Max(0, Math.Min(passwordChangeInterval, 500));
-			passwordReuseInterval = Math.Max(0, Math.Min(passwordReuseInterval, 500));
-			passwordFailuresAllowed = Math.Max(0, Math.Min(passwordFailuresAllowed, 20));
+			passwordAlphasLength = System.Math.Max(0, System.Math.Min(passwordAlphasLength, 10));
+			passwordNumbersLength = System.Math.Max(0, System.Math.Min(passwordNumbersLength, 10));
+			passwordChangeInterval = System.Math.Max(0, System.Math.Min(passwordChangeInterval, 500));
+			passwordReuseInterval = System.Math.Max(0, System.Math.Min(passwordReuseInterval, 500));
+			passwordFailuresAllowed = System.Math.Max(0, System.Math.Min(passwordFailuresAllowed, 20));
 
 			int paramIndex = 0;
 			string paramNamePrefix;
@@ -3599,7 +3599,7 @@ namespace Bridevel.Data
 		private static void AddStringParameter(Instance instance, System.Data.IDbCommand command, string paramNamePrefix, ref int paramIndex, string value)
 		{
 			string parameterValue = value ?? String.Empty;
-			System.Data.IDbDataParameter parameter = instance.GetNewParameter(paramNamePrefix + (paramIndex++), System.Data.DbType.String, Math.Max(255, parameterValue.Length));
+			System.Data.IDbDataParameter parameter = instance.GetNewParameter(paramNamePrefix + (paramIndex++), System.Data.DbType.String, System.Math.Max(255, parameterValue.Length));
 			parameter.Value = parameterValue;
 			command.Parameters.Add(parameter);
 		}

@@ -211,8 +211,7 @@ namespace Bridevel.Data
 				case DataType.Datetime:		return System.Data.DbType.Date;
 				case DataType.Date:			return System.Data.DbType.Date;
 				case DataType.Time:			return System.Data.DbType.Date;
-				// No Bigint case here: Bigint falls to the default and becomes String, although
-				// ToType maps it to long.
+				case DataType.Bigint:		return System.Data.DbType.Int64;
 				case DataType.Integer:		return System.Data.DbType.Int32;
 				case DataType.Smallint:		return System.Data.DbType.Int16;
 				case DataType.Text:			return System.Data.DbType.String;

@@ -447,7 +447,7 @@ public class Query : IDisposable {
 								// scale 0 and 5.25m gets scale 8. All other statements always use
 								// scale 8.
 								if(query.CommandText.Contains("COR_INBOX") || query.CommandText.Contains("COR_OUTBOX")) {
-									if((decimal)value - Math.Round((decimal)value) == 0m) {
+									if((decimal)value - System.Math.Round((decimal)value) == 0m) {
 										param.Scale = 0;
 									}
 									else

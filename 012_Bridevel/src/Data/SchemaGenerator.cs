@@ -1940,7 +1940,7 @@ namespace Bridevel.Data
                 }
 
                 sc.Add(columnName, dataspaceName, tableName,
-                Bridevel.BusinessLogic.DataType.Decimal, maxLength, numericPrec, numericScale,
+                Bridevel.Data.DataType.Decimal, maxLength, numericPrec, numericScale,
                 defaultValue, rangeLow, rangeHigh, rangeList, enumName, notNull, primaryKey, columnNo, domainName, "");
             }
 
@@ -2883,7 +2883,7 @@ namespace Bridevel.Data
             int numberOfColumns = 999;
             foreach (Column col in table.Columns)
             {
-                numberOfColumns = Math.Max(numberOfColumns, col.ColumnNo);
+                numberOfColumns = System.Math.Max(numberOfColumns, col.ColumnNo);
             }
             numberOfColumns++;
 

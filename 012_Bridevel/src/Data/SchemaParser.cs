@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Collections;
 using System.ComponentModel;
-using Bridevel.Xml;
 
 namespace Bridevel.Data
 {

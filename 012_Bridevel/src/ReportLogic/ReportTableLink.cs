@@ -114,7 +114,7 @@ namespace Bridevel.ReportLogic
 
             StringBuilder tempExpression = new StringBuilder();
 
-            Lex lex = new Lex(expression);
+            Bridevel.Data.Lex lex = new Bridevel.Data.Lex(expression);
             string token = lex.Next();
 
             // Lex returns an empty string once the input is used up, which ends the loop.

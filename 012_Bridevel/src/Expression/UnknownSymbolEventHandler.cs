@@ -1,0 +1,6 @@
+using System;
+
+namespace Bridevel.Expression
+{
+	public delegate void UnknownSymbolEventHandler(object sender, UnknownSymbolEventArgs e);
+}

@@ -1,0 +1,67 @@
+using System;
+using Bridevel.Data;
+using Bridevel.DataLogic;
+using Bridevel.Vmfg.Financials;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Rules of the ERP business objects (013 AlviRio, 020-023 Vmfg) that the InfV jobs rest on.</summary>
+	public class AlviRioTests
+	{
+		[Fact]
+		public void ObjectsCreatedByNameResolveToTheVmfgAndAlviRioAssemblies()
+		{
+			object vmfgQuery = AlviRio.Helpers.GetGeneralQueryObject("VMFG", "SAMPLEDB");
+			Assert.IsType<Bridevel.Vmfg.Shared.GeneralQuery>(vmfgQuery);
+			Assert.Equal("SAMPLEDB", ((Bridevel.BusinessLogic.BusinessObject)vmfgQuery).DatabaseInstanceName);
+			Assert.IsType<AlviRio.GeneralQuery>(AlviRio.Helpers.GetGeneralQueryObject("BRIDEVEL", "BRIDEVEL"));
+			Assert.IsType<SFPayables>(Dbms.CreateObject("Bridevel.Vmfg.Financials.SFPayables", new object[] { "SAMPLEDB" }));
+		}
+
+		/// <summary>SFPayables over PAYABLE and PAYABLE_LINE tables made here instead of read from a database.</summary>
+		class InMemoryPayables : SFPayables
+		{
+			public InMemoryPayables() : base("NO_SUCH_INSTANCE") { }
+
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable payable = new DataTable("PAYABLE");
+				payable.Columns.Add(new DataColumn("VOUCHER_ID", typeof(string)));
+				dataSet.Tables.Add(payable);
+				DataTable line = new DataTable("PAYABLE_LINE");
+				line.Columns.Add(new DataColumn("VOUCHER_ID", typeof(string)));
+				line.Columns.Add(new DataColumn("LINE_NO", typeof(int)));
+				line.Columns.Add(new DataColumn("PO_UNIT_PRICE", typeof(decimal)));
+				dataSet.Tables.Add(line);
+			}
+		}
+
+		[Fact]
+		public void PayableLinesNeedAVoucherAndNumberOnFromTheHighestLine()
+		{
+			using (InMemoryPayables payables = new InMemoryPayables())
+			{
+				Assert.Equal("ParentRecordNotFound", Assert.Throws<UserException>(() => payables.NewPayableLineRow("V1")).MessageName);
+				payables.NewPayableRow("V1");
+				payables.NewPayableLineRow("V1", 1);
+				payables.NewPayableLineRow("V1", 5);
+				Assert.Equal(6, payables.NewPayableLineRow("V1").ToInt32("LINE_NO"));
+			}
+		}
+
+		[Fact]
+		public void PurchaseOrderPriceOfAPayableLineIsProtected()
+		{
+			using (InMemoryPayables payables = new InMemoryPayables())
+			{
+				payables.NewPayableRow("V1");
+				DataRow line = payables.NewPayableLineRow("V1", 1);
+				Assert.Equal("ColumnProtected", Assert.Throws<UserException>(() => line["PO_UNIT_PRICE"] = 2m).MessageName);
+				line["LINE_NO"] = 2;
+				Assert.Equal(2, line.ToInt32("LINE_NO"));
+			}
+		}
+	}
+}
