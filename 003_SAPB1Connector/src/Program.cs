@@ -336,7 +336,7 @@ namespace SAPB1Connector
 
             // The provider receives both the header Total and the line totals, so any check it
             // makes between them decides whether this sample posts.
-            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPInvoice(BuildTestConnectionSettings(), invoice);
+            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPInvoice(BuildTestConnectionSettings(), invoice, null);
 
             if (res.ErrorMessage != null)
             {
@@ -391,7 +391,7 @@ namespace SAPB1Connector
                 Total = 300M
             });
 
-            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPCreditMemo(BuildTestConnectionSettings(), invoice);
+            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPCreditMemo(BuildTestConnectionSettings(), invoice, null);
 
             if (res.ErrorMessage != null)
             {
@@ -510,7 +510,7 @@ namespace SAPB1Connector
             });
 
 
-            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostARInvoice(BuildTestConnectionSettings(), invoice);
+            Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostARInvoice(BuildTestConnectionSettings(), invoice, null);
 
             if (res.ErrorMessage != null)
             {
@@ -694,7 +694,7 @@ namespace SAPB1Connector
                     });
                 }
 
-                Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPInvoice(BuildTestConnectionSettings(), invoice);
+                Connector.Interfaces.SAPB1_PostInvoiceResult res = service.PostAPInvoice(BuildTestConnectionSettings(), invoice, null);
 
                 if (res.ErrorMessage != null)
                 {

@@ -36,7 +36,7 @@ namespace SAPB1Connector
 
         public SAPB1_BaseResult TestConnection(SAPB1ConnectionSettings settings)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_BaseResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
                 result.ErrorMessage = null;
@@ -55,7 +55,7 @@ namespace SAPB1Connector
 
         public SAPB1_BusinessPartnersResult GetBusinessPartners(SAPB1ConnectionSettings settings)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_BusinessPartnersResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -91,7 +91,7 @@ namespace SAPB1Connector
         
         private SAPB1_CatalogResult GetSingleCatalog(SAPB1ConnectionSettings settings, Func<SAPCompanyProvider, System.Data.DataTable> getCatalogDataAction)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_CatalogResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
                 result.Table = getCatalogDataAction(companyProvider).FromDataTable();
@@ -105,7 +105,7 @@ namespace SAPB1Connector
 
         public SAPB1_PostInvoiceResult PostAPInvoice(SAPB1ConnectionSettings settings, SAPB1APInvoice invoice, DateTime? checkDuplicateMinDate)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_PostInvoiceResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -141,7 +141,7 @@ namespace SAPB1Connector
 
         public SAPB1_PostInvoiceResult PostAPCreditMemo(SAPB1ConnectionSettings settings, SAPB1APInvoice invoice, DateTime? checkDuplicateMinDate)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_PostInvoiceResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -187,7 +187,7 @@ namespace SAPB1Connector
 
         public SAPB1_GoodsReceiptResult PostGoodsReceipt(SAPB1ConnectionSettings settings, SAPB1GoodsReceipt goodsReceipt)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_GoodsReceiptResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -200,7 +200,7 @@ namespace SAPB1Connector
 
         public SAPB1_PostInvoiceResult PostARInvoice(SAPB1ConnectionSettings settings, SAPB1ARInvoice invoice, DateTime? checkDuplicateMinDate)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_PostInvoiceResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -228,7 +228,7 @@ namespace SAPB1Connector
 
         public SAPB1_PostInvoiceResult PostARCreditMemo(SAPB1ConnectionSettings settings, SAPB1ARInvoice invoice, DateTime? checkDuplicateMinDate)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_PostInvoiceResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -256,7 +256,7 @@ namespace SAPB1Connector
 
         public SAPB1_FindPurchaseOrderResult FindPurchaseOrder(SAPB1ConnectionSettings settings, SAPB1FindDocumentRequest request)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_FindPurchaseOrderResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -290,7 +290,7 @@ namespace SAPB1Connector
 
         public SAPB1_FindGRForPurchaseOrderResult FindGRForPurchaseOrder(SAPB1ConnectionSettings settings, SAPB1FindDocumentRequest request)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_FindGRForPurchaseOrderResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
 
@@ -333,7 +333,7 @@ namespace SAPB1Connector
 
         public SAPB1_LoadTableResult LoadTable(SAPB1ConnectionSettings settings, string table, params string[] fields)
         {
-            return Process((companyProvider, result) =>
+            return Process<SAPB1_LoadTableResult>((companyProvider, result) =>
             {
                 Connect(companyProvider, settings);
                 result.Rows = companyProvider.LoadTable(table, fields);

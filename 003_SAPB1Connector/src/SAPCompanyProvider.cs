@@ -35,6 +35,8 @@ namespace SAPB1Connector
     {
         SQL = 0,
         HANA = 1,
+        Sql = SQL,
+        Hana = HANA,
     }
 
     public enum WhereOp

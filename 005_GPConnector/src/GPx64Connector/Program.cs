@@ -1,0 +1,12 @@
+using GPConnector;
+
+namespace GPx64Connector
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            new GPSharedConnectorWorker().Run(args);
+        }
+    }
+}
