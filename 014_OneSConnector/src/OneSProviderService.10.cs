@@ -1,17 +1,13 @@
 using Connector;
 using Connector.Interfaces;
-using Connector.OneSServices;
-using Connector.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OneSConnector.Enums;
 
 namespace OneSConnector
 {
     abstract public partial class OneSProviderService : IOneSProvider, IOneSHRMProvider
     {
-        const int MinYear = 2000;
 
 
         internal string FindContractorAgreementCode(IOneSConnection connection, dynamic contractor, string agreementPrefix)

@@ -1,6 +1,5 @@
 using System;
 using Connector;
-using Connector.Entities;
 using Connector.Interfaces;
 using System.Dynamic;
 
@@ -33,7 +32,7 @@ namespace OneSConnector
                 // A blank, whitespace or missing fill type falls back to the "Автоматически"
                 // enumeration value.
                 string fillType = string.IsNullOrWhiteSpace(defaultAgreement?.DocFillType) ? "Автоматически" : defaultAgreement?.DocFillType;
-                _manager.СпособВыставленияДокументов = this.GetEnumerationByName(connection.Connection.Перечисления.СпособыВыставленияДокументов, fillType);
+                _manager.СпособВыставленияДокументов = GetEnumerationByName(connection.Connection.Перечисления.СпособыВыставленияДокументов, fillType);
 
                 // Our signatory and position are looked up by name, so a null parameter object
                 // passes null into both lookups.
@@ -44,7 +43,7 @@ namespace OneSConnector
                 _manager.ДолжностьРуководителя = _post;
                 _manager.ЗаРуководителяПоПриказу = defaultAgreement?.DefOrgDocument;
 
-                _manager.ПолРуководителяКонтрагента = this.GetEnumerationByName(
+                _manager.ПолРуководителяКонтрагента = GetEnumerationByName(
                     connection.Connection.Перечисления.ПолФизическогоЛица, defaultAgreement?.DefContrSex);
                 _manager.РуководительКонтрагента = defaultAgreement?.DefContrFullName;
                 _manager.ДолжностьРуководителяКонтрагента = defaultAgreement?.DefContrPosition;

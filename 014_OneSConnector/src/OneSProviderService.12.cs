@@ -3,18 +3,13 @@ using System.IO;
 
 using Connector;
 using Connector.Interfaces;
-using Connector.Interfaces.Models;
 
-using OneSConnector.ОбъектыTICPAdmin;
 using System.Runtime.InteropServices;
-using OneSConnector.Helpers;
 
 namespace OneSConnector
 {
     public abstract partial class OneSProviderService : IOneSProvider, IOneSHRMProvider
     {
-        protected abstract IOneSConnection OpenConnection(string connectionString);
-
         internal IOneSConnection OpenConnection(OneSDataFile dataFile)
         {
             if (dataFile == null) throw new ArgumentNullException("dataFile");

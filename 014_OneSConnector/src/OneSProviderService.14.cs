@@ -1,8 +1,6 @@
 using Connector;
 using Connector.Interfaces;
 using Connector.Server;
-using Connector.Server.ViewModels;
-using Connector.Server.XmlPackages;
 using System;
 
 namespace OneSConnector

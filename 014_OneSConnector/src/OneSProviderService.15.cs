@@ -2,10 +2,6 @@ using System.Collections.Concurrent;
 using Microsoft.Win32;
 using Connector;
 using Connector.Interfaces;
-using Connector.Helpers;
-using Connector.Helpers.Mapping;
-using ConnectorAgentHandler;
-using Connector.Attributes;
 
 namespace OneSConnector
 {

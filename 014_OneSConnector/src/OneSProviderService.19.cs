@@ -1,9 +1,6 @@
 using System.Linq.Expressions;
 using Connector;
 using Connector.Interfaces;
-using Connector.Interfaces.DTO;
-using Connector.Interfaces.HRM.DTO;
-using Connector.Models;
 using DateTimeTools = OneSConnector.Tools.DateTimeTools;
 
 

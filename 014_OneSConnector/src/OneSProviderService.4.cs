@@ -72,9 +72,8 @@ namespace OneSConnector
                 }
                 else
                 {
-                    // An INN longer than 10 characters is treated as UL, and 10 or fewer as PB.
-                    // For example, "7701234567" (10 digits) gives PB.
-                    newContractor.ContractorType = sale.ContractorINN.Length > 10 ? ContractorType.UL : ContractorType.PB;
+                    // A 12-digit INN belongs to a sole proprietor (PB), a 10-digit one to a legal entity (UL).
+                    newContractor.ContractorType = sale.ContractorINN.Length > 10 ? ContractorType.PB : ContractorType.UL;
                     newContractor.Name = contractorName;
                     newContractor.FullName = Coalesce(sale.ContractorFullName, contractorName);
                     newContractor.INN = sale.ContractorINN;
@@ -259,7 +258,7 @@ namespace OneSConnector
                             dynamic doc_item = doc.Услуги.Добавить();
 
                             step = $"[{lineNumber}]: Find Nomenclature";
-                            string nomenclatureId = this.FindNomenclatureCode(oneSConn, item)
+                            string nomenclatureId = FindNomenclatureCode(oneSConn, item)
                                                     ?? throw new Exception($"Номенклатура '{item.NomenclatureName}' не найдена");
 
                             step = $"[{lineNumber}]: Nomenclature";

@@ -1,17 +1,7 @@
 using System;
 using System.Collections.Concurrent;
-using Connector.Exceptions;
-using Connector.Helpers;
 using Connector.Interfaces;
 using Connector.Server;
-using ConnectResult;
-using EntityOneS;
-using OneSConnector.Helpers;
-using OneSOdbc;
-using Connector.Models;
-using Connector.Models.OneS;
-using TradeManageable;
-using Connector.CaptureExpectedAttrsStore;
 
 namespace OneSConnector
 {

@@ -1,12 +1,6 @@
-using Connector.Dto;
-using Connector.Enums;
 using Connector.Interfaces;
 using Connector.Server;
-using Connector.Utils;
 using OneSConnector;
-using OneSConnector.Models;
-using OneSConnector.Models.Request;
-using OneSConnector.Models.Response;
 using System;
 using System.Linq;
 using static OneSConnector.OneSExtentions;

@@ -1,5 +1,3 @@
-using Connector.Classes;
-using Connector.Exceptions;
 using Connector.Interfaces;
 using Connector.Server;
 using System;
@@ -113,7 +111,7 @@ namespace OneSConnector
 
             // Only the first form whose sheet has at least one row is used. If no form has one,
             // the method returns null.
-            foreach (dynamic form in printForms.Value)
+            foreach (dynamic form in (System.Collections.IEnumerable)printForms.Value)
             {
                 dynamic tabDoc = form.ТабличныйДокумент;
 

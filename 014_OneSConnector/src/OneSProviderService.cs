@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Connector;
-using Connector.CommonTypes;
 using Connector.Interfaces;
 using Connector.Server;
 using COMException = System.Runtime.InteropServices.COMException;

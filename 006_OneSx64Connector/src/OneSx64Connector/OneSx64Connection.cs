@@ -26,20 +26,20 @@ namespace OneSx64Connector
         /// </summary>
         public void Open(string connectionString)
         {
-            var type85 = Type.GetTypeFromProgID("V85.COMConnector");
+            var type85 = OneSCom.ComRegistry.GetTypeFromProgID("V85.COMConnector");
             if (type85 != null)
             {
                 // The ProgID only tests registration; the instance is created from the CLSID so
                 // the cast matches the V85 interop type.
-                connector_v85 = (Interop64.V85.COMConnector)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BBAB44B3-6C80-43B1-AFEC-3094B12122BE")));
+                connector_v85 = (Interop64.V85.COMConnector)Activator.CreateInstance(OneSCom.ComRegistry.GetTypeFromCLSID(new Guid("BBAB44B3-6C80-43B1-AFEC-3094B12122BE")));
                 Connection = connector_v85.Connect(connectionString);
                 return;
             }
 
-            var type83 = Type.GetTypeFromProgID("V83.COMConnector");
+            var type83 = OneSCom.ComRegistry.GetTypeFromProgID("V83.COMConnector");
             if (type83 != null)
             {
-                connector_v83 = (Interop64.V83.COMConnector)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("181E893D-73A4-4722-B61D-D604B3D67D47")));
+                connector_v83 = (Interop64.V83.COMConnector)Activator.CreateInstance(OneSCom.ComRegistry.GetTypeFromCLSID(new Guid("181E893D-73A4-4722-B61D-D604B3D67D47")));
                 Connection = connector_v83.Connect(connectionString);
                 return;
             }
@@ -58,17 +58,17 @@ namespace OneSx64Connector
             if (Connection != null)
             {
                 // The connection is released before the connector that created it.
-                Marshal.ReleaseComObject(Connection);
+                if (Marshal.IsComObject(Connection)) Marshal.ReleaseComObject(Connection);
                 Connection = null;
             }
             if (connector_v85 is object)
             {
-                Marshal.ReleaseComObject(connector_v85);
+                if (Marshal.IsComObject(connector_v85)) Marshal.ReleaseComObject(connector_v85);
                 connector_v85 = null;
             }
             if (connector_v83 is object)
             {
-                Marshal.ReleaseComObject(connector_v83);
+                if (Marshal.IsComObject(connector_v83)) Marshal.ReleaseComObject(connector_v83);
                 connector_v83 = null;
             }
             // Collecting and waiting for finalizers lets released wrappers free the COM server now

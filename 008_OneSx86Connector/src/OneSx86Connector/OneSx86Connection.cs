@@ -21,28 +21,28 @@ namespace OneSx86Connector
         {
             // ProgIDs are probed newest first, so the highest registered platform version wins. A
             // null type means that version is not registered for this process's bitness.
-            if(Type.GetTypeFromProgID("V85.COMConnector") != null)
+            if(OneSCom.ComRegistry.GetTypeFromProgID("V85.COMConnector") != null)
             {
                 connector_v85 = new Interop86.V85.COMConnector();
                 Connection = connector_v85.Connect(connectionString);
                 return;
             }
 
-            if(Type.GetTypeFromProgID("V83.COMConnector") != null)
+            if(OneSCom.ComRegistry.GetTypeFromProgID("V83.COMConnector") != null)
             {
                 connector_v83 = new Interop86.V83.COMConnector();
                 Connection = connector_v83.Connect(connectionString);
                 return;
             }
 
-            if (Type.GetTypeFromProgID("V82.COMConnector") != null)
+            if (OneSCom.ComRegistry.GetTypeFromProgID("V82.COMConnector") != null)
             {
                 connector_v82 = new Interop86.V82.COMConnector();
                 Connection = connector_v82.Connect(connectionString);
                 return;
             }
 
-            if (Type.GetTypeFromProgID("V81.COMConnector") != null)
+            if (OneSCom.ComRegistry.GetTypeFromProgID("V81.COMConnector") != null)
             {
                 connector_v81 = new Interop86.V81.COMConnector();
                 Connection = connector_v81.Connect(connectionString);
@@ -62,29 +62,29 @@ namespace OneSx86Connector
         {
             if (Connection != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(Connection);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(Connection)) System.Runtime.InteropServices.Marshal.ReleaseComObject(Connection);
                 Connection = null;
             }
 
             if(connector_v85 != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v85);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(connector_v85)) System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v85);
                 connector_v85 = null;
             }
 
             if (connector_v83 != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v83);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(connector_v83)) System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v83);
                 connector_v83 = null;
             }
             if (connector_v82 != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v82);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(connector_v82)) System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v82);
                 connector_v82 = null;
             }
             if (connector_v81 != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v81);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(connector_v81)) System.Runtime.InteropServices.Marshal.ReleaseComObject(connector_v81);
                 connector_v81 = null;
             }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace OneSConnector.HRM
 {
-    public static class OneSHRM
+    public static partial class OneSHRM
     {
         /// <summary>
         /// Returns one entry per trimmed employee code; the date filter includes both the start and

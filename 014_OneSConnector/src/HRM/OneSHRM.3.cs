@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Connector.BuiltIn;
 using Connector.Interfaces;
-using OneSConnector.UT11;
 
 namespace OneSConnector.HRM
 {

@@ -9,7 +9,7 @@ namespace OneSConnector.HRM
 	/// <summary>
 	///     Описывает обработку общих методов, связанных с ОнеС ЗУП
 	/// </summary>
-	public static class OneSHRM
+	public static partial class OneSHRM
 	{
 		/// <summary>
 		///     Получить остатки отпусков для сотрудников

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace OneSConnector.HRM
 {
-    public static class OneSHRM
+    public static partial class OneSHRM
     {
         public static IDictionary<string, PersonDocument> GetPersonDocuments (IOneSConnection connection, DateTime now)
         {

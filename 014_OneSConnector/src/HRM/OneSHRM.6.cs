@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Connector;
 using Connector.Interfaces;
-using Connector.Entities;
 
 namespace OneSConnector.HRM
 {
@@ -14,10 +13,10 @@ namespace OneSConnector.HRM
         /// Returns one schedule per employee code, the one with the latest period; records earlier
         /// than one already seen are ignored.
         /// </summary>
-        public static IDictionary<string, Entities.HRM.EmployeeWorkSchedule> GetEmployeesWorkSchedule(IOneSConnection connection)
+        public static IDictionary<string, EmployeeWorkSchedule> GetEmployeesWorkSchedule(IOneSConnection connection)
         {
 
-            System.Collections.Generic.Dictionary<string, Entities.HRM.EmployeeWorkSchedule> dictionary = new System.Collections.Generic.Dictionary<string, Entities.HRM.EmployeeWorkSchedule>();
+            System.Collections.Generic.Dictionary<string, EmployeeWorkSchedule> dictionary = new System.Collections.Generic.Dictionary<string, EmployeeWorkSchedule>();
 
             var result = connection.Connection.РегистрыСведений.ГрафикРаботыСотрудников.Выбрать();
 
@@ -25,7 +24,7 @@ namespace OneSConnector.HRM
             while (result.Следующий() == true)
             {
 
-                var newSchedule = new Entities.HRM.EmployeeWorkSchedule()
+                var newSchedule = new EmployeeWorkSchedule()
                 {
                     Code = result.Сотрудник.Код?.Trim(),
                     Period = result.Период,
@@ -33,7 +32,7 @@ namespace OneSConnector.HRM
                     WorkCalendarName = result.ГрафикРаботы?.ПроизводственныйКалендарь?.Наименование
                 };
                 string employeeCode = newSchedule.Code;
-                Entities.HRM.EmployeeWorkSchedule employeeWorkSchedule;
+                EmployeeWorkSchedule employeeWorkSchedule;
 
                 // A null employee code makes TryGetValue throw ArgumentNullException, ending the
                 // whole read.

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 
 namespace OneSConnector.HRM {
-    public static class OneSHRM
+    public static partial class OneSHRM
     {
         /// <summary>
         /// collectRefsInto, when given, receives each returned employee reference in the order the

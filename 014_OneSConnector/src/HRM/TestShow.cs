@@ -70,9 +70,8 @@ namespace OneSConnector.HRM
             Console.WriteLine("== PersonsInformation");
             var sw = Stopwatch.StartNew();
             var i = 1;
-            // getAdditionalAttributes is set so Position, Department and PositionFullName are
-            // filled for the listing below.
-            var result = providerService.GetPersonsInformation(dataFile, getAdditionalAttributes: true);
+            // withVacationDays is set so the listing below also covers vacation balances.
+            var result = providerService.GetPersonsInformation(dataFile, withVacationDays: true);
             if (CheckSuccess(result))
             {
                 foreach (var pers in result.Persons)

@@ -1,6 +1,4 @@
 using System;
-using Connector.Entities;
-using Connector.Exceptions;
 
 namespace OneSConnector.HRM
 {

@@ -21,6 +21,25 @@ namespace OneSConnector.Tools
             bool hasFlag = false;
             ComObjectAccessor com;
 
+            // Parameters of the test contractor with this INN as the given kind.
+            CreateContractorParams AsIndividual(ContractorType type) => new CreateContractorParams
+            {
+                ContractorType = type,
+                INN = inn,
+                Name = "Тестовый ИП " + inn,
+                FullName = "Индивидуальный предприниматель Тестовый " + inn
+            };
+
+            // Logs the contractor's legal form and sole-trader flag, and whether the flag is as expected.
+            void Dump(object contractor, string title, bool expectProprietor)
+            {
+                dynamic card = contractor;
+                string legalForm = com.Call("XMLСтрока", (object)card.ЮридическоеФизическоеЛицо).AsString();
+                bool? proprietor = hasFlag ? (bool)card.ИндивидуальныйПредприниматель : (bool?)null;
+                Log($" [{title}] Код '{(string)card.Код}', ЮридическоеФизическоеЛицо '{legalForm}', ИндивидуальныйПредприниматель '{proprietor}'"
+                    + (proprietor == null || proprietor == expectProprietor ? " - ок" : $" - ОШИБКА, ожидалось {expectProprietor}"));
+            }
+
             try
             {
                 using (IOneSConnection conn = providerService.OpenConnection(dataFile))

@@ -1,8 +1,6 @@
 #region
 
 using System;
-using Connector.Framework;
-using Connector.Framework.Util;
 using Connector.Interfaces;
 
 #endregion

@@ -1,10 +1,6 @@
 using Connector;
 using Connector.Interfaces;
 using Connector.Server;
-using Connector.Structures;
-using OneSConnector.Model;
-using OneSConnector.Queries;
-using OneSConnector.Service;
 using System;
 using System.IO;
 using System.Linq;

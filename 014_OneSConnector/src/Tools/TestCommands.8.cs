@@ -1,10 +1,6 @@
 using System;
-using OneSConnector.Data.Model;
-using OneSConnector.Data;
 using Connector;
-using Connector.ComConnector.Com3_0;
 using Connector.Interfaces;
-using OneSConnector.Exceptions;
 
 namespace OneSConnector.Tools
 {

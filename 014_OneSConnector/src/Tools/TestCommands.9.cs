@@ -2,11 +2,7 @@ using System;
 using System.IO;
 using Connector;
 
-using Connector.Models;
-using Connector.Models.Managers;
-using Connector.Models.Metadata;
 using Connector.Interfaces;
-using Connector.Enums;
 
 namespace OneSConnector.Tools
 {
