@@ -20,5 +20,7 @@ namespace TalraVan.Models.LorlerexApi
 		Unchecked = 2,
 		// Other names callers use for the same values.
 		check = Checked,
+		Selected = Checked,
+		NotSelected = Unchecked,
 	}
 }
