@@ -132,7 +132,7 @@ namespace QBx86Connector
                 {
                     // On any failure the COM object is released and the state reset, so
                     // OpenConnection can be tried again.
-                    Marshal.ReleaseComObject(requestProcessor);
+                    if (Marshal.IsComObject(requestProcessor)) Marshal.ReleaseComObject(requestProcessor);
                     requestProcessor = null;
                     OpenConnectionTime = null;
                     throw;
@@ -156,7 +156,7 @@ namespace QBx86Connector
                             try
                             {
                                 requestProcessor.CloseConnection();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(requestProcessor);
+                                if (Marshal.IsComObject(requestProcessor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(requestProcessor);
                             }
                             finally
                             {

@@ -86,6 +86,12 @@ namespace Connector.Interfaces
 		public string DutyGLAccountID { get; set; }
 		public decimal? FixedCharge { get; set; }
 		public string SalesDiscountAllowed { get; set; }
+		public decimal? UnitPrice { get; set; }
+
+		/// <summary>True when no value of the line is set.</summary>
+		public bool IsEmpty() => Reference == null && !Amount.HasValue && GLAccountID == null && PurchaseOrderID == null
+			&& !PurchaseOrderLineNo.HasValue && ReceiverID == null && !ReceiverLineNo.HasValue && !Qty.HasValue
+			&& DutyGLAccountID == null && !FixedCharge.HasValue && SalesDiscountAllowed == null && !UnitPrice.HasValue;
 	}
 
 	public class InfVPurchaseOrder
