@@ -103,7 +103,7 @@ namespace TalroRio
 				adReader.UserProperties.AddRange(adUserPropsSet);
 				var sw = Stopwatch.StartNew();
 
-				var scanSucceeded = adReader.ScanUsersByProperties();
+				var scanSucceeded = adReader.ScanUsersByProperties(System.Threading.CancellationToken.None, null, null);
 
 				if (!scanSucceeded)
 					throw new ADIntegrationException(ADIntegrationExceptionCode.ADScanFailed, $"Unable to process AD integration. Scan AD result: {adReader.ErrorMessage} (Root: '{adReader.RootPath}', Props: '{string.Join(",", adReader.UserProperties)}')");
@@ -129,7 +129,7 @@ namespace TalroRio
 					adReaderGroups.RootPath = adRootPath;
 					adReaderGroups.GroupProperties.AddRange(ADReader.GetADGroupsPropertyNames());
 					var sw2 = Stopwatch.StartNew();
-					var scanGroupsSucceeded = adReaderGroups.ScanGroupsByProperties();
+					var scanGroupsSucceeded = adReaderGroups.ScanGroupsByProperties(System.Threading.CancellationToken.None, null, null);
 
 					if (!scanGroupsSucceeded)
 						throw new ADIntegrationException(ADIntegrationExceptionCode.ADScanFailed, $"Unable to process AD integration. Scan AD groups result: {adReaderGroups.ErrorMessage} (Root: '{adReaderGroups.RootPath}', Props: '{string.Join(",", adReaderGroups.GroupProperties)}')");
@@ -172,7 +172,7 @@ namespace TalroRio
 
 				// log
 				if (logBld != null)
-					EventLogger.WriteInformation(logBld.ToString());
+					Logger.Info(logBld.ToString());
 				
 				var syncUsersParam = new SyncOrgMembersParam();
 				

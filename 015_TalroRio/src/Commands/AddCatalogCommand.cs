@@ -1,9 +1,7 @@
 using System;
-using TalraVan.SQL;
 using System.Linq;
 using System.Windows.Input;
 using TalroRio.ViewModel;
-using TalraVan.Caching;
 using TalraVan.Models;
 using ProxySettings = TalraVan.Models.ProxySettings;
 using TalroRio.View;

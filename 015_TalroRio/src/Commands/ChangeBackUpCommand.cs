@@ -1,8 +1,6 @@
 using System;
 using System.Security.Authentication;
 using System.Windows.Input;
-using LorlerexServiceClient.DTO;
-using TalroRio.AsyncServiceProxy;
 using TalroRio.Models;
 using TalroRio.ViewModel;
 using TalraVan.Models;

@@ -3,10 +3,10 @@ using System.Windows.Input;
 using TalroRio.Models;
 using TalroRio.View;
 using TalroRio.ViewModel.Forms;
+using TalroRio.Utils;
 
 namespace TalroRio.Commands
 {
-    using LorlerexServiceClient.DTO;
 
     internal class ChangeImportExportCommand : ICommand
     {

@@ -2,6 +2,7 @@ using System.Windows.Input;
 using TalroRio.View;
 using TalroRio.ViewModel;
 using TalroRio.ViewModel.Forms;
+using TalroRio.Utils;
 
 namespace TalroRio.Commands
 {

@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using TalroRio.View;
 using TalroRio.ViewModel.Forms;
+using TalroRio.Utils;
 
 namespace TalroRio.Commands
 {

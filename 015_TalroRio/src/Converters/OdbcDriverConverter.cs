@@ -1,7 +1,6 @@
 using System;
 using System.Data.Odbc;
 using System.Windows.Data;
-using TalroRio.SqlModel;
 using TalraVan.Odbc;
 using TalraVan.Utils;
 

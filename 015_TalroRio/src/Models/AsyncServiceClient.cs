@@ -2,6 +2,7 @@ using TalroRio.View;
 using Logger = TalraVan.Logging.Logger;
 using QBCatalogImportResult = TalraVan.Models.QBCatalogImportResult;
 using QBDataSource = TalraVan.Models.QBDataSource;
+using ProxySettings = TalraVan.Models.ProxySettings;
 using TalraVan;
 using TalraVan.Models;
 using TalraVan.Models.Import;

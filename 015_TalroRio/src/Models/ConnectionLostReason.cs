@@ -1,6 +1,5 @@
 using System.ServiceModel;
 using TalraVan.Logging;
-using TalraVan.ServicesCallbacks;
 
 namespace TalroRio.Models
 {

@@ -10,7 +10,6 @@ using TalraVan.Logging;
 using TalraVan.Models.Import;
 using TalraVan.Utils;
 using TalraVan.Odbc;
-using TalraVan.Sql;
 
 namespace TalroRio.Models
 {
@@ -70,7 +69,7 @@ namespace TalroRio.Models
         {
             return CallWithCheckAsync(async () =>
             {
-                var response = await _channel.ChangeCredentialsAsync(login, key);
+                var response = await Task.Run(() => _channel.ChangeCredentialsAsync(login, key));
 
                 // A null response means the service gave no answer, so it is treated as a plain
                 // error rather than a login failure.
@@ -155,9 +154,14 @@ namespace TalroRio.Models
             return CallWithCheck(() => _channel.CancelADRolesIntegration());
         }
 
+        public Task<GetOrgMembersResult> GetOrgMembersAsync()
+        {
+            return CallWithCheckAsync(() => Task.Run(() => _channel.GetOrgMembersAsync()), skipLog: false);
+        }
+
         public Task<GetOrgRolesResult> GetOrgRolesAsync()
         {
-            return CallWithCheckAsync(() => _channel.GetOrgRolesAsync(), skipLog: false);
+            return CallWithCheckAsync(() => Task.Run(() => _channel.GetOrgRolesAsync()), skipLog: false);
         }
 
         public SyncItems StartBackUp(string path, bool withFiles)
@@ -246,7 +250,7 @@ namespace TalroRio.Models
         public Task<QueryInfoResult> GetQueryInfoAsync(OdbcDriver driver, string connectionString, string query,
             Connector.Client.PlatformBitness platformBitness, int commandTimeoutSeconds)
         {
-            return CallWithCheckAsync(() => _channel.GetQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds), true);
+            return CallWithCheckAsync(() => Task.Run(() => _channel.GetQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds)), true);
         }
         /// <summary>
         /// Starts a long query on the service and returns an operation the caller can poll with
@@ -256,12 +260,12 @@ namespace TalroRio.Models
         public Task<AsyncOperation<QueryInfoResult>> StartQueryInfoAsync(OdbcDriver driver, string connectionString, string query,
             Connector.Client.PlatformBitness platformBitness, int commandTimeoutSeconds, CancellationToken cancellationToken)
         {
-            return CallWithCancellationAsync(ct => _channel.StartQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds),
+            return CallWithCancellationAsync(ct => Task.Run(() => _channel.StartQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds)),
                 cancellationToken);
         }
         public Task<AsyncOperation<QueryInfoResult>> CheckQueryInfoStatusAsync(Guid operationId, CancellationToken cancellationToken = default)
         {
-            return CallWithCancellationAsync(ct => _channel.CheckQueryInfoStatusAsync(operationId),
+            return CallWithCancellationAsync(ct => Task.Run(() => _channel.CheckQueryInfoStatusAsync(operationId)),
                 cancellationToken);
         }
         public TableInfoResult GetTableInfo(OdbcDriver driver, string connectionString, string query, Connector.Client.PlatformBitness platformBitness)
@@ -333,11 +337,11 @@ namespace TalroRio.Models
         }
         public Task<AsyncOperation<int>> StartSendLogs()
         {
-            return CallWithCheckAsync(() => _channel.StartSendLogs(), skipLog: false);
+            return CallWithCheckAsync(() => Task.Run(() => _channel.StartSendLogs()), skipLog: false);
         }
         public Task<AsyncOperation<int>> CheckSendLogsStatus()
         {
-            return CallWithCheckAsync(() => _channel.CheckSendLogsStatus(), skipLog: false);
+            return CallWithCheckAsync(() => Task.Run(() => _channel.CheckSendLogsStatus()), skipLog: false);
         }
         public string GetLogFolderPath()
         {
@@ -345,12 +349,12 @@ namespace TalroRio.Models
         }
         public Task SendADStructureInformationAsync(string fileName)
         {
-            return RunWithCheckAsync(() => _channel.SendADStructureInformationAsync(fileName));
+            return RunWithCheckAsync(() => Task.Run(() => _channel.SendADStructureInformationAsync(fileName)));
         }
 
         public Task<ADSynchronizationResult> ADSynchronizationResultAsync(ADSynchronizationResultParam param)
         {
-            return CallWithCheckAsync(() => _channel.ADSynchronizationResultAsync(param), skipLog: false);
+            return CallWithCheckAsync(() => Task.Run(() => _channel.ADSynchronizationResultAsync(param)), skipLog: false);
         }
 
         public SyncItems AddOrUpdateQBDataSource(QBDataSource dataSource)
@@ -385,13 +389,13 @@ namespace TalroRio.Models
 
         public Task<AsyncOperation<TestDataSourceResult>> StartOneSTestAsync(OneSDataSource dataSource, CancellationToken cancellationToken = default)
         {
-            return CallWithCancellationAsync(ct => _channel.StartOneSTestAsync(dataSource),
+            return CallWithCancellationAsync(ct => Task.Run(() => _channel.StartOneSTestAsync(dataSource)),
                 cancellationToken);
         }
 
         public Task<AsyncOperation<TestDataSourceResult>> CheckOneSTestAsync(Guid operationId, CancellationToken cancellationToken = default)
         {
-            return CallWithCancellationAsync(ct => _channel.CheckOneSTestStatusAsync(operationId),
+            return CallWithCancellationAsync(ct => Task.Run(() => _channel.CheckOneSTestStatusAsync(operationId)),
                 cancellationToken);
         }
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TalraVan.LorlerexApiService;
 
 namespace TalroRio.View
 {

@@ -1,6 +1,4 @@
-using TalroRio.Common;
 using TalroRio.Converters;
-using TalroRio.Helpers;
 using TalroRio.Models;
 using TalroRio.ViewModel;
 using TalroRio.ViewModel.Forms;

@@ -178,7 +178,7 @@ namespace TalroRio.ViewModel
         /// </summary>
         /// <param name="minStep">Минимальный шаг.</param>
         /// <param name="isImport">True - import, иначе - не import.</param>
-        public bool ValidateReturnStepOnError(int? minStep, bool isImport)
+        public bool ValidateReturnStepOnError(int? minStep, bool isImport = false)
         {
             // The return step must exist and have an Id less than minStep. For example, with
             // minStep 3, step 2 passes and step 3 fails.

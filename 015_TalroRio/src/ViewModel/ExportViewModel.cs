@@ -2,7 +2,6 @@ using TalroRio.Commands;
 using TalroRio.ViewModel.Forms;
 using TalraVan.DataContract;
 using TalraVan.Models;
-using SelectAdContainerDialog;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -132,7 +131,7 @@ namespace TalroRio.ViewModel
 		/// <param name="mapping">Текущий маппинг.</param>
 		/// <param name="isConstantAllowed">True - константы разрешены.</param>
 		public void SetFieldsMapping(List<FieldMetaData> formFields, ExtSourceField[] exportFields,
-			ExternalSourceMapping[] mapping, bool isConstantAllowed, bool shouldSort = true)
+			ExternalSourceMapping[] mapping, bool isConstantAllowed = false, bool shouldSort = true)
 		{
 			// Sorting is by Table and then by Description, so fields of one table stay together.
 			// The flag is also passed to the list model below.

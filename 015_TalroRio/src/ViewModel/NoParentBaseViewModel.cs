@@ -40,11 +40,13 @@ namespace TalroRio.ViewModel
             return disp;
         }
 
-        protected void OnPropertyChanged(string property)
+        protected void OnPropertyChanged([CallerMemberName] string property = null)
         {
             if (PropertyChanged == null)
                 return;
-            Dispatcher.CurrentDispatcher.Invoke(() => PropertyChanged(this, new PropertyChangedEventArgs(property)));
+            // A separate method, so the dispatcher call is only compiled when a listener exists.
+            Raise();
+            void Raise() => Dispatcher.CurrentDispatcher.Invoke(() => PropertyChanged(this, new PropertyChangedEventArgs(property)));
         }
 
         protected void ChangePropertyValue<T>(ref T propertyValue, T newValue, Action afterChangeAction = null,

@@ -5,7 +5,6 @@ using TalraVan.Models;
 using TalraVan.QBExport;
 using TalraVan.Resources;
 using TalraVan.Utils;
-using TalroRio.Views;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -173,7 +172,7 @@ namespace TalroRio.ViewModel
 		}
 
 		public ChooseFileCommand QBChooseFileCommand => _qbChooseFileCommand ??
-			(_qbChooseFileCommand = new ChooseFileCommand("QuickBooks Files (*.QBW, *.QBA)|*.qbw;*.qba", checkFileExist: true));
+			(_qbChooseFileCommand = new ChooseFileCommand("QuickBooks Files (*.QBW, *.QBA)|*.qbw;*.qba", skipFileExists: false));
 
 		public bool QBConnectionStatus
 		{
@@ -268,7 +267,7 @@ namespace TalroRio.ViewModel
 				{
 					// The result tuple holds the check result, the two flags passed in, whether a
 					// non-blank file name was given, and that file name.
-					var result = (Tuple<QBExport.QBFileCheckResult, bool, bool, bool, string>)e.Result;
+					var result = (Tuple<TalraVan.QBExport.QBFileCheckResult, bool, bool, bool, string>)e.Result;
 					// The file counts as reachable only when the check reports no error.
 					var isOnline = result?.Item1?.Error == null ? true : false;
 					ValidatedQBFileName = result.Item5;

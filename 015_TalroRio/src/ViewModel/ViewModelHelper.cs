@@ -22,13 +22,13 @@ namespace TalroRio.ViewModel
             return res;
         }
 
-        public static StepNameItem GetLastStep(ObservableCollection<StepNameItem> stepNames)
+        public static StepNameItem GetLastStep(this ObservableCollection<StepNameItem> stepNames)
         {
             // A null or empty list gives null.
             return stepNames?.Count > 0 ? stepNames[stepNames.Count - 1] : null;
         }
 
-        public static StepNameItem FindStepName(ObservableCollection<StepNameItem> stepNames, int? step)
+        public static StepNameItem FindStepName(this ObservableCollection<StepNameItem> stepNames, int? step)
         {
             // A null list, a null step or no matching Id gives null.
             return stepNames?.FirstOrDefault(m => m.Id == step);

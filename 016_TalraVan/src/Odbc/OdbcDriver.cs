@@ -94,5 +94,8 @@ namespace TalraVan.Odbc
 		LorlerexODBC = QuickBooks,
 		[Description("1C")]
 		OneSV8NativeQuery = OneS,
+		// A catalog whose driver was never set reads as the first value.
+		[Description("Microsoft Excel files (*.xls, *.xlsx)")]
+		Undefined = Excel,
 	}
 }

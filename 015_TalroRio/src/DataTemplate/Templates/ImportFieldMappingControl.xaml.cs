@@ -1,15 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using Evbevan.FormEngine.Data;
-using TalroRio.DataSource;
 using TalroRio.ViewModel;
 using TalroRio.ViewModel.Forms;
 
 namespace TalroRio.DataTemplate.Templates
 {
-    using Common;
-    using LorlerexServiceClient;
 
     /// <summary>
     /// Interaction logic for ImportFieldMappingControl.xaml

@@ -11,7 +11,6 @@ using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 using TalraVan.Resources;
-using TalraVan.Services;
 using TalroRio.Commands;
 using TalroRio.Models;
 using TalroRio.ViewModel.Primitives;

@@ -6,7 +6,6 @@ using TalraVan.Odbc;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalraVan.Excel;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using Newtonsoft.Json;

@@ -484,7 +484,7 @@ namespace TalroRio.ViewModel.Forms
             // Choosing a key field switches from plain import to syncing existing tasks.
             // JustImport and SyncExistingTasks are always set as opposites, and PkFields holds
             // exactly the one mapped column.
-            var isSync = PrimaryKeyField.SelectedField?.FieldId != null;
+            var isSync = PrimaryKeyField.SelectedField?.LocalId != null;
             var config = new JsonSettings()
             {
                 IntegrationType = JsonIntegrationType,
@@ -495,7 +495,7 @@ namespace TalroRio.ViewModel.Forms
                     SyncExistingTasks = isSync,
                     ScheduledPeriod = _schedulePeriod,
                     PkFields = isSync
-                        ? new string[] { mapping.FirstOrDefault(m => m.FieldId == PrimaryKeyField.SelectedField.FieldId)?.TableField }
+                        ? new string[] { mapping.FirstOrDefault(m => m.FieldId == PrimaryKeyField.SelectedField.LocalId)?.TableField }
                         : null
                 }
             };

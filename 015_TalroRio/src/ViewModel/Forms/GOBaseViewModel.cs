@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Humanizer;
-using TalroRio.Classes;
 using TalroRio.Commands;
 using TalroRio.Models;
 using TalroRio.ViewModel.Primitives;

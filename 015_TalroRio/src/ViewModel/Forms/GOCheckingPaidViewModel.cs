@@ -5,12 +5,7 @@ using TalraVan;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using System.Windows;
-using TalraVan.Models.Export.QB;
-using TalraVan.DorraRio;
-using TalraVan.Extentions;
 using TalraVan.DataContract;
-using TalraVan.Models.Export;
-using TalraVan.Models.ExportLog;
 
 namespace TalroRio.ViewModel.Forms
 {

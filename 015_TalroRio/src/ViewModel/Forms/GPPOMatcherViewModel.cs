@@ -35,7 +35,7 @@ namespace TalroRio.ViewModel.Forms
         {
             // Only tests when sync is enabled, so a disabled item never touches the GP server.
             if (IsSyncEnabled)
-                await TestGPConnectionAsync(GPServer, GPDatabase);
+                await TestGPConnectionAsync(GPServer, GPDatabase, false);
         }
 
         public GPPOMatcherViewModel(FormViewModel parent)

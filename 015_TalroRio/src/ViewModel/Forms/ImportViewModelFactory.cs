@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
-using TalroRio.Helpers;
 using TalraVan.Models;
-using TalroRio.Properties;
 using TalraVan;
-using TalraVan.Helpers;
 
 namespace TalroRio.ViewModel.Forms
 {

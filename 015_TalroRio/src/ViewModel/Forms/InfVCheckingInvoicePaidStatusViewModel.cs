@@ -8,7 +8,7 @@ using TalraVan.Resources;
 
 namespace TalroRio.ViewModel.Forms
 {
-    [System.ComponentModel.Description("pack://application:,,,/Images/dorveren-visual-text.png",
+    [Description("pack://application:,,,/Images/dorveren-visual-text.png",
         "Dorveren VISUAL: Checking for paid")]
     class InfVCheckingInvoicePaidStatusViewModel : InfVExportBaseViewModel
     {

@@ -1,15 +1,7 @@
 using System.Runtime.CompilerServices;
-using TalroRio.ValueConverters;
-using TalroRio.View.Pages.Forms;
-using TalroRio.ViewModel.Helpers;
-using TalroRio.ViewModel.Main;
-using TalroRio.ViewModel.Validation;
 using TalraVan;
-using TalraVan.Client;
 using TalraVan.DataContract;
-using TalraVan.Extentions;
 using TalraVan.Models;
-using TalraVan.Models.ExportLog;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 

@@ -1,19 +1,9 @@
 using System.Windows;
-using TalroRio.View.Pages;
-using TalroRio.View.Pages.Forms;
-using TalroRio.ViewModel.Helpers;
-using TalroRio.ViewModel.Validation;
 using TalraVan;
 using TalraVan.DataContract;
-using TalraVan.Extentions;
 using TalraVan.Models;
-using TalraVan.Models.Export;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
-using TalroRio.ViewModel.Main;
-using TalraVan.Client;
-using TalraVan.Models.ExportLog;
-using TalroRio.ValueConverters;
 
 namespace TalroRio.ViewModel.Forms
 {

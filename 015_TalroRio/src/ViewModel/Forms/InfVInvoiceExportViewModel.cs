@@ -7,7 +7,7 @@ using TalraVan.Models.Import;
 
 namespace TalroRio.ViewModel.Forms
 {
-    [System.ComponentModel.Description("pack://application:,,,/Images/dorveren-visual-text.png",
+    [Description("pack://application:,,,/Images/dorveren-visual-text.png",
         "Dorveren VISUAL: Export Invoice")]
     class InfVInvoiceExportViewModel : InfVExportBaseViewModel
     {

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using TalroRio.Models;
-using TalroRio.View.FormBuilder;
-using TalroRio.View.FormBuilder.PersonSelector;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;

@@ -77,7 +77,7 @@ namespace TalroRio.ViewModel.Forms
 			}
 		}
 
-		protected override async Task<(ConnectionDiscoverResult Result, IEnumerable<string> Errors)> TestConnectionAction(
+		protected override async Task<(ConnectionDiscoverResult, IEnumerable<string>)> TestConnectionAction(
 			CancellationToken cancellationToken)
 		{
 			var errors = new List<string>();

@@ -1,5 +1,6 @@
 using TalroRio.Models;
 using TalraVan;
+using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 using System;

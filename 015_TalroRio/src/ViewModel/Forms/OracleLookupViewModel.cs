@@ -1,7 +1,6 @@
 using Connector.Client;
 using Newtonsoft.Json;
 using TalroRio.Commands;
-using TalroRio.Core;
 using TalroRio.Models;
 using TalroRio.View;
 using TalroRio.ViewModel.Primitives;

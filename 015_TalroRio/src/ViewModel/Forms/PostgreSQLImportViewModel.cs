@@ -1,9 +1,7 @@
 using Connector;
 using TalraVan;
 using TalroRio.Models;
-using TalroRio.ViewModel.Settings;
 using TalraVan.DataContract;
-using TalraVan.Loggers;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;

@@ -65,7 +65,7 @@ namespace TalroRio.ViewModel.Forms
 		/// This throws if no file has been chosen yet, unless GetFileShortName accepts a null
 		/// receiver.
 		/// </summary>
-		public string QBFileShortName => _qbFileName.GetFileShortName();
+		public string QBFileShortName => Util.GetFileShortName(_qbFileName);
 
 		ObservableCollection<QBDataSource> _qbDataSources;
 		public ObservableCollection<QBDataSource> QBDataSources => _qbDataSources ?? (_qbDataSources = new ObservableCollection<QBDataSource>());
@@ -199,7 +199,7 @@ namespace TalroRio.ViewModel.Forms
 		protected string ValidatedQBFileName { get; set; }
 
 		ChooseFileCommand _chooseQBFileCommand;
-		public ChooseFileCommand ChooseQBFileCommand => _chooseQBFileCommand ?? (_chooseQBFileCommand = new ChooseFileCommand("QuickBooks Files (*.QBW, *.QBA)|*.qbw;*.qba", isReadOnly:true));
+		public ChooseFileCommand ChooseQBFileCommand => _chooseQBFileCommand ?? (_chooseQBFileCommand = new ChooseFileCommand("QuickBooks Files (*.QBW, *.QBA)|*.qbw;*.qba"));
 
 		public virtual async Task TestConnectionAsync()
 		{
@@ -258,7 +258,7 @@ namespace TalroRio.ViewModel.Forms
 			// validated for this file name.
 			ValidatedQBFileName = fileName;
 
-			SetConnectionStatus(isConnected, result.Result.CompanyFile.GetFileShortName());
+			SetConnectionStatus(isConnected, Util.GetFileShortName(result.Result.CompanyFile));
 
 			if (!isConnected)
 			{
@@ -292,7 +292,7 @@ namespace TalroRio.ViewModel.Forms
 
 			if (string.IsNullOrEmpty(QBDataSourcesSelectedItem?.Id))
 			{
-				if (QBFileName.HasInvalidPathChars())
+				if (Util.HasInvalidPathChars(QBFileName))
 				{
 					System.Windows.MessageBox.Show(SyncText.QB_CompanyFileNameInvalid, SyncText.ErrorTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
 					return false;
@@ -302,7 +302,7 @@ namespace TalroRio.ViewModel.Forms
 			return true;
 		}
 
-		protected void SetFieldsMapping([NotNull] ExportFieldMappingViewModel fieldMapping, [NotNull] BaseSettings settings, bool isConstantAllowed)
+		protected void SetFieldsMapping([NotNull] ExportFieldMappingViewModel fieldMapping, [NotNull] BaseSettings settings, bool isConstantAllowed = false)
 		{
 			fieldMapping.SetFieldsMapping(Parent.Model?.Fields, ExternalFields, settings.QBMapping, isConstantAllowed, true);
 		}

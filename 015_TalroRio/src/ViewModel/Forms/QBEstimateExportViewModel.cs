@@ -3,7 +3,6 @@ using System.Linq;
 using TalroRio.Models;
 using TalraVan;
 using TalraVan.DataContract;
-using TalraVan.Loggers;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;

@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using TalroRio.Models;
 using TalraVan;
 using TalraVan.DataContract;
-using TalraVan.Loggers;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
@@ -140,7 +139,7 @@ namespace TalroRio.ViewModel.Forms
             => ValidateFileSource()
             && ValidateApprovalStep(SelectedStepName)
             && ErrorAction?.ValidateApprovalPerson() == true
-            && ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id) == true;
+            && ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id, true) == true;
 
         #endregion
 

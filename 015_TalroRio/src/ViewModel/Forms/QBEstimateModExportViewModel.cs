@@ -1,16 +1,12 @@
 using System;
 using System.CodeDom;
 using System.Linq;
-using TalroRio.Views;
 using TalraVan.DataContract;
-using TalraVan.Models.Forms;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 using TalraVan.Resources;
 using System.Windows;
-using TalroRio.Helpers;
 using TalroRio.Models;
-using TalraVan.Helpers;
 using TalraVan.Models;
 
 namespace TalroRio.ViewModel.Forms {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using Newtonsoft.Json;
 using TalroRio.Models;
-using TalroRio.ViewModel.Forms.TypeConverters;
 using TalraVan.DataContract;
 using TalraVan.Models;
 using TalraVan.Models.Import;

@@ -1,14 +1,11 @@
 using System;
 using System.CodeDom;
 using System.Linq;
-using TalroRio.Views;
 using TalraVan.DataContract;
-using TalraVan.Models.Forms;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 using TalraVan.Resources;
 using System.Windows;
-using TalroRio.Helpers;
 using TalroRio.Models;
 using TalraVan.Models;
 

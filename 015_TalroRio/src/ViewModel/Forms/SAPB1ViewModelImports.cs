@@ -36,8 +36,8 @@ namespace TalroRio.ViewModel.Forms
             RunSchedule = new RunScheduleViewModel();
             // In the edit path the return-step form id is -1 and the saved person and return step
             // are selected later by ApplySettings.
-            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, returnStepFormId: -1,
-                toProperThreadDispatch: false);
+            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, -1,
+                false);
             FieldMapping = new ImportFieldMappingViewModel();
 
             // Copies the saved settings into the child view models. Its order depends on every
@@ -153,7 +153,7 @@ namespace TalroRio.ViewModel.Forms
 
             // The return step is checked against the selected approval step. With no step
             // selected, null is passed.
-            if (ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id) != true)
+            if (ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id, true) != true)
                 return false;
             
             return true;
@@ -220,8 +220,8 @@ namespace TalroRio.ViewModel.Forms
             SkipCheckReceiptOpenQuantity = new CheckboxSettingsViewModel();
 
             RunSchedule = new RunScheduleViewModel();
-            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, returnStepFormId: -1,
-                toProperThreadDispatch: false);
+            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, -1,
+                false);
             // This screen uses the export-style mapping view model, even though it is an import.
             FieldMapping = new ExportFieldMappingViewModel();
             MatchLogicByInvoiceTotal = new CheckboxSettingsViewModel();
@@ -308,7 +308,7 @@ namespace TalroRio.ViewModel.Forms
             if (ErrorAction?.ValidateApprovalPerson()!=true)
                 return false;
 
-            if (ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id) != true)
+            if (ErrorAction?.ValidateReturnStepOnError(SelectedStepName?.Id, true) != true)
                 return false;
 
             if (FieldMapping?.Validate()!=true)
@@ -369,8 +369,8 @@ namespace TalroRio.ViewModel.Forms
             DeduplicateSettings = new DeduplicateSettingsViewModel();
             ResultTxnID = BuildResultDocIDFieldSelectorViewModel();
 
-            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, returnStepFormId: -1,
-                toProperThreadDispatch: false);
+            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, -1,
+                false);
             FieldMapping = new ExportFieldMappingViewModel();
 
             ApplySettings();
@@ -558,8 +558,8 @@ namespace TalroRio.ViewModel.Forms
 
             RunSchedule = new RunScheduleViewModel();
             ResultTxnID = BuildResultDocIDFieldSelectorViewModel();
-            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, returnStepFormId: -1,
-                toProperThreadDispatch: false);
+            ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, -1,
+                false);
             FieldMapping = new ExportFieldMappingViewModel();
 
             ApplySettings();

@@ -1,5 +1,4 @@
 using TalroRio.Models;
-using TalraVan.Common;
 using TalraVan.Logging;
 using TalraVan.Models;
 using TalraVan.Models.Import;

@@ -1,6 +1,5 @@
 using TalroRio.Models;
 using TalraVan.Models;
-using TalraVan.Models.DataSource;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 using System;
@@ -220,7 +219,7 @@ namespace TalroRio.ViewModel.Forms
 
         public override bool ValidateBeforeSave()
         {
-            if (!ValidateFormFields(isImport: true))
+            if (!ValidateFormFields(true))
                 return false;
             if (!ValidateApprovalStep(SelectedStepName))
                 return false;

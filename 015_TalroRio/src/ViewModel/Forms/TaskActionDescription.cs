@@ -1,5 +1,4 @@
 using TalraVan.DataContract;
-using TalraVan.Models.EmailNotifications;
 
 namespace TalroRio.ViewModel.Forms
 {

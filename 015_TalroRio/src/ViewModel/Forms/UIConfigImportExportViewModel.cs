@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using TalroRio.Models;
 using Connector.Client;
 using TalraVan.DataContract;
+using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Settings;
 

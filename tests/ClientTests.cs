@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using TalroRio.ViewModel.Forms;
+using TalraVan.Models;
+using Xunit;
+
+namespace Tests
+{
+    public class ClientTests
+    {
+        [Fact]
+        public void Schedule_Continuous_StoresNoTimes()
+        {
+            var vm = new RunScheduleViewModel();
+            vm.SetScheduledTimes(null);
+            Assert.True(vm.IsCheckContinuously);
+            Assert.Empty(vm.GetScheduledTimes());
+            Assert.Equal("continuously", vm.BuildSyncScheduleText());
+        }
+
+        [Fact]
+        public void Schedule_DailyTwice_RoundTripsAsTwentyFourHours()
+        {
+            var vm = new RunScheduleViewModel();
+            vm.SetScheduledTimes(new[] { "16:00", "8:00" });
+            Assert.True(vm.IsCheckDaily);
+            Assert.True(vm.IsCheckDailyAgain);
+            Assert.Equal(new[] { 16, 8 }, vm.GetScheduledTimes());
+            Assert.Equal("daily at 4:00 PM and 8:00 AM", vm.BuildSyncScheduleText());
+        }
+
+        [Fact]
+        public void Schedule_SameSecondHour_IsStoredOnce()
+        {
+            var hours = new Time12Item { Hour = 0 };
+            Assert.Equal(new[] { 12 }, RunScheduleViewModel.GetScheduledTimes(false, hours, 1, true, new Time12Item { Hour = 0 }, 1));
+            Assert.Equal("daily at 12:00 AM", RunScheduleViewModel.BuildSyncScheduleText(false, TimeSpan.FromHours(0), null));
+        }
+
+        [Fact]
+        public void FieldMapping_OnlyFilteredFieldsCanBeMapped()
+        {
+            var fields = new List<FieldMetaData>
+            {
+                new FieldMetaData { LocalId = 1, Name = "Total", FieldType = FieldTypeId.Money },
+                new FieldMetaData { LocalId = 2, Name = "Number", FieldType = FieldTypeId.String },
+            };
+            var vm = new FieldSelectorViewModel(fields, m => m.FieldType == FieldTypeId.String, "Number field is not selected");
+            vm.SetFieldMapping(1);
+            Assert.Null(vm.GetMappedField());
+            Assert.Equal("Number field is not selected", vm.GetError());
+            vm.SetFieldMapping(2);
+            Assert.Equal(2, vm.GetMappedField());
+            Assert.Null(vm.GetError());
+        }
+    }
+}
