@@ -2372,7 +2372,7 @@ namespace SAPConnector
                 return null;
             }
             // The first GR row for this PO item is used; its LFBNR is the sheet number.
-            var c = items.FirstOrDefault(x => x.POItem?.Equals(poItem.PoItem, StringComparison.InvariantCultureIgnoreCase) ?? false);
+            var c = items.FirstOrDefault(x => x.POItem?.Equals(poItem.PoItem?.TrimStart('0'), StringComparison.InvariantCultureIgnoreCase) ?? false);
             string sheetNo = c?.ServiceEnterySheet;
             return sheetNo;
         }
@@ -2383,7 +2383,7 @@ namespace SAPConnector
                 return null;
             }
             // poItem must not be null here when items is not null.
-            return items.FirstOrDefault(x => x.POItem?.Equals(poItem.PoItem, StringComparison.InvariantCultureIgnoreCase) ?? false);
+            return items.FirstOrDefault(x => x.POItem?.Equals(poItem.PoItem?.TrimStart('0'), StringComparison.InvariantCultureIgnoreCase) ?? false);
         }
         private List<SAP_MaterialDocumentItem> GetMaterialInfoListIfNeeded(SapConnection connection, SAP_PurchaseOrderItem poItem, string grItem)
         {

@@ -1,6 +1,7 @@
 // Stand-in for an SAP system, for builds and tests here: a SQLite database (file named by the destination's
 // ASHOST) holding the SAP tables the helper reads (USR02 users, BKPF/BSEG documents, LFB1, SKAT ...); function
-// modules answer from it. Postings made in a session are written at BAPI_TRANSACTION_COMMIT.
+// modules answer from it (the vendor, project, cost-center, purchasing and invoice ones in Modules.cs). Postings made
+// in a session are written at BAPI_TRANSACTION_COMMIT.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,7 +12,7 @@ using Mono.Data.Sqlite;
 
 namespace SAP.Middleware.Connector
 {
-    internal class SapSystem
+    internal partial class SapSystem
     {
         readonly string database;
         readonly string client;
@@ -32,6 +33,20 @@ namespace SAP.Middleware.Connector
                 ["BAPI_GL_ACC_GETLIST"] = GlAccountList,
                 ["BAPI_ACC_DOCUMENT_POST"] = AccDocumentPost,
                 ["BAPI_TRANSACTION_COMMIT"] = (f, d) => Commit(),
+                ["BAPI_VENDOR_FIND"] = VendorFind,
+                ["BAPI_VENDOR_GETDETAIL"] = VendorGetDetail,
+                ["BAPI_PROJECTDEF_GETLIST"] = ProjectList,
+                ["BAPI_BUS2054_GETDATA"] = WbsGetData,
+                ["BAPI_COSTCENTER_GETLIST"] = CostCenterList,
+                ["BAPI_COSTCENTER_GETDETAIL1"] = CostCenterDetail,
+                ["BAPI_CONTROLLINGAREA_FIND"] = ControllingAreaFind,
+                ["BAPI_COSTELEM_GETLIST"] = CostElementList,
+                ["BAPI_PO_GETDETAIL"] = PoGetDetail,
+                ["BAPI_INCOMINGINVOICE_CREATE"] = IncomingInvoiceCreate,
+                ["BAPI_INCOMINGINVOICE_GETLIST"] = IncomingInvoiceList,
+                ["CALCULATE_TAXES_NET"] = CalculateTaxesNet,
+                ["ZCONVERSION_EXIT_ABPSP_INPUT"] = WbsConversionInput,
+                ["ZMRM_DUPLICATE_INVOICE_CHECK"] = DuplicateInvoiceCheck,
             };
         }
 
@@ -130,6 +145,7 @@ namespace SAP.Middleware.Connector
         }
 
         static readonly Regex Name = new Regex("^[A-Z0-9_/]+$", RegexOptions.IgnoreCase);
+        static readonly Regex Literal = new Regex("'(?:[^']|'')*'");
 
         /// <summary>
         /// The generic table read: the FIELDS of QUERY_TABLE whose rows meet the OPTIONS text (an ABAP where
@@ -147,12 +163,16 @@ namespace SAP.Middleware.Connector
                 fields = Rows($"PRAGMA table_info({table})").Select(r => r[1].ToString()).ToList();
             if (fields.Any(n => !Name.IsMatch(n)))
                 throw new RfcAbapException("FIELD_NOT_VALID", "Field name not valid");
-            var where = string.Join(" ", f.Table("OPTIONS").Rows.Select(r => r.GetString("TEXT")));
-            var sql = $"SELECT {string.Join(", ", fields)} FROM {table}" + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where);
+            // ABAP compares character fields without their trailing blanks: so are the where text's literals
+            var where = Literal.Replace(string.Join(" ", f.Table("OPTIONS").Rows.Select(r => r.GetString("TEXT"))), m => m.Value.Substring(0, m.Value.Length - 1).TrimEnd(' ') + "'");
+            // a client-dependent table shows the rows of the logon client only
+            var clientDependent = Rows($"PRAGMA table_info({table})").Any(r => r[1].ToString().Equals("MANDT", StringComparison.OrdinalIgnoreCase));
+            var conditions = (clientDependent ? "MANDT = @p0" : "") + (string.IsNullOrWhiteSpace(where) ? "" : (clientDependent ? " AND " : "") + "(" + where + ")");
+            var sql = $"SELECT {string.Join(", ", fields)} FROM {table}" + (conditions == "" ? "" : " WHERE " + conditions);
             List<object[]> rows;
             try
             {
-                rows = Rows(sql);
+                rows = Rows(sql, clientDependent ? new object[] { client } : new object[0]);
             }
             catch (SqliteException ex)
             {
@@ -213,12 +233,12 @@ namespace SAP.Middleware.Connector
                 Return(f, "E", "F5", "702", $"Balance in transaction currency: {balance.ToString("0.00", CultureInfo.InvariantCulture)}");
                 return;
             }
-            var last = Scalar("SELECT max(BELNR) FROM BKPF WHERE MANDT = @p0 AND BUKRS = @p1 AND GJAHR = @p2", client, companyCode, year);
+            var last = Scalar("SELECT max(BELNR) FROM BKPF WHERE MANDT = @p0 AND BUKRS = @p1 AND GJAHR = @p2 AND BLART NOT IN ('RE', 'RN')", client, companyCode, year);
             var number = ((last is DBNull || last == null ? 1900000000L : long.Parse(last.ToString(), CultureInfo.InvariantCulture)) + 1 + pending.Count).ToString("D10", CultureInfo.InvariantCulture);
             pending.Add(connection =>
             {
                 using (var command = Command(connection, "INSERT INTO BKPF (MANDT, BUKRS, BELNR, GJAHR, BLART, BLDAT, BUDAT, XBLNR, BKTXT, USNAM) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
-                    new object[] { client, companyCode, number, year, header.GetString("DOC_TYPE"), SapDate(header.GetValue("DOC_DATE")), postingDate, header.GetString("REF_DOC_NO"), header.GetString("HEADER_TXT"), user }))
+                    new object[] { client, companyCode, number, year, header.GetString("DOC_TYPE"), SapDate(header.GetValue("DOC_DATE")), postingDate, header.GetString("REF_DOC_NO").ToUpperInvariant(), header.GetString("HEADER_TXT"), user }))
                     command.ExecuteNonQuery();
                 int lineNo = 0;
                 foreach (var (item, kind) in lines)
