@@ -2,16 +2,13 @@ using System.Data;
 using System.IO;
 using System.Text;
 using Connector.Client;
-using Connector.Enums;
 using Connector.Interfaces;
 using Microsoft.Win32;
-using TalraVan.Api;
 using TalraVan.Logging;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Resources;
 using ZenleMex.Sync;
-using ColumnInfo = Connector.Interfaces.ColumnInfo;
 using DataColumn = System.Data.DataColumn;
 
 namespace ZenleMex

@@ -13,7 +13,7 @@ namespace ZenleMex
         /// dereference it, so null throws NullReferenceException. Provider defaults to DbOleDB when
         /// null.
         /// </summary>
-        public static InfVConnectionSettings BuildConnectionSettings(InfVDataSource dataSource)
+        public static InfVConnectionSettings BuildConnectionSettings(this InfVDataSource dataSource)
         {
             return new InfVConnectionSettings
             {

@@ -4,17 +4,14 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Connector.Client;
-using Connector.Enums;
 using Connector.Interfaces;
 using Microsoft.Win32;
-using TalraVan.Api;
 using TalraVan.Exceptions;
 using TalraVan.Logging;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Resources;
 using ZenleMex.Sync;
-using ColumnInfo = Connector.Interfaces.ColumnInfo;
 using DataColumn = System.Data.DataColumn;
 
 namespace ZenleMex

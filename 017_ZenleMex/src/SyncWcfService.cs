@@ -42,6 +42,23 @@ namespace ZenleMex
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class SyncWcfService : ISyncServiceDuplex
     {
+        #region ISyncService on the wire: synchronous signatures (Mono's WCF does not unwrap Task results)
+
+        SyncItems ISyncService.ChangeCredentialsAsync(string login, string key) => ChangeCredentialsAsync(login, key).GetAwaiter().GetResult();
+        QueryInfoResult ISyncService.GetQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds) => GetQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds).GetAwaiter().GetResult();
+        AsyncOperation<QueryInfoResult> ISyncService.StartQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds) => StartQueryInfoAsync(driver, connectionString, query, platformBitness, commandTimeoutSeconds).GetAwaiter().GetResult();
+        AsyncOperation<QueryInfoResult> ISyncService.CheckQueryInfoStatusAsync(Guid operationId) => CheckQueryInfoStatusAsync(operationId).GetAwaiter().GetResult();
+        AsyncOperation<int> ISyncService.StartSendLogs() => StartSendLogs().GetAwaiter().GetResult();
+        AsyncOperation<int> ISyncService.CheckSendLogsStatus() => CheckSendLogsStatus().GetAwaiter().GetResult();
+        ADSynchronizationResult ISyncService.ADSynchronizationResultAsync(ADSynchronizationResultParam param) => ADSynchronizationResultAsync(param).GetAwaiter().GetResult();
+        GetOrgMembersResult ISyncService.GetOrgMembersAsync() => GetOrgMembersAsync().GetAwaiter().GetResult();
+        void ISyncService.SendADStructureInformationAsync(string fileName) => SendADStructureInformationAsync(fileName).GetAwaiter().GetResult();
+        GetOrgRolesResult ISyncService.GetOrgRolesAsync() => GetOrgRolesAsync().GetAwaiter().GetResult();
+        AsyncOperation<TestDataSourceResult> ISyncService.StartOneSTestAsync(OneSDataSource dataSource) => StartOneSTestAsync(dataSource).GetAwaiter().GetResult();
+        AsyncOperation<TestDataSourceResult> ISyncService.CheckOneSTestStatusAsync(Guid operationId) => CheckOneSTestStatusAsync(operationId).GetAwaiter().GetResult();
+
+        #endregion
+
         private static readonly TimeSpan CheckTokenTimeoutInSeconds = TimeSpan.FromSeconds(40);
         private static readonly TimeSpan NormalTestConnectionTimeout = TimeSpan.FromSeconds(55);
         private static readonly TimeSpan ExtendedTestConnectionTimeout = TimeSpan.FromMinutes(5);
@@ -496,57 +513,23 @@ namespace ZenleMex
         }
 
         /// <summary>
-        /// Checks the 1C data file catalogs, then checks documents only when import is configured
-        /// and the catalog check passed. If export is configured, the Oracle database is tested
-        /// through a 64-bit connector process. An Oracle failure is returned first. Otherwise
-        /// catalog and document errors are joined, each followed by a blank line.
+        /// Checks the 1C data file through the 1C connector; its error is returned as the message.
         /// </summary>
         private static Task<TestDataSourceResult> TestOneSDataSource(OneSDataSource dataSource)
         {
             return TestConnectionWrapperAsync(
                 async ct => {
-                    IOraDbProviderAsync oraDbProvider = null;
-                    var oneSDataFile = new OneSDataFile(OneSHelper.BuildDataFileSettings(dataSource.DataFile));
-                    var checkDataFileCatalogsResult = await oneSDataFile.CheckDataFileAsync(ct);
-                    CheckDataFileResult checkDataFileDocumentsResult = null;
+                    // The data source is checked through the 1C connector of the installed platform.
+                    CheckDataFileResult checkDataFileCatalogsResult;
+                    using (var oneSProxy = ConnectorFactory.CreateProxy<IOneSProviderAsync>(OneSHelper.GetOneSPlatform()))
+                        checkDataFileCatalogsResult = await oneSProxy.Connector.CheckDataFileAsync(dataSource.CreateOneSDataFile(), ct);
 
-                    if (dataSource.HasDataImport() && checkDataFileCatalogsResult.Error.ErrorCode == OneSError.OneSErrorCode.None)
-                        checkDataFileDocumentsResult = await oneSDataFile.CheckDataFileDocumentsAsync(ct);
-
-                    if (dataSource.HasDataExport())
+                    if (checkDataFileCatalogsResult != null && checkDataFileCatalogsResult.Error != OneSError.None)
                     {
-                        using (var oraDbProxy = ConnectorFactory.CreateProxy<IOraDbProviderAsync>(PlatformBitness.X64))
-                        {
-                            oraDbProvider = oraDbProxy.Connector;
-                            var oraDbSettings = OraDbHelper.BuildHelperSettings(dataSource.OracleDatabase);
-                            var testOraDbResult = await oraDbProvider.TestConnectionAsync(oraDbSettings, ct);
-                            // A null Oracle test result counts as success here.
-                            if (testOraDbResult != null && testOraDbResult.Error.ErrorCode != OraDbError.OraDbErrorCode.None)
-                            {
-                                var result = new TestDataSourceResult
-                                {
-                                    Status = TestDataSourceStatus.Failed,
-                                    ErrorMessage = testOraDbResult.ErrorMessage
-                                };
-                                return result;
-                            }
-                        }
-                    }
-                    if (checkDataFileCatalogsResult != null && checkDataFileCatalogsResult.Error.ErrorCode != OneSError.OneSErrorCode.None
-                        || checkDataFileDocumentsResult != null && checkDataFileDocumentsResult.Error.ErrorCode != OneSError.OneSErrorCode.None)
-                    {
-                        var errorMessage = new StringBuilder();
-                        var errorMessageCatalogsImport = OneSHelper.GetOneSImportErrorMessage(checkDataFileCatalogsResult);
-                        if (!string.IsNullOrEmpty(errorMessageCatalogsImport))
-                            errorMessage.Append(errorMessageCatalogsImport + Environment.NewLine + Environment.NewLine);
-                        var errorMessageDocumentsImport = OneSHelper.GetOneSImportErrorMessage(checkDataFileDocumentsResult);
-                        if (!string.IsNullOrEmpty(errorMessageDocumentsImport))
-                            errorMessage.Append(errorMessageDocumentsImport + Environment.NewLine + Environment.NewLine);
-
                         var result = new TestDataSourceResult
                         {
                             Status = TestDataSourceStatus.Failed,
-                            ErrorMessage = errorMessage.ToString()
+                            ErrorMessage = OneSHelper.BuildOneSExportErrorMessage(checkDataFileCatalogsResult)
                         };
                         return result;
                     }
@@ -1070,7 +1053,7 @@ namespace ZenleMex
                 switch (driver)
                 {
                     case OdbcDriver.Oracle:
-                        var settings = OraDbHelper.BuildSettings(connectionString.ParseConnectionDescription());
+                        var settings = OraDbHelper.BuildSettings(Util.ParseConnectionDescription(connectionString));
                         using (var proxy = ConnectorFactory.CreateProxy<IOraDbProviderAsync>(platformBitness))
                         {
                             var qResult = proxy.Connector.ProcessQuery(settings, query);
@@ -1215,7 +1198,7 @@ namespace ZenleMex
         /// </summary>
         private bool CheckOraDbConnectionForPlatform(List<string> messages, string connectionString, PlatformBitness platform)
         {
-            var settings = OraDbHelper.BuildSettings(connectionString.ParseConnectionDescription());
+            var settings = OraDbHelper.BuildSettings(Util.ParseConnectionDescription(connectionString));
             try
             {
                 using (var proxy = ConnectorFactory.CreateProxy<IOraDbProviderAsync>(platform))
@@ -1348,7 +1331,7 @@ namespace ZenleMex
                 ex => new TestConnectionResult { Code = TestConnectionResultCode.ConnectionError, Message = ex.Message });
         }
 
-        public TestConnectionResult TestSAPB1Connection(SAPB1ConnectionSettings settings)
+        public TestConnectionResult TestSAPB1Connection(TalraVan.DataContract.SAPB1ConnectionSettings settings)
         {
             return TestConnectionWrapper(
                 () =>
@@ -1633,7 +1616,7 @@ namespace ZenleMex
             {
                 try
                 {
-                    Logger.Info("Sending logs to Pyrus...");
+                    Logger.Info("Sending logs to Lorlerex...");
 
                     var exportedFileNames = new List<string>();
                     using (var logSession = new EventLogSession())

@@ -4,6 +4,7 @@ using ZenleMex.Storage;
 using ZenleMex.Sync;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ZenleMex.Storage.LocalState;
 
 namespace ZenleMex
@@ -55,6 +56,7 @@ namespace ZenleMex
 
             _run = true;
             _managers.ForEach((m) => m.Start(true));
+            Logger.Info($"Started {_managers.Count} managers: {string.Join(", ", _managers.Select(m => m.GetType().Name))}.");
         }
 
         public void Dispose()

@@ -5,21 +5,20 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using TalraVan.Api;
 using TalraVan.Logging;
 using TalraVan.Utils;
 
 namespace ZenleMex
 {
-    public class ZenleMex : ServiceBase
+    public class ZenleMexService : ServiceBase
     {
         private static ServiceHost _serviceHost;
 
-        static ZenleMex()
+        static ZenleMexService()
         {
         }
 
-        public ZenleMex()
+        public ZenleMexService()
         {
             ServiceName = "SyncWcfService";
         }
@@ -32,12 +31,12 @@ namespace ZenleMex
             if (args.Any(a => a.ToLower() == "-console"))
                 DebugStart();
             else
-                Run(new ZenleMex());
+                Run(new ZenleMexService());
         }
 
         private static void DebugStart()
         {
-            new ZenleMex().OnStart(null);
+            new ZenleMexService().OnStart(null);
             // Keeps the console process alive, since startup continues asynchronously.
             Thread.Sleep(TimeSpan.FromDays(10));
         }

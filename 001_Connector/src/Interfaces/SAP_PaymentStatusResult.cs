@@ -36,5 +36,20 @@ namespace Connector.Interfaces
         /// Gets or sets paid amount
         /// </summary>
         public decimal? PaidAmount { get; set; }
+
+        /// <summary>
+        /// Only posted documents have lines in SAP, so a found document is a posted one.
+        /// </summary>
+        public bool DocumentPosted => IsDocumentFound;
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the document was reversed (not read by the connector: false).
+        /// </summary>
+        public bool DocumentReversed { get; set; }
+
+        /// <summary>
+        /// "Paid" or "Unpaid", from IsPaid.
+        /// </summary>
+        public string PaymentStatus => IsPaid ? "Paid" : "Unpaid";
     }
 }

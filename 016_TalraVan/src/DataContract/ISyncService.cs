@@ -26,11 +26,11 @@ namespace TalraVan.DataContract
         SyncItems ChangeCatalogAutoSyncSettings(int catalogId, bool autoSync);
 
         /// <summary>
-        /// Task-returning operations run asynchronously on the service, while clients still see an
-        /// ordinary request and reply.
+        /// Operations are synchronous on the wire (Mono's WCF does not unwrap Task results); the
+        /// service runs the asynchronous work and waits for it, clients wrap calls in Task.Run.
         /// </summary>
         [OperationContract]
-        Task<SyncItems> ChangeCredentialsAsync(string login, string key);
+        SyncItems ChangeCredentialsAsync(string login, string key);
 
         [OperationContract]
         SyncItems GetItems();
@@ -92,20 +92,20 @@ namespace TalraVan.DataContract
         /// Constants for the usual values.
         /// </summary>
         [OperationContract]
-        Task<QueryInfoResult> GetQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds);
+        QueryInfoResult GetQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds);
 
         /// <summary>
         /// Starts the query in the background and returns an operation whose id is passed to
         /// CheckQueryInfoStatusAsync.
         /// </summary>
         [OperationContract]
-        Task<AsyncOperation<QueryInfoResult>> StartQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds);
+        AsyncOperation<QueryInfoResult> StartQueryInfoAsync(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds);
 
         /// <summary>
         /// Poll this until the status is no longer InProgress.
         /// </summary>
         [OperationContract]
-        Task<AsyncOperation<QueryInfoResult>> CheckQueryInfoStatusAsync(Guid operationId);
+        AsyncOperation<QueryInfoResult> CheckQueryInfoStatusAsync(Guid operationId);
         
         [OperationContract]
         TableInfoResult GetTableInfo(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness);
@@ -161,16 +161,16 @@ namespace TalraVan.DataContract
         /// time.
         /// </summary>
         [OperationContract]
-        Task<AsyncOperation<int>> StartSendLogs();
+        AsyncOperation<int> StartSendLogs();
 
         [OperationContract]
-        Task<AsyncOperation<int>> CheckSendLogsStatus();
+        AsyncOperation<int> CheckSendLogsStatus();
 
         [OperationContract]
         string GetLogFolderPath();
 
         [OperationContract]
-        Task<ADSynchronizationResult> ADSynchronizationResultAsync(ADSynchronizationResultParam param);
+        ADSynchronizationResult ADSynchronizationResultAsync(ADSynchronizationResultParam param);
 
         [OperationContract]
         SyncItems StartADIntegration(ADIntegrationInfo info, SyncOrgMembersParam syncUsers);
@@ -179,10 +179,10 @@ namespace TalraVan.DataContract
         SyncItems CancelADIntegration();
 
         [OperationContract]
-        Task<GetOrgMembersResult> GetOrgMembersAsync();
+        GetOrgMembersResult GetOrgMembersAsync();
 
         [OperationContract]
-        Task SendADStructureInformationAsync(string fileName);
+        void SendADStructureInformationAsync(string fileName);
 
         [OperationContract]
         SyncItems AddOrUpdateQBDataSource(QBDataSource dataSource);
@@ -203,7 +203,7 @@ namespace TalraVan.DataContract
         SyncItems CancelADRolesIntegration();
 
         [OperationContract]
-        Task<GetOrgRolesResult> GetOrgRolesAsync();
+        GetOrgRolesResult GetOrgRolesAsync();
 
         [OperationContract]
         SyncItems AddOrUpdateOneSDataSource(OneSDataSource dataSource);
@@ -215,10 +215,10 @@ namespace TalraVan.DataContract
         /// Started and polled in the same way as StartQueryInfoAsync and CheckQueryInfoStatusAsync.
         /// </summary>
         [OperationContract]
-        Task<AsyncOperation<TestDataSourceResult>> StartOneSTestAsync(OneSDataSource dataSource);
+        AsyncOperation<TestDataSourceResult> StartOneSTestAsync(OneSDataSource dataSource);
 
         [OperationContract]
-        Task<AsyncOperation<TestDataSourceResult>> CheckOneSTestStatusAsync(Guid operationId);
+        AsyncOperation<TestDataSourceResult> CheckOneSTestStatusAsync(Guid operationId);
 
         [OperationContract]
         SyncItems UpdateOneSHRMDataSource(OneSDataSource dataSource);

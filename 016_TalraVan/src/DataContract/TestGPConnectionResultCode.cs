@@ -23,5 +23,9 @@ namespace TalraVan.DataContract
         Success = OK,
         WrongSetting = Failed,
         ConnectionError = ConnectFailed,
+        ConnectionRefused = ConnectFailed,
+        DatabaseMismatch = LoginFailed,
+        ResultTypeMismatch = eConnectFailed,
+        Unknown = Failed,
     }
 }

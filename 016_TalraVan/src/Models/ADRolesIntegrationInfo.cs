@@ -43,5 +43,19 @@ namespace TalraVan.Models
         public int SecondsElapsed { get; set; }
         [DataMember(EmitDefaultValue = false)]
         public bool CancelRequest { get; set; }
+
+        /// <summary>
+        /// Set when the service refused to edit roles on the current plan.
+        /// </summary>
+        [DataMember(EmitDefaultValue = false)]
+        public bool BlockedRoles { get; set; }
+
+        // Work queues of a running import (roles to create, roles to change); created on first
+        // use because a data contract deserializer runs no initializers, and never serialized.
+        private System.Collections.Concurrent.ConcurrentQueue<DataContract.SyncOrgRoleInfo> _createQueue, _updateQueue;
+        [JsonIgnore]
+        public System.Collections.Concurrent.ConcurrentQueue<DataContract.SyncOrgRoleInfo> CreateQueue => _createQueue ?? (_createQueue = new System.Collections.Concurrent.ConcurrentQueue<DataContract.SyncOrgRoleInfo>());
+        [JsonIgnore]
+        public System.Collections.Concurrent.ConcurrentQueue<DataContract.SyncOrgRoleInfo> UpdateQueue => _updateQueue ?? (_updateQueue = new System.Collections.Concurrent.ConcurrentQueue<DataContract.SyncOrgRoleInfo>());
     }
 }

@@ -628,7 +628,8 @@ namespace TalraVan.Models
 					// With info null and no earlier ADRolesIntegrationInfo, this dereference
 					// throws.
 					_orgInfo.ADRolesIntegrationInfo.InProgress = true;
-					syncRoles.ToList().ForEach(m => _adSyncRoles.Enqueue(m));
+					var rolesInfo = _orgInfo.ADRolesIntegrationInfo;
+					syncRoles.ToList().ForEach(m => (m.SyncAction == SyncOrgRoleAction.Add || m.SyncAction == SyncOrgRoleAction.InSPStorageRole ? rolesInfo.CreateQueue : rolesInfo.UpdateQueue).Enqueue(m));
 				}
 				else
 				{
@@ -643,6 +644,8 @@ namespace TalraVan.Models
 			if (_orgInfo?.ADRolesIntegrationInfo != null)
             {
 				while (_adSyncRoles.TryDequeue(out _)) { }
+				while (_orgInfo.ADRolesIntegrationInfo.CreateQueue.TryDequeue(out _)) { }
+				while (_orgInfo.ADRolesIntegrationInfo.UpdateQueue.TryDequeue(out _)) { }
 				
 				_orgInfo.ADRolesIntegrationInfo.InProgress = false;
 			}

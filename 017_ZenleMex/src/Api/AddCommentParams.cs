@@ -1,4 +1,5 @@
 using TalraVan.Models;
+using TalraVan.Models.LorlerexApi;
 using System;
 
 namespace ZenleMex.Api

@@ -1,15 +1,15 @@
 using ZenleMex.Api.Extensions;
 using System;
 using System.Linq;
-using PyrusApiClient;
-using AppCheckmark = TalraVan.Models.PyrusApi.Checkmark;
-using AppFormField = TalraVan.Models.PyrusApi.FormField;
-using AppFormFieldType = TalraVan.Models.PyrusApi.FormFieldType;
-using AppFormValue = TalraVan.Models.PyrusApi.FormValue;
-using AppPerson = TalraVan.Models.PyrusApi.Person;
-using AppTaskWithNotes = TalraVan.Models.PyrusApi.TaskWithNotes;
-using AppTime = TalraVan.Models.PyrusApi.Time;
-using ClientFile = PyrusApiClient.File;
+using LorlerexApiClient;
+using AppCheckmark = TalraVan.Models.LorlerexApi.Checkmark;
+using AppFormField = TalraVan.Models.LorlerexApi.FormField;
+using AppFormFieldType = TalraVan.Models.LorlerexApi.FormFieldType;
+using AppFormValue = TalraVan.Models.LorlerexApi.FormValue;
+using AppPerson = TalraVan.Models.LorlerexApi.Person;
+using AppTaskWithNotes = TalraVan.Models.LorlerexApi.TaskWithNotes;
+using AppTime = TalraVan.Models.LorlerexApi.Time;
+using ClientFile = LorlerexApiClient.File;
 
 namespace ZenleMex.Api
 {
@@ -71,7 +71,7 @@ namespace ZenleMex.Api
 				case FormFieldType.FormLink:
 					return AppFormFieldType.FormsLink;
 				default:
-					throw new InvalidOperationException($"PyrusApiClient type '{fieldType}' is not supported.");
+					throw new InvalidOperationException($"LorlerexApiClient type '{fieldType}' is not supported.");
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace ZenleMex.Api
 					}
 					break;
 				case FormFieldType.Phone:
-					formFieldValue.Phone = new TalraVan.Models.PyrusApi.Phone
+					formFieldValue.Phone = new TalraVan.Models.LorlerexApi.Phone
 					{
 						Prefix = string.Empty,
 						Number = field.AsText()
@@ -201,7 +201,7 @@ namespace ZenleMex.Api
 				case FormFieldType.Table:
 					// Only the row ids are kept; the cells are not copied here.
 					formFieldValue.Rows = field.AsTable()
-						.Select( x => new TalraVan.Models.PyrusApi.TableRow { Id = x.RowId } )
+						.Select( x => new TalraVan.Models.LorlerexApi.TableRow { Id = x.RowId } )
 						.ToArray();
 					break;
 				case FormFieldType.File:
@@ -209,7 +209,7 @@ namespace ZenleMex.Api
 					// Size is cast to int, so files of 2 GB or more wrap around. The file id fills
 					// both Id and ExistingId.
 					formFieldValue.Files = files?.Select( ( ClientFile x ) =>
-									new TalraVan.Models.PyrusApi.Attachment
+									new TalraVan.Models.LorlerexApi.Attachment
 									{
 										Id = x.Id,
 										Name = x.Name,
@@ -241,7 +241,7 @@ namespace ZenleMex.Api
 		/// Converts a client task to the program's task with an empty notes list; every flat field
 		/// must have an id and type, or ToFormValue throws.
 		/// </summary>
-		public static AppTaskWithNotes ToTalroRioTask( this PyrusApiClient.Task task, int formId )
+		public static AppTaskWithNotes ToTalroRioTask( this LorlerexApiClient.Task task, int formId )
 		{
 			var appTask = new AppTaskWithNotes
 			{
@@ -252,13 +252,13 @@ namespace ZenleMex.Api
 				FormTemplateId = formId,
 				Form = task.FlatFields.Select( f => f.ToFormValue()).ToArray(),
 				Author = task.Author?.ToTalroRioPerson(),
-				Notes = Array.Empty<TalraVan.Models.PyrusApi.TaskNote>(),
+				Notes = Array.Empty<TalraVan.Models.LorlerexApi.TaskNote>(),
 				CurrentStep = task.CurrentStep
 			};
 			return appTask;
 		}
 
-		public static AppPerson ToTalroRioPerson(this PyrusApiClient.Person person)
+		public static AppPerson ToTalroRioPerson(this LorlerexApiClient.Person person)
 		{
 			// A person without an id throws here, so an author without an id fails the whole task
 			// conversion.

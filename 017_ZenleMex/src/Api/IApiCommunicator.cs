@@ -1,5 +1,6 @@
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan.Models;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api.Requests;
 using ZenleMex.ImportExport;
 using System;
@@ -38,11 +39,19 @@ namespace ZenleMex.Api
         /// Every filter is optional; with the defaults only active tasks come back, with no date or
         /// id bound.
         /// </summary>
-        Task<List<PyrusApiClient.Task>> GetRegisterV4Async(int formTemplateId, RegisterFilter[] filter = null, int? greaterThanTaskId = null, 
+        Task<List<LorlerexApiClient.Task>> GetRegisterV4Async(int formTemplateId, RegisterFilter[] filter = null, int? greaterThanTaskId = null, 
                                             DateTime? fromDate = null, DateTime? toDate = null, bool activeOnly = true, int? limit = null,
                                             IWorkerLogger logger = null);
         Task<TaskWithComments> CreateTaskV4Async(AddTaskParams taskParams, IWorkerLogger logger = null);
         Task<FormResponse> GetFormV4Async(int formId);
         Task<GetOrgMembersResponse> GetOrgMembersAsync();
+        Task<GetTaskReponse> GetTaskAsync(long taskId, bool throwOnError = false);
+        Task<AddTaskResponse> CloseTaskAsync(int taskId);
+        Task<string> UploadFileAsync(string path, Func<Exception, System.Threading.Tasks.Task> onError = null);
+        Task<string> UploadTextAsFileAsync(string fileName, string text);
+        Task<List<LorlerexApiClient.Task>> GetFilteredRegisterTasksV4Async(int formId, RegisterFilter[] filter = null, DateTime? modifiedDateFrom = null,
+                                            DateTime? modifiedDateTo = null, bool requireArchive = false, IWorkerLogger logger = null);
+        Task<List<TaskWithNotes>> GetFilteredRegisterV4Async(int formId, RegisterFilter[] filter = null, DateTime? modifiedDateFrom = null,
+                                            DateTime? modifiedDateTo = null, bool requireArchive = false, IWorkerLogger logger = null);
     }
 }

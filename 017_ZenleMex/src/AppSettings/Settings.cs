@@ -130,28 +130,28 @@ namespace ZenleMex.AppSettings
 		/// </summary>
 		public void SetSupportForm( string baseUrl )
 		{
-			var cluster = GetPyrusClusterId( baseUrl );
-			if ( cluster == PyrusClusterId.Main )
+			var cluster = GetLorlerexClusterId( baseUrl );
+			if ( cluster == LorlerexClusterId.Main )
 			{
 				if ( !SupportFormId.HasValue )
 					SupportFormId = 2429428;
 			}
-			else if ( cluster == PyrusClusterId.European )
+			else if ( cluster == LorlerexClusterId.European )
 			{
 				if ( !SupportFormId.HasValue )
 					SupportFormId = 13810223;
 			}
 		}
 
-		private static PyrusClusterId GetPyrusClusterId( string url )
+		private static LorlerexClusterId GetLorlerexClusterId( string url )
 		{
 			// The host is compared exactly, so "s.pyrus.com" does not match the first check and
 			// reaches the second.
 			if ( CheckCluster( "pyrus.com", url ) )
-				return PyrusClusterId.Main;
+				return LorlerexClusterId.Main;
 			if ( CheckCluster( "s.pyrus.com", url ) )
-				return PyrusClusterId.European;
-			return PyrusClusterId.Unknown;
+				return LorlerexClusterId.European;
+			return LorlerexClusterId.Unknown;
 		}
 		private static bool CheckCluster( string clusterBaseUrl, string url )
 		{

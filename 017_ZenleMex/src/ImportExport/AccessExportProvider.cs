@@ -5,13 +5,12 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Connector.Client;
-using Connector.Client.Connectors;
 using Connector.Data;
 using Connector.Interfaces;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Sync;
@@ -199,7 +198,7 @@ namespace ZenleMex.ImportExport
             if (task.Form == null) throw new LineAbortException("Task.Form is null");
             var dic = FormHelper.GetTableDic(form);
             ExportTaskValues taskValues = null;
-            taskValues = new ExportTaskValues { Header = "", Values = FormHelper.GetFormValue(dic, task) };
+            taskValues = new ExportTaskValues { Header = "", Values = FormHelper.GetFormValues(dic, task) };
             // Task-level values go first unless they should be skipped when tables exist; in that
             // case they are held back and emitted at the end only if no table row was produced.
             if (!skipTaskValuesIfTableExists)

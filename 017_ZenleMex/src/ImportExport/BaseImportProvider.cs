@@ -5,7 +5,7 @@ using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Import.Intrefaces;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using System;
@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Person = TalraVan.Models.Person;
 
 namespace ZenleMex.ImportExport
 {
@@ -97,7 +98,7 @@ namespace ZenleMex.ImportExport
 
                 // Columns with no parsed value are skipped, so an empty cell never clears a field
                 // in the task.
-                if (!rowValues.Contains(map.PyrusField) || rowValues[map] == null)
+                if (!rowValues.Contains(map.LorlerexField) || rowValues[map] == null)
                     continue;
 
                 int? rowId = null;
@@ -204,7 +205,7 @@ namespace ZenleMex.ImportExport
                         }
                         else if (columnsFound > 1)
                         {
-                            var pyrusFieldNames = tablePkMap.Select(x => x.PyrusField.ToString()).ToArray();
+                            var pyrusFieldNames = tablePkMap.Select(x => x.LorlerexField.ToString()).ToArray();
                             var csvColumnNames = tablePkMap.Select(x => rowValues[x].ToString()).ToArray();
                             await Logger.TablePkCollisionAsync(parent.Name, pyrusFieldNames, csvColumnNames);
                         }
@@ -220,7 +221,7 @@ namespace ZenleMex.ImportExport
                 // When they are equal, no change is made.
                 var notUpdated = FieldValueExt.IsEqualFieldValue(map, mapValue, task.Task?.Form, rowId, 0.01M);
 
-                Logger.LogDebug($"Field '{map.PyrusField}': CSV='{mapValue}', equals={notUpdated}");
+                Logger.LogDebug($"Field '{map.LorlerexField}': CSV='{mapValue}', equals={notUpdated}");
 
                 if (!notUpdated)
                     await MakeTaskChangesForRowValuesAsync(formFields, task, rowValues, map, parent, rowId, tableFieldChanges, rowIdField, mapValue);
@@ -262,7 +263,7 @@ namespace ZenleMex.ImportExport
                 // the whole job rather than a line error.
                 if (contacts == null)
                 {
-                    throw new JobRetryException("Failed to load contacts from Pyrus.", null);
+                    throw new JobRetryException("Failed to load contacts from Lorlerex.", (Exception)null);
                 }
 
                 _contacts = contacts.Organizations?.Where(o => o.Persons != null).SelectMany(o => o.Persons).ToList();
@@ -281,8 +282,8 @@ namespace ZenleMex.ImportExport
             {
                 // Each form field may be mapped only once, because row values are keyed by the
                 // field.
-                if (row.Contains(map.PyrusField))
-                    throw new Exception($"Pyrus field '{map.PyrusField}' is specified multiple times in the configuration.");
+                if (row.Contains(map.LorlerexField))
+                    throw new Exception($"Lorlerex field '{map.LorlerexField}' is specified multiple times in the configuration.");
 
                 row.AddValue(map, await ReadCsvValueAsync(reader, map));
             }
@@ -334,7 +335,7 @@ namespace ZenleMex.ImportExport
                 // A template of the form ${name} reads the named column. Any other template is
                 // used as a literal. For example, "${Code}" reads column "Code".
                 case ColumnType.ReadOnly:
-                    string template = map.PyrusColumnName;
+                    string template = map.LorlerexColumnName;
                     if (template != null && template.StartsWith("${") && template.EndsWith("}"))
                         result = GetString(reader, template.Substring(2, template.Length - 3));
                     else
@@ -350,7 +351,7 @@ namespace ZenleMex.ImportExport
                     break;
                 case ColumnType.Role:
                 case ColumnType.ApprovalMark:
-                case ColumnType.PyrusTaskReference:
+                case ColumnType.LorlerexTaskReference:
                     result = value?.Trim();
                     break;
                 case ColumnType.Location:
@@ -425,7 +426,7 @@ namespace ZenleMex.ImportExport
 
         protected FormFieldValue Change(ColumnMap map, object value, FieldMetaData field, int? rowId, bool isDueDate)
         {
-            Logger.LogDebug($"Change: {map.PyrusField} ({map.Type}) → FieldId={field.LocalId}, value={value}");
+            Logger.LogDebug($"Change: {map.LorlerexField} ({map.Type}) → FieldId={field.LocalId}, value={value}");
 
             switch (map.Type)
             {
@@ -461,15 +462,15 @@ namespace ZenleMex.ImportExport
                 // matches throw. This guarded case must come before the plain Catalog case to take
                 // effect.
                 case ColumnType.Catalog when map.CatalogColumnIndex.HasValue:
-                    var fieldCatalog = GetCatalogForField(Catalogs, map.PyrusField);
+                    var fieldCatalog = GetCatalogForField(Catalogs, map.LorlerexField);
                     return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, CatalogItem = GetCatalogValue(fieldCatalog, map.CatalogColumnIndex.Value, (string)value) };
                 case ColumnType.Catalog:
                     {
                         // Without an index, a missing catalog aborts only the current line.
-                        if (!Catalogs.ContainsKey(map.PyrusField))
-                            throw new LineAbortException(string.Format(SyncText.ImportCatalogNotFound, map.PyrusField));
+                        if (!Catalogs.ContainsKey(map.LorlerexField))
+                            throw new LineAbortException(string.Format(SyncText.ImportCatalogNotFound, map.LorlerexField));
 
-                        var catalog = Catalogs[map.PyrusField];
+                        var catalog = Catalogs[map.LorlerexField];
                         var index = map.CatalogColumIndex ?? 1;
 
                         // An index of 1 or less matches the item key. A higher index matches
@@ -490,7 +491,7 @@ namespace ZenleMex.ImportExport
                     return null;
                 case ColumnType.Author:
                     return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, PersonId = (int?)value };
-                case ColumnType.PyrusTaskReference:
+                case ColumnType.LorlerexTaskReference:
                     return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, TaskIds = FieldValueExt.ParseToIntArray((string)value) };
                 case ColumnType.Role:
                     return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, Text = (value as string)?.Trim() ?? "" };

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Extensions;
@@ -100,7 +100,7 @@ namespace ZenleMex.ImportExport
     {
         protected readonly ColumnMap ColumnMap;
 
-        //key - значение PK, соответствующее ColumnMap.PyrusFieldId
+        //key - значение PK, соответствующее ColumnMap.LorlerexFieldId
         protected System.Collections.Generic.Dictionary<string, RegisterTaskGroup> Tasks = new System.Collections.Generic.Dictionary<string, RegisterTaskGroup>();
 
         /// <summary>
@@ -119,8 +119,8 @@ namespace ZenleMex.ImportExport
             if (pkMapping == null)
                 throw new ArgumentNullException(nameof(pkMapping));
 
-            if (pkMapping.PyrusFieldId == null)
-                throw new ArgumentNullException(nameof(ColumnMap.PyrusFieldId));
+            if (pkMapping.LorlerexFieldId == null)
+                throw new ArgumentNullException(nameof(ColumnMap.LorlerexFieldId));
 
             ColumnMap = pkMapping;
         }
@@ -135,7 +135,7 @@ namespace ZenleMex.ImportExport
                 StrategyTask = task;
             }
 
-            public RegisterTask(PyrusApiClient.Task task) : this(new StrategyTask(task))
+            public RegisterTask(LorlerexApiClient.Task task) : this(new StrategyTask(task))
             {
             }
         }
@@ -228,7 +228,7 @@ namespace ZenleMex.ImportExport
         /// Key is the text of the key field; both sides compare it as an exact, case-sensitive
         /// string.
         /// </summary>
-        private string GetTaskPrimaryKey(PyrusApiClient.Task task) => task.GetFieldById(ColumnMap.PyrusFieldId.Value).ToFormValue().GetText();
+        private string GetTaskPrimaryKey(LorlerexApiClient.Task task) => task.GetFieldById(ColumnMap.LorlerexFieldId.Value).ToFormValue().GetText();
 
         public override Task<StrategyTask> FindTaskAsync(ImportRule rule, CsvRowValues values)
         {

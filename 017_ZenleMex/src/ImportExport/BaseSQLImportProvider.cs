@@ -4,7 +4,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Odbc;
 using TalraVan.Resources;
 using TalraVan.Utils;
@@ -41,7 +41,7 @@ namespace ZenleMex.ImportExport
                 Map = mapping.Select(m => new ColumnMap()
                 {
                     CsvColumnName = m.TableField,
-                    PyrusFieldId = m.FieldId,
+                    LorlerexFieldId = m.FieldId,
                     Type = FormFields.First(f => f.LocalId == m.FieldId).FieldType.ToColumnType()
                 }).ToArray()
             };
@@ -58,7 +58,7 @@ namespace ZenleMex.ImportExport
             SearchProcessor = new RegisterStrategyV4(Api, Logger, FormId, Settings, FormFields, Catalogs, pkMap);
             ChangesProcessor = new ChangesProcessor(Api, Settings, FormFields, Logger, Container.User.Id.Value);
 
-            Logger.Log(SyncText.StartDownloadingTasksFromPyrus);
+            Logger.Log(SyncText.StartDownloadingTasksFromLorlerex);
             await SearchProcessor.LoadTasks();
 
             Logger.Log(SyncText.ImportStartParsingFile);
@@ -148,7 +148,7 @@ namespace ZenleMex.ImportExport
                 catch (Exception ex)
                 {
                     // don't go further, if stop catching exceptions is allowed also
-                    if ((await Logger.HandleAsync(ex)).successAfter == false)
+                    if ((await Logger.HandleAsync(ex)).Item1 == false)
                     {
                         // Rethrows through ExceptionDispatchInfo, which keeps the original stack
                         // trace, and ends the loop only when the logger reports that processing
@@ -171,10 +171,10 @@ namespace ZenleMex.ImportExport
             {
                 // Unmatched tasks are closed only in status-change mode. Duplicates found by the
                 // search processor are always closed, whatever that setting is.
-                closedTasksCount += await CloseTasksAsync(SearchProcessor.GetUnprocessedTasks());
+                closedTasksCount += await CloseTasksAsync(((RegisterStrategyV4)SearchProcessor).GetUnprocessedTasks());
             }
 
-            closedTasksCount += await CloseTasksAsync(SearchProcessor.GetDuplicatedTasks());
+            closedTasksCount += await CloseTasksAsync(((RegisterStrategyV4)SearchProcessor).GetDuplicatedTasks());
 
             // Waiting is capped at 30 minutes. On timeout only a log line is written and the
             // import goes on to the summary with the counts available at that moment.
@@ -186,7 +186,7 @@ namespace ZenleMex.ImportExport
                         return Task.CompletedTask;
                     });
 
-            Logger.Log("Syncing tasks with Pyrus.");
+            Logger.Log("Syncing tasks with Lorlerex.");
             // A fixed 60-second pause follows the wait before notifications are flushed and the
             // counters are read.
             await Task.Delay(_importFinishDelay);

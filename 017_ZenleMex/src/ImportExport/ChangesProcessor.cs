@@ -1,9 +1,9 @@
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan.Exceptions;
 using TalraVan.Extensions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Exceptions;
@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace ZenleMex.ImportExport
 {
@@ -197,7 +198,7 @@ namespace ZenleMex.ImportExport
         {
             // A null current task is ignored downstream, so calling this with nothing buffered
             // does nothing.
-            await ExtractChangesAndCreateOrUpdatePyrusTaskAsync(_currentTask, _changes);
+            await ExtractChangesAndCreateOrUpdateLorlerexTaskAsync(_currentTask, _changes);
 
             _currentTask = null;
             // A new list is created here rather than cleared, because the queued work may still
@@ -205,7 +206,7 @@ namespace ZenleMex.ImportExport
             _changes = new List<ChangesInTask>();
         }
 
-        private async Task ExtractChangesAndCreateOrUpdatePyrusTaskAsync(StrategyTask task,
+        private async Task ExtractChangesAndCreateOrUpdateLorlerexTaskAsync(StrategyTask task,
             List<ChangesInTask> changesInTask)
         {
             if (task == null)
@@ -213,13 +214,13 @@ namespace ZenleMex.ImportExport
 
             try
             {
-                _logger.LogDebug($"ExtractChangesAndCreateOrUpdatePyrusTaskAsync: task={task.Task?.Id}, " +
+                _logger.LogDebug($"ExtractChangesAndCreateOrUpdateLorlerexTaskAsync: task={task.Task?.Id}, " +
                     $"changesInTask count={changesInTask?.Count ?? 0}");
 
                 var changes = await ExtractChangesAsync(task.Task?.Id ?? 0, changesInTask);
                 changes = FilterChanges(task, changes);
 
-                _logger.LogDebug($"ExtractChangesAndCreateOrUpdatePyrusTaskAsync: extracted {changes?.Count ?? 0} field changes");
+                _logger.LogDebug($"ExtractChangesAndCreateOrUpdateLorlerexTaskAsync: extracted {changes?.Count ?? 0} field changes");
 
                 // A single line that asks for a reopen makes the whole merged request reopen the
                 // task.
@@ -230,7 +231,7 @@ namespace ZenleMex.ImportExport
                 if (fileIndex.HasValue)
                     lineNumbers += " " + string.Format(SyncText.ImportLineFromFile, fileIndex.Value);
 
-                await QueueToCreateOrUpdatePyrusTaskAsync(task, changes, changesInTask.Count, needToReopen, lineNumbers);
+                await QueueToCreateOrUpdateLorlerexTaskAsync(task, changes, changesInTask.Count, needToReopen, lineNumbers);
             }
             catch (Exception e)
             {
@@ -266,7 +267,7 @@ namespace ZenleMex.ImportExport
             }
         }
 
-        private async Task QueueToCreateOrUpdatePyrusTaskAsync(StrategyTask task,
+        private async Task QueueToCreateOrUpdateLorlerexTaskAsync(StrategyTask task,
             List<FormFieldValue> changes, int lineCount, bool needToReopen, string lineNumbers)
         {
             // The permit is released in the worker's finally block, or in the catch below if
@@ -294,7 +295,7 @@ namespace ZenleMex.ImportExport
                                 {
                                     currentTask = await _api.GetTaskV4Async(task.Task.Id);
                                 }
-                                catch (PyrusClientException) { }
+                                catch (LorlerexClientException) { }
                             }
 
                             // A step already known on the strategy task is used first. If the
@@ -317,11 +318,11 @@ namespace ZenleMex.ImportExport
                         else
                             approvalChoice = null;
 
-                        await CreateOrUpdatePyrusTaskAsync(task, changes, lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
+                        await CreateOrUpdateLorlerexTaskAsync(task, changes, lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
                     }
                     catch (Exception e)
                     {
-                        await _logger.LogErrorAsync($"Error creating/updating a Pyrus task {task?.Task?.Id}: {e.Message}.");
+                        await _logger.LogErrorAsync($"Error creating/updating a Lorlerex task {task?.Task?.Id}: {e.Message}.");
                     }
                     finally
                     {
@@ -336,7 +337,7 @@ namespace ZenleMex.ImportExport
             }
             catch (Exception e)
             {
-                await _logger.LogErrorAsync($"Error to start a .Net task for creating/updating a Pyrus task {task?.Task?.Id}: {e.Message}.");
+                await _logger.LogErrorAsync($"Error to start a .Net task for creating/updating a Lorlerex task {task?.Task?.Id}: {e.Message}.");
 
                 _queueSemaphore.Release();
                 _runningTasks.TryRemove(taskGuid, out _);
@@ -360,20 +361,20 @@ namespace ZenleMex.ImportExport
             return changes;
         }
 
-        private Task<TaskWithNotes> CreateOrUpdatePyrusTaskAsync(StrategyTask task,
+        private Task<TaskWithNotes> CreateOrUpdateLorlerexTaskAsync(StrategyTask task,
             List<FormFieldValue> changes, int lineCount, bool needToReopen, ApprovalChoice? approvalChoice, bool closeTask, string lineNumbers)
         {
             if (task.Task != null)
-                return UpdatePyrusTaskAsync(task, changes, lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
+                return UpdateLorlerexTaskAsync(task, changes, lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
 
             // A new task without a form id is skipped and returns null, and no statistics are
             // recorded for it.
             return task.FormId.HasValue ?
-                CreatePyrusTaskAsync(task, changes, lineCount, closeTask, lineNumbers) :
+                CreateLorlerexTaskAsync(task, changes, lineCount, closeTask, lineNumbers) :
                 Task.FromResult<TaskWithNotes>(null);
         }
 
-        private async Task<TaskWithNotes> CreatePyrusTaskAsync(StrategyTask task,
+        private async Task<TaskWithNotes> CreateLorlerexTaskAsync(StrategyTask task,
             List<FormFieldValue> changes, int lineCount, bool closeTask, string lineNumbers)
         {
             // Key field values come first so the created task can be matched again by IsSameTask
@@ -381,7 +382,7 @@ namespace ZenleMex.ImportExport
             var values = new List<FormFieldValue>(task.KeyFormFields);
             values.AddRange(changes);
             
-            var createdTask = await CreatePyrusTaskAsync(task.FormId.Value, values.ToArray(), lineNumbers);
+            var createdTask = await CreateLorlerexTaskAsync(task.FormId.Value, values.ToArray(), lineNumbers);
             UpdateStatistics(createdTask, lineCount, true);
 
             if (createdTask != null && closeTask)
@@ -398,7 +399,7 @@ namespace ZenleMex.ImportExport
             return createdTask;
         }
 
-        private async Task<TaskWithNotes> CreatePyrusTaskAsync(int formId, FormFieldValue[] values, string lineNumbers)
+        private async Task<TaskWithNotes> CreateLorlerexTaskAsync(int formId, FormFieldValue[] values, string lineNumbers)
         {
             CreateFormResponse response = null;
             try
@@ -422,7 +423,7 @@ namespace ZenleMex.ImportExport
             return null;
         }
 
-        private async Task<TaskWithNotes> UpdatePyrusTaskAsync(StrategyTask task,
+        private async Task<TaskWithNotes> UpdateLorlerexTaskAsync(StrategyTask task,
             List<FormFieldValue> changes, int lineCount, bool needToReopen, ApprovalChoice? approvalChoice, bool closeTask, string lineNumbers)
         {
             if (task == null) throw new ArgumentNullException(nameof(task));
@@ -441,13 +442,13 @@ namespace ZenleMex.ImportExport
 
             // If changes is null but a reopen, close or approval is requested, ToArray throws
             // here, and the worker catch only logs it.
-            var updatedTask = await UpdatePyrusTaskAsync(task.Task.Id, changes.ToArray(), lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
+            var updatedTask = await UpdateLorlerexTaskAsync(task.Task.Id, changes.ToArray(), lineCount, needToReopen, approvalChoice, closeTask, lineNumbers);
             UpdateStatistics(updatedTask, lineCount, false);
 
             return updatedTask;
         }
 
-        private async Task<TaskWithNotes> UpdatePyrusTaskAsync(int taskId, FormFieldValue[] changes, int lineCount, bool needToReopen, ApprovalChoice? approvalChoice, bool closeTask, string lineNumbers)
+        private async Task<TaskWithNotes> UpdateLorlerexTaskAsync(int taskId, FormFieldValue[] changes, int lineCount, bool needToReopen, ApprovalChoice? approvalChoice, bool closeTask, string lineNumbers)
         {
             AddTaskResponse response = null;
             try

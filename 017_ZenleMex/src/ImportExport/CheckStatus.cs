@@ -7,6 +7,9 @@ namespace ZenleMex.ImportExport
 	{
 		NotFound,
 		Active,
-		Inactive
+		Inactive,
+		// Other names callers use for the same values.
+		Found = Active,
+		NotActive = Inactive
 	}
 }

@@ -7,13 +7,11 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CsvHelper;
 using CsvHelper.Configuration;
-using PyrusAPI;
 using TalraVan.Exceptions;
 using TalraVan.Extensions;
-using TalraVan.Helpers;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Sync;
@@ -52,7 +50,7 @@ namespace ZenleMex.ImportExport
         public override Task DoExportAsync(IEnumerator<TaskWithNotes> tasks)
         {
             if (!Settings.ValidateSettings(out var error))
-                throw new JobAbortException(error, null);
+                throw new JobAbortException(error, (Exception)null);
             return DoExportAsync(
                 tasks,
                 GetDefaultFilename(),
@@ -170,7 +168,7 @@ namespace ZenleMex.ImportExport
                 if (saveStream is MemoryStream ms && !splitTasksIntoSeparateFiles)
                 {
                     if (SyncWcfService.RequestCallback == null)
-                        throw new JobAbortException(SyncText.UIShouldBeOpened, null);
+                        throw new JobAbortException(SyncText.UIShouldBeOpened, (Exception)null);
                     var data = ms.ToArray();
                     try
                     {
@@ -229,7 +227,7 @@ namespace ZenleMex.ImportExport
                 var arr = curValue.Split(':');
                 // Split never returns an empty array, so this check cannot fire.
                 if (arr.Length < 1)
-                    throw new JobAbortException($"Failed to parse '{curValue}' token from the file name template.", null);
+                    throw new JobAbortException($"Failed to parse '{curValue}' token from the file name template.", (Exception)null);
                 var identityName = arr[0];
                 var fieldDateTimeFormat = arr.Length > 1 ? arr[1] : null;
                 switch (identityName)
@@ -250,7 +248,7 @@ namespace ZenleMex.ImportExport
                         var field = task.Form?.FirstOrDefault(f => f?.Field?.Has(identity) == true);
 
                         if (field == null)
-                            throw new JobAbortException($"Cannot find field '{identity}'.", null);
+                            throw new JobAbortException($"Cannot find field '{identity}'.", (Exception)null);
                         keyValuePair.Add(curValue, ToFileNamePart(Convert.ToString(field.GetText())));
                         break;
                 }
@@ -399,12 +397,12 @@ namespace ZenleMex.ImportExport
                 taskValues = null;
             }
 
-            var mappedPyrusFieldIds = rules.SelectMany(r => r.Map).Where(m => m.PyrusFieldId.HasValue)
-                .Select(m => m.PyrusFieldId.Value)
+            var mappedLorlerexFieldIds = rules.SelectMany(r => r.Map).Where(m => m.LorlerexFieldId.HasValue)
+                .Select(m => m.LorlerexFieldId.Value)
                 .ToHashSet();
             // Only tables that hold at least one mapped field are enumerated; other tables produce
             // no rows and no footer.
-            var mappedParentIds = form.Where(x => x.ParentId.HasValue && mappedPyrusFieldIds.Contains(x.LocalId))
+            var mappedParentIds = form.Where(x => x.ParentId.HasValue && mappedLorlerexFieldIds.Contains(x.LocalId))
                 .Select(x => x.ParentId.Value).Distinct().ToHashSet();
 
             using (var tables = form

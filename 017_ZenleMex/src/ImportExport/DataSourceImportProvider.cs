@@ -6,15 +6,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using TalraVan.Api.Entities;
-using TalraVan.Api.Entities.Auth;
-using TalraVan.Api.Entities.Form;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.Models.Import.Intrefaces;
-using TalraVan.Models.OdataApi;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -77,7 +73,7 @@ namespace ZenleMex.ImportExport
                 {
                     isInitialized = true;
                     Catalogs = await GetCatalogsAsync(FormFields);
-                    Logger.Log(SyncText.StartDownloadingTasksFromPyrus);
+                    Logger.Log(SyncText.StartDownloadingTasksFromLorlerex);
                     SearchProcessor = SearchTaskProcessor.CreateSearchTaskProcessor(Api, Logger, FormId, Settings, FormFields, Catalogs);
 
                     Logger.LogDebug($"Search strategy: {SearchProcessor.GetType()}");
@@ -380,7 +376,7 @@ namespace ZenleMex.ImportExport
             {
                 foreach (var columnMap in rule.Map)
                 {
-                    Logger.LogDebug($"ValidateImportSettings: checking '{columnMap.PyrusField}' (type={columnMap.Type})");
+                    Logger.LogDebug($"ValidateImportSettings: checking '{columnMap.LorlerexField}' (type={columnMap.Type})");
 
                     // Attachment columns do not map to a form field, so they are left out of the
                     // field-match check.
@@ -390,16 +386,16 @@ namespace ZenleMex.ImportExport
                     }
 
                     var defs = formFields.Count(x => columnMap.Match(x));
-                    Logger.LogDebug($"ValidateImportSettings: '{columnMap.PyrusField}' matched {defs} form fields");
+                    Logger.LogDebug($"ValidateImportSettings: '{columnMap.LorlerexField}' matched {defs} form fields");
                     if (defs == 0)
                     {
-                        throw new JobAbortException(SyncText.ImportSettingsFieldNotFound, columnMap.PyrusField);
+                        throw new JobAbortException(SyncText.ImportSettingsFieldNotFound, columnMap.LorlerexField);
                     }
 
                     // A column must match exactly one form field. Zero or more than one match
                     // aborts the job.
                     if (defs > 1)
-                        throw new JobAbortException(SyncText.ImportSettingsMultipleFields, defs, columnMap.PyrusField);
+                        throw new JobAbortException(SyncText.ImportSettingsMultipleFields, defs, columnMap.LorlerexField);
                 }
             }
         }

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TalraVan.DataContract;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 
 namespace ZenleMex.ImportExport
 {

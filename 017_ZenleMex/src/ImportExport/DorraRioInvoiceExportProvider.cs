@@ -8,10 +8,10 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using ZenleMex.Sync;
-using TaskWithNotes = TalraVan.Models.PyrusApi.TaskWithNotes;
+using TaskWithNotes = TalraVan.Models.LorlerexApi.TaskWithNotes;
 using SyncText = TalraVan.Resources.SyncText;
 
 namespace ZenleMex.ImportExport

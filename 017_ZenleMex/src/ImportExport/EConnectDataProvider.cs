@@ -3,7 +3,6 @@ using Connector.Interfaces;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using ZenleMex.Attachments;
 
 namespace ZenleMex.ImportExport
 {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using TalraVan.Exceptions;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 
@@ -76,7 +76,7 @@ namespace ZenleMex.ImportExport
         /// Returns whether the exception was recognised and counted, plus a message prefixed with
         /// the current line number.
         /// </summary>
-        public async Task<(bool isHandled, string logMessage)> HandleAsync(Exception ex)
+        public async Task<(bool, string)> HandleAsync(Exception ex)
         {
             if (ex == null)
                 throw new ArgumentNullException(nameof(ex));
@@ -152,6 +152,15 @@ namespace ZenleMex.ImportExport
         public void Log(string format, params object[] obj)
         {
             _workerLogger.Log(format, obj);
+        }
+
+        /// <summary>
+        /// Logs the exception as a warning only: it is neither counted as an aborted line nor
+        /// sent as an error.
+        /// </summary>
+        public void ProcessExceptionAsWarning(Exception ex)
+        {
+            Log("Warning: " + ex.GetFullMessage());
         }
 
         public void LogDebug(string message)
@@ -271,7 +280,7 @@ namespace ZenleMex.ImportExport
         /// </summary>
         private string GetPkName()
         {
-            return string.Join(", ", _settings.GetPyrusFieldsOfPkColumns(_currentRule));
+            return string.Join(", ", _settings.GetLorlerexFieldsOfPkColumns(_currentRule));
         }
 
 

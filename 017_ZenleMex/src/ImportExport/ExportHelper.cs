@@ -1,6 +1,7 @@
 using TalraVan.Models.Import;
 using System;
 using System.Collections.Generic;
+using TalraVan.Models;
 
 namespace ZenleMex.ImportExport
 {

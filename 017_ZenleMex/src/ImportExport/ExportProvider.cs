@@ -18,17 +18,13 @@ using Newtonsoft.Json.Linq;
 using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Extensions;
-using TalraVan.Helpers;
 using TalraVan.Models;
-using TalraVan.Models.EConnect.GP;
-using TalraVan.Models.EConnect.GP.Requests;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
 using ZenleMex.Helpers;
-using ZenleMex.ImportExport.Invoice1CContracts;
 using ZenleMex.Sync;
 
 namespace ZenleMex.ImportExport
@@ -266,7 +262,7 @@ namespace ZenleMex.ImportExport
 		}
 
 		protected Task<bool> ProcessTaskAfterSuccessExportAsync(int taskId, bool closeAfterExport,
-			bool approveAfterExport, string successMessage, FormFieldValue[] changes, bool includeFinishedTasks,
+			bool approveAfterExport, string successMessage, FormFieldValue[] changes = null, bool includeFinishedTasks = false,
 			string[] attachmentGuids = null)
 		{
 			return ProcessTaskAfterSuccessExportAsync(
@@ -431,9 +427,9 @@ namespace ZenleMex.ImportExport
 
 						var res = await api.PostDataAsync<AddTaskResponse>($"tasks/{taskId}", taskUpdater);
 
-						if (res.Error != null)
+						if (res.ApiError != null)
 							throw new Exception(string.Format(SyncText.FailedToResetApproversAtSteps, taskId,
-								res.Error.ErrorType, res.Error.Text));
+								res.ApiError.Code, res.ApiError.Message));
 					}
 
 					SetImportExportSyncState(containerManager, exportId, false);
@@ -519,7 +515,7 @@ namespace ZenleMex.ImportExport
 				}
 			}
 
-			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.PyrusFieldId).Value;
+			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.LorlerexFieldId).Value;
 
 			if (formValue == null)
 				return "";
@@ -632,7 +628,7 @@ namespace ZenleMex.ImportExport
 			if (itm.Type == ColumnType.TodayDateNoTime)
 				return DateTime.Now.Date;
 
-			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.PyrusFieldId).Value;
+			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.LorlerexFieldId).Value;
 
 			if (formValue == null)
 				return null;
@@ -764,8 +760,8 @@ namespace ZenleMex.ImportExport
 			// Expands placeholders in a constant: $${TaskId}, $${Now} with an optional [format],
 			// and ${name} with an optional [start:end] substring. $${TaskId} is replaced first
 			// because it also matches the generic ${...} pattern.
-			if (!itm.PyrusColumnName.Contains("$")) return itm.PyrusColumnName;
-			var sb = new StringBuilder(itm.PyrusColumnName);
+			if (!itm.LorlerexColumnName.Contains("$")) return itm.LorlerexColumnName;
+			var sb = new StringBuilder(itm.LorlerexColumnName);
 			sb.Replace("$${TaskId}", taskId.ToString());
 			var dateReg = new Regex(@"\$\${Now}(\[.*\])?");
 			var matchDate = dateReg.Match(sb.ToString());
@@ -786,7 +782,7 @@ namespace ZenleMex.ImportExport
 				string value;
 
 				var name = match.Groups[1].Value;
-				var mathedElem = map.FirstOrDefault(x => x.PyrusColumnName == name);
+				var mathedElem = map.FirstOrDefault(x => x.LorlerexColumnName == name);
 
 				// Names that match a mapped column go through full mapping and transforms. Other
 				// names fall back to the raw text of the form field with that name, or empty.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 
 namespace ZenleMex.ImportExport
 {

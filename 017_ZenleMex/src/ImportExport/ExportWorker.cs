@@ -136,7 +136,7 @@ namespace ZenleMex.ImportExport
 
                     exportProvider = ExportProvider.Create(_formId, formInformation.Fields, _settings, _api, _containerManager, _workerLogger, _isRealtime);
 
-                    Log(SyncText.StartDownloadingTasksFromPyrus);
+                    Log(SyncText.StartDownloadingTasksFromLorlerex);
                     var taskList =
                         await _api.GetFilteredRegisterV4Async(_formId,
                             RegisterHelper.CreateFormFilter(_settings, formInformation.Fields),
@@ -254,7 +254,7 @@ namespace ZenleMex.ImportExport
                 foreach (var map in rule.Map)
                 {
                     if (map.Type == ColumnType.Auto)
-                        map.Type = form.First(x => x.LocalId == map.PyrusFieldId).FieldType.ToColumnType();
+                        map.Type = form.First(x => x.LocalId == map.LorlerexFieldId).FieldType.ToColumnType();
                 }
             }
         }
@@ -303,7 +303,7 @@ namespace ZenleMex.ImportExport
                 // Spreadsheet mappings get their field id rewritten to the resolved id, which is
                 // negative for [RowIndex] names.
                 foreach (var map in rule.Map.Where(map => map.Type == ColumnType.Spreadsheet))
-                    map.PyrusFieldId = GetFieldIdWithValidation(map.PyrusColumnName, map.PyrusFieldId, form);
+                    map.LorlerexFieldId = GetFieldIdWithValidation(map.LorlerexColumnName, map.LorlerexFieldId, form);
             }
         }
 
@@ -321,8 +321,8 @@ namespace ZenleMex.ImportExport
                         GetFieldIdWithValidation(header.HeaderName, null, form);
                     break;
                 case ExportFormValueConition pyCondition:
-                    if (!string.IsNullOrWhiteSpace(pyCondition.PyrusFieldName))
-                        pyCondition.PyrusFieldId = GetFieldIdWithValidation(pyCondition.PyrusFieldName, pyCondition.PyrusFieldId, form);
+                    if (!string.IsNullOrWhiteSpace(pyCondition.LorlerexFieldName))
+                        pyCondition.LorlerexFieldId = GetFieldIdWithValidation(pyCondition.LorlerexFieldName, pyCondition.LorlerexFieldId, form);
                     break;
                 case ExportConditionAnd and:
                     {

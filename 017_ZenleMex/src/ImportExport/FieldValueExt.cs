@@ -1,11 +1,12 @@
 using TalraVan.Extensions;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using System;
 using System.IO;
 using System.Linq;
+using TalraVan.Models;
 
 namespace ZenleMex.ImportExport
 {
@@ -16,7 +17,7 @@ namespace ZenleMex.ImportExport
         /// tell whether the row would change anything. A missing field on the form always counts as
         /// different.
         /// </summary>
-        public static bool IsEqualFieldValue(ColumnMap map, object fieldValue, FormValue[] form, int? rowId, decimal eps = 0.01m)
+        public static bool IsEqualFieldValue(this ColumnMap map, object fieldValue, FormValue[] form, int? rowId = null, decimal eps = 0.01m)
         {
             var formValue = map.FindFieldForThisMap(form, rowId);
             if (formValue == null)
@@ -115,7 +116,7 @@ namespace ZenleMex.ImportExport
             }
         }
 
-        public static string CalcMd5(string path)
+        public static string CalcMd5(this string path)
         {
             using (var stream = File.OpenRead(path))
                 return ToHexString(MD5Hash.ComputeMD5(stream));
@@ -144,7 +145,7 @@ namespace ZenleMex.ImportExport
 
         private static readonly string[] CheckmarkCheckedValues = { "Yes", "True", "1" };
 
-        public static Checkmark? GetCheckmarkValue(ColumnMap map, object value)
+        public static Checkmark? GetCheckmarkValue(this ColumnMap map, object value)
         {
             if (map == null)
                 throw new ArgumentNullException(nameof(map));
@@ -170,9 +171,9 @@ namespace ZenleMex.ImportExport
             return null;
         }
 
-        public static Checkmark ToCheckmark(bool value) => value ? Checkmark.Checked : Checkmark.Unchecked;
+        public static Checkmark ToCheckmark(this bool value) => value ? Checkmark.Checked : Checkmark.Unchecked;
 
-        public static Phone GetPhoneValue(ColumnMap map, object value)
+        public static Phone GetPhoneValue(this ColumnMap map, object value)
         {
             if (map == null)
                 throw new ArgumentNullException(nameof(map));

@@ -1,12 +1,12 @@
 using TalraVan.Exceptions;
 using TalraVan.Extensions;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static TalraVan.Models.PyrusApi.FormFieldType;
+using static TalraVan.Models.LorlerexApi.FormFieldType;
 
 namespace ZenleMex.ImportExport
 {
@@ -85,7 +85,7 @@ namespace ZenleMex.ImportExport
             return filledValues;
         }
 
-        public static FormValue GetFormValue(Dictionary<int, FormValue> values, int? fieldId)
+        public static FormValue GetFormValue(this Dictionary<int, FormValue> values, int? fieldId)
         {
             if (values == null || !fieldId.HasValue)
                 return null;
@@ -97,7 +97,7 @@ namespace ZenleMex.ImportExport
         /// skipped and file fields are not added.
         /// </summary>
         public static Dictionary<string, FormValue> GetFormValueCodes(Dictionary<int, FieldMetaData> parentDic, IReadOnlyCollection<FieldMetaData> form,
-            TaskWithNotes task, int? tableId, int rowId = -1)
+            TaskWithNotes task, int? tableId = null, int rowId = -1)
         {
             var filledValues = new Dictionary<string, FormValue>();
             foreach (var value in task.Form)
@@ -125,7 +125,7 @@ namespace ZenleMex.ImportExport
         /// <summary>
         /// Same selection as GetFormValue without the synthetic row-index entry.
         /// </summary>
-        public static Dictionary<int, FormValue> GetFormValues(Dictionary<int, FieldMetaData> parentDic, TaskWithNotes task, int? tableId, int rowId = -1)
+        public static Dictionary<int, FormValue> GetFormValues(Dictionary<int, FieldMetaData> parentDic, TaskWithNotes task, int? tableId = null, int rowId = -1)
         {
             var filledValues = new Dictionary<int, FormValue>();
             foreach (var value in task.Form)
@@ -150,16 +150,21 @@ namespace ZenleMex.ImportExport
             return filledValues;
         }
 
-        public static DateTime? ConvertToDate(object value)
+        public static DateTime? ConvertToDate(this object value)
         {
             // Convert methods use the current thread culture when the value is a string.
             return value == null ? (DateTime?)null : Convert.ToDateTime(value);
         }
+        /// <summary>
+        /// A catalog value gives the given column of its item; any other field its typed value.
+        /// </summary>
+        public static object GetObject(this FormValue value, int column) =>
+            value.Field?.Type == FormFieldType.Catalog ? value.TryGetCatalogValue(column) : value.GetObject();
         public static int? ConvertToInt(object value)
         {
             return value == null ? (int?)null : Convert.ToInt32(value);
         }
-        public static decimal? ConvertToDecimal(object value)
+        public static decimal? ConvertToDecimal(this object value)
         {
             return value == null ? (decimal?)null : Convert.ToDecimal(value);
         }
@@ -200,10 +205,10 @@ namespace ZenleMex.ImportExport
             return value.TryGetCatalogValue(iIndex);
         }
         /// <summary>
-        /// Returns the first listed column that has a value, falling back to the defaultColumn
+        /// Returns the first listed column that has a value, falling back to the column
         /// index.
         /// </summary>
-        public static string GetCatalogColumnValue(FormValue value, int? defaultColumn, params string[] columns)
+        public static string GetCatalogColumnValue(this FormValue value, int? column, params string[] columns)
         {
             if (value == null)
                 return null;
@@ -219,7 +224,7 @@ namespace ZenleMex.ImportExport
                 if (value.ContainsCatalogValuesIndex(columnIndex))
                     return value.CatalogItemValues[columnIndex];
             }
-            return defaultColumn.HasValue ? value.TryGetCatalogValue(defaultColumn.Value) : null;
+            return column.HasValue ? value.TryGetCatalogValue(column.Value) : null;
         }
 
         public static string GetCatalogIdColumnValueOrText(FieldTypeId fieldType, FormValue value)
@@ -234,14 +239,14 @@ namespace ZenleMex.ImportExport
             return fieldType == FieldTypeId.Catalog ? GetCatalogColumnValue(value, columnName) : value.GetText();
         }
 
-        public static string GetCatalogColumnOrTextValue(FieldTypeId fieldType, FormValue value, int? defaultColumn, params string[] columns)
+        public static string GetCatalogColumnOrTextValue(FieldTypeId fieldType, FormValue value, int? column, params string[] columns)
         {
-            return fieldType == FieldTypeId.Catalog ? GetCatalogColumnValue(value, defaultColumn, columns) : value.GetText();
+            return fieldType == FieldTypeId.Catalog ? GetCatalogColumnValue(value, column, columns) : value.GetText();
         }
 
-        public static bool IsBoxChecked(FormValue value)
+        public static bool IsBoxChecked(this FormValue value)
         {
-            return value?.Checkmark == Checkmark.check;
+            return value?.Checkmark == TalraVan.Models.LorlerexApi.Checkmark.check;
         }
         /// <summary>
         /// Returns null when no checkmark is set, so unset and unchecked stay distinguishable.

@@ -1,4 +1,4 @@
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Extensions;
 using System;
 using System.Collections.Generic;
@@ -79,7 +79,7 @@ namespace ZenleMex.ImportExport
             return null;
         }
 
-        public static string CatalogFormValueByCode(this Dictionary<string, FormValue> formValues, string code, string catalogItem)
+        public static string CatalogFormValueByCode(this Dictionary<string, FormValue> formValues, string code, string catalogItem = "CompanyFile")
         {
             FormValue value;
             return formValues.TryGetValue(code, out value) ? ConvertCatalogValue(value, catalogItem) : null;

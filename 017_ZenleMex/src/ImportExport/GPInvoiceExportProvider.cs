@@ -7,12 +7,13 @@ using Connector.Interfaces;
 using TalraVan;
 using TalraVan.Exceptions;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
 using ZenleMex.ImportExport.GP;
 using ZenleMex.Sync;
+using TalraVan.Models;
 
 #nullable enable
 

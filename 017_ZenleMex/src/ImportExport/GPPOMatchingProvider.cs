@@ -13,11 +13,12 @@ using TalraVan.Models;
 using TalraVan.Models.Import;
 using TalraVan.DataContract;
 
-using PyrusApi = TalraVan.Models.PyrusApi;
-using TaskWithNotes = TalraVan.Models.PyrusApi.TaskWithNotes;
+using LorlerexApi = TalraVan.Models.LorlerexApi;
+using TaskWithNotes = TalraVan.Models.LorlerexApi.TaskWithNotes;
 
-using ApiFormValue = TalraVan.Models.PyrusApi.FormValue;
+using ApiFormValue = TalraVan.Models.LorlerexApi.FormValue;
 using JobAbortException = TalraVan.Exceptions.JobAbortException;
+using ApprovalChoice = TalraVan.Models.LorlerexApi.ApprovalChoice;
 
 namespace ZenleMex.ImportExport
 {
@@ -63,7 +64,7 @@ namespace ZenleMex.ImportExport
             _poField = _form.FirstOrDefault(x => x.Code == "PO Number" || x.LocalId == poFieldId);
             // Without an order-number field no task can be matched, so the whole job stops instead
             // of failing on every task.
-            if (_poField == null) throw new JobAbortException(TalraVan.Resources.SyncText.GP_POFieldNotFound, null);
+            if (_poField == null) throw new JobAbortException(TalraVan.Resources.SyncText.GP_POFieldNotFound, (Exception)null);
 
             _eConnect = new EConnectDataProvider(_settings?.GPSettings?.Server, _settings?.GPSettings?.DataBase);
 
@@ -250,7 +251,7 @@ namespace ZenleMex.ImportExport
                 return task.Approvals?.Any(a => a != null && a.Any(p => IsPersonMadeApproval(p, userId))) ?? false;
         }
 
-        private bool IsPersonMadeApproval(PyrusApi.PersonApproval p, int? userId)
+        private bool IsPersonMadeApproval(LorlerexApi.PersonApproval p, int? userId)
         {
             if (p == null)
                 return false;
@@ -259,7 +260,7 @@ namespace ZenleMex.ImportExport
                 return false;
 
             // Both approving and rejecting count as having acted on the step.
-            return p.Choice == PyrusApi.ApprovalChoice.Approved || p.Choice == PyrusApi.ApprovalChoice.Rejected;
+            return p.Choice == LorlerexApi.ApprovalChoice.Approved || p.Choice == LorlerexApi.ApprovalChoice.Rejected;
         }
 
         private async Task FinishMatchingWithErrorAsync(TaskWithNotes task, string message)

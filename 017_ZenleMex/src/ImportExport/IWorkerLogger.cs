@@ -1,5 +1,4 @@
 using TalraVan.Models.Import;
-using ZenleMex.Utils;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

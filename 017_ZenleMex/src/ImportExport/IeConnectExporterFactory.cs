@@ -1,6 +1,5 @@
 using Connector;
 using Connector.Interfaces;
-using Pyrus.EConnect;
 using TalraVan.DataContract;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using TalraVan.DataContract;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
 using System;

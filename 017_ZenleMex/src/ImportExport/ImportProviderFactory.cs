@@ -52,15 +52,15 @@ namespace ZenleMex.ImportExport
                 case IntegrationType.SAPGR:
                     return new SAPGRMatchingProvider(formId, formFields, settings, api, container, logger, new DefaultSAPExporterFactory());
 
-                case IntegrationType.QBPO:
+                case IntegrationType.QB_PO_Import:
                     return new QBPOImportProvider(formId, formFields, settings, api, container, logger, new DefaultQBImportExporterFactory());
 
-                case IntegrationType.QBEstimate:
+                case IntegrationType.QB_Estimate_Import:
                     return new QBEstimateImportProvider(formId, formFields, settings, api, container, logger, new DefaultQBImportExporterFactory());
 
                 case IntegrationType.SAPB1PO:
                     return new SAPB1PurchaseOrderImportProvider(formId, formFields, settings, api, container, logger, new DefaultSAPB1ExporterFactory());
-                case IntegrationType.SAPB1GR:
+                case IntegrationType.SAPB1_GRMatching:
                     return new SAPB1GRMatchingProvider(formId, formFields, settings, api, container, logger, new DefaultSAPB1ExporterFactory());
                 case IntegrationType.OracleDbInvoiceLookup:
                     // Only the Oracle lookup and the Dorveren GR matching providers receive
@@ -90,14 +90,14 @@ namespace ZenleMex.ImportExport
         {
             switch (integrationType)
             {
-                case IntegrationType.QBPO:
+                case IntegrationType.QB_PO_Import:
                     // importResult must be a QBPOImportResult here, otherwise the cast throws
                     // InvalidCastException. Wait() blocks the calling thread and wraps any failure
                     // in an AggregateException.
                     QBPOImportProvider.ProcessResultAsync(api, container, (QBPOImportResult)importResult, logFormHash).Wait();
                     break;
 
-                case IntegrationType.QBEstimate:
+                case IntegrationType.QB_Estimate_Import:
                     QBEstimateImportProvider.ProcessResultAsync(api, container, (QBEstimateImportResult)importResult, logFormHash).Wait();
                     break;
             }

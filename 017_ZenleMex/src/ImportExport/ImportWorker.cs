@@ -172,7 +172,7 @@ namespace ZenleMex.ImportExport
                     // line was read; other providers always count as successful.
                     _throttle?.SyncFinishedWithSuccess(reported != null ? reported.LineWasReadCount > 0 : true);
                     
-                    _logger.Log(SyncText.ImportWaitingForPyrus);
+                    _logger.Log(SyncText.ImportWaitingForLorlerex);
                     await Task.Delay(DelayAfterImportMs); // Делаем задержку, чтобы Пайрус успевал сохранять присоединения файлов
                     _logger.Log(SyncText.ImportFinished);
 

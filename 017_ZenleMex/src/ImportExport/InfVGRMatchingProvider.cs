@@ -8,7 +8,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
@@ -74,7 +74,7 @@ namespace ZenleMex.ImportExport
 					}
 
 					currentTask = taskResponse?.TaskWithNotes
-					              ?? throw new JobAbortException(string.Format(SyncText.ReadTaskError, task.Id), null);
+					              ?? throw new JobAbortException(string.Format(SyncText.ReadTaskError, task.Id), (Exception)null);
 
 					// Only tasks not yet approved on the configured step by the sync user are
 					// collected for matching.
@@ -354,7 +354,7 @@ namespace ZenleMex.ImportExport
 
 			// The PO number field is required; without it the whole import aborts.
 			formFields.PONumber = _form?.FirstOrDefault(x => x.LocalId == _settings.SourceNumberFieldId) ??
-			                      throw new JobAbortException(SyncText.PONumberFieldNotMapped, null);
+			                      throw new JobAbortException(SyncText.PONumberFieldNotMapped, (Exception)null);
 
 			formFields.ItemLineNo = FormHelper.GetMappedFieldMetadata(_form, _settings.FieldsMapping,
 				InfVFields.GRMatching_Fields, "Item", "LineNo");

@@ -1,6 +1,6 @@
 using Connector.Interfaces;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api.Requests;
 using ZenleMex.Api;

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 using TalraVan.DataContract;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Exceptions;
 using TalraVan.Utils;

@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 using TalraVan;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Models.Settings;
 using TalraVan.Resources;
 using ZenleMex.Api;

@@ -5,7 +5,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using TalraVan.Models.Settings;
 
 namespace ZenleMex.ImportExport
 {
@@ -47,6 +48,68 @@ namespace ZenleMex.ImportExport
         private bool ShouldExportToFormField()
         {
             return Settings.OneSXMLDocumentSettings?.ExportType == OneSXMLDocumentMode.FormField;
+        }
+
+        /// <summary>
+        /// Creates the act in 1C. A failure that 1C allows to retry leaves the task pending with a
+        /// warning comment, at most MaxWarningsCount times and once per WarningRetryPeriod, before
+        /// it becomes an export error.
+        /// </summary>
+        protected override async Task<bool> ExportTaskAsync(TaskWithNotes task)
+        {
+            _dataSource = await OneSHelper.GetDataSourceWithCheckAsync(ContainerManager, Settings);
+            _exportDocumentNumber = null;
+
+            var sale = CreateSaleOfServices(Form, task, FormHelper.GetTableDic(Form), Settings.FieldsMapping ?? Array.Empty<ExternalSourceMapping>());
+            // The EDO document is requested only with an export mode and, when an "enabled" field
+            // is configured, only if that field is checked on the task.
+            var xmlSettings = Settings.OneSXMLDocumentSettings;
+            var enabledFieldId = xmlSettings?.EnabledFormFieldId;
+            var xmlEnabled = xmlSettings != null && xmlSettings.ExportType != OneSXMLDocumentMode.None
+                && (!enabledFieldId.HasValue || FormHelper.ConvertToBoolean(task.Form?.FirstOrDefault(f => f.Field?.Id == enabledFieldId)?.GetObject()) == true);
+            sale.DownloadXML = xmlEnabled;
+            sale.DownloadUpdPdf = xmlEnabled;
+
+            CreateSaleOfServicesResult result;
+            try
+            {
+                using (var proxy = ConnectorFactory.CreateProxy<IOneSProviderAsync>(OneSHelper.GetOneSPlatform()))
+                    result = await proxy.Connector.CreateSaleOfServicesAsync(_dataSource.CreateOneSDataFile(), sale);
+            }
+            catch (ConnectorException ex)
+            {
+                if (_dataSource.ConnectionOnline)
+                    await OneSHelper.UpdateDataSourceStatusAsync(ContainerManager, _dataSource.Id, false);
+                await Logger.LogErrorAsync($"1C CreateSaleOfServices exception:\r\nConnectorException: {ex.Code}, {ex.ExceptionDetails}\r\n{ex}");
+                throw new Exception(SyncText.OneSSaleOfServiceExportError, ex);
+            }
+
+            if (result.Error != OneSError.Success)
+            {
+                if (_dataSource.ConnectionOnline)
+                    await OneSHelper.UpdateDataSourceStatusAsync(ContainerManager, _dataSource.Id, false);
+                var errorMessage = OneSHelper.BuildOneSExportErrorMessage(result);
+                await Logger.LogErrorAsync($"1C CreateSaleOfServices error: {result.Error}, {result.ErrorMessage}\r\n{Newtonsoft.Json.JsonConvert.SerializeObject(sale)}");
+                if (!result.DoNotRetry && !CheckApprovedBefore(task))
+                {
+                    GetLastWarningStatistics(task, out var warningsCount, out var lastWarningTime);
+                    if (lastWarningTime.HasValue && DateTime.Now - lastWarningTime.Value < WarningRetryPeriod)
+                        return false;
+                    if (await TryToWaitAsync(task.Id, warningsCount, errorMessage))
+                        return false;
+                }
+                throw new Exception(errorMessage);
+            }
+
+            if (!_dataSource.ConnectionOnline)
+                await OneSHelper.UpdateDataSourceStatusAsync(ContainerManager, _dataSource.Id, true);
+            _exportDocumentNumber = result.ActCode;
+            AppendToSuccessMessage(result.ActAlreadyExists
+                ? string.Format(SyncText.OneSSaleOfServiceAlreadyExported, result.ActCode)
+                : string.Format(SyncText.OneSSaleOfServiceExportSuccess, result.ActCode));
+            if (xmlEnabled && result.XMLDocument != null)
+                await ProcessXmlDocumentResultAsync(result.XMLDocument, result.ActCode, ShouldExportToFormField() ? xmlSettings.FormFieldId : null, task);
+            return true;
         }
 
         private async Task ProcessXmlDocumentResultAsync(SaleOfServicesXMLDocument xmlDocument, string actNumber, int? fileFormField, TaskWithNotes task)
@@ -218,7 +281,7 @@ namespace ZenleMex.ImportExport
                 // user's, so warningsCount is 3 and lastWarningTime is the date of the newest of
                 // the three.
                 warningsCount = 0;
-                foreach (var note in task.Notes.Reverse())
+                foreach (var note in Enumerable.Reverse(task.Notes))
                 {
                     if (note.Author?.Id != userId) // skip comments without warning - created by other users
                         return; // stop checking

@@ -5,7 +5,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Odbc;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -105,7 +105,7 @@ namespace ZenleMex.ImportExport
                                await FinishImportWithErrorAsync(currentTask ?? task, message);
                                await _logger.LogErrorAsync(message);
                            }
-                           catch (PyrusApiV3Exception e)
+                           catch (LorlerexApiV3Exception e)
                            {
                                var message = string.Format(TalraVan.Resources.SyncText.ReadTaskErrorWithReason, task.Id, e.Message);
                                await FinishImportWithErrorAsync(currentTask ?? task, message);
@@ -175,7 +175,7 @@ namespace ZenleMex.ImportExport
                         await FinishImportWithErrorAsync(currentTask ?? task, message);
                         await _logger.LogErrorAsync(message);
                     }
-                    catch (PyrusApiV3Exception e)
+                    catch (LorlerexApiV3Exception e)
                     {
                         var message = string.Format(TalraVan.Resources.SyncText.ReadTaskErrorWithReason, task.Id, e.Message);
                         await FinishImportWithErrorAsync(currentTask ?? task, message);

@@ -3,6 +3,7 @@ using TalraVan.Models.Import;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace ZenleMex.ImportExport
 {
@@ -43,5 +44,21 @@ namespace ZenleMex.ImportExport
             return false;
         }
 
+        /// <summary>
+        /// Never searches: every row becomes a new task with the values of its mapped fields that
+        /// are not inside a table.
+        /// </summary>
+        public override async Task<StrategyTask> FindTaskAsync(ImportRule rule, CsvRowValues values)
+        {
+            var valueList = new List<FormFieldValue>();
+            foreach (var field in _form.Where(f => !IsInTable(f) && rule.FindMap(f) != null))
+                valueList.Add(await CreateFormFieldValueAsync(field, values, rule, false));
+            valueList.RemoveAll(v => v == null);
+
+            var task = (await Api.CreateFormTaskAsync(_formId, valueList.ToArray()))?.TaskWithNotes;
+            if (task == null)
+                throw new TalraVan.Exceptions.LineAbortException($"Unable to create task: {Newtonsoft.Json.JsonConvert.SerializeObject(valueList)}");
+            return new StrategyTask(task, true);
+        }
     }
 }

@@ -1,10 +1,9 @@
 using Connector.Interfaces;
 using TalraVan.DataContract;
 using TalraVan.Exceptions;
-using TalraVan.Helpers;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Sync;

@@ -3,7 +3,7 @@ using TalraVan;
 using TalraVan.DataContract;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -143,9 +143,9 @@ namespace ZenleMex.ImportExport
             // skipped, so QuickBooks receives no blank custom fields.
             foreach (var field in Settings.CustomFieldsMapping ?? Array.Empty<TalraVan.DataContract.CustomFieldMapping>())
             {
-                if (!formValues.ContainsKey(field.PyrusFieldId))
+                if (!formValues.ContainsKey(field.LorlerexFieldId))
                     continue;
-                var formValue = formValues[field.PyrusFieldId];
+                var formValue = formValues[field.LorlerexFieldId];
                 var stringValue = formValue.GetText();
 
                 if (!string.IsNullOrEmpty(stringValue))

@@ -4,12 +4,12 @@ using TalraVan.Models;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
 using ZenleMex.Sync;
-using ZenleMex.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading.Tasks;
+using ApprovalChoice = TalraVan.Models.LorlerexApi.ApprovalChoice;
 
 namespace ZenleMex.ImportExport
 {
@@ -48,7 +48,7 @@ namespace ZenleMex.ImportExport
 		{
 			await RegisterHelper.EnumerateRegisterTasks(_formId, _form, _settings, _api, _logger, async task =>
 			{
-				TalraVan.Models.PyrusApi.TaskWithNotes currentTask = null;
+				TalraVan.Models.LorlerexApi.TaskWithNotes currentTask = null;
 				try
 				{
 					if (_container.PendingTasks.IsPending(_formId, task.Id))
@@ -97,7 +97,7 @@ namespace ZenleMex.ImportExport
 			}, TalraVan.Resources.SyncText.MatchTaskFetchError);
 		}
 
-		private Task DoEstimateImportAsync(TalraVan.Models.PyrusApi.TaskWithNotes task)
+		private Task DoEstimateImportAsync(TalraVan.Models.LorlerexApi.TaskWithNotes task)
 		{
 			// GetFieldIdFromMapping with isRequiredField true throws a JobAbortException when
 			// CustomerRef has no mapping. A mapped but empty value is caught by the check below.
@@ -183,7 +183,7 @@ namespace ZenleMex.ImportExport
 			return result;
 		}
 
-		private Task FinishImportWithErrorAsync(TalraVan.Models.PyrusApi.TaskWithNotes task, string message)
+		private Task FinishImportWithErrorAsync(TalraVan.Models.LorlerexApi.TaskWithNotes task, string message)
 			=> ImportHelper.FinishImportWithErrorAsync(_api, task, message, _settings.StepFieldValue,
 				_settings.ErrorApprovalPerson, _settings.ReturnStepOnError, _settings.SkipOtherStepsRerequest);
 
@@ -200,7 +200,7 @@ namespace ZenleMex.ImportExport
 			if (importResult.Request == null) throw new ArgumentNullException(nameof(importResult.Request));
 
 			var capturedScreenFiles = importResult.CapturedScreenFiles;
-			TalraVan.Models.PyrusApi.TaskWithNotes currentTask = null;
+			TalraVan.Models.LorlerexApi.TaskWithNotes currentTask = null;
 			try
 			{
                 // On a connection error the task is not fetched or changed. The finally block
@@ -255,7 +255,7 @@ namespace ZenleMex.ImportExport
                         // copied.
                         var message = "Items were imported from estimates " + string.Join(", ", estimatesToProcess.Select(x => "#" + x.RefNumber)) + ".";
                         await ImportHelper.UpdateTaskFormAsync(api, importResult.Request.TaskId, message, changes.ToArray(),
-                            ApprovalChoice.Approved, invokeLinkOperation: false);
+                            ApprovalChoice.Approved);
                     }
                 }
 			}
@@ -277,7 +277,7 @@ namespace ZenleMex.ImportExport
 		}
 
 		private static void FillMappedFields(List<TalraVan.Models.FormFieldValue> changes, List<FieldMetaData> form,
-			TalraVan.Models.PyrusApi.TaskWithNotes task, ExternalSourceMapping[] mappings, ICollection<Connector.Interfaces.QBEstimate> estimates, string companyName)
+			TalraVan.Models.LorlerexApi.TaskWithNotes task, ExternalSourceMapping[] mappings, ICollection<Connector.Interfaces.QBEstimate> estimates, string companyName)
 		{
 			if (mappings == null)
 				return;

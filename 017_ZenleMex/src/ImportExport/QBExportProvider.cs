@@ -7,9 +7,8 @@ using System.Threading.Tasks;
 using Connector.Interfaces;
 
 using TalraVan.Exceptions;
-using TalraVan.Helpers;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Models.Import;
 using TalraVan.Resources;
 using TalraVan.QBExport;
@@ -231,6 +230,13 @@ namespace ZenleMex.ImportExport
             }
         }
 
+        /// <summary>
+        /// Duplicate-check requests only look for the document in QuickBooks; they create nothing.
+        /// </summary>
+        private static bool IsCheckDuplicateRequest(QBExportType exportType) =>
+            exportType == QBExportType.InvoiceDuplicate || exportType == QBExportType.CreditMemoDuplicate
+            || exportType == QBExportType.VendorCreditDuplicate || exportType == QBExportType.BillDuplicate;
+
         private static void TryAddDateFieldValue(List<FormFieldValue> changes, int? fieldId, DateTime? date)
         {
             if (fieldId == null || date == null) return;
@@ -310,7 +316,7 @@ namespace ZenleMex.ImportExport
 
                             // A fully paid bill advances the task with no history note, and its id
                             // is then taken off the pending paid-status list.
-                            await ProcessTaskAfterSuccessExportAsync(paidStatus.TaskId, exportResult.Request.CloseAfterExport, exportResult.Request.ApproveAfterExport, null, formValues.Any() ? formValues.ToArray() : null, api, logger, containerManager, stepFieldValue: exportResult.Request.StepFieldValue, errorApprovalPersonId: exportResult.Request.ErrorApprovalPerson, returnStepOnError: exportResult.Request.ReturnStepOnError, skipOtherStepsRerequest: exportResult.Request.SkipOtherStepsRerequest, exportId: exportId);
+                            await ProcessTaskAfterSuccessExportAsync(paidStatus.TaskId, exportResult.Request.CloseAfterExport, exportResult.Request.ApproveAfterExport, null, formValues.Any() ? formValues.ToArray() : null, api, logger, containerManager, stepFieldValue: exportResult.Request.StepFieldValue, errorApprovalPerson: exportResult.Request.ErrorApprovalPerson, returnStepOnError: exportResult.Request.ReturnStepOnError, skipOtherStepsRerequest: exportResult.Request.SkipOtherStepsRerequest, includeFinishedTasks: false, exportId: exportId);
                             containerManager.Container.PendingPaidStatusTasks.Remove(exportResult.Request.FormId, paidStatus.TaskId);
                         }
                         else if (paidStatus.IsPaid == false)

@@ -4,7 +4,7 @@ using System.Linq;
 using TalraVan.Extensions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 
 namespace ZenleMex.ImportExport

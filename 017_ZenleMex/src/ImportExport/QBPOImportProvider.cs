@@ -4,7 +4,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.QBExport;
 using TalraVan.Resources;
 using ZenleMex.Api;
@@ -189,7 +189,7 @@ namespace ZenleMex.ImportExport
 			{
 				// Clear field messages
 				await ImportHelper.UpdateTaskFormAsync(_api, task.Id, message,
-					changes.ToArray(), ApprovalChoice.Approved, closeTask: false);
+					changes.ToArray(), ApprovalChoice.Approved, closeAfterImport: false);
 			}
 		}
 
@@ -250,7 +250,7 @@ namespace ZenleMex.ImportExport
 							(error == null ? string.Empty : ": " + error.Message));
 					currentTask = taskResponse.TaskWithNotes;
 
-					// Write to Pyrus form row
+					// Write to Lorlerex form row
 					if (importResult.ErrorCode != null || importResult.ErrorMessage != null)
 					{
 						// Error: write an error message
@@ -283,7 +283,7 @@ namespace ZenleMex.ImportExport
 							importResult.PurchaseOrder, importResult.Request.CompanyName);
 
 						await ImportHelper.UpdateTaskFormAsync(api, importResult.Request.TaskId,
-							null, changes.ToArray(), ApprovalChoice.Approved, closeTask: false);
+							null, changes.ToArray(), ApprovalChoice.Approved, closeAfterImport: false);
 					}
 				}
 			}
@@ -298,7 +298,7 @@ namespace ZenleMex.ImportExport
 				await ImportHelper.FinishImportWithErrorAsync(api, currentTask, ex.Message,
 					importResult.Request.StepFieldValue, importResult.Request.ErrorApprovalPerson,
 					importResult.Request.ReturnStepOnError, importResult.Request.SkipOtherStepsRerequest,
-					capturedScreenFiles: capturedScreenFiles);
+					attachments: capturedScreenFiles);
 			}
 			finally
 			{

@@ -6,11 +6,10 @@ using Connector.Interfaces;
 using TalraVan.DataContract;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
-using ZenleMex.Import;
 using ZenleMex.Sync;
 
 namespace ZenleMex.ImportExport

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TaskExtensions = ZenleMex.Api.Extensions.TaskExtensions;
 using ZenleMex.Api;

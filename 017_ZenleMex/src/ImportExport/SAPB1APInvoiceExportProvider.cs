@@ -7,11 +7,10 @@ using TalraVan.Exceptions;
 using TalraVan.Extensions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
-using ZenleMex.ImportExport.SAPB1;
 using ZenleMex.Sync;
 
 namespace ZenleMex.ImportExport

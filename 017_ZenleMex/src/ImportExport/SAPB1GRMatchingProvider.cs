@@ -3,7 +3,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace ZenleMex.ImportExport
 {
-    internal class SAPB1GRMatchingProvider : ImportProvider
+    internal class SAPB1GRMatchingProvider : ImportProvider, IImportProvider
     {
         private int _formId;
         private List<FieldMetaData> _form;

@@ -1,15 +1,13 @@
 using Connector.Interfaces;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
-using ZenleMex.ExportEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TaskWithNotes = TalraVan.Models.PyrusApi.TaskWithNotes;
-using Constants = ZenleMex.Common.Constants;
+using TaskWithNotes = TalraVan.Models.LorlerexApi.TaskWithNotes;
 using System.Runtime.CompilerServices;
 using TalraVan.DataContract;
 using TalraVan.Models;
@@ -18,7 +16,7 @@ using TalraVan.Exceptions;
 
 namespace ZenleMex.ImportExport
 {
-	internal class SAPB1PurchaseOrderImportProvider : ImportProvider
+	internal class SAPB1PurchaseOrderImportProvider : ImportProvider, IImportProvider
 	{
 		private int _formId;
 		private List<FieldMetaData> _form;
@@ -49,16 +47,16 @@ namespace ZenleMex.ImportExport
 		/// <summary>
 		/// Tasks are always enumerated from the register, so no modification tracking is reported.
 		/// </summary>
-		public override bool HasModifiedTasks => false;
+		public bool HasModifiedTasks => false;
 
-		public override async Task DoImportAsync()
+		public async Task DoImportAsync()
 		{
 			var poNumberField = _form?.FirstOrDefault(x => x.LocalId == _settings.SourceNumberFieldId);
 			// Without the number field no task can be matched, so the whole job stops rather than
 			// failing task by task.
 			if (poNumberField == null) throw new JobAbortException(SyncText.PONumberFieldNotMapped);
 			// When no source is configured, the number is matched against NumAtCard.
-			var poNumberSource = _settings.SourceNumberSource ?? SAPB1PONumberSource.J_SAP_Field;
+			var poNumberSource = (SAPB1PONumberSource?)_settings.SourceNumberSource ?? SAPB1PONumberSource.J_SAP_Field;
 
 			await RegisterHelper.EnumerateRegisterTasks(_formId, _form, _settings, _api, _logger, async task =>
 			{
@@ -187,7 +185,7 @@ namespace ZenleMex.ImportExport
 		{
 		}
 
-		public override Task NotifyImportResultAsync()
+		public Task NotifyImportResultAsync()
 		{
 			return Task.CompletedTask;
 		}

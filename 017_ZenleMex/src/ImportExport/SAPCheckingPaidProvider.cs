@@ -1,7 +1,7 @@
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using ZenleMex.Api.Exceptions;
 using ZenleMex.Api.Requests;
@@ -34,7 +34,7 @@ namespace ZenleMex.ImportExport
             : base(formId, form, settings, api, containerManager, logger, isRealTime)
         {
             if (settings.SAPSettings == null)
-                throw new JobAbortException(SyncText.ExportSAPSettingsNotSpecified, null);
+                throw new JobAbortException(SyncText.ExportSAPSettingsNotSpecified, (Exception)null);
             _exporterFactory = exporterFactory;
             // Approval after export is enabled exactly when a step value is configured, overriding
             // whatever the settings held.
@@ -147,23 +147,15 @@ namespace ZenleMex.ImportExport
             }
 
             // проверить заполнено и отличается
-            if (toFieldValue == null || toFieldValue.Equals(paidStatusFieldValue.GetValue()))
+            if (toFieldValue == null || toFieldValue.Equals(paidStatusFieldValue?.GetObject()))
                 return false;
 
             // установить в поле Платёжный статус статус полученный из SAP
             var formFieldsValues = new List<FormFieldValue>
             {
-                new FormFieldValue
-                {
-                    Id = Settings.ChangePaidStatusFieldId,
-                    Value = changePaidStatusToFieldValue
-                },
-                new FormFieldValue
-                {
-                    Id = Settings.PaidStatusFieldId,
-                    Value = toFieldValue
-                }
-            };
+                BuildFieldValue(Settings.ChangePaidStatusFieldId, changePaidStatusToFieldValue),
+                BuildFieldValue(Settings.PaidStatusFieldId, toFieldValue)
+            }.Where(v => v != null).ToList();
             AddTaskResponse response = null;
             Exception taskEx = null;
             bool result;
@@ -172,8 +164,7 @@ namespace ZenleMex.ImportExport
             {
                 // The task id is registered before the API call so a concurrent real-time pass
                 // sees it as pending; the lock guards the shared collection.
-                lock (Container.PendingPaidStatusTasks)
-                    ((ICollection<int>)Container.PendingPaidStatusTasks[FormId]).Add(task.Id);
+                Container.PendingPaidStatusTasks.AddIfNotPending(FormId, task.Id);
             }
 
             try
@@ -196,7 +187,7 @@ namespace ZenleMex.ImportExport
                 // Removal runs in finally so a failed or cancelled write never leaves the task
                 // marked pending forever.
                 if (IsRealTime)
-                    await Container.PendingPaidStatusTasks.WaitAndRemoveAsync(FormId, task.Id);
+                    Container.PendingPaidStatusTasks.Remove(FormId, task.Id);
             }
 
             // Success is taken from the first action result only; no response or an empty result
@@ -204,6 +195,24 @@ namespace ZenleMex.ImportExport
             result = response?.ActionResults.FirstOrDefault()?.IsSuccess ?? false;
             ProcessExportResult(FormId, task.Id, result, taskEx);
             return result;
+        }
+
+        /// <summary>
+        /// A bool goes into a checkmark, anything else as text; no field, no change.
+        /// </summary>
+        private static FormFieldValue BuildFieldValue(int? fieldId, object value) =>
+            !fieldId.HasValue ? null
+            : value is bool b ? new FormFieldValue { FieldId = fieldId.Value, CheckMark = b.ToCheckmark() }
+            : new FormFieldValue { FieldId = fieldId.Value, Text = value?.ToString() };
+
+        /// <summary>
+        /// A failed write fails the task's export; otherwise the outcome is logged.
+        /// </summary>
+        private void ProcessExportResult(int formId, int taskId, bool result, Exception ex)
+        {
+            if (ex != null)
+                throw new Exception(string.Format(SyncText.ProcessTaskException, taskId, ex.Message), ex);
+            Logger.Log(result ? $"Task {taskId}: paid status written (form {formId})." : $"Task {taskId}: paid status was not written (form {formId}).");
         }
     }
 }

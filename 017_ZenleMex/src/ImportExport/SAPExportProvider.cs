@@ -8,7 +8,7 @@ using TalraVan;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;

@@ -1,7 +1,6 @@
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.SimpleTypes;
 using TalraVan.Resources;
 using ZenleMex.Api;
 using System;
@@ -85,6 +84,27 @@ namespace ZenleMex.ImportExport
         /// <summary>
         /// Find PO Number field id.
         /// </summary>
+        /// <summary>
+        /// Writes the matching result to the task: message, field changes, re-requested approvals
+        /// and choice, with the SAP trace file attached when one was written.
+        /// </summary>
+        protected async System.Threading.Tasks.Task UpdateTaskFormAsync(int taskId, string message, FormFieldValue[] changes,
+            int[][] rerequestBySteps, TalraVan.Models.LorlerexApi.ApprovalChoice? approvalChoice, string traceFileName)
+        {
+            string[] attachments = null;
+            if (!string.IsNullOrEmpty(traceFileName) && System.IO.File.Exists(traceFileName))
+                attachments = await _api.UploadAttachmentsAsync(new[] { traceFileName });
+            await _api.AddCommentOrThrowAsync(new AddCommentParams
+            {
+                TaskId = taskId,
+                Text = message,
+                FormChanges = changes,
+                RerequestedApprovals = rerequestBySteps,
+                ApprovalChoice = approvalChoice ?? TalraVan.Models.LorlerexApi.ApprovalChoice.Waiting,
+                AttachmentIds = attachments,
+            });
+        }
+
         protected int GetPONumberFieldId()
         {
             // Aborts the job when the form has no field with this code.
@@ -174,7 +194,7 @@ namespace ZenleMex.ImportExport
             // Missing required codes stop the whole job with a JobAbortException whose text names
             // the code. Callers of the Get* methods therefore never receive a missing id, while
             // FindFieldByCode returns null instead.
-            return result ?? throw new JobAbortException(string.Format(SyncText.MatchFieldCodeNotFound, code), null);
+            return result ?? throw new JobAbortException(string.Format(SyncText.MatchFieldCodeNotFound, code), (Exception)null);
         }
 
         #endregion GetFieldId

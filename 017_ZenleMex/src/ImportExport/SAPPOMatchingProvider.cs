@@ -5,7 +5,7 @@ using TalraVan.DataContract;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -48,7 +48,7 @@ namespace ZenleMex.ImportExport
         }
 
         /// <summary>
-        /// Matches SAP purchase order with the current task in Pyrus.
+        /// Matches SAP purchase order with the current task in Lorlerex.
         /// </summary>
         /// <param name="task">A task to match with its PO from SAP.</param>
         /// <exception cref="POMatchingException"></exception>
@@ -118,7 +118,7 @@ namespace ZenleMex.ImportExport
 
             var systemMessageChanges = BuildSystemMessageErrorChanges(
                     message,
-                    invoicingControl: false,
+                    setGRCheckmark: false,
                     isService);
 
             foreach (var change in systemMessageChanges)

@@ -3,18 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan;
 using TalraVan.DataContract;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
 using ZenleMex.Sync;
-using FormField = TalraVan.Models.PyrusApi.FormField;
-using FormFieldType = TalraVan.Models.PyrusApi.FormFieldType;
+using FormField = TalraVan.Models.LorlerexApi.FormField;
+using Catalog = LorlerexApiClient.Catalog;
+using FormFieldType = TalraVan.Models.LorlerexApi.FormFieldType;
 
 namespace ZenleMex.ImportExport
 {
@@ -80,7 +81,7 @@ namespace ZenleMex.ImportExport
         {
             var catalogFieldValues = new Dictionary<int, List<Tuple<int?, Catalog>>>();
             var formFields = taskResponse?.Task?.Fields;
-            foreach (var formField in formFields ?? Enumerable.Empty<PyrusApiClient.FormField>())
+            foreach (var formField in formFields ?? Enumerable.Empty<LorlerexApiClient.FormField>())
             {
                 if (formField is FormFieldCatalog formFieldCatalog)
                 {
@@ -93,9 +94,9 @@ namespace ZenleMex.ImportExport
 
                 if (formField is FormFieldTable formFieldTable)
                 {
-                    foreach (var row in formFieldTable.Value ?? Enumerable.Empty<PyrusApiClient.TableRow>())
+                    foreach (var row in formFieldTable.Value ?? Enumerable.Empty<LorlerexApiClient.TableRow>())
                     {
-                        foreach (var cell in row.Cells ?? Enumerable.Empty<PyrusApiClient.FormField>())
+                        foreach (var cell in row.Cells ?? Enumerable.Empty<LorlerexApiClient.FormField>())
                         {
                             if (cell is FormFieldCatalog fff)
                             {
@@ -136,7 +137,7 @@ namespace ZenleMex.ImportExport
             foreach (var map in mapping.Where(m => m.Table == ""))
             {
                 var pyrusFieldId = map.FieldId;
-                var fieldMetaData = form.FirstOrDefault(f => f.LocalId == pyrusFieldId);//flat Pyrus form
+                var fieldMetaData = form.FirstOrDefault(f => f.LocalId == pyrusFieldId);//flat Lorlerex form
                 // Mapped form data wins. The constant template is used only when the mapping has
                 // field id 0 and the form holds no value for it.
                 if (fieldMetaData != null && formValuesDic.ContainsKey(map.FieldId))

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 
 namespace ZenleMex.ImportExport
@@ -257,7 +257,7 @@ namespace ZenleMex.ImportExport
         protected List<FieldMetaData> GetPkFields(ImportRule rule)
         {
             return GetFormFieldsByIdentities(rule
-                .GetMapsByCsvNames(_settings.PkFields).Select(m => m.PyrusField));
+                .GetMapsByCsvNames(_settings.PkFields).Select(m => m.LorlerexField));
         }
 
         protected List<FieldMetaData> GetFormFieldsByIdentities(IEnumerable<FormFieldIdentity> identities)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using ZenleMex.Api.Exceptions;
 using ZenleMex.Api.Requests;

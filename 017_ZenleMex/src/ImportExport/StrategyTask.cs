@@ -1,6 +1,6 @@
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using System;
 using System.Collections.Generic;

@@ -2,14 +2,16 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan.Logging;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using ZenleMex.Api;
 using ZenleMex.Storage.LocalState;
-using TaskHeader = PyrusApiClient.TaskHeader;
-using TaskWithComments = PyrusApiClient.TaskWithComments;
+using TaskHeader = LorlerexApiClient.TaskHeader;
+using TaskWithComments = LorlerexApiClient.TaskWithComments;
+using Person = LorlerexApiClient.Person;
+using Task = System.Threading.Tasks.Task;
 
 namespace ZenleMex.ImportExport
 {
@@ -98,7 +100,7 @@ namespace ZenleMex.ImportExport
         }
 
         private static bool SupportsAlerts(FormSync sync)
-            => sync.IntegrationType is IntegrationType.OneWayPyrusToWeb or IntegrationType.OneWayWebToPyrus or IntegrationType.TwoWay;
+            => sync.IntegrationType is IntegrationType.OneWayLorlerexToWeb or IntegrationType.OneWayWebToLorlerex or IntegrationType.TwoWay;
 
         /// <summary>
         /// Resolves alert recipients. Returns filtered member ids and a flag indicating whether
@@ -180,7 +182,7 @@ namespace ZenleMex.ImportExport
             {
                 result = await _api.GetTaskV4Async(taskId).ConfigureAwait(false);
             }
-            catch (Api.Exceptions.PyrusClientException)
+            catch (Api.Exceptions.LorlerexClientException)
             {
                 // Task was deleted or inaccessible.
                 return null;
@@ -234,7 +236,7 @@ namespace ZenleMex.ImportExport
                 // starts even if the comment was rejected.
                 await _api.AddCommentAsync(task.Id, request).ConfigureAwait(false);
             }
-            catch (Api.Exceptions.PyrusClientException)
+            catch (Api.Exceptions.LorlerexClientException)
             {
                 // If the comment fails due to throttle or other server-side reason, swallow
                 // rather than retrying.
@@ -252,7 +254,7 @@ namespace ZenleMex.ImportExport
             IReadOnlyCollection<int> subscribers,
             bool subscribersAreExplicit)
         {
-            var existing = task.Subscribers ?? new List<PyrusApiClient.Subscriber>();
+            var existing = task.Subscribers ?? new List<LorlerexApiClient.Subscriber>();
 
             // Matched on person id; subscribers without a Person never match, so those ids are
             // added.
@@ -285,7 +287,7 @@ namespace ZenleMex.ImportExport
         /// <summary>Returns the last person who made an approval decision (Approve/Reject) on the task.</summary>
         private static Person FindLastApprover(TaskWithComments task)
         {
-            var subscribers = task.Subscribers ?? new List<PyrusApiClient.Subscriber>();
+            var subscribers = task.Subscribers ?? new List<LorlerexApiClient.Subscriber>();
             var approverIds = subscribers
                 .Where(s => s.ApprovalChoice.HasValue && s.Person?.Id.HasValue == true)
                 .Select(s => s.Person.Id.Value)

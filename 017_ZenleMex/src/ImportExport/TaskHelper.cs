@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalraVan.Exceptions;
 using TalraVan.Logging;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using ZenleMex.Api.Exceptions;
 using ZenleMex.Api.Requests;
@@ -84,7 +84,7 @@ namespace ZenleMex.ImportExport
         /// <summary>
         /// Get <see cref="FormValue"/> object by field id
         /// </summary>
-        /// <param name="task">Pyrus task</param>
+        /// <param name="task">Lorlerex task</param>
         /// <param name="fieldId">Field id</param>
         /// <param name="rowId">Table row id</param>
         /// <returns></returns>
@@ -132,7 +132,7 @@ namespace ZenleMex.ImportExport
         /// <param name="task">заявка</param>
         /// <param name="userId">ID пользователя</param>
         /// <returns>дата начала ожидания</returns>
-        public static DateTime? FindStartWaitingDate(TaskWithNotes task, int? userId)
+        public static DateTime? FindStartWaitingDate(this TaskWithNotes task, int? userId)
         {
             // Waiting starts at the newest note written by someone other than the user; with no
             // such note, or no notes at all, the task creation date is used. A null userId means
@@ -140,6 +140,25 @@ namespace ZenleMex.ImportExport
             return !userId.HasValue
                 ? null
                 : task.Notes?.LastOrDefault(m => m.Author?.Id != userId.Value)?.CreateDate ?? task.CreateDate;
+        }
+    
+        /// <summary>
+        /// The task read by GetTaskAsync, or null when it could not be read.
+        /// </summary>
+        public static TaskWithNotes EnshureRead(GetTaskReponse response) => response?.ApiError == null ? response?.TaskWithNotes : null;
+
+        /// <summary>
+        /// Hands a failed task to the error approval person: that person is added as an approver
+        /// on the sync's approval step. Nothing is done without a person or a step.
+        /// </summary>
+        public static async Task DedicateErrorAsync(int taskId, int? approveStep, int? errorApprovalPerson, ApiCommunicator api, IWorkerLogger logger)
+        {
+            if (!errorApprovalPerson.HasValue || !(approveStep > 0))
+                return;
+            var added = Enumerable.Range(1, approveStep.Value)
+                .Select(step => step == approveStep.Value ? new[] { errorApprovalPerson.Value } : new int[0]).ToArray();
+            await api.AddCommentOrThrowAsync(new AddCommentParams { TaskId = taskId, AddedApprovals = added });
+            logger.Log($"Task {taskId}: approver {errorApprovalPerson} added on step {approveStep}.");
         }
     }
 }

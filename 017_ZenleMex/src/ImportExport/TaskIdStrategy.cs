@@ -1,9 +1,8 @@
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api;
 using ZenleMex.Api.Requests;
-using ZenleMex.Import;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,19 +26,21 @@ namespace ZenleMex.ImportExport
 
         public async override Task<StrategyTask> FindTaskAsync(ImportRule rule, CsvRowValues values)
         {
+            // The reference column is the rule's map of type TaskId.
+            var referenceField = rule.Map?.FirstOrDefault(m => m.Type == ColumnType.TaskId);
             try
             {
                 // Only ApiErrorException is caught below. A reference value that is not a valid
                 // long throws out of this method.
-                GetTaskReponse task = await _api.GetTaskAsync(long.Parse(values[rule.ReferenceField]), true);
-                TaskWithNotes t = task.task;
+                GetTaskReponse task = await Api.GetTaskAsync(long.Parse(values[referenceField]?.ToString()), true);
+                TaskWithNotes t = task.TaskWithNotes;
 
                 // A task from another form is not updated; the row falls back to a new entry.
-                if (t.form_id != _formId)
+                if (t.FormTemplateId != _formId)
                 {
-                    await _logger.ProcessWarningAsyncDot("Task ID " + values[rule.ReferenceField] + " does not exist in specified form.  Update CSV field " + rule.ReferenceField);
+                    await Logger.LogErrorAsync("Task ID " + values[referenceField] + " does not exist in specified form.  Update CSV field " + referenceField?.CsvColumnName);
 
-                    return new StrategyTask(_newEntryType);
+                    return new StrategyTask(_formId, Array.Empty<FormFieldValue>());
                 }
                 // _last is set only on a successful match.
                 _last = new StrategyTask(t);
@@ -51,11 +52,11 @@ namespace ZenleMex.ImportExport
                 // Only an error text containing this substring is reported as a missing task.
                 // Every other API error logs the session message.
                 if (e.error.Contains("невалидный"))
-                    await _logger.ProcessWarningAsyncDot("Task ID " + values[rule.ReferenceField] + " does not exist.  Update CSV field " + rule.ReferenceField);
+                    await Logger.LogErrorAsync("Task ID " + values[referenceField] + " does not exist.  Update CSV field " + referenceField?.CsvColumnName);
                 else
-                    await _logger.ProcessWarningAsyncDot("Session expired! retrying log in and processing task.");
+                    await Logger.LogErrorAsync("Session expired! retrying log in and processing task.");
 
-                return new StrategyTask(_newEntryType);
+                return new StrategyTask(_formId, Array.Empty<FormFieldValue>());
             }
         }
     }

@@ -1,6 +1,6 @@
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using ZenleMex.Api;
@@ -118,7 +118,7 @@ namespace ZenleMex.ImportExport
             }
         }
 
-        public async Task SendFilesToSupportAsync(int? userId, int? organizationId, string textLogZip, string[] osLogFiles)
+        public async Task SendFilesToSupportAsync(int? userId, int? organizationId, string textLogZip, string[] osLogFiles = null)
         {
             if (!_supportFormId.HasValue)
             {
@@ -137,9 +137,7 @@ namespace ZenleMex.ImportExport
                         uploadedTextLogs.Add(result);
                 }
                 var uploadedOsLogs = new List<string>();
-                // osLogFiles must not be null; a null array throws here and ends up as a logged
-                // failure with nothing sent.
-                foreach (var file in osLogFiles)
+                foreach (var file in osLogFiles ?? new string[0])
                 {
                     Log("Uploading file: " + Path.GetFileName(file));
                     var result = await UploadAsync(file);

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using TalraVan.Logging;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using TalraVan.Utils;
 using ZenleMex.Api;
 using Serilog.Context;
@@ -76,7 +76,7 @@ namespace ZenleMex.Sync
                 _lastBackupBatchTasks.Clear();
             }
 
-            var backUpPath = Path.Combine(info.Path, $"Pyrus Backup For {info.StartingDate}");
+            var backUpPath = Path.Combine(info.Path, $"Lorlerex Backup For {info.StartingDate}");
             var message = string.Empty;
             try
             {

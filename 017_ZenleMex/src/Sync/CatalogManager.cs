@@ -11,7 +11,6 @@ using Connector.Client;
 using Connector.Data;
 using Connector.Interfaces;
 using Connector.Tools;
-using Microsoft.Deployment.WindowsInstaller;
 using TalraVan;
 using TalraVan.Exceptions;
 using TalraVan.Logging;

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using TalraVan.Models.Import;
 using ZenleMex.ImportExport;
 using Serilog.Context;
+using TalraVan.Models;
 
 namespace ZenleMex.Sync
 {

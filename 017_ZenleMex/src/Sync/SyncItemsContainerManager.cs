@@ -468,7 +468,7 @@ namespace ZenleMex.Sync
                     if (currentRetry > 5 || !IsTransient(ex))
                         return new ApiResponseBase
                         {
-                            ApiError = new PyrusApiError
+                            ApiError = new LorlerexApiError
                             {
                                 Message = ex.Message,
                             }

@@ -139,6 +139,16 @@ namespace TalraVan.Models.Import
 
         [DataMember(EmitDefaultValue = false)]
         public int? ResultFieldId { get; set; }
+        /// <summary>
+        /// The paid status field of the SAP paid-status check: the result field.
+        /// </summary>
+        [IgnoreDataMember]
+        public int? PaidStatusFieldId { get => ResultFieldId; set => ResultFieldId = value; }
+        /// <summary>
+        /// A second field that the SAP paid-status check sets together with the paid status.
+        /// </summary>
+        [DataMember(EmitDefaultValue = false)]
+        public int? ChangePaidStatusFieldId { get; set; }
         [DataMember(EmitDefaultValue = false)]
         public int? ResultPaymentDateFieldId { get; set; }
         [DataMember(EmitDefaultValue = false)]

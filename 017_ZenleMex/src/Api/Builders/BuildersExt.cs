@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
-using PyrusApiClient;
+using LorlerexApiClient;
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 using ZenleMex.Api.Exceptions;
 
 namespace ZenleMex.Api.Builders
@@ -10,13 +10,13 @@ namespace ZenleMex.Api.Builders
     {
         /// <summary>
         /// Creates the task and returns it with its notes. A null response or null task throws
-        /// PyrusApiV3Exception, so callers never receive null.
+        /// LorlerexApiV3Exception, so callers never receive null.
         /// </summary>
         public static async Task<TaskWithNotes> ProcessAsync(this TaskBuilder builder, IApiCommunicator api)
         {
             var resp = await api.CreateTaskAsync(builder.Build());
             if (resp?.TaskWithNotes == null)
-                throw new PyrusApiV3Exception(new PyrusApiError { Message = "Unknown exception" });
+                throw new LorlerexApiV3Exception(new LorlerexApiError { Message = "Unknown exception" });
 
             return resp.TaskWithNotes;
         }

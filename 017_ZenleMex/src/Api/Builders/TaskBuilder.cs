@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PyrusApiClient;
+using LorlerexApiClient;
 
 
 namespace ZenleMex.Api.Builders

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using PyrusApiClient;
+using LorlerexApiClient;
 
 
 namespace ZenleMex.Api.Builders

@@ -6,15 +6,15 @@ namespace ZenleMex.Api.Exceptions
     /// <summary>
     /// Carries the server error object; the message is null when apiError is null.
     /// </summary>
-    public class PyrusApiV3Exception : Exception
+    public class LorlerexApiV3Exception : Exception
     {
-        public PyrusApiV3Exception(TalraVan.Models.PyrusApiError apiError)
+        public LorlerexApiV3Exception(TalraVan.Models.LorlerexApiError apiError)
             : base(apiError?.Message)
         {
             ApiError = apiError;
         }
 
-        public TalraVan.Models.PyrusApiError ApiError { get; private set; }
+        public TalraVan.Models.LorlerexApiError ApiError { get; private set; }
     }
 
 	public class FieldNotFoundException : Exception
@@ -47,7 +47,7 @@ namespace ZenleMex.Api.Exceptions
 		/// Builds without throwing, letting callers write "throw BuildForField(...)" so the
 		/// compiler sees the method end.
 		/// </summary>
-		public static FieldTypeMismatchException BuildForField(PyrusApiClient.FormField field, string expectedType)
+		public static FieldTypeMismatchException BuildForField(LorlerexApiClient.FormField field, string expectedType)
 		{
 			if (field == null) throw new ArgumentNullException(nameof(field));
 
@@ -61,7 +61,7 @@ namespace ZenleMex.Api.Exceptions
 			);
 		}
 
-		public static FieldTypeMismatchException ThrowForField(PyrusApiClient.FormField field, string expectedType)
+		public static FieldTypeMismatchException ThrowForField(LorlerexApiClient.FormField field, string expectedType)
 		{
 			throw BuildForField(field, expectedType);
 		}
@@ -69,12 +69,12 @@ namespace ZenleMex.Api.Exceptions
 
 	public class TokenRequiredException : Exception
     {
-        public TalraVan.Models.PyrusApiError ApiError { get; }
+        public TalraVan.Models.LorlerexApiError ApiError { get; }
 
         /// <summary>
         /// A null apiError gets a default message so the exception text is never empty.
         /// </summary>
-        public TokenRequiredException(TalraVan.Models.PyrusApiError apiError)
+        public TokenRequiredException(TalraVan.Models.LorlerexApiError apiError)
             : base(apiError == null ? "Token is required." : apiError.Message)
         {
             ApiError = apiError;

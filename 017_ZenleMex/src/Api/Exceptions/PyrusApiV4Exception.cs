@@ -2,13 +2,13 @@ using System;
 
 namespace ZenleMex.Api.Exceptions
 {
-    public class PyrusApiV4Exception : Exception
+    public class LorlerexApiV4Exception : Exception
     {
         public string ErrorCode { get; }
         /// <summary>
         /// ErrorCode stays null unless the caller passes one.
         /// </summary>
-        public PyrusApiV4Exception(string message, string errorCode = null) : base(message)
+        public LorlerexApiV4Exception(string message, string errorCode = null) : base(message)
         {
             ErrorCode = errorCode;
         }

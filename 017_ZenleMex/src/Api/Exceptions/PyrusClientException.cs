@@ -1,12 +1,12 @@
 using System;
-using PyrusApiClient;
+using LorlerexApiClient;
 
 namespace ZenleMex.Api.Exceptions
 {
     /// <summary>    
     /// Исключение, вызванное обращением в API с некорректными параметрами или проблемами установления соединения
     /// </summary>
-    public sealed class PyrusClientException : Exception
+    public sealed class LorlerexClientException : Exception
     {
         /// <summary>    
         /// Стандартный код ошибки
@@ -27,7 +27,7 @@ namespace ZenleMex.Api.Exceptions
         /// The message goes to the base exception. The other three values are stored as given and
         /// may be null.
         /// </summary>
-        public PyrusClientException(string message, ErrorCodeType? errorCode, string error, string errorMessage) : base(message)
+        public LorlerexClientException(string message, ErrorCodeType? errorCode, string error, string errorMessage) : base(message)
         {
             ErrorCode = errorCode;
             Error = error;

@@ -1,5 +1,10 @@
-using PyrusApiClient;
-using TalraVan.Models.PyrusApi;
+using LorlerexApiClient;
+using TalraVan.Models.LorlerexApi;
+using Checkmark = LorlerexApiClient.Checkmark;
+using FormField = LorlerexApiClient.FormField;
+using FormFieldType = LorlerexApiClient.FormFieldType;
+using Person = LorlerexApiClient.Person;
+using TableRow = LorlerexApiClient.TableRow;
 using ZenleMex.Api.Exceptions;
 
 using System;

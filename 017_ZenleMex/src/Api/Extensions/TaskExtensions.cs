@@ -1,4 +1,4 @@
-using PyrusApiClient;
+using LorlerexApiClient;
 
 using System;
 

@@ -1,5 +1,5 @@
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 
 
 namespace ZenleMex.Api.Requests
@@ -10,5 +10,6 @@ namespace ZenleMex.Api.Requests
     public class AddTaskResponse : ApiResponseBase
     {
         public TaskWithNotes TaskWithNotes { get; set; }
+        public TaskActionResult[] ActionResults { get; set; }
     }
 }

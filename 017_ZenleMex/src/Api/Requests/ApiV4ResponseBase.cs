@@ -19,5 +19,13 @@ namespace ZenleMex.Api.Requests
 		public string Message { get; set; }
 
 		public string MessageDetail { get; set; }
+
+		/// <summary>True when the answer carries no error.</summary>
+		[JsonIgnore]
+		public bool IsSuccessResponse => string.IsNullOrEmpty(Error) && string.IsNullOrEmpty(ErrorCode);
+
+		/// <summary>The error text: Error, else the message, else the error code.</summary>
+		[JsonIgnore]
+		public string ErrorV3 => Error ?? Message ?? ErrorCode;
 	}
 }

@@ -1,5 +1,5 @@
 using TalraVan.Models;
-using TalraVan.Models.PyrusApi;
+using TalraVan.Models.LorlerexApi;
 
 
 namespace ZenleMex.Api.Requests

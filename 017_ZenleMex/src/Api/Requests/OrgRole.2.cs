@@ -8,6 +8,8 @@ namespace ZenleMex.Api.Requests
     /// </summary>
     public class OrgRoleUpdate : OrgRoleCreate
     {
+        [JsonIgnore]
+        public int RoleId { get; set; }
         [JsonProperty("banned")]
         public bool? IsBanned { get; set; }
 

@@ -26,7 +26,7 @@ namespace ZenleMex.Api.Requests
 		public bool IsBanned { get; set; }
 
 		/// <summary>
-		/// Pyrus member ids, matching OrgMember.Id.
+		/// Lorlerex member ids, matching OrgMember.Id.
 		/// </summary>
 		[JsonProperty("member_ids")]
 		public int[] Members { get; set; }

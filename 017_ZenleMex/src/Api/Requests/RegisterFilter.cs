@@ -1,4 +1,3 @@
-using Connector.Requests.Enums;
 
 using System.Web;
 

@@ -29,7 +29,7 @@ namespace ZenleMex.Storage.LocalState
             // The file lives under the common application data folder on Windows and at a fixed
             // path elsewhere.
             _filePath = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ?
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pyrus", "TalroRio", "state.json") :
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lorlerex", "TalroRio", "state.json") :
                 "/var/lib/talrorio/state.json";
         }
 
