@@ -188,7 +188,7 @@ namespace TalraVan
                             // which sets IsCancelled.
                             cancellationToken.ThrowIfCancellationRequested();
 
-                            Guid guid = new Guid((byte[])result.Properties["objectGUID"][0]);
+                            Guid guid = ToGuid(result.Properties["objectGUID"][0]);
                             UserInfo userInfo = new UserInfo(guid, result.Path, isActive: true);
                             if (IsUserOrgatinzationUnit(userInfo.Path))
                             {
@@ -257,7 +257,7 @@ namespace TalraVan
                         {
                             cancellationToken.ThrowIfCancellationRequested();
 
-                            Guid guid = new Guid((byte[])result.Properties["objectGUID"][0]);
+                            Guid guid = ToGuid(result.Properties["objectGUID"][0]);
                             GroupInfo group = new GroupInfo(guid, result.Path);
 
                             foreach (string propName in result.Properties.PropertyNames)
@@ -423,7 +423,7 @@ namespace TalraVan
                         {
                             cancellationToken.ThrowIfCancellationRequested();
 
-                            Guid guid = new Guid((byte[])result.Properties["objectGUID"][0]);
+                            Guid guid = ToGuid(result.Properties["objectGUID"][0]);
 
                             // userAccountControl is not in PropertiesToLoad here, so whether it
                             // comes back depends on the server. When it is absent the user counts
@@ -465,11 +465,24 @@ namespace TalraVan
 
             string prefix = "LDAP://";
             if (path.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))
-                key = path.Substring(prefix.Length);
+                key = LdapPathTools.PathWithoutLdap(path);
             else
                 key = path;
 
             return true;
+        }
+
+        /// <summary>
+        /// objectGUID comes as 16 bytes; Mono's System.DirectoryServices hands every value over as a string
+        /// (binary ones UTF-8 decoded). Its bytes are the GUID when they decode losslessly, else their MD5 is
+        /// used: stable for the entry, but not the directory's own GUID.
+        /// </summary>
+        private static Guid ToGuid(object value)
+        {
+            if (value is byte[] raw)
+                return new Guid(raw);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes((string)value);
+            return new Guid(bytes.Length == 16 ? bytes : System.Security.Cryptography.MD5.Create().ComputeHash(bytes));
         }
 
         private static bool IsUserOrgatinzationUnit(string path)
@@ -503,7 +516,7 @@ namespace TalraVan
             {
                 // check if the user account is disabled
                 // see http://msdn.microsoft.com/library/en-us/adschem/adschem/a_useraccountcontrol.asp
-                int userFlags = (int) uacProperties[0];
+                int userFlags = Convert.ToInt32(uacProperties[0]);
 
                 // 0x0002 -- ADS_UF_ACCOUNTDISABLE
                 return !Convert.ToBoolean(userFlags & 0x0002);

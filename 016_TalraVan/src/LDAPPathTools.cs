@@ -6,7 +6,13 @@ namespace TalraVan
 		public static string PathWithoutLdap(string path)
 		{
 			if (path?.StartsWith(LDAP, System.StringComparison.InvariantCultureIgnoreCase) ?? false)
-				return path.Substring(LDAP.Length);
+			{
+				// "LDAP://server[:port]/DN" (bound to a server, as every path under Mono is) gives the DN,
+				// as group members name it; "LDAP://DN" gives the DN.
+				var rest = path.Substring(LDAP.Length);
+				int slash = rest.IndexOf('/');
+				return slash > 0 && rest.IndexOf('=') > slash ? rest.Substring(slash + 1) : rest;
+			}
 			return path;
 		}
 

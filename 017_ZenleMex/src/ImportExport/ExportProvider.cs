@@ -144,7 +144,8 @@ namespace ZenleMex.ImportExport
 		/// </summary>
 		public virtual async Task DoExportAsync(IEnumerator<TaskWithNotes> tasks)
 		{
-			while (tasks.MoveNext())
+			// The worker hands the enumerator over already on the first task.
+			do
 			{
 				var task = tasks.Current;
 				Logger.Log($"Processing task {task.Id}.");
@@ -241,7 +242,7 @@ namespace ZenleMex.ImportExport
 					}
 					break;
 				}
-			}
+			} while (tasks.MoveNext());
 
 			Logger.Log($"Export cycle finished. Completed: {Success}, pending: {Pending}, errors: {Errors}.");
 		}

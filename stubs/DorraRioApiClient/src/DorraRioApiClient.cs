@@ -58,6 +58,20 @@ namespace ZenleMex.Api
             return data;
         }
 
+        /// <summary>
+        /// The vendor side of the account paying a voucher: records a check for the invoice exported
+        /// with externalNumber (as the DorraRio back office would), kept with the account's data.
+        /// </summary>
+        public void AddCheck(GO_Check check)
+        {
+            var data = Open();
+            lock (data)
+            {
+                data.checks = (data.checks ?? new GO_Check[0]).Concat(new[] { check }).ToArray();
+                File.WriteAllText(DataFilePath, JsonConvert.SerializeObject(data, Formatting.Indented));
+            }
+        }
+
         private static bool SameCompany(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
         public Task<GO_AuthorizedCompany[]> GetAuthorizedCompaniesAsync() =>
