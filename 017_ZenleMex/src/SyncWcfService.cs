@@ -1593,7 +1593,7 @@ namespace ZenleMex
         public void WriteEventLog(string message)
         {
             if (!string.IsNullOrEmpty(message))
-                EventLogger.WriteInformation(message);
+                Logger.Info(message);
         }
 
         /// <summary>

@@ -132,11 +132,13 @@ namespace TalraVan.Logging
 				_eventLog = new EventLog("Lorlerex Sync", Environment.MachineName,
 					"Lorlerex Sync");
 
-				// The overflow policy is set only when the log does not exist yet.
+				// The overflow policy is set only when the log does not exist yet; Mono's file-backed
+				// event log (MONO_EVENTLOG_TYPE=local) has none and refuses it.
 				if (!EventLog.Exists("Lorlerex Sync"))
 				{
 					_eventLog.WriteEntry("New log has been initialized.");
-					_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+					try { _eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0); }
+					catch (NotSupportedException) { }
 				}
 
 				_eventLog.EnableRaisingEvents = true;

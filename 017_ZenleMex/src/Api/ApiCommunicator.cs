@@ -117,6 +117,7 @@ namespace ZenleMex.Api
                     var baseUrl = tokenResponse.BaseUrl ?? _settings.Server ?? EndpointManager.BaseUrls.MainCloudUrl;
                     Endpoints = new EndpointManager(baseUrl, tokenResponse.ApiUrl ?? baseUrl, tokenResponse.FilesUrl ?? baseUrl);
                     AccessToken = tokenResponse.AccessToken;
+                    Logger.Info($"Signed in as '{login}' to {baseUrl}.");
                     return new GetAccessTokenResult(GetAccessTokenResultCode.Success);
                 }
 

@@ -76,6 +76,7 @@ namespace ZenleMex.Sync
             {
                 // сначала загружаем настройки и только потом позволяем фоновым потокам обновлять сервис.
                 Container.Load(settingFromServer);
+                Logger.Info($"Sync settings loaded: {settingFromServer.Catalogs?.Length ?? 0} catalogs, {settingFromServer.Forms?.Length ?? 0} forms.");
                 // Duplicate ids are not migrated here; that is done below after the running items
                 // are read from the file, so the migration can carry them over.
                 await GetActualItemsAsync(migrateDuplicateSyncIds: false);
