@@ -89,6 +89,9 @@ namespace Bridevel.BusinessLogic
 				if (dataSet == null)
 				{
 					LoadDefaultSchema();
+					// A query whose schema is built later starts from an empty DataSet.
+					if (dataSet == null)
+						dataSet = new DataSet();
 					if (monitorsDetached == 0)
 					{
 						HookTables(true);

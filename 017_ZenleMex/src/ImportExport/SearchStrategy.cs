@@ -99,6 +99,7 @@ namespace ZenleMex.ImportExport
                     break;
 
                 case FieldTypeId.DateTime:
+                case FieldTypeId.Date:
                     if (o is DateTime d)
                         fv.Date = d;
                     else

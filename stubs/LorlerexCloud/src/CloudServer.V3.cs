@@ -232,7 +232,10 @@ namespace LorlerexCloud
         {
             if (!_catalogs.TryGetValue(id, out var catalog))
                 return V3Error("CatalogNotFound", $"Catalog {id} not found.");
-            return Json(new JObject { ["CatalogData"] = new JObject { ["CatalogId"] = id, ["Data"] = catalog["Items"] } });
+            // Each row carries its key: the value of the first (key) column.
+            var data = new JArray(((JArray)catalog["Items"]).OfType<JObject>().Select(i =>
+                new JObject(i) { ["Key"] = (i["Values"] as JArray)?.FirstOrDefault() }));
+            return Json(new JObject { ["CatalogData"] = new JObject { ["CatalogId"] = id, ["Data"] = data } });
         }
 
         private Reply AddCatalog(JObject body)

@@ -175,7 +175,7 @@ namespace Oracle.StandIn
         public override void Cancel() => inner.Cancel();
         public override void Prepare() => inner.Prepare();
         protected override DbParameter CreateDbParameter() => NewParameter();
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => inner.ExecuteReader(behavior);
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => new OracleDataReaderCore(inner.ExecuteReader(behavior));
         public override int ExecuteNonQuery() => inner.ExecuteNonQuery();
         public override object ExecuteScalar() => inner.ExecuteScalar();
     }

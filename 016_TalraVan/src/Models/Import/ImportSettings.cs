@@ -114,7 +114,7 @@ namespace TalraVan.Models.Import
             res.TablePkFields = this.TablePkFields?.ToArray();
             // Entries of Rules that are not ImportRule are dropped from the clone, and each kept
             // rule is cloned on its own, not shared.
-            res.Rules = Rules?.OfType<ImportRule>().Select(x => (ImportRule)x.Clone()).ToArray();
+            res.Rules = Rules?.OfType<ImportRule>().Select(x => (RuleBase)x.Clone()).ToArray();
 
             return res;
         }

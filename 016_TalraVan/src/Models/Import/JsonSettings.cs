@@ -117,7 +117,8 @@ namespace TalraVan.Models.Import
                    PkFields = ImportSettings.PkFields,
                    TablePkFields = ImportSettings.TablePkFields,
                    NoCsvHeaders = ImportSettings.NoCsvHeaders,
-                   Rules = ConverImportRules(ImportSettings.ImportRules),
+                   // A RuleBase[] proper: Mono's DataContractSerializer cannot write an ImportRule[] held in a RuleBase[] member.
+                   Rules = ConverImportRules(ImportSettings.ImportRules).ToArray<RuleBase>(),
                    ResultUser = ImportSettings.ResultUser,
                    ScheduledTimes = ImportSettings.ScheduledTimes,
                    ScheduledPeriod = ImportSettings.ScheduledPeriod,
