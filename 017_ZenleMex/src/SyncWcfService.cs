@@ -1619,28 +1619,10 @@ namespace ZenleMex
                     Logger.Info("Sending logs to Lorlerex...");
 
                     var exportedFileNames = new List<string>();
-                    using (var logSession = new EventLogSession())
-                    {
-                        // Exports only OS events from the last 24 hours. A log that cannot be
-                        // exported is logged and skipped, and the remaining logs are still sent.
-                        var exportSince = DateTime.UtcNow.AddDays(-1);
-                        string logQuery = $"*[System[TimeCreated[@SystemTime > '{exportSince:O}']]]";
-                        string[] logNames = { "Application", "System", "TalroRio" };
-                        foreach (var logName in logNames)
-                        {
-                            Logger.Info($"Querying '{logName}' OS event log...");
-                            try
-                            {
-                                var fileName = Path.Combine(Path.GetTempPath(), Util.EscapeFileName($"{logName}-{userInfo?.Id}-{exportSince:s}") + ".evtx");
-                                logSession.ExportLogAndMessages(logName, PathType.LogName, logQuery, fileName, false, CultureInfo.CurrentCulture);
-                                exportedFileNames.Add(fileName);
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.Error(ex);
-                            }
-                        }
-                    }
+                    // The OS event logs (EventLogSession) exist on Windows only; under Mono the
+                    // method that reads them cannot be loaded, and the text logs are sent alone.
+                    try { ExportOsEventLogs(userInfo, exportedFileNames); }
+                    catch (Exception ex) when (ex is TypeLoadException || ex is MissingMethodException || ex is PlatformNotSupportedException) { Logger.Error(ex); }
                     var textLogsZip = Path.Combine(Path.GetTempPath(), $"TalroRioLogs-{DateTime.UtcNow:yyyyMMddHHmmss}.zip");
                     bool hasTextLogs = ZipLogFolder(textLogsZip);
                     await _notifyer.SendFilesToSupportAsync(userInfo?.Id, userInfo?.OrganizationId, hasTextLogs ? textLogsZip : null, exportedFileNames.ToArray());
@@ -1658,6 +1640,33 @@ namespace ZenleMex
             // Returns the pending operation. Its final state is read later through
             // CheckSendLogsStatus using the same id.
             return Task.FromResult(_sendLogsOperation);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ExportOsEventLogs(UserInfo userInfo, List<string> exportedFileNames)
+        {
+            using (var logSession = new EventLogSession())
+            {
+                // Exports only OS events from the last 24 hours. A log that cannot be
+                // exported is logged and skipped, and the remaining logs are still sent.
+                var exportSince = DateTime.UtcNow.AddDays(-1);
+                string logQuery = $"*[System[TimeCreated[@SystemTime > '{exportSince:O}']]]";
+                string[] logNames = { "Application", "System", "TalroRio" };
+                foreach (var logName in logNames)
+                {
+                    Logger.Info($"Querying '{logName}' OS event log...");
+                    try
+                    {
+                        var fileName = Path.Combine(Path.GetTempPath(), Util.EscapeFileName($"{logName}-{userInfo?.Id}-{exportSince:s}") + ".evtx");
+                        logSession.ExportLogAndMessages(logName, PathType.LogName, logQuery, fileName, false, CultureInfo.CurrentCulture);
+                        exportedFileNames.Add(fileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex);
+                    }
+                }
+            }
         }
 
         public Task<AsyncOperation<int>> CheckSendLogsStatus()

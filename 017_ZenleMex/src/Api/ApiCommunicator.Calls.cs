@@ -265,7 +265,10 @@ namespace ZenleMex.Api
 
         public Task<AddTaskResponse> CommentTaskAsync(AddCommentParams parameters) => AddCommentOrThrowAsync(parameters);
 
-        /// <summary>Comment with form changes and attachments written after an export.</summary>
+        /// <summary>
+        /// Comment with form changes and attachments written after an export; an export that gives
+        /// no text of its own (CSV, XML) writes the export's success line, so the comment is never empty.
+        /// </summary>
         public async Task<AddTaskResponse> AddCommentExtendedAsync(int taskId, string text, FormFieldValue[] changes, string[] attachmentIds, SyncId exportId)
         {
             try
@@ -273,7 +276,7 @@ namespace ZenleMex.Api
                 return await AddCommentOrThrowAsync(new AddCommentParams
                 {
                     TaskId = taskId,
-                    Text = text,
+                    Text = string.IsNullOrEmpty(text) ? string.Format(TalraVan.Resources.SyncText.ExportTaskSuccessful, taskId) : text,
                     FormChanges = changes,
                     AttachmentIds = attachmentIds
                 }).ConfigureAwait(false);
@@ -402,11 +405,14 @@ namespace ZenleMex.Api
             return tasks;
         }
 
-        /// <summary>Register tasks; requireArchive also takes closed (archived) tasks.</summary>
+        /// <summary>
+        /// Register tasks. As the callers use it, requireArchive true keeps to open tasks (step
+        /// imports, exports without finished tasks) and false takes closed tasks too.
+        /// </summary>
         public Task<List<ClientTask>> GetFilteredRegisterTasksV4Async(int formId, RegisterFilter[] filter = null, DateTime? modifiedDateFrom = null,
             DateTime? modifiedDateTo = null, bool requireArchive = false, IWorkerLogger logger = null)
         {
-            return GetRegisterV4Async(formId, filter, null, modifiedDateFrom, modifiedDateTo, !requireArchive, null, logger);
+            return GetRegisterV4Async(formId, filter, null, modifiedDateFrom, modifiedDateTo, requireArchive, null, logger);
         }
 
         /// <summary>Register tasks converted to the program's task model.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Deployment.WindowsInstaller;
 using TalraVan.Logging;
 using TalraVan.Utils;
 using Serilog.Context;
@@ -122,8 +123,11 @@ namespace ZenleMex.Sync
         /// </summary>
         private static string GetVersion(string msi, string name = "ProductVersion")
         {
-            // The tree's own MsiHelper reads the Property table; it reads ProductVersion only.
-            return name == "ProductVersion" ? MsiHelper.GetMsiVersion(msi) : null;
+            using (var database = new Database(msi))
+            {
+                string q = "SELECT `Value` FROM `Property` WHERE `Property` = '{0}'";
+                return database.ExecuteScalar(q, name) as string;
+            }
         }
 
         /// <summary>
