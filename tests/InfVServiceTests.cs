@@ -165,4 +165,69 @@ public class InfVServiceTests
             Assert.Equal(new[] { "V1|Acme" }, catalog["Items"].Select(i => string.Join("|", i["Values"].Select(v => (string)v).Take(2))));
         }
     }
+
+    const string PurchaseOrderOfTheRun =
+        "INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1);" +
+        "INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0);" +
+        "INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08');" +
+        "INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)";
+
+    static void Import(ServiceHarness harness, int formId, ImportSettings settings, int taskId)
+    {
+        var before = Task(harness, taskId)["Notes"].Count();
+        harness.Service.StartImport(new ImportJob { FormId = formId, Settings = settings });
+        Assert.True(ServiceHarness.WaitFor(() => Task(harness, taskId)["Notes"].Count() > before, 60), harness.ServiceLog() + harness.Output);
+    }
+
+    [Fact]
+    public void PurchaseOrderImport_FillsTheInvoiceTaskWithTheVendorAndTheOrderLines()
+    {
+        using (var db = new InfVDatabase())
+        using (var harness = new ServiceHarness(Seed(703, Field(1, "PO Number", "String"), Field(2, "Vendor", "String"), Field(3, "Invoice Total", "Money"), Field(4, "Lines", "Table"),
+                   Field(5, "Item Description", "String", 4), Field(6, "Item Qty", "Number", 4), Field(7, "Item Price", "Money", 4), Field(8, "Item GL Code", "String", 4),
+                   Field(9, "u_HasDiffBetweenPOTotalAndInvoiceTotal", "Checkmark"), Field(10, "Line No", "String", 4))))
+        {
+            db.Run(PurchaseOrderOfTheRun);
+            harness.Service.AddOrUpdateInfVDataSource(Source(db));
+            var settings = new ImportSettings
+            {
+                Id = "infv-po", Name = "VISUAL PO import", IntegrationType = IntegrationType.InfVPurchaseOrderImport, SyncManagers = new int[0], DataSourceId = DataSourceId, SourceNumberFieldId = 1,
+                FieldsMapping = new[] { Map(2, "VendorID"), Map(5, "PartIDAndDescription", "Item"), Map(6, "Qty", "Item"), Map(7, "UnitPrice", "Item"), Map(8, "GLExpenseAccountID", "Item"), Map(10, "LineNo", "Item") }
+            };
+            var taskId = AddTask(harness, 703, new JObject { ["FieldId"] = 1, ["Text"] = "PO1" }, new JObject { ["FieldId"] = 3, ["Amount"] = 100 });
+
+            Import(harness, 703, settings, taskId);
+
+            Assert.Contains(Comments(harness, taskId), c => c.Contains("Loaded 1 purchase order(s).") && c.Contains("Variance: 0"));
+            Assert.Equal("V1", (string)Value(harness, taskId, 2)?["Text"]);
+            Assert.Equal("PART#: P1 Steel rod|10|10|5200|1", string.Join("|", new[] { 5, 6, 7, 8, 10 }.Select(f => Task(harness, taskId)["Form"].Single(v => (int)v["Field"]["Id"] == f && v["RowId"] != null))
+                .Select(v => (string)(v["Text"] ?? v["Number"] ?? v["Decimal"]))));
+            Assert.NotEqual("Checked", (string)Value(harness, taskId, 9)?["Checkmark"]);
+        }
+    }
+
+    [Fact]
+    public void GRMatching_WritesTheReceiverOfEachInvoiceLine_AndApprovesTheTask()
+    {
+        using (var db = new InfVDatabase())
+        using (var harness = new ServiceHarness(Seed(704, Field(1, "PO Number", "String"), Field(2, "Lines", "Table"), Field(3, "Line No", "String", 2), Field(4, "Qty", "Number", 2),
+                   Field(5, "Receiver", "String", 2), Field(6, "Received", "Date", 2))))
+        {
+            db.Run(PurchaseOrderOfTheRun);
+            harness.Service.AddOrUpdateInfVDataSource(Source(db));
+            var settings = new ImportSettings
+            {
+                Id = "infv-grm", Name = "VISUAL GR matching", IntegrationType = IntegrationType.InfVGRMatching, SyncManagers = new int[0], DataSourceId = DataSourceId, SourceNumberFieldId = 1,
+                FieldsMapping = new[] { Map(3, "LineNo", "Item"), Map(4, "Qty", "Item"), Map(5, "Receipt:ReceiverID", "Item"), Map(6, "Receipt:ReceivedDate", "Item") }
+            };
+            var taskId = AddTask(harness, 704, new JObject { ["FieldId"] = 1, ["Text"] = "PO1" }, new JObject { ["FieldId"] = 2, ["Rows"] = new JArray(new JObject { ["Id"] = 1 }) },
+                new JObject { ["FieldId"] = 3, ["RowId"] = 1, ["Text"] = "1" }, new JObject { ["FieldId"] = 4, ["RowId"] = 1, ["Number"] = 10 });
+
+            Import(harness, 704, settings, taskId);
+
+            Assert.Equal("RC1", (string)Value(harness, taskId, 5)?["Text"]);
+            Assert.Equal(new DateTime(2026, 1, 8), ((DateTime)Value(harness, taskId, 6)["Date"]).Date);
+            Assert.Equal("Approved", (string)Task(harness, taskId)["Notes"].Last()["ApprovalChoice"]);
+        }
+    }
 }

@@ -30,14 +30,17 @@ namespace Tests
 
 		public InfVDatabase()
 		{
+			// The role and the grant on pg_authid are shared: test classes running side by side make them one at a time.
 			lock (Sync)
+			{
 				Name = $"infv_test_{System.Diagnostics.Process.GetCurrentProcess().Id}_{++counter}";
-			Execute(Pg("postgres"),
-				$"DO $$ BEGIN IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = '{Owner}') THEN CREATE ROLE {Owner} LOGIN; END IF; END $$",
-				$"ALTER ROLE {Owner} PASSWORD '{OwnerPassword}'",
-				$"DROP DATABASE IF EXISTS {Name} WITH (FORCE)", $"CREATE DATABASE {Name} OWNER {Owner}");
-			// The stand-in checks the password against the role's verifier where the role may read it.
-			Execute(Pg(Name), $"GRANT SELECT ON pg_authid TO {Owner}");
+				Execute(Pg("postgres"),
+					$"DO $$ BEGIN IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = '{Owner}') THEN CREATE ROLE {Owner} LOGIN; END IF; END $$",
+					$"ALTER ROLE {Owner} PASSWORD '{OwnerPassword}'",
+					$"DROP DATABASE IF EXISTS {Name} WITH (FORCE)", $"CREATE DATABASE {Name} OWNER {Owner}");
+				// The stand-in checks the password against the role's verifier where the role may read it.
+				Execute(Pg(Name), $"GRANT SELECT ON pg_authid TO {Owner}");
+			}
 			var schema = Path.Combine(Path.GetDirectoryName(typeof(ConnectorFactory).Assembly.Location), "schema", "infv_postgres.sql");
 			Execute(Pg(Name, Owner), File.ReadAllText(schema));
 			lock (Sync)
