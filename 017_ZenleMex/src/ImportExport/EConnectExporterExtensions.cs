@@ -42,6 +42,16 @@ namespace ZenleMex.ImportExport
             return proxy.Connector.GetPMNextVoucherNumber(connectionString);
         }
 
+        public GP_NextReceiptResult GetNextPOPReceiptNumber(string connectionString)
+        {
+            return proxy.Connector.GetNextPOPReceiptNumber(connectionString);
+        }
+
+        public GP_ProviderResult CreateMatchInvoiceTransactionEntity(string connectionString, GP_POPEnterMatchInvoiceType transaction)
+        {
+            return proxy.Connector.CreateMatchInvoiceTransactionEntity(connectionString, transaction);
+        }
+
         public void Dispose()
         {
             proxy.Dispose();

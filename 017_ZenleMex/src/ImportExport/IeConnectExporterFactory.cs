@@ -13,6 +13,8 @@ namespace ZenleMex.ImportExport
 	{
 		GP_NextVoucherResult GetPMNextVoucherNumber(string connectionString);
 		GP_ProviderResult CreatePMTransactionEntity(string connectionString, GP_PMTransactionType transaction);
+		GP_NextReceiptResult GetNextPOPReceiptNumber(string connectionString);
+		GP_ProviderResult CreateMatchInvoiceTransactionEntity(string connectionString, GP_POPEnterMatchInvoiceType transaction);
 	}
 	/// <summary>
 	/// Lookups and attachments against one GP company database, bound to the connection string

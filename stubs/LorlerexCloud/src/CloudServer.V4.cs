@@ -63,7 +63,7 @@ namespace LorlerexCloud
         };
 
         /// <summary>One field value (v3 shape) in the v4 client shape.</summary>
-        private JObject FieldV4(JObject value, int? formId)
+        private JObject FieldV4(JObject value, int? formId, IEnumerable<JObject> cells = null)
         {
             var id = (int?)value["Field"]?["Id"] ?? 0;
             var kind = FieldKind(FieldMeta(formId, id)?["FieldType"]);
@@ -90,9 +90,24 @@ namespace LorlerexCloud
                     };
                     break;
                 case "form_link": field["value"] = new JObject { ["task_ids"] = value["TaskIds"] }; break;
+                case "table": field["value"] = new JArray((value["Rows"] as JArray ?? new JArray()).Select(r => new JObject { ["row_id"] = r["Id"], ["cells"] = new JArray(cells?.Where(c => (int?)c["RowId"] == (int?)r["Id"]).Select(c => FieldV4(c, formId))) })); break;
                 default: field["value"] = value["Text"] ?? value["Phone"]?["Number"]; break;
             }
             return field;
+        }
+
+        /// <summary>
+        /// A table's cells (values with a row of a table the task holds) go inside the table's rows, as the v4 API
+        /// nests them; other values stay at the top level.
+        /// </summary>
+        private IEnumerable<JObject> TopLevelV4(JArray form, int? formId)
+        {
+            var values = form.OfType<JObject>().ToList();
+            var tables = values.Where(v => FieldKind(FieldMeta(formId, (int?)v["Field"]?["Id"] ?? 0)?["FieldType"]).V4 == "table")
+                .ToDictionary(v => (int)v["Field"]["Id"], v => v);
+            int? TableOf(JObject v) => (int?)FieldMeta(formId, (int?)v["Field"]?["Id"] ?? 0)?["ParentId"] is int parent && tables.ContainsKey(parent) && v["RowId"]?.Type == JTokenType.Integer ? parent : (int?)null;
+            foreach (var value in values.Where(v => TableOf(v) == null))
+                yield return tables.ContainsValue(value) ? FieldV4(value, formId, values.Where(v => TableOf(v) == (int)value["Field"]["Id"])) : FieldV4(value, formId);
         }
 
         private JObject ToV4(JObject task)
@@ -104,7 +119,7 @@ namespace LorlerexCloud
                 ["id"] = task["Id"], ["form_id"] = formId, ["subject"] = task["Subject"] ?? task["Text"],
                 ["create_date"] = task["CreateDate"], ["last_modified_date"] = task["ModifiedDate"], ["close_date"] = task["CloseDate"],
                 ["author"] = PersonV4(task["Author"]), ["current_step"] = task["CurrentStep"],
-                ["fields"] = new JArray(((JArray)task["Form"]).OfType<JObject>().Select(v => FieldV4(v, formId))),
+                ["fields"] = new JArray(TopLevelV4((JArray)task["Form"], formId)),
                 ["comments"] = new JArray(((JArray)task["Notes"]).OfType<JObject>().Select(n => new JObject
                 {
                     ["id"] = n["Id"], ["text"] = n["Text"], ["create_date"] = n["CreateDate"], ["author"] = PersonV4(n["Author"]),

@@ -359,7 +359,8 @@ namespace SAPbobsCOM
         public double Quantity { get => Get<double>("Quantity"); set => Set("Quantity", value); }
         public double LineTotal { get => Get<double>("LineTotal"); set => Set("LineTotal", value); }
         public double TaxTotal => Get<double>("TaxTotal");
-        public double RemainingOpenQuantity => Get<double>("RemainingOpenQuantity");
+        // The DI API's name for the line's OpenQty column, which postings based on the line reduce.
+        public double RemainingOpenQuantity => Get<double>("OpenQty");
         public double UnitsOfMeasurment { get => Cur.Has("UnitsOfMeasurment") ? Get<double>("UnitsOfMeasurment") : 1; set => Set("UnitsOfMeasurment", value); }
         public int BaseEntry { get => Get<int>("BaseEntry"); set => Set("BaseEntry", value); }
         public int BaseLine { get => Get<int>("BaseLine"); set => Set("BaseLine", value); }
