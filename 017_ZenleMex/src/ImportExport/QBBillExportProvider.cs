@@ -41,6 +41,8 @@ namespace ZenleMex.ImportExport
             var formValues = FormHelper.GetFormValueCodes(tableDic, Form, task);
             var exportRequest = new QBExportRequest
             {
+                ResultTxnIDFieldId = Settings.ResultTxnIDFieldId,
+                ResultRefNumberFieldId = Settings.ResultRefNumberFieldId,
                 TaskId = task.Id,
                 FormId = FormId,
                 FormName = Settings.Name,
