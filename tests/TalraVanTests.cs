@@ -55,8 +55,8 @@ namespace Tests
             "InfV_PaymentNotFound:1 InfV_ResultInvoiceDocument:1 InfV_VoucherIsCancelled:1 InfV_VoucherNotFound:1 " +
             "KeyColumnMustBeUnique:1 MappedFieldNotFound:1 MappingNotFound:1 MatchFieldCodeNotFound:1 " +
             "MatchTaskGetError:1 MultiplePODocsFoundWithNumber:1 NullResult:1 OdbcExcelDriverNotInstalled:1 " +
-            "OdbcFileNotExists:1 OdbcSourceIsNotAccessible:1 OneSContractorExportError:1 " +
-            "OneSContractorExportSuccess:1 OneSPaymentOrderExportError:1 OneSPaymentOrderExportSuccess:1 " +
+            "OdbcFileNotExists:1 OdbcSourceIsNotAccessible:1 " +
+            "OneSContractorExportSuccess:1 OneSPaymentOrderExportSuccess:1 " +
             "OraDb_ErrorConnection:1 OutOfRangeValue:2 PODocsNotFoundWithNumber:1 PONumberFieldNotMapped:1 " +
             "ProcessTaskException:2 ProcessTaskExceptionShort:1 QBExportResultProcessing:1 " +
             "QBExportResultProcessingTask:1 QB_CheckingDuplicateSuccess:1 QB_DataSourceIsEmpty:1 " +
