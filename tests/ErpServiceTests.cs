@@ -9,6 +9,7 @@ using TalraVan.Models.Import;
 using TalraVan.Odbc;
 using Tests;
 using Xunit;
+using static ServiceHarness;
 
 /// <summary>
 /// The service's Oracle, SAP Business One, Dynamics GP and SAP ERP jobs run from the service's start
@@ -39,41 +40,6 @@ public class ErpServiceTests : IClassFixture<ErpHelperFixture>, IClassFixture<Er
 
         public void Dispose() => template.Dispose();
     }
-
-    static JObject Field(int id, string name, string type, int? parent = null) =>
-        new JObject { ["LocalId"] = id, ["Name"] = name, ["Code"] = name, ["FieldType"] = type, ["ParentId"] = parent, ["IsTable"] = type == "Table" };
-
-    /// <summary>The harness's seed with one more form.</summary>
-    static JObject Seed(int formId, params JObject[] fields)
-    {
-        var seed = ServiceHarness.Seed();
-        ((JArray)seed["forms"]).Add(new JObject { ["id"] = formId, ["name"] = "Form " + formId, ["steps"] = new JArray("Approval"), ["fields"] = new JArray(fields) });
-        return seed;
-    }
-
-    /// <summary>Makes a task in the stand-in through its v3 addform call; values are FormFieldValue changes.</summary>
-    static int AddTask(ServiceHarness harness, int formId, params JObject[] values)
-    {
-        using (var web = new WebClient { Encoding = Encoding.UTF8 })
-        {
-            web.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var token = (string)JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "api/v4/auth",
-                new JObject { ["login"] = ServiceHarness.Login, ["security_key"] = ServiceHarness.Secret }.ToString()))["access_token"];
-            web.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-            web.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var reply = JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "restapi/addform", new JObject { ["FormId"] = formId, ["Fields"] = new JArray(values) }.ToString()));
-            return (int)reply["TaskWithNotes"]["Id"];
-        }
-    }
-
-    static JObject Task(ServiceHarness harness, int id) =>
-        harness.CloudState()["Tasks"].OfType<JObject>().Single(t => (int)t["Id"] == id);
-
-    static string[] Comments(ServiceHarness harness, int id) =>
-        Task(harness, id)["Notes"].Select(n => (string)n["Text"]).Where(t => t != null).ToArray();
-
-    static JToken Value(ServiceHarness harness, int taskId, int fieldId) =>
-        Task(harness, taskId)["Form"].FirstOrDefault(v => (int)v["Field"]["Id"] == fieldId);
 
     /// <summary>Runs an export job as the client's Run now does and waits until a comment is added to the task.</summary>
     static void Export(ServiceHarness harness, int formId, ExportSettings settings, int taskId)

@@ -9,6 +9,7 @@ using TalraVan.Models;
 using TalraVan.Models.Import;
 using Tests;
 using Xunit;
+using static ServiceHarness;
 
 /// <summary>
 /// The service's Dorveren VISUAL (InfV) jobs from the service's start (ServiceHarness: ZenleMex.exe -console against
@@ -18,39 +19,6 @@ using Xunit;
 public class InfVServiceTests
 {
     const string DataSourceId = "infv-ds";
-
-    static JObject Field(int id, string name, string type, int? parent = null) =>
-        new JObject { ["LocalId"] = id, ["Name"] = name, ["Code"] = name, ["FieldType"] = type, ["ParentId"] = parent, ["IsTable"] = type == "Table" };
-
-    static JObject Seed(int formId, params JObject[] fields)
-    {
-        var seed = ServiceHarness.Seed();
-        ((JArray)seed["forms"]).Add(new JObject { ["id"] = formId, ["name"] = "Form " + formId, ["steps"] = new JArray("Approval"), ["fields"] = new JArray(fields) });
-        return seed;
-    }
-
-    static int AddTask(ServiceHarness harness, int formId, params JObject[] values)
-    {
-        using (var web = new WebClient { Encoding = Encoding.UTF8 })
-        {
-            web.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var token = (string)JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "api/v4/auth",
-                new JObject { ["login"] = ServiceHarness.Login, ["security_key"] = ServiceHarness.Secret }.ToString()))["access_token"];
-            web.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-            web.Headers[HttpRequestHeader.ContentType] = "application/json";
-            var reply = JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "restapi/addform", new JObject { ["FormId"] = formId, ["Fields"] = new JArray(values) }.ToString()));
-            return (int)reply["TaskWithNotes"]["Id"];
-        }
-    }
-
-    static JObject Task(ServiceHarness harness, int id) =>
-        harness.CloudState()["Tasks"].OfType<JObject>().Single(t => (int)t["Id"] == id);
-
-    static string[] Comments(ServiceHarness harness, int id) =>
-        Task(harness, id)["Notes"].Select(n => (string)n["Text"]).Where(t => t != null).ToArray();
-
-    static JToken Value(ServiceHarness harness, int taskId, int fieldId) =>
-        Task(harness, taskId)["Form"].FirstOrDefault(v => (int)v["Field"]["Id"] == fieldId);
 
     static void Export(ServiceHarness harness, int formId, ExportSettings settings, int taskId)
     {
