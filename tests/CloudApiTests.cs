@@ -79,14 +79,14 @@ public class CloudApiTests : IDisposable
 
         await api.SetSyncSettingsV2Async(new SetSyncSettingsV2Params
         {
-            NewOrgSettings = new OrganizationSettingItem { OrgId = 7, Value = "{\"a\":1}" },
-            ChangedFormsSettings = new[] { new FormSettingItem { FormTemplateId = 500, Value = "{\"f\":2}" } },
+            NewOrgSettings = new OrganizationSettingItem { OrgId = 7, Version = 1, Value = "{\"a\":1}" },
+            ChangedFormsSettings = new[] { new FormSettingItem { FormTemplateId = 500, Version = 1, Value = "{\"f\":2}" } },
             ChangedCatalogsSettings = new CatalogSettingItem[0]
         });
         var all = await api.GetSyncSettingsV2Async(-1);
         await api.SetSyncSettingsV2Async(new SetSyncSettingsV2Params
         {
-            ChangedFormsSettings = new[] { new FormSettingItem { FormTemplateId = 500, Value = "{\"f\":3}" } },
+            ChangedFormsSettings = new[] { new FormSettingItem { FormTemplateId = 500, Version = 2, Value = "{\"f\":3}" } },
             ChangedCatalogsSettings = new CatalogSettingItem[0]
         });
         var newer = await api.GetSyncSettingsV2Async(all.OrganizationSettings.Version);
@@ -95,6 +95,6 @@ public class CloudApiTests : IDisposable
         Assert.Equal("{\"f\":2}", all.Forms.Single().Value);
         Assert.Null(newer.OrganizationSettings);
         Assert.Equal("{\"f\":3}", newer.Forms.Single().Value);
-        Assert.True(newer.Forms.Single().Version > all.OrganizationSettings.Version);
+        Assert.Equal(2, newer.Forms.Single().Version);
     }
 }

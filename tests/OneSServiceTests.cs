@@ -59,7 +59,7 @@ namespace Tests
 			});
 			((JArray)seed["catalogs"]).Add(new JObject
 			{
-				["Id"] = ContractorsCatalogId, ["Name"] = "1C contractors", ["Columns"] = new JArray("Id", "Name", "INN"),
+				["Id"] = ContractorsCatalogId, ["Name"] = "1C contractors", ["Columns"] = new JArray("Id", "Name", "INN"), ["CatalogType"] = "Contractors",
 				["Items"] = JArray.Parse(@"[ [ ""000000001"", ""ООО Альфа"", ""7701000001"" ] ]")
 			});
 			return seed;
@@ -235,7 +235,7 @@ namespace Tests
 			}
 		}
 
-		[Fact(Skip = "Fails now and then: a catalog sync that starts as the settings refresh replaces the catalog never reaches the helper (open in the service).")]
+		[Fact]
 		public void ContractorsCatalog_ReachesTheCloudCatalog()
 		{
 			using (var harness = Start())

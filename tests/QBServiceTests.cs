@@ -80,7 +80,7 @@ namespace Tests
 			});
 			((JArray)seed["catalogs"]).Add(new JObject
 			{
-				["Id"] = PartitionedCatalogId, ["Name"] = "QB vendors by company", ["Columns"] = new JArray(VendorColumns),
+				["Id"] = PartitionedCatalogId, ["Name"] = "QB vendors by company", ["Columns"] = new JArray(VendorColumns), ["CatalogType"] = "Vendors",
 				["Items"] = JArray.Parse(@"[ [ ""V-1@SERVICETESTCO"", ""Acme (old name)"", ""Service Test Co"" ], [ ""V-9@GONECO"", ""Gone Vendor"", ""Gone Co"" ] ]")
 			});
 			return seed;
@@ -126,7 +126,7 @@ namespace Tests
 				Assert.Null(FieldText(Task(harness, sameBillId), 5));
 			}
 		}
-			[Fact(Skip = "Fails now and then: a catalog sync that starts as the settings refresh replaces the catalog never reaches the helper (open in the service).")]
+			[Fact]
 		public void VendorCatalog_IsImportedThroughTheClientIntoItsCompanyPartition()
 		{
 			using (var harness = Start())

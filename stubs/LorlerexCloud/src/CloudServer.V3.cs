@@ -26,7 +26,6 @@ namespace LorlerexCloud
         private readonly JArray _logLines = new JArray();
         private readonly JArray _hrmUpdates = new JArray();
         private JObject _orgSettings;
-        private int _settingsVersion;
         private int _nextId = 1000;
 
         private int NextId() => ++_nextId;
@@ -138,7 +137,8 @@ namespace LorlerexCloud
             var result = FormsInfo();
             result["Catalogs"] = new JArray(_catalogs.Values.Select(c => new JObject
             {
-                ["Id"] = c["Id"], ["Name"] = c["Name"], ["Columns"] = c["Columns"], ["Entries"] = (c["Items"] as JArray)?.Count ?? 0
+                ["Id"] = c["Id"], ["Name"] = c["Name"], ["Columns"] = c["Columns"], ["Entries"] = (c["Items"] as JArray)?.Count ?? 0,
+                ["CatalogType"] = c["CatalogType"], ["WorkflowColumnIds"] = c["WorkflowColumnIds"], ["SkipWorkflowColumns"] = c["SkipWorkflowColumns"]
             }));
             result["Profile"] = new JObject
             {
@@ -160,22 +160,20 @@ namespace LorlerexCloud
             ["Forms"] = new JArray(_formSettings.Values.Where(s => (int)s["Version"] > version))
         });
 
-        /// <summary>Stores each item sent under a new, higher version.</summary>
+        /// <summary>Stores each item sent under the version the service gave it, so a later read hands back no
+        /// older copy over a change the service made meanwhile.</summary>
         private Reply SetSettings(JObject body)
         {
             if (body["NewOrgSettings"] is JObject org)
             {
-                org["Version"] = ++_settingsVersion;
                 _orgSettings = org;
             }
             foreach (var item in (body["ChangedCatalogsSettings"] as JArray ?? new JArray()).OfType<JObject>())
             {
-                item["Version"] = ++_settingsVersion;
                 _catalogSettings[(int)item["CatalogId"]] = item;
             }
             foreach (var item in (body["ChangedFormsSettings"] as JArray ?? new JArray()).OfType<JObject>())
             {
-                item["Version"] = ++_settingsVersion;
                 _formSettings[(int)item["FormTemplateId"]] = item;
             }
             return Json(new JObject());
