@@ -173,6 +173,68 @@ public class ImportTests
     }
 
     [Fact]
+    public void TaskIdImport_UpdatesExactlyTheTaskWhoseIdTheRowCarries()
+    {
+        var csv = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "import-taskid-" + Guid.NewGuid().ToString("N"))).FullName, "ids.csv");
+        using (var h = new ServiceHarness(Seed()))
+        {
+            var first = ServiceHarness.AddTask(h, FormId, new JObject { ["FieldId"] = 1, ["Text"] = "B-1" }, new JObject { ["FieldId"] = 2, ["Amount"] = 10 });
+            var second = ServiceHarness.AddTask(h, FormId, new JObject { ["FieldId"] = 1, ["Text"] = "B-1" }, new JObject { ["FieldId"] = 2, ["Amount"] = 10 });
+            File.WriteAllText(csv, $"Id;Amount\n{second};42\n999999;5\n");
+            var json = new JsonSettings { Id = "csv-ids", Name = "CSV by task id", Path = csv, Delimiter = ";",
+                ImportSettings = new JsonImportSettings { UseTaskIdSearch = true, PkFields = new[] { "Id" }, ImportRules = new[] { new JsonImportRule { ColumnMap = new[] {
+                    new JsonColumnMap { CsvColumn = "Id", LorlerexField = "Bill No", CustomFormat = "TaskId" }, new JsonColumnMap { CsvColumn = "Amount", LorlerexField = "Amount" } } } } } };
+
+            h.Service.StartImport(new ImportJob { FormId = FormId, Settings = json.GetImportSettings() });
+            Assert.True(ServiceHarness.WaitFor(() => Finished(h, "CSV by task id", 1), 60));
+            Assert.Equal(42m, (decimal)ServiceHarness.Value(h, second, 2)["Decimal"]);
+            Assert.Equal(10m, (decimal)ServiceHarness.Value(h, first, 2)["Decimal"]);
+            // An id the cloud does not know is reported, and its row becomes a new task.
+            Assert.Contains("Task ID 999999 does not exist.", h.ServiceLog());
+            Assert.Equal(3, Bills(h).Length);
+            Assert.Contains("|5|", Bills(h));
+        }
+    }
+
+    [Fact]
+    public void SearchTaskImport_FindsTheTaskByItsKeyThroughTheServerSearch_AndCreatesOneForAnUnknownKey()
+    {
+        var csv = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "import-search-" + Guid.NewGuid().ToString("N"))).FullName, "bills.csv");
+        File.WriteAllText(csv, "No;Amount;Due\nS-1;7;03/01/2024\nS-2;8;\n");
+        using (var h = new ServiceHarness(Seed()))
+        {
+            ServiceHarness.AddTask(h, FormId, new JObject { ["FieldId"] = 1, ["Text"] = "S-1" }, new JObject { ["FieldId"] = 2, ["Amount"] = 1 });
+            ServiceHarness.AddTask(h, FormId, new JObject { ["FieldId"] = 1, ["Text"] = "S-10" }, new JObject { ["FieldId"] = 2, ["Amount"] = 1 });
+            var json = new JsonSettings { Id = "csv-search", Name = "CSV by search", Path = csv, Delimiter = ";",
+                ImportSettings = new JsonImportSettings { UseSearchTask = true, PkFields = new[] { "No" }, ImportRules = new[] { new JsonImportRule { ColumnMap = BillMap() } } } };
+
+            h.Service.StartImport(new ImportJob { FormId = FormId, Settings = json.GetImportSettings() });
+            Assert.True(ServiceHarness.WaitFor(() => Finished(h, "CSV by search", 1), 60));
+            Assert.Equal(new[] { "S-1|7|2024-03-01", "S-10|1|", "S-2|8|" }, Bills(h));
+        }
+    }
+
+    [Fact]
+    public void StartQueryInfo_OnASlowQuery_IsPolledWithCheckQueryInfoStatus_UntilItsColumnsCome()
+    {
+        var pg = Database(Pg, "import_slow");
+        using (var h = new ServiceHarness(Seed()))
+        {
+            // The service answers at once only within 55 s; a longer query is handed back as an operation to poll.
+            var operation = h.Service.StartQueryInfoAsync(OdbcDriver.Odbc, pg, "select 1 as a, 2 as b from pg_sleep(58)", PlatformBitness.X64, 300);
+            Assert.Equal(AsyncOperationStatus.InProgress, operation.Status);
+            while (operation.Status == AsyncOperationStatus.InProgress)
+            {
+                System.Threading.Thread.Sleep(2000);
+                operation = h.Service.CheckQueryInfoStatusAsync(operation.Id);
+                Assert.NotNull(operation);
+            }
+            Assert.Equal(new[] { "a", "b" }, operation.Result.Columns);
+            Assert.Null(h.Service.CheckQueryInfoStatusAsync(operation.Id));
+        }
+    }
+
+    [Fact]
     public void ConfigColumns_FallBackToTheFieldName_AndOnlyTheLastRuleCatchesEveryRow()
     {
         var settings = new JsonSettings { Id = "x", Path = "/tmp/x.csv", ImportSettings = new JsonImportSettings { ImportRules = new[]

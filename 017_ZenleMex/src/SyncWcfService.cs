@@ -1178,7 +1178,7 @@ namespace ZenleMex
         private Task<QueryInfoResult> GetQueryInfoResult(OdbcDriver driver, string connectionString, string query, PlatformBitness platformBitness, int commandTimeoutSeconds)
         {
             return TestConnectionWrapperAsync(
-                 async ct => GetQueryInfoInternal(driver, connectionString, query, platformBitness, commandTimeoutSeconds),
+                 async ct => await Task.Run(() => GetQueryInfoInternal(driver, connectionString, query, platformBitness, commandTimeoutSeconds)),
                  () => new QueryInfoResult { ErrorMessage = SyncText.DbQueryTimeout },
                  ex => new QueryInfoResult { ErrorMessage = ex.Message },
                  ExtendedTestConnectionTimeout);
