@@ -41,14 +41,6 @@ public class ErpServiceTests : IClassFixture<ErpHelperFixture>, IClassFixture<Er
         public void Dispose() => template.Dispose();
     }
 
-    /// <summary>Runs an export job as the client's Run now does and waits until a comment is added to the task.</summary>
-    static void Export(ServiceHarness harness, int formId, ExportSettings settings, int taskId)
-    {
-        var before = Task(harness, taskId)["Notes"].Count();
-        harness.Service.StartExport(new ExportJob { FormId = formId, Settings = settings });
-        Assert.True(ServiceHarness.WaitFor(() => Task(harness, taskId)["Notes"].Count() > before, 60), Log(harness));
-    }
-
     /// <summary>The service's log lines of this run's jobs.</summary>
     static string Log(ServiceHarness harness) => harness.ServiceLog() + harness.Output;
 
@@ -166,14 +158,6 @@ public class ErpServiceTests : IClassFixture<ErpHelperFixture>, IClassFixture<Er
             Assert.Contains("Matching finished successfully", Comments(harness, taskId));
             Assert.Equal(new[] { "900", "1" }, new[] { (string)Value(harness, taskId, 6)["Text"], (string)Value(harness, taskId, 7)["Text"] });
         }
-    }
-
-    /// <summary>Runs an import job as the client's Run now does and waits until the task is changed.</summary>
-    static void Import(ServiceHarness harness, int formId, ImportSettings settings, int taskId)
-    {
-        var before = Task(harness, taskId)["Notes"].Count();
-        harness.Service.StartImport(new ImportJob { FormId = formId, Settings = settings });
-        Assert.True(ServiceHarness.WaitFor(() => Task(harness, taskId)["Notes"].Count() > before, 60), Log(harness));
     }
 
     [Fact]

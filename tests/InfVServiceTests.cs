@@ -20,13 +20,6 @@ public class InfVServiceTests
 {
     const string DataSourceId = "infv-ds";
 
-    static void Export(ServiceHarness harness, int formId, ExportSettings settings, int taskId)
-    {
-        var before = Task(harness, taskId)["Notes"].Count();
-        harness.Service.StartExport(new ExportJob { FormId = formId, Settings = settings });
-        Assert.True(ServiceHarness.WaitFor(() => Task(harness, taskId)["Notes"].Count() > before, 60), harness.ServiceLog() + harness.Output);
-    }
-
     static ExternalSourceMapping Map(int fieldId, string tableField, string table = "") =>
         new ExternalSourceMapping { FieldId = fieldId, Table = table, TableField = tableField };
 
@@ -139,13 +132,6 @@ public class InfVServiceTests
         "INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0);" +
         "INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08');" +
         "INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)";
-
-    static void Import(ServiceHarness harness, int formId, ImportSettings settings, int taskId)
-    {
-        var before = Task(harness, taskId)["Notes"].Count();
-        harness.Service.StartImport(new ImportJob { FormId = formId, Settings = settings });
-        Assert.True(ServiceHarness.WaitFor(() => Task(harness, taskId)["Notes"].Count() > before, 60), harness.ServiceLog() + harness.Output);
-    }
 
     [Fact]
     public void PurchaseOrderImport_FillsTheInvoiceTaskWithTheVendorAndTheOrderLines()

@@ -37,15 +37,6 @@ public class MaintenanceTests
         return folder;
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public void Backup_WritesEveryTask_WithItsFilesWhenAsked_IntoAFolderNamedForItsStart()
     {
@@ -176,7 +167,7 @@ public class MaintenanceTests
         var target = Util.DefaultUpdateFilePath;
         var saved = File.Exists(target) ? File.ReadAllBytes(target) : null;
         var web = new HttpListener();
-        var url = $"http://127.0.0.1:{FreePort()}/";
+        var url = $"http://127.0.0.1:{ServiceHarness.FreePort()}/";
         web.Prefixes.Add(url);
         web.Start();
         new Thread(() =>

@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using TalraVan.Models;
 using TalraVan.Models.Import;
 using Xunit;
+using static ServiceHarness;
 
 namespace Tests
 {
@@ -72,27 +73,6 @@ namespace Tests
 			return harness;
 		}
 
-		/// <summary>Calls the stand-in as a user would (restapi/{method}, signed in as the harness user).</summary>
-		static JObject CloudCall(ServiceHarness harness, string method, JObject body)
-		{
-			using (var web = new WebClient { Encoding = Encoding.UTF8 })
-			{
-				web.Headers[HttpRequestHeader.ContentType] = "application/json";
-				var token = (string)JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "api/v4/auth",
-					new JObject { ["login"] = ServiceHarness.Login, ["security_key"] = ServiceHarness.Secret }.ToString()))["access_token"];
-				web.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-				web.Headers[HttpRequestHeader.ContentType] = "application/json";
-				return JObject.Parse(web.UploadString(harness.Cloud.BaseUrl + "restapi/" + method, body.ToString()));
-			}
-		}
-
-		/// <summary>Adds a task to the stand-in as a user would (restapi/addform); returns its id.</summary>
-		internal static int AddTask(ServiceHarness harness, int formId, params JObject[] fields)
-		{
-			var reply = CloudCall(harness, "addform", new JObject { ["FormId"] = formId, ["Fields"] = new JArray(fields) });
-			return (int?)reply["TaskWithNotes"]?["Id"] ?? throw new InvalidOperationException(reply.ToString());
-		}
-
 		internal static JObject Text(int field, string text) => new JObject { ["FieldId"] = field, ["Text"] = text };
 		internal static JObject Money(int field, decimal amount) => new JObject { ["FieldId"] = field, ["Amount"] = amount };
 
@@ -102,8 +82,6 @@ namespace Tests
 			["CatalogItem"] = harness.CloudState()["Catalogs"].Single(c => (int)c["Id"] == catalogId)["Items"]
 				.Single(i => (string)i["Values"].FirstOrDefault() == key)["Id"]
 		};
-
-		internal static JObject Task(ServiceHarness harness, int id) => (JObject)harness.CloudState()["Tasks"].Single(t => (int)t["Id"] == id);
 
 		internal static string FieldText(JObject task, int field) =>
 			(string)task["Form"].FirstOrDefault(v => (int)v["Field"]["Id"] == field && v["RowId"]?.Type != JTokenType.Integer)?["Text"];

@@ -12,6 +12,7 @@ using TalraVan.Models;
 using TalraVan.Models.Import;
 using Xunit;
 using static Tests.OneSServiceTests;
+using static ServiceHarness;
 
 namespace Tests
 {
