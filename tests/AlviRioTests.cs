@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Bridevel.Data;
 using Bridevel.DataLogic;
 using Bridevel.Vmfg.Financials;
@@ -61,6 +62,22 @@ namespace Tests
 				Assert.Equal("ColumnProtected", Assert.Throws<UserException>(() => line["PO_UNIT_PRICE"] = 2m).MessageName);
 				line["LINE_NO"] = 2;
 				Assert.Equal(2, line.ToInt32("LINE_NO"));
+			}
+		}
+
+		[Fact]
+		public void NotationLinksAreNumberedOnlyForANoteInTheDocument()
+		{
+			using (AlviRio.Notation notation = new AlviRio.Notation())
+			{
+				DataSet dataSet = new DataSet();
+				DataTable table = new DataTable("NOTATION");
+				table.Columns.Add(new DataColumn("ID", typeof(string)));
+				table.PrimaryKey = new System.Data.DataColumn[] { table.Columns["ID"] };
+				dataSet.Tables.Add(table);
+				typeof(Bridevel.BusinessLogic.BusinessObject).GetField("dataSet", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(notation, dataSet);
+				Assert.Equal("Cannot number a new link for note N1: the note is not loaded.",
+					Assert.Throws<UserException>(() => notation.NewNotationLinkRow("N1")).Message);
 			}
 		}
 	}

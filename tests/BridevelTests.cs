@@ -86,6 +86,13 @@ namespace Tests
 		}
 
 		[Fact]
+		public void MathExpressionReportsASyntaxErrorInPlainWords()
+		{
+			DataManagerException ex = Assert.Throws<DataManagerException>(() => new MathExpression("(7 - ").Execute());
+			Assert.Equal("The expression has a syntax error.", ex.Message);
+		}
+
+		[Fact]
 		public void ExpressionProcessorComparesColumnValues()
 		{
 			BridevelExpression p = new BridevelExpression("AMOUNT > 100");

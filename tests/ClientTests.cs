@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Resources;
 using TalroRio.ViewModel.Forms;
 using TalraVan.Models;
 using Xunit;
@@ -52,6 +54,18 @@ namespace Tests
             vm.SetFieldMapping(2);
             Assert.Equal(2, vm.GetMappedField());
             Assert.Null(vm.GetError());
+        }
+
+        [Fact]
+        public void AddDialog_EveryTypeIsListedWithAnImageTheClientHolds()
+        {
+            var images = new HashSet<string>();
+            using (var reader = new ResourceReader(typeof(ImportViewModelFactory).Assembly.GetManifestResourceStream("TalroRio.g.resources")))
+                foreach (DictionaryEntry entry in reader) images.Add((string)entry.Key);
+            var user = new UserInfo { CanConfigureIntegrations = true };
+            foreach (var import in new[] { true, false })
+                foreach (var description in new ImportViewModelFactory(null, import, user).GetAvailableTypes())
+                    Assert.Contains(description.Image.Replace("pack://application:,,,/", "").ToLowerInvariant(), images);
         }
     }
 }

@@ -86,6 +86,18 @@ namespace Tests
 			Assert.Equal("ООО Альфа", (string)Deref(document["Контрагент"])["Наименование"]);
 			Assert.Equal("00-000001", (string)Deref(document["Организация"])["Код"]);
 			Assert.Equal("@Перечисления.ВидыОперацийСписаниеДенежныхСредств/ОплатаПоставщику", (string)document["ВидОперации"]);
+			// the account's owner, in a table later in the file, survives the write-back
+			Assert.Equal((string)document["Организация"], (string)Deref(document["СчетОрганизации"])["Владелец"]);
+		}
+
+		[Fact]
+		public async Task PaymentOrder_UnknownContractorCodeIsReported()
+		{
+			var result = await OneS(c => c.CreateVendorInvoiceAsync(DataFile, new CreateVendorInvoiceParams { ContractorId = "999999999", Total = 10m }));
+
+			Assert.Equal(OneSError.Error, result.Error);
+			Assert.Contains("Контрагент не найден", result.ErrorMessage);
+			Assert.Empty(Rows("Документы", "ПлатежноеПоручение"));
 		}
 
 		[Theory]

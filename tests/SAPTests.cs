@@ -35,11 +35,11 @@ namespace Tests
 					"CREATE TABLE BSEG (MANDT TEXT, BUKRS TEXT, BELNR TEXT, GJAHR TEXT, BUZEI TEXT, KOART TEXT, SHKZG TEXT, LIFNR TEXT, HKONT TEXT, KOSTL TEXT, WRBTR TEXT, AUGDT TEXT, AUGCP TEXT, AUGBL TEXT)",
 					"INSERT INTO BSEG VALUES ('100', '1000', '5100000007', '2024', '001', 'K', 'H', '0000100200', '', '', '250.00', '20240315', '20240316', '1500000001')",
 					"INSERT INTO BSEG VALUES ('100', '1000', '5100000007', '2024', '002', 'S', 'S', '', '0000400000', '', '250.00', '', '', '')",
-					// vendors: one supplier, an employee, one flagged for deletion, one of another client
+					// vendors: one supplier, one with three leading zeros, an employee, one flagged for deletion, one of another client
 					"CREATE TABLE LFA1 (MANDT TEXT, LIFNR TEXT, NAME1 TEXT, KTOKK TEXT, LOEVM TEXT)",
-					"INSERT INTO LFA1 VALUES ('100', '0000100200', 'Acme Supplies', 'KRED', ''), ('100', '0000100300', 'Jane Doe', 'EMPL', ''), ('100', '0000100400', 'Old Vendor', 'KRED', 'X'), ('200', '0000100500', 'Other', 'KRED', '')",
+					"INSERT INTO LFA1 VALUES ('100', '0000100200', 'Acme Supplies', 'KRED', ''), ('100', '0001000456', 'Nimbus Software', 'KRED', ''), ('100', '0000100300', 'Jane Doe', 'EMPL', ''), ('100', '0000100400', 'Old Vendor', 'KRED', 'X'), ('200', '0000100500', 'Other', 'KRED', '')",
 					"CREATE TABLE LFB1 (MANDT TEXT, LIFNR TEXT, BUKRS TEXT, ZTERM TEXT, QSSKZ TEXT, ZWELS TEXT, LOEVM TEXT)",
-					"INSERT INTO LFB1 VALUES ('100', '0000100200', '1000', 'NT30', '', 'T', '')",
+					"INSERT INTO LFB1 VALUES ('100', '0000100200', '1000', 'NT30', '', 'T', ''), ('100', '0001000456', '1000', 'Z014', '', 'T', '')",
 					"CREATE TABLE LFBK (MANDT TEXT, LIFNR TEXT, BANKS TEXT, BANKL TEXT, BANKN TEXT, BVTYP TEXT)",
 					"INSERT INTO LFBK VALUES ('100', '0000100200', 'US', '011000015', '123456789', '0001'), ('200', '0000100500', 'US', '021000021', '555', '0001')",
 					// a project with a listed WBS element and one too short for the catalog; its responsible person
@@ -242,8 +242,8 @@ namespace Tests
 		public void GetVendorCatalog_ListsSuppliersWithTheirPaymentTerms()
 		{
 			using (var helper = Helper())
-				// the employee and the vendor flagged for deletion are left out
-				Assert.Equal(new[] { "100200|Acme Supplies|NT30" }, Lines(helper.Connector.GetVendorCatalog(Settings())));
+				// the employee and the vendor flagged for deletion are left out; a number without exactly four leading zeros keeps them
+				Assert.Equal(new[] { "100200|Acme Supplies|NT30", "0001000456|Nimbus Software|Z014" }, Lines(helper.Connector.GetVendorCatalog(Settings())));
 		}
 
 		[Fact]

@@ -3,7 +3,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Resources;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TalraVan.Exceptions;
 using TalraVan.Models;
@@ -162,17 +164,194 @@ namespace Tests
             finally { File.Delete(path); }
         }
 
+        // The ERP data libraries' message names per resource ("<namespace>.Messages" in its assembly), with the most
+        // arguments their callers pass.
+        private static readonly (string Assembly, string Resource, string Names)[] MessageNames =
+        {
+            ("Bridevel", "Bridevel.Messages",
+                "AccessDenied:0 AdditionalWhereClauseFailed:2 AdminConnectionRequired:0 BusinessObjectAlreadyExists:1 " +
+                "BusinessObjectIllegalExec:0 BusinessObjectIllegalOption:0 BusinessObjectIllegalSave:0 " +
+                "CannotDeleteRole:1 CannotFindClass:2 CannotFindLibrary:1 ColumnExists:3 ColumnManagementNotSupported:0 " +
+                "ColumnNameInvalid:0 ColumnNotFound:3 ColumnNotUserColumn:3 ContextValueInvalid:0 " +
+                "CreateDatabaseNotSupported:0 CurrencyInvalid:1 DataColumnNotFound:2 DataspaceNameInvalid:0 " +
+                "DataspaceNotFound:1 DataspaceVersionIncorrect:3 DecimalPlacesInvalid:0 DomainNotFoundForMetaColumn:2 " +
+                "ESB_FromLogicalIDInvalid:0 ESB_TenantIDInvalid:0 ESB_ToLogicalIDInvalid:0 ESB_XmlInvalid:0 " +
+                "ForeignKeyMismatch:5 ForeignKeyViolation:4 InputLevelCountIllegalUse:0 InstanceDefined:2 " +
+                "InstanceGroupCannotChange:0 InstanceNameInvalid:0 InstanceNotDefined:1 InstanceNotOpen:1 " +
+                "InvalidDataType:1 InvalidRelatedColumnDefinition:2 KeySpecificationIllegal:0 LicenseNumberExpired:1 " +
+                "LicenseNumberInvalid:1 LicenseTemplateInvalid:0 LicensingNotSupported:0 LoginTokenInvalid:0 " +
+                "MathResultIllegal:1 MathScaleInvalid:0 MathSyntaxError:0 MaxUsersExceeded:1 " +
+                "NextNumberSequenceUndefined:1 OwnerInstanceNotSame:0 PasswordAgeError:1 PasswordLengthError:2 " +
+                "PasswordModificationNotSupported:0 PasswordReuseError:1 PasswordSimilarityError:0 PrimaryKeyNotFound:2 " +
+                "Pub InstanceNotOpen:1 QueryColumnNotFound:1 QuerySyntaxError:2 RangeParserExpressionSyntaxError:1 " +
+                "RelatedKeySpecificationIllegal:0 RelationshipNotFound:2 RemoteTransactionEnding:1 " +
+                "RemoteTransactionExists:1 RemoteTransactionStarting:1 ReportBadExpression:0 ReportSortsNotAllowed:1 " +
+                "RoleExists:1 RoleNotFound:1 ScriptError:2 SettingNameInvalid:0 SettingsNotSupported:0 SSODisabled:0 " +
+                "SSOUserNotAuthorized:0 Sub InstanceNotOpen:1 TableNameInvalid:0 TableNameSyntaxError:1 TableNotFound:2 " +
+                "UnsupportedOperation:0 UpdateDatabaseNotSupported:0 UpdaterStatementTypeInvalid:0 UpdaterSyntaxError:0 " +
+                "UpdaterWrongTable:2 UserAccountBeingDisabled:1 UserAccountDisabled:2 UserChangeNotAllowed:0 " +
+                "UserDeleteNotAllowed:0 UserExists:1 UserManagementNotSupported:0 UserNotFound:2 ValueOutOfRange:2 " +
+                "VersionInvalid:1 WildcardQualificationInvalid:0 WorkflowInvalidAction:1"),
+            ("Bridevel", "Bridevel.DataLogic.Messages",
+                "ExchangeQueryManager_QueryNotFound:1 ExchangeQueryManager_UpdaterNotFound:1"),
+            ("AlviRio", "AlviRio.Messages",
+                "Attachment_FilePathRequired:0 LogFilePathNotSet:1 LogFilePathNotFound:1 Notation_CannotAutoNumberLine:1 " +
+                "Notation_InvalidUserID:0 Notation_CannotDeleteOnlyLink:0 NotationCtl_RecordNotFound:0 " +
+                "OutgoingMail_Disposed:0 OutgoingMail_NotSetup:0 Toolbar_ClassNameRequired:0 Toolbar_ItemTypeRequired:0 " +
+                "Toolbar_BitmapEnabledRequired:0 Toolbar_BitmapHoverRequired:0 Toolbar_BitmapDisabledRequired:0 " +
+                "Toolbar_ToolbarClassNameRequired:0 Topology_DuplicateDataSource:2 Topology_InvalidVfinInstance:2 " +
+                "Topology_InvalidVmfgInstance:2 Topology_InvalidVscpInstance:2 Topology_InvalidVtaInstance:2 " +
+                "Topology_InvalidVqInstance:2 Topology_InvalidIqmInstance:2 UserCatalog_ReadOnly:0 " +
+                "UserCatalog_NameReadOnly:0 UserCatalog_TypeReadOnly:0 VxcFixExchange101to102_LogHeader:1 " +
+                "VxcFixExchange101to102_LogMessage:2 VxcFixExchange101to102_LogFooter:1"),
+            ("VmfgFinancials", "Bridevel.Vmfg.Financials.Messages",
+                "AccountingEntityNotFound:1 BankAccountNotFound:1 CashReceiptAlreadyPosted:1 " +
+                "CashReceiptBankAccountRequired:0 CashReceiptCheckDateRequired:0 " +
+                "CashReceiptCurrencyRoundingAccountNotFound:2 CashReceiptDepositIDAlreadyCleared:1 " +
+                "CashReceiptDistributionOutOfBalance:1 CashReceiptFailedToObtainDepositID:0 " +
+                "CashReceiptInvalidPostingDate:1 CashReceiptTotalMismatch:2 ColumnProtected:1 " +
+                "CostInvTrans_FailedPOLookup:1 CurrencyNotFound:1 CustomerNotFound:1 CustOrderLineNotFound:2 " +
+                "CustOrderNotFound:1 DutyGLAcctIDInvalid:1 DutyGLAcctIDNotFound:1 EntityNotFound:1 GLAcctIDInvalid:1 " +
+                "GLAcctIDNotFound:1 GLInterfaceAccountNotFound:1 GlobalFinInstalledSaveNotAllowed:1 HtsCodeNotFound:1 " +
+                "InvoiceNotFound:1 JournalChangesNotAllowed:0 MemoVoucherNotFound:1 ParentRecordNotFound:1 " +
+                "PayableGLAcctIDInvalid:1 PayableGLAcctIDNotFound:1 PayablesAcctPdClosed:1 PayablesAlreadyPosted:1 " +
+                "PayablesBadDate:1 PayablesCannotUnvoid:0 PayablesCurrencyRoundingAccountNotFound:2 " +
+                "PayablesDistributionOutOfBalance:1 PayablesHeaderLinesMismatch:2 PayablesInvalidPostingDate:1 " +
+                "PayablesInvoiceIDReqd:0 PayablesPOCurrencyMismatch:0 PayablesPOEntityMismatch:0 " +
+                "PayablesReceiverIDReqd:0 PayablesSiteIDRequired:0 POGLAcctIDInvalid:1 POGLAcctIDNotFound:1 " +
+                "PrepayInvoiceInvalid:1 PrepayInvoiceNotFound:1 PrepayOrderInvalid:1 PrepayOrderNotFound:1 " +
+                "PurcOrderLineNotFound:2 PurcOrderNotFound:1 ReceivableAlreadyPosted:1 ReceivableAlreadyPrinted:0 " +
+                "ReceivableGLAcctIDInvalid:1 ReceivableGLAcctIDNotFound:1 ReceivablesCurrencyRoundingAccountNotFound:2 " +
+                "ReceivablesDistributionOutOfBalance:1 ReceivablesInvalidPostingDate:1 ReceivablesTotalMismatch:2 " +
+                "ReceiverLineNotFound:4 RemitToAddrNoNotFound:2 SalesrepNotFound:1 SFReceivablesInvalidPostingDate:1 " +
+                "SFReceivablesTotalMismatch:2 ShipperLineNotFound:4 SiteNotFound:1 TermsNotFound:1 VatCategoryNotFound:1 " +
+                "VatCodeNotFound:1 VatGLAcctIDInvalid:1 VatGLAcctIDNotFound:1 VatRcvGLAcctIDInvalid:1 " +
+                "VatRcvGLAcctIDNotFound:1 VendorNotFound:1 VoucherNotFound:1 VrPayable_CancelledNotAllowed:1 " +
+                "VrPayable_CannotFindHeaderRow:3 VrPayable_InvalidInvoiceStyle:1 VrPayable_InvalidPayStatus:1 " +
+                "VrPayable_TableNotFound:1 VrReceivable_InvalidInvoiceStyle:1 VrReceivable_TableNotFound:1 " +
+                "WithholdingCodeNotFound:1 WorkOrderInvalid:4 WorkOrderNotFound:4"),
+            ("VmfgInventory", "Bridevel.Vmfg.Inventory.Messages",
+                "_PartLocation_LocationIDRequired:0 _PartLocation_PartIDRequired:0 _PartLocation_SiteIDRequired:0 " +
+                "_PartLocation_StockQtyRequired:0 _PartLocation_WarehouseIDRequired:0 AdjustmentReasonNotFound:1 " +
+                "CarrierNotFound:1 ColumnProtected:1 ContactNotFound:1 CoProductNotFound:1 CountryNotFound:1 " +
+                "CustomerNotFound:1 CustomerShipToNotFound:2 CustOrderNotFound:1 DeleteInventoryLinkedToCoNoDelete:2 " +
+                "DeleteInventoryPostedNoDelete:1 DescReqd:0 GLAcctIDInvalid:1 GLAcctIDNotFound:1 IbtAddLocationFailed:1 " +
+                "IbtAddPartLocationFaild:1 IbtCancelledNoChanges:1 IbtClosedNoChanges:1 IbtCrossEntityNotAllowed:0 " +
+                "IbtDefaultWhseLocReqd:1 IbtFromWhseReqd:0 IbtHasTrcReceiveAllNotAllowed:1 IbtHasTrcShipAllNotAllowed:1 " +
+                "IbtLineFullyReceived:0 IbtLineFullyShipped:0 IbtLocationNotFound:1 IbtLocationNotTransit:1 " +
+                "IbtOwnerIDReqd:0 IbtpartIDRequired:0 IbtPartNotTraced:1 IbtReceiptNoShipperIDsFound:0 " +
+                "IbtReceiptShipperIDNotFound:1 IbtReceiptShipperIDReqd:0 IbtReceiverIbtLineNotFound:1 " +
+                "IbtReceiverIbtNotFound:1 IbtRecvTraceIDNotFound:1 IbtShippedNoChanges:1 IbtShippedNoDelete:1 " +
+                "IbtShipperIbtLineNotFound:1 IbtShipperIbtNotFound:1 IbtShipTraceIDNotFound:1 IbtSiteIDReqd:0 " +
+                "IbtToWhseReqd:0 IbtTraceReqd:3 IbtUserQtyInvalid:0 IbtWarehouseChangeNotAllowed:0 " +
+                "IbtWhseDefaultLocReqd:1 InvalidFromWarehouseLocationForPart:3 InvalidToWarehouseLocationForPart:3 " +
+                "InventoryTraceRequired:0 InventoryTransactionTypeInvalid:0 InventoryTransactionTypeReqd:0 " +
+                "InventoryTransClosedPeriod:0 InventoryTransConsumablePartNotAllowed:1 " +
+                "InventoryTransCPPartiallyLinkedToCO:0 InventoryTransECNLocked:1 InventoryTransFromLocReqd:0 " +
+                "InventoryTransFromWhseReqd:0 InventoryTransHeightInvalid:0 InventoryTransHeightReqd:0 " +
+                "InventoryTransInvalidQty:0 InventoryTransLengthInvalid:0 InventoryTransLengthReqd:0 " +
+                "InventoryTransNotFound:1 InventoryTransPieceCountInvalid:0 InventoryTransRequirementKeyMissing:0 " +
+                "InventoryTransToLocReqd:0 InventoryTransToWhseReqd:0 InventoryTransWidthInvalid:0 " +
+                "InventoryTransWidthReqd:0 InventoryTransWOCannotBeLinkedtoCO:0 InventoryTransWOPartiallyLinkedToCO:0 " +
+                "IssueReasonNotFound:1 MissingWorkOrderKey:0 ObsoletePartDeleteNotAllowed:1 PackageTypeNotFound:1 " +
+                "ParentRecordNotFound:1 PartHasInvTransNoDelete:1 PartIDReqd:0 PartInvalid:2 PartInventoryLocked:1 " +
+                "PartLabelFormatNotFound:1 PartLocationLocked:3 PartLocationNegativeBalance:3 PartLocationNotFound:3 " +
+                "PartLocationOnHold:3 PartLocationOnHoldUnavailable:3 PartLocationTransitOnly:3 PartNotAvailable:1 " +
+                "PartNotFound:1 PartsSiteNotFound:2 PartTariffCodeNotFound:1 PartUnitOfMeasureNotFound:1 " +
+                "PartVendorNotFound:1 PartWarehouseNotFound:1 PhysicalInventoryCountCountClosed:1 " +
+                "PhysicalInventoryCountCountIDNotFound:1 PhysicalInventoryCountCountIDReqd:0 " +
+                "PhysicalInventoryCountCountTagNoReqd:0 PhysicalInventoryCountHeightGTZero:0 " +
+                "PhysicalInventoryCountHeightReqd:0 PhysicalInventoryCountLengthGTZero:0 " +
+                "PhysicalInventoryCountLengthReqd:0 PhysicalInventoryCountPartNotPieceTracked:1 " +
+                "PhysicalInventoryCountQtyExceedsMaxLotQty:1 PhysicalInventoryCountQtyGTZero:0 " +
+                "PhysicalInventoryCountSubTagNoNotFound:2 PhysicalInventoryCountSubTagReqd:0 " +
+                "PhysicalInventoryCountTagAlreadyCounted:1 PhysicalInventoryCountTagNoIsVoid:1 " +
+                "PhysicalInventoryCountTagNoNotFound:1 PhysicalInventoryCountTagNotYetCounted:1 " +
+                "PhysicalInventoryCountWidthGTZero:0 PhysicalInventoryCountWidthReqd:0 PieceTrackingNoPiecesFound:6 " +
+                "PieceTrackingNotEnoughPieces:6 RegionNotFound:1 RequirementNotFound:1 ShipViaNotFound:1 " +
+                "SiteIDRequired:0 SiteNotFound:1 SkidPartIDNotFound:1 TraceAProperty1NotEditable:0 " +
+                "TraceAProperty2NotEditable:0 TraceAProperty3NotEditable:0 TraceAProperty4NotEditable:0 " +
+                "TraceAProperty5NotEditable:0 TraceAvailableDateTitle:0 TraceExpirationDateTitle:0 " +
+                "TraceMissingProperty:0 TraceNProperty1NotEditable:0 TraceNProperty2NotEditable:0 " +
+                "TraceNProperty3NotEditable:0 TraceNProperty4NotEditable:0 TraceNProperty5NotEditable:0 " +
+                "TraceNumberingIDNotFound:1 TraceProductionDateTitle:0 TraceQtyExceedsMaxAllowed:2 TraceQtyMismatch:0 " +
+                "TraceReceiveByDateTitle:0 TraceShipByDateTitle:0 UnitOfMeasureNotFound:1 UserDimension1NotFound:1 " +
+                "UserDimension2NotFound:1 VendorNotFound:1 WarehouseNotFound:1 WHLabelFormatIDNotFound:1 " +
+                "WipVasIDNotFound:1 WorkOrderNotFound:1"),
+            ("VmfgPurchasing", "Bridevel.Vmfg.Purchasing.Messages",
+                "AccountingEntityNotFound:1 AccountingPeriodClosed:0 AvgCost_AvgCostRunError:0 " +
+                "AvgCost_CannotStartAvgCostExe:0 CarrierNotFound:1 ColumnProtected:1 ContactNotFound:1 " +
+                "CopyOrderSourceNotFound:1 CurrencyIDRequired:0 CurrencyNotFound:1 CustomerQuoteNotFound:2 " +
+                "CustOrderLineDelSchedNotFound:3 CustOrderLineNotFound:1 DemandPartIDRequired:0 " +
+                "DemandSuppLinkInvalidPOLinkForOp:6 DemandSuppLinkInvalidPOLinkForOp2:2 " +
+                "DemandSupplyLink_DemandBaseIDReqd:0 DemandSupplyLink_DemandTypeReqd:0 " +
+                "DemandSupplyLink_SupplyBaseIDReqd:0 DemandSupplyLink_SupplyTypeReqd:0 " +
+                "DemSuppLinkAllocQtyExceedsAvailQty:2 EntityNotFound:1 ExpenseGLAcctIDInvalid:1 " +
+                "ExpenseGLAcctIDNotFound:1 GLAcctIDNotActiveLine:1 HeightRequired:0 IBTLineNotFound:2 " +
+                "InspectionReasonNotFound:1 InvalidDemandType:1 InvalidSupplyType:1 LabelFormatIDNotFound:1 " +
+                "LengthRequired:0 MultipleOperationRequirementsLinked:0 NatureOfTransCodeNotFound:1 " +
+                "ParentRecordNotFound:1 PartInventoryLocked:1 PartNotFound:1 PartSiteNotFound:2 PartWarehouseNotFound2:2 " +
+                "PieceCountReqd:0 PurchaseOrderCancelledNoChanges:1 PurchaseOrderPrintedNoChanges:1 " +
+                "PurchaseOrderReceivedDeleteNotAllowed:1 PurcOrderDelSchedLineReqd:2 PurcOrderLineDelSchedNotFound:3 " +
+                "PurcOrderLineNotFound:1 PurcOrderNotFound:1 ReceiptInvalidPOStatusForReceipt:0 " +
+                "ReceiptPartLocInventoryNotActive:3 ReceiptPartLocInventoryNotHold:3 " +
+                "ReceiptPOHasDelSchedRecvAllNotAllowed:1 ReceiptPOHasTraceRecvAllNotAllowed:1 " +
+                "ReceiptTransactionDateClosedPeriod:1 ReceivingInspectionInvalidTraceID:0 " +
+                "ReceivingInspectionMultipleRowsNotSupported:0 ReceivingInspectionNoItemsFound:2 " +
+                "ReceivingInspectionNoQtysSpecified:0 ReceivingInspectionPartLocInventoryNotActive:3 " +
+                "ReceivingInspectionPartNotFound:1 ReceivingInspectionPieceTrackedPartNotSupported:0 " +
+                "ReceivingInspectionPurchaseOrderLineNotFound:2 ReceivingInspectionPurcOrderNotFound:1 " +
+                "ReceivingInspectionQtyExceedsInspQty:0 ReceivingInspectionReceiverDelSchedNotSupported:2 " +
+                "ReceivingInspectionReceiverLineNotFound:2 ReceivingInspectionReceiverNotFound:1 " +
+                "ReceivingInspectionReleaseFrom:3 ReceivingInspectionReleaseTo:3 ReceivingInspectionReleaseToWorkOrder:2 " +
+                "ReceivingInspectionReturnFromInsp:2 ReceivingInspectionTracedPartNotTraced:1 " +
+                "ReceivingInspectionTraceProfleNotApplicable:1 ReceivingInspectionTraceQtysDoNotMachHeader:0 " +
+                "ReceivingInspectionTraceRequired:0 RequirementNotFound:1 ReturnPartLocInventoryNotActive:3 " +
+                "ReturnPartLocInventoryNotHold:3 ReturnPOHasDelSchedRecvAllNotAllowed:1 " +
+                "ReturnPOHasTraceRecvAllNotAllowed:1 ReturnTransCodeNotFound:1 RFQLineNotFound:2 RFQNotFound:1 " +
+                "RFQVendorDefaultPriceReqd:0 RFQVendorParentRecordNotFound:2 ServDispQtyExceedsOrderQty:0 " +
+                "ServiceNotFound:1 ServiceOperationInvalid:3 ServiceOperationNotFound:1 ServiceSiteNotFound:2 " +
+                "ServiceUsageUMRequired:0 ShipToAddrNoNotFound:1 SiteIDRequired:0 SiteNotFound:1 StateNotFound:1 " +
+                "TermsNotFound:1 TraceReqdForThisTrans:0 TransCategoryNotFound:1 UnitOfMeasureNotFound:1 " +
+                "VatCategoryNotFound:1 VatCodeNotFound:1 VendorArrivalCodeNotFound:1 VendorCountryNotFound:1 " +
+                "VendorDefaultExpAcctNotFound:1 VendorDefTransCurrencyNotFound:1 VendorIDReqd:0 " +
+                "VendorLabelFormatNotFound:1 VendorModeOfTransNotFound:1 VendorNotFound:1 VendorPortOfTransNotFound:1 " +
+                "VendorWithholdingCodeNotFound:1 WarehouseNotFound:1 WidthRequired:0"),
+            ("VmfgShared", "Bridevel.Vmfg.Shared.Messages",
+                "BOD_HeaderInsertFailed:0 CalendarNotFound:1 ColumnProtected:1 ContractTypeNotFound:1 " +
+                "CostCategoryNotFound:1 CountryNotFound:1 CurrencyNotFound:1 CustomerNotFound:1 CustOrderNotFound:1 " +
+                "DepartmentIDReqd:0 DepartmentNotFound:1 DivisionNotFound:1 EarningCodeNotFound:1 EntityNotFound:1 " +
+                "GenericBOD_HeaderInsertFailed:0 GetManufacturingJournalInfo_NotMfgBatch:1 GLAccountIDReqd:0 " +
+                "GLAcctIDNotFound:1 GLBurdenMapping_CostCatReq:0 GLBurdenMapping_DeptReq:0 GLBurdenMapping_InvalidMap:0 " +
+                "GlobalFinInstalledSaveNotAllowed:1 IndirectIDNotFound:1 InvalidLongDescDataType:0 " +
+                "InvalidTableForNextIDGen:1 JournalBatch_APInvoice:0 JournalBatch_GeneralJournal:0 JournalBatch_InvAdj:0 " +
+                "JournalBatch_LaborTicket:0 JournalBatch_Material:0 JournalBatch_MaterialIssue:0 JournalBatch_Receipt:0 " +
+                "JournalBatch_Service:0 JournalBatch_ServiceRec:0 JournalBatch_Shipment:0 JournalBatch_Voucher:0 " +
+                "JournalBatch_WBSTransfer:0 MustSupplyConversionFactor:0 MustSupplyTaxGLAcct:0 MustSupplyTaxPercent:0 " +
+                "PartNotFound:1 ProjectInfo_ProjectTypeReqd:0 ProjectInfo_SiteIdReqd:0 ProjectStatus_NotReleased:1 " +
+                "ProjectTypeNotFound:1 ReceiptAvgCostApplGlobalError:0 ReceiptAvgCostExeFailure:2 " +
+                "ReceiptAvgCostExeFileNotFound:1 ReceiptAvgCostExeFolderNotFound:1 ReceiptAvgCostExeLoadFailure:3 " +
+                "SegmentNotFound:1 ShiftIDNotFound:1 SICNotFound:1 SiteNotFound:1 StieEntityReqd:0 SummaryCodeNotFound:1 " +
+                "Sync_CannotDeleteEvents:1 TermsInstallmentPctMustBe100:0 TermsNotFound:1 TermsNotInstallment:0 " +
+                "UMConversionFailed:0 UnitOfMeasureNotFound:1 UOMCategoryNotFound:1 VatTaxPercentPositive:0 " +
+                "VatTaxRcvPercentPositive:0 VendorNotFound:1 Wbs_DefDeptIdReqd:0 WBSCodeNotFound:1 " +
+                "WHTaxAllowPercentPositive:0 WHTaxPercentPositive:0 WithholdingCodeNotFound:1"),
+        };
+
         [Fact]
-        public void SyncText_EveryKeyHasText_AndFormatKeysTakeTheirCallersArguments()
+        public void SyncTextAndErpMessages_EveryKeyHasText_AndFormatKeysTakeTheirCallersArguments()
         {
             foreach (var p in typeof(SyncText).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.PropertyType == typeof(string)))
                 Assert.False(string.IsNullOrWhiteSpace((string)p.GetValue(null)), p.Name);
 
-            foreach (var item in FormatKeys.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            var lists = new[] { (Resources: SyncText.ResourceManager, Names: FormatKeys) }
+                .Concat(MessageNames.Select(m => (new ResourceManager(m.Resource, Assembly.Load(m.Assembly)), m.Names)));
+            foreach (var (resources, names) in lists)
+            foreach (Match item in Regex.Matches(names, @"(\S.*?):(\d+)"))
             {
-                var key = item.Split(':')[0];
-                var count = int.Parse(item.Split(':')[1]);
-                var text = SyncText.ResourceManager.GetString(key);
+                var key = item.Groups[1].Value;
+                var count = int.Parse(item.Groups[2].Value);
+                var text = resources.GetString(key);
                 Assert.True(text != null, key);
                 var args = Enumerable.Range(0, count).Select(i => (object)("<arg" + i + ">")).ToArray();
                 var formatted = string.Format(text, args);

@@ -135,10 +135,9 @@ namespace SAPConnector
                 foreach (var vendorInfo in vendorInfos.Where(x => x.Value.Type != "EMPL" && x.Value.Type != "MNFR").Select(x => x.Value))
                 {
                     string id = TruncateVendorCode(vendorInfo.No);
-                    // Payment terms are keyed by the vendor number with leading zeros removed,
-                    // while id strips exactly four zeros. They match only for 10-digit numbers
-                    // that have exactly four leading zeros.
-                    string paymentTerm = paymentTermsDict.ContainsKey(id) ? paymentTermsDict[id] : "";
+                    // Payment terms are keyed by the vendor number with every leading zero removed,
+                    // while id strips exactly four zeros, so the term is looked up under its own key.
+                    string paymentTerm = paymentTermsDict.TryGetValue(vendorInfo.No.Trim().TrimStart('0'), out var term) ? term : "";
                     table.Rows.Add(id, vendorInfo.Name, paymentTerm);
                 }
                 return table;

@@ -153,7 +153,8 @@ namespace OneSCom
                     }
                 }
             }
-            foreach (var p in pending)
+            // Plain values first, references last, so a reference finds its record by code wherever its table is in the file.
+            foreach (var p in pending.OrderBy(x => x.value.Type == JTokenType.String && ((string)x.value).StartsWith("@")))
                 p.target[p.field] = infoBase.ReadValue(p.value, p.table, p.field);
             return infoBase;
         }
