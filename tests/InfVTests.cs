@@ -199,10 +199,10 @@ namespace Tests
 			using (var db = new InfVDatabase())
 			{
 				var mismatch = Call(c => c.CreateInvoice(Invoice("INV-3", 999m, ("5200", 100m)), false, db.Settings()));
-				Assert.Contains("PayablesHeaderLinesMismatch", mismatch.ErrorMessage);
+				Assert.Contains("does not equal the total of its lines", mismatch.ErrorMessage);
 				var closed = Invoice("INV-4", 100m, ("5200", 100m));
 				closed.PostingDate = new DateTime(2025, 6, 1);
-				Assert.Contains("PayablesInvalidPostingDate", Call(c => c.CreateInvoice(closed, false, db.Settings())).ErrorMessage);
+				Assert.Contains("is not in an open accounting period", Call(c => c.CreateInvoice(closed, false, db.Settings())).ErrorMessage);
 				Assert.Empty(db.Rows("SELECT voucher_id FROM payable"));
 				Assert.Equal(1, Convert.ToInt32(db.Rows("SELECT next_number FROM next_number_gen WHERE table_name = 'PAYABLE'").Single()[0]));
 			}
@@ -224,7 +224,7 @@ namespace Tests
 				Assert.Equal("MANUAL-1", Call(c => c.CreateInvoice(given, false, db.Settings())).VoucherId);
 
 				db.Run("DELETE FROM next_number_gen");
-				Assert.Contains("NextNumberSequenceUndefined", Call(c => c.CreateInvoice(Invoice("INV-7", 10m, ("5200", 10m)), false, db.Settings())).ErrorMessage);
+				Assert.Contains("No next number sequence is defined for", Call(c => c.CreateInvoice(Invoice("INV-7", 10m, ("5200", 10m)), false, db.Settings())).ErrorMessage);
 			}
 		}
 
@@ -295,7 +295,7 @@ namespace Tests
 				Assert.StartsWith("RESULT ERROR: LoadCatalog: ", lines[0]);
 				Assert.StartsWith("RESULT ERROR: CheckInvoicePayment: ", lines[1]);
 				Assert.StartsWith("Exception: Bridevel.Data.DataManagerException", lines[2]);
-				Assert.Contains("InstanceNotDefined", lines[2]);
+				Assert.Contains("is not defined", lines[2]);
 			}
 		}
 
