@@ -84,13 +84,14 @@ namespace Connector.Client
                 throw new ConnectorException($"wait connector module '{moduleInfo.ModulePath}' timeout", ConnectorExceptionCode.Timeout);
 
             ConnectorClient connectorClient = null;
+            T clientProxy = null;
 
             try
             {
                 // CreateConnectorClient already adds the client to liveClients, so the failure
                 // path must remove it.
                 connectorClient = CreateConnectorClient(moduleInfo);
-                var clientProxy = moduleInfo.ClientProxyFactory.Invoke(connectorClient) as T;
+                clientProxy = moduleInfo.ClientProxyFactory.Invoke(connectorClient) as T;
 
                 connectorClient.StartProcess();
 
@@ -102,6 +103,9 @@ namespace Connector.Client
             {
                 if (connectorClient is not null)
                     liveClients.TryRemove(connectorClient, out _);
+
+                if (clientProxy is not null)
+                    GC.SuppressFinalize(clientProxy);
 
                 // OnFreeReference never fires for a client that failed here, so the slot is
                 // released directly.
