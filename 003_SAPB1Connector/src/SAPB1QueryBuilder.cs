@@ -68,9 +68,9 @@ namespace SAPB1Connector
 
         public QueryWhereBuilder NotNull(string field)
         {
-            // There is no trailing space here, unlike Where. A condition chained after NotNull
-            // will run into "null" unless the next part starts with a space.
-            result.Append(builder.PrepareFieldName(field) + " is not null");
+            // There is a trailing space here, as in Where. A condition chained after NotNull
+            // therefore stays separate from "null".
+            result.Append(builder.PrepareFieldName(field) + " is not null ");
             return this;
         }
 
