@@ -134,7 +134,7 @@ namespace SAPConnector {
                     // "012345".
                     var vendorIdStr = TruncateVendorCode(vendorNo);
                     // Vendors with no entry in LFB1 get an empty payment term rather than null.
-                    var paymentTerm = allVendorPaymentTerms.ContainsKey(vendorIdStr) ? allVendorPaymentTerms[vendorIdStr] : "";
+                    var paymentTerm = allVendorPaymentTerms.TryGetValue(vendorNo.Trim().TrimStart('0'), out var vendorTerm) ? vendorTerm : "";
                     resultTable.Rows.Add(vendorIdStr, vendorName, paymentTerm);
                 }
                 return resultTable;
@@ -344,10 +344,9 @@ namespace SAPConnector {
                         }
                         var profitCenterStr = TruncateProfitCenterCode(reader.Item.GetString("PROFIT_CTR"));
                         var responsibleNumberStr = reader.Item.GetString("RESPONSIBLE_NO")?.Trim();
-                        // The department lookup keys have all leading zeros removed, while
-                        // TruncateCostCenterCode removes only a "0000" prefix. The two forms agree
-                        // only when exactly four zeros precede the cost center.
-                        var costCenterStr = TruncateCostCenterCode(reader.Item.GetString("RESPSBL_CCTR"));
+                        // The department lookup keys have all leading zeros removed, so the cost
+                        // center is stripped of all leading zeros before the lookup as well.
+                        var costCenterStr = TruncateCostCenterCode(reader.Item.GetString("RESPSBL_CCTR"))?.Trim().TrimStart('0');
                         responsiblePersons.TryGetValue(responsibleNumberStr, out var responsiblePersonStr);
                         allCostCenterDepartments.TryGetValue(costCenterStr, out var department);
                         resultTable.Rows.Add(wbsElementStr, wbsName ?? "", profitCenterStr ?? "", responsiblePersonStr ?? "", department ?? "");
@@ -615,8 +614,8 @@ namespace SAPConnector {
                             if (DateTime.TryParseExact(parts[2], "yyyyMMdd", null, DateTimeStyles.None, out parsedClearingDate)) {
                                 paymentInfo.ClearingDate = parsedClearingDate;
                             }
-                            if (DateTime.TryParseExact(parts[2], "yyyyMMdd", null, DateTimeStyles.None, out parsedClearingDate)) {
-                                paymentInfo.ClearingDate = parsedClearingDate;
+                            if (DateTime.TryParseExact(parts[3], "yyyyMMdd", null, DateTimeStyles.None, out parsedClearingDate)) {
+                                paymentInfo.ClearingEntryDate = parsedClearingDate;
                             }
                             if (!string.IsNullOrEmpty(parts[4])) {
                                 paymentInfo.ClearingDocument = parts[4];
@@ -934,11 +933,10 @@ namespace SAPConnector {
             if (string.IsNullOrEmpty(orderNumber)) {
                 throw new ArgumentNullException(nameof(orderNumber));
             }
-            // Left-pads the order number with '_' to 14 characters. In LIKE each '_' matches
-            // exactly one character, so a prefix of any 14 - n characters followed by the order is
-            // matched. For example, "4711" becomes ten underscores followed by "4711". Inputs of
-            // 14 characters or more are used as is.
-            var objectNumber = new String('_', Math.Max(14 - orderNumber.Length, 0)) + orderNumber;
+            // Builds the order object number: "OR" followed by the order number zero-padded to
+            // 12 digits. For example, "4711" becomes "OR000000004711". Inputs of 14 characters
+            // or more are used as is.
+            var objectNumber = orderNumber.Length >= 14 ? orderNumber : "OR" + NormalizeOrderId(orderNumber);
             var options = new DataTable();
             options.Columns.Add("TEXT");
             options.Rows.Add("OBJNR LIKE '" + EscapeQueryValue(objectNumber) + "'");

@@ -351,9 +351,9 @@ namespace SAPConnector
                             // Responsible persons are keyed by the trimmed number. A null number
                             // here makes TryGetValue throw.
                             string responsiblePersonName = responsiblePeopleDict.TryGetValue(responsiblePersonCode, out var p) ? p : null;
-                            string departmentCode = TruncateCostCenterCode(reader.Item.GetString("RESPSBL_CCTR"));
-                            // CSKS keys have leading zeros removed, while TruncateCostCenterCode
-                            // strips exactly four, so a lookup hits only when the two agree.
+                            // CSKS keys have all leading zeros removed, so the cost center is
+                            // stripped of all of them too.
+                            string departmentCode = TruncateCostCenterCode(reader.Item.GetString("RESPSBL_CCTR"))?.Trim().TrimStart('0');
                             string department = costCenterDepartments.TryGetValue(departmentCode, out var d) ? d : null;
                             table.Rows.Add(
                                 id,
@@ -985,9 +985,9 @@ namespace SAPConnector
             {
                 throw new ArgumentNullException(nameof(orderNumber));
             }
-            // Pads on the left with '_' to 14 characters. '_' matches any single character in
-            // LIKE. Example: "4711" becomes ten underscores followed by "4711".
-            string cobrbObjNr = new string('_', Math.Max(14 - orderNumber.Length, 0)) + orderNumber;
+            // The order object number is "OR" followed by the order number zero-padded to 12
+            // digits. Example: "4711" becomes "OR000000004711".
+            string cobrbObjNr = orderNumber.Length >= 14 ? orderNumber : "OR" + NormalizeOrderId(orderNumber);
             var whereClause = new DataTable();
             whereClause.Columns.Add("TEXT");
             whereClause.Rows.Add($"OBJNR LIKE '{EscapeLiteral(cobrbObjNr)}'");
