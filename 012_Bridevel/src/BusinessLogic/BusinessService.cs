@@ -38,7 +38,9 @@ namespace Bridevel.BusinessLogic
 			if (isPrivateAttr.Length == 0) return true;
 			if (!isPrivateAttr[0].IsPrivate) return true;
 			// For private services, verify the program caller is a VMfg service.
-			byte[] publicKeyToken = Assembly.GetEntryAssembly().GetName().GetPublicKeyToken();
+			Assembly entryAssembly = Assembly.GetEntryAssembly();
+			if (entryAssembly == null) return false;
+			byte[] publicKeyToken = entryAssembly.GetName().GetPublicKeyToken();
 			if (publicKeyToken == null || publicKeyToken.Length == 0) return false;
 			string d = string.Empty;
 			for (int i = 0; i < publicKeyToken.GetLength(0); i++)
