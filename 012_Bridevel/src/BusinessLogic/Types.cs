@@ -151,10 +151,12 @@ namespace Bridevel.BusinessLogic
 					if (statement is CodeAssignStatement)
 					{
 						CodeAssignStatement assignStatement = statement as CodeAssignStatement;
-						// Reverses Serialize: any cast on the right-hand side becomes a plain "new
-						// TargetType()", so the base serializer can build the object and restore
-						// its properties.
-						if (assignStatement.Right is CodeCastExpression)
+						// Reverses Serialize: a cast of a BusinessObject.Create call on the right-hand
+						// side becomes a plain "new TargetType()", so the base serializer can build
+						// the object and restore its properties.
+						if (assignStatement.Right is CodeCastExpression
+							&& (assignStatement.Right as CodeCastExpression).Expression is CodeMethodInvokeExpression
+							&& ((CodeMethodInvokeExpression)(assignStatement.Right as CodeCastExpression).Expression).Method.MethodName == "Create")
 						{
 							CodeObjectCreateExpression objCreate = new
 								CodeObjectCreateExpression((assignStatement.Right as CodeCastExpression).TargetType);
