@@ -126,8 +126,8 @@ namespace Bridevel.BusinessLogic {
 		}
 		/// <summary>
 		/// Only a removal at exactly the current index resets it to -1; removing an earlier step
-		/// leaves the number unchanged though later steps shift down, e.g. current 3, remove 1, and
-		/// the old step 3 is now at 2.
+		/// lowers the number as later steps shift down, e.g. current 3, remove 1, and
+		/// the current step number becomes 2.
 		/// </summary>
 		protected override void OnRemoveComplete(int index, object objectValue) {
 			base.OnRemoveComplete(index, objectValue);
@@ -135,6 +135,8 @@ namespace Bridevel.BusinessLogic {
 				workflow.NotifyStyleChange();
 				if (workflow.CurrentStepNo == index) {
 					workflow.CurrentStepNo = -1;
+				} else if (workflow.CurrentStepNo > index) {
+					workflow.CurrentStepNo--;
 				}
 			}
 		}
