@@ -213,9 +213,10 @@ namespace Bridevel.Data
         if (cultureInfo != null)
         {
           numberFormatInfoClone = (NumberFormatInfo)cultureInfo.NumberFormat.Clone();
-          // Hashtable.Add throws if another thread inserted the same key after the lookup above;
+          // Writes are serialized and replace any entry another thread stored after the lookup above;
           // unknown codes are never cached, so they are looked up again on every call.
-          numberFormatInfoCache.Add(cacheName, numberFormatInfoClone);
+          lock (numberFormatInfoCache.SyncRoot)
+            numberFormatInfoCache[cacheName] = numberFormatInfoClone;
         }
       }
 
