@@ -662,7 +662,13 @@ public class DataRow : System.Data.DataRow
 				    // Dates use the sortable pattern, for example 2000-01-31T13:45:00.
 				    return ((DateTime)obj).ToString(CultureInfo.InvariantCulture.DateTimeFormat.SortableDateTimePattern, CultureInfo.InvariantCulture.DateTimeFormat);
                 case TypeCode.Byte:
-                    byte[] barray = (byte[])obj;
+                    return ((Byte)obj).ToString(CultureInfo.InvariantCulture.NumberFormat);
+                case TypeCode.Object:
+                    byte[] barray = obj as byte[];
+                    if ( barray == null )
+                    {
+                        return obj.ToString();
+                    }
  				    return System.Convert.ToBase64String(barray, 0, barray.Length);
                 default:
 					return obj.ToString();
