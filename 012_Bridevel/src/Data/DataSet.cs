@@ -129,7 +129,11 @@
                 reader.Close();
                 XmlTextReader reader2 = new XmlTextReader(new StringReader((string)info.GetValue("BridevelData", typeof(string))));
                 reader2.XmlResolver = null;
+                // Deleted rows come back too, children of deleted parents among them, so
+                // foreign keys are checked only once all rows are in.
+                this.EnforceConstraints = false;
                 ReadBridevelData(reader2);
+                this.EnforceConstraints = true;
                 reader2.Close();
             }
 
@@ -474,7 +478,7 @@
                     childColumns[i] = (DataColumn)childTable.Columns[childColumnNames[i]];
 
                 // Passing true creates the matching constraints, so child rows must match parent
-                // keys. Data loaded later has to respect the relation.
+                // keys. InitFromSerialization loads its data with constraints suspended.
                 System.Data.DataRelation relation = new System.Data.DataRelation(name, parentColumns, childColumns, true);
                 // Adding through the parent's ChildRelations also adds the relation to
                 // this.Relations, which RelationExtend later looks up by name.
@@ -719,7 +723,7 @@ private void WriteDataRowValue(XmlWriter writer, string columnName, object dataV
         case DataType.Decimal:
             // The custom format avoids exponent notation and trailing zeros and keeps up to 15
             // decimal places. For example, 12.5000m is written as "12.5".
-            writer.WriteElementString(columnName, ((decimal)dataValue).ToString("#0.###############"));
+            writer.WriteElementString(columnName, ((decimal)dataValue).ToString("#0.###############", CultureInfo.InvariantCulture));
             break;
 
         case DataType.Integer:
@@ -1009,10 +1013,10 @@ private void SetDataRowValue(DataRow dataRow, string columnName, string text)
             break;
 
         case DataType.Decimal:
-            // decimal.Parse, int.Parse and short.Parse use the current culture, while the writer
-            // uses the current culture for these types too. Both ends need the same culture
-            // settings for this to read back correctly.
-            dataRow[columnName] = decimal.Parse(text);
+            // decimal.Parse uses the invariant culture, as the writer does. int.Parse and
+            // short.Parse use the current culture, while the writer uses the current culture
+            // for these types too.
+            dataRow[columnName] = decimal.Parse(text, CultureInfo.InvariantCulture);
             break;
 
         case DataType.Boolean:
