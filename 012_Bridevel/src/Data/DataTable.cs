@@ -16,6 +16,10 @@ public class DataTable : System.Data.DataTable
     {
     }
     
+    protected DataTable(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+    {
+    }
+    
     protected override void Dispose(bool disposing)
     {
         if (disposing)
