@@ -113,6 +113,7 @@ public class DataView : System.Data.DataView, ISupportInitialize
 			// Assigning the same reference again is a no-op and does not rebind.
 			if ( this.dataSource != value )
 			{
+				this.UnsetTable();
 				this.dataSource = value;
 
 				// While inside BeginInit and EndInit the table is not resolved, because DataSource
