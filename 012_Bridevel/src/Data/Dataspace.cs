@@ -38,11 +38,11 @@ namespace Bridevel.Data {
 		public Tables Tables {
 			get {
 				// The lock keeps two threads from loading the list at the same time. The field is
-				// assigned before the query runs, so other readers either wait for the load or see
+				// assigned only after the query completes, so other readers either wait for the load or see
 				// the finished list.
 				lock (this) {
 					if (tables == null) {
-						tables = new Tables(this);
+						Tables loaded = new Tables(this);
 						string commandText;
 						// Legacy databases have no BRIDEVEL_TABLE. Table names come from the
 						// system catalog instead, with empty documentation and no SQL command.
@@ -68,7 +68,7 @@ namespace Bridevel.Data {
 								while (reader.Read()) {
 									string tableName = reader["NAME"].ToString();
 									string documentation = string.Empty;
-									tables.Add(tableName, documentation, string.Empty);
+									loaded.Add(tableName, documentation, string.Empty);
 								}
 							}
 							finally {
@@ -91,7 +91,7 @@ namespace Bridevel.Data {
 									string tableName = reader["TABLE_NAME"].ToString();
 									string documentation = reader["DOCUMENTATION"].ToString();
 									string sqlCommand = reader["SQL_COMMAND"].ToString();
-									tables.Add(tableName, documentation, sqlCommand);
+									loaded.Add(tableName, documentation, sqlCommand);
 								}
 							}
 							finally {
@@ -101,6 +101,7 @@ namespace Bridevel.Data {
 									instance.CloseCommand(command);
 							}
 						}
+						tables = loaded;
 					}
 				}
 				return tables;

@@ -89,9 +89,10 @@ namespace Bridevel.Data
 					if(columns == null)
 					{
 						// The collection is assigned before the queries run. If a query throws,
-						// later calls get back the partly filled collection and the load is not
-						// retried.
+						// it is cleared again, so a later call retries the load.
 						columns = new Bridevel.Data.Columns(this);
+						try
+						{
 
 						if(dataspace.Instance.IsLegacyConnection)
 						{
@@ -488,6 +489,12 @@ namespace Bridevel.Data
 								}
 							}
 						}
+						}
+						catch
+						{
+							columns = null;
+							throw;
+						}
 					}
 				}
 
@@ -506,6 +513,8 @@ namespace Bridevel.Data
 					if(parentRelationships == null)
 					{
 						parentRelationships = new Relationships(this);
+						try
+						{
 						if(dataspace.Instance.IsLegacyConnection)
 						{
 							// DBMS relationship support is not in legacy mode.
@@ -584,6 +593,12 @@ namespace Bridevel.Data
 							}
 							dataspace.Instance.CloseCommand(selectCommand);
 						}
+						}
+						catch
+						{
+							parentRelationships = null;
+							throw;
+						}
 					}
 				}
 
@@ -604,6 +619,8 @@ namespace Bridevel.Data
 						// On legacy connections the relationship sets stay empty but are cached,
 						// so the check is not repeated.
 						childRelationships = new Relationships(this);
+						try
+						{
 						if(dataspace.Instance.IsLegacyConnection)
 						{
 							// DBMS relationship support is not in legacy mode.
@@ -679,6 +696,12 @@ namespace Bridevel.Data
 							childReader.Close();
 							dataspace.Instance.CloseCommand(childCommand);
 						}
+						}
+						catch
+						{
+							childRelationships = null;
+							throw;
+						}
 					}
 				}
 
@@ -696,6 +719,8 @@ namespace Bridevel.Data
 					if(indexes==null)
 					{
 						indexes = new Indexes(this);
+						try
+						{
 						if(dataspace.Instance.IsLegacyConnection)
 						{
 							// DBMS index support is not in legacy mode.
@@ -753,6 +778,12 @@ namespace Bridevel.Data
 									dataspace.Instance.CloseCommand(command);
 								}
 							}
+						}
+						}
+						catch
+						{
+							indexes = null;
+							throw;
 						}
 					}
 				}
