@@ -297,14 +297,18 @@ namespace Bridevel.Data
 
 			if (Dbms.OpenLocal(instanceName, ownerUser, ownerPassword))
 			{
-				Instance anyInstance = Dbms.GetInstanceInfo("");
+				Instance anyInstance = Dbms.GetInstanceInfo(instanceName);
 
-				// The empty name picks the first open instance, which is assumed here to be the
-				// one just opened.
-				encryptedOwnerPassword = Instance.ValidateVESSO(anyInstance, loginUser, loginUserSID, loginDomain, loginDomainSID);
-
-				// Close opened instance
-				Dbms.Close(instanceName);
+				// The instance just opened for the owner is looked up by its own name.
+				try
+				{
+					encryptedOwnerPassword = Instance.ValidateVESSO(anyInstance, loginUser, loginUserSID, loginDomain, loginDomainSID);
+				}
+				finally
+				{
+					// Close opened instance
+					Dbms.Close(instanceName);
+				}
 
 			// Carry on as if login worked out originally
 				lock (typeof(Bridevel.Data.Dbms))
@@ -353,12 +357,17 @@ namespace Bridevel.Data
 
 			if (Dbms.OpenLocal(instanceName, ownerUser, ownerPassword))
 			{
-				Instance anyInstance = Dbms.GetInstanceInfo("");
+				Instance anyInstance = Dbms.GetInstanceInfo(instanceName);
 
-				encryptedOwnerPassword = Instance.ValidateVESSO(anyInstance, loginUser, loginUserSID, loginDomain, loginDomainSID);
-
-				// Close opened instance
-				Dbms.Close(instanceName);
+				try
+				{
+					encryptedOwnerPassword = Instance.ValidateVESSO(anyInstance, loginUser, loginUserSID, loginDomain, loginDomainSID);
+				}
+				finally
+				{
+					// Close opened instance
+					Dbms.Close(instanceName);
+				}
 
 				// Carry on as if login worked out originally
 				lock (typeof(Bridevel.Data.Dbms))
@@ -1768,7 +1777,7 @@ namespace Bridevel.Data
 					parameter.Value = "ReferenceId";
 					command.Parameters.Add(parameter);
 					parameter = instance.GetNewParameter(paramNamePrefix + (paramIndex++), System.Data.DbType.String, 255);
-					parameter.Value = senderReferenceID;
+					parameter.Value = referenceID;
 					command.Parameters.Add(parameter);
 
 					command.ExecuteNonQuery();
@@ -3073,6 +3082,8 @@ namespace Bridevel.Data
 			}
 			
 			instance.BeginTransaction();
+			try
+			{
 			System.Data.IDbCommand command = instance.GetNewCommand("insert into BRIDEVEL_ROLE (ROLE_NAME, PASSWORD_ALENGTH, PASSWORD_NLENGTH, PASSWORD_SIM, PASSWORD_INTERVAL, PASSWORD_REUSE, PASSWORD_FAILS) values (?, ?, ?, ?, ?, ?, ?)");
 			System.Data.IDbDataParameter parameter = instance.GetNewParameter(paramNamePrefix + (paramIndex++), System.Data.DbType.String, 255);
 			parameter.Value = roleName;
@@ -3098,6 +3109,12 @@ namespace Bridevel.Data
 			command.ExecuteNonQuery();
 			instance.CloseCommand(command);
 			instance.CommitTransaction();
+			}
+			catch
+			{
+				instance.RollbackTransaction();
+				throw;
+			}
 			
 			roles.Add(roleName, passwordAlphasLength, passwordNumbersLength, passwordSimilarityNotAllowed, passwordChangeInterval, passwordReuseInterval, passwordFailuresAllowed);
 		}
@@ -3147,6 +3164,8 @@ namespace Bridevel.Data
 			}
 			
 			instance.BeginTransaction();
+			try
+			{
 			System.Data.IDbCommand command = instance.GetNewCommand("update BRIDEVEL_ROLE set PASSWORD_ALENGTH = ?, PASSWORD_NLENGTH = ?, PASSWORD_SIM = ?, PASSWORD_INTERVAL = ?, PASSWORD_REUSE = ?, PASSWORD_FAILS = ? where ROLE_NAME = ?");
 			System.Data.IDbDataParameter parameter = instance.GetNewParameter(paramNamePrefix + (paramIndex++), System.Data.DbType.Int32);
 			parameter.Value = passwordAlphasLength;
@@ -3172,6 +3191,12 @@ namespace Bridevel.Data
 			command.ExecuteNonQuery();
 			instance.CloseCommand(command);
 			instance.CommitTransaction();
+			}
+			catch
+			{
+				instance.RollbackTransaction();
+				throw;
+			}
 			
 			// The cache entry is replaced only after the commit, so a failed update leaves the
 			// cached role unchanged.
@@ -3439,7 +3464,7 @@ namespace Bridevel.Data
 			{
 				instanceType += libraryName[pos++].ToString();
 			}
-			while (Char.IsLower(libraryName[pos]));
+			while (pos < libraryName.Length && Char.IsLower(libraryName[pos]));
 			
 			return Bridevel.Data.Dbms.LoadAssembly(libraryName, instanceType);
 		}
@@ -3472,6 +3497,16 @@ namespace Bridevel.Data
 						break;
 					}
 				} 
+			}
+
+			// is it in the startup directory ?
+			if (assembly == null)
+			{
+				string name = System.IO.Path.Combine(Instance.StartupDirectory, filename);
+				if (File.Exists(name))
+				{
+					assembly = Assembly.LoadFrom(name);
+				}
 			}
 
 			// is it the development environment ?
