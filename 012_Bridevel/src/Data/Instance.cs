@@ -756,6 +756,8 @@ namespace Bridevel.Data
 					if (this.domains == null)
 					{
 						this.domains = new Domains(this);
+						try
+						{
                         if (this.IsLegacyConnection)
                             return this.domains;
 						IDbCommand command = this.GetNewCommand("select * from BRIDEVEL_DOMAIN order by DOMAIN_NAME");
@@ -777,6 +779,12 @@ namespace Bridevel.Data
 						}
 						dataReader.Close();
 						this.CloseCommand(command);
+						}
+						catch
+						{
+							this.domains = null;
+							throw;
+						}
 					}
 				}
 				return this.domains;
@@ -794,6 +802,8 @@ namespace Bridevel.Data
 					if (this.enumerations == null)
 					{
 						this.enumerations = new Enumerations(this);
+						try
+						{
                         if (this.IsLegacyConnection)
                             return this.enumerations;
 						IDbCommand command = null;
@@ -822,6 +832,12 @@ namespace Bridevel.Data
 								this.CloseCommand(command);
 							}
 						}
+						}
+						catch
+						{
+							this.enumerations = null;
+							throw;
+						}
 					}
 				}
 				return this.enumerations;
@@ -839,6 +855,8 @@ namespace Bridevel.Data
 					if (this.roles == null)
 					{
 						this.roles = new Roles(this);
+						try
+						{
                         if (this.IsLegacyConnection)
                             return this.roles;
 						IDbCommand command = this.GetNewCommand("select * from BRIDEVEL_ROLE order by ROLE_NAME");
@@ -854,27 +872,27 @@ namespace Bridevel.Data
 							int pwdFailuresAllowed = 0;
 							DateTime pwdExpiration = DateTime.MinValue;
 							// begin process additional member role columns 
-							if (dataReader.GetOrdinal("PASSWORD_ALENGTH") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_ALENGTH"))
 							{
 								pwdMinLetters = DataRow.ConvertToInt32(dataReader["PASSWORD_ALENGTH"]);
 							}
-							if (dataReader.GetOrdinal("PASSWORD_NLENGTH") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_NLENGTH"))
 							{
 								pwdMinNumbers = DataRow.ConvertToInt32(dataReader["PASSWORD_NLENGTH"]);
 							}
-							if (dataReader.GetOrdinal("PASSWORD_SIM") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_SIM"))
 							{
 								pwdMixLettersAndNumbers = DataRow.ConvertToBoolean(dataReader["PASSWORD_SIM"]);
 							}
-							if (dataReader.GetOrdinal("PASSWORD_INTERVAL") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_INTERVAL"))
 							{
 								pwdChangeInterval = DataRow.ConvertToInt32(dataReader["PASSWORD_INTERVAL"]);
 							}
-							if (dataReader.GetOrdinal("PASSWORD_REUSE") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_REUSE"))
 							{
 								pwdReuseInterval = DataRow.ConvertToInt32(dataReader["PASSWORD_REUSE"]);
 							}
-							if (dataReader.GetOrdinal("PASSWORD_FAILS") >= 0)
+							if (HasColumn(dataReader, "PASSWORD_FAILS"))
 							{
 								pwdFailuresAllowed = DataRow.ConvertToInt32(dataReader["PASSWORD_FAILS"]);
 							}
@@ -883,6 +901,12 @@ namespace Bridevel.Data
 						}
 						dataReader.Close();
 						this.CloseCommand(command);
+						}
+						catch
+						{
+							this.roles = null;
+							throw;
+						}
 					}
 				}
 				return this.roles;
@@ -900,6 +924,8 @@ namespace Bridevel.Data
 					if (this.users == null)
 					{
 						this.users = new Users(this);
+						try
+						{
 						if (this.IsLegacyConnection)
 						{
 							IDbCommand command = null;
@@ -1020,6 +1046,12 @@ namespace Bridevel.Data
 							{
 								this.CloseCommand(command2);
 							}
+						}
+						}
+						catch
+						{
+							this.users = null;
+							throw;
 						}
 					}
 				}
@@ -1178,7 +1210,10 @@ namespace Bridevel.Data
 				{
 					SetDbInfo();
 					SetConnectionString();
-					string loginConnectString = connectString + ";User ID=" + userID + ";Password=" + userPassword;
+					StringBuilder loginBuilder = new StringBuilder(connectString);
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", userID);
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", userPassword);
+					string loginConnectString = loginBuilder.ToString();
 					try
 					{
 						if (provider == "ORACLE")
@@ -1297,7 +1332,10 @@ namespace Bridevel.Data
 						}
 						else
 						{
-							loginConnectString = connectString + ";User ID=" + userID + ";Password=" + userPassword;
+							StringBuilder loginBuilder = new StringBuilder(connectString);
+							System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", userID);
+							System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", userPassword);
+							loginConnectString = loginBuilder.ToString();
 						}
 						if (provider == "ORACLE")
 						{
@@ -1437,7 +1475,10 @@ namespace Bridevel.Data
 				this.user = ownerUser;
 				this.password = ownerPassword;
 				SetConnectionString();
-				string cnString = connectString + ";User ID=" + user + ";Password=" + password;
+				StringBuilder cnBuilder = new StringBuilder(connectString);
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(cnBuilder, "User ID", user);
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(cnBuilder, "Password", password);
+				string cnString = cnBuilder.ToString();
 				if (this.provider == "ORACLE")
 				{
 					cnString = GetOracleConnectionString(cnString);
@@ -1458,7 +1499,10 @@ namespace Bridevel.Data
 						return;
 					try
 					{
-						string loginConnectString = connectString + ";User ID=" + loginUser + ";Password=" + loginPassword;
+						StringBuilder loginBuilder = new StringBuilder(connectString);
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", loginUser);
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", loginPassword);
+						string loginConnectString = loginBuilder.ToString();
 						IDbConnection dbConnection;
 						if (provider == "ORACLE")
 						{
@@ -2362,6 +2406,17 @@ namespace Bridevel.Data
 		/// <summary>Create a command whose (?) placeholders are bound, in order, to
 		/// the given string values.</summary>
 		///////////////////////////////////////////////////////////////////////////////
+		private static bool HasColumn(IDataReader reader, string name)
+		{
+			for (int i = 0; i < reader.FieldCount; i++)
+			{
+				if (string.Compare(reader.GetName(i), name, true) == 0)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
 		private IDbCommand GetNewParameterizedCommand(string sqlCommand, params string[] values)
 		{
 			IDbCommand command = GetNewCommand(sqlCommand);
