@@ -45,7 +45,7 @@ public class Query : IDisposable {
 		string newCommand = string.Empty;
 
 		// The name match ignores case, but the select uses the caller's spelling.
-		if(sqlCommand.Length <= 16) {
+		if(sqlCommand.Length <= "BRIDEVEL_RELATIONSHIP".Length) {
 
 			string upCommand = sqlCommand.ToUpper();
 
@@ -66,6 +66,9 @@ public class Query : IDisposable {
 				case "BRIDEVEL_SYNC":
 				case "BRIDEVEL_DOMAIN":
 				newCommand = "select * from " + sqlCommand;
+				break;
+				default:
+				newCommand = sqlCommand.StartsWith("NATIVE_SYNTAX:") ? sqlCommand.Substring(14) : TranslateStatement(sqlCommand);
 				break;
 			}
 		}
@@ -411,12 +414,12 @@ public class Query : IDisposable {
 						param_name = "@Param";
 					}
 					// Enums are bound by their integer value.
-					if(value.GetType().IsEnum) {
+					if(value != null && value.GetType().IsEnum) {
 						param = query.instance.GetNewParameter(param_name + Index.ToString(), DbType.Int32);
 						value = (int)value;
 					}
 					else {
-						switch(Type.GetTypeCode(value.GetType())) {
+						switch(Type.GetTypeCode(value?.GetType())) {
 
 							// Booleans are typed Int32, but the value stays a bool.
 							case TypeCode.Boolean:
