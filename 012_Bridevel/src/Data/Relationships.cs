@@ -24,12 +24,17 @@ namespace Bridevel.Data
 
 		/// <summary>
 		/// Takes the bare relationship name, while entries are stored under the composite key, so
-		/// only a key built the same way as Add's finds anything.
+		/// every entry whose key ends in that name is removed.
 		/// </summary>
 		public void Remove(string relationshipName)
 		{
 			// Remove the Relationship from the relationship list
-			relationshipCollection.Remove(relationshipName);
+			for (int i = relationshipCollection.Count - 1; i >= 0; i--)
+			{
+				string[] keyParts = ((string)relationshipCollection.GetKey(i)).Split(new char[] {'/'}, 3);
+				if (keyParts.Length == 3 && keyParts[2] == relationshipName)
+					relationshipCollection.RemoveAt(i);
+			}
 		}
 
 		public int Count
