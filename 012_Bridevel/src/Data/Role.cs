@@ -79,6 +79,8 @@ namespace Bridevel.Data
 					if (roleAuthorities == null)
 					{
 						roleAuthorities = new RoleAuthorities(this);
+						try
+						{
 						// The role name is escaped by QuoteLiteral because it is concatenated into
 						// the SQL text.
 						IDbCommand command = instance.GetNewCommand("select * from BRIDEVEL_ROLE_AUTH where "
@@ -95,10 +97,16 @@ namespace Bridevel.Data
 							Authority flags = (Authority)DataRow.ConvertToInt32(dataReader["FLAGS"]);
 
 							// Add the authority to this Role
-							roleAuthorities.Add(tableName, dataspaceName, columnName, flags);
+							roleAuthorities.Add(dataspaceName, tableName, columnName, flags);
 						}
 						dataReader.Close();
 						instance.CloseCommand(command);
+						}
+						catch
+						{
+							roleAuthorities = null;
+							throw;
+						}
 					}
 				}
 				return (roleAuthorities);
