@@ -145,8 +145,8 @@ namespace Bridevel.Data
 				{
 					token = lex.Next();
 					numericScale = Convert.ToInt32(token);
+					token = lex.Next();
 				}
-				token = lex.Next();
 				if (token != ")")
 					ParseError("Syntax error");
 			}
@@ -1502,6 +1502,7 @@ namespace Bridevel.Data
 						schemaColumn.RangeHigh = schemaTemplateColumn.RangeHigh;
 						schemaColumn.RangeList = schemaTemplateColumn.RangeList;
 						schemaColumn.DomainName = schemaTemplateColumn.DomainName;
+						schemaColumn.NotNull = schemaTemplateColumn.NotNull;
 						schemaColumn.Documentation = schemaTemplateColumn.Documentation;
 						schemaColumn.ColumnNo = ++lastColumnNo;
 					}
@@ -2336,6 +2337,8 @@ namespace Bridevel.Data
 					// and the first #ENDIF ends both.
 					if (token == "#IFVERSION")
 					{
+						such = "LE";
+						slocation = "SHARED";
 						token = LexRaw();
 						if (token == "OF")
 						{
