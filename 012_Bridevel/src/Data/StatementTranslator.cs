@@ -375,7 +375,7 @@ namespace Bridevel.Data
 						} else if (token == ")") {
 							item = AddLeftSelectItem((SelectItem)item, token);
 							bracketCount--;
-							if (bracketCount == 0) {
+							if (bracketCount == 0 && scopeStack.Peek() is SelectItem) {
 								item = (Item)scopeStack.Pop();
 								statusStack.Pop();
 								status = 9;
@@ -591,6 +591,9 @@ namespace Bridevel.Data
 					case 42: {
 						if (token == ",") {
 							status = 41;
+						} else if (token == "UNION") {
+							makeUnionAll = false;
+							status = 70;
 						} else if (token == "HAVING") {
 							status = 50;
 						} else if (token == "ORDER") {
@@ -610,7 +613,7 @@ namespace Bridevel.Data
 						} else if (token == "UNION") {
 							makeUnionAll = false;
 							status = 70;
-						} else if (token == "SUM" || token == "AVG" || token == "MIN" || token == "MAX") {
+						} else if (token == "SUM" || token == "AVG" || token == "MIN" || token == "MAX" || token == "COUNT" || token == "AND" || token == "OR") {
 							AddHavingItem((Stmt)scopeStack.Peek(), token);
 						} else if (IsReservedWord(token) == true) {
 							hasError = true;
@@ -873,6 +876,9 @@ namespace Bridevel.Data
 					outputStatement.Append(token);
 					AppendSelectItems(outputStatement, selectItem);					
 				}
+				if (selectItem.Alias.Length == 0 && (selectItem.Token == "SYSDATE" || selectItem.Token == "#NOW#") && TranslateToken(selectItem.Token) != "SYSDATE") {
+					outputStatement.Append(" AS SYSDATE");
+				}
 				if (selectItem.Alias.Length > 0) {
 					outputStatement.Append(" AS " + selectItem.Alias);
 				}
@@ -1098,6 +1104,7 @@ namespace Bridevel.Data
 				stmt.SelectItems.Clear();
 
 				if (stmt.FromItems.Count == 1 &&
+					((FromItem)stmt.FromItems[0]).RightTable.Length == 0 &&
 					dbmsType != DbmsType.SqlBaseLegacy &&
 					dbmsType != DbmsType.SqlServerLegacy &&
 					dbmsType != DbmsType.OracleLegacy &&
@@ -1249,19 +1256,19 @@ namespace Bridevel.Data
 		// Translate Tokens
 
 		private string TranslateToken(String token) {
-			// SYSDATE and #NOW# map to the current server time. For SQL Server and SQLBase the
-			// result carries "AS SYSDATE", so as a select item the column is still named SYSDATE.
+			// SYSDATE and #NOW# map to the current server time. For SQL Server and SQLBase a
+			// select item without alias gets "AS SYSDATE" in BuildSql, so the column is still named SYSDATE.
 			if (token == "SYSDATE" || token == "#NOW#") {
 				switch (dbmsType) {
 					case DbmsType.SqlServer :
 					case DbmsType.SqlServerLegacy :
 					{
-						return "GETDATE() AS SYSDATE";
+						return "GETDATE()";
 					}
 					case DbmsType.SqlBase :
 					case DbmsType.SqlBaseLegacy :
 					{
-						return "SYSDATETIME AS SYSDATE";
+						return "SYSDATETIME";
 					}
 				}
 				return "SYSDATE";
