@@ -1518,15 +1518,15 @@ namespace Bridevel.Data
 				switch (instance.DbmsType)
 				{
 					case DbmsType.SqlServer:
-						return dateTimeValue.ToString("yyyy-MM-dd hh:mm:ss");
+						return dateTimeValue.ToString("yyyy-MM-dd HH:mm:ss");
 					case DbmsType.Oracle:
 					case DbmsType.OracleLegacy:
-						return dateTimeValue.ToString("yyyy-MM-dd hh:mm:ss");
+						return dateTimeValue.ToString("yyyy-MM-dd HH:mm:ss");
 					case DbmsType.SqlBase:
 					case DbmsType.SqlBaseLegacy:
-						return dateTimeValue.ToString("yyyy-MM-dd-hh:mm:ss");
+						return dateTimeValue.ToString("yyyy-MM-dd-HH:mm:ss");
 					case DbmsType.IbmAs400Legacy:
-						return dateTimeValue.ToString("yyyy-MM-dd-hh.mm.ss");
+						return dateTimeValue.ToString("yyyy-MM-dd-HH.mm.ss");
 				}
 			}
 			// Matching is case-sensitive: only upper-case TRUE, FALSE, KEY and INITIAL are
