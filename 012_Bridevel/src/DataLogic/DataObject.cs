@@ -1218,11 +1218,14 @@ public class RangeParser {
 		// When there is exactly one single value, it becomes "like" if it contains the SQL
 		// wildcard characters _ or %, and "=" otherwise. For example with column C, "AB%" gives C
 		// like 'AB%'.
+		if (s.Length > 0 && arrayList1.Count > 0) {
+			s += " or ";
+		}
 		if (arrayList1.Count == 1) {
 			string s1 = (string) arrayList1[0];
 			if (s1.IndexOfAny(new char[] { '_', '%' }) >= 0) {
-				// This line appends directly, with no " or " in between. When ranges and single
-				// values are mixed, nothing joins the range text to this text.
+				// This line appends the like condition. When ranges and single values are mixed,
+				// the " or " that joins them was added above.
 				s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" like '{0}'", s1);
 			} 
 			else {
@@ -1283,6 +1286,9 @@ public class RangeParser {
 				tok = lex.Next();
 				bsl.Add(new string[] {s2, tok ?? string.Empty});
 				tok = lex.Next();
+				if (tok == ",") {
+					tok = lex.Next();
+				}
 			}
 		}
 		return bsl;
