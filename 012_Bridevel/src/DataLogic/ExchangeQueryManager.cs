@@ -591,9 +591,9 @@ namespace Bridevel.DataLogic
 
 		#region Helpers
 		private string GetTempQueryName(){
-			// Each call uses a fresh Random, and the name is only used between adding and closing
+			// Each call uses a fresh Guid, and the name is only used between adding and closing
 			// the temporary query.
-			return string.Format("VXC_QUERY_MANAGER_TEMP_NAME_{0}",new Random().Next());
+			return string.Format("VXC_QUERY_MANAGER_TEMP_NAME_{0}",Guid.NewGuid().ToString("N"));
 		}
 
 		private DataTable GetResult(string queryName, int start, int max, params object[] parameters)
