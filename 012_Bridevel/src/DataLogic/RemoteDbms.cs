@@ -78,6 +78,8 @@ namespace Bridevel.DataLogic
 				openTransaction = true;
 			}
 			
+			try
+			{
 			// Legacy instances do not allow remote connections.
 			bool isLegacyInstance = Dbms.GetInstanceInfo(databaseInstanceName + ";" + loginToken).IsLegacyConnection;
 			if (!isLegacyInstance)
@@ -87,10 +89,14 @@ namespace Bridevel.DataLogic
 				user.ChangePassword(oldPassword, newPassword);
 			}
 		
+			}
+			finally
+			{
 			// Close the database connection if it was opened.
 			if (openTransaction)
 			{
 				Dbms.Close(tokenCode);
+			}
 			}
 		}
 		
@@ -137,6 +143,7 @@ namespace Bridevel.DataLogic
 		}
 
 		internal static void CheckDatabaseOpen(string loginToken, string databaseInstanceName, string databaseUserID, string databasePassword) {
+			lock (LoginTokens.SyncRoot) {
 			string[] loginInfo = (string[])LoginTokens[loginToken];
 			if (loginInfo == null)
 				throw new DataManagerException("LoginTokenInvalid");
@@ -153,6 +160,7 @@ namespace Bridevel.DataLogic
 					Dbms.OpenLocal(databaseInstanceName + ";" + loginToken, databaseUserID, databasePassword);
 					LoginTokens.Add(tokenEntry, new string[]{databaseInstanceName, databaseUserID, Instance.Encrypt(databasePassword)});
 				}
+			}
 			}
 		}
 		#endregion
