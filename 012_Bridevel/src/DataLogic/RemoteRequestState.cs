@@ -40,10 +40,10 @@ namespace Bridevel.DataLogic
 		}
 
 		internal void ThreadProc() {
-			if (!EventLog.SourceExists("Visual"))
-				EventLog.CreateEventSource("Visual", "VisualRemoteRequests");
-
 			try {
+				if (!EventLog.SourceExists("Visual"))
+					EventLog.CreateEventSource("Visual", "VisualRemoteRequests");
+
 				ResourceManager messages = new ResourceManager("Bridevel.Messages", System.Reflection.Assembly.GetExecutingAssembly());
 				string startingText = messages.GetString("RemoteTransactionStarting");
 				string endingText = messages.GetString("RemoteTransactionEnding");
@@ -74,7 +74,11 @@ namespace Bridevel.DataLogic
 				if (e.InnerException != null) {
 					message = message + "\n\n" + e.InnerException.Message;
 				}
-				EventLog.WriteEntry("Visual", message, EventLogEntryType.Error);
+				try {
+					EventLog.WriteEntry("Visual", message, EventLogEntryType.Error);
+				}
+				catch (Exception) {
+				}
 			}
 			finally {
 				this.endTime = DateTime.UtcNow;
