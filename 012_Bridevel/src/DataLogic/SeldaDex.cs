@@ -597,7 +597,7 @@ namespace Bridevel.DataLogic
                 // fetched here. With three or more dot-separated parts, the second part is
                 // capitalised: "a.erpapp.b" gives "Erpapp". Otherwise the fixed component ID is
                 // returned.
-                if (this.logicalID.Length > 0)
+                if (this.logicalID != null && this.logicalID.Length > 0)
                 {
                     string[] parts = this.logicalID.Split('.');
 
@@ -2625,7 +2625,7 @@ namespace Bridevel.DataLogic
                     #endregion
                 }
 
-                writer.WriteAttributeString("lid", logicalID.StartsWith("lid://") ? logicalID : "lid://" + logicalID);
+                writer.WriteAttributeString("lid", (logicalID != null && logicalID.StartsWith("lid://")) ? logicalID : "lid://" + logicalID);
             }
 
             if (this.GetNounGranularity(noun) == SeldaDexNounGranularity.Entity || this.GetNounGranularity(noun) == SeldaDexNounGranularity.Location)
@@ -2744,10 +2744,9 @@ namespace Bridevel.DataLogic
                     break;
                 case DataType.Date:
                     DateTime date = (DateTime) value;
-                    // The date is shifted to UTC before the time part is dropped. A local midnight
-                    // at UTC+2 becomes 22:00 on the previous day, so the previous day's date is
-                    // written.
-                    date = date.ToUniversalTime();
+                    // The date is written as stored, without a shift to UTC, so a local midnight
+                    // keeps its own day.
+                    date = date.Date;
                     result = date.ToString("yyyy'-'MM'-'dd");
                     break;
                 case DataType.Datetime:
