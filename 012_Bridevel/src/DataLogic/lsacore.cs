@@ -519,6 +519,7 @@ namespace Bridevel.DataLogic
                             Updater updater = NewUpdater();
                             Query query = NewQuery();
                             scope.SetVariable("DataSet", dataSet);
+                            scope.SetVariable("Updater", updater);
                             scope.SetVariable("Query", query);	
  
                             try 
