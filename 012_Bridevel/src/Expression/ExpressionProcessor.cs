@@ -252,6 +252,7 @@ namespace Bridevel.Expression
 				case TokenType.Not:
 					// Operators of equal or higher precedence are popped before pushing, so equal
 					// precedence groups left to right: "8-3-2" becomes 8 3 - 2 - and gives 3.
+					// Assignment is the exception and groups right to left, so "a = b = 2" works.
 					while(true)
 					{
 						stackItem = null;
@@ -263,7 +264,8 @@ namespace Bridevel.Expression
 						}
 						// Functions have the highest precedence, so they stay on the stack until
 						// their closing parenthesis pops them.
-						if (stackItem is TokenType && PrecedenceOf(tokenType) > PrecedenceOf((TokenType)stackItem))
+						if (stackItem is TokenType && (PrecedenceOf(tokenType) > PrecedenceOf((TokenType)stackItem)
+							|| (tokenType == TokenType.Assignment && (TokenType)stackItem == TokenType.Assignment)))
 						{
 							s.Push(tokenType);
 							break;
@@ -668,10 +670,9 @@ namespace Bridevel.Expression
 								throw new Bridevel.Data.DataManagerException("MathScaleInvalid");
 							}
 							decimal factor = (decimal)System.Math.Pow(10, Convert.ToDouble(v2));
-							// Subtracting just under one half before rounding moves positive
-							// values toward zero: 3.789 with scale 2 gives 378.9 - 0.4999...,
-							// which rounds to 378, so the result is 3.78.
-							s.Push(System.Math.Round(Convert.ToDecimal(v1) * factor - 0.499999999M)/factor);
+							// Truncating the scaled value moves it toward zero: 3.789 with
+							// scale 2 gives 378.9, which truncates to 378, so the result is 3.78.
+							s.Push(decimal.Truncate(Convert.ToDecimal(v1) * factor)/factor);
 							break;
 						case TokenType.Round:
 							if(s.Count < 2) 
