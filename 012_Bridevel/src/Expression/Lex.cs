@@ -96,9 +96,8 @@ namespace Bridevel.Expression
 				}
 				else if(currentChar == '>' || currentChar == '!')
 				{
-					// Reads ahead one character without checking the end of the input, so an
-					// operator as the last character throws.
-					char nextChar = this.currentString[stringPosition];
+					// Reads ahead one character; at the end of the input there is none.
+					char nextChar = stringPosition < this.currentString.Length ? this.currentString[stringPosition] : '\0';
 					if (nextChar == '=')
 					{
 						if(sb.Length == 0)
@@ -133,7 +132,7 @@ namespace Bridevel.Expression
 				}
 				else if(currentChar == '<')
 				{
-					char nextChar = this.currentString[stringPosition];
+					char nextChar = stringPosition < this.currentString.Length ? this.currentString[stringPosition] : '\0';
 					// "<>" is read as one token, which the processor treats as not-equal.
 					if(nextChar == '=' || nextChar == '>')
 					{
@@ -167,7 +166,7 @@ namespace Bridevel.Expression
 				}
 				else if(currentChar == '=')
 				{
-					char nextChar = this.currentString[stringPosition];
+					char nextChar = stringPosition < this.currentString.Length ? this.currentString[stringPosition] : '\0';
 					if(nextChar == '=')
 					{
 						if(sb.Length == 0)
@@ -200,7 +199,7 @@ namespace Bridevel.Expression
 				}
 				else if(currentChar == '|' || currentChar == '&')
 				{
-					char nextChar = this.currentString[stringPosition];
+					char nextChar = stringPosition < this.currentString.Length ? this.currentString[stringPosition] : '\0';
 					if(nextChar == currentChar)
 					{
 						if(sb.Length == 0)
