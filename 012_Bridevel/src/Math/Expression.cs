@@ -478,11 +478,10 @@ namespace Bridevel.Math
                                 if (value2 != Convert.ToInt32(value2))
                                     throw new DataManagerException("MathScaleInvalid");
                                 power = (decimal)System.Math.Pow(10.0, (double)value2);
-                                // Subtracting just under one half before rounding acts like a
-                                // floor at the given scale. For TRUNC(2.567, 2): 256.7 minus
-                                // 0.499999999 is 256.200000001, which rounds to 256, so the result
+                                // Truncating the scaled value drops the extra digits toward zero.
+                                // For TRUNC(2.567, 2): 256.7 truncates to 256, so the result
                                 // is 2.56.
-                                itemStack.Push((System.Math.Round(value1 * power - 0.499999999m)) / power);
+                                itemStack.Push(decimal.Truncate(value1 * power) / power);
                                 break;
 
                             case TokenType.Round:
