@@ -93,7 +93,7 @@ namespace Bridevel.Math
                 {
                     // Two-character comparison operators such as ">=", "<=", "!=" and "<>" are
                     // returned as one token.
-                    char nextChar = currentString[stringPosition];
+                    char nextChar = stringPosition < currentString.Length ? currentString[stringPosition] : '\0';
                     if (nextChar == '=' || nextChar == '>')
                     {
                         if (token.Length==0)
