@@ -3,6 +3,7 @@ namespace Bridevel.ReportLogic {
 	using Bridevel.DataLogic;
 	using System;
 	using System.ComponentModel;
+	using System.Globalization;
 	using System.Xml.Serialization;
 
 	[ Serializable ]
@@ -110,6 +111,10 @@ namespace Bridevel.ReportLogic {
 				return "''";
 			} else if ( value is string ) {
 				return "'" + value.ToString().Replace( "'", "''" ) + "'";
+			} else if ( value is DateTime ) {
+				return "'" + ( (DateTime)value ).ToString( "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture ) + "'";
+			} else if ( value is IFormattable ) {
+				return ( (IFormattable)value ).ToString( null, CultureInfo.InvariantCulture );
 			} else {
 				return value.ToString();
 			}
