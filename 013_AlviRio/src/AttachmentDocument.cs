@@ -85,8 +85,8 @@ namespace AlviRio
     }
 
     /// <summary>
-    /// Numbers the new row one above the highest number loaded, e.g. existing 1, 2 and 5 give 6; an
-    /// empty table gives 1.
+    /// Numbers the new row one above the highest number loaded, skipping numbers already stored,
+    /// e.g. existing 1, 2 and 5 give 6; an empty table gives 1.
     /// </summary>
     public virtual DataRow NewAttachmentRow(string ownerEntitySiteID, string ownerID) {
 
@@ -94,6 +94,8 @@ namespace AlviRio
       foreach(DataRow r in Tables[0].Rows) {
         lineNo = Math.Max(lineNo, r.ToInt32("ATTACHMENT_NO"));
       }
+      while (Exists(ownerEntitySiteID, ownerID, (lineNo + 1).ToString()))
+        lineNo++;
       return NewAttachmentRow(ownerEntitySiteID, ownerID, lineNo + 1);
     }
 
