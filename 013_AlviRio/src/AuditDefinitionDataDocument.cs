@@ -807,14 +807,14 @@ namespace AlviRio
                 if (pkRows != null && pkRows.Any(dr => dr.ToString("COLUMN_NAME") == colName))
                     continue;
 
-                // On SQL Server, a column whose name contains PERCENT is selected as a quoted
-                // literal, so the cursor returns the name text rather than the column value.
+                // On SQL Server, a column whose name contains PERCENT is selected as a bracketed
+                // identifier, so the cursor returns the column value.
                 if (instance.DbmsType == DbmsType.SqlServer && colName.Contains("PERCENT"))
                 {
                     if (action == "UPDATE")
-                        columnList += "'O." + colName + "','N." + colName + "',";
+                        columnList += "O.[" + colName + "],N.[" + colName + "],";
                     else
-                        columnList += "'" + colName + "',";
+                        columnList += "[" + colName + "],";
                 }
                 else
                 {
@@ -916,7 +916,7 @@ namespace AlviRio
                     if (this.instance.DbmsType == DbmsType.SqlServer)
                     {
                         castStatement = "IsNull(@" + index.ToString() + ",'')";
-                        if (dataType == "DAT" || dataType == "DEC" || dataType == "INT" || dataType == "SMA")
+                        if (dataType == "DAT" || dataType == "DEC" || dataType == "INT" || dataType == "SMA" || dataType == "NUM")
                             castStatement = "IsNull(CAST(@" + index.ToString() + " AS NVARCHAR(50)),'')";
                         if (concatClause != "")
                             concatClause += " + '" + inStatement + "' + ";
