@@ -149,13 +149,16 @@ namespace AlviRio
 
 								string docId = string.Empty;
 								int cnt = 0;
+								int skip = dr.ToString( "PUB_INSTANCE_NAME" ).Split( '_' ).Length
+									+ dr.ToString( "SUB_INSTANCE_NAME" ).Split( '_' ).Length;
 
-								// Drops the first two underscore-separated parts of the old ID and
-								// rejoins the rest with underscores, so "A_B_DOC_7" gives "DOC_7".
-								// An ID with two parts or fewer gives an empty document part.
+								// Drops the underscore-separated parts of the old ID that make up the
+								// publisher and subscriber instance names and rejoins the rest with
+								// underscores, so "A_B_DOC_7" gives "DOC_7".
+								// An ID with no more parts than that gives an empty document part.
 								foreach( string str in dr.ToString( "ID" ).Split( '_' ) )
 								{
-									if( cnt >= 2 )
+									if( cnt >= skip )
 										docId += docId.Length > 0
 											? string.Format( "_{0}", str )
 											: str;
