@@ -170,11 +170,18 @@ namespace AlviRio
 	
 				using (Query query = this.NewQuery())
 				{
-					string instanceFilterClause = instanceFilter.Length > 0 ? " and INSTANCE_NAME in (" + instanceFilter + ")" : "";
+					string[] instanceFilterItems = instanceFilter.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+					string instanceFilterClause = "";
+					for (int itemIndex = 0; itemIndex < instanceFilterItems.Length; itemIndex++)
+						instanceFilterClause += (itemIndex > 0 ? ", ?" : "?");
+					if (instanceFilterItems.Length > 0)
+						instanceFilterClause = " and INSTANCE_NAME in (" + instanceFilterClause + ")";
 					query.Prepare(
 						"NATIVE_SYNTAX:select C.INSTANCE_NAME from BRIDEVEL_LOGIN_CONTEXT L, BRIDEVEL_CONTEXT_INSTANCE C where L.ROLE_NAME = ? and L.DOMAIN_NAME = ? and L.ROLE_NAME = C.ROLE_NAME and L.DOMAIN_NAME = C.DOMAIN_NAME and C.INSTANCE_NAME in  (select instance_name from BRIDEVEL_DATABASE_INSTANCE where INSTANCE_TYPE IN ('BRIDEVEL', 'VFIN', 'VTA')" + instanceFilterClause + ")");
 					query.Parameters[0] = roleName;
 					query.Parameters[1] = domainName;
+					for (int itemIndex = 0; itemIndex < instanceFilterItems.Length; itemIndex++)
+						query.Parameters[2 + itemIndex] = instanceFilterItems[itemIndex].Trim().Trim('\'');
 					query.FillDataSet(dataSet, "DATABASE_INSTANCE");
 	
 					// Build list of database instance...
