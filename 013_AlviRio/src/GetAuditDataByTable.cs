@@ -192,7 +192,7 @@ namespace AlviRio
 				foreach (DataRow row in getAuditData.DataSet.Tables["AUDIT_DATA_ENTRY"].Select("", ""))
 				{
 					DataRow instanceRow = instanceDataTable.SelectRow(
-						DataTable.FormatExpression("INSTANCE_NAME = '{0}'", row["INSTANCE_NAME"]));
+						DataTable.FormatExpression("ENTRY_NO = {0} and INSTANCE_NAME = '{1}'", entryNo, row["INSTANCE_NAME"]));
 					if (instanceRow == null)
 					{
 						instanceRow = (DataRow)instanceDataTable.NewRow();
@@ -202,7 +202,7 @@ namespace AlviRio
 					}
 
 					DataRow tableRow = tableDataTable.SelectRow(
-						DataTable.FormatExpression("INSTANCE_NAME = '{0}' and TABLE_NAME = '{1}'", row["INSTANCE_NAME"], row["TABLE_NAME"]));
+						DataTable.FormatExpression("ENTRY_NO = {0} and INSTANCE_NAME = '{1}' and TABLE_NAME = '{2}'", entryNo, row["INSTANCE_NAME"], row["TABLE_NAME"]));
 					if (tableRow == null)
 					{
 						tableRow = (DataRow)tableDataTable.NewRow();
@@ -213,7 +213,7 @@ namespace AlviRio
 					}
 
 					DataRow columnRow = columnDataTable.SelectRow(
-						DataTable.FormatExpression("INSTANCE_NAME = '{0}' and TABLE_NAME = '{1}' and COLUMN_NAME = '{2}'", row["INSTANCE_NAME"], row["TABLE_NAME"], row["COLUMN_NAME"]));
+						DataTable.FormatExpression("ENTRY_NO = {0} and INSTANCE_NAME = '{1}' and TABLE_NAME = '{2}' and COLUMN_NAME = '{3}'", entryNo, row["INSTANCE_NAME"], row["TABLE_NAME"], row["COLUMN_NAME"]));
 					if (columnRow == null)
 					{
 						columnRow = (DataRow)columnDataTable.NewRow();
