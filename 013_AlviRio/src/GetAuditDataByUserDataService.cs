@@ -179,7 +179,7 @@ namespace AlviRio
 					// A lookup before each insert keeps one group row per key; if it were dropped,
 					// the second entry for the same instance would add a duplicate row and break
 					// the table key.
-					Bridevel.Data.DataRow curInstanceRow		= instancesDataTable.SelectRow(Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}'", auditTrailRow.ToString("INSTANCE_NAME")));
+					Bridevel.Data.DataRow curInstanceRow		= instancesDataTable.SelectRow("ENTRY_NO = " + entryNo.ToString() + " AND " + Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}'", auditTrailRow.ToString("INSTANCE_NAME")));
 
 					if(curInstanceRow == null)
 						{
@@ -197,7 +197,7 @@ namespace AlviRio
 
 					// Roles are looked up within their instance, so the same role name under two
 					// instances gives two role rows.
-					Bridevel.Data.DataRow curRoleRow		= rolesDataTable.SelectRow(Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME")));
+					Bridevel.Data.DataRow curRoleRow		= rolesDataTable.SelectRow("ENTRY_NO = " + entryNo.ToString() + " AND " + Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME")));
 
 					if(curRoleRow == null)
 						{
@@ -216,7 +216,7 @@ namespace AlviRio
 
 					// Domain is copied from the first entry seen for this user; it is not part of
 					// the lookup, so later entries with another domain do not add a row.
-					Bridevel.Data.DataRow curUserRow		= usersDataTable.SelectRow(Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID")));
+					Bridevel.Data.DataRow curUserRow		= usersDataTable.SelectRow("ENTRY_NO = " + entryNo.ToString() + " AND " + Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID")));
 
 					if(curUserRow == null)
 						{
@@ -235,7 +235,7 @@ namespace AlviRio
 
 					#region TABLE
 
-					Bridevel.Data.DataRow curTableRow		= tablesDataTable.SelectRow(Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}' and TABLE_NAME = '{3}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID"), auditTrailRow.ToString("TABLE_NAME")));
+					Bridevel.Data.DataRow curTableRow		= tablesDataTable.SelectRow("ENTRY_NO = " + entryNo.ToString() + " AND " + Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}' and TABLE_NAME = '{3}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID"), auditTrailRow.ToString("TABLE_NAME")));
 
 					if(curTableRow == null)
 						{
@@ -254,7 +254,7 @@ namespace AlviRio
 
 					#region COLUMN
 
-					Bridevel.Data.DataRow curColumnRow		= columnsDataTable.SelectRow(Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}' and TABLE_NAME = '{3}' and COLUMN_NAME = '{4}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID"), auditTrailRow.ToString("TABLE_NAME"), auditTrailRow.ToString("COLUMN_NAME")));
+					Bridevel.Data.DataRow curColumnRow		= columnsDataTable.SelectRow("ENTRY_NO = " + entryNo.ToString() + " AND " + Bridevel.Data.DataTable.FormatExpression("INSTANCE_NAME = '{0}' AND ROLE_NAME = '{1}' and USER_ID = '{2}' and TABLE_NAME = '{3}' and COLUMN_NAME = '{4}'", auditTrailRow.ToString("INSTANCE_NAME"), auditTrailRow.ToString("ROLE_NAME"), auditTrailRow.ToString("USER_ID"), auditTrailRow.ToString("TABLE_NAME"), auditTrailRow.ToString("COLUMN_NAME")));
 
 					if(curColumnRow == null)
 						{
