@@ -152,6 +152,7 @@ namespace AlviRio
                 string filter = inputRow.ToString("FILTER");
                 foreach (var file in detailTable2.DataSet.Tables[2].Select(filter, "FILE_DATE DESC"))
                 {
+                    if (!Equals(file["INSTANCE_NAME"], instanceName)) continue;
                     var newRow = (DataRow)detailTable.NewRow();
                     newRow["INSTANCE_NAME"] = file["INSTANCE_NAME"];
                     newRow["SEQ_NO"] = file["SEQ_NO"];
