@@ -392,7 +392,7 @@ namespace AlviRio
           
           // check private. If the notation is private then the user cannot retrieve it
           // unless the notation belongs to the user. 
-          if (query.ToBoolean("PRIVATE") && searchUserID.Length > 0 && createdBy.Length > 0 && searchUserID != createdBy)
+          if (query.ToBoolean("PRIVATE") && (searchUserID.Length == 0 || searchUserID != createdBy))
             continue;
           
           notationRow = (DataRow) notationTable.NewRow();
