@@ -50,7 +50,7 @@ namespace AlviRio
 			roles.AddColumn ( "USER_ENABLED_FLAGS", typeof ( System.String ) );
 			
 			// Domain rows are keyed by role number, domain and instance. Rows for a repeated
-			// domain carry an empty domain value.
+			// domain carry an empty domain description.
 			TableDefinition domains = roles.AddChildTable ( "SECURITY_ROLE_DOMAIN", new string[] { "ENTRY_NO", "ROLE_NUMBER", "DOMAIN", "INSTANCE_NAME" } );
 			domains.AddColumn ( "ENTRY_NO", typeof ( System.Int32 ) );
 			domains.AddColumn ( "ROLE_NUMBER", typeof ( System.Int32 ) );
@@ -101,6 +101,7 @@ namespace AlviRio
 			int reuse = 0;
 			bool sim = false;
 			bool userDisabled = false;
+			int entryNo = Convert.ToInt32 ( inputRow [ "ENTRY_NO" ] );
 			
 			// The output tables belong to the same data set as the input row, so the rows added
 			// here are returned with it.
@@ -132,8 +133,8 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 						rolesRow = ( Bridevel.Data.DataRow ) ( ( Bridevel.Data.DataTable ) rolesStore ).NewRow ();
 						
 						// Only one input entry is handled per call, so every output row is keyed
-						// to entry 1.
-						rolesRow [ "ENTRY_NO" ] = 1;
+						// to the entry of the input row.
+						rolesRow [ "ENTRY_NO" ] = entryNo;
 						// Role numbers start at 1 and follow the name order of the query. Domain
 						// rows use this number to link back to their role.
 						rolesRow [ "ROLE_NUMBER" ] = ++roleCount;
@@ -177,8 +178,9 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 			}
 			
 			// This pass, the domain pass and the user pass each run after all roles are loaded, so
-			// every pass sees the full role list in name order.
+			// every pass sees the full role list of this entry in name order.
 			foreach ( Bridevel.Data.DataRow roleRow in rolesStore.Rows ) {
+				if ( Convert.ToInt32 ( roleRow [ "ENTRY_NO" ] ) != entryNo ) continue;
 				using ( Bridevel.Data.Query selectStmt = NewQuery () ) {
 				
 					// Each tool command starts as allowed. Only a permission row of type NONE
@@ -228,6 +230,7 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 			}
 			
 			foreach ( Bridevel.Data.DataRow roleRow in rolesStore.Rows ) {
+				if ( Convert.ToInt32 ( roleRow [ "ENTRY_NO" ] ) != entryNo ) continue;
 				// Reset for each role so the first domain of every role is always shown, even if
 				// it matches the last domain of the role before.
 				prevDomain = "";
@@ -244,7 +247,7 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
  from BRIDEVEL_LOGIN_CONTEXT C 
  left outer join BRIDEVEL_CONTEXT_INSTANCE I 
  on I.ROLE_NAME = C.ROLE_NAME and I.DOMAIN_NAME = C.DOMAIN_NAME
- inner join BRIDEVEL_DATABASE_INSTANCE D 
+ left outer join BRIDEVEL_DATABASE_INSTANCE D 
  on D.INSTANCE_NAME = I.INSTANCE_NAME 
  WHERE " + whereClause + " order by C.DOMAIN_NAME" );
 						selectStmt.Execute ();
@@ -254,16 +257,15 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 							string domainName = selectStmt [ "DOMAIN_NAME" ].ToString ();
 							string domainDescription = selectStmt [ "DESCRIPTION" ].ToString ();
 							// Rows arrive sorted by domain, so a domain that repeats the previous
-							// row's domain is blanked with its description. Each domain then shows
-							// once above its instances, e.g. A/i1, ""/i2, B/i3.
+							// row's domain has its description blanked; the DOMAIN key column keeps
+							// the name, e.g. A/i1, A/i2, B/i1.
 							if ( domainName == prevDomain ) {
-								domainName = "";
 								domainDescription = "";
 							} else {
 								prevDomain = domainName;
 							}
 							domainRow = ( Bridevel.Data.DataRow ) ( ( Bridevel.Data.DataTable ) domainStore ).NewRow ();
-							domainRow [ "ENTRY_NO" ] = 1;
+							domainRow [ "ENTRY_NO" ] = entryNo;
 							domainRow [ "ROLE_NUMBER" ] = roleNumber;
 							domainRow [ "INSTANCE_NAME" ] = instanceName;
 							domainRow [ "INSTANCE_TYPE" ] = instanceType;
@@ -279,6 +281,7 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 			}
 
 			foreach ( Bridevel.Data.DataRow roleRow  in rolesStore.Rows ) {
+				if ( Convert.ToInt32 ( roleRow [ "ENTRY_NO" ] ) != entryNo ) continue;
 				StringBuilder userIDs = new StringBuilder ();
 				StringBuilder userNames = new StringBuilder ();
 				StringBuilder enabledFlags = new StringBuilder ();
