@@ -98,7 +98,7 @@ namespace AlviRio
                     while (securityRoleQuery.Read())
                     {
                         outputRow = (DataRow)outputTable.NewRow();
-                        outputRow["ENTRY_NO"] = 1;
+                        outputRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
                         outputRow["ROLE_NAME"] = securityRoleQuery["ROLE_NAME"];
                         outputRow["INSTANCE_NAME"] = "BRIDEVEL";
                         outputRow["INSTANCE_TYPE"] = "MASTER";
@@ -121,7 +121,7 @@ namespace AlviRio
             }
 
             // Find user role vs users data
-            foreach (DataRow roleRow in outputTable.Rows)
+            foreach (DataRow roleRow in outputTable.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
                 string roleDetailwhereClause = DataTable.FormatExpression(" WHERE ROLE_NAME = '{0}'", roleRow["ROLE_NAME"].ToString());
                 StringBuilder userArray = new StringBuilder();
@@ -199,7 +199,7 @@ namespace AlviRio
                                 continue;
 
                             outputRow = (DataRow)outputTable.NewRow();
-                            outputRow["ENTRY_NO"] = 1;
+                            outputRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
                             outputRow["ROLE_NUMBER"] = ++roleNo;
                             outputRow["ROLE_NAME"] = roleName;
                             outputRow["INSTANCE_NAME"] = targetInstanceName;
@@ -279,7 +279,7 @@ namespace AlviRio
                                 continue;
 
                             outputRow = (DataRow)outputTable.NewRow();
-                            outputRow["ENTRY_NO"] = 1;
+                            outputRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
                             outputRow["ROLE_NUMBER"] = ++roleNo;
                             outputRow["ROLE_NAME"] = roleName;
                             outputRow["INSTANCE_NAME"] = targetInstanceName;
