@@ -100,7 +100,7 @@ namespace AlviRio
                     while (query.Read())
                     {
                         row = (DataRow)table.NewRow();
-                        row["ENTRY_NO"] = 1;
+                        row["ENTRY_NO"] = inputRow["ENTRY_NO"];
                         row["USER_ID"] = query["USER_ID"];
                         row["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
                         row["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
@@ -154,7 +154,7 @@ namespace AlviRio
                     query.Dispose();
                 }
             }
-            foreach (DataRow row3 in table.Rows)
+            foreach (DataRow row3 in table.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
                 using (Query query2 = base.NewQuery())
                 {
@@ -209,7 +209,7 @@ namespace AlviRio
                     }
                 }
             }
-            foreach (DataRow row4 in table.Rows)
+            foreach (DataRow row4 in table.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
                 string str3 = "";
                 using (Query query3 = base.NewQuery())
@@ -217,7 +217,7 @@ namespace AlviRio
                     try
                     {
                         string str8 = DataTable.FormatExpression("C.ROLE_NAME = '{0}'", new object[] { row4["ROLE_NAME"].ToString() });
-                        query3.Prepare("NATIVE_SYNTAX:select C.DOMAIN_NAME AS DOMAIN_NAME, C.DESCRIPTION AS DESCRIPTION,  I.INSTANCE_NAME AS INSTANCE_NAME, D.INSTANCE_TYPE AS INSTANCE_TYPE  from BRIDEVEL_LOGIN_CONTEXT C left outer join BRIDEVEL_CONTEXT_INSTANCE I  on I.ROLE_NAME = C.ROLE_NAME and I.DOMAIN_NAME = C.DOMAIN_NAME inner join BRIDEVEL_DATABASE_INSTANCE D  on D.INSTANCE_NAME = I.INSTANCE_NAME  WHERE " + str8 + " order by C.DOMAIN_NAME");
+                        query3.Prepare("NATIVE_SYNTAX:select C.DOMAIN_NAME AS DOMAIN_NAME, C.DESCRIPTION AS DESCRIPTION,  I.INSTANCE_NAME AS INSTANCE_NAME, D.INSTANCE_TYPE AS INSTANCE_TYPE  from BRIDEVEL_LOGIN_CONTEXT C left outer join BRIDEVEL_CONTEXT_INSTANCE I  on I.ROLE_NAME = C.ROLE_NAME and I.DOMAIN_NAME = C.DOMAIN_NAME left outer join BRIDEVEL_DATABASE_INSTANCE D  on D.INSTANCE_NAME = I.INSTANCE_NAME  WHERE " + str8 + " order by C.DOMAIN_NAME");
                         query3.Execute();
                         while (query3.Read())
                         {
@@ -235,11 +235,11 @@ namespace AlviRio
                                 str3 = str11;
                             }
                             row2 = (DataRow)table2.NewRow();
-                            row2["ENTRY_NO"] = 1;
+                            row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
                             row2["USER_ID"] = row4["USER_ID"].ToString();
                             row2["INSTANCE_NAME"] = str9;
                             row2["INSTANCE_TYPE"] = str10;
-                            row2["DOMAIN"] = str11;
+                            row2["DOMAIN"] = query3["DOMAIN_NAME"].ToString();
                             row2["DOMAIN_DESCRIPTION"] = str12;
                             table2.Rows.Add(row2);
                         }
