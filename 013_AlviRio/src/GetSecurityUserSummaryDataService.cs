@@ -88,11 +88,11 @@ namespace AlviRio
                     while (query.Read())
                     {
                         row = (DataRow)table.NewRow();
-                        row["ENTRY_NO"] = 1;
+                        row["ENTRY_NO"] = inputRow["ENTRY_NO"];
                         row["USER_ID"] = query["USER_ID"];
                         table.Rows.Add(row);
                         row2 = (DataRow)table2.NewRow();
-                        row2["ENTRY_NO"] = 1;
+                        row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
                         row2["USER_ID"] = query["USER_ID"];
                         row2["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
                         row2["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
@@ -114,7 +114,7 @@ namespace AlviRio
                     query.Dispose();
                 }
             }
-            foreach (DataRow row3 in table2.Select("INSTANCE_TYPE = 'MASTER'"))
+            foreach (DataRow row3 in table2.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
                 str = row3["USER_ID"].ToString();
                 str3 = row3["ROLE_NAME"].ToString();
@@ -132,7 +132,7 @@ namespace AlviRio
                             if (str6 != "")
                             {
                                 row2 = (DataRow)table2.NewRow();
-                                row2["ENTRY_NO"] = 1;
+                                row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
                                 row2["USER_ID"] = str;
                                 row2["ROLE_NUMBER"] = num += 1;
                                 row2["ACCOUNT_DISABLED"] = row3["ACCOUNT_DISABLED"];
@@ -152,7 +152,7 @@ namespace AlviRio
                 }
             }
             table2.DataSet.AcceptChanges();
-            foreach (DataRow row4 in table2.Select("INSTANCE_TYPE = 'MASTER'"))
+            foreach (DataRow row4 in table2.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
                 str = row4["USER_ID"].ToString();
                 str3 = row4["ROLE_NAME"].ToString();
@@ -170,7 +170,7 @@ namespace AlviRio
                             if (str9 != "")
                             {
                                 row2 = (DataRow)table2.NewRow();
-                                row2["ENTRY_NO"] = 1;
+                                row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
                                 row2["USER_ID"] = str;
                                 row2["ROLE_NUMBER"] = num += 1;
                                 row2["ACCOUNT_DISABLED"] = row4["ACCOUNT_DISABLED"];
