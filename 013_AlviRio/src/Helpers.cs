@@ -116,13 +116,12 @@ namespace AlviRio
         /// </summary>
         public static void MergeXmlElements(XElement parentA, XElement parentB)
         {
-            // Loops over DescendantNodes but types each item as XElement, so a text or comment
-            // node in parentB causes an InvalidCastException. Every level of descendants is
-            // visited, and each level then recurses again.
-            foreach (XElement elementB in parentB.DescendantNodes())
+            // Loops over the direct child elements only; deeper levels are handled by the
+            // recursion.
+            foreach (XElement elementB in parentB.Elements())
             {
                 bool bFound = false;
-                foreach (XElement elementA in parentA.Descendants())
+                foreach (XElement elementA in parentA.Elements())
                 {
                     if (AreEquivalent(elementA, elementB))
                     {
@@ -148,10 +147,10 @@ namespace AlviRio
         /// </summary>
         public static void CompareXmlElements(XElement parentA, XElement parentB)
         {
-            foreach (XElement elementB in parentB.DescendantNodes())
+            foreach (XElement elementB in parentB.Elements())
             {
                 bool bFound = false;
-                foreach (XElement elementA in parentA.Descendants())
+                foreach (XElement elementA in parentA.Elements())
                 {
                     // Sections and Section elements always count as found, so they are never
                     // reported as new.
@@ -187,12 +186,12 @@ namespace AlviRio
         /// </summary>
         public static void CompareXmlElements(XElement parentA, XElement parentB, bool identicalMatch)
         {
-            foreach (XElement elementB in parentB.DescendantNodes())
+            foreach (XElement elementB in parentB.Elements())
             {
                 bool bFound = false;
-                foreach (XElement elementA in parentA.Descendants())
+                foreach (XElement elementA in parentA.Elements())
                 {
-                    if (AreEquivalent(elementA, elementB))
+                    if (AreEquivalent(elementA, elementB, identicalMatch))
                     {
                         CompareXmlElements(elementA, elementB, true);
                         bFound = true;
@@ -896,10 +895,11 @@ namespace AlviRio
 
                 sql.Prepare("NOTATION_LINK", "select NOTATION_ID from NOTATIONS.NOTATION_LINK where LINK_TYPE = ? " + keyText + " order by NOTATION_ID");
                 sql.Parameters[0] = notationType;
+                int paramIndex = 1;
                 for (int i = 0; i < keys.Length; i++)
                 {
                     if (keys[i] != null && keys[i].ToString() != String.Empty)
-                        sql.Parameters[i + 1] = keys[i];
+                        sql.Parameters[paramIndex++] = keys[i];
                 }
                 sql.Execute("NOTATION_LINK");
                 return sql.Tables["NOTATION_LINK"].Rows.Count;
@@ -931,18 +931,18 @@ namespace AlviRio
 
                 sql.Prepare("ATTACHMENT", "select ATTACHMENT_NO from ATTACHMENTS.ATTACHMENT where  " + keyText + " order by ATTACHMENT_NO");
                 // One key means an owner valid for all sites ("ALL"); two keys mean site and
-                // owner. This counts non-null keys but still indexes keys[0] and keys[1], so a
-                // null first key uses the wrong positions. Three or more keys leave the parameters
-                // unset.
+                // owner. This counts non-null keys and binds them in order. Three or more keys
+                // leave the parameters unset.
+                object[] nonNullKeys = keys.Where(k => k != null).ToArray();
                 if (count == 1)
                 {
                     sql.Parameters[0] = "ALL";
-                    sql.Parameters[1] = keys[0];
+                    sql.Parameters[1] = nonNullKeys[0];
                 }
                 else if (count == 2)
                 {
-                    sql.Parameters[0] = keys[0];
-                    sql.Parameters[1] = keys[1];
+                    sql.Parameters[0] = nonNullKeys[0];
+                    sql.Parameters[1] = nonNullKeys[1];
                 }
 
                 sql.Execute("ATTACHMENT");
