@@ -17,8 +17,8 @@ namespace AlviRio
 		}
 
 		/// <summary>
-		/// Settings are read once here; the parameterless constructor leaves notationCtl unset, and
-		/// a COLLECTIONS change later reads its row.
+		/// Settings are read once here; the parameterless constructor leaves notationCtl to be read
+		/// on the first COLLECTIONS change.
 		/// </summary>
 		public Notation(string databaseInstanceName) : base(databaseInstanceName)
 		{
@@ -227,16 +227,26 @@ namespace AlviRio
 				{
 					bool editable;
 
+					if (notationCtl == null)
+					{
+						notationCtl = new NotationCtl("BRIDEVEL");
+						notationCtl.Load();
+					}
+
  					// Notes become append-only whenever the settings mark collections as not
  					// editable.
  					editable = notationCtl.Row.ToBoolean("COLLECTION_EDITABLE");
 					dataRow["APPEND_ONLY"] = !editable;
 				}
-				// Closing a note stamps today as the completed date; any other status clears it.
+				// Closing a note without a completed date stamps today as the completed date; any
+				// other status clears it.
 				if (columnName == "STATUS")
 				{
 					if (dataRow.ToString("STATUS") == "CLOSED")
-						dataRow["COMPLETED_DATE"] = DateTime.Today;
+					{
+						if (dataRow.IsNull("COMPLETED_DATE"))
+							dataRow["COMPLETED_DATE"] = DateTime.Today;
+					}
 					else 
 						dataRow["COMPLETED_DATE"] = DBNull.Value;
 				}
@@ -244,7 +254,7 @@ namespace AlviRio
 				// step both ways.
 				if (columnName == "COMPLETED_DATE")
 				{
-					if (dataRow.IsNull("COMPLETED_DATE") == false) 
+					if (dataRow.IsNull("COMPLETED_DATE") == false && dataRow.ToString("STATUS") != "CLOSED") 
 						dataRow["STATUS"] = "CLOSED";				
 				}
 			}
