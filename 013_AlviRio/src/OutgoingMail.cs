@@ -173,7 +173,14 @@ namespace AlviRio
 
 			// Send e-mail message
 
-			smtp.Send( email );
+			try
+			{
+				smtp.Send( email );
+			}
+			finally
+			{
+				email.Dispose();
+			}
 			if ( wasOpen == false )
 				Close();
 		}
