@@ -41,6 +41,7 @@ namespace AlviRio
             // Reset on every save so that values from an earlier save on this object cannot leak
             // into this one.
             this.dbInstanceName = this.dbInstanceType = string.Empty;
+            this.iQuery = null;
 
             if (dataSet.Tables["RENAME_ENTITY"].Rows.Count > 0)
             {
@@ -191,6 +192,10 @@ namespace AlviRio
 
                             columnName = tableArray[i, 1];
 
+                            if (this.updater != null)
+                            {
+                                this.updater.Close();
+                            }
                             this.updater = Dbms.Updater(this.dbInstanceName, dataspaceName, tableName);
                             // The table and column names are placed directly into the SQL text,
                             // because only values can be passed as parameters.
@@ -214,6 +219,10 @@ namespace AlviRio
                 this.UpdateNumberingTable(newEntityID, oldEntityID);
 
                 // remove the old row from shared.entity
+                if (this.updater != null)
+                {
+                    this.updater.Close();
+                }
                 this.updater = Dbms.Updater(this.dbInstanceName, "SHARED", "ENTITY");
                 this.updater.Prepare(
                         "delete from ENTITY where ID = ?");
