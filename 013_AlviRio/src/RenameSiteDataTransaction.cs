@@ -42,6 +42,7 @@ namespace AlviRio
             // Reset on every save so that values from an earlier save on this object cannot leak
             // into this one.
             this.dbInstanceName = this.dbInstanceType = string.Empty;
+            this.iQuery = null;
 
             if (dataSet.Tables["RENAME_SITE"].Rows.Count > 0)
             {
@@ -187,6 +188,10 @@ namespace AlviRio
 
                             columnName = tableArray[i, 1];
 
+                            if (this.updater != null)
+                            {
+                                this.updater.Close();
+                            }
                             this.updater = Dbms.Updater(this.dbInstanceName, dataspaceName, tableName);
                             this.updater.Prepare("update " + tableName + " set " + columnName + " = ?" +
                                 " where " + columnName + " = ?");
@@ -208,6 +213,10 @@ namespace AlviRio
                 if (dbInstanceType == "VTA")
                 {
                     //  VTA specific - no forign key so delete from shared.site
+                    if (this.updater != null)
+                    {
+                        this.updater.Close();
+                    }
                     this.updater = Dbms.Updater(this.dbInstanceName, "SHARED", "SITE");
                     this.updater.Prepare(
                             "delete from SITE where ID = ?");
