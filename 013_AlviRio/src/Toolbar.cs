@@ -134,7 +134,8 @@ namespace AlviRio
 							dataRow["CLASS_FRIENDLY_NAME"] = friendlyName;
 						}
 
-						dataRow["INSTANCE_TYPE"] = (splits[1].ToUpper() == "VXC" ? "BRIDEVEL" : splits[1].ToUpper());
+						if (splits.Length > 1)
+							dataRow["INSTANCE_TYPE"] = (splits[1].ToUpper() == "VXC" ? "BRIDEVEL" : splits[1].ToUpper());
 					}
 					else
 					{
