@@ -104,15 +104,13 @@ namespace OneSConnector
                         // A null Currency falls back to code 643.
                         objContractorBankAccount.ВалютаДенежныхСредств = conn.Connection.Справочники.Валюты.НайтиПоКоду(contractor.Currency ?? "643");
                         objContractorBankAccount.ВидСчета = "Расчетный";
-                        // The owner is looked up again by INN instead of using objContractor, so
-                        // it resolves to whichever counterparty with that INN the search finds
-                        // first. A null INN gives the search nothing to match on.
-                        objContractorBankAccount.Владелец = conn.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", contractor.INN);
+                        // The owner is the counterparty just written above.
+                        objContractorBankAccount.Владелец = objContractor.Ссылка;
                         objContractorBankAccount.Записать();
-                        // The account is re-fetched by its code so the main-account field holds a
-                        // catalog reference, and the counterparty is written a second time because
-                        // the account could only be created after the first write.
-                        objContractor.ОсновнойБанковскийСчет = conn.Connection.Справочники.БанковскиеСчета.НайтиПоКоду(objContractorBankAccount.Код);
+                        // The main-account field takes the account's catalog reference, and the
+                        // counterparty is written a second time because the account could only be
+                        // created after the first write.
+                        objContractor.ОсновнойБанковскийСчет = objContractorBankAccount.Ссылка;
                         objContractor.Записать();
                     }
                 }
