@@ -77,7 +77,7 @@ namespace OneSConnector
 
                         // A missing bank counts as a change, so an empty bank reference is
                         // replaced by the one found by BIK.
-                        if (bank == null || bank.Code != param.BankBIK)
+                        if (param.BankBIK != null && (bank == null || bank.Code != param.BankBIK))
                         {
                             bankUpdated = true;
                             bcount.Банк = conn.Connection.Справочники.Банки.НайтиПоКоду(param.BankBIK);
@@ -86,7 +86,7 @@ namespace OneSConnector
                         // валюта
                         var rub = OneSExtentions.IsEmptyRef(bcount.ВалютаДенежныхСредств) ? null : bcount.ВалютаДенежныхСредств.ПолучитьОбъект();
 
-                        if (bcount.НомерСЧета != param.AccountNo)
+                        if (param.AccountNo != null && bcount.НомерСЧета != param.AccountNo)
                         {
                             bankUpdated = true;
                             bcount.НомерСчета = param.AccountNo;
