@@ -24,7 +24,7 @@ namespace OneSConnector
                 {
                     // Nothing is changed when no person with that full name is found.
                     dynamic БЧИ = conn.Connection.Справочники.ФизическиеЛица.НайтиПоРеквизиту("ФИО", defaultAgreement.DefOrgFullName);
-                    if (БЧИ != null && agreement.Руководитель != БЧИ)
+                    if (БЧИ != null && !БЧИ.Пустая() && agreement.Руководитель != БЧИ)
                     {
                         agreement.Руководитель = БЧИ;
                         needSave = true;
@@ -34,7 +34,7 @@ namespace OneSConnector
                 if (!string.IsNullOrEmpty(defaultAgreement?.DefOrgPostion))
                 {
                     dynamic ДолжностьБЧИ = conn.Connection.Справочники.Должности.НайтиПоНаименованию(defaultAgreement.DefOrgPostion);
-                    if (ДолжностьБЧИ != null && agreement.ДолжностьРуководителя != ДолжностьБЧИ)
+                    if (ДолжностьБЧИ != null && !ДолжностьБЧИ.Пустая() && agreement.ДолжностьРуководителя != ДолжностьБЧИ)
                     {
                         agreement.ДолжностьРуководителя = ДолжностьБЧИ;
                         needSave = true;
@@ -85,7 +85,7 @@ namespace OneSConnector
                 if (agreement.Description == "Основной договор")
                 {
                     // An organization code that matches nothing leaves the organization as it is.
-                    if (org != null && agreement.Организация != org)
+                    if (org != null && !org.Пустая() && agreement.Организация != org)
                     {
                         agreement.Организация = org;
                         needSave = true;
