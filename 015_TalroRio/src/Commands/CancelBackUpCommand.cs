@@ -19,9 +19,16 @@ namespace TalroRio.Commands
         /// </summary>
         public async void Execute(object parameter)
         {
-            var container = SyncItemsContainerHolder.Instance;
-            var items = await AsyncServiceClient.CancelBackupAsync();
-            container.Fill(items);
+            try
+            {
+                var container = SyncItemsContainerHolder.Instance;
+                var items = await AsyncServiceClient.CancelBackupAsync();
+                container.Fill(items);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError(ex.ToString());
+            }
         }
     }
 }
