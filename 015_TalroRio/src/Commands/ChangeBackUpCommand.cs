@@ -37,10 +37,17 @@ namespace TalroRio.Commands
             _canStart=false;
             CanExecuteChanged?.Invoke(this, null);
 
-            var container = SyncItemsContainerHolder.Instance;
-            var items = await AsyncServiceClient.ChangeBackUpAsync(_vm.Path, (parameter as bool?) == true);
-            // The container is filled with the items the service returns.
-            container.Fill(items);
+            try
+            {
+                var container = SyncItemsContainerHolder.Instance;
+                var items = await AsyncServiceClient.ChangeBackUpAsync(_vm.Path, (parameter as bool?) == true);
+                // The container is filled with the items the service returns.
+                container.Fill(items);
+            }
+            catch (Exception)
+            {
+                // The container keeps its current items when the service call fails.
+            }
 
             _canStart=true;
             CanExecuteChanged?.Invoke(this, null);

@@ -32,7 +32,14 @@ namespace TalroRio.Commands
 			_canStart = false;
 			CanExecuteChanged?.Invoke(this, null);
 
-			SyncItemsContainerHolder.Instance.Fill(await AsyncServiceClient.StartBackUpAsync(parameter.ToString(), _vm.WithFiles));
+			try
+			{
+				SyncItemsContainerHolder.Instance.Fill(await AsyncServiceClient.StartBackUpAsync(parameter.ToString(), _vm.WithFiles));
+			}
+			catch (Exception)
+			{
+				// The container keeps its current items when the service call fails.
+			}
 
 			_canStart = true;
 			CanExecuteChanged?.Invoke(this, null);
