@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -86,7 +87,7 @@ namespace TalroRio.Commands
 						// Numbers are inserted as-is. Other values become quoted literals with
 						// single quotes doubled, e.g. O'Neil becomes 'O''Neil'.
 						var paramValue = double.TryParse(_vm.ParameterValue, out doubleValue) ?
-																		 doubleValue.ToString() : string.Format("'{0}'", _vm.ParameterValue.Replace("'", "''"));
+																		 doubleValue.ToString(CultureInfo.InvariantCulture) : string.Format("'{0}'", _vm.ParameterValue.Replace("'", "''"));
 						// Replace substitutes every occurrence of the parameter name anywhere in
 						// the query text.
 						newQuery = _vm.Query.Replace(_vm.ParameterName, paramValue);
