@@ -40,13 +40,13 @@ namespace TalroRio.Models
 
         
         /// <summary>
-        /// The static constructor connects on first use of the class. If Init fails here,
-        /// _wcfClient stays null and later calls throw NullReferenceException unless the connection
-        /// is marked lost.
+        /// The static constructor connects on first use of the class. If Init fails here, the
+        /// connection is marked lost, so checked calls return Connected = false until
+        /// ChangeCredentialsAsync connects.
         /// </summary>
         static AsyncServiceClient()
         {
-            Init();
+            _connectionLost = !Init();
         }
 
         /// <summary>
@@ -245,20 +245,27 @@ namespace TalroRio.Models
         public static Task<SyncItems> ChangeCredentialsAsync(string login, string key)
         {
             // A fresh connection is attempted before logging in again. The lost flag is cleared
-            // even when Init fails, and the call then goes straight to the client with no check,
-            // so any failure reaches the caller as an exception.
-            if (!_wcfClient.CheckInnerChannelState())
-                Init();
-            _connectionLost = false;
+            // only when a working channel exists; otherwise listeners are told and the caller
+            // gets Connected = false.
+            if (_wcfClient == null || !_wcfClient.CheckInnerChannelState())
+                _connectionLost = !Init();
+            else
+                _connectionLost = false;
+            if (_connectionLost)
+            {
+                ConnectionLost?.Invoke(TalraVan.Resources.SyncText.ConnectionLost);
+                return Task.FromResult(new SyncItems { Connected = false });
+            }
             return _wcfClient.ChangeCredentialsAsync(login, key);
         }
         public static Task<SyncItems> LogoutAsync()
         {
-            // The flag is set before the call, so CallWithCheckAsync short-circuits and Logout
-            // itself is not sent. Every later checked call returns Connected = false until
-            // ChangeCredentialsAsync or a restore clears the flag.
+            // The flag is set after the call is started, so Logout itself is sent. Every later
+            // checked call returns Connected = false until ChangeCredentialsAsync or a restore
+            // clears the flag.
+            var task = CallWithCheckAsync(() => _wcfClient.Logout());
             _connectionLost = true;
-            return CallWithCheckAsync(() => _wcfClient.Logout());
+            return task;
         }
 
         public static Task<SyncItems> GetItemsAsync()
