@@ -193,14 +193,17 @@ namespace TalroRio.Models
                     }
 
                     var context = new QuickBookProcessingContext();
+                    QuickBooksQueueItem[] queueItems = null;
+                    int startedCount = 0;
                     try
                     {
                         await ProcessQuickBooksQueueItemAsync(context, queuedItem);
                         if (context.Proxy != null && !string.IsNullOrEmpty(queuedItem.FileName))
                         {
-                            var queueItems = GetRequestItemsToTheFile(queuedItem.FileName, maxCount: 20);
+                            queueItems = GetRequestItemsToTheFile(queuedItem.FileName, maxCount: 20);
                             foreach (var request in queueItems)
                             {
+                                startedCount++;
                                 if (context.SkipAllItemsForCompany)
                                 {
                                     request.FailAttemptsCount += 1;
@@ -223,6 +226,11 @@ namespace TalroRio.Models
                     catch (Exception ex)
                     {
                         Logger.Error(ex);
+                        if (queueItems != null)
+                        {
+                            foreach (var remaining in queueItems.Skip(startedCount))
+                                RequeueItem(remaining);
+                        }
                     }
                     finally
                     {
