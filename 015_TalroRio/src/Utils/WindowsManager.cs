@@ -13,7 +13,7 @@ namespace TalroRio.Utils
         public static void ShowIfNowExists(this Window wnd)
         {
             foreach (var awnd in Application.Current.Windows.OfType<Window>())
-                if (awnd.GetType() == wnd.GetType() && awnd.DataContext.Equals(wnd.DataContext) && !wnd.Equals(awnd))
+                if (awnd.GetType() == wnd.GetType() && Equals(awnd.DataContext, wnd.DataContext) && !wnd.Equals(awnd))
                 {
                     wnd.Close();
                     awnd.Focus();
