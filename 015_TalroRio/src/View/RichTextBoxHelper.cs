@@ -91,10 +91,10 @@ namespace TalroRio.View
 									}
 									catch (Exception)
 									{
-										// On any failure the box is left with an empty document.
+										// On any failure the box keeps its document and the caret goes to its end.
 										Application.Current.Dispatcher.Invoke(() =>
 										{
-											richTextBox.Document = new FlowDocument();
+											richTextBox.CaretPosition = richTextBox.Document.ContentEnd;
 										});
 									}
 								}
@@ -149,21 +149,24 @@ namespace TalroRio.View
 						// Pushes user edits back into DocumentText. The comparison skips writes
 						// when the text is unchanged. SetDocumentText marks the thread, so the
 						// document is not rebuilt from its own text.
-						richTextBox.TextChanged += new TextChangedEventHandler((obj2, e2) =>
-						{
-							lock (LockObj)
-							{
-								RichTextBox richTextBox2 = obj2 as RichTextBox;
-								if (richTextBox2 != null)
-								{
-									var s = new TextRange(richTextBox2.Document.ContentStart, richTextBox2.Document.ContentEnd).Text;
-									if (GetDocumentText(richTextBox) != s)
-										SetDocumentText(richTextBox, s);
-								}
-							}
-						});
+						richTextBox.TextChanged -= OnRichTextBoxTextChanged;
+						richTextBox.TextChanged += OnRichTextBoxTextChanged;
 					}
 				})));
+
+		private static void OnRichTextBoxTextChanged(object obj2, TextChangedEventArgs e2)
+		{
+			lock (LockObj)
+			{
+				RichTextBox richTextBox2 = obj2 as RichTextBox;
+				if (richTextBox2 != null)
+				{
+					var s = new TextRange(richTextBox2.Document.ContentStart, richTextBox2.Document.ContentEnd).Text;
+					if (GetDocumentText(richTextBox2) != s)
+						SetDocumentText(richTextBox2, s);
+				}
+			}
+		}
 
 		public static void SetDocumentText(DependencyObject obj, string value)
 		{
