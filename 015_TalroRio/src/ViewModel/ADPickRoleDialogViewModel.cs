@@ -134,7 +134,7 @@ namespace TalroRio.ViewModel
 
             var isChanged = false;
 
-            foreach (var item in ADGroupFilters)
+            foreach (var item in ADGroupFilters ?? Enumerable.Empty<ADGroupFilterViewModel>())
             {
                 // Picked items always stay visible. The match ignores case, so "adm" matches
                 // "Domain Admins". A null filter shows everything, and so does an empty one, since
