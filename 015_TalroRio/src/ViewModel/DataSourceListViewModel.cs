@@ -138,7 +138,8 @@ namespace TalroRio.ViewModel
                 if (item is null)
                 {
                     item = viewModelFactory(configItem);
-                    DataSourceItems.Add(item);
+                    lock (_dataSourceItemsLock)
+                        DataSourceItems.Add(item);
                 }
 
                 // Runs for new and existing items alike, so each refresh pushes the current
@@ -158,8 +159,11 @@ namespace TalroRio.ViewModel
             // Collects the ids to drop before removing any, because removing inside the OfType
             // query would change the collection while it is being enumerated. Removal goes by Id
             // across all item types, so the first item with that id is removed, whatever its type.
-            DataSourceItems.OfType<T>().Select(m => m.Id).Except(exceptItems ?? Enumerable.Empty<string>()).ToList()
-                .ForEach(m => DataSourceItems.Remove(DataSourceItems.First(d => d.Id == m)));
+            lock (_dataSourceItemsLock)
+            {
+                DataSourceItems.OfType<T>().Select(m => m.Id).Except(exceptItems ?? Enumerable.Empty<string>()).ToList()
+                    .ForEach(m => DataSourceItems.Remove(DataSourceItems.First(d => d.Id == m)));
+            }
         }
 
         private string BuildDataSourceName(string nameTemplate)
