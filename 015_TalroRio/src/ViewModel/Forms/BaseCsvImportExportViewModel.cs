@@ -56,8 +56,8 @@ namespace TalroRio.ViewModel.Forms
             EditableConfig = _config.Config;
             var dataSyncConfig = _config.GetSettings();
             // Managers always see the job; other users only when the settings allow their user id.
-            // dataSyncConfig is dereferenced here without the null guard used on the next line.
-            IsVisible = Parent.Model.IsManager || dataSyncConfig.IsVisibleForUser(SyncItemsContainerHolder.Instance.User.Id.Value);
+            // Settings that cannot be parsed keep the job hidden from other users.
+            IsVisible = Parent.Model.IsManager || dataSyncConfig?.IsVisibleForUser(SyncItemsContainerHolder.Instance.User.Id.Value) == true;
             // A config without a stored Id gets a fresh one, so that SwitchSync always has an id
             // to send.
             JsonSettingsId = dataSyncConfig?.Id ?? Guid.NewGuid().ToString();
@@ -126,11 +126,10 @@ namespace TalroRio.ViewModel.Forms
 
         private string GetNextRunTime(JsonBaseSettings settings, CsvConfig config)
         {
-            // The realtime time is read from this view model's own _config, not from the matched
-            // config passed in; the passed config is only checked for null.
+            // The realtime time is read from the matched config passed in.
             if (settings.ScheduledRealtime == true && config?.RealtimeNextRunTime != null)
             {
-                return _config.RealtimeNextRunTime.Value.ToLocalTime().ToString();
+                return config.RealtimeNextRunTime.Value.ToLocalTime().ToString();
             }
             if (settings.NextRun != null)
             {
@@ -295,13 +294,15 @@ namespace TalroRio.ViewModel.Forms
         }
 
         /// <summary>
-        /// async void: exceptions from the service calls are not observed by the caller, and Name
+        /// async void: a failed service call is logged and Name and the config are restored; Name
         /// is already changed before the await.
         /// </summary>
         public override async void Save()
         {
             var editableConfig = EditableConfig;
             var prevName = Name;
+            var prevConfig = _config;
+            var prevConfigText = _config?.Config;
             var conf = JsonConvert.DeserializeObject<JsonSettings>(editableConfig);
             Name = conf.Name;
             if (_config != null)
@@ -310,10 +311,22 @@ namespace TalroRio.ViewModel.Forms
                 _config = new CsvConfig(Parent.Model.Id.Value, editableConfig, IsSyncEnabled);
             // When the job is renamed, the previous name is passed as well so the service can
             // replace the old entry rather than add a second one.
-            if (string.IsNullOrEmpty(prevName) || prevName == Name)
-                await AsyncServiceClient.AddOrUpdate(Parent.Model.Id.Value, editableConfig, conf.Name);
-            else
-                await AsyncServiceClient.AddOrUpdate(Parent.Model.Id.Value, editableConfig, conf.Name, prevName);
+            try
+            {
+                if (string.IsNullOrEmpty(prevName) || prevName == Name)
+                    await AsyncServiceClient.AddOrUpdate(Parent.Model.Id.Value, editableConfig, conf.Name);
+                else
+                    await AsyncServiceClient.AddOrUpdate(Parent.Model.Id.Value, editableConfig, conf.Name, prevName);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex);
+                Name = prevName;
+                if (prevConfig != null)
+                    prevConfig.Config = prevConfigText;
+                _config = prevConfig;
+                return;
+            }
             IsNew = false;
             // A saved job is always switched on, whatever the switch showed before.
             IsSyncEnabled = true;
@@ -405,10 +418,9 @@ namespace TalroRio.ViewModel.Forms
             }
             if (MessageBox.Show(text, "Question", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
             {
-                // The config is removed using the current editor text and the name parsed from it,
-                // so any unsaved rename applies here too.
-                var conf = JsonConvert.DeserializeObject<JsonSettings>(EditableConfig);
-                await AsyncServiceClient.RemoveConfig(Parent.Model.Id.Value, EditableConfig, conf.Name);
+                // The config is removed using the stored config text and the saved name, so unsaved
+                // edits do not change which config is removed.
+                await AsyncServiceClient.RemoveConfig(Parent.Model.Id.Value, _config.Config, Name);
             }
         }
 
@@ -616,7 +628,7 @@ namespace TalroRio.ViewModel.Forms
                 if (!newSyncState)
                 {
                     // Если отключается выгрузка с несохраненными изменениями - добавляем в конфиг новый guid Id, чтобы отличать свежую конфигурацию с ведгетов от сохраненной
-                    if (_config.GetSettings()?.Id == null)
+                    if (_config != null && _config.GetSettings()?.Id == null)
                     {
                         var configDetails = JsonConvert.DeserializeObject<JsonSettings>(EditableConfig);
                         if (configDetails != null)
