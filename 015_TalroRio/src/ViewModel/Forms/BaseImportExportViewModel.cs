@@ -265,10 +265,10 @@ namespace TalroRio.ViewModel.Forms
 
         private string GetNextRunTime(JsonBaseSettings settings, SyncConfig config)
         {
-            // The realtime time is read from the view model's own config and not from the matching
-            // config passed in. The check only tests that the passed config has a value.
+            // The realtime time is read from the matching config passed in, the same config whose
+            // value the check tests.
             if (settings.ScheduledRealtime == true && config?.RealtimeNextRunTime != null)
-                return _config.RealtimeNextRunTime.Value.ToLocalTime().ToString();
+                return config.RealtimeNextRunTime.Value.ToLocalTime().ToString();
             if (settings.NextRun != null)
                 return settings.NextRun.Value.ToString();
             // Only when neither a realtime time nor a stored NextRun exists is the next run
