@@ -690,14 +690,14 @@ namespace TalroRio.ViewModel.Forms
         private async Task SelectTableCommandHandlerAsync()
         {
             // The column probe uses the SQL name with a one-row limit. The saved QueryText is
-            // built from the display Name with the columns found and no limit.
+            // built from the SQL name with the columns found and no limit.
             var columnNames = await GetColumnNamesForQueryAsync(BuildTableQuery(TableSource.SelectedTable?.SqlName, limit: ColumnQueryRowLimit));
             var resultSettings = new JsonTableSourceSettings()
             {
                 Type = DataSourceObjectType.Table,
                 Name = TableSource.SelectedTable?.Name,
                 SqlTableName = TableSource.SelectedTable?.SqlName,
-                QueryText = BuildTableQuery(TableSource.SelectedTable?.Name, columnNames),
+                QueryText = BuildTableQuery(TableSource.SelectedTable?.SqlName, columnNames),
                 ColumnNames = columnNames
             };
             _tableSourceSettings = resultSettings;
@@ -771,6 +771,8 @@ namespace TalroRio.ViewModel.Forms
 
         private void PreviewTableCommandHandler(EventArgs e)
         {
+            if (_tableSourceSettings == null)
+                return;
             var dataContext = new PreviewViewModel();
             dataContext.ConnectionViewModel = new ConnectionWizardViewModel(BuildConnectionString(), ConnectionStatus, false, null, dataContext, false);
             dataContext.Platform = CurrentPlatform;
