@@ -288,9 +288,10 @@ namespace TalroRio.ViewModel.Forms
                     // The connection is tested before the editor is added, so an editor only
                     // appears once its test has finished.
                     await testConnectionIfNeeded(viewModel);
-                    // Unlike the removals, this is added from the current context; the collection
-                    // synchronization set up in the constructor allows that.
-                    viewModels.Add(viewModel);
+                    // Unlike the removals, this is added from the current context while holding the
+                    // lock registered for the collection in the constructor.
+                    lock (viewModels == Imports ? _importItemsLock : _exportItemsLock)
+                        viewModels.Add(viewModel);
                 }
             }
 
