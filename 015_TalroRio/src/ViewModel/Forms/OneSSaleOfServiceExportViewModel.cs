@@ -27,8 +27,8 @@ namespace TalroRio.ViewModel.Forms
             RunSchedule = new RunScheduleViewModel();
             AutoCloseTask = new AutoCloseTaskViewModel();
             ResultTxnID = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Number);
-            XmlExportFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Freeze);
-            XmlExportEnabledFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.File);
+            XmlExportFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.File);
+            XmlExportEnabledFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Freeze);
             ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, -1, false);
             ExportFieldMapping = new ExportFieldMappingViewModel();
             // Must run last: it reads the step list and pushes values into every child view model
@@ -51,8 +51,8 @@ namespace TalroRio.ViewModel.Forms
             RunSchedule = new RunScheduleViewModel();
             AutoCloseTask = new AutoCloseTaskViewModel();
             ResultTxnID = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Number);
-            XmlExportFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Freeze);
-            XmlExportEnabledFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.File);
+            XmlExportFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.File);
+            XmlExportEnabledFormField = new FieldSelectorViewModel(Parent.Model?.Fields, m => m.FieldType == FieldTypeId.Freeze);
             ErrorAction = new ErrorActionViewModel(Parent.GetPersons(), Parent.Model?.StepNames, personId, false);
             ExportFieldMapping = new ExportFieldMappingViewModel();
             // A new export has no ApplySettings call, so only the field mapping is initialised
