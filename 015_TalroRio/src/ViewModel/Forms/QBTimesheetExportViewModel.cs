@@ -118,8 +118,10 @@ namespace TalroRio.ViewModel.Forms
                                                                                       {
                                                                                           if (_inialized)
                                                                                           {
+                                                                                              var savedMapping = ExportSettings.QBMapping;
                                                                                               ExportSettings.QBMapping = BuildDefaultMappingBasedOnCode();
                                                                                               InitMapping(ExportSettings);
+                                                                                              ExportSettings.QBMapping = savedMapping;
                                                                                           }
                                                                                       }, nameof(TimesheetFormatSelectedIndex));
         }
