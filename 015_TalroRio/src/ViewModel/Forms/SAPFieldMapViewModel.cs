@@ -13,7 +13,7 @@ namespace TalroRio.ViewModel.Forms
     internal class SAPFieldMapViewModel : NoParentBaseViewModel
     {
         string _name;
-        int _selectedIndex;
+        int _selectedIndex = -1;
         bool _isTable;
         ExternalSourceMapping _currentMapping;
         private SAPField[] _sapFields;
@@ -29,7 +29,7 @@ namespace TalroRio.ViewModel.Forms
             var currentIndex = -1;
             if (fieldMapping != null)
                 currentIndex = _sapFields.Select((m, i) => new { m, i }).FirstOrDefault(m => m.m?.Table == fieldMapping.Table && m.m?.TableField == fieldMapping.TableField)?.i ?? -1;
-            // SelectedIndex starts at 0, so the setter runs for every start except -1; with no
+            // SelectedIndex starts at -1, so the setter runs for every start except -1; with no
             // match and no earlier value, CurrentMapping stays null anyway.
             SelectedIndex = currentIndex < 0 ? -1 : currentIndex;
             IsTable = isTable;
