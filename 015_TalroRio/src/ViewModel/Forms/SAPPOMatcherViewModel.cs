@@ -253,6 +253,8 @@ namespace TalroRio.ViewModel.Forms
                 ImportSettings = new JsonImportSettings
                 {
                     StepNo = SelectedStepName?.Id,
+                    ErrorApprovalPerson = SelectedApprovalPerson?.Id,
+                    ReturnStepOnError = SelectedReturnStepOnError?.Id,
                     SAPSettings = JsonSettings.CreateJsonSAPSettings(SAPSettings?.ToSAPConnectionSettings()),
                     SAPMapping = JsonSettings.CreateJsonSAPMapping(copiedMappings),
                     MatchMultipleGRDocs = MatchMultipleGRDocs.IsChecked,
