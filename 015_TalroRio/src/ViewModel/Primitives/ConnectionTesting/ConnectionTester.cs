@@ -68,15 +68,18 @@ namespace TalroRio.ViewModel.Primitives.ConnectionTesting
                 _userCts.Dispose();
             }
 
+            CancellationTokenSource userCts = null;
+            CancellationTokenSource testConnectionCts = null;
+
             try
             {
-                _userCts = new CancellationTokenSource();
+                _userCts = userCts = new CancellationTokenSource();
                 _testConnectionCts?.Dispose();
                 // The timer starts here, so the timeout covers only the handler call.
-                _testConnectionCts = new CancellationTokenSource(_testConnectionTimeout);
+                _testConnectionCts = testConnectionCts = new CancellationTokenSource(_testConnectionTimeout);
 
                 // Either the timeout or Cancel ends the handler through this one token.
-                using (var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_testConnectionCts.Token, _userCts.Token))
+                using (var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(testConnectionCts.Token, userCts.Token))
                 {
                     (TResult result, IEnumerable<string> errors) = await _testConnectionHandler(linkedCts.Token);
 
@@ -86,7 +89,7 @@ namespace TalroRio.ViewModel.Primitives.ConnectionTesting
                         : new ConnectionTestResult<TResult>(errors);
                 }
             }
-            catch (OperationCanceledException) when (_userCts.IsCancellationRequested)
+            catch (OperationCanceledException) when (userCts.IsCancellationRequested)
             {
                 return new ConnectionTestResult<TResult>(CancellationReason.CancelledByUser);
             }
@@ -98,10 +101,12 @@ namespace TalroRio.ViewModel.Primitives.ConnectionTesting
             {
                 // Both sources are cleared, so a later Cancel does nothing until the next test
                 // starts.
-                _testConnectionCts?.Dispose();
-                _testConnectionCts = null;
-                _userCts?.Dispose();
-                _userCts = null;
+                testConnectionCts?.Dispose();
+                if (_testConnectionCts == testConnectionCts)
+                    _testConnectionCts = null;
+                userCts?.Dispose();
+                if (_userCts == userCts)
+                    _userCts = null;
             }
         }
 
