@@ -256,6 +256,7 @@ namespace TalroRio.ViewModel
 				if (e.Cancelled || e.Error != null)
 				{
 					SetConnectionStatus(false);
+					QBCanDoTestConnection = true;
 					if (e.Error != null)
 						MessageBox.Show(
 							string.Format(SyncText.QB_UnableConnect, SyncText.QB_NotRunning),
