@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Humanizer;
 using TalroRio.Commands;
@@ -105,9 +106,11 @@ namespace TalroRio.ViewModel
                 // Skips a fixed six characters without checking that the query starts with
                 // "select".
                 int startIndex = "select".Length;
-                // The search is case-sensitive, so "FROM" gives an empty list; a "from" before
-                // index 6 makes Substring throw ArgumentOutOfRangeException.
-                int endIndex = Query.IndexOf("from");
+                // The search ignores case and takes the first whole word "from" at or after
+                // index 6.
+                Match fromMatch = Regex.Match(Query, @"\bfrom\b", RegexOptions.IgnoreCase);
+                while (fromMatch.Success && fromMatch.Index < startIndex) fromMatch = fromMatch.NextMatch();
+                int endIndex = fromMatch.Success ? fromMatch.Index : -1;
                 ColumnsList = endIndex == -1 ? string.Empty : Query.Substring(startIndex, endIndex - startIndex).Trim();
             }, nameof(Query));
         }
