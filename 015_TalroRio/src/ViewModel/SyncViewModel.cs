@@ -124,20 +124,27 @@ namespace TalroRio.ViewModel
 
         /// <summary>
         /// Runs on a thread-pool thread about once a second while logged in. An exception from
-        /// GetItemsSync or Fill skips the re-arm and stops polling.
+        /// GetItemsSync or Fill is logged and polling goes on.
         /// </summary>
         private void Refresh(object state)
         {
-            if (_needRefresh)
+            try
             {
-                SyncItemsContainerHolder.Instance.Fill(AsyncServiceClient.GetItemsSync());
-                // Recent log events (the last two days) are checked once per instance, on the
-                // first refresh after login.
-                if (!_logUpdated)
+                if (_needRefresh)
                 {
-                    Logger.CheckLastEvents(DateTime.Now.AddDays(-2));
-                    _logUpdated = true;
+                    SyncItemsContainerHolder.Instance.Fill(AsyncServiceClient.GetItemsSync());
+                    // Recent log events (the last two days) are checked once per instance, on the
+                    // first refresh after login.
+                    if (!_logUpdated)
+                    {
+                        Logger.CheckLastEvents(DateTime.Now.AddDays(-2));
+                        _logUpdated = true;
+                    }
                 }
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e);
             }
 
             _refreshTimer.Change(1000, -1);
@@ -158,59 +165,69 @@ namespace TalroRio.ViewModel
 
                 var cats = SyncItemsContainerHolder.Instance.Catalogs?.ToList();
 
-                // An empty or missing source clears the whole list.
-                if (cats == null || !cats.Any())
-                    CatalogItems.Clear();
-                else
+                lock (_catalogsLock)
                 {
-                    // Merges by Id and keeps existing view models with a new Model, so bound state
-                    // and selection survive. Items whose Model is null are never matched or
-                    // removed.
-                    var vmIds = CatalogItems.Where(c => c.Model != null).Select(c => c.Model.Id).ToList();
-
-                    foreach (var t in cats)
+                    // An empty or missing source clears the whole list.
+                    if (cats == null || !cats.Any())
+                        CatalogItems.Clear();
+                    else
                     {
-                        if (!vmIds.Contains(t.Id))
-                            CatalogItems.Add(new CatalogViewModel(t, this));
-                        else
-                        {
-                            CatalogItems.Where(ci => ci.Model != null).First(c => c.Model.Id == t.Id).Model = t;
-                            // Ids left in vmIds after the loop are gone from the source and are
-                            // removed below. A duplicate source Id adds a second view model.
-                            vmIds.Remove(t.Id);
-                        }
-                    }
+                        // Merges by Id and keeps existing view models with a new Model, so bound state
+                        // and selection survive. Items whose Model is null are never matched or
+                        // removed.
+                        var vmIds = CatalogItems.Where(c => c.Model != null).Select(c => c.Model.Id).ToList();
 
-                    foreach (var id in vmIds)
-                        CatalogItems.Remove(CatalogItems.Where(ci => ci.Model != null).First(ci => ci.Model.Id == id));
+                        foreach (var t in cats)
+                        {
+                            if (!vmIds.Contains(t.Id))
+                                CatalogItems.Add(new CatalogViewModel(t, this));
+                            else
+                            {
+                                CatalogItems.Where(ci => ci.Model != null).First(c => c.Model.Id == t.Id).Model = t;
+                                // Ids left in vmIds after the loop are gone from the source and are
+                                // removed below. A duplicate source Id adds a second view model.
+                                vmIds.Remove(t.Id);
+                            }
+                        }
+
+                        foreach (var id in vmIds)
+                            CatalogItems.Remove(CatalogItems.Where(ci => ci.Model != null).First(ci => ci.Model.Id == id));
+                    }
                 }
 
                 var forms = SyncItemsContainerHolder.Instance.Forms?.ToList();
 
                 if (forms == null || !forms.Any())
-                    FormItems.Clear();
+                    lock (_formsLock)
+                        FormItems.Clear();
                 else
                 {
-                    var vmIds = FormItems.Where(c => c.Model != null).Select(c => c.Model.Id).ToList();
-
-                    foreach (var t in forms)
+                    List<FormViewModel> formList;
+                    lock (_formsLock)
                     {
-                        if (!vmIds.Contains(t.Id))
-                            FormItems.Add(new FormViewModel(t, this));
-                        else
-                        {
-                            FormItems.Where(ci => ci.Model != null).First(c => c.Model.Id == t.Id).Model = t;
-                            vmIds.Remove(t.Id);
-                        }
-                    }
+                        var vmIds = FormItems.Where(c => c.Model != null).Select(c => c.Model.Id).ToList();
 
-                    foreach (var id in vmIds)
-                        FormItems.Remove(FormItems.Where(ci => ci.Model != null).First(ci => ci.Model.Id == id));
+                        foreach (var t in forms)
+                        {
+                            if (!vmIds.Contains(t.Id))
+                                FormItems.Add(new FormViewModel(t, this));
+                            else
+                            {
+                                FormItems.Where(ci => ci.Model != null).First(c => c.Model.Id == t.Id).Model = t;
+                                vmIds.Remove(t.Id);
+                            }
+                        }
+
+                        foreach (var id in vmIds)
+                            FormItems.Remove(FormItems.Where(ci => ci.Model != null).First(ci => ci.Model.Id == id));
+
+                        formList = FormItems.ToList();
+                    }
 
                     // Runs only when forms are present. Each form's import and export updates are
                     // awaited one after another; sc is null when there are no configs, and null
                     // arrays are passed on.
-                    foreach (var form in FormItems)
+                    foreach (var form in formList)
                     {
                         var sc = SyncItemsContainerHolder.Instance.DataSyncConfigs?.Where(x => x.FormId == form.Model.Id).ToList();
                         await form.UpdateExportsAsync(sc?.Where(x => x.GetSettings().ExportSettings != null).ToArray());
