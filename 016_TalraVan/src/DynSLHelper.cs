@@ -300,9 +300,10 @@ namespace TalraVan
                     adapter.Fill(table);
                 }
 
-                // Column 3 is the manager name; a database NULL there makes the string cast throw.
+                // Column 3 is the manager name; a database NULL there is left as it is.
                 foreach (DataRow row in table.Rows)
-                    row[3] = DecodeManagerName((string)row[3]);
+                    if (!row.IsNull(3))
+                        row[3] = DecodeManagerName((string)row[3]);
 
                 return table;
             }
@@ -377,9 +378,10 @@ namespace TalraVan
                     adapter.Fill(table);
                 }
 
-                // Column 1 holds the raw name; a NULL name makes the string cast throw.
+                // Column 1 holds the raw name; a database NULL there is left as it is.
                 foreach (DataRow row in table.Rows)
-                    row[1] = DecodeManagerName((string)row[1]);
+                    if (!row.IsNull(1))
+                        row[1] = DecodeManagerName((string)row[1]);
                 return table;
             }
         }
