@@ -107,9 +107,9 @@ namespace TalraVan.Models
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
             if (DateTime.TryParseExact(input, DateDDMMYYYY, null, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
-            if (DateTime.TryParseExact(input, DateDDMMYYS, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateDDMMYYS, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
-            if (DateTime.TryParseExact(input, DateDDMMYYYYS, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateDDMMYYYYS, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
 
             throw new LineAbortException("Unknown DateTimeFormat '{0}' expect DD.MM.YYYY", input);
@@ -126,10 +126,10 @@ namespace TalraVan.Models
             if (String.IsNullOrWhiteSpace(input))
                 return null;
 
-            if (DateTime.TryParseExact(input, DateMMDDYY_Formats, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateMMDDYY_Formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
 
-            if (DateTime.TryParseExact(input, DateMMDDYY_WithTimeFormats, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateMMDDYY_WithTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
 
             throw new LineAbortException("Unknown DateTimeFormat '{0}' expect MM/DD/YYYY", input);
@@ -147,9 +147,9 @@ namespace TalraVan.Models
 
             if (DateTime.TryParseExact(input, DateYMD, null, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
-            if (DateTime.TryParseExact(input, DateYMD2, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateYMD2, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
-            if (DateTime.TryParseExact(input, DateYMD3, null, DateTimeStyles.None, out d))
+            if (DateTime.TryParseExact(input, DateYMD3, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return DateTime.SpecifyKind(d.Date, DateTimeKind.Utc);
             throw new LineAbortException("Unknown DateTimeFormat '{0}' expect YYYY.MM.DD", input);
         }

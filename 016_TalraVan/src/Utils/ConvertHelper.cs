@@ -100,10 +100,10 @@ namespace TalraVan.Utils
 			if (DateTime.TryParseExact(str, DateDDMMYYYY, null, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
-			if (DateTime.TryParseExact(str, DateDDMMYYS, null, DateTimeStyles.None, out date))
+			if (DateTime.TryParseExact(str, DateDDMMYYS, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
-			if (DateTime.TryParseExact(str, DateDDMMYYYYS, null, DateTimeStyles.None, out date))
+			if (DateTime.TryParseExact(str, DateDDMMYYYYS, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
 			throw new LineAbortException("Unknown DateTime value '{0}', expected format is 'DD.MM.YYYY'", str);
@@ -117,10 +117,10 @@ namespace TalraVan.Utils
 			if (DateTime.TryParseExact(str, DateYMD, null, DateTimeStyles.None, out var date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
-			if (DateTime.TryParseExact(str, DateYMD2, null, DateTimeStyles.None, out date))
+			if (DateTime.TryParseExact(str, DateYMD2, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
-			if (DateTime.TryParseExact(str, DateYMD3, null, DateTimeStyles.None, out date))
+			if (DateTime.TryParseExact(str, DateYMD3, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
 			throw new LineAbortException("Unknown DateTime value '{0}', expected format is 'YYYY.MM.DD'", str);
@@ -133,10 +133,10 @@ namespace TalraVan.Utils
 
 			// Month-first forms are tried without a time part first, then with a 12-hour time;
 			// only the date part is kept.
-			if (DateTime.TryParseExact(str, DateMMDDYY_Formats, null, DateTimeStyles.None, out var date))
+			if (DateTime.TryParseExact(str, DateMMDDYY_Formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
-			if (DateTime.TryParseExact(str, DateMMDDYY_WithTimeFormats, null, DateTimeStyles.None, out date))
+			if (DateTime.TryParseExact(str, DateMMDDYY_WithTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
 				return DateTime.SpecifyKind(date.Date, DateTimeKind.Utc);
 
 			throw new LineAbortException("Unknown DateTime value '{0}', expected format is 'MM/DD/YYYY'", str);
