@@ -119,10 +119,10 @@ namespace TalraVan.Models
                 }
                 foreach (var receipt in AdditionalReceipts)
                 {
-                    // A zero share stops the split before this line itself is returned.
+                    // A zero share produces no copy for that receipt.
                     var qty = Math.Min(quantityToDisribute ?? 0, receipt.RcptQty ?? 0);
                     if (qty == 0)
-                        yield break;
+                        continue;
                     // Shallow copy: the copies share the AdditionalReceipts list with this line.
                     var copy = (DynSLVoucherTransaction) MemberwiseClone();
                     copy.Receipt = receipt;
