@@ -141,9 +141,13 @@ namespace TalraVan.Models
     /// Both children must be set; a null child throws in Check and Clone. Check short-circuits, so
     /// ConditionTwo is not evaluated when ConditionOne is false.
     /// </summary>
+    [Serializable]
+    [DataContract]
     public class ExportConditionAnd : ExportRuleCondition
     {
+        [DataMember(EmitDefaultValue = false)]
         public ExportRuleCondition ConditionOne { get; set; }
+        [DataMember(EmitDefaultValue = false)]
         public ExportRuleCondition ConditionTwo { get; set; }
         public override bool Check(string header, Dictionary<int, string> formValues)
         {
@@ -161,9 +165,13 @@ namespace TalraVan.Models
         }
     }
 
+    [Serializable]
+    [DataContract]
     public class ExportConditionOr : ExportRuleCondition
     {
+        [DataMember(EmitDefaultValue = false)]
         public ExportRuleCondition ConditionOne { get; set; }
+        [DataMember(EmitDefaultValue = false)]
         public ExportRuleCondition ConditionTwo { get; set; }
         /// <summary>
         /// Short-circuits: ConditionTwo is evaluated only when ConditionOne is false.
