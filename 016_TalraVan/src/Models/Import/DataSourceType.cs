@@ -10,8 +10,11 @@ namespace TalraVan.Models.Import
     [DataContract]
     public enum DataSourceType
     {
+        [EnumMember]
         CsvFile = 0,
+        [EnumMember]
         Odbc = 1,
+        [EnumMember]
         Folder = 2
     }
 }
