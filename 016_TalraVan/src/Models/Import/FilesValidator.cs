@@ -33,7 +33,7 @@ namespace TalraVan.Models.Import
                 _files = GetFilesListDic();
                 // If the CSV sits in the files folder, it is dropped from the list so that it
                 // isn't reported as a spare file.
-                if (NormalizePath(_settings.Path) == NormalizePath(_settings.FilesPath))
+                if (NormalizePath(_settings.Path) == NormalizePath(_settings.FilesPath == null ? null : Path.Combine(_settings.FilesPath, "_")))
                     _files.Remove(Path.GetFileName(_settings.Path) ?? "");
                 _fileColumns = _settings.Rules.SelectMany(x => x.Map).Where(x => x.Type == ColumnType.File).Select(x => x.CsvColumnName).Distinct().ToArray();
             }
