@@ -265,10 +265,6 @@ namespace TalraVan.Models.Import
 
                 while (next < now || (now - next).TotalSeconds >= seconds) next = next.AddMinutes(period);
 
-                // When the period is no longer than the window, one more step is taken so the slot
-                // just handed out is not returned again.
-                if (TimeSpan.FromMinutes(period) <= TimeSpan.FromSeconds(seconds)) next = next.AddMinutes(period);
-
                 return next;
             }
             else if (ScheduledRealtime == true)
@@ -307,6 +303,7 @@ namespace TalraVan.Models.Import
             // The next run is taken from the fired slot plus the window, not from at, so one slot
             // cannot fire twice.
             if (result) NextRun = GetNextRun(NextRun.Value.AddSeconds(seconds), seconds, at);
+            else if (difference.TotalSeconds >= seconds) NextRun = GetNextRun(at, seconds, at);
 
             return result;
         }
