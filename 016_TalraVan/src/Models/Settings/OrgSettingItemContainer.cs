@@ -35,9 +35,9 @@ namespace TalraVan.Models.Settings
                 {
                     SchemeVersion = item.SchemeVersion;
                     Version = item.Version;
-                    // DeserializeObject returns null for the literal "null", which would leave
-                    // _orgSettings null and make every property getter throw.
-                    _orgSettings = JsonConvert.DeserializeObject<OrgSettings>(item.Value);
+                    // DeserializeObject returns null for the literal "null" or an empty string,
+                    // so empty settings are used in that case.
+                    _orgSettings = JsonConvert.DeserializeObject<OrgSettings>(item.Value) ?? new OrgSettings();
                 }
             }
             catch (Exception e)
