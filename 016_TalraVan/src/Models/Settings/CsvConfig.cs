@@ -17,7 +17,7 @@ namespace TalraVan.Models.Settings
             _settings = JsonConvert.DeserializeObject<JsonSettings>(configText);
             FormId = formId;
             IsSyncEnabled = isSyncEnabled;
-            Name = _settings.Name;
+            Name = _settings?.Name;
             Config = configText;
         }
 

@@ -47,11 +47,11 @@ namespace TalraVan.Models.Settings
 			set
 			{
 				// The cache is cleared first so that GetSettings parses the new text. Empty or
-				// whitespace text leaves _settings null, and then reading Name throws.
+				// whitespace text leaves _settings null, and then Name is set to null.
 				_settings = null;
 				_config = value; 
 				GetSettings();
-				Name = _settings.Name;
+				Name = _settings?.Name;
 			}
 		}
 
