@@ -44,7 +44,7 @@ namespace TalraVan.Models
                 m => m.InvoiceNumber, (m, v) => m.InvoiceNumber = v),
             new ValtevoDateField("InvoiceDate", new [] {"Invoice Date", "FT_ISSUE_DATE"} , m => m.InvoiceDate, (m, v) => m.InvoiceDate = ParseDate(v)),
             new ValtevoMoneyField("Amount", new [] {"Amount", "Total", "FT_GRAND_TOTAL", "FT_INV_TOTAL"} , m => m.Amount, (m, v) => m.Amount = ParseDecimal(v)),
-            new ValtevoMoneyField("Sub Total", new [] {" Total"} , m => m.SubTotal, (m, v) => m.SubTotal = ParseDecimal(v)),
+            new ValtevoMoneyField("Sub Total", new [] {"Sub Total", " Total"} , m => m.SubTotal, (m, v) => m.SubTotal = ParseDecimal(v)),
             new ValtevoStringField("VendorName", new [] {"Vendor", "Vendor Name", "FT_VENDOR_NAME", "FT_VEN_NAME"} , m => m.VendorName, (m, v) => m.VendorName = v),
             new ValtevoStringField("VendorZIP", new [] {"Vendor Zip", "Vendor Zip Code", "Vendor_ZipCode"} , m => m.VendorZipCode, (m, v) => m.VendorZipCode = v),
             new ValtevoStringField("VendorNumber", new [] {"Vendor Number", "VendorNumber"}, m => m.VendorNumber, (m, v) => m.VendorNumber = v),
