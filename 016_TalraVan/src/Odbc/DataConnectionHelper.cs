@@ -233,7 +233,7 @@ namespace TalraVan.Odbc
         /// </summary>
         private static void ProcessResultError(ConnectionResultBase result, string connectionString, bool throwException)
         {
-            if (result.ErrorMessage != null && !throwException)
+            if (result?.ErrorMessage != null && !throwException)
                 Logger.Error(result.ErrorMessage);
 
             if (result?.FileName != null)
@@ -241,7 +241,7 @@ namespace TalraVan.Odbc
             else
                 Logger.Error("Cannot open odbc connection.");
 
-            if (throwException && result.ErrorMessage != null)
+            if (throwException && result?.ErrorMessage != null)
                 throw new DataSourceProviderException(result.ErrorMessage);
         }
 
