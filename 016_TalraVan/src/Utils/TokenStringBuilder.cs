@@ -11,9 +11,9 @@ namespace TalraVan.Utils
 	public static class TokenStringBuilder
 	{
 		/// <summary>
-		/// Splits the template into literal text followed by "{token}" groups.
+		/// Splits the template into literal text followed by at most one "{token}" group per match.
 		/// </summary>
-		private static Regex templateTokens = new Regex("([^{]*)([{][^}]*[}])*");
+		private static Regex templateTokens = new Regex("([^{]*)([{][^}]*[}])?");
 
 		public static string BuildStringForTemplate(string template, DateTime time, Func<string, string> tokenValueLookup = null)
 		{
