@@ -90,7 +90,7 @@ namespace ZenleMex.ImportExport
             var tableFieldChanges = new List<Tuple<int, FormFieldValue>>();
 
             // Task-level key columns only identify the task and are never written as changes.
-            var fieldsToProcess = rule.Map.Where(x => !Settings.PkFields.Contains(x.CsvColumnName));
+            var fieldsToProcess = rule.Map.Where(x => Settings.PkFields?.Contains(x.CsvColumnName) != true);
             foreach (var map in fieldsToProcess)
             {
                 if (Settings.TablePkFields != null && Settings.TablePkFields.Contains(map.CsvColumnName))
@@ -115,7 +115,7 @@ namespace ZenleMex.ImportExport
                         var tableColumns = formFields.Where(f => f.ParentId == parent.LocalId).ToArray();
 
                         var tablePkMap = rule.Map.Where(m => tableColumns.Any(f => m.Match(f)))
-                            .Where(m => Settings.TablePkFields.Contains(m.CsvColumnName))
+                            .Where(m => Settings.TablePkFields != null && Settings.TablePkFields.Contains(m.CsvColumnName))
                             .ToArray();
                         var tablePkMapLength = tablePkMap.Length;
                         var existingRows = task.Task?.Form
@@ -457,7 +457,7 @@ namespace ZenleMex.ImportExport
                     // В любом случае, на такие поля изменений формировать не нужно.
                     throw new NotImplementedException("Column with type File cannot be part of PrimaryKey");
                 case ColumnType.ReadOnly:
-                    return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, Text = map.CsvColumnName };
+                    return new FormFieldValue { FieldId = field.LocalId, RowId = rowId, Text = (string)value };
                 // When an explicit column index is set, the lookup is strict: zero or several
                 // matches throw. This guarded case must come before the plain Catalog case to take
                 // effect.
