@@ -91,6 +91,7 @@ namespace ZenleMex.ImportExport
             {
                 return lastFoundTask = foundTask;
             }
+            foundTask = null;
 
             lock (_taskListSyncObject)
                 foreach (var task in _taskList)
@@ -145,6 +146,9 @@ namespace ZenleMex.ImportExport
             foreach (var value in dummyTask.Task.Form)
                 values.Add(CreateFormFieldValue(value));
             var createdTask = Util.RunWithRetry(() => Api.CreateFormAsync(_formId, values.ToArray()).Result?.TaskWithNotes);
+            if (createdTask != null)
+                lock (_taskListSyncObject)
+                    _taskList.Add(new StrategyTask(createdTask));
             lock (_dummyTaskListSyncObject)
                 _dummyTaskList.Remove(dummyTask);
             return createdTask;
