@@ -569,12 +569,12 @@ namespace ZenleMex.ImportExport
                 }
                 else
                 {
-                    var skipped = new HashSet<int>();
+                    var skipped = new HashSet<Tuple<int, int?>>();
                     // When duplicates are skipped, only the lowest-index change for each FieldId
-                    // is kept. Note that this dedupes by field alone, not by row.
+                    // and RowId is kept.
                     foreach (var id in duplicates.OrderBy(x => x))
                     {
-                        if (!skipped.Add(changes[id].Item2.FieldId))
+                        if (!skipped.Add(Tuple.Create(changes[id].Item2.FieldId, changes[id].Item2.RowId)))
                             toRemove.Add(id);
                     }
                 }
