@@ -325,7 +325,7 @@ namespace ZenleMex.ImportExport
                     }));
                 }
             }
-            else if (Settings.PkFields.Contains(map.CsvColumnName)) { }
+            else if (Settings.PkFields?.Contains(map.CsvColumnName) == true) { }
             else
             {
                 changes.Add(Tuple.Create(parent?.LocalId ?? -1, Change(map, rowValues[map], fieldForThisMap, rowId, fieldForThisMap.LocalId == dueDateFieldId)));
