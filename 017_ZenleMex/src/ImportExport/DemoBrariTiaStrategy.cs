@@ -24,7 +24,8 @@ namespace ZenleMex.ImportExport
         private readonly Dictionary<int, StrategyTask> _tasks;
 
         /// <summary>
-        /// Incremented before use, so the first task created by an instance gets id 1.
+        /// Incremented before use, so the first task created gets id 1, or the id after the
+        /// highest reloaded one.
         /// </summary>
         private int TaskIdSequence = 0;
         /// <summary>
@@ -188,8 +189,9 @@ namespace ZenleMex.ImportExport
 
                 foreach (var change in changesFiltered)
                 {
-                    // Matched by LocalId; an unknown id yields a null form value.
+                    // Matched by LocalId; an unknown id is skipped.
                     var field = this._form.FirstOrDefault(y => y.LocalId == change.FieldId);
+                    if (field == null) continue;
                     // Replaces the entry with the same field and row, or adds one.
                     oldForm[$"{change.FieldId}:{change.RowId}"] = this.CreateFormValue(field, change);
                 }
@@ -251,6 +253,7 @@ namespace ZenleMex.ImportExport
                         {
                             foreach (var m in map)
                                 this._tasks[m.Key] = new StrategyTask(m.Value);
+                            if (map.Count > 0) TaskIdSequence = map.Keys.Max();
                         }
                     }
                 }
