@@ -259,7 +259,7 @@ namespace ZenleMex.ImportExport
 				SuccessExportMessage,
 				changes,
 				Settings.IncludeFinishedTasks,
-				null);
+				SuccessExportCommentAttachments.Any() ? SuccessExportCommentAttachments.ToArray() : null);
 		}
 
 		protected Task<bool> ProcessTaskAfterSuccessExportAsync(int taskId, bool closeAfterExport,
