@@ -213,8 +213,17 @@ namespace ZenleMex.ImportExport
                 // Runs after every outcome, including failures before exportProvider was created,
                 // in which case zero counts are reported.
                 if (_settings.ResultUser != null)
-                    await notifyer.NotifyExportResultByTaskAsync(_workerLogger.GetEventList(eventId), exportProvider?.Success ?? 0,
-                        exportProvider?.Errors ?? 0);
+                {
+                    try
+                    {
+                        await notifyer.NotifyExportResultByTaskAsync(_workerLogger.GetEventList(eventId), exportProvider?.Success ?? 0,
+                            exportProvider?.Errors ?? 0);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex, $"ExportWorker:Run result notification exception. '{_settings?.Name}'");
+                    }
+                }
 
                 // Assumes the in-progress export job is the one this worker ran; it takes the
                 // first job flagged InProgress.
@@ -233,6 +242,10 @@ namespace ZenleMex.ImportExport
                     else
                         currnetJob.Completed = true;
                 }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, $"ExportWorker:Run exception. '{_settings?.Name}'");
             }
             finally
             {
