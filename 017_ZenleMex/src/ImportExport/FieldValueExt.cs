@@ -62,9 +62,8 @@ namespace ZenleMex.ImportExport
                     return formValue.TryGetCatalogValue(0) == (string)fieldValue;
 
                 case ColumnType.Sum:
-                    // Sum fields are compared with the column name from the map, not with the row
-                    // value.
-                    return formValue.Text == map.CsvColumnName;
+                    // Sum fields are compared by their text with the row value.
+                    return formValue.Text == fieldValue?.ToString();
 
                 case ColumnType.Employee:
                     return formValue.Person?.Id == (int?)fieldValue;
