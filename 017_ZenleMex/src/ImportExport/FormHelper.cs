@@ -109,8 +109,11 @@ namespace ZenleMex.ImportExport
                 var code = form.FirstOrDefault(f => f.LocalId == value.Field.Id)?.Code;
                 if (code == null)
                     continue;
-                // No ContainsKey guard here, so two values with the same code make Add throw
-                // ArgumentException.
+                // The first value seen for a code wins, so a repeated code is skipped rather than
+                // making Add throw ArgumentException.
+                if (filledValues.ContainsKey(code))
+                    continue;
+
                 if (table == null)
                     filledValues.Add(code, value);
                 else if (table.LocalId == value.Field.Id && table.LocalId == tableId)
