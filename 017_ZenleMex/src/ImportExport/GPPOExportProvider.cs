@@ -338,7 +338,7 @@ namespace ZenleMex.ImportExport
                 // The subtotal is the sum of line totals as entered on the task, not quantity
                 // times price.
                 decimal subtotal = receiptItems.Sum(x => x.ItemTotal);
-                // amount becomes the payables total. Freight is added below, but tax is not.
+                // amount becomes the payables total. Freight and tax are added below.
                 decimal amount = subtotal;
                     
                 var newIvoiceMatchParams = new GP_POPEnterMatchInvoiceType
@@ -447,10 +447,11 @@ namespace ZenleMex.ImportExport
                         ACTNUMST = taxGLAccount
                     }
                     );
+                    amount += taxAmount.Value;
                 }
 
                 // The payables entry is skipped when the total is zero or no payables account is
-                // set. It credits subtotal plus freight; tax is not included.
+                // set. It credits subtotal plus freight and tax.
                 if (amount != decimal.Zero && !string.IsNullOrEmpty(_settings?.PayAccountNumber))
                 {
                     newIvoiceMatchParams.PopDistribution_Items.Add(
