@@ -73,7 +73,7 @@ namespace ZenleMex.ImportExport
                     {
                         // Steps past the task's own approval count have no prior entries and start
                         // empty.
-                        var stepPersonApprovals = new List<PersonApproval>(task.Approvals?[i] ?? new PersonApproval[0]);
+                        var stepPersonApprovals = new List<PersonApproval>(task.Approvals?.ElementAtOrDefault(i) ?? new PersonApproval[0]);
                         // Only people who have already decided are re-requested. Entries still
                         // waiting are left out.
                         var stepRequestAppovals = stepPersonApprovals
