@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using TalraVan.DataContract;
@@ -204,10 +205,9 @@ namespace ZenleMex.ImportExport
                 {
                     ApplyTransactionID(transaction, ref transactionID);
                     ApplyDescriptionID(transaction, descriptions, ref descriptionID);
-                    // Every row in a group takes the side of the group sum, not the sign of its
-                    // own amount. The side is set before ApplyGLAccount, which reads
-                    // IsCredit.Value.
-                    transaction.IsCredit = IsCreditInvoiceGroup(invoiceGroup);
+                    // Every row takes the side of the sign of its own amount. The side is set
+                    // before ApplyGLAccount, which reads IsCredit.Value.
+                    transaction.IsCredit = (transaction.Dollars ?? 0) < 0;
                     ApplyGLAccount(transaction, invoice);
                     transaction.XmlInvoiceID = xmlInvoice.XmlID;
                     ApplyCommonFields(transaction, invoice, firstTransaction);
@@ -215,10 +215,10 @@ namespace ZenleMex.ImportExport
                     // are written in that order, and the split groups come before the shared one.
                     xmlLines.Add(new XML_Line() { Transaction = transaction });
                 }
-                // The counter passed here already points past the group's last transaction, but it
-                // is passed by value and not advanced, so the next group's first generated ID can
-                // repeat the balancing line's ID.
+                // The counter passed here already points past the group's last transaction; it is
+                // passed by value, so it is advanced here when a balancing line is written.
                 ApplyReverseTransaction(xmlLines, invoiceGroup, invoice, transactionID);
+                if (GetGLAccountForDebitCredit(invoice, !IsCreditInvoiceGroup(invoiceGroup)) != null) transactionID++;
 
                 xmlInvoice.Fund = xmlInvoice.Fund ?? firstTransaction?.Fund;
                 xmlInvoice.Department = xmlInvoice.Department ?? firstTransaction?.Department;
@@ -240,7 +240,7 @@ namespace ZenleMex.ImportExport
                 {
                     ApplyTransactionID(transaction, ref transactionID);
                     ApplyDescriptionID(transaction, descriptions, ref descriptionID);
-                    transaction.IsCredit = IsCreditInvoiceGroup(invoiceGroupNull);
+                    transaction.IsCredit = (transaction.Dollars ?? 0) < 0;
                     ApplyGLAccount(transaction, invoice);
                     transaction.XmlInvoiceID = invoice.XmlID;
                     ApplyCommonFields(transaction, invoice, firstTransaction);
@@ -435,9 +435,9 @@ namespace ZenleMex.ImportExport
 
         private static string ToXMLDate(DateTime? value)
         {
-            // "M/d/yyyy" gives no leading zeros, for example 3/5/2024. The separator comes from
-            // the current culture.
-            return value.HasValue ? value.Value.ToString("M/d/yyyy") : null;
+            // "M/d/yyyy" gives no leading zeros, for example 3/5/2024. The separator is always
+            // a slash, whatever the current culture.
+            return value.HasValue ? value.Value.ToString("M/d/yyyy", CultureInfo.InvariantCulture) : null;
         }
         private static string ToXMLAmount(decimal? value)
         {
