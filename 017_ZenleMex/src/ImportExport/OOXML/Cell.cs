@@ -103,7 +103,7 @@ namespace ZenleMex.ImportExport.OOXML
                 return ((DateTime)Value).ToOADate().ToString(CultureInfo.InvariantCulture);
             else if (type == typeof(decimal))
                 return ((decimal)Value).ToString(CultureInfo.InvariantCulture);
-            return Value.ToString();
+            return Convert.ToString(Value, CultureInfo.InvariantCulture);
         }
 
         private void InitializeCell(string reference, string value, Worksheet worksheet)
@@ -144,6 +144,10 @@ namespace ZenleMex.ImportExport.OOXML
                 writer.WriteAttributeString("s", Style.Index.ToString(CultureInfo.InvariantCulture));
             }
 
+            // Only string values get a t attribute.
+            if (Value != null && IsString)
+                writer.WriteAttributeString("t", "s");
+
             if (!string.IsNullOrWhiteSpace(Formula))
             {
                 writer.WriteStartElement("f", "http://schemas.openxmlformats.org/spreadsheetml/2006/main");
@@ -152,10 +156,6 @@ namespace ZenleMex.ImportExport.OOXML
             }
             if (Value != null)
             {
-                // Only string values get a t attribute.
-                if (IsString)
-                    writer.WriteAttributeString("t", "s");
-                
                 writer.WriteElementString("v", GetStringValue());
             }
             writer.WriteEndElement();
