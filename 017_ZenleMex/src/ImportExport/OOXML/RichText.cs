@@ -35,14 +35,14 @@ namespace ZenleMex.ImportExport.OOXML
 
 					if (fontStyles.HasFlag(global::ZenleMex.ImportExport.OOXML.FontStyles.Strikeout))
 						rPr.Add(new XElement(Constants.MainXNamespace + "strike"));
-
-					if (fontStyles.HasFlag(global::ZenleMex.ImportExport.OOXML.FontStyles.Underline))
-						rPr.Add(new XElement(Constants.MainXNamespace + "u"));
 				}
 
 				if (Color.HasValue)
 					rPr.Add(new XElement(Constants.MainXNamespace + "color",
 						new XAttribute("rgb", Utilities.GetColorInHex(Color.Value))));
+
+				if (FontStyles.HasValue && FontStyles.Value.HasFlag(global::ZenleMex.ImportExport.OOXML.FontStyles.Underline))
+					rPr.Add(new XElement(Constants.MainXNamespace + "u"));
 
 				// xml:space="preserve" keeps leading and trailing spaces in the run.
 				t.Add(new XElement(Constants.MainXNamespace + "t", Text,
@@ -68,7 +68,7 @@ namespace ZenleMex.ImportExport.OOXML
 					st.Append("<strike />");
 			}
 
-			// Unlike Element, this writes underline after color.
+			// Like Element, this writes underline after color.
 			if (Color.HasValue) st.AppendFormat("<color rgb=\"{0}\" />", Utilities.GetColorInHex(Color.Value));
 			if (notNull)
 			{
