@@ -16,7 +16,9 @@ namespace ZenleMex.ImportExport.OOXML
 
         private static string RemoveInvalidXmlChars(string text)
         {
-            var validXmlChars = text.Where(XmlConvert.IsXmlChar).ToArray();
+            var validXmlChars = text.Where((c, i) => XmlConvert.IsXmlChar(c)
+                || (char.IsHighSurrogate(c) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
+                || (char.IsLowSurrogate(c) && i > 0 && char.IsHighSurrogate(text[i - 1]))).ToArray();
             return new string(validXmlChars);
         }
     }
