@@ -162,6 +162,8 @@ namespace ZenleMex.ImportExport.OOXML
                     writer.WriteStartElement("sheetView");
                     writer.WriteAttributeString("workbookViewId", "0");
 
+                    if (FirstDataRow > 0)
+                    {
                     writer.WriteStartElement("pane");
                     // Rows above FirstDataRow are frozen. FirstDataRow 2 gives ySplit 1 and
                     // topLeftCell A2, freezing one header row.
@@ -176,6 +178,7 @@ namespace ZenleMex.ImportExport.OOXML
                     writer.WriteAttributeString("activeCell", "A1");
                     writer.WriteAttributeString("sqref", "A1");
                     writer.WriteEndElement();
+                    }
 
                     writer.WriteEndElement();
                     writer.WriteEndElement();
@@ -191,12 +194,12 @@ namespace ZenleMex.ImportExport.OOXML
                     }
 
                     Cells.Write(writer);
+                    AutoFilter.Write(writer);
+
                     if (MergedCells.Cells.Count > 0)
                     {
                         MergedCells.Write(writer);
                     }
-
-                    AutoFilter.Write(writer);
 
                     if (hyperlinkNeeded)
                     {
