@@ -278,7 +278,9 @@ namespace ZenleMex.ImportExport
                 ProfitCenterId = values.StringFormValueByCode("Item Profit Center")
             };
             // Returning null lets the caller drop blank table rows instead of posting empty lines.
-            return invoiceItem.IsEmpty() ? null : invoiceItem;
+            if (invoiceItem.IsEmpty()) return null;
+            if (string.IsNullOrEmpty(invoiceItem.CostCenterId) && string.IsNullOrEmpty(invoiceItem.WBSElementId)) invoiceItem.CostCenterId = costCenterId;
+            return invoiceItem;
         }
     }
 }
