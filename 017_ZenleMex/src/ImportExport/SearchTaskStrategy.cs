@@ -60,8 +60,13 @@ namespace ZenleMex.ImportExport
                 {
                     searchResponse = await _api.SearchTaskAsync(_formId, searchText);
                 }
+                catch (Exception ex) when (ex is OperationCanceledException
+                                           || ex is TokenRequiredException)
+                {
+                    throw;
+                }
                 catch (Exception) { }
-                // Any failure of the search call is treated as a server error the job can retry.
+                // Any other failure of the search call is treated as a server error the job can retry.
                 if (searchResponse == null)
                     throw new TalraVan.Exceptions.JobRetryException(TalraVan.Resources.SyncText.ImportUnknownServerError);
 
@@ -112,9 +117,18 @@ namespace ZenleMex.ImportExport
                     {
                         task = (await Api.CreateFormTaskAsync(_formId, valueList.ToArray()))?.TaskWithNotes;
                     }
+                    catch (Exception ex) when (ex is OperationCanceledException
+                                               || ex is TokenRequiredException)
+                    {
+                        throw;
+                    }
                     catch (Exception) { }
                     if (task != null)
+                    {
+                        _lastResult = new StrategyTask(task);
+                        _lastCount = 1;
                         return new StrategyTask(task, true);
+                    }
                 }
 
                 LogUnableToCreateTask(valueList);
