@@ -66,7 +66,9 @@ namespace ZenleMex.ImportExport
             // group, so interleaved keys such as A, B, A produce three tasks, not two.
             if (pk != _lastPk)
             {
+                var currentTaskId = _currentTaskId;
                 await NotifyCoordinatorFlushAsync();
+                _currentTaskId = currentTaskId;
                 _lastPk = pk;
             }
             _messages.Add(message);
