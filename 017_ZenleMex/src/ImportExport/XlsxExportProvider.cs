@@ -141,6 +141,9 @@ namespace ZenleMex.ImportExport
                 }
 
 
+                // закрыть поток до перемещения
+                saveStream.Dispose();
+
                 // переместить файл
                 if (!string.IsNullOrWhiteSpace(_settings.MovePath))
                 {
@@ -376,7 +379,7 @@ namespace ZenleMex.ImportExport
                         string sva = value?.ToString();
                         if (int.TryParse(sva, out int r)) AddInt32(ws, rowIndex, colIndex, r);
                         else if (long.TryParse(sva, out long l)) AddInt64(ws, rowIndex, colIndex, l);
-                        else if (decimal.TryParse(sva, out decimal d)) AddMoney(ws, rowIndex, colIndex, d);
+                        else if (decimal.TryParse(sva, NumberStyles.Float, CultureInfo.CurrentCulture, out decimal d)) AddMoney(ws, rowIndex, colIndex, d);
                         else if (sva != null && decimal.TryParse(sva.Replace(",", "."), out decimal dc)) AddMoney(ws, rowIndex, colIndex, dc);
                         else if (sva != null && decimal.TryParse(sva.Replace(".", ","), out decimal dr)) AddMoney(ws, rowIndex, colIndex, dr);
                         else AddMoney(ws, rowIndex, colIndex, null);
@@ -518,6 +521,7 @@ namespace ZenleMex.ImportExport
                 {
                     // The CSV is read with a header row, because columns are looked up by the
                     // names in HeaderRecord.
+                    if (csv.Read()) csv.ReadHeader();
                     while (csv.Read())
                     {
                         int cellIndex = 1;
