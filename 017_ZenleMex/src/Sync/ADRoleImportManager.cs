@@ -138,6 +138,7 @@ namespace ZenleMex.Sync
 
 			string errorStr = title != null ? title + ": " + ex.Message : ex.Message;
 			Logger.Error(errorStr, 1003);
+			_syncErrors.Add(errorStr);
 
 			return errorStr;
 		}
