@@ -465,6 +465,8 @@ namespace ZenleMex
         /// </summary>
         public async Task<SyncItems> ChangeCredentialsAsync(string login, string secretKey)
         {
+            string oldLogin = null, oldSecret = null;
+            var credentialsPending = false;
             try
             {
                 Logger.Info("Login " + login + " Credentials changed");
@@ -480,8 +482,9 @@ namespace ZenleMex
                 // Bounds the token request to 40 s. Cancellation surfaces as TaskCanceledException
                 // and is reported as NoAnswerFromServer.
                 var cts = new CancellationTokenSource(CheckTokenTimeoutInSeconds);
-                var oldLogin = _settings.Login;
-                var oldSecret = _settings.SecretKey;
+                oldLogin = _settings.Login;
+                oldSecret = _settings.SecretKey;
+                credentialsPending = true;
                 _settings.Login = login;
                 _settings.SecretKey = secretKey;
                 Api.Requests.GetAccessTokenResult getTokenResult = await _api.GetAccessTokenAsync(cts.Token);
@@ -489,6 +492,7 @@ namespace ZenleMex
                 {
                     _settings.SetSupportForm(_api.Endpoints.Base.WebAppUrl);
                     _settings.Save();
+                    credentialsPending = false;
                     await InitAsync();
                     await _containerManager.GetActualItemsAsync(false);
                     return GetItems();
@@ -501,6 +505,11 @@ namespace ZenleMex
             catch (Exception e)
             {
                 Logger.Error(e, SyncText.LoginExceptionFormat);
+                if (credentialsPending)
+                {
+                    _settings.Login = oldLogin;
+                    _settings.SecretKey = oldSecret;
+                }
                 var result = new SyncItems
                 {
                     Connected = false,
