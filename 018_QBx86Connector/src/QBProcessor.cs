@@ -206,9 +206,9 @@ namespace QBx86Connector
 
                         try
                         {
-                            // The ticket is set inside the task; a non-null ticket is what marks
+                            // The task returns the ticket; a non-null ticket is what marks
                             // the session as open.
-                            ticket = requestProcessor.BeginSession(fileName ?? "", QBFileMode.qbFileOpenDoNotCare);
+                            return requestProcessor.BeginSession(fileName ?? "", QBFileMode.qbFileOpenDoNotCare);
                         }
                         // "Unlike previous versions of QBFC, QBFC versions 5.0 and later do not raise an error if you specify 
                         // a file name that doesnt exist; instead, the QBFC session opens Quickbooks Desktop and loads the 
@@ -226,8 +226,12 @@ namespace QBx86Connector
                     // A timeout is reported as NoAccessToCompanyFile.
                     if (!t.Wait(extendedTimeout ? BeginSessionExtendedTimeout : BeginSessionTimeout))
                     {
+                        var processor = requestProcessor;
+                        t.ContinueWith(late => { try { processor.EndSession(late.Result); } catch { } }, TaskContinuationOptions.OnlyOnRanToCompletion);
                         throw new QBProcessorException(QBProcessorError.NoAccessToCompanyFile, "cannot open company file");
                     }
+
+                    ticket = t.Result;
                 }
                 catch (AggregateException ex)
                 {
