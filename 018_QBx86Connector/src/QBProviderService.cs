@@ -1546,6 +1546,7 @@ namespace QBx86Connector
         /// </summary>
         public CheckBillPaidStatusResult CheckBillPaidStatus(QBBillPaidStatusRequest[] billPaidStatusRequests, string fileName)
         {
+            bool notFoundRetryDone = false;
             return ProcessWithResult<CheckBillPaidStatusResult>("CheckBillPaidStatus",
                 result =>
                 {
@@ -1562,8 +1563,9 @@ namespace QBx86Connector
                         // ignoreNotFoundWarning accepts status 500, so a batch where nothing
                         // matched yields an empty dictionary instead of an exception.
                         var byTxnIDRequestsInfo = ParseBillSearchResult(resultXmlByTxnIDs, true).ToDictionary(m => m.TxnID, m => m);
-                        if (byTxnIDRequestsInfo.Count == 0)
+                        if (byTxnIDRequestsInfo.Count == 0 && !notFoundRetryDone)
                         {
+                            notFoundRetryDone = true;
                             // Status code -1 with Unknown is exactly what the retry condition at
                             // the end of this method accepts. A batch in which no bill is found is
                             // therefore retried once on a fresh connection.
@@ -2522,6 +2524,7 @@ namespace QBx86Connector
             // The message buffer is rebuilt on every call, so the log written at the end covers
             // only this request, including all of its retries.
             processingMessages = new StringBuilder();
+            captureScreenFiles = new List<string>();
             int tryCounter = 0;
             ProcessingMessage("Start processing request.");
             T result;
