@@ -228,8 +228,7 @@ namespace Bridevel.Vmfg.Financials
     {
       base.OnBeforeAll();
 
-      // This instance is added to disposables and loaded. It is then replaced a few lines below by
-      // a new instance that is neither loaded nor added to disposables.
+      // This instance is added to disposables and loaded; the version checks below use it.
       applGlobal = new ApplGlobal(DatabaseInstanceName); disposables.Add(applGlobal);
       applGlobal.Load();
 
@@ -239,8 +238,6 @@ namespace Bridevel.Vmfg.Financials
       //   table name - e.g. "ACCOUNT"
       //   primary key column name(s) - e.g. ("CUSTOMER_ID", "ADDRESS_CODE")
       TableDefinition Account = DeclareTable("VMFG", "ACCOUNT", new string[] { "ID" });
-      // Use a different ApplGlobal based on the instance name specified for this component (loaded based on Virtual MFG/i configuration settings if unspecified).
-      applGlobal = new ApplGlobal(DatabaseInstanceName);
       // The key and child tables depend on the dataspace version. From 7.1.0 on, balances, native
       // amounts and budgets are keyed by SITE_ID; before that they are keyed by ENTITY_ID.
       if (CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
