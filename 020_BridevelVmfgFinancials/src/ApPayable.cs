@@ -196,8 +196,8 @@ namespace Bridevel.Vmfg.Financials
 			if (!schemaFound)
 				throw new BridevelDataLogic.UserException(this, "VrPayable_TableNotFound", DatabaseInstanceName);
 
-			// The entity comes from the first row of the first table and applies to rate lookups
-			// for every voucher in this save.
+			// The entity comes from the first row of the first table. Rate lookups use each
+			// voucher's own entity.
 			if (dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
 				applGlobal.EntityID = dataSet.Tables[0].Rows[0]["ENTITY_ID"].ToString();
 				
@@ -388,6 +388,9 @@ namespace Bridevel.Vmfg.Financials
 			if (dataRow.ToDecimal("AMOUNT") < 0)
 				dataRow["AMOUNT"] = dataRow.ToDecimal("AMOUNT") * -1.0m;
 
+			if (dataRow.ToDecimal("QTY") < 0)
+				dataRow["QTY"] = dataRow.ToDecimal("QTY") * -1.0m;
+
 			// Quantity is only signed and rounded, never multiplied by the rate. For example, QTY
 			// 3 on a debit memo becomes -3.00.
 			dataRow["QTY"] = BridevelData.DataRow.DecimalRound(dataRow.ToDecimal("QTY") * memoMult, 2);
@@ -409,7 +412,7 @@ namespace Bridevel.Vmfg.Financials
 				convToSysCurrQuery.Parameters[1] = dataRow["INVOICE_DATE"];
 				
 				if (CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
-					convToSysCurrQuery.Parameters[2] = applGlobal.EntityID;
+					convToSysCurrQuery.Parameters[2] = dataRow["ENTITY_ID"];
 				
 				convToSysCurrQuery.Execute();
 			
