@@ -183,8 +183,8 @@ namespace Bridevel.Vmfg.Financials
 			if (!schemaFound)
 				throw new BridevelDataLogic.UserException(this, "VrReceivable_TableNotFound", DatabaseInstanceName);
 
-			// Takes the entity from the first row only. The exchange-rate lookup for every row in
-			// this save then uses that single entity.
+			// Takes the entity from the first row only. The exchange-rate lookup for each row uses
+			// that row's own entity.
 			if (dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
 				applGlobal.EntityID = dataSet.Tables[0].Rows[0]["ENTITY_ID"].ToString();
 
@@ -318,7 +318,7 @@ namespace Bridevel.Vmfg.Financials
 				convToSysCurrQuery.Parameters[1] = dataRow["INVOICE_DATE"];
 				
 				if (CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
-					convToSysCurrQuery.Parameters[2] = applGlobal.EntityID;
+					convToSysCurrQuery.Parameters[2] = dataRow["ENTITY_ID"];
 				
 				convToSysCurrQuery.Execute();
 			
