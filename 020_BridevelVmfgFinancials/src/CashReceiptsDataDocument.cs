@@ -258,9 +258,10 @@ namespace Bridevel.Vmfg.Financials
             SaveCashReceiptDist(dataSet);
             SaveFinDistDetail(dataSet);
 
-            // Totals are written for each receipt against the currency rows last loaded. Receipts
+            // Currencies are reloaded for each receipt before its totals are written. Receipts
             // are processed in check order.
             foreach (Bridevel.Data.DataRow drCashReceipt in dataSet.Tables ["CASH_RECEIPT"].Select ("", "CHECK_ID ASC")) {
+                this.LoadCurrencies(drCashReceipt);
                 foreach (Bridevel.Data.DataRow drCurrency in currencyDataSet.Tables[0].Rows) {
                     SaveCurrency (drCurrency, drCashReceipt);
                 }
@@ -364,6 +365,9 @@ namespace Bridevel.Vmfg.Financials
 
             applGlobal.EntityID = entityID;
             string systemCurrencyID = applGlobal.SystemCurrencyID;
+            if (transactionCurrencyID.Length == 0) {
+                transactionCurrencyID = systemCurrencyID;
+            }
             DateTime checkDate = dataRow.ToDateTime("CHECK_DATE");
 
             // Get currency ids to display currency detail
@@ -378,9 +382,10 @@ namespace Bridevel.Vmfg.Financials
                 );
                 query.Parameters[0] = transactionCurrencyID;
                 query.Parameters[1] = entityID;
-                // FillDataSet goes into a DataSet that is a class field. Several receipts in one
-                // save may therefore add to the same table. The later loops use Tables[0], which
-                // assumes this is the only table in it.
+                // FillDataSet goes into a DataSet that is a class field, so its rows are cleared
+                // first and it holds only this receipt's currencies. The later loops use Tables[0],
+                // which assumes this is the only table in it.
+                currencyDataSet.Clear();
                 query.FillDataSet(currencyDataSet, "ENTITY_CURRENCY");
                 DataTable dataTable = (DataTable) currencyDataSet.Tables["ENTITY_CURRENCY"];
 
@@ -502,20 +507,21 @@ namespace Bridevel.Vmfg.Financials
 
         void SaveFinDistDetail (DataSet dataSet)
         {
-            // The filter uses the sourceID field, not the current receipt. With more than one
-            // receipt in a save, each pass of the outer loop picks the same rows.
+            // The filter uses the source ID built from the current receipt, so each pass of the
+            // outer loop picks that receipt's rows.
             foreach (DataRow drCashReceipt in dataSet.Tables[0].Select("", "CHECK_ID ASC")) {
                 Bridevel.Data.DataRow drInvoice = (Bridevel.Data.DataRow)drCashReceipt;
+                string receiptSourceID = drInvoice.ToString("CUSTOMER_ID").PadRight(15) + drInvoice.ToString("CHECK_ID");
 
                 string sqlFilter = DataTable.FormatExpression(
                     "SOURCE_ID = '{0}' AND AMOUNT > 0  ",
-                    sourceID
+                    receiptSourceID
                 );
                 
                 foreach (Bridevel.Data.DataRow drFinDist in this.finDistDetail.Tables[0].Select(sqlFilter, "SOURCE_DIST_NO, SOURCE_ENTRY_NO ASC"))
                 {
                     updaterFinDistDetail2.Parameters [0] = "ARC";
-                    updaterFinDistDetail2.Parameters [1] = sourceID;
+                    updaterFinDistDetail2.Parameters [1] = receiptSourceID;
                     updaterFinDistDetail2.Parameters [2] = drFinDist ["SOURCE_LINE_NO"];
                     updaterFinDistDetail2.Parameters [3] = drFinDist ["SOURCE_DIST_NO"];
                     updaterFinDistDetail2.Parameters [4] = drFinDist ["SOURCE_ENTRY_NO"];
@@ -827,9 +833,8 @@ namespace Bridevel.Vmfg.Financials
 
                 // SOURCE_ID is the customer ID padded to 15 characters followed by the check ID.
                 // For example, customer "C1" and check "77" give "C1" plus 13 spaces plus "77".
-                // Deletes and lookups in FIN_DIST_DETAIL match on this exact string. The value is
-                // kept in a field that SaveFinDistDetail reads later, so it holds the last receipt
-                // finalized.
+                // Deletes and lookups in FIN_DIST_DETAIL match on this exact string. SaveFinDistDetail
+                // builds the same string for each receipt.
                 string stack = customerID.PadRight (15);
 
                 sourceID = stack + checkID;
@@ -1060,7 +1065,7 @@ namespace Bridevel.Vmfg.Financials
                     string apDistCurrID = Bridevel.Data.DataRow.ConvertToString(query["CURRENCY_ID"]);
 
                     // Insert records into the fin distribution detail table
-                    maxDistNo = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_DIST_NO"]);
+                    int postedDistNo = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_DIST_NO"]);
                     sourceLineNo = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_LINE_NO"]);
                     entryNumber = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_ENTRY_NO"]);
 
@@ -1069,7 +1074,7 @@ namespace Bridevel.Vmfg.Financials
                                            apDistCurrID,
                                            apDistSiteID,
                                            apDistAmountType,
-                                           apDistAmount, maxDistNo, sourceLineNo, entryNumber);
+                                           apDistAmount, postedDistNo, sourceLineNo, entryNumber);
 
                     // FSTUK-541 Multicurrency support
                     foreach (Bridevel.Data.DataRow drCurr in ((DataTable)currencyDataSet.Tables[0]).Select ("CURRENCY_ID <> '{0}'", "", transCurrency)) {
@@ -1084,7 +1089,7 @@ namespace Bridevel.Vmfg.Financials
                                                curr,
                                                siteID,
                                                apDistAmountType,
-                                               conversion, maxDistNo, sourceLineNo, entryNumber);
+                                               conversion, postedDistNo, sourceLineNo, entryNumber);
                     }
                 }
                 
