@@ -760,6 +760,33 @@ namespace Bridevel.Vmfg.Financials
 		}
 
 		/// <summary>
+		/// Rewrites the currency copies of a transaction from its stored total costs.
+		/// </summary>
+		private void UpdateInvTransCurrFromTrans(Int32 transactionID)
+		{
+			Bridevel.Data.Query getCosts = this.NewQuery();
+			try
+			{
+				getCosts.Prepare("select ACT_MATERIAL_COST, ACT_LABOR_COST, ACT_BURDEN_COST, ACT_SERVICE_COST from VMFG.INVENTORY_TRANS where TRANSACTION_ID = ?");
+				getCosts.Parameters[0] = transactionID;
+				getCosts.Execute();
+				if (getCosts.Read())
+				{
+					Decimal matCost = getCosts.ToDecimal("ACT_MATERIAL_COST");
+					Decimal labCost = getCosts.ToDecimal("ACT_LABOR_COST");
+					Decimal burCost = getCosts.ToDecimal("ACT_BURDEN_COST");
+					Decimal servCost = getCosts.ToDecimal("ACT_SERVICE_COST");
+					getCosts.CloseReader();
+					UpdateInvTransCurr(transactionID, matCost, labCost, burCost, servCost);
+				}
+			}
+			finally
+			{
+				getCosts.Dispose();
+			}
+		}
+
+		/// <summary>
 		/// Rewrites every currency copy of a transaction from functional-currency costs. Each cost
 		/// is multiplied by that copy's buy rate and rounded to sysCurrDigits.
 		/// </summary>
@@ -1044,7 +1071,7 @@ namespace Bridevel.Vmfg.Financials
 
 					totDistQty = totDistQty + distQty;
 
-					UpdateInvTransCurr(transupRow.ToInt32("OUT_TRANS_ID"), outVMatlCost, outVLaborCost, outVBurdenCost, outVServCost);
+					UpdateInvTransCurrFromTrans(transupRow.ToInt32("OUT_TRANS_ID"));
 
 					if (!transupRow.IsNull("TRANSFER_TRANS_ID"))
 					{
@@ -1444,7 +1471,7 @@ namespace Bridevel.Vmfg.Financials
 
 					totDistQty = totDistQty + distQty;
 
-					this.UpdateInvTransCurr(transupRow.ToInt32("OUT_TRANS_ID"), outVMatlCost, outVLaborCost, outVBurdenCost, outVServCost);
+					this.UpdateInvTransCurrFromTrans(transupRow.ToInt32("OUT_TRANS_ID"));
 
 					if (!transupRow.IsNull("TRANSFER_TRANS_ID"))
 					{
