@@ -129,6 +129,8 @@ namespace Bridevel.Vmfg.Financials
                 query.Parameters[2] = purchOrderLineNo;
                 // FillDataSet runs with the same table name for every row; Rows[0] is read as the
                 // match for the current row, and rows with no matching receipt are skipped.
+                if (serviceReceiptDataSet.Tables["CURRENT_REC"] != null)
+                    ((DataTable)serviceReceiptDataSet.Tables["CURRENT_REC"]).Clear();
                 query.FillDataSet(serviceReceiptDataSet, "CURRENT_REC");
                 if (serviceReceiptDataSet.Tables["CURRENT_REC"].Rows.Count > 0)
                 {
@@ -240,6 +242,8 @@ namespace Bridevel.Vmfg.Financials
                         queryCurrExchRateHist.Prepare("select CURRENCY_ID, SELL_RATE from VMFG.CURRENCY_EXCHANGE where CURRENCY_ID =? and EFFECTIVE_DATE <= ? order by EFFECTIVE_DATE DESC");
                         queryCurrExchRateHist.Parameters[0] = currencyID;
                         queryCurrExchRateHist.Parameters[1] = invoiceDate;
+                        if (dataSet.Tables["CONV_TO_SYS_CURR_RATE"] != null)
+                            ((DataTable)dataSet.Tables["CONV_TO_SYS_CURR_RATE"]).Clear();
                         queryCurrExchRateHist.FillDataSet(dataSet, "CONV_TO_SYS_CURR_RATE");
                         if (((DataTable)dataSet.Tables["CONV_TO_SYS_CURR_RATE"]).Rows.Count > 0)
                         {
