@@ -183,12 +183,14 @@ databaseInstanceName))
 
         private string GetEntityCurrency(string entityID)
         {
-            Bridevel.Vmfg.Shared.GeneralQuery generalQuery = new Bridevel.Vmfg.Shared.GeneralQuery(databaseInstanceName);
-            generalQuery.Prepare("ENTITY_CURRENCY", "select FUNCTIONAL_CURRENCY_ID from VMFG.ACCOUNTING_ENTITY where ID = ?");
-            generalQuery.Parameters[0] = entityID;
-            generalQuery.Execute();
-            // This throws if the entity has no row in ACCOUNTING_ENTITY.
-            return ((Bridevel.Data.DataRow)generalQuery.Tables[0].Rows[0]).ToString("FUNCTIONAL_CURRENCY_ID");
+            using (Bridevel.Vmfg.Shared.GeneralQuery generalQuery = new Bridevel.Vmfg.Shared.GeneralQuery(databaseInstanceName))
+            {
+                generalQuery.Prepare("ENTITY_CURRENCY", "select FUNCTIONAL_CURRENCY_ID from VMFG.ACCOUNTING_ENTITY where ID = ?");
+                generalQuery.Parameters[0] = entityID;
+                generalQuery.Execute();
+                // This throws if the entity has no row in ACCOUNTING_ENTITY.
+                return ((Bridevel.Data.DataRow)generalQuery.Tables[0].Rows[0]).ToString("FUNCTIONAL_CURRENCY_ID");
+            }
         }
 
         #endregion
