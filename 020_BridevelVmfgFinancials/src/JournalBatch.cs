@@ -222,14 +222,15 @@ namespace Bridevel.Vmfg.Financials
 		}
 
 		/// <summary>
-		/// Any row save reaches this throw after the base call, so existing batches cannot be
+		/// Saving a modified row reaches this throw after the base call, so existing batches cannot be
 		/// changed through this document.
 		/// </summary>
 		protected override void OnSaveRow(string tableName, DataRow dataRow)
 		{
 			base.OnSaveRow (tableName, dataRow);
 
-			throw new UserException(this, "JournalChangesNotAllowed", new object[0]);
+			if (dataRow.RowState == DataRowState.Modified)
+				throw new UserException(this, "JournalChangesNotAllowed", new object[0]);
 		}
 	}
 }
