@@ -211,9 +211,9 @@ namespace Bridevel.Vmfg.Financials
       RelatedTableDefinition workOrderTable = payableLineTable.AddRelatedTable(null, "VMFG", "WORK_ORDER");
       workOrderTable.ParentColumnNames = CreateStringArray("WORKORDER_TYPE", "WORKORDER_BASE_ID", "WORKORDER_LOT_ID", "WORKORDER_SPLIT_ID");
       workOrderTable.KeyColumnNames = CreateStringArray("TYPE", "BASE_ID", "LOT_ID", "SPLIT_ID");
-      // Restricts the work order lookup to rows with BASE_ID '0' whose status is not 'X'. A match
+      // Restricts the work order lookup to rows with SUB_ID '0' whose status is not 'X'. A match
       // that fails this filter raises WorkOrderInvalid.
-      workOrderTable.AdditionalWhereClause = ("BASE_ID = \'0\' AND STATUS <> \'X\' ");
+      workOrderTable.AdditionalWhereClause = ("SUB_ID = \'0\' AND STATUS <> \'X\' ");
       workOrderTable.DataColumnNames = CreateStringArray("SUB_ID", "STATUS");
       workOrderTable.NotFoundErrorMessageName = "WorkOrderNotFound";
       workOrderTable.NotAvailableErrorMessageName = "WorkOrderInvalid";
@@ -486,11 +486,12 @@ namespace Bridevel.Vmfg.Financials
 
       foreach (DataRow headerRow in dataSet.Tables[0].Select(null, "VOUCHER_ID ASC"))
       {
-        // payableDist holds rows from every voucher in the save, and this inner loop does not
-        // filter by voucher. With several headers, each header would take every row under its own
-        // VOUCHER_ID.
+        // payableDist holds rows from every voucher in the save, so this inner loop takes only the
+        // rows whose VOUCHER_ID matches the current header.
         foreach (DataRow distRow in payableDist.Tables[0].Select(null, "DIST_NO, ENTRY_NO ASC"))
         {
+          if (!distRow.ToString("VOUCHER_ID").Equals(headerRow.ToString("VOUCHER_ID")))
+            continue;
           updaterPayableDist2.Parameters[0] = headerRow["VOUCHER_ID"];
           updaterPayableDist2.Parameters[1] = distRow["DIST_NO"];
           updaterPayableDist2.Parameters[2] = distRow["ENTRY_NO"];
@@ -523,14 +524,14 @@ namespace Bridevel.Vmfg.Financials
         // by all vouchers in this save. If nothing qualifies, UpdateJournalBatchTotals runs with
         // an empty ID and updates no batch.
         string batchID = string.Empty;
+        decimal batchCredit = 0.0M;
+        decimal batchDebit = 0.0M;
 
         Query query;
         query = NewQuery();
 
         foreach (DataRow dataRow in dataSet.Tables[0].Select(null, "VOUCHER_ID ASC"))
         {
-          decimal batchCredit = 0.0M;
-          decimal batchDebit = 0.0M;
           decimal credit = 0.0M;
           decimal debit = 0.0M;
 
@@ -893,9 +894,9 @@ namespace Bridevel.Vmfg.Financials
           decimal lineAmount = payableLineDataRow.ToDecimal("AMOUNT") + payableLineDataRow.ToDecimal("FIXED_CHARGE");
           if (lineAmount == 0)
           {
-            // The first line whose AMOUNT + FIXED_CHARGE is zero stops processing of every later
-            // line as well.
-            return;
+            // A line whose AMOUNT + FIXED_CHARGE is zero is skipped; later lines are still
+            // processed.
+            continue;
           }
 
           foreach (DataRow dataRow in dataSet.Tables["PAYABLE_CURR"].Select())
@@ -1481,8 +1482,8 @@ namespace Bridevel.Vmfg.Financials
             accountID = this.glInterface.POAccrualAcctID;
           }
 
-          dataRow2.ToDecimal("FIXED_CHARGE");
-          decimal amount = dataRow2.ToDecimal("AMOUNT");
+          decimal fixedCharge = dataRow2.ToDecimal("FIXED_CHARGE");
+          decimal amount = dataRow2.ToDecimal("AMOUNT") + fixedCharge;
           decimal dutyAmount = dataRow2.ToDecimal("DUTY_AMOUNT");
 
           decimal receivedQty = (decimal)0.0M;
