@@ -480,6 +480,13 @@ namespace Bridevel.Vmfg.Financials
 				// come from it.
 				glInterface.Load(dataRow.ToString (siteEntityColName));
 				FinalizeReceivable (dataRow);
+				foreach (DataRow lineRow in dataRow.GetChildRows("RECEIVABLE_LINE"))
+				{
+					if (lineRow.IsNewOrModified)
+					{
+						FinalizeReceivableLine (lineRow);
+					}
+				}
 				FinalizeReceivableDist (dataRow);
 			}
 
@@ -509,6 +516,8 @@ namespace Bridevel.Vmfg.Financials
 			{
 				foreach (DataRow dataRowReceivableDist in receivableDist.Tables[0].Select(null, "DIST_NO, ENTRY_NO ASC"))
 				{
+					if (!dataRowReceivableDist.ToString("INVOICE_ID").Equals(dataRowReceivable.ToString("INVOICE_ID")))
+						continue;
 					updaterReceivableDist2.Parameters[0] = dataRowReceivable["INVOICE_ID"];
 					updaterReceivableDist2.Parameters[1] = dataRowReceivableDist["DIST_NO"];
 					updaterReceivableDist2.Parameters[2] = dataRowReceivableDist["ENTRY_NO"];
@@ -518,7 +527,7 @@ namespace Bridevel.Vmfg.Financials
 					updaterReceivableDist2.Parameters[6] = dataRowReceivableDist["AMOUNT"];
 					updaterReceivableDist2.Parameters[7] = dataRowReceivable["POSTING_DATE"];
 					updaterReceivableDist2.Parameters[8] = "U";
-					updaterReceivableDist2.Parameters[9] = dataRowReceivable["ENTITY_ID"];
+					updaterReceivableDist2.Parameters[9] = dataRowReceivableDist["ENTITY_ID"];
 					updaterReceivableDist2.Parameters[10] = dataRowReceivable["CURRENCY_ID"];
 					updaterReceivableDist2.Parameters[11] = "Y";
 					updaterReceivableDist2.Execute();
@@ -912,7 +921,7 @@ namespace Bridevel.Vmfg.Financials
 						}
 
 						// Add Debit dist
-						FindOrAdd(receivableDist, dataRow.ToString("RECV_GL_ACCT_ID"), invoiceID, currencyID, entityID, "DR", totalAmount, distNo);
+						FindOrAdd(receivableDist, dataRow.ToString("RECV_GL_ACCT_ID"), invoiceID, currencyID, entityID, "DR", amount + amountVat, distNo);
 					}
 				}
 
