@@ -152,8 +152,8 @@ namespace Bridevel.Vmfg.Financials
             workOrderTable.ParentColumnNames = CreateStringArray("WORKORDER_TYPE", "WORKORDER_BASE_ID", "WORKORDER_LOT_ID", "WORKORDER_SPLIT_ID");
             workOrderTable.KeyColumnNames = CreateStringArray("TYPE", "BASE_ID", "LOT_ID", "SPLIT_ID");
             workOrderTable.DataColumnNames = CreateStringArray("SUB_ID", "STATUS");
-            // Only work orders with base '0' that are not in status 'X' can be linked.
-            workOrderTable.AdditionalWhereClause = "BASE_ID = '0' AND STATUS <> 'X' ";
+            // Only work orders with sub ID '0' that are not in status 'X' can be linked.
+            workOrderTable.AdditionalWhereClause = "SUB_ID = '0' AND STATUS <> 'X' ";
             workOrderTable.NotFoundErrorMessageName = "WorkOrderNotFound";
             workOrderTable.NotAvailableErrorMessageName = "WorkOrderInvalid";
 
@@ -409,16 +409,15 @@ namespace Bridevel.Vmfg.Financials
                 using (Updater updater = NewUpdater("PAYABLE_CURR"))
                 {
                     int currencyScale = currencyRow.ToInt32("CURR_DIGITS");
-                    // When updating, the rates come from SELL_RATE, and the buy rate is its
-                    // reciprocal. LoadCurrencies always sets SELL_RATE to 1, so this branch uses a
-                    // buy rate of 1.
-                    decimal rateSell = currencyRow.ToDecimal("SELL_RATE");
-                    if (rateSell == 0)
+                    // When updating, the rates come from BUY_RATE, and the sell rate is its
+                    // reciprocal, as in the insert branch.
+                    decimal rateBuy = currencyRow.ToDecimal("BUY_RATE");
+                    if (rateBuy == 0)
                     {
-                        rateSell = 1;
+                        rateBuy = 1;
                     }
 
-                    decimal rateBuy = 1 / rateSell;
+                    decimal rateSell = 1 / rateBuy;
                     decimal rateConv = currencyRow.ToDecimal("CONVERSION_FACTOR");
                     decimal amount = MathExtensions.DecimalRound(voucherRow.ToDecimal("TOTAL_AMOUNT") * rateBuy * rateConv, currencyScale);
 
@@ -487,13 +486,13 @@ namespace Bridevel.Vmfg.Financials
                 using (Updater updater = NewUpdater("PAYB_LINE_CURR"))
                 {
                     int currencyScale = currencyRow.ToInt32("CURR_DIGITS");
-                    decimal rateSell = currencyRow.ToDecimal("SELL_RATE");
-                    if (rateSell == 0)
+                    decimal rateBuy = currencyRow.ToDecimal("BUY_RATE");
+                    if (rateBuy == 0)
                     {
-                        rateSell = 1;
+                        rateBuy = 1;
                     }
 
-                    decimal rateBuy = 1 / rateSell;
+                    decimal rateSell = 1 / rateBuy;
                     decimal rateConv = currencyRow.ToDecimal("CONVERSION_FACTOR");
                     decimal amount = MathExtensions.DecimalRound(voucherRow.ToDecimal("AMOUNT") * rateBuy * rateConv, currencyScale);
 
@@ -666,15 +665,16 @@ namespace Bridevel.Vmfg.Financials
         {
             foreach (System.Data.DataRow dataRow in dataSet.Tables[0].Select(null, "VOUCHER_ID ASC"))
             {
-                // Only detail rows for the last voucher handled and with a positive amount are
+                // Only detail rows for this voucher and with a positive amount are
                 // inserted. FindOrAdd never stores a negative amount, so zero amounts are the ones
                 // skipped.
+                string voucherID = dataRow["VOUCHER_ID"].ToString();
                 string prepareFilter = "SOURCE_ID = '{0}' AND AMOUNT > 0  ";
-                prepareFilter = DataTable.FormatExpression(prepareFilter, this.sourceID);
+                prepareFilter = DataTable.FormatExpression(prepareFilter, voucherID);
                 foreach (DataRow finDistRow in finDistDetail.Tables[0].Select(prepareFilter, "SOURCE_DIST_NO, SOURCE_ENTRY_NO ASC"))
                 {
                     updaterFinDistDetail2.Parameters[0] = "API";
-                    updaterFinDistDetail2.Parameters[1] = this.sourceID;
+                    updaterFinDistDetail2.Parameters[1] = voucherID;
                     updaterFinDistDetail2.Parameters[2] = finDistRow["SOURCE_LINE_NO"];
                     updaterFinDistDetail2.Parameters[3] = finDistRow["SOURCE_DIST_NO"];
                     updaterFinDistDetail2.Parameters[4] = finDistRow["SOURCE_ENTRY_NO"];
@@ -690,12 +690,13 @@ namespace Bridevel.Vmfg.Financials
 
         private void SavePayableDist(DataSet dataSet)
         {
-            // Every collected distribution row is written under each voucher's ID, with
+            // Each voucher's collected distribution rows are written under its ID, with
             // POSTING_STATUS 'U'. NATIVE is 'Y' when the row's currency matches that voucher's
             // currency.
             foreach (DataRow dataRow in dataSet.Tables[0].Select(null, "VOUCHER_ID ASC"))
             {
-                foreach (DataRow payableDistRow in payableDist.Tables[0].Select(null, "DIST_NO, ENTRY_NO ASC"))
+                string voucherFilter = DataTable.FormatExpression("VOUCHER_ID = '{0}'", dataRow.ToString("VOUCHER_ID"));
+                foreach (DataRow payableDistRow in payableDist.Tables[0].Select(voucherFilter, "DIST_NO, ENTRY_NO ASC"))
                 {
                     updaterPayableDist2.Parameters[0] = dataRow["VOUCHER_ID"];
                     updaterPayableDist2.Parameters[1] = payableDistRow["DIST_NO"];
@@ -1217,6 +1218,33 @@ namespace Bridevel.Vmfg.Financials
         }
 
         /// <summary>
+        /// Returns the entry number of the in-memory voucher distribution row that an amount of the
+        /// given type merges into, after the same sign flip FindOrAdd applies; 0 if none exists.
+        /// </summary>
+        private int FindEntryNumber(string voucherID, string accountID, string currencyID,
+            string entitySiteID, string type, decimal amount)
+        {
+            if (amount < 0)
+            {
+                type = (type == "CR") ? "DR" : "CR";
+            }
+
+            foreach (DataRow existingRow in payableDist.Tables[0].Select(null, "ENTRY_NO ASC"))
+            {
+                if (existingRow.ToString("VOUCHER_ID").Equals(voucherID) &&
+                    existingRow.ToString("GL_ACCT_ID").Equals(accountID) &&
+                    existingRow.ToString("TYPE").Equals(type) &&
+                    existingRow.ToString("CURRENCY_ID").Equals(currencyID) &&
+                    existingRow.ToString(this.siteEntityColName).Equals(entitySiteID))
+                {
+                    return existingRow.ToInt32("ENTRY_NO");
+                }
+            }
+
+            return 0;
+        }
+
+        /// <summary>
         /// 1 - Rollup by distribution/currency
         /// 2 - Browse through lines and get distributions
         /// 3 - Calculate each currency 
@@ -1245,9 +1273,8 @@ namespace Bridevel.Vmfg.Financials
                 string voucherID = dataRow.ToString("VOUCHER_ID");
                 decimal totalAmount = dataRow.ToDecimal("TOTAL_AMOUNT");
 
-                // sourceID is a field because SaveFinDistDetail, which runs later in OnAfterSave,
-                // filters the collected detail rows by it. Only the last voucher saved is kept
-                // here.
+                // sourceID is a field holding the voucher being finalized. Only the last voucher
+                // saved is kept here.
                 sourceID = voucherID;
 
                 // ----------------------------------------------------------------
@@ -1327,7 +1354,7 @@ namespace Bridevel.Vmfg.Financials
                             glAccountID = glInterface.POAccrualAcctID;
                         }
 
-                        decimal lineAmount = payableLineRow.ToDecimal("AMOUNT");
+                        decimal lineAmount = payableLineRow.ToDecimal("AMOUNT") + payableLineRow.ToDecimal("FIXED_CHARGE");
                         decimal dutyAmount = payableLineRow.ToDecimal("DUTY_AMOUNT");
 
                         decimal totalReceivedQty = 0;
@@ -2093,11 +2120,10 @@ namespace Bridevel.Vmfg.Financials
                     string glAccountID = DataRow.ConvertToString(query["GL_ACCOUNT_ID"]);
                     string siteIDLocal = DataRow.ConvertToString(query["SITE_ID"]);
                     string currencyIDLocal = DataRow.ConvertToString(query["CURRENCY_ID"]);
-                    // distNumber takes each reversed row's own distribution number here, and keeps
-                    // the last one read. The rounding entries below use this value.
-                    distNumber = DataRow.ConvertToInt32(query["SOURCE_DIST_NO"]);
+                    // Each reversed row goes into the new distribution, under the entry number of
+                    // the matching reversed voucher distribution entry.
                     int sourceLineNo = DataRow.ConvertToInt32(query["SOURCE_LINE_NO"]);
-                    entryNumber = DataRow.ConvertToInt32(query["SOURCE_ENTRY_NO"]);
+                    entryNumber = FindEntryNumber(voucherID, glAccountID, currencyIDLocal, siteIDLocal, amountType, amount);
 
                     FindOrAdd(finDistDetail, "API", glAccountID, sourceID,
                         currencyIDLocal, siteIDLocal, amountType, amount, distNumber, 
@@ -2128,9 +2154,14 @@ namespace Bridevel.Vmfg.Financials
                 {
                     string calcCurrencyID = entry.Key.ToString();
                     decimal creditTmp = (decimal) entry.Value;
-                    // This key is always present when the payable has at least one line, because
-                    // every line adds its debit for each tracked currency. If no line debit was
-                    // added for a currency, the cast of a missing value fails here.
+                    // This key is present when the payable has at least one line, because
+                    // every line adds its debit for each tracked currency. If no debit was
+                    // added for a currency, its debit total starts at zero.
+                    if (!accumulatedDebits.ContainsKey(calcCurrencyID))
+                    {
+                        accumulatedDebits.Add(calcCurrencyID, 0.0M);
+                    }
+
                     decimal debitTmp = (decimal) accumulatedDebits[calcCurrencyID];
 
                     if (creditTmp != debitTmp)
