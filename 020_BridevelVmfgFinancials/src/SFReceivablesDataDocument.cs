@@ -309,6 +309,13 @@ namespace Bridevel.Vmfg.Financials
 				LoadCurrencies(dataRow);
 				glInterface.Load( dataRow.ToString("SITE_ID"));
 				FinalizeReceivable(dataRow);
+				foreach(Bridevel.Data.DataRow lineRow in dataRow.GetChildRows("RECEIVABLE_LINE"))
+				{
+					if(lineRow.IsDeleted == false)
+					{
+						FinalizeReceivableLine(lineRow);
+					}
+				}
 				FinalizeReceivableDist(dataRow);
 			}
 			else if (tableName ==	"RECEIVABLE_LINE") 
@@ -592,6 +599,8 @@ namespace Bridevel.Vmfg.Financials
 			{				
 				foreach(Bridevel.Data.DataRow distRow in this.receivableDist.Tables[0].Select(null,"DIST_NO, ENTRY_NO ASC"))
 				{					
+					if(!distRow.ToString("INVOICE_ID").Equals(receivableRow.ToString("INVOICE_ID")))
+						continue;
 					updaterReceivableDist2.Parameters[0] = receivableRow["INVOICE_ID"];
 					updaterReceivableDist2.Parameters[1] = distRow["DIST_NO"];
 					updaterReceivableDist2.Parameters[2] = distRow["ENTRY_NO"];
@@ -1272,6 +1281,10 @@ namespace Bridevel.Vmfg.Financials
 					string glAccountId	= Bridevel.Data.DataRow.ConvertToString(query["GL_ACCOUNT_ID"]);
 					string loopingSiteId	= Bridevel.Data.DataRow.ConvertToString(query["SITE_ID"]);
 					string loopingCurrencyId	= Bridevel.Data.DataRow.ConvertToString(query["CURRENCY_ID"]);
+					if(loopingCurrencyId != currencyId)
+					{
+						continue;
+					}
 
 					// Only update the reversing side
 					FindOrAdd(receivableDist, glAccountId, invoiceId, loopingCurrencyId, 
@@ -1317,7 +1330,7 @@ namespace Bridevel.Vmfg.Financials
 							}
 						}
 
-						FindOrAdd(receivableDist, this.glInterface.SalesCommExpenseAcctID, 
+						FindOrAdd(receivableDist, glAccountId, 
 							invoiceId, loopingCurrencyID, siteId, amountType, convertedAmount, distNumber, amount, out loopingSourceEntryNo);
 					}
 				}
@@ -1340,14 +1353,14 @@ namespace Bridevel.Vmfg.Financials
 					string glAccountId	= Bridevel.Data.DataRow.ConvertToString(query["GL_ACCOUNT_ID"]);
 					string loopingSiteId	= Bridevel.Data.DataRow.ConvertToString(query["SITE_ID"]);
 					string loopingCurrencyId	= Bridevel.Data.DataRow.ConvertToString(query["CURRENCY_ID"]);
-					// distNumber is overwritten here and is not restored, so any entry created
-					// after this loop is numbered with the last reversed distribution.
-					distNumber = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_DIST_NO"]); // retrieve the distribution id this reversal refers (goes) to 
+					// The reversed distribution number is kept apart from distNumber, so entries
+					// created after this loop keep the new distribution number.
+					loopingSourceDistNo = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_DIST_NO"]); // retrieve the distribution id this reversal refers (goes) to 
 					loopingSourceLineNo = Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_LINE_NO"]); // retrieve the line # this reversal refers (goes) to 
 					loopingSourceEntryNo	= Bridevel.Data.DataRow.ConvertToInt32(query["SOURCE_ENTRY_NO"]);
 
 					FindOrAdd(finDistDetail, "ARI", glAccountId, this.sourceID, loopingCurrencyId, 
-						loopingSiteId, amountType, amount, distNumber, loopingSourceLineNo, loopingSourceEntryNo);
+						loopingSiteId, amountType, amount, loopingSourceDistNo, loopingSourceLineNo, loopingSourceEntryNo);
 										
 					// the reversing side need to added to the reversing sides of the balance account ( other currency )
 					foreach(DataRow currencyRow in ((DataTable)this.currencyDataSet.Tables[0]).Select("CURRENCY_ID <> '{0}'", null, currencyId))
@@ -1360,7 +1373,7 @@ namespace Bridevel.Vmfg.Financials
 						decimal convertedAmount = MathExtensions.DecimalRound(amount * buyRate * conversionFactor, digits);
 
 						FindOrAdd(finDistDetail, "ARI", glAccountId, this.sourceID, loopingCurrencyID, 
-							loopingSiteId, amountType, convertedAmount, distNumber, loopingSourceLineNo, loopingSourceEntryNo);
+							loopingSiteId, amountType, convertedAmount, loopingSourceDistNo, loopingSourceLineNo, loopingSourceEntryNo);
 							
 					}	
 				}
