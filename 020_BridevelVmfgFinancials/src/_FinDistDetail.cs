@@ -68,7 +68,7 @@ namespace Bridevel.Vmfg.Financials
     /// <summary>
     /// SOURCE_ENTRY_NO is the number of rows already in the table, counted before the add. For
     /// example, with three staged rows the new row gets 3, so rows are numbered 0, 1, 2, ... in
-    /// order of creation. processType is not written to the row.
+    /// order of creation. processType is written to PROCESS_TYPE.
     /// </summary>
     public virtual DataRow NewInputRow(string processType, string sourceID, int sourceLineNo, int sourceDistNo)
     {
@@ -80,6 +80,7 @@ namespace Bridevel.Vmfg.Financials
 
       Tables["_FIN_DIST_DETAIL"].Rows.Add(dataRow);
       dataRow["SOURCE_ENTRY_NO"] = sourceEntryNo;
+      dataRow["PROCESS_TYPE"] = processType;
       dataRow["SOURCE_DIST_NO"] = sourceDistNo;
       dataRow["SOURCE_ID"] = sourceID;
       dataRow["SOURCE_LINE_NO"] = sourceLineNo;
@@ -89,7 +90,7 @@ namespace Bridevel.Vmfg.Financials
 
     /// <summary>
     /// The caller supplies SOURCE_ENTRY_NO. Reusing a number already staged with the same other key
-    /// columns produces a duplicate key. processType is not written here either.
+    /// columns produces a duplicate key. processType is written to PROCESS_TYPE here too.
     /// </summary>
     public virtual DataRow NewInputRow(string processType, string sourceID, int sourceLineNo, int sourceDistNo, int entryNumber)
     {
@@ -97,6 +98,7 @@ namespace Bridevel.Vmfg.Financials
 
       Tables["_FIN_DIST_DETAIL"].Rows.Add(dataRow);
       dataRow["SOURCE_ENTRY_NO"] = entryNumber;
+      dataRow["PROCESS_TYPE"] = processType;
       dataRow["SOURCE_DIST_NO"] = sourceDistNo;
       dataRow["SOURCE_ID"] = sourceID;
       dataRow["SOURCE_LINE_NO"] = sourceLineNo;
