@@ -118,6 +118,7 @@ namespace Bridevel.Vmfg.Inventory
                         !dataRow2.IsNull("REQ_PIECE_NO"))
                     {
                         decimal qty = dataRow2.ToDecimal("QTY");
+                        decimal issuedQty = 0;
                         Query query94 = NewQuery();
                         query94.Prepare("select ISSUED_QTY from VMFG.DEMAND_SUPPLY_LINK where DEMAND_BASE_ID = ? and DEMAND_LOT_ID = ? and DEMAND_SPLIT_ID = ? and DEMAND_SUB_ID = ? and DEMAND_SEQ_NO = ? and DEMAND_NO = ?");
                         query94.Parameters[0] = dataRow2["WORKORDER_BASE_ID"];
@@ -129,17 +130,18 @@ namespace Bridevel.Vmfg.Inventory
                         query94.Execute();
                         if (query94.Read())
                         {
-                            query94.ToDecimal("ISSUED_QTY");
+                            issuedQty = query94.ToDecimal("ISSUED_QTY");
                         }
                         query94.Dispose();
                         updater = NewUpdater("VMFG", "DEMAND_SUPPLY_LINK");
                         updater.Prepare("update DEMAND_SUPPLY_LINK set ISSUED_QTY = ? where DEMAND_BASE_ID = ? and DEMAND_LOT_ID = ? and DEMAND_SPLIT_ID = ? and DEMAND_SUB_ID = ? and DEMAND_SEQ_NO = ? and DEMAND_NO = ?");
-                        updater.Parameters[0] = dataRow2["WORKORDER_BASE_ID"];
-                        updater.Parameters[1] = dataRow2["WORKORDER_LOT_ID"];
-                        updater.Parameters[2] = dataRow2["WORKORDER_SPLIT_ID"];
-                        updater.Parameters[3] = dataRow2["WORKORDER_SUB_ID"];
-                        updater.Parameters[4] = dataRow2["OPERATION_SEQ_NO"];
-                        updater.Parameters[5] = dataRow2["REQ_PIECE_NO"];
+                        updater.Parameters[0] = issuedQty - qty;
+                        updater.Parameters[1] = dataRow2["WORKORDER_BASE_ID"];
+                        updater.Parameters[2] = dataRow2["WORKORDER_LOT_ID"];
+                        updater.Parameters[3] = dataRow2["WORKORDER_SPLIT_ID"];
+                        updater.Parameters[4] = dataRow2["WORKORDER_SUB_ID"];
+                        updater.Parameters[5] = dataRow2["OPERATION_SEQ_NO"];
+                        updater.Parameters[6] = dataRow2["REQ_PIECE_NO"];
                         updater.Execute();
                         updater.Close();
                     }
