@@ -195,6 +195,7 @@ namespace Bridevel.Vmfg.Inventory
                         + "and pl.PART_ID = ? "
                         + "and pl.LOCKED = 'N' "
                         + "and pl.STATUS = 'A' "
+                        + "and NOT EXISTS (SELECT pi.ID FROM VMFG.PROJECT_INFO pi WHERE pi.ID = pl.WAREHOUSE_ID) "
                         + statusQuery
                         + "ORDER BY pl.WAREHOUSE_ID, pl.LOCATION_ID");
                     opsQuery.Parameters[0] = siteID;
