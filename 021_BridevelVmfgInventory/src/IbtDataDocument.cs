@@ -643,8 +643,8 @@ namespace Bridevel.Vmfg.Inventory
         {
             // Removes the sourcing links of type 'WH' where this line is the supply and where it
             // is the demand. Both deletes are keyed by IBT ID and line number.
-            string ibtId = dataRow.ToString("IBT_ID");
-            int lineNo = dataRow.ToInt32("LINE_NO");
+            string ibtId = dataRow.ToOrigString("IBT_ID");
+            int lineNo = Convert.ToInt32(dataRow.ToOrigString("LINE_NO"));
             
             //	Delete supply sourcing links if they exist.
             Updater updaterSupply = NewUpdater("VMFG", "DEMAND_SUPPLY_LINK");
