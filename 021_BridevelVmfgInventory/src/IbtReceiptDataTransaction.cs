@@ -189,7 +189,7 @@ namespace Bridevel.Vmfg.Inventory
         {
             LoadIbt(inputRow);
             orderHasTracedParts = OrderHasTracedParts();
-            // Receive-all builds its lines in Populate, which clears the TRACE table. A transfer
+            // Receive-all builds its lines in Populate, which clears this header's traces. A transfer
             // with a traced part would then always fail in PrepareTrace with IbtTraceReqd, so it
             // is rejected here first.
             if (inputRow.ToBoolean("RECEIVE_ALL"))
@@ -287,7 +287,7 @@ namespace Bridevel.Vmfg.Inventory
                     }
                 }
                 userQty = childRow.ToDecimal("USER_QTY");
-                string receivedText = ibtLines[0]["RECEIVED_QTY"].ToString();
+                string receivedText = ibtLines[0]["USER_RECV_QTY"].ToString();
                 // An empty received quantity is read as zero.
                 if (receivedText.Length == 0)
                 {
@@ -298,9 +298,9 @@ namespace Bridevel.Vmfg.Inventory
                 // overReceiptAllowed is always false here, so the check below always applies.
                 if (!overReceiptAllowed)
                 {
-                    // The line is refused when its earlier received quantity is at least this
-                    // receipt's user quantity, or when its status is anything but "A".
-                    if (receivedQty >= userQty || lineStatus != "A")
+                    // The line is refused when its earlier received quantity is at least its
+                    // ordered quantity, or when its status is anything but "A".
+                    if (receivedQty >= ibtLineRow.ToDecimal("USER_ORDER_QTY") || lineStatus != "A")
                     {
                         throw new UserException(this, "IbtLineFullyReceived", new object[] { });
                     }
@@ -313,8 +313,14 @@ namespace Bridevel.Vmfg.Inventory
             DataTable lines = (DataTable)inputRow.Table.DataSet.Tables["IBT_RECEIPT_LINE"];
             // Receive-all throws away any lines and traces the caller supplied and rebuilds them
             // from the transfer.
-            lines.Clear();
-            inputRow.Table.DataSet.Tables["TRACE"].Clear();
+            foreach (DataRow oldLine in inputRow.GetChildRows("IBT_RECEIPT_LINE"))
+            {
+                foreach (DataRow oldTrace in oldLine.GetChildRows("TRACE"))
+                {
+                    inputRow.Table.DataSet.Tables["TRACE"].Rows.Remove(oldTrace);
+                }
+                lines.Rows.Remove(oldLine);
+            }
             decimal orderQty = 0.0M;
             decimal receivedQty = 0.0M;
             string lineStatus = "";
@@ -425,8 +431,9 @@ namespace Bridevel.Vmfg.Inventory
             }
             else
             {
-                query.Prepare("select count(*) as RECORD_COUNT from VMFG.IBT_SHIPPER where SHIPPER_ID = ?");
+                query.Prepare("select count(*) as RECORD_COUNT from VMFG.IBT_SHIPPER where SHIPPER_ID = ? and IBT_ID = ?");
                 query.Parameters[0] = shipperID;
+                query.Parameters[1] = ibtID;
                 query.Execute();
                 if (query.Read())
                 {
@@ -612,19 +619,19 @@ namespace Bridevel.Vmfg.Inventory
             }
             //Now we need to link the inventory records to each other.
             LinkInventory();
-            // The receipt header supplies the date written to IBT.RECEIVED_DATE.
+            // The receipt date, or its fallback, is written to IBT.RECEIVED_DATE.
             DataRow receiverRow = (DataRow)receiverLineRow.GetParentRow("IBT_RECEIPT_LINE");
             string ibtStatus = "S";
             //closeShort indicating intentional closing of receipt line
-            //or a receipt quantity that is greater than or equal to ship quantity indicates completed
-            if (closeShort || (recvStockQty >= ibtLineRow.ToDecimal("SHIPPED_QTY")))
+            //or a total received quantity that is greater than or equal to ship quantity indicates completed
+            if (closeShort || (ibtLineRow.ToDecimal("RECEIVED_QTY") + recvStockQty >= ibtLineRow.ToDecimal("SHIPPED_QTY")))
             {
                 // The transfer header status is rewritten for every received line. The last line
                 // processed decides between "S" and "C".
                 ibtStatus = "C";
             }
             updaterIbt.Parameters[0] = ibtStatus;
-            updaterIbt.Parameters[1] = receiverRow["TRANSACTION_DATE"];
+            updaterIbt.Parameters[1] = transactionDate;
             updaterIbt.Parameters[2] = ibtID;
             updaterIbt.Execute();
 
