@@ -414,11 +414,14 @@ namespace Bridevel.Vmfg.Inventory
 		private void Populate(DataRow inputRow)
 		{
 			DataTable inputDetailTable = (DataTable)inputRow.Table.DataSet.Tables["IBT_SHIPMENT_LINE"];
-			// Any lines and trace rows the caller sent are thrown away, because ship-all replaces
-			// them with the remaining balances.
-			inputDetailTable.Clear();
-
-			((DataTable)inputRow.Table.DataSet.Tables["TRACE"]).Clear();
+			// Any lines and trace rows the caller sent for this IBT are thrown away, because
+			// ship-all replaces them with the remaining balances.
+			string ibtRowFilter = "IBT_ID = '" + inputRow.ToString("IBT_ID").Replace("'", "''") + "'";
+			DataTable inputTraceTable = (DataTable)inputRow.Table.DataSet.Tables["TRACE"];
+			foreach (DataRow oldTraceRow in inputTraceTable.Select(ibtRowFilter))
+				inputTraceTable.Rows.Remove(oldTraceRow);
+			foreach (DataRow oldLineRow in inputDetailTable.Select(ibtRowFilter))
+				inputDetailTable.Rows.Remove(oldLineRow);
 
 			decimal orderQty = 0.0M;
 			decimal shippedQty = 0.0M;
@@ -616,6 +619,9 @@ namespace Bridevel.Vmfg.Inventory
 
 			foreach (DataRow sl in headerRow.GetChildRows("IBT_SHIPMENT_LINE"))
 			{
+				// Lines with zero or negative quantity get no shipper line.
+				if (sl.ToDecimal("USER_QTY") <= 0) continue;
+
 				// Shipper line numbers run 1, 2, 3 in child-row order and do not depend on
 				// IBT_LINE_NO.
 				this.packlistLineNo++;
@@ -716,8 +722,8 @@ namespace Bridevel.Vmfg.Inventory
 		{
 			decimal userShipQty = shipperLineRow.ToDecimal("USER_QTY");
 
-            // Lines with zero or negative quantity post no stock, trace or IBT update. The shipper
-            // line is still inserted, but the IDs it records are left over from the previous line.
+            // Lines with zero or negative quantity post no stock, trace or IBT update. SaveShipment
+            // inserts no shipper line for them.
             if (userShipQty <= 0) return;
 
 			decimal stockShipQty = shipperLineRow.ToDecimal("STOCK_QTY");
@@ -754,9 +760,8 @@ namespace Bridevel.Vmfg.Inventory
 
 			DataRow ibtShipperLineRow = (DataRow)shipperLineRow.GetParentRow("IBT_SHIPMENT_LINE");
 
-			// The shipped date is read from the header row, which is the parent through the
-			// IBT_SHIPMENT_LINE relation.
-			updaterIbt.Parameters[0] = ibtShipperLineRow["TRANSACTION_DATE"];
+			// The shipped date is the same transaction date used for the shipper and inventory.
+			updaterIbt.Parameters[0] = this.transactionDate;
 			updaterIbt.Parameters[1] = ibtID;
 			updaterIbt.Execute();
 
