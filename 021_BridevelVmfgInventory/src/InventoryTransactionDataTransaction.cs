@@ -172,6 +172,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		// -------------------------------------------------------------
 		
 		bool rowExists = false;
+		isAutoIssue = false;
 		// Scans the rows in advance so the work-order queries and link updaters are prepared only
 		// when an issue or receipt is present; other batches leave them null.
 		foreach (DataRow dataRow in dataSet.Tables[0].Select(null, "ENTRY_NO ASC"))
@@ -188,7 +189,8 @@ public class InventoryTransactionDataTransaction : DataTransaction
                  transactionType == "AUTO_ISSUE")
             {
                 rowExists = true;
-                break;
+                if (isAutoIssue)
+                    break;
             }
         }
 
@@ -2080,6 +2082,22 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		// Receipts always post against the top-level work order, sub ID 0, whatever the input
 		// holds.
 		transRow["WORKORDER_SUB_ID"] = "0";
+
+		DataRow partLocRow = this.partLocation.NewInputRow(seqNo);
+		partLocRow["PART_ID"] = transRow["PART_ID"];
+		partLocRow["WAREHOUSE_ID"] = transRow["WAREHOUSE_ID"];
+		partLocRow["LOCATION_ID"] = transRow["LOCATION_ID"];
+		if (negative)
+			partLocRow["STOCK_QTY"] = qty * -1;
+		else
+			partLocRow["STOCK_QTY"] = qty;
+		partLocRow["NEGATIVE_ALLOWED"] = inputRow["ALLOW_NEGATIVE_BALANCE"];
+		partLocRow["INSPECTION_REQD"] = partRow["INSPECTION_REQD"];
+		partLocRow["TRANSACTION_CLASS"] = "R";
+        if (partLocRow.Table.Columns.Contains("SITE_ID") && inputRow.Table.Columns.Contains("SITE_ID"))
+        {
+            partLocRow["SITE_ID"] = inputRow["SITE_ID"];
+        }
 	
 		if (pieceRow != null) 
 		{
@@ -2576,6 +2594,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 
 			dslID = demandSupplyRow.ToInt32("ID");
 			issuedQty = demandSupplyRow.ToDecimal("ISSUED_QTY");
+			if (issuedQty > qty) issuedQty = qty;
 
 			this.updaterInvReceiptDist.Parameters[0] = inventoryRow["TRANSACTION_ID"];
 			this.updaterInvReceiptDist.Parameters[1] = dslID;
@@ -2666,6 +2685,9 @@ public class InventoryTransactionDataTransaction : DataTransaction
 					throw new UserException(this, "RequirementNotFound", 
 						new object[] {workOrderID.DisplayKey(inputRow)});
 			}
+			else
+				throw new UserException(this, "RequirementNotFound", 
+					new object[] {workOrderID.DisplayKey(inputRow)});
 		}
 
 		// The requirement's part overrides the caller's part.
