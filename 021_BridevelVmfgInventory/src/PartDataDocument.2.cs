@@ -215,6 +215,9 @@ namespace Bridevel.Vmfg.Inventory
 
       switch (tableName)
       {
+        case "PART_SITE":
+          FinalizePartSite(dataRow);
+          break;
         case "PART":
           // A new or modified part is synced. A deleted part is first checked for inventory
           // transactions, and that check can throw, so no delete sync event is written for a part
