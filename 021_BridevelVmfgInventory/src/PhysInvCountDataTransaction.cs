@@ -442,7 +442,7 @@ namespace Bridevel.Vmfg.Inventory
                 {
                     if (profile.Row.IsNotNull("MAX_LOT_QTY"))
                     {
-                        if (inputRow.ToDecimal("QTY") > profile.Row.ToDecimal("MAX_LOT_QTY"))
+                        if (countQty > profile.Row.ToDecimal("MAX_LOT_QTY"))
                         {
                             throw new UserException(this, "PhysicalInventoryCountQtyExceedsMaxLotQty", partID);
                         }
