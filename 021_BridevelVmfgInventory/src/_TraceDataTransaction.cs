@@ -30,6 +30,8 @@ namespace Bridevel.Vmfg.Inventory
         string availableDateTitle = string.Empty;
         string shipByDateTitle = string.Empty;
         string expirationDateTitle = string.Empty;
+        System.Collections.Generic.List<string> traceDatesInProgress =
+            new System.Collections.Generic.List<string>();
 
         public _TraceDataTransaction() //constructor
         {
@@ -281,13 +283,12 @@ namespace Bridevel.Vmfg.Inventory
                 traceProfileQuery.Parameters[0] = partID;
                 traceProfileQuery.FillDataSet(workDataSet, "TRACE_PROFILE");
 
-                // This return leaves SaveTrace entirely, not just the current header. Headers
-                // after this one in ENTRY_NO order get no trace processing. The same holds for the
-                // apply-to returns below.
+                // This skips only the current header. Headers after this one in ENTRY_NO order
+                // are still processed. The same holds for the apply-to checks below.
                 if (workDataSet.Tables["TRACE_PROFILE"].Rows.Count == 0)
                 {
                     // Trace is not defined for this part
-                    return;
+                    continue;
                 }
                 else
                 {
@@ -300,17 +301,17 @@ namespace Bridevel.Vmfg.Inventory
                 if (transactionClass == "L")
                 {
                     if (!traceProfileRow.ToString("APPLY_TO_LABOR").Equals("Y"))
-                        return;
+                        continue;
                 }
                 else if (transactionClass == "R")
                 {
                     if (!traceProfileRow.ToString("APPLY_TO_REC").Equals("Y"))
-                        return;
+                        continue;
                 }
                 else if (transactionClass == "I")
                 {
                     if (!traceProfileRow.ToString("APPLY_TO_ISSUE").Equals("Y"))
-                        return;
+                        continue;
                 }
                 else if ((transactionClass == "A") || (transactionClass == "T")) 
                 {
@@ -325,7 +326,7 @@ namespace Bridevel.Vmfg.Inventory
                         &&
                         !traceProfileRow.ToString(
                         "APPLY_TO_ISSUE").Equals("Y")) //Transfer
-                                return;
+                                continue;
                 }
 
                 bool aPropReqd1              = 
@@ -435,6 +436,10 @@ namespace Bridevel.Vmfg.Inventory
                         propertyMissing = true;
                     }
                     // Fetch the existing trace row, if any.
+                    if (workDataSet.Tables["TRACE"] != null)
+                    {
+                        workDataSet.Tables["TRACE"].Clear();
+                    }
                     traceQuery.Parameters[0] = partID;
                     traceQuery.Parameters[1] = traceID;
                     traceQuery.FillDataSet(workDataSet, "TRACE");
@@ -729,8 +734,8 @@ namespace Bridevel.Vmfg.Inventory
                     }
                 }
             }
-            // This ApplGlobal is disposed only on the normal path through the loop. The early
-            // returns above leave it open.
+            // This ApplGlobal is disposed only on the normal path through the loop. An
+            // exception above leaves it open.
             applGlobal.Dispose();
         }
 
@@ -808,6 +813,7 @@ namespace Bridevel.Vmfg.Inventory
                 expireDate = traceDetailRow.ToDateTime("EXPIRATION_DATE");
             }
 
+            traceDatesInProgress.Clear();
             SetTraceDateValues(traceDateTable, string.Empty, 
                 ref productionDate, ref receiveByDate, ref availableDate, 
                 ref shipByDate, ref expireDate);
@@ -848,6 +854,10 @@ namespace Bridevel.Vmfg.Inventory
             if (dateToCalc.Length > 0)
             {
                 if (!IsTraceDateCalculated(dateTable, dateToCalc))
+                {
+                    return false;
+                }
+                if (traceDatesInProgress.Contains(dateToCalc))
                 {
                     return false;
                 }
@@ -926,6 +936,7 @@ namespace Bridevel.Vmfg.Inventory
             {
                 // We started from another date and are calculating backwards
                 // (i.e. Prod Date entered for Ship Date)
+                traceDatesInProgress.Add(dateToCalc);
                 foreach (DataRow drow in dateTable.Rows)
                 {
                     if (drow.ToString("DATE_NAME") != dateToCalc)
@@ -1018,6 +1029,7 @@ namespace Bridevel.Vmfg.Inventory
                     // rows for the same name are ignored.
                     break;
                 }
+                traceDatesInProgress.Remove(dateToCalc);
 
                 // Assign the calculated date
                 if (dateToCalc == productionDateTitle)
@@ -1338,12 +1350,15 @@ namespace Bridevel.Vmfg.Inventory
             lotNumberingQuery.Parameters[0] = numberingID;
             lotNumberingQuery.FillDataSet(workSet, "TRACE_NUMBERING");
             
-            // With no TRACE_NUMBERING row for this ID, the method returns an empty string and the
-            // counter is left untouched. The caller then inserts and links the trace under that
-            // empty ID.
+            // With no TRACE_NUMBERING row for this ID, the method raises the not-found error and
+            // the counter is left untouched.
             if (workSet.Tables["TRACE_NUMBERING"].Rows.Count == 0)
             {
-                return traceID;
+                throw new UserException(
+                    this,
+                    "TraceNumberingIDNotFound",
+                    new object[] {partID}
+                    );
             }
             DataRow lotNumRow = 
                 (DataRow) workSet.Tables["TRACE_NUMBERING"].Rows[0];
