@@ -80,5 +80,62 @@ namespace Tests
 					Assert.Throws<UserException>(() => notation.NewNotationLinkRow("N1")).Message);
 			}
 		}
+
+		/// <summary>A NOTATION table made here instead of read from a database.</summary>
+		class InMemoryNotation : AlviRio.Notation
+		{
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable table = new DataTable("NOTATION");
+				table.Columns.Add(new DataColumn("STATUS", typeof(string)));
+				table.Columns.Add(new DataColumn("COMPLETED_DATE", typeof(DateTime)));
+				dataSet.Tables.Add(table);
+			}
+		}
+
+		[Fact]
+		public void ClosingANoteAndGivingItACompletedDateKeepEachOtherInStep()
+		{
+			using (InMemoryNotation notation = new InMemoryNotation())
+			{
+				DataRow closed = (DataRow)notation.Tables["NOTATION"].NewRow();
+				notation.Tables["NOTATION"].Rows.Add(closed);
+				closed["STATUS"] = "CLOSED";
+				Assert.Equal(DateTime.Today, closed["COMPLETED_DATE"]);
+				DataRow dated = (DataRow)notation.Tables["NOTATION"].NewRow();
+				notation.Tables["NOTATION"].Rows.Add(dated);
+				dated["COMPLETED_DATE"] = new DateTime(2026, 1, 5);
+				Assert.Equal("CLOSED", dated.ToString("STATUS"));
+				Assert.Equal(new DateTime(2026, 1, 5), dated["COMPLETED_DATE"]);
+			}
+		}
+
+		/// <summary>A TOOLBAR table made here instead of read from a database.</summary>
+		class InMemoryToolbar : AlviRio.Toolbar
+		{
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable table = new DataTable("TOOLBAR");
+				foreach (string column in new[] { "ITEM_TYPE", "CLASS_NAME", "CLASS_FRIENDLY_NAME", "LIBRARY_NAME", "FORM_ARGS", "TOOL_TIP_TEXT", "INSTANCE_TYPE" })
+					table.Columns.Add(new DataColumn(column, typeof(string)));
+				dataSet.Tables.Add(table);
+			}
+		}
+
+		[Fact]
+		public void ChoosingTheProgramItemTypeClearsTheClassName()
+		{
+			using (InMemoryToolbar toolbar = new InMemoryToolbar())
+			{
+				DataRow item = (DataRow)toolbar.Tables["TOOLBAR"].NewRow();
+				toolbar.Tables["TOOLBAR"].Rows.Add(item);
+				item["ITEM_TYPE"] = "PROGRAM";
+				Assert.True(item.IsNull("CLASS_NAME"));
+				item["CLASS_NAME"] = "Bridevel.Vfin.Forms.OrderForm";
+				Assert.Equal("VFIN", item.ToString("INSTANCE_TYPE"));
+			}
+		}
 	}
 }

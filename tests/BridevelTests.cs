@@ -68,6 +68,58 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TranslatorTakesBracketedTermsHavingConditionsUnionAfterGroupAndSysdateInConditions()
+		{
+			Query sqlServer = QueryFor("SQLSERVER", "srv/db");
+			Assert.Contains("P.TOTAL_AMOUNT - ( P.PAID_AMOUNT + P.DISCOUNT_TAKEN )", new StatementTranslator(sqlServer,
+				"select p.TOTAL_AMOUNT - (p.PAID_AMOUNT + p.DISCOUNT_TAKEN) from VMFG.PAYABLE p").TranslateStatement());
+			string grouped = new StatementTranslator(sqlServer, "select p.VENDOR_ID from VMFG.PAYABLE p group by p.VENDOR_ID having count(*) > 1 and sum(p.TOTAL_AMOUNT) > 0 union select v.ID from VMFG.VENDOR v group by v.ID union select r.VENDOR_ID from VMFG.RECEIVER r").TranslateStatement();
+			Assert.Contains("HAVING COUNT(*) > 1 AND SUM ( P.TOTAL_AMOUNT ) > 0 UNION SELECT V.ID", grouped);
+			Assert.Contains("GROUP BY V.ID UNION SELECT R.VENDOR_ID", grouped);
+			Assert.Equal("SELECT GETDATE() AS SYSDATE FROM PAYABLE AS P WHERE P.INVOICE_DATE < GETDATE()", new StatementTranslator(sqlServer,
+				"select SYSDATE from VMFG.PAYABLE p where p.INVOICE_DATE < SYSDATE").TranslateStatement());
+		}
+
+		[Fact]
+		public void DataSetCopyKeepsDeletedParentsAndDecimalsAcrossCultures()
+		{
+			DataSet dataSet = new DataSet();
+			DataTable payable = new DataTable("PAYABLE"), line = new DataTable("PAYABLE_LINE");
+			payable.Columns.Add(new DataColumn("VOUCHER_ID", typeof(string)));
+			line.Columns.Add(new DataColumn("VOUCHER_ID", typeof(string)));
+			line.Columns.Add(new DataColumn("AMOUNT", typeof(decimal)));
+			dataSet.Tables.Add(payable);
+			dataSet.Tables.Add(line);
+			payable.ChildRelations.Add(new System.Data.DataRelation("PAYABLE_LINE", payable.Columns["VOUCHER_ID"], line.Columns["VOUCHER_ID"], true));
+			foreach (string voucher in new[] { "V1", "V2" })
+			{
+				payable.Rows.Add(voucher);
+				line.Rows.Add(voucher, 12.5m);
+			}
+			dataSet.AcceptChanges();
+			payable.Rows[0].Delete();
+
+			var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+			var stream = new System.IO.MemoryStream();
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+				formatter.Serialize(stream, dataSet);
+				CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+				stream.Position = 0;
+				DataSet copy = (DataSet)formatter.Deserialize(stream);
+				Assert.Equal(System.Data.DataRowState.Deleted, copy.Tables["PAYABLE_LINE"].Rows[0].RowState);
+				Assert.Equal(12.5m, copy.Tables["PAYABLE_LINE"].Rows[1]["AMOUNT"]);
+				Assert.NotNull(copy.Relations["PAYABLE_LINE"].ChildKeyConstraint);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
 		public void CatalogTypesBindAsMatchingParameterTypes()
 		{
 			Assert.Equal(System.Data.DbType.Int64, Domain.ToDbType(DataType.Bigint));
@@ -99,6 +151,21 @@ namespace Tests
 			p.UnknownSymbol += (s, a) => a.SymbolValue = a.SymbolName == "AMOUNT" ? 150m : null;
 			object result = p.Execute();
 			Assert.True(result is bool ? (bool)result : Convert.ToDecimal(result) != 0m);
+			Assert.Equal(4m, Convert.ToDecimal(new BridevelExpression("A = B = 2; A + B").Execute()));
+		}
+
+		[Fact]
+		public void TruncCutsNegativeValuesTowardZero()
+		{
+			Assert.Equal(-2.56m, new MathExpression("TRUNC(0 - 2.567, 2)").Execute());
+			Assert.Equal(-2.56m, Convert.ToDecimal(new BridevelExpression("TRUNC(0 - 2.567, 2)").Execute()));
+		}
+
+		[Fact]
+		public void RangeExpressionJoinsRangesAndSingleValues()
+		{
+			Assert.Equal(" (C between 'A' and 'C' or C = 'X')", new Bridevel.DataLogic.RangeParser("C", "A+C,X").WherePhrase);
+			Assert.Equal(" (C between 'A' and 'C' or C = 'X')", new Bridevel.DataLogic.RangeParser("C", "X,A+C").WherePhrase);
 		}
 
 		[Fact]

@@ -2,7 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Resources;
+using System.Threading;
+using System.Threading.Tasks;
 using TalroRio.ViewModel.Forms;
+using TalroRio.ViewModel.Primitives.ConnectionTesting;
 using TalraVan.Models;
 using Xunit;
 
@@ -54,6 +57,41 @@ namespace Tests
             vm.SetFieldMapping(2);
             Assert.Equal(2, vm.GetMappedField());
             Assert.Null(vm.GetError());
+        }
+
+        [Fact]
+        public void SAPMapping_StoredMappingOnFirstFieldIsKept()
+        {
+            var fields = new[] { new Connector.Interfaces.SAPField("EKKO", "EBELN"), new Connector.Interfaces.SAPField("EKPO", "NETPR") };
+            var vm = new SAPFieldMapViewModel(5, "PO number", false, fields, new TalraVan.DataContract.ExternalSourceMapping { Table = "EKKO", TableField = "EBELN" });
+            Assert.Equal(0, vm.SelectedIndex);
+            Assert.Equal("EBELN", vm.CurrentMapping?.TableField);
+            Assert.Equal(5, vm.CurrentMapping.FieldId);
+        }
+
+        [Fact]
+        public void Login_ServiceUnreachable_AnswersNotConnected()
+        {
+            // The test host has no service endpoints, so connecting fails.
+            Assert.False(TalroRio.Models.AsyncServiceClient.ChangeCredentialsAsync("user@example.com", "secret").Result.Connected);
+        }
+
+        [Fact]
+        public void ConnectionTest_SecondRunAfterTimedOutRunCanBeCancelled()
+        {
+            var firstHandler = new TaskCompletionSource<string>();
+            var calls = 0;
+            var tester = new ConnectionTester<string>(ct => Interlocked.Increment(ref calls) == 1
+                ? firstHandler.Task
+                : Task.Delay(Timeout.Infinite, ct).ContinueWith(t => (string)null, TaskContinuationOptions.OnlyOnRanToCompletion), TimeSpan.FromMilliseconds(500));
+            var first = tester.TestConnectionAsync();
+            Thread.Sleep(700);
+            var second = tester.TestConnectionAsync();
+            firstHandler.SetResult("ok");
+            Assert.Equal("ok", first.Result.Result);
+            tester.Cancel();
+            Assert.True(second.Wait(5000));
+            Assert.NotNull(second.Result.CancellationReason);
         }
 
         [Fact]

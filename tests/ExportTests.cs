@@ -171,8 +171,9 @@ public class ExportTests
             var id = api.CreateFormTaskAsync(FormId, new[]
             {
                 new FormFieldValue { FieldId = 1, Text = "INV-7" }, new FormFieldValue { FieldId = 2, Amount = 99.95m },
-                new FormFieldValue { FieldId = 4, Rows = new[] { new RowInfo { Id = 0 } } },
-                new FormFieldValue { FieldId = 5, RowId = 0, Amount = 99.95m }, new FormFieldValue { FieldId = 6, RowId = 0, Text = "Consulting" }
+                new FormFieldValue { FieldId = 4, Rows = new[] { new RowInfo { Id = 0 }, new RowInfo { Id = 1 } } },
+                new FormFieldValue { FieldId = 5, RowId = 0, Amount = 129.95m }, new FormFieldValue { FieldId = 6, RowId = 0, Text = "Consulting" },
+                new FormFieldValue { FieldId = 5, RowId = 1, Amount = -30m }
             }).GetAwaiter().GetResult().TaskWithNotes.Id;
             var settings = new ExportSettings
             {
@@ -188,7 +189,8 @@ public class ExportTests
                     new ExternalSourceMapping { FieldId = 1, Table = "Invoice", TableField = "ID" },
                     new ExternalSourceMapping { FieldId = 2, Table = "Invoice", TableField = "Dollars" },
                     new ExternalSourceMapping { FieldId = 5, Table = "Transaction", TableField = "Dollars" },
-                    new ExternalSourceMapping { FieldId = 6, Table = "Transaction", TableField = "Description" }
+                    new ExternalSourceMapping { FieldId = 6, Table = "Transaction", TableField = "Description" },
+                    new ExternalSourceMapping { FieldId = 0, Table = "Total", TableField = "TotalCreditGLAccount", ConstantValue = "2100" }
                 }
             };
             var file = Path.Combine(folder, "invoice-INV-7.xml");
@@ -200,6 +202,9 @@ public class ExportTests
             Assert.Equal("INV-7", (string)batch.Element("Invoice").Attribute("ID"));
             Assert.Equal("99.95", (string)batch.Element("Invoice").Attribute("Dollars"));
             Assert.Equal("Consulting", (string)batch.Element("Description").Attribute("Description"));
+            // Each line takes the side of its own sign, so debits equal credits with the balancing line.
+            Assert.Equal(new[] { "D129.95", "C30.00", "C99.95" },
+                batch.Elements("Transaction").Select(t => (string)t.Attribute("DebitCredit") + (string)t.Attribute("Dollars")));
             Assert.Contains(CloudTask(harness, id)["Notes"], n => (string)n["Text"] == $"Export task successful: {id}");
 
             // On step 2 now, the task is out of the export's step: the next run skips it.

@@ -200,7 +200,8 @@ public class ImportTests
     public void SearchTaskImport_FindsTheTaskByItsKeyThroughTheServerSearch_AndCreatesOneForAnUnknownKey()
     {
         var csv = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "import-search-" + Guid.NewGuid().ToString("N"))).FullName, "bills.csv");
-        File.WriteAllText(csv, "No;Amount;Due\nS-1;7;03/01/2024\nS-2;8;\n");
+        // The second S-2 row finds the task the first one created instead of making another.
+        File.WriteAllText(csv, "No;Amount;Due\nS-1;7;03/01/2024\nS-2;8;\nS-2;;04/05/2024\n");
         using (var h = new ServiceHarness(Seed()))
         {
             ServiceHarness.AddTask(h, FormId, new JObject { ["FieldId"] = 1, ["Text"] = "S-1" }, new JObject { ["FieldId"] = 2, ["Amount"] = 1 });
@@ -210,7 +211,7 @@ public class ImportTests
 
             h.Service.StartImport(new ImportJob { FormId = FormId, Settings = json.GetImportSettings() });
             Assert.True(ServiceHarness.WaitFor(() => Finished(h, "CSV by search", 1), 60));
-            Assert.Equal(new[] { "S-1|7|2024-03-01", "S-10|1|", "S-2|8|" }, Bills(h));
+            Assert.Equal(new[] { "S-1|7|2024-03-01", "S-10|1|", "S-2|8|2024-04-05" }, Bills(h));
         }
     }
 

@@ -190,6 +190,12 @@ namespace Tests
 				Assert.Null(created.ErrorMessage);
 				var dist = db.Rows("SELECT amount_type, gl_account_id, amount, posting_status, currency_id FROM payable_dist ORDER BY amount_type DESC, gl_account_id").Select(r => string.Join(" ", r));
 				Assert.Equal(new[] { "DR 5200 120.00 U US", "DR 6100 40.00 U US", "CR 2000 160.00 U US" }, dist);
+
+				// A line's fixed charge is debited with its amount, as the header credit includes it.
+				var freight = Invoice("INV-2F", 105m, ("6100", 100m));
+				freight.Items[0].FixedCharge = 5m;
+				Assert.Null(Call(c => c.CreateInvoice(freight, false, db.Settings())).ErrorMessage);
+				Assert.Equal(new[] { "DR 6100 105.00", "CR 2000 105.00" }, db.Rows("SELECT amount_type, gl_account_id, amount FROM payable_dist WHERE voucher_id = 'V000002' ORDER BY amount_type DESC").Select(r => string.Join(" ", r)));
 			}
 		}
 

@@ -195,6 +195,37 @@ namespace Tests
 		}
 
 		[Fact]
+		public async Task CreateContractor_BranchSharingAnInnOwnsItsNewAccount()
+		{
+			// the branch has the INN of ООО Альфа (000000001)
+			var created = await OneS(c => c.CreateContractorAsync(DataFile, new CreateContractorParams
+			{
+				ContractorType = ContractorType.Company, Name = "ООО Альфа (филиал)", INN = "7701000001", KPP = "770102001",
+				AccountNo = "40702810000000000456", BankBIK = "044525225"
+			}));
+
+			Assert.Equal(OneSError.OK, created.Error);
+			var row = Rows("Справочники", "Контрагенты").Single(r => (string)r["Код"] == created.ContractorCode);
+			Assert.Equal(created.ContractorCode, (string)Deref(Deref(row["ОсновнойБанковскийСчет"])["Владелец"])["Код"]);
+		}
+
+		[Fact]
+		public async Task SaleOfServices_UpdatingTheContractorKeepsTheBankDetailsNotGiven()
+		{
+			JObject Account() => Deref(Rows("Справочники", "Контрагенты").Single(r => (string)r["Код"] == "000000001")["ОсновнойБанковскийСчет"]);
+			// ООО Альфа's account at 044525225: first a new number alone, then the BIK alone
+			var sale = Sale("7701000001", "H-1");
+			sale.ContractorAccountNo = "40702810900000000888";
+			Assert.Equal(OneSError.OK, (await OneS(c => c.CreateSaleOfServicesAsync(DataFile, sale))).Error);
+			Assert.Equal("044525225", (string)Deref(Account()["Банк"])["Код"]);
+
+			sale = Sale("7701000001", "H-2");
+			sale.ContractorBankBIK = "044525225";
+			Assert.Equal(OneSError.OK, (await OneS(c => c.CreateSaleOfServicesAsync(DataFile, sale))).Error);
+			Assert.Equal("40702810900000000888", (string)Account()["НомерСчета"]);
+		}
+
+		[Fact]
 		public async Task SaleOfServices_CreatesTheContractorOnceAndFindsItNextTime()
 		{
 			var first = await OneS(c => c.CreateSaleOfServicesAsync(DataFile, Sale("7704000003", "A-1")));

@@ -263,6 +263,13 @@ namespace Tests
 				Assert.True(paid.IsPaid);
 				Assert.Equal(new[] { "1001", "1002" }, paid.Payments.Select(p => p.RefNumber));
 				Assert.Equal("BillPaymentCheck", paid.Payments[0].PaymentType);
+
+				// a batch whose every ID QuickBooks does not know is still searched by the bills' values
+				var stale = Bill("B-200", 90m);
+				stale.TxnID = "T-UNKNOWN";
+				var byValues = helper.Connector.CheckBillPaidStatus(new[] { new QBBillPaidStatusRequest { RequestId = "stale-id", Bill = stale } }, companyFile);
+				Assert.Null(byValues.Error);
+				Assert.True(byValues.BillPaidStatuses.Single().IsPaid);
 			}
 		}
 

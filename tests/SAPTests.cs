@@ -47,12 +47,13 @@ namespace Tests
 					"INSERT INTO PROJ VALUES ('100', '00000001', 'E01-0001', 'Plant upgrade')",
 					"CREATE TABLE PRPS (MANDT TEXT, PSPNR TEXT, POSID TEXT, POST1 TEXT, PSPHI TEXT, OBJNR TEXT, PRCTR TEXT, VERNR TEXT, AKSTL TEXT, FKSTL TEXT, TXJCD TEXT)",
 					"INSERT INTO PRPS VALUES ('100', '00000012', 'E0100010001000001', 'Turbine overhaul', '00000001', 'PR00000012', '0000001010', '00000042', '0000471100', '0000471100', 'CA0590000'), " +
-						"('100', '00000013', 'E01000100', 'Short', '00000001', 'PR00000013', '', '', '', '', '')",
+						"('100', '00000013', 'E01000100', 'Short', '00000001', 'PR00000013', '', '', '', '', ''), " +
+						"('100', '00000014', 'E0100010001000002', 'Pipe rerouting', '00000001', 'PR00000014', '0000001010', '00000042', '0000047120', '0000047120', '')",
 					"CREATE TABLE TCJ04 (MANDT TEXT, VERNR TEXT, VERNA TEXT)",
 					"INSERT INTO TCJ04 VALUES ('100', '00000042', 'Maria Lopez')",
 					// cost centers of controlling area CLNG in company codes 1000 and 2000
 					"CREATE TABLE CSKS (MANDT TEXT, KOKRS TEXT, KOSTL TEXT, BUKRS TEXT, PRCTR TEXT, VERAK TEXT, ABTEI TEXT, TXJCD TEXT)",
-					"INSERT INTO CSKS VALUES ('100', 'CLNG', '0000471100', '1000', '0000001010', 'J. Smith', 'Maintenance', 'CA0590000'), ('100', 'CLNG', '0000471200', '2000', '0000001020', 'K. Brown', 'Finance', '')",
+					"INSERT INTO CSKS VALUES ('100', 'CLNG', '0000471100', '1000', '0000001010', 'J. Smith', 'Maintenance', 'CA0590000'), ('100', 'CLNG', '0000471200', '2000', '0000001020', 'K. Brown', 'Finance', ''), ('100', 'CLNG', '0000047120', '2000', '0000001020', 'L. Green', 'Logistics', '')",
 					"CREATE TABLE CSKT (MANDT TEXT, KOKRS TEXT, KOSTL TEXT, KTEXT TEXT, LTEXT TEXT)",
 					"INSERT INTO CSKT VALUES ('100', 'CLNG', '0000471100', 'Workshop', 'Central workshop')",
 					// tax conditions (rates in percent): I1 has a state and a county condition in CA0590000
@@ -61,16 +62,25 @@ namespace Tests
 					"CREATE TABLE KONP (MANDT TEXT, KNUMH TEXT, KBETR TEXT, KTOSL TEXT)",
 					"INSERT INTO KONP VALUES ('100', '1', '6.000', 'NVV'), ('100', '2', '2.000', 'NVV'), ('100', '3', '6.000', 'MW1')",
 					// PO 4500000001: GR-based item 10 (received, partly invoiced, one invoice of an unknown GR) and item 20
-					// on a WBS element; PO 4500000002: item 10 received in full
+					// on a WBS element; PO 4500000002: item 10 received in full; PO 4500000003: item 10 on order 4711
 					"CREATE TABLE EKKO (MANDT TEXT, EBELN TEXT, BUKRS TEXT, LIFNR TEXT, BSART TEXT, LOEKZ TEXT, ZTERM TEXT, WAERS TEXT, BEDAT TEXT)",
-					"INSERT INTO EKKO VALUES ('100', '4500000001', '1000', '0000100200', 'NB', '', 'NT30', 'USD', '20240301'), ('100', '4500000002', '1000', '0000100200', 'NB', '', 'NT45', 'USD', '20240305')",
+					"INSERT INTO EKKO VALUES ('100', '4500000001', '1000', '0000100200', 'NB', '', 'NT30', 'USD', '20240301'), ('100', '4500000002', '1000', '0000100200', 'NB', '', 'NT45', 'USD', '20240305'), " +
+						"('100', '4500000003', '1000', '0000100200', 'NB', '', 'NT30', 'USD', '20240306')",
 					"CREATE TABLE EKPO (MANDT TEXT, EBELN TEXT, EBELP TEXT, LOEKZ TEXT, TXZ01 TEXT, MENGE TEXT, MEINS TEXT, BPRME TEXT, NETPR TEXT, NETWR TEXT, BRTWR TEXT, WEPOS TEXT, WEBRE TEXT, PSTYP TEXT, KNTTP TEXT, MWSKZ TEXT, TXJCD TEXT)",
 					"INSERT INTO EKPO VALUES ('100', '4500000001', '00010', '', 'Valves', '4', 'EA', 'EA', '100.00', '400.00', '400.00', 'X', 'X', '0', 'K', 'I1', 'CA0590000'), " +
 						"('100', '4500000001', '00020', '', 'Consulting', '1', 'AU', 'AU', '300.00', '300.00', '300.00', '', '', '0', 'P', 'I1', 'CA0590000'), " +
-						"('100', '4500000002', '00010', '', 'Pumps', '5', 'EA', 'EA', '100.00', '500.00', '500.00', 'X', 'X', '0', 'K', 'I1', 'CA0590000')",
+						"('100', '4500000002', '00010', '', 'Pumps', '5', 'EA', 'EA', '100.00', '500.00', '500.00', 'X', 'X', '0', 'K', 'I1', 'CA0590000'), " +
+						"('100', '4500000003', '00010', '', 'Repairs', '1', 'AU', 'AU', '200.00', '200.00', '200.00', '', '', '0', 'F', 'I1', 'CA0590000')",
 					"CREATE TABLE EKKN (MANDT TEXT, EBELN TEXT, EBELP TEXT, ZEKKN TEXT, MENGE TEXT, SAKTO TEXT, KOSTL TEXT, KOKRS TEXT, PRCTR TEXT, AUFNR TEXT, PS_PSP_PNR TEXT)",
 					"INSERT INTO EKKN VALUES ('100', '4500000001', '00010', '01', '4', '0000400000', '0000471100', 'CLNG', '0000001010', '', ''), " +
-						"('100', '4500000001', '00020', '01', '1', '0000410000', '', 'CLNG', '0000001010', '', '00000012'), ('100', '4500000002', '00010', '01', '5', '0000400000', '0000471100', 'CLNG', '0000001010', '', '')",
+						"('100', '4500000001', '00020', '01', '1', '0000410000', '', 'CLNG', '0000001010', '', '00000012'), ('100', '4500000002', '00010', '01', '5', '0000400000', '0000471100', 'CLNG', '0000001010', '', ''), " +
+						"('100', '4500000003', '00010', '01', '1', '0000400000', '', 'CLNG', '0000001010', '000000004711', '')",
+					// order 4711 has no cost center or WBS element of its own: its settlement rule names cost center 471100;
+					// another order ending in 4711 settles to 471200
+					"CREATE TABLE AUFK (MANDT TEXT, AUFNR TEXT, KOSTL TEXT, PSPEL TEXT)",
+					"INSERT INTO AUFK VALUES ('100', '000000004711', '', ''), ('100', '000012344711', '', '')",
+					"CREATE TABLE COBRB (MANDT TEXT, OBJNR TEXT, BUREG TEXT, KOKRS TEXT, KOSTL TEXT)",
+					"INSERT INTO COBRB VALUES ('100', 'OR000000004711', '001', 'CLNG', '0000471100'), ('100', 'OR000012344711', '001', 'CLNG', '0000471200')",
 					"CREATE TABLE EKBE (MANDT TEXT, EBELN TEXT, EBELP TEXT, VGABE TEXT, GJAHR TEXT, BELNR TEXT, BUZEI TEXT, BEWTP TEXT, MENGE TEXT, WRBTR TEXT, SHKZG TEXT, LFGJA TEXT, LFBNR TEXT, LFPOS TEXT)",
 					"INSERT INTO EKBE VALUES ('100', '4500000001', '00010', '1', '2024', '5000000001', '0001', 'E', '4', '400.00', 'S', '2024', '5000000001', '0001'), " +
 						"('100', '4500000001', '00010', '2', '2024', '5105600001', '0001', 'Q', '1', '100.00', 'S', '2024', '5000000001', '0001'), " +
@@ -219,6 +229,10 @@ namespace Tests
 				// item 20 (not GR-based): its net value is open; its budget owner is its WBS element's responsible person
 				Assert.Equal(300m, Assert.Single(po.Items[1].UnpaidMatDocItems).Amount);
 				Assert.Equal("Maria Lopez", po.Items[1].BudgetOwnerName);
+				// an order's budget owner is the one of the cost center its own settlement rule names
+				var byOrder = helper.Connector.GetPurchaseOrder(Settings(), "4500000003", false);
+				Assert.Null(byOrder.ErrorMessage);
+				Assert.Equal("J. Smith", byOrder.PurchaseOrder.Items[0].BudgetOwnerName);
 
 				// without GR matching, the item's only GR is already invoiced: no open GR is offered
 				Assert.Equal("", helper.Connector.GetPurchaseOrder(Settings(), "4500000001", false).PurchaseOrder.Items[0].Values["GOODS_RCPT"]?.ToString());
@@ -250,7 +264,9 @@ namespace Tests
 		public void GetWBSCatalog_ListsLongElementsWithResponsiblePersonAndDepartment()
 		{
 			using (var helper = Helper())
-				Assert.Equal(new[] { "E0100010001000001|Turbine overhaul|1010|Maria Lopez|Maintenance" }, Lines(helper.Connector.GetWBSCatalog(Settings())));
+				// the department is found whatever the number of leading zeros of the responsible cost center
+				Assert.Equal(new[] { "E0100010001000001|Turbine overhaul|1010|Maria Lopez|Maintenance", "E0100010001000002|Pipe rerouting|1010|Maria Lopez|Logistics" },
+					Lines(helper.Connector.GetWBSCatalog(Settings())));
 		}
 
 		[Fact]

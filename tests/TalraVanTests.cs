@@ -164,6 +164,55 @@ namespace Tests
             finally { File.Delete(path); }
         }
 
+        [Fact]
+        public async Task MonthFirstDates_ParseWhateverTheCurrentCulture()
+        {
+            var path = WriteCsv("At\n3/7/21 02:15:00 PM\n");
+            try
+            {
+                var reader = (await new CsvDataSource(path, ";", null).GetReadersAsync(Settings(path, "At"), new NullProcessor())).Single();
+                Assert.True(await reader.NextLineAsync());
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(new DateTime(2021, 3, 7), reader.GetDateMMDDYY("At"));
+                    Assert.Equal(new DateTime(2021, 3, 7), ConvertHelper.GetDateMMDDYY("3/7/21 02:15:00 PM"));
+                }
+                finally { CultureInfo.CurrentCulture = culture; }
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void Schedule_OneMinutePeriodFiresEveryMinute_AndALateCheckStillSchedulesTheNext()
+        {
+            var ten = DateTime.Today.AddHours(10);
+            var everyMinute = new JsonImportSettings { ScheduledPeriod = 1 };
+            Assert.True(everyMinute.ShouldRun(ten.AddSeconds(30)));
+            Assert.True(everyMinute.ShouldRun(ten.AddSeconds(90)));
+            // The scheduler was busy for minutes: this check misses its slot, the next one runs.
+            Assert.False(everyMinute.ShouldRun(ten.AddMinutes(5)));
+            Assert.True(everyMinute.ShouldRun(ten.AddMinutes(5).AddSeconds(5)));
+        }
+
+        [Fact]
+        public void TokenTemplate_KeepsAdjacentTokens()
+        {
+            Assert.Equal("B202405061430", TokenStringBuilder.BuildStringForTemplate("B{YYYYMMDD}{HHMM}", new DateTime(2024, 5, 6, 14, 30, 0)));
+        }
+
+        [Fact]
+        public void SLVoucher_SplitSkipsAReceiptWithNoQuantity_AndKeepsTheRest()
+        {
+            var line = new DynSLVoucherTransaction { Qty = 5, Price = 2, Receipt = new Receipt { RcptNbr = "R1", RcptQty = 3 } };
+            line.AdditionalReceipts.Add(new Receipt { RcptNbr = "R2", RcptQty = 0 });
+            line.AdditionalReceipts.Add(new Receipt { RcptNbr = "R3", RcptQty = 2 });
+            var voucher = new DynSLVoucher { Transactions = { line } };
+            voucher.ExpandLinesForMultipleReceipts();
+            Assert.Equal(new[] { "R3:2", "R1:3" }, voucher.Transactions.Select(t => t.Receipt.RcptNbr + ":" + t.Qty));
+        }
+
         // The ERP data libraries' message names per resource ("<namespace>.Messages" in its assembly), with the most
         // arguments their callers pass.
         private static readonly (string Assembly, string Resource, string Names)[] MessageNames =
