@@ -420,6 +420,18 @@ namespace Bridevel.Data
 			writer.Flush();
 			writer.Close();
 		}
+		/// <summary>
+		/// The connect string with a login appended; AppendKeyValuePair quotes a user or password
+		/// whose text holds separators, so it cannot add keywords of its own.
+		/// </summary>
+		private string ConnectStringWithLogin(string loginUser, string loginPassword)
+		{
+			StringBuilder builder = new StringBuilder(connectString);
+			System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, "User ID", loginUser);
+			System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, "Password", loginPassword);
+			return builder.ToString();
+		}
+
 		///////////////////////////////////////////////////////////////////////////////
 		/// <summary>Sets the connect string using the instance provider, driver
 		/// and datasource.  Also sets the DBMS type.</summary>
@@ -1210,10 +1222,7 @@ namespace Bridevel.Data
 				{
 					SetDbInfo();
 					SetConnectionString();
-					StringBuilder loginBuilder = new StringBuilder(connectString);
-					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", userID);
-					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", userPassword);
-					string loginConnectString = loginBuilder.ToString();
+					string loginConnectString = ConnectStringWithLogin(userID, userPassword);
 					try
 					{
 						if (provider == "ORACLE")
@@ -1332,10 +1341,7 @@ namespace Bridevel.Data
 						}
 						else
 						{
-							StringBuilder loginBuilder = new StringBuilder(connectString);
-							System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", userID);
-							System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", userPassword);
-							loginConnectString = loginBuilder.ToString();
+							loginConnectString = ConnectStringWithLogin(userID, userPassword);
 						}
 						if (provider == "ORACLE")
 						{
@@ -1475,10 +1481,7 @@ namespace Bridevel.Data
 				this.user = ownerUser;
 				this.password = ownerPassword;
 				SetConnectionString();
-				StringBuilder cnBuilder = new StringBuilder(connectString);
-				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(cnBuilder, "User ID", user);
-				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(cnBuilder, "Password", password);
-				string cnString = cnBuilder.ToString();
+				string cnString = ConnectStringWithLogin(user, password);
 				if (this.provider == "ORACLE")
 				{
 					cnString = GetOracleConnectionString(cnString);
@@ -1499,10 +1502,7 @@ namespace Bridevel.Data
 						return;
 					try
 					{
-						StringBuilder loginBuilder = new StringBuilder(connectString);
-						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "User ID", loginUser);
-						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(loginBuilder, "Password", loginPassword);
-						string loginConnectString = loginBuilder.ToString();
+						string loginConnectString = ConnectStringWithLogin(loginUser, loginPassword);
 						IDbConnection dbConnection;
 						if (provider == "ORACLE")
 						{
