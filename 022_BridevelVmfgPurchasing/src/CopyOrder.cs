@@ -302,13 +302,20 @@ namespace Bridevel.Vmfg.Purchasing {
       getDemLinks.Prepare();
       DemandSupplyLink demLink;
 
-      foreach (DataRow delLine in sourceOrder.DataSet.Tables["PURC_LINE_DEL"].Rows)
+      System.Collections.Generic.List<Bridevel.Data.DataTable> linkTables = new System.Collections.Generic.List<Bridevel.Data.DataTable>();
+
+      foreach (DataRow delLine in sourceOrder.DataSet.Tables["PURC_LINE_DEL"].Rows) {
         dtDemandLinks = GetDemandLinks(delLine, "PD");
+        linkTables.Add(dtDemandLinks);
+      }
 
-      foreach (DataRow headerLine in sourceOrder.DataSet.Tables["PURC_ORDER_LINE"].Rows)
+      foreach (DataRow headerLine in sourceOrder.DataSet.Tables["PURC_ORDER_LINE"].Rows) {
         dtDemandLinks = GetDemandLinks(headerLine, "PO");
+        linkTables.Add(dtDemandLinks);
+      }
 
-      foreach (DataRow link in dtDemandLinks.Rows) {
+      foreach (Bridevel.Data.DataTable linkTable in linkTables)
+      foreach (DataRow link in linkTable.Rows) {
         demLink = new DemandSupplyLink(DatabaseInstanceName);
         demLink.Load("");
 
