@@ -181,7 +181,7 @@ namespace Bridevel.Vmfg.Purchasing
 
 			try
 			{
-				query.Prepare(" select PURC_ORDER_ID from VMFG.PURC_LINE_DEL " +
+				query.Prepare(" select PURC_ORDER_ID, ORDER_QTY, RECEIVED_QTY, ALLOCATED_QTY, FULFILLED_QTY from VMFG.PURC_LINE_DEL " +
 					" where PURC_ORDER_ID = ? " +
 					"  and PURC_ORDER_LINE_NO = ? and DEL_SCHED_LINE_NO = ? ");
 
@@ -196,8 +196,7 @@ namespace Bridevel.Vmfg.Purchasing
 
 				DataRow purchLineDelRow = (DataRow)dataSet.Tables["PURC_LINE_DEL"].Rows[0];
 
-				// The query selects only PURC_ORDER_ID, so these quantity columns come from a
-				// table that does not load them.
+				// The query loads these quantity columns along with PURC_ORDER_ID.
 				decimal receivedQty = purchLineDelRow.ToDecimal("RECEIVED_QTY");
 				decimal existingAllocatedQty = purchLineDelRow.ToDecimal("ALLOCATED_QTY");
 				decimal fulfilledQty = purchLineDelRow.ToDecimal("FULFILLED_QTY");
