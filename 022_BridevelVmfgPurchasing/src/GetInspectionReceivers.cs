@@ -168,6 +168,7 @@ namespace Bridevel.Vmfg.Purchasing {
                      "L.PURC_ORDER_LINE_NO AS PURC_ORDER_LINE_NO, L.INSP_REASON_CD AS INSP_REASON_CODE, " +
                      "L.DATA_COLL_COMP AS DATA_COLL_COMPLETE, I.PART_ID AS PART_ID, I.TRANSACTION_DATE AS TRANSACTION_DATE, " +
                      "P.VENDOR_ID AS VENDOR_ID, P.BUYER AS BUYER, I.SITE_ID AS SITE_ID, INSP.ID AS INSPECTION_ID, " +
+                     "I.WAREHOUSE_ID AS WAREHOUSE_ID, I.LOCATION_ID AS LOCATION_ID, " +
                      "INSP.DOCUMENT_ID AS INSPECTION_DOC_ID, INSP.STATUS AS STATUS, INSP.QTY_RECEIVED AS QTY_RECEIVED,  " + 
                      "INSP.QTY_ACCEPTED AS QTY_ACCEPTED, INSP.QTY_REJECTED AS QTY_REJECTED, PL.PURCHASE_UM AS PURCHASE_UM, " +
                      "PRT.STOCK_UM AS STOCK_UM, PRT.PIECE_TRACKED as PIECE_TRACKED,  " + 
@@ -195,7 +196,7 @@ namespace Bridevel.Vmfg.Purchasing {
       foreach (DataRow row in dsInspectionReceivers.Tables["INSPECTION"].Rows) {
         if ((partID.Length > 0) && (row.ToString("PART_ID") != partID))
           deleteRows.Add(row);
-        else if ((warehouseID.Length > 0) && (locationID.Length > 0) && ((row.ToString("WARHOUSE_ID") != warehouseID) && (row.ToString("LOCATION_ID") != locationID)))
+        else if ((warehouseID.Length > 0) && (locationID.Length > 0) && ((row.ToString("WAREHOUSE_ID") != warehouseID) || (row.ToString("LOCATION_ID") != locationID)))
           deleteRows.Add(row);
         else if ((poID.Length > 0) && (poLineNo == 0) && (row.ToString("PURC_ORDER_ID") != poID))
           deleteRows.Add(row);
