@@ -348,6 +348,7 @@ namespace Bridevel.Vmfg.Purchasing {
                     throw new UserException(this, "ReceiptPOHasTraceRecvAllNotAllowed", new object[] {inputRow.ToString("PURC_ORDER_ID")});
                 }
                 
+                this.Validate(inputRow);
                 this.Populate(inputRow);
             } else {
                 this.Validate(inputRow);
@@ -402,8 +403,8 @@ namespace Bridevel.Vmfg.Purchasing {
 
 		/// <summary>
 		/// Builds one demand-link table per receipt line, named "order_line" and tagged with order
-		/// and line, so SaveReceiptTrans can find it. With a delivery schedule only the last
-		/// schedule row's links are kept, because each call replaces the table.
+		/// and line, so SaveReceiptTrans can find it. With a delivery schedule the links of all
+		/// schedule rows of the line are combined.
 		/// </summary>
 		private void PopulateDSLLinks(DataRow inputRow) {
 			this.dsDemandLinks = new DataSet();
@@ -415,8 +416,17 @@ namespace Bridevel.Vmfg.Purchasing {
 				DataTable dtDemandLinksCopy;
                 if (orderHasDelSched && OrderLineHasDelSched(drReceiptLine)) {
 					DataRow[] delSchedLineDataRow = drReceiptLine.GetChildRows("DEL_SCHED_LINE");
+					DataTable schedLinks = null;
 					foreach(DataRow drdel in delSchedLineDataRow) {
-                        dtDemandLinks = GetDemandLinks(drdel, "PD");
+                        DataTable dtSched = GetDemandLinks(drdel, "PD");
+                        if (schedLinks == null) {
+                            schedLinks = (DataTable)dtSched.Copy();
+                        } else {
+                            schedLinks.Merge(dtSched);
+                        }
+					}
+					if (schedLinks != null) {
+						dtDemandLinks = schedLinks;
 					}
 				} else {
                     dtDemandLinks = GetDemandLinks(drReceiptLine, "PO");
@@ -491,9 +501,15 @@ namespace Bridevel.Vmfg.Purchasing {
             int lineNo;
 
 			receiverLineTable = (DataTable) inputRow.Table.DataSet.Tables["RECEIPT_LINE"];
-			inputRow.Table.DataSet.Tables["RECEIPT_LINE"].Clear();
-			inputRow.Table.DataSet.Tables["DEL_SCHED_LINE"].Clear();
-			inputRow.Table.DataSet.Tables["TRACE"].Clear();
+			foreach (DataRow oldReceiptLineRow in inputRow.GetChildRows("RECEIPT_LINE")) {
+				foreach (DataRow childRow in oldReceiptLineRow.GetChildRows("DEL_SCHED_LINE")) {
+					childRow.Table.Rows.Remove(childRow);
+				}
+				foreach (DataRow childRow in oldReceiptLineRow.GetChildRows("TRACE")) {
+					childRow.Table.Rows.Remove(childRow);
+				}
+				receiverLineTable.Rows.Remove(oldReceiptLineRow);
+			}
 			
 			foreach (DataRow dataRow in this.purcOrderDataSet.Tables["PURC_ORDER_LINE"].Rows) {
 
@@ -554,9 +570,9 @@ namespace Bridevel.Vmfg.Purchasing {
                             inputRowConv["PART_ID"] = purLineRow.ToString("VMFG:PART:ID");
                             inputRowConv["FROM_UM"] = purcUM;
                             inputRowConv["TO_UM"] = stockUM;
-                            // The received-to-date quantity is converted here, not the remaining
-                            // quantity, so STOCK_QTY is based on TOTAL_USR_RECD_QTY.
-                            inputRowConv["FROM_QTY"] = totalReceivedQty;
+                            // The quantity being received is converted, so STOCK_QTY matches
+                            // USER_QTY.
+                            inputRowConv["FROM_QTY"] = receiptLineRow["USER_QTY"];
                             conv.Execute();
                             decimal convTotalReceivedQty = ((DataRow)((DataTable)conv.Tables["CONVERT_UM_RESULT"]).Rows[0]).ToDecimal("TO_QTY");
                             receiptLineRow["STOCK_QTY"] = convTotalReceivedQty;
@@ -589,8 +605,8 @@ namespace Bridevel.Vmfg.Purchasing {
 				throw new UserException(this,"ReceiptInvalidPOStatusForReceipt", new object[] {});
 			}    
 
-			// traceFound starts true, so this check never raises the trace error.
-			bool traceFound = true;
+			// traceFound is set once any receipt line carries trace rows.
+			bool traceFound = false;
 			if (this.orderHasTracedParts) {
 				foreach(DataRow drReceiptLine in inputRow.GetChildRows("RECEIPT_LINE")) {
 					DataRow[] frows = drReceiptLine.GetChildRows("TRACE");
@@ -991,8 +1007,9 @@ namespace Bridevel.Vmfg.Purchasing {
 			
 			DataRow purcOrderRow = (DataRow)purcOrderLineRow.GetParentRow("PURC_ORDER_LINE");
 			decimal convertedRate;
-			// Unit price is stored converted by the last sell rate found and rounded to 4 places.
+			// Unit price is stored converted by the order's sell rate and rounded to 4 places.
 			// Example: 3.125 at 1.1 gives 3.4375.
+			this.GetReceiptSellRate(purcOrderRow, this.transactionDate);
 			convertedRate = MathExtensions.DecimalRound((purcOrderLineRow.ToDecimal("UNIT_PRICE") * this.receiverSellRate), 4);
 
 			this.updaterReceiverLine.Parameters[19] = convertedRate;
@@ -1001,8 +1018,8 @@ namespace Bridevel.Vmfg.Purchasing {
 
 		/// <summary>
 		/// Closes the PO when CLOSE_SHORT is set, or when each line's prior received plus this
-		/// receipt reaches ORDER_QTY. Schedule and receipt-line quantities are both added, so a
-		/// scheduled line is counted twice.
+		/// receipt reaches ORDER_QTY. Scheduled lines are counted from their schedule rows, other
+		/// lines from the receipt line.
 		/// </summary>
 		private void SetPurchaseOrderStatus(DataRow dataRow,decimal userRecvQty,decimal userOrderQty,string purcOrderID) {
 			bool compPO;
@@ -1013,7 +1030,7 @@ namespace Bridevel.Vmfg.Purchasing {
 				this.updaterPurchaseOrder.Parameters[1] = purcOrderID;
 				this.updaterPurchaseOrder.Execute();
 			} else {
-				foreach (DataRow drow in dataRow.Table.DataSet.Tables["DEL_SCHED_LINE"].Rows) {
+				foreach (DataRow drow in dataRow.Table.DataSet.Tables["DEL_SCHED_LINE"].Select("PURC_ORDER_ID = '" + purcOrderID.Replace("'", "''") + "'")) {
 					int lineNo = drow.ToInt32("PURC_ORDER_LINE_NO");
 					decimal totalLineRcvdQty = drow.ToDecimal("STOCK_QTY");
 					if (this.lineTotReceivedHash.Contains(lineNo)) {
@@ -1023,7 +1040,10 @@ namespace Bridevel.Vmfg.Purchasing {
 						this.lineTotReceivedHash.Add(lineNo, totalLineRcvdQty);
 					}
 				}
-				foreach (DataRow drow in dataRow.Table.DataSet.Tables["RECEIPT_LINE"].Rows) {
+				foreach (DataRow drow in dataRow.GetChildRows("RECEIPT_LINE")) {
+					if (drow.GetChildRows("DEL_SCHED_LINE").Length > 0) {
+						continue;
+					}
 					int lineNo = drow.ToInt32("PURC_ORDER_LINE_NO");
 					decimal totalLineRcvdQty = drow.ToDecimal("STOCK_QTY");
 					if (this.lineTotReceivedHash.Contains(lineNo)) {
@@ -1110,10 +1130,10 @@ namespace Bridevel.Vmfg.Purchasing {
 
 		/// <summary>
 		/// Keeps the most recent sell rate effective on or before the date. If no rate is found,
-		/// the previous value stays, starting at 1.0, and it is reused for later lines and orders
-		/// of the same save.
+		/// 1.0 is used.
 		/// </summary>
 		private void GetReceiptSellRate(DataRow purcOrderRow, DateTime transactionDate) {
+			this.receiverSellRate = 1.0m;
 			DataSet sellRateDataSet = new DataSet();
             using (Query query = base.NewQuery()) {
                 query.Prepare("select  SELL_RATE  from VMFG.CURRENCY_EXCHANGE  where CURRENCY_ID = ? and ENTITY_ID = ? and  EFFECTIVE_DATE <= ?  ORDER BY EFFECTIVE_DATE DESC");
@@ -1616,6 +1636,7 @@ namespace Bridevel.Vmfg.Purchasing {
 						inputRow["FROM_QTY"] = transactionQty;
 						uConv.Execute();
 						decimal convertedTransQty = ((DataRow)((DataTable)uConv.Tables["CONVERT_UM_RESULT"]).Rows[0]).ToDecimal("TO_QTY");
+						transactionQty = convertedTransQty;
 					}
 				}
 				// Standard costing replaces PO price and fixed charge with the operation's run
