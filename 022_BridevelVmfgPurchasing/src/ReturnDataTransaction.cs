@@ -735,12 +735,25 @@ namespace Bridevel.Vmfg.Purchasing
                 orderLineKey = returnLineRow.ToString("PURC_ORDER_ID") + "_" + returnLineRow["PURC_ORDER_LINE_NO"];
                 if (orderHasDelSched == true && OrderLineHasDelSched(returnLineRow))
                 {
+                    Bridevel.Data.DataTable delSchedDemandLinks = null;
                     foreach (Bridevel.Data.DataRow returnLineDelSchedRow in  returnLineRow.GetChildRows("DEL_SCHED_LINE"))
                     {
                         // For a line with delivery schedules, lookups are made per schedule line.
-                        // Each call replaces dtDemandLinks, so the copy below holds the result of
-                        // the last schedule line.
-                        dtDemandLinks = GetDemandLinks(returnLineDelSchedRow, "PD");
+                        // The results are merged, so the copy below holds the links of every
+                        // schedule line.
+                        Bridevel.Data.DataTable schedLineLinks = GetDemandLinks(returnLineDelSchedRow, "PD");
+                        if (delSchedDemandLinks == null)
+                        {
+                            delSchedDemandLinks = (Bridevel.Data.DataTable)schedLineLinks.Copy();
+                        }
+                        else
+                        {
+                            delSchedDemandLinks.Merge(schedLineLinks);
+                        }
+                    }
+                    if (delSchedDemandLinks != null)
+                    {
+                        dtDemandLinks = delSchedDemandLinks;
                     }
                 }
                 else
@@ -809,11 +822,20 @@ namespace Bridevel.Vmfg.Purchasing
         private void Populate(Bridevel.Data.DataRow inputRow)
         {
             DataTable returnLineTable = (DataTable)inputRow.Table.DataSet.Tables["RETURN_LINE"];
-            // Return-all throws away any lines, schedule rows and trace rows the caller sent. One
-            // line is then rebuilt per order line from its received quantity.
-            returnLineTable.Clear();
-            ((DataTable)inputRow.Table.DataSet.Tables["DEL_SCHED_LINE"]).Clear();
-            ((DataTable)inputRow.Table.DataSet.Tables["TRACE"]).Clear();
+            // Return-all throws away any lines, schedule rows and trace rows the caller sent for
+            // this order. One line is then rebuilt per order line from its received quantity.
+            foreach (Bridevel.Data.DataRow oldReturnLineRow in inputRow.GetChildRows("RETURN_LINE"))
+            {
+                foreach (DataRow childRow in oldReturnLineRow.GetChildRows("DEL_SCHED_LINE"))
+                {
+                    childRow.Table.Rows.Remove(childRow);
+                }
+                foreach (DataRow childRow in oldReturnLineRow.GetChildRows("TRACE"))
+                {
+                    childRow.Table.Rows.Remove(childRow);
+                }
+                returnLineTable.Rows.Remove(oldReturnLineRow);
+            }
 
             Decimal returnQtyUserQty = 0.0M;
             int lineNo = 0;
@@ -908,7 +930,7 @@ namespace Bridevel.Vmfg.Purchasing
         /// </summary>
         private void Validate(Bridevel.Data.DataRow inputRow)
         {
-            Boolean hasReturnQty = true;
+            Boolean hasReturnQty = false;
             // This check is reached only when the order has traced parts.
             if (orderHasTracedParts == true)
             {
@@ -1802,9 +1824,10 @@ namespace Bridevel.Vmfg.Purchasing
 
                         serviceUnitofMeasureConv.Execute();
 
-                        // The converted quantity is held only in this local and is not written
-                        // anywhere.
+                        // The converted quantity replaces the quantity written to the service
+                        // receipt.
                         decimal convertedQty = ((Bridevel.Data.DataRow)((DataTable)serviceUnitofMeasureConv.Tables["CONVERT_UM_RESULT"]).Rows[0]).ToDecimal("TO_QTY");
+                        availableQty = convertedQty;
                     }
                 }
                 if (applGlobal.StandardCosting)
