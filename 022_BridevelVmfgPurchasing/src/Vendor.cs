@@ -226,9 +226,8 @@ namespace Bridevel.Vmfg.Purchasing
     }
 
     /// <summary>
-    /// Numbers the new VEND_CONTACT row from the existing VENDOR_CONTACT children, not from
-    /// VEND_CONTACT rows. Two calls before either row is related as a VENDOR_CONTACT child can
-    /// therefore produce the same number.
+    /// Numbers the new VEND_CONTACT row from the existing VENDOR_CONTACT children and the
+    /// vendor's VEND_CONTACT rows already in this dataset.
     /// </summary>
     public virtual Bridevel.Data.DataRow NewVendContactRow(string contactID, string vendorID)
     {
@@ -240,6 +239,12 @@ namespace Bridevel.Vmfg.Purchasing
       foreach (Bridevel.Data.DataRow vendorContactDataRow in vendorDataRow.GetChildRows("VENDOR_CONTACT"))
       {
         contactNo = System.Math.Max(contactNo, vendorContactDataRow.ToInt32("CONTACT_NO"));
+      }
+      foreach (Bridevel.Data.DataRow vendContactDataRow in base.Tables["VEND_CONTACT"].Rows)
+      {
+        if (vendContactDataRow.RowState != System.Data.DataRowState.Deleted
+          && string.Equals(vendorID, vendContactDataRow["VENDOR_ID"].ToString()))
+          contactNo = Math.Max(contactNo, vendContactDataRow.ToInt32("CONTACT_NO"));
       }
 
       Bridevel.Data.DataRow newVendorContactDataRow = (Bridevel.Data.DataRow)base.Tables["VEND_CONTACT"].NewRow();
