@@ -737,6 +737,7 @@ namespace Bridevel.Vmfg.Purchasing
             Query query = NewQuery();
 
             int newContactId = 0;
+            int createdWithIdCount = 0;
             string primaryId = string.Empty;
             const string VendContact_INSERT_SQL = "" 
                 + "insert into VEND_CONTACT (CONTACT_ID, VENDOR_ID, CONTACT_NO, "
@@ -803,7 +804,10 @@ namespace Bridevel.Vmfg.Purchasing
                             {
                                 DataRow newRow = newContact.NewContactRow(vmfgContact.ToString("_CONTACT_ID"));
                                 if (newRow != null)
+                                {
                                     CopyContactRow(newRow, vmfgContact, true);
+                                    createdWithIdCount++;
+                                }
                                 vmfgContact["_CONTACT_ID"] = vmfgContact.ToString("_CONTACT_ID");
                             }
                         }
@@ -833,7 +837,7 @@ namespace Bridevel.Vmfg.Purchasing
                 // This assumes the saved CONTACT rows come back in the order they were created,
                 // one per such row.
                 int ii = 0;
-                int nextId = 0;
+                int nextId = createdWithIdCount;
                 while (ii < createVendors.Length)
                 {
                     if (createVendors[ii].IsNull("_CONTACT_ID"))
@@ -861,9 +865,11 @@ namespace Bridevel.Vmfg.Purchasing
                     updater.Parameters[1] = row["VENDOR_ID"];
                     updater.Parameters[2] = row["CONTACT_NO"];
                     // Primary rule: with no flagged primary, _PRIMARY_CONTACT = 'Y' wins.
-                    // Otherwise only CONTACT_NO 0 is primary.
+                    // A flagged primary keeps its flag; with none, only CONTACT_NO 0 is primary.
                     if (primaryId == string.Empty && row["_PRIMARY_CONTACT"].ToString() == "Y")
                         updater.Parameters[3] = "Y";
+                    else if (primaryId != string.Empty)
+                        updater.Parameters[3] = row["_CONTACT_ID"].ToString() == primaryId ? "Y" : "N";
                     else
                         updater.Parameters[3] = row.ToInt32("CONTACT_NO") == 0 ? "Y" : "N";
 
