@@ -166,11 +166,11 @@ namespace Bridevel.Vmfg.Purchasing
 			// adds VENDOR_PART_ID.
 			if (CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.2") <= 0)
 			{
-				tableDefinition = DeclareTable("VMFG", "VENDOR_PART", "SITE_ID", "PART_ID", "VENDOR_ID");
+				tableDefinition = DeclareTable("VMFG", "VENDOR_PART", "VENDOR_ID", "PART_ID", "SITE_ID");
 			}
 			else
 			{
-				tableDefinition = DeclareTable("VMFG", "VENDOR_PART", "SITE_ID", "PART_ID", "VENDOR_ID", "VENDOR_PART_ID");
+				tableDefinition = DeclareTable("VMFG", "VENDOR_PART", "VENDOR_ID", "PART_ID", "SITE_ID", "VENDOR_PART_ID");
 			}
 
 			// PART and PART_SITE share the PartNotFound message. PART_SITE matches on PART_ID and
