@@ -91,12 +91,11 @@ namespace Bridevel.Vmfg.Shared
   }
 
   /// <summary>
-  /// This calls InvokeLoad, not InvokeLoadByIdentity, so recordIdentity is handled like a key
-  /// value.
+  /// This calls InvokeLoadByIdentity, so recordIdentity is handled as a record identity.
   /// </summary>
   public virtual void LoadByIdentity(String recordIdentity)
   {
-   base.InvokeLoad(recordIdentity);
+   base.InvokeLoadByIdentity(recordIdentity);
   }
 
   public virtual void Load(System.IO.Stream stream, String currencyID)
