@@ -37,11 +37,12 @@ namespace Bridevel.Vmfg.Shared
             this.InvokeLoad();
         }
         /// <summary>
-        /// The key order is site first, then interface, for Load, Find and Exists alike.
+        /// Load, Find and Exists take site first, then interface; the header is keyed by the
+        /// interface ID alone.
         /// </summary>
         public virtual void Load(string siteID, string interfaceID)
         {
-            this.InvokeLoad(siteID, interfaceID);
+            this.InvokeLoad(interfaceID);
         }
         public virtual void Load(System.IO.Stream stream, string id)
         {
@@ -53,11 +54,11 @@ namespace Bridevel.Vmfg.Shared
         }
         public virtual void Find(string siteID, string interfaceID)
         {
-            this.InvokeFind(siteID, interfaceID);
+            this.InvokeFind(interfaceID);
         }
         public virtual bool Exists(string siteID, string interfaceID)
         {
-            return this.InvokeExists(siteID, interfaceID);
+            return this.InvokeExists(interfaceID);
         }
         public virtual void Save()
         {
