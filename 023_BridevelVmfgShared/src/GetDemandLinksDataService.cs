@@ -281,6 +281,7 @@ namespace Bridevel.Vmfg.Shared
 				resultRow["DEMAND_SUB_ID"] = q["DEMAND_SUB_ID"];
 				resultRow["DEMAND_SEQ_NO"] = q["DEMAND_SEQ_NO"];
 				resultRow["DEMAND_NO"] = q["DEMAND_NO"];
+				resultRow["ENTRY_NO"] = entryNo;
 				resultRow["PART_ID"] = q["LINK_DEMAND_PART_ID"];
 				// Each row keeps the link's own allocated, received and issued quantities next to
 				// the totals for the whole demand. The allocation pass uses the demand totals and
@@ -362,6 +363,7 @@ namespace Bridevel.Vmfg.Shared
 				resultRow["RECEIVED_QTY"] = q["LINK_RECEIVED_QTY"];
 				resultRow["ISSUED_QTY"] = q["LINK_ISSUED_QTY"];
 				resultRow["DEMAND_ORDER_REQD_QTY"] = q["DEMAND_QTY"];
+				resultRow["ENTRY_NO"] = entryNo;
 				// For order lines, the total shipped quantity stands in as issued. For transfer
 				// lines, the received quantity does.
 				resultRow["DEMAND_ORDER_ISSUED_QTY"] = q["DEMAND_ISSUED_QTY"];
@@ -456,6 +458,7 @@ namespace Bridevel.Vmfg.Shared
 				String d3 = q.ToString("DATE3");
 				System.DateTime d4_Util = System.DateTime.Today;
 				String d4 = d4_Util.ToString();
+				resultRow["ENTRY_NO"] = entryNo;
 				// A delivery schedule line falls back from its own date to the order line's, then
 				// the order's, then today.
 				if (d1.Length == 0)
@@ -511,6 +514,7 @@ namespace Bridevel.Vmfg.Shared
             while (q.Read())
             {
 				Bridevel.Data.DataRow resultRow = (Bridevel.Data.DataRow)resultTable.NewRow();
+				resultRow["ENTRY_NO"] = entryNo;
 				resultRow["DSL_ID"] = q["DSL_ID"];
 				resultRow["SUPPLY_TYPE"] = dataRow["SUPPLY_TYPE"];
 				resultRow["SUPPLY_BASE_ID"] = dataRow["SUPPLY_BASE_ID"];
@@ -602,6 +606,7 @@ namespace Bridevel.Vmfg.Shared
 				resultRow["ALLOCATED_QTY"] = q["LINK_ALLOCATED_QTY"];
 				resultRow["RECEIVED_QTY"] = q["LINK_RECEIVED_QTY"];
 				resultRow["ISSUED_QTY"] = q["LINK_ISSUED_QTY"];
+				resultRow["ENTRY_NO"] = entryNo;
 				// For warehouse stock the required quantity is available plus committed to
 				// requirements (QTY2) plus committed to transfers (QTY3). Allocated is all three
 				// commitments including customer orders (QTY1). For example, available 10, QTY1 4,
