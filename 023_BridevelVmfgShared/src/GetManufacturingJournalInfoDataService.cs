@@ -533,6 +533,7 @@ namespace Bridevel.Vmfg.Shared
 					rowDoc["CREDIT_BALANCE"] = creditBalance;
 
 					outputDocDataTable.Rows.Add(rowDoc);
+					bool noTransQuery = false;
 
 					if (batchType == "PUR")
 					{
@@ -697,12 +698,16 @@ namespace Bridevel.Vmfg.Shared
 							}
 
 							query_transaction.Prepare("select '" + QuoteLiteral(detail_type) + "' AS DETAIL_TYPE, 0 AS TRANSACTION_NO, A.ACT_MATERIAL_COST AS MATERIAL_AMOUNT, A.ACT_LABOR_COST AS LABOR_AMOUNT, A.ACT_BURDEN_COST AS BURDEN_AMOUNT, A.ACT_SERVICE_COST AS SERVICE_AMOUNT," +
-								internal_wbscode + ", A.SOURCE_ID AS DOCUMENT_ID, A.SOURCE_LINE_NO AS SOURCE_LINE_NO, A.PROJECT_SUMMARY_ID AS PROJECT_SUMMARY_ID from VMFG.PROJ_DIST_DETAIL A, " +
+								internal_wbscode + ", A.SOURCE_ID AS DOCUMENT_ID, '' AS REFERENCE, A.SOURCE_LINE_NO AS SOURCE_LINE_NO, A.PROJECT_SUMMARY_ID AS PROJECT_SUMMARY_ID from VMFG.PROJ_DIST_DETAIL A, " +
 								internal_table_gjdate + " where A.PROJECT_ID = ? and A.DIST_NO = ? and A.SOURCE_TYPE = ? and A.CURRENCY_ID = ? and " + internal_table_srcid + " order by 1,2");
 							query_transaction.Parameters[0] = key_id;
 							query_transaction.Parameters[1] = distNo;
 							query_transaction.Parameters[2] = project_source_type;
 							query_transaction.Parameters[3] = pcurrencyID;
+						}
+						else
+						{
+							noTransQuery = true;
 						}
 					}
 					else if (batchType == "BUR")
@@ -733,7 +738,7 @@ namespace Bridevel.Vmfg.Shared
 						}
 						else if (rev_trans_type == "M")
 						{
-							query_transaction.Prepare("select DISTINCT A.REV_DIST_ID AS DIST_NO, A.REV_TRANS_TYPE AS REV_TRANS_TYPE, A.EAC_ID AS EAC_ID, A.DESCRIPTION AS DESCRIPTION, A.TRANS_COGS_MAT AS MATERIAL_AMOUNT, A.TRANS_COGS_LAB AS LABOR_AMOUNT, A.TRANS_COGS_BUR AS BURDEN_AMOUNT, A.TRANS_COGS_SERV AS SERVICE_AMOUNT, A.TRANSACTION_DATE AS TRANSACTION_DATE, A.EVENT_SEQ_NO AS EVENT_SEQ_NO, A.CUST_ORDER_ID AS DOCUMENT_ID, A.CUST_ORDER_LINE_NO AS CUST_ORDER_LINE_NO, B.USER_ID AS USER_ID, 0 AS TRANSACTION_NO from VMFG.REVENUE_DETAIL A, VMFG.REVENUE_DIST B where A.PROJECT_ID = ? and A.REV_DIST_ID = ? and A.REV_TRANS_TYPE = ? and A.CURRENCY_ID = ? and A.REV_DIST_ID = B.ID order by 1,2");
+							query_transaction.Prepare("select DISTINCT A.REV_DIST_ID AS DIST_NO, A.REV_TRANS_TYPE AS REV_TRANS_TYPE, A.EAC_ID AS EAC_ID, A.DESCRIPTION AS DESCRIPTION, A.TRANS_COGS_MAT AS MATERIAL_AMOUNT, A.TRANS_COGS_LAB AS LABOR_AMOUNT, A.TRANS_COGS_BUR AS BURDEN_AMOUNT, A.TRANS_COGS_SERV AS SERVICE_AMOUNT, A.TRANSACTION_DATE AS TRANSACTION_DATE, A.EVENT_SEQ_NO AS EVENT_SEQ_NO, A.CUST_ORDER_ID AS DOCUMENT_ID, '' AS REFERENCE, A.CUST_ORDER_LINE_NO AS CUST_ORDER_LINE_NO, B.USER_ID AS USER_ID, 0 AS TRANSACTION_NO from VMFG.REVENUE_DETAIL A, VMFG.REVENUE_DIST B where A.PROJECT_ID = ? and A.REV_DIST_ID = ? and A.REV_TRANS_TYPE = ? and A.CURRENCY_ID = ? and A.REV_DIST_ID = B.ID order by 1,2");
 							query_transaction.Parameters[0] = key_id;
 							query_transaction.Parameters[1] = distNo;
 							query_transaction.Parameters[2] = rev_trans_type;
@@ -741,7 +746,7 @@ namespace Bridevel.Vmfg.Shared
 						}
 						else
 						{
-							query_transaction.Prepare("select DISTINCT A.REV_DIST_ID AS DIST_NO, A.REV_TRANS_TYPE AS REV_TRANS_TYPE, A.DESCRIPTION AS DESCRIPTION, A.TRANS_COGS_MAT AS MATERIAL_AMOUNT, A.TRANS_COGS_LAB AS LABOR_AMOUNT, A.TRANS_COGS_BUR AS BURDEN_AMOUNT, A.TRANS_COGS_SERV AS SERVICE_AMOUNT, A.TRANSACTION_DATE AS TRANSACTION_DATE, B.USER_ID AS USER_ID, 0 AS TRANSACTION_NO from VMFG.REVENUE_DETAIL A, VMFG.REVENUE_DIST B where A.PROJECT_ID = ? and A.REV_DIST_ID = ? and A.CURRENCY_ID = ? and A.REV_DIST_ID = B.ID order by 1,2");
+							query_transaction.Prepare("select DISTINCT A.REV_DIST_ID AS DIST_NO, A.REV_TRANS_TYPE AS REV_TRANS_TYPE, A.DESCRIPTION AS DESCRIPTION, A.TRANS_COGS_MAT AS MATERIAL_AMOUNT, A.TRANS_COGS_LAB AS LABOR_AMOUNT, A.TRANS_COGS_BUR AS BURDEN_AMOUNT, A.TRANS_COGS_SERV AS SERVICE_AMOUNT, A.TRANSACTION_DATE AS TRANSACTION_DATE, '' AS DOCUMENT_ID, '' AS REFERENCE, B.USER_ID AS USER_ID, 0 AS TRANSACTION_NO from VMFG.REVENUE_DETAIL A, VMFG.REVENUE_DIST B where A.PROJECT_ID = ? and A.REV_DIST_ID = ? and A.CURRENCY_ID = ? and A.REV_DIST_ID = B.ID order by 1,2");
 
 							query_transaction.Parameters[0] = key_id;
 							query_transaction.Parameters[1] = distNo;
@@ -751,7 +756,7 @@ namespace Bridevel.Vmfg.Shared
 
 					// ADJ, IND and BUR have no third level. KEY_NO_2 still advances so every
 					// posting row keeps a distinct key.
-					if (batchType == "ADJ" || batchType == "IND" || batchType == "BUR")
+					if (batchType == "ADJ" || batchType == "IND" || batchType == "BUR" || noTransQuery)
 					{
 						docKeyNo++;
 					}
@@ -769,8 +774,8 @@ namespace Bridevel.Vmfg.Shared
 							rowTrans["KEY_NO_2"] = docKeyNo;
 							rowTrans["SUB_BATCH_NO"] = transKeyNo;
 							rowTrans["CURRENCY_ID"] = pcurrencyID;
-							rowTrans["DETAIL_TYPE"] = sourceTrans["DETAIL_TYPE"];
-							detail_type = sourceTrans.ToString("DETAIL_TYPE");
+							rowTrans["DETAIL_TYPE"] = sourceTrans[batchType == "REV" ? "REV_TRANS_TYPE" : "DETAIL_TYPE"];
+							detail_type = sourceTrans.ToString(batchType == "REV" ? "REV_TRANS_TYPE" : "DETAIL_TYPE");
 							rowTrans["TRANSACTION_DATE"] = sourceTrans["TRANSACTION_DATE"];
 							rowTrans["TRANSACTION_NO"] = sourceTrans["TRANSACTION_NO"];
 							rowTrans["MATERIAL_AMOUNT"] = sourceTrans["MATERIAL_AMOUNT"];
