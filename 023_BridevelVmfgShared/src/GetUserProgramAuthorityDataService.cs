@@ -33,7 +33,7 @@ namespace Bridevel.Vmfg.Shared
       tableDefinition1.AddColumn("PROGRAM_ID", typeof(System.String));
       tableDefinition1.AddColumn("PROGRAM_COMPONENT", typeof(System.String));
       tableDefinition1.AddColumn("PERMISSION", typeof(System.String));
-      tableDefinition1.AddColumn("PROFILE_STRING", typeof(System.Boolean));
+      tableDefinition1.AddColumn("PROFILE_STRING", typeof(System.String));
   }
 
   #region protected virtual void OnBeforeExecute(DataSet dataSet)
