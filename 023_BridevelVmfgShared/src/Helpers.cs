@@ -101,6 +101,7 @@ namespace Bridevel.Vmfg.Shared
                 vmfgInstallPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             }
 
+            string vmfgCommandLine = null;
             Bridevel.Data.Instance instance = Dbms.GetInstanceInfo(dbInstanceName);
             if ((instance != null)
                 && (instance.DataSourceDatabaseName.Length > 0)
@@ -130,7 +131,7 @@ namespace Bridevel.Vmfg.Shared
             if (keyValues.Length > 2) organization = (string)keyValues[2];
             if (keyValues.Length > 3) filename = (string)keyValues[3];
             if (keyValues.Length > 4) notes = (string)keyValues[4];
-            string arguments = string.Format(bodNoun + ","
+            string arguments = string.Format("{0}", bodNoun + ","
                 + bodID + ","
                 + string.Empty + ","
                 + bodAction + ","
@@ -185,6 +186,7 @@ namespace Bridevel.Vmfg.Shared
             string vmfgInstalPath = "";
             string arguments = "";
 
+            string vmfgCommandLine = null;
             Bridevel.Data.Instance instance = Dbms.GetInstanceInfo(instanceName);
 
             int calculateAverageCostErrorCode = NOERROR;
@@ -448,7 +450,6 @@ namespace Bridevel.Vmfg.Shared
 
         #region private members
 
-        private static string vmfgCommandLine = null;
         private static string avgCostCommand = null;
 
         public static bool ChildDocumentIsModifed(int passed, int numberOfChildRows, System.Data.DataRelationCollection childRows)
@@ -901,12 +902,14 @@ namespace Bridevel.Vmfg.Shared
                 if (i > 0) list = list + ",";
                 list = list + additionalColumns[i];
             }
+            string partList = list;
             //append site specific PROCESS_TYPE and BID_RATE_CATEGORY_ID to any additional columns
             ApplGlobal appl = new ApplGlobal(vmfgInstanceName);
             appl.Find();
             if (Bridevel.Data.Dbms.CompareDataspaceVersions(appl.DataspaceVersion, "9.0.0") >= 0)
             {
                 list += " ,ISNULL(ps.PROCESS_TYPE,p.PROCESS_TYPE) AS PROCESS_TYPE, ISNULL(ps.BID_RATE_CATEGORY_ID,p.BID_RATE_CATEGORY_ID) AS BID_RATE_CATEGORY_ID ";
+                partList += " ,p.PROCESS_TYPE, p.BID_RATE_CATEGORY_ID ";
             }
             Bridevel.Data.DataRow result = null;
             string sql = "select PLANNING_LEADTIME,ORDER_POLICY,ORDER_POINT,SAFETY_STOCK_QTY,FIXED_ORDER_QTY," +
@@ -919,7 +922,7 @@ namespace Bridevel.Vmfg.Shared
                 "ORIG_COUNTRY_ID,VAT_CODE,DEMAND_FENCE_1,DEMAND_FENCE_2,CONSUMABLE,STATUS,USE_SUPPLY_BEF_LT,QTY_COMMITTED,intrastat_exempt," +
                 "MINIMUM_LEADTIME,LEADTIME_BUFFER,EMERGENCY_STOCKPCT,REPLENISH_LEVEL,MIN_BATCH_SIZE,EFF_DATE_PRICE," +
                 "YELLOW_STOCKPCT,ORDER_UP_TO_QTY,LAST_IMPLODE_DATE,STATUS_EFF_DATE " +
-                list + " from VMFG.PART where ID = ?";
+                partList + " from VMFG.PART p where ID = ?";
             string psql = " select  ISNULL(ps.PLANNING_LEADTIME,p.PLANNING_LEADTIME) AS PLANNING_LEADTIME,"
                     + "  ISNULL(ps.ORDER_POLICY,p.ORDER_POLICY) AS ORDER_POLICY, "
                     + "ISNULL(ps.ORDER_POINT,p.ORDER_POINT) AS ORDER_POINT, "
