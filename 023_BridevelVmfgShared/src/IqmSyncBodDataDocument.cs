@@ -275,9 +275,8 @@ internal class IqmSyncBodDataDocument : IDataDocument
     public DataSet Save(string databaseInstanceName, DataSet dataSet)
     {
         this.databaseInstanceName = databaseInstanceName;
-        // This updater writes to the VMFG owner's table, while Load reads the table under the IQM
-        // owner.
-        Updater updater = new Updater(Dbms.GetInstanceInfo(this.databaseInstanceName), "VMFG", "COR_OUTBOX_ENTRY"); 
+        // This updater writes to the IQM owner's table, the same table Load reads.
+        Updater updater = new Updater(Dbms.GetInstanceInfo(this.databaseInstanceName), "IQM", "COR_OUTBOX_ENTRY"); 
 
         // The check runs after the updater is built but before the try, so this failure bypasses
         // the finally and the updater is not closed here.
