@@ -320,11 +320,10 @@ namespace Bridevel.Vmfg.Shared
 	          {
 	             if (strPurcQuoteType == "B")
 	             {
-	                decUnitCost = ara_decUnitPrice[i];
 	                if (ara_decOrdQty[i] > decQty)
 	                  continue;
-	                else
-	                   break;
+	                decUnitCost = ara_decUnitPrice[i];
+	                break;
 	             }
 	             else
 	             {
