@@ -6,12 +6,12 @@ using Bridevel.DataLogic;
 namespace Bridevel.Vmfg.Shared
 {
  /// <summary>
- /// This names EntitiesDataDocument, while Site.DataObjectType names SitesDataDocument.
+ /// This names SitesDataDocument, as Site.DataObjectType does.
  /// </summary>
  public class /*Serviced*/SitesServicedComponent : ServicedDocument
  {
    public override System.Type DataObjectType 
-    { get { return typeof(/*Data*/EntitiesDataDocument); } }
+    { get { return typeof(/*Data*/SitesDataDocument); } }
    public /*Serviced*/SitesServicedComponent() {}
  }
 }
