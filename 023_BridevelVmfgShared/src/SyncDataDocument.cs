@@ -149,14 +149,14 @@ namespace Bridevel.Vmfg.Shared
                 }
 
                 // This second pass runs once per save, and only if at least one deleted row had
-                // empty key data. It then goes through every deleted row again.
+                // empty key data. It then goes through the deleted rows with empty key data again.
                 if (deletedNullKey)
                 {
                     updater.Prepare("delete from BRIDEVEL_SYNC where TABLE_NAME = ? " +
                                     "and SYNC_COMMAND = ? and KEY_COLUMNS = ? AND KEY_DATA is null");
                     foreach (DataRow row in dataSet.Tables[TableNames.BRIDEVEL_SYNC].Rows)
                     {
-                        if (row.IsDeleted)
+                        if (row.IsDeleted && row.ToOrigString("KEY_DATA").Length == 0)
                         {
                             updater.Parameters[0] = row.ToOrigString("TABLE_NAME");
                             updater.Parameters[1] = row.ToOrigString("SYNC_COMMAND");
