@@ -190,7 +190,10 @@ namespace Bridevel.Vmfg.Shared
             decimal installmentSum = 0M;
             foreach (DataRow row in dataSet.Tables[TableNames.TERMS_INST].Rows)
             {
-                installmentSum += row.ToDecimal(ColumnNames.INST_PERCENT);
+                if (!row.IsDeleted)
+                {
+                    installmentSum += row.ToDecimal(ColumnNames.INST_PERCENT);
+                }
             }
 
             // The instalments are stored as fractions. For example, 0.50, 0.30 and 0.20 sum to
