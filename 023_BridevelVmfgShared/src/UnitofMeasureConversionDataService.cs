@@ -208,11 +208,10 @@ namespace Bridevel.Vmfg.Shared
           // roundingFactor is 10 to the power of SCALE, e.g. 100 for a scale of 2.
           for (int index = 0; index < toQtyCount; index++)
             roundingFactor *= 10;
-          // Adding just under half of one last-place unit before truncating gives rounding that
-          // leaves exact values alone. Example with scale 2: 1.234 becomes 1.23 under REGULAR and
+          // Scaling and truncating leaves exact values alone; the fraction test below decides the
+          // rounding. Example with scale 2: 1.234 becomes 1.23 under REGULAR and
           // 1.24 under ROUND_UP.
-          double rfCalc = ((0.5 - 0.0001) / roundingFactor);
-          toQtyRounded = toQty + (decimal)rfCalc;
+          toQtyRounded = toQty;
           toQtyRounded *= (decimal)roundingFactor;
           decimal integralToQtyRounded = Decimal.Truncate(toQtyRounded);
           // TRUNC keeps the truncated value. REGULAR adds one more unit when the remaining
