@@ -1421,9 +1421,8 @@ namespace Bridevel.Vmfg.Shared
                 tInQty = tQuery.ToDecimal("IN_QTY");
                 tOutQty = tQuery.ToDecimal("OUT_QTY");
                 
-                // tQuery is disposed inside the loop and then prepared again on the next row, so
-                // each row depends on a Query still working after Dispose.
-                tQuery.Dispose();
+                // tQuery is closed after each row so it can be prepared again on the next row.
+                tQuery.Close();
 
                 // GoodRece, GoodAdjin
                 if ((transClass.Equals("R")) || (transClass.Equals("A")))
@@ -1444,6 +1443,8 @@ namespace Bridevel.Vmfg.Shared
                 tUpdater.Parameters[3] = tTraceID;
                 tUpdater.Execute();
             }
+
+            tQuery.Dispose();
 
             // The delete runs after all TRACE updates, so each link row is reversed before it is
             // removed.
@@ -1497,7 +1498,7 @@ namespace Bridevel.Vmfg.Shared
                 tInQty = tQuery.ToDecimal("IN_QTY");
                 tOutQty = tQuery.ToDecimal("OUT_QTY");
                 
-                tQuery.Dispose();
+                tQuery.Close();
 
                 // GoodRece, GoodAdjin
                 if ((transClass.Equals("R")) || (transClass.Equals("A")))
@@ -1518,6 +1519,8 @@ namespace Bridevel.Vmfg.Shared
                 tUpdater.Parameters[3] = tTraceID;
                 tUpdater.Execute();
             }
+
+            tQuery.Dispose();
 
             tUpdater1.Parameters[0] = transID;
             tUpdater1.Execute();
