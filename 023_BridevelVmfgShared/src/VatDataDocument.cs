@@ -75,9 +75,8 @@ namespace Bridevel.Vmfg.Shared
                                 throw new UserException(this, "VatTaxRcvPercentPositive");
                             break;
                         case "EFFECTIVE_DATE":
-                            // A new row always gets today's date, even when a date was supplied,
-                            // and an existing row gets it only when its date is null.
-                            if (dataRow.IsNew || dataRow.IsNull(col.ColumnName))
+                            // A row gets today's date only when its date is null.
+                            if (dataRow.IsNull(col.ColumnName))
                             {
                                 dataRow["effective_date"] = DateTime.Today;
                             }
