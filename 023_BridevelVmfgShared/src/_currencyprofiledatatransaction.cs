@@ -227,10 +227,14 @@ namespace Bridevel.Vmfg.Shared
 				+ " from VMFG.CURRENCY_EXCHANGE"
 				+ " where CURRENCY_ID = ? and EFFECTIVE_DATE <= ? order by EFFECTIVE_DATE desc");
 
-			// currTable is created once, outside this loop, so currencies and rates found for an
-			// earlier entry are reused by later entries in the same save.
+			// currTable is created once, outside this loop, and is cleared for each entry so that
+			// currencies and rates are resolved for that entry alone.
 			foreach(DataRow currdr in currencyDataSet.Tables[0].Select(null, "ENTRY_NO ASC"))
 			{
+				currTable.Clear();
+				foundEuro = false;
+				decimalAmts = false;
+				useDocSellRates = true;
 				// Get current row
 				string docCurrencyID = currdr.ToString("DOCUMENT_CURR_ID");
 				string type = currdr.ToString("DOCUMENT_TYPE");
@@ -249,9 +253,8 @@ namespace Bridevel.Vmfg.Shared
 						tableName = "LABOR_TICKET_CURR";
 						whereClause = " where TRANSACTION_ID = ?";
 						keyColumn = "TRANSACTION_ID";
-						// decimalAmts and useDocSellRates are never reset, so once a labor ticket
-						// has been seen, later customer orders in the same set are also written in
-						// labor-ticket form.
+						// decimalAmts and useDocSellRates are reset at the start of each entry, so
+						// the labor-ticket form applies only to this entry.
 						decimalAmts = true;
 						useDocSellRates = false;
 						if(currdr.IsNull("DOCUMENT_CURR_ID")) // Average-cost labor tickets have no currency data
@@ -295,6 +298,10 @@ namespace Bridevel.Vmfg.Shared
 				}
 				// FillDataSet into the same named table on each row; Select sorts by ID so
 				// loopItem walks the currencies in order.
+				if(ds.Tables.Contains("CURRENCIES"))
+				{
+					ds.Tables["CURRENCIES"].Clear();
+				}
 				q1.FillDataSet(ds, "CURRENCIES");
 				// Get number of rows for loop
 				int nbrRows = ds.Tables["CURRENCIES"].Rows.Count;
