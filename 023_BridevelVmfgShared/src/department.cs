@@ -209,8 +209,10 @@ namespace Bridevel.Vmfg.Shared
 				if(dataRow.IsNull("DEFAULT_DEPARTMENT"))
 				{
 					// Putting back the original value raises this handler again, which ends here
-					// when the original is not null. On a new row the original may be null.
-					dataRow["DEFAULT_DEPARTMENT"] = dataRow.ToOrigObject("DEFAULT_DEPARTMENT");
+					// as the original is not null. A null original, as on a new row, is left alone.
+					object originalValue = dataRow.ToOrigObject("DEFAULT_DEPARTMENT");
+					if(originalValue != null && originalValue != DBNull.Value)
+						dataRow["DEFAULT_DEPARTMENT"] = originalValue;
 				}
 			}
 		}
