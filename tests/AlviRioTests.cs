@@ -81,6 +81,41 @@ namespace Tests
 			}
 		}
 
+		/// <summary>A vendor with VENDOR_CONTACT and VEND_CONTACT children made here instead of read from a database.</summary>
+		class InMemoryVendor : Bridevel.Vmfg.Purchasing.Vendor
+		{
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable vendor = new DataTable("VENDOR");
+				vendor.Columns.Add(new DataColumn("ID", typeof(string)));
+				vendor.PrimaryKey = new System.Data.DataColumn[] { vendor.Columns["ID"] };
+				dataSet.Tables.Add(vendor);
+				foreach (string name in new[] { "VENDOR_CONTACT", "VEND_CONTACT" })
+				{
+					DataTable contact = new DataTable(name);
+					contact.Columns.Add(new DataColumn("VENDOR_ID", typeof(string)));
+					contact.Columns.Add(new DataColumn("CONTACT_NO", typeof(int)));
+					contact.Columns.Add(new DataColumn("CONTACT_ID", typeof(string)));
+					contact.PrimaryKey = new System.Data.DataColumn[] { contact.Columns["VENDOR_ID"], contact.Columns["CONTACT_NO"] };
+					dataSet.Tables.Add(contact);
+					dataSet.Relations.Add(name, vendor.Columns["ID"], contact.Columns["VENDOR_ID"]);
+				}
+			}
+		}
+
+		[Fact]
+		public void NewVendContactRowsOfOneVendorGetTheirOwnNumbers()
+		{
+			using (InMemoryVendor vendor = new InMemoryVendor())
+			{
+				vendor.Tables["VENDOR"].Rows.Add("V1");
+				vendor.NewVendorContactRow("V1");
+				Assert.Equal(2, vendor.NewVendContactRow("C1", "V1").ToInt32("CONTACT_NO"));
+				Assert.Equal(3, vendor.NewVendContactRow("C2", "V1").ToInt32("CONTACT_NO"));
+			}
+		}
+
 		/// <summary>A NOTATION table made here instead of read from a database.</summary>
 		class InMemoryNotation : AlviRio.Notation
 		{
@@ -136,6 +171,67 @@ namespace Tests
 				item["CLASS_NAME"] = "Bridevel.Vfin.Forms.OrderForm";
 				Assert.Equal("VFIN", item.ToString("INSTANCE_TYPE"));
 			}
+		}
+
+		/// <summary>A DEPARTMENT table made here instead of read from a database.</summary>
+		class InMemoryDepartment : Bridevel.Vmfg.Shared.Department
+		{
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable table = new DataTable("DEPARTMENT");
+				table.Columns.Add(new DataColumn("ID", typeof(string)));
+				table.Columns.Add(new DataColumn("DEFAULT_DEPARTMENT", typeof(string)));
+				dataSet.Tables.Add(table);
+			}
+		}
+
+		[Fact]
+		public void ClearingTheDefaultDepartmentPutsBackTheStoredValueAndLeavesANewRowEmpty()
+		{
+			using (InMemoryDepartment department = new InMemoryDepartment())
+			{
+				DataRow stored = department.NewDepartmentRow("D1");
+				stored["DEFAULT_DEPARTMENT"] = "Y";
+				stored.AcceptChanges();
+				stored["DEFAULT_DEPARTMENT"] = DBNull.Value;
+				Assert.Equal("Y", stored.ToString("DEFAULT_DEPARTMENT"));
+				DataRow added = department.NewDepartmentRow("D2");
+				added["DEFAULT_DEPARTMENT"] = "N";
+				added["DEFAULT_DEPARTMENT"] = DBNull.Value;
+				Assert.True(added.IsNull("DEFAULT_DEPARTMENT"));
+			}
+		}
+
+		/// <summary>The VAT save rules, run on rows made here.</summary>
+		class VatSaveRules : Bridevel.Vmfg.Shared.VatDataDocument
+		{
+			public void SaveRow(DataRow row) => OnSaveRow("VAT", row);
+		}
+
+		[Fact]
+		public void ANewVatRateKeepsItsEffectiveDateAndGetsTodayOnlyWithoutOne()
+		{
+			DataSet dataSet = new DataSet();
+			DataTable table = new DataTable("VAT");
+			table.Columns.Add(new DataColumn("CODE", typeof(string)));
+			table.Columns.Add(new DataColumn("EFFECTIVE_DATE", typeof(DateTime)));
+			table.Columns.Add(new DataColumn("TAX_PERCENT", typeof(decimal)));
+			dataSet.Tables.Add(table);
+			DataRow dated = (DataRow)table.NewRow();
+			dated["CODE"] = "V20";
+			dated["EFFECTIVE_DATE"] = new DateTime(2026, 1, 5);
+			dated["TAX_PERCENT"] = 20m;
+			table.Rows.Add(dated);
+			DataRow undated = (DataRow)table.NewRow();
+			undated["CODE"] = "V7";
+			undated["TAX_PERCENT"] = 7m;
+			table.Rows.Add(undated);
+			VatSaveRules rules = new VatSaveRules();
+			rules.SaveRow(dated);
+			rules.SaveRow(undated);
+			Assert.Equal(new DateTime(2026, 1, 5), dated["EFFECTIVE_DATE"]);
+			Assert.Equal(DateTime.Today, undated["EFFECTIVE_DATE"]);
 		}
 	}
 }
