@@ -242,9 +242,8 @@ namespace Bridevel.Vmfg.Purchasing
       }
       foreach (Bridevel.Data.DataRow vendContactDataRow in base.Tables["VEND_CONTACT"].Rows)
       {
-        if (vendContactDataRow.RowState != System.Data.DataRowState.Deleted
-          && string.Equals(vendorID, vendContactDataRow["VENDOR_ID"].ToString()))
-          contactNo = Math.Max(contactNo, vendContactDataRow.ToInt32("CONTACT_NO"));
+        if (!vendContactDataRow.IsDeleted && vendContactDataRow.ToString("VENDOR_ID") == vendorID)
+          contactNo = System.Math.Max(contactNo, vendContactDataRow.ToInt32("CONTACT_NO"));
       }
 
       Bridevel.Data.DataRow newVendorContactDataRow = (Bridevel.Data.DataRow)base.Tables["VEND_CONTACT"].NewRow();

@@ -131,7 +131,7 @@ namespace Bridevel.Vmfg.Shared
             if (keyValues.Length > 2) organization = (string)keyValues[2];
             if (keyValues.Length > 3) filename = (string)keyValues[3];
             if (keyValues.Length > 4) notes = (string)keyValues[4];
-            string arguments = string.Format("{0}", bodNoun + ","
+            string arguments = bodNoun + ","
                 + bodID + ","
                 + string.Empty + ","
                 + bodAction + ","
@@ -146,7 +146,7 @@ namespace Bridevel.Vmfg.Shared
                 + string.Empty + "," //Optional Parameter-Value
                 + string.Empty + "," //Optional Expression
                 + string.Empty + "," //Optional Expression-Element-Name
-                + string.Empty);
+                + string.Empty;
 
             string args = "\"" + vmfgCommandLine + arguments + "\"";
             p = new Process();

@@ -2402,10 +2402,7 @@ namespace Bridevel.Data
             }
             return command;
         }
-		///////////////////////////////////////////////////////////////////////////////
-		/// <summary>Create a command whose (?) placeholders are bound, in order, to
-		/// the given string values.</summary>
-		///////////////////////////////////////////////////////////////////////////////
+		/// <summary>Whether the reader has a column of that name, in any case.</summary>
 		private static bool HasColumn(IDataReader reader, string name)
 		{
 			for (int i = 0; i < reader.FieldCount; i++)
@@ -2417,6 +2414,10 @@ namespace Bridevel.Data
 			}
 			return false;
 		}
+		///////////////////////////////////////////////////////////////////////////////
+		/// <summary>Create a command whose (?) placeholders are bound, in order, to
+		/// the given string values.</summary>
+		///////////////////////////////////////////////////////////////////////////////
 		private IDbCommand GetNewParameterizedCommand(string sqlCommand, params string[] values)
 		{
 			IDbCommand command = GetNewCommand(sqlCommand);
