@@ -13,6 +13,9 @@ classes=$(csharp -e 'foreach (var t in System.Reflection.Assembly.LoadFrom("bin/
 log=/tmp/lorlerex-tests.log; : > "$log"
 for class in $classes; do
   echo "== $class" | tee -a "$log"
+  # Emptied here, not only by the runner's redirection: that runs in the background, and the check below
+  # must not find the previous class's "testSuiteFinished" and end this runner 30 s in.
+  : > "$log.class"
   mono "$runner" bin/Tests.dll -noshadow -parallel none -teamcity -class "$class" "$@" > "$log.class" 2>&1 &
   pid=$!; waited=0
   while kill -0 "$pid" 2>/dev/null && [ "$waited" -lt 1800 ]; do
@@ -26,7 +29,7 @@ for class in $classes; do
   grep -q "testSuiteFinished.*name='[^']*Tests.dll'" "$log.class" ||
     echo "##teamcity[testFailed name='$class: the runner ended before its tests did']" >> "$log.class"
   cat "$log.class" >> "$log"
-  grep -E "testFailed" "$log.class" | sed -E "s/.*name='([^']*)'( message='([^']{0,1500}))?.*/  FAIL \1\n    \3/; s/\|n/\n    /g" || true
+  grep -E "testFailed" "$log.class" | sed -E "s/.*name='([^']*)'( (message|details)='([^']{0,1500}))?.*/  FAIL \1\n    \4/; s/\|n/\n    /g" || true
 done
 python3 - "$log" <<'PY'
 import re, sys
