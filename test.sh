@@ -29,7 +29,7 @@ for class in $classes; do
   grep -q "testSuiteFinished.*name='[^']*Tests.dll'" "$log.class" ||
     echo "##teamcity[testFailed name='$class: the runner ended before its tests did']" >> "$log.class"
   cat "$log.class" >> "$log"
-  grep -E "testFailed" "$log.class" | sed -E "s/.*name='([^']*)'( (message|details)='([^']{0,1500}))?.*/  FAIL \1\n    \4/; s/\|n/\n    /g" || true
+  grep -E "testFailed" "$log.class" | sed -E "s/.*name='([^']*)'( details='([^']{0,1500}))?.*/  FAIL \1\n    \3/; s/\|n/\n    /g" || true
 done
 python3 - "$log" <<'PY'
 import re, sys
