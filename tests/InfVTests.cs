@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// One database per test, made from the shipped 011_InfVx86Connector/schema/infv_postgres.sql in the PostgreSQL at
+	/// One database per test, made from the shipped InfVx86Connector/schema/infv_postgres.sql in the PostgreSQL at
 	/// 127.0.0.1 (CONNECTOR_TEST_PGHOST/PGPORT; user postgres, trust auth). The helper reaches it as the ERP's data
 	/// layer does in legacy Oracle mode: provider Oracle, data source "server/database", through the Oracle stand-in
 	/// and a TNSNAMES.ORA entry (TNS_ADMIN) naming the database; it logs on as the role infv_sysadm.
