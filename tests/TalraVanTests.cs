@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using TalraVan.Exceptions;
 using TalraVan.Models;
 using TalraVan.Models.Import;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using Xunit;

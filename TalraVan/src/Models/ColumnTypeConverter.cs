@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using TalraVan.Exceptions;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 using TalraVan.Resources;
 
 namespace TalraVan.Models

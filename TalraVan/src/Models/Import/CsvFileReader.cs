@@ -1,6 +1,6 @@
 using CsvHelper;
 using Serilog;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using CsvHelper;
 using CsvHelper.Configuration;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 
 namespace TalraVan.Models.Import
 {

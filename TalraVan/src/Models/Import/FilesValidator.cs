@@ -5,7 +5,7 @@ using CsvHelper;
 using TalraVan.Exceptions;
 using TalraVan.Resources;
 using System.Linq;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 
 namespace TalraVan.Models.Import
 {

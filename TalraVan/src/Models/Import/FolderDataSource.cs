@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using TalraVan.Exceptions;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 using TalraVan.Resources;
 using TalraVan.Utils;
 using Util = TalraVan.Utils.Util;

@@ -1,5 +1,5 @@
 using TalraVan.DataContract;
-using TalraVan.Models.Import.Intrefaces;
+using TalraVan.Models.Import.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

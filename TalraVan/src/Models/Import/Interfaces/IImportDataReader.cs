@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace TalraVan.Models.Import.Intrefaces
+namespace TalraVan.Models.Import.Interfaces
 {
 	/// <summary>
 	/// Reads import rows one at a time. Call OpenAsync before Headers or NextLineAsync. CurrentLine

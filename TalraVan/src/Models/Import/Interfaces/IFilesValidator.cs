@@ -1,7 +1,7 @@
 using System;
 using CsvHelper;
 
-namespace TalraVan.Models.Import.Intrefaces
+namespace TalraVan.Models.Import.Interfaces
 {
     /// <summary>
     /// CheckFiles relies on the reference counts gathered by earlier CheckLine calls.
