@@ -190,16 +190,16 @@ namespace TalroRio
             if (text == null) return null;
 
             text = text.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
-            string text1 = null;
+            string previousText = null;
             // Each pass replaces double spaces with single ones, and the loop stops once a pass no
             // longer shortens the text. For example, five spaces become three, then two, then one.
             while (true)
             {
-                text1 = text;
+                previousText = text;
                 text = text.Replace("  ", " ");
-                if (text1.Length == text.Length) break;
+                if (previousText.Length == text.Length) break;
             }
-            return text1.Trim();
+            return previousText.Trim();
         }
         
         public static string BuildPropertyValue(Dictionary<string, object> properties, params string[] propNames)

@@ -154,16 +154,16 @@ namespace TalroRio.View
 					}
 				})));
 
-		private static void OnRichTextBoxTextChanged(object obj2, TextChangedEventArgs e2)
+		private static void OnRichTextBoxTextChanged(object sender, TextChangedEventArgs e)
 		{
 			lock (LockObj)
 			{
-				RichTextBox richTextBox2 = obj2 as RichTextBox;
-				if (richTextBox2 != null)
+				RichTextBox richTextBox = sender as RichTextBox;
+				if (richTextBox != null)
 				{
-					var s = new TextRange(richTextBox2.Document.ContentStart, richTextBox2.Document.ContentEnd).Text;
-					if (GetDocumentText(richTextBox2) != s)
-						SetDocumentText(richTextBox2, s);
+					var s = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd).Text;
+					if (GetDocumentText(richTextBox) != s)
+						SetDocumentText(richTextBox, s);
 				}
 			}
 		}

@@ -766,8 +766,8 @@ namespace TalraVan.Models.Import
                // Only Id is needed here, but the whole profile is deserialized. Malformed JSON, a
                // null document or an empty Id all give null, and every exception is swallowed, so
                // callers cannot tell a bad profile from one without an Id.
-               string str = JsonConvert.DeserializeObject<JsonSettings>(config)?.Id;
-               return !string.IsNullOrEmpty(str) ? new SyncId?(new SyncId(str)) : new SyncId?();
+               string id = JsonConvert.DeserializeObject<JsonSettings>(config)?.Id;
+               return !string.IsNullOrEmpty(id) ? new SyncId?(new SyncId(id)) : new SyncId?();
            }
            catch
            {
