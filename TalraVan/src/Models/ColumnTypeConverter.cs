@@ -71,8 +71,7 @@ namespace TalraVan.Models
             {
                 // Commas become dots, so "1,5" parses as 1.5. With grouping, "1,234.5" turns into
                 // "1.234.5", fails here and falls through to the current-culture attempt.
-                var n = Decimal.Parse(input.Replace(",", "."), numberStyle, NumberInfoDot);
-                return n;
+                return Decimal.Parse(input.Replace(",", "."), numberStyle, NumberInfoDot);
             }
             catch
             {
@@ -83,8 +82,7 @@ namespace TalraVan.Models
             {
                 // Fallback that parses the untouched input with the current culture. Failure
                 // aborts the line and reports the original text.
-                var n = Decimal.Parse(input, numberStyle);
-                return n;
+                return Decimal.Parse(input, numberStyle);
             }
             catch (Exception ex)
             {
