@@ -198,7 +198,7 @@ namespace Tests
                 Assert.Equal(info.FilterGroups.Length, roleGroups.Length);
                 var adMembers = ADIntegrationHelper.BuildADMembersList(ADIntegrationHelper.FilterADUsersByRoles(reader.Users, roleGroups), info, null);
                 users = ADIntegrationHelper.BuildSyncUsersList(orgMembers, adMembers, null);
-                var adRoles = ADIntegrationHelper.BuilOrgRolesList(ADIntegrationHelper.BuildGroupsWithADMembers(groups, g => paths.Contains(g.Path)));
+                var adRoles = ADIntegrationHelper.BuildOrgRolesList(ADIntegrationHelper.BuildGroupsWithADMembers(groups, g => paths.Contains(g.Path)));
                 roles = ADIntegrationHelper.BuildSyncRolesList(_fx.Wcf.GetOrgRolesAsync().Roles ?? new OrgRole[0], adRoles, orgMembers)
                     .Select(ADIntegrationHelper.BuildSyncOrgRoleInfo)
                     .Where(m => m.SyncAction == SyncOrgRoleAction.Create || m.SyncAction == SyncOrgRoleAction.DeleteLocal

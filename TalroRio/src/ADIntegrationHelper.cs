@@ -729,7 +729,7 @@ namespace TalroRio
             return false;
         }
         
-        public static OrgRole[] BuilOrgRolesList(List<ADGroupWithADUsers> groups)
+        public static OrgRole[] BuildOrgRolesList(List<ADGroupWithADUsers> groups)
         {
             return groups?.Select(m => BuildOrgRole(m)).ToArray() ?? new OrgRole[0];
         }

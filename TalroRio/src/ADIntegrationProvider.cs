@@ -159,7 +159,7 @@ namespace TalroRio
 					// find roles syncs
 					var adRolesWithMembers = ADIntegrationHelper.BuildGroupsWithADMembers(adReaderGroups, g => rolesPathSet.Contains(g.Path));
 					GetOrgRolesResult roles = await AsyncServiceClient.GetOrgRolesAsync();
-					var syncRolesList = ADIntegrationHelper.BuildSyncRolesList(roles.Roles ?? new OrgRole[0], ADIntegrationHelper.BuilOrgRolesList(adRolesWithMembers), orgMembers);
+					var syncRolesList = ADIntegrationHelper.BuildSyncRolesList(roles.Roles ?? new OrgRole[0], ADIntegrationHelper.BuildOrgRolesList(adRolesWithMembers), orgMembers);
 					// Each role is tested alone, so only roles with a real change are sent; a role
 					// whose only action is an empty update is dropped here.
 					syncRoles = syncRolesList.Select(m => ADIntegrationHelper.BuildSyncOrgRoleInfo(m)).Where(m => ShouldSyncRoles(new[] { m })).ToArray();
