@@ -17,8 +17,8 @@ namespace TalraVan.Utils
 				// Relative paths are resolved against the current directory before taking the
 				// root.
 				var drive = Path.GetPathRoot(new FileInfo(path).FullName);
-				var m = DriveInfo.GetDrives().FirstOrDefault(d => string.Equals(d.Name, drive, StringComparison.InvariantCultureIgnoreCase));
-				return m?.DriveType == DriveType.Network;
+				var driveInfo = DriveInfo.GetDrives().FirstOrDefault(d => string.Equals(d.Name, drive, StringComparison.InvariantCultureIgnoreCase));
+				return driveInfo?.DriveType == DriveType.Network;
 			}
 			catch
 			{

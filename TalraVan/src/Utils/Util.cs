@@ -238,8 +238,8 @@ namespace TalraVan.Utils
         {
             // Cuts the path at the first '*' and keeps everything up to and including the last
             // backslash before it as the directory.
-            var q = path.Substring(0, path.IndexOf("*"));
-            var directory = q.LastIndexOf("\\") >= 0 ? q.Substring(0, q.LastIndexOf("\\") + 1) : q;
+            var beforeWildcard = path.Substring(0, path.IndexOf("*"));
+            var directory = beforeWildcard.LastIndexOf("\\") >= 0 ? beforeWildcard.Substring(0, beforeWildcard.LastIndexOf("\\") + 1) : beforeWildcard;
             wildcard = path.Substring(directory.Length, path.Length - directory.Length);
             directory_tmp = directory;
         }
