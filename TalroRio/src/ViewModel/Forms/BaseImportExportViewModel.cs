@@ -249,7 +249,7 @@ namespace TalroRio.ViewModel.Forms
             // Only the first config with this job's id that yields a run time is used. A null
             // config list, no match, or settings with neither section all show the "Not scheduled"
             // text.
-            var y = SyncItemsContainerHolder.Instance.DataSyncConfigs == null
+            return SyncItemsContainerHolder.Instance.DataSyncConfigs == null
                 ? NotScheduledText
                 : SyncItemsContainerHolder.Instance.DataSyncConfigs
                     .Where(x => x.SyncId == JsonSettingsId)
@@ -260,7 +260,6 @@ namespace TalroRio.ViewModel.Forms
                                      ? GetNextRunTime(i.settings.ImportSettings, i.config)
                                      : null)
                     .FirstOrDefault(r => r != null) ?? NotScheduledText;
-            return y;
         }
 
         private string GetNextRunTime(JsonBaseSettings settings, SyncConfig config)
