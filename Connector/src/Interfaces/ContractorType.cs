@@ -31,7 +31,7 @@ namespace Connector.Interfaces {
 		IndividualEntrepreneur = 5,
 
 		// Other spellings read by callers (same values). Employee and Supplier are the legal-form
-		// labels of the contractor switch (014 OneSProviderService.15) beside Person.
+		// labels of the contractor switch (OneSConnector's OneSProviderService.AddContractor) beside Person.
 		Unknown = None,
 		Company = Separate,
 		OutletDivision = Separate,
