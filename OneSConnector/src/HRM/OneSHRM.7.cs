@@ -1,6 +1,0 @@
-namespace OneSConnector.HRM
-{
-    public static partial class OneSHRM
-    {
-    }
-}
