@@ -23,7 +23,7 @@ namespace OneSConnector
                 var document = connection.Connection.Документы.РеализацияТоваровУслуг.НайтиПоНомеру(number, DateTime.Now);
                 // The found document counts only if its stored number equals the requested one
                 // after trimming both, so a near match is never returned.
-                return OneSExtentions.IsEmptyRef(document) || document.Номер == null || document.Номер.ToString().Trim() != number.Trim()
+                return OneSExtensions.IsEmptyRef(document) || document.Номер == null || document.Номер.ToString().Trim() != number.Trim()
                     ? null
                     : document;
             }

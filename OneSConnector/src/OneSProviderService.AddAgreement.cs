@@ -17,7 +17,7 @@ namespace OneSConnector
         /// </summary>
         private string AddContractorAgreement(IOneSConnection connection, string organizationCode, dynamic contractor, CreateSaleOfServicesAgreementParams defaultAgreement)
         {
-            if (OneSExtentions.IsEmptyRef(contractor)) return null;
+            if (OneSExtensions.IsEmptyRef(contractor)) return null;
             dynamic _manager = connection.Connection.Справочники.ДоговорыКонтрагентов.СоздатьЭлемент();
             try
             {

@@ -13,7 +13,7 @@ namespace OneSConnector
         internal string FindContractorAgreementCode(IOneSConnection connection, dynamic contractor, string agreementPrefix)
         {
             // An empty contractor reference returns null before any query is made.
-            if (OneSExtentions.IsEmptyRef(contractor))
+            if (OneSExtensions.IsEmptyRef(contractor))
                 return null;
 
             List<AgreementInfo> agreementInfos = new List<AgreementInfo>();

@@ -110,7 +110,7 @@ namespace OneSConnector
 
                 try
                 {
-                    if (OneSExtentions.IsEmptyRef(contractor))
+                    if (OneSExtensions.IsEmptyRef(contractor))
                     {
                         // The predefined private-person contractor is never created here. It must
                         // already exist in the database.
@@ -130,7 +130,7 @@ namespace OneSConnector
                         // empty result means the insert did not produce a record that can be
                         // found.
                         contractor = oneSConn.Connection.Справочники.Контрагенты.НайтиПоКоду(id);
-                        if (OneSExtentions.IsEmptyRef(contractor))
+                        if (OneSExtensions.IsEmptyRef(contractor))
                         {
                             throw new Exception($"Контрагент не найден по ИНН {sale.ContractorINN} и названию {contractorName}, и не может быть создан.");
                         }

@@ -21,7 +21,7 @@ namespace OneSConnector
             {
                 // An empty 1C reference counts as absent, so the act is looked up by number in
                 // that case too.
-                if (OneSExtentions.IsEmptyRef(actDocument))
+                if (OneSExtensions.IsEmptyRef(actDocument))
                     actDocument = FindSaleOfServicesDocumentByNumber(connection, result.ActCode);
 
                 if (actDocument == null)
@@ -42,7 +42,7 @@ namespace OneSConnector
                 dynamic EDORecord = connection.Connection.ИнтерфейсДокументовЭДО.ПодготовитьДанныеДляЗаполненияДокументов(structureForFillingDocuments);
 
                 dynamic TableEDO = EDORecord.ТаблицаЭД;
-                if (!OneSExtentions.IsNullRef(TableEDO))
+                if (!OneSExtensions.IsNullRef(TableEDO))
                 {
                     // Only the first row of the table is used; later rows are ignored.
                     foreach ( var row in TableEDO )

@@ -3,7 +3,7 @@ using Connector.Server;
 using OneSConnector;
 using System;
 using System.Linq;
-using static OneSConnector.OneSExtentions;
+using static OneSConnector.OneSExtensions;
 
 namespace OneSConnector
 {
@@ -133,7 +133,7 @@ namespace OneSConnector
         /// </summary>
         internal static string EnsureUpdDocuments(IOneSConnection connection, dynamic actRef, string actCode, bool isFl)
         {
-            if (OneSExtentions.IsEmptyRef(actRef))
+            if (OneSExtensions.IsEmptyRef(actRef))
             {
                 throw new Exception($"Акт реализации товаров и услуг '{actCode}' не найден для оформления УПД");
             }
@@ -187,7 +187,7 @@ namespace OneSConnector
 
             // An invoice marked for deletion counts as missing, so a new one is created next to it
             // rather than the deleted one being reused.
-            if (OneSExtentions.IsEmptyRef(invoice.Value) || invoice.Get("ПометкаУдаления").AsBool())
+            if (OneSExtensions.IsEmptyRef(invoice.Value) || invoice.Get("ПометкаУдаления").AsBool())
             {
                 operationCode = null;
                 return false;

@@ -16,7 +16,7 @@ namespace OneSConnector
             // raised.
             try
             {
-                return !OneSExtentions.IsEmptyRef((dynamic)actRef)
+                return !OneSExtensions.IsEmptyRef((dynamic)actRef)
                        && ComObjectAccessor
                               .With(actRef, null)
                               .Get("ЭтоУниверсальныйДокумент")
@@ -166,7 +166,7 @@ namespace OneSConnector
 
             try
             {
-                if (OneSExtentions.IsEmptyRef((dynamic)actRef))
+                if (OneSExtensions.IsEmptyRef((dynamic)actRef))
                 {
                     result.XMLDocument.PdfError = "Акт '" + result.ActCode + "' не найден";
                     return;

@@ -68,12 +68,12 @@ namespace OneSConnector
                 {
                     // An empty main-account reference leads to creating a new account instead of
                     // editing one.
-                    var bcount = OneSExtentions.IsEmptyRef(ct.ОсновнойБанковскийСчет) ? null : ct.ОсновнойБанковскийСчет.ПолучитьОбъект();
+                    var bcount = OneSExtensions.IsEmptyRef(ct.ОсновнойБанковскийСчет) ? null : ct.ОсновнойБанковскийСчет.ПолучитьОбъект();
 
                     if (bcount != null)
                     {
                         // банк
-                        var bank = OneSExtentions.IsEmptyRef(bcount.Банк) ? null : bcount.Банк.ПолучитьОбъект();
+                        var bank = OneSExtensions.IsEmptyRef(bcount.Банк) ? null : bcount.Банк.ПолучитьОбъект();
 
                         // A missing bank counts as a change, so an empty bank reference is
                         // replaced by the one found by BIK.
@@ -84,7 +84,7 @@ namespace OneSConnector
                         }
 
                         // валюта
-                        var rub = OneSExtentions.IsEmptyRef(bcount.ВалютаДенежныхСредств) ? null : bcount.ВалютаДенежныхСредств.ПолучитьОбъект();
+                        var rub = OneSExtensions.IsEmptyRef(bcount.ВалютаДенежныхСредств) ? null : bcount.ВалютаДенежныхСредств.ПолучитьОбъект();
 
                         if (param.AccountNo != null && bcount.НомерСЧета != param.AccountNo)
                         {

@@ -95,7 +95,7 @@ namespace OneSConnector
                                         invoice.ContractorName))
                                 : connection.Connection.Справочники.Контрагенты.НайтиПоКоду(invoice.ContractorId);
                             currentOperation = $"find contractor  {invoice?.ContractorId}, {invoice?.ContractorName} result: {contractor != null}";
-                            if (OneSExtentions.IsEmptyRef(contractor))
+                            if (OneSExtensions.IsEmptyRef(contractor))
                                 throw new Exception("Контрагент не найден: Id: " + invoice.ContractorId + ", Name: " + invoice.ContractorName);
                             // The operation type is changed only when one is given. Otherwise the
                             // document keeps the default that СоздатьДокумент set.

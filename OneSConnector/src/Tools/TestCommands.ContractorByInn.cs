@@ -21,7 +21,7 @@ namespace OneSConnector.Tools
                 var contractor = connection.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", inn);
                 // The lookup goes on even when the contractor is not found, so the agreement
                 // lookup is also exercised with an empty reference.
-                Console.WriteLine($" Contractor is found: {!OneSExtentions.IsEmptyRef(contractor)}.");
+                Console.WriteLine($" Contractor is found: {!OneSExtensions.IsEmptyRef(contractor)}.");
 
                 // Находим код договора с контрагентом:
                 var stopwatch = Stopwatch.StartNew();
@@ -35,7 +35,7 @@ namespace OneSConnector.Tools
                 var contractorAgreement =
                     connection.Connection.Справочники.ДоговорыКонтрагентов.НайтиПоКоду(contractorAgreementCode);
 
-                Console.WriteLine($" Contractor agreement is found: {!OneSExtentions.IsEmptyRef(contractorAgreement)}.");
+                Console.WriteLine($" Contractor agreement is found: {!OneSExtensions.IsEmptyRef(contractorAgreement)}.");
             }
         }
 
@@ -71,7 +71,7 @@ namespace OneSConnector.Tools
                 var contractor = connection.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", inn);
                 // Stop when no contractor has this INN, so that ПолучитьОбъект is never called on
                 // an empty reference.
-                if (OneSExtentions.IsEmptyRef(contractor))
+                if (OneSExtensions.IsEmptyRef(contractor))
                 {
                     Console.WriteLine(" Контрагент не найден.");
                     return;

@@ -30,7 +30,7 @@ namespace OneSConnector.Tools
                     .ПодготовитьДанныеДляЗаполненияДокументов(prepParam);
 
                 dynamic table = prepareResult.ТаблицаЭД;
-                if (OneSExtentions.IsNullRef(table))
+                if (OneSExtensions.IsNullRef(table))
                 {
                     SafePrint("  ТаблицаЭД пуста. [ТекстОшибки]",
                         () => (string)prepareResult.ТекстОшибки?.ToString());

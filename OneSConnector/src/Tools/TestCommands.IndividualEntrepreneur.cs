@@ -54,7 +54,7 @@ namespace OneSConnector.Tools
 
                     dynamic contractor = conn.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", inn);
 
-                    if (OneSExtentions.IsEmptyRef(contractor))
+                    if (OneSExtensions.IsEmptyRef(contractor))
                     {
                         var create = providerService.CreateContractor(dataFile, AsIndividual(ContractorType.Ip));
                         Log($" CreateContractor: {create.Error} {create.ErrorMessage} {create.Exception}");

@@ -28,7 +28,7 @@ namespace OneSConnector.Tools
                 dynamic baseDocProp = sel.ДокументОснование;
                 // An empty base reference is excluded first, so its identifier is never compared
                 // with the act's.
-                dynamic isFilledBase = !OneSExtentions.IsEmptyRef(baseDocProp);
+                dynamic isFilledBase = !OneSExtensions.IsEmptyRef(baseDocProp);
                 if (isFilledBase && (string)conn.Connection.Строка(conn.Connection.УникальныйИдентификатор(baseDocProp)) == guid) count++;
             }
             return count;

@@ -22,7 +22,7 @@ namespace OneSConnector.Tools
             try
             {
                 // An empty reference has no object to fetch.
-                if (OneSExtentions.IsEmptyRef(ownerRef))
+                if (OneSExtensions.IsEmptyRef(ownerRef))
                 {
                     Console.WriteLine(" Тестовый юр. адрес: " + title + " — ссылка пустая, пропускаем.");
                     return;

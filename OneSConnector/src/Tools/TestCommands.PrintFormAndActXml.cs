@@ -23,7 +23,7 @@ namespace OneSConnector.Tools
                 // The search is made relative to the current date, so which act a given number
                 // resolves to depends on when the command runs.
                 var docRef = conn.Connection.Документы.РеализацияТоваровУслуг.НайтиПоНомеру(number, DateTime.Now);
-                if (OneSExtentions.IsEmptyRef(docRef))
+                if (OneSExtensions.IsEmptyRef(docRef))
                 {
                     Console.WriteLine(" Акт '" + number + "' не найден.");
                     return;

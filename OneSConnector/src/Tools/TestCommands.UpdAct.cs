@@ -39,7 +39,7 @@ namespace OneSConnector.Tools
                 dynamic doc = conn.Connection.Документы.РеализацияТоваровУслуг.НайтиПоНомеру(res.ActCode, res.ActDate ?? DateTime.Now);
                 // A failed number search returns an empty reference, not null, so a null check
                 // would miss it.
-                if (OneSExtentions.IsEmptyRef(doc))
+                if (OneSExtensions.IsEmptyRef(doc))
                 { Console.WriteLine(" Акт '" + res.ActCode + "' не найден."); return; }
                 SafePrint(" [ЭтоУниверсальныйДокумент]", () => ((bool)doc.ЭтоУниверсальныйДокумент).ToString());
                 TrySetLegalAddress(conn, doc.Организация, conn.Connection.Справочники.ВидыКонтактнойИнформации.ЮрАдресОрганизации, "организация");

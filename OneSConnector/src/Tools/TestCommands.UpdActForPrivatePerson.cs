@@ -45,7 +45,7 @@ namespace OneSConnector.Tools
                 // no date, the current date is used, which can miss an act dated in another
                 // period.
                 actRef = connection.Connection.Документы.РеализацияТоваровУслуг.НайтиПоНомеру(res.ActCode, res.ActDate ?? DateTime.Now);
-                if (OneSExtentions.IsEmptyRef(actRef))
+                if (OneSExtensions.IsEmptyRef(actRef))
                 {
                     Console.WriteLine(" Акт '" + res.ActCode + "' не найден.");
                     return;

@@ -1,6 +1,6 @@
 namespace OneSConnector
 {
-    internal static class OneSExtentions
+    internal static class OneSExtensions
     {
         internal static bool IsEmptyRef(dynamic refObject)
         {
