@@ -156,7 +156,7 @@ namespace OneSConnector
                     .Do("Заполнить", new object[] { actRef });
                 // The invoice is saved at the end, only after both codes are set, so it is never
                 // written half-filled.
-                invoice.Set("КодСпособаВыставления", 2);
+                invoice.Set("КодСпособаВыставления", ElectronicIssuanceCode);
                 if (isFl)
                 {
                     invoice.Set("КодВидаОперации", VatFreeBuyerOperationCode);
