@@ -64,11 +64,11 @@ namespace OneSConnector
 
         private static string Coalesce(params string[] items)
         {
-            foreach (var t in items)
+            foreach (var item in items)
             {
                 // Returns the first item that is not null, empty or whitespace. If all are blank
                 // it returns an empty string, never null.
-                if (!string.IsNullOrWhiteSpace(t)) return t;
+                if (!string.IsNullOrWhiteSpace(item)) return item;
             }
 
             return string.Empty;
@@ -122,15 +122,15 @@ namespace OneSConnector
 
         private static string FindNomenclatureCode(IOneSConnection connection, Func<string, bool> filter)
         {
-            dynamic enumeration = connection.Connection.Справочники.Номенклатура.Выбрать();
+            dynamic selection = connection.Connection.Справочники.Номенклатура.Выбрать();
 
-            while (enumeration.Следующий() == true)
+            while (selection.Следующий() == true)
             {
                 // Items marked for deletion are skipped, so only active items can match.
-                if (enumeration.ПометкаУдаления == true) continue;
+                if (selection.ПометкаУдаления == true) continue;
 
-                dynamic code = enumeration.Код;
-                dynamic name = enumeration.Наименование;
+                dynamic code = selection.Код;
+                dynamic name = selection.Наименование;
 
                 // The first matching item wins, so later items with the same name are never
                 // returned.

@@ -52,16 +52,16 @@ namespace OneSConnector
                     }
                     IDictionary<string, EmployeePosition> employeesPositions = OneSHRM.GetEmployeesPosition(connection, date);
                     IDictionary<string, OneSConnector.HRM.PersonDocument> personDocuments = OneSHRM.GetPersonDocuments(connection, date);
-                    IDictionary<string, EmployeeWorkSchedule> workShedules = OneSHRM.GetEmployeesWorkSchedule(connection);
+                    IDictionary<string, EmployeeWorkSchedule> workSchedules = OneSHRM.GetEmployeesWorkSchedule(connection);
                     result.Date = date;
                     // Persons are built from two disjoint sets: every vacation balance first, then
                     // each employee whose code had no balance. The codes set keeps an employee
                     // from appearing twice, and Union also removes equal items, so this set covers
                     // the rest. When withVacationDays is false, the balances are empty and every
                     // employee takes the second branch.
-                    result.Persons = vacationBalances.Select(m => Build(m, employees, employeesPositions, personDocuments, workShedules))
+                    result.Persons = vacationBalances.Select(m => Build(m, employees, employeesPositions, personDocuments, workSchedules))
                                                      .Union(employees.Values.Where(m => !codes.Contains(m.Code))
-                                                           .Select(m => BuildPersonInformation(m, employeesPositions, personDocuments, workShedules))).ToArray();
+                                                           .Select(m => BuildPersonInformation(m, employeesPositions, personDocuments, workSchedules))).ToArray();
                     // OK is set only after all the lookups have succeeded. An exception leaves it
                     // to CatchOneSException.
                     result.Error = OneSError.OK;
@@ -105,7 +105,7 @@ namespace OneSConnector
         private static PersonInformation Build(VacationBalance balance, Dictionary<string, OneSConnector.HRM.Employee> employees,
                                                IDictionary<string, EmployeePosition> employeesPositions,
                                                IDictionary<string, OneSConnector.HRM.PersonDocument> personDocuments,
-                                               IDictionary<string, EmployeeWorkSchedule> workShedules)
+                                               IDictionary<string, EmployeeWorkSchedule> workSchedules)
         {
             PersonInformation result = new PersonInformation()
             {
@@ -129,14 +129,14 @@ namespace OneSConnector
                 result.PositionFullName = employee.BuildPositionFullName();
                 result.RegistrationAddress = employee.RegistrationAddress;
             }
-            FillPersonInformationFields(result, employeesPositions, personDocuments, workShedules);
+            FillPersonInformationFields(result, employeesPositions, personDocuments, workSchedules);
             return result;
         }
 
         private static PersonInformation BuildPersonInformation(OneSConnector.HRM.Employee employee,
                                                                 IDictionary<string, EmployeePosition> employeesPositions,
                                                                 IDictionary<string, OneSConnector.HRM.PersonDocument> personDocuments,
-                                                                IDictionary<string, EmployeeWorkSchedule> workSheduls)
+                                                                IDictionary<string, EmployeeWorkSchedule> workSchedules)
         {
             PersonInformation result = new PersonInformation()
             {
@@ -154,13 +154,13 @@ namespace OneSConnector
                 RegistrationAddress = employee.RegistrationAddress,
             };
 
-            FillPersonInformationFields(result, employeesPositions, personDocuments, workSheduls);
+            FillPersonInformationFields(result, employeesPositions, personDocuments, workSchedules);
             return result;
         }
 
         private static void FillPersonInformationFields(
             PersonInformation result, IDictionary<string, EmployeePosition> employeesPositions,
-            IDictionary<string, OneSConnector.HRM.PersonDocument> personDocuments, IDictionary<string, EmployeeWorkSchedule> workShedules)
+            IDictionary<string, OneSConnector.HRM.PersonDocument> personDocuments, IDictionary<string, EmployeeWorkSchedule> workSchedules)
         {
             // Department, position and full position name from the position lookup overwrite the
             // values copied from the employee record. The employee's own values remain only when
@@ -180,9 +180,9 @@ namespace OneSConnector
                 result.PersonDocument = BuildPersonDocument(document);
             }
 
-            if (workShedules.TryGetValue(result.Code, out EmployeeWorkSchedule sheduleInfo))
+            if (workSchedules.TryGetValue(result.Code, out EmployeeWorkSchedule schedule))
             {
-                result.WorkCalendarName = sheduleInfo.WorkCalendarName;
+                result.WorkCalendarName = schedule.WorkCalendarName;
             }
         }
 

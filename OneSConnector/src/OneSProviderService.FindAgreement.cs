@@ -18,16 +18,16 @@ namespace OneSConnector
 
             List<AgreementInfo> agreementInfos = new List<AgreementInfo>();
 
-            dynamic pustayaSsilka = connection.Connection.Справочники.ДоговорыКонтрагентов.ПустаяСсылка();
+            dynamic emptyParent = connection.Connection.Справочники.ДоговорыКонтрагентов.ПустаяСсылка();
 
             // The empty reference is passed as the parent and the contractor as the owner, so the
             // selection walks that contractor's contracts.
-            dynamic result = connection.Connection.Справочники.ДоговорыКонтрагентов.Выбрать(pustayaSsilka, contractor);
+            dynamic selection = connection.Connection.Справочники.ДоговорыКонтрагентов.Выбрать(emptyParent, contractor);
             try
             {
-                while (result.Следующий() == true)
+                while (selection.Следующий() == true)
                 {
-                    dynamic cur = result;
+                    dynamic cur = selection;
 
 
                     var deleted = cur.ПометкаУдаления;
@@ -55,17 +55,17 @@ namespace OneSConnector
             }
             finally
             {
-                result = null;
-                pustayaSsilka = null;
+                selection = null;
+                emptyParent = null;
             }
 
 
-            AgreementInfo result1 = null;
+            AgreementInfo chosen = null;
 
             if (!string.IsNullOrEmpty(agreementPrefix))
             {
-                var arr = agreementPrefix.Split(';');
-                foreach (var prefix in arr)
+                var prefixes = agreementPrefix.Split(';');
+                foreach (var prefix in prefixes)
                 {
                     // This is a substring match, not a true prefix. Prefixes are tried in their
                     // listed order, and the first one with any match decides.
@@ -74,27 +74,27 @@ namespace OneSConnector
                     {
                         // Null dates sort first, so Last picks the latest dated contract. An
                         // undated one is picked only if every match is undated.
-                        result1 = agreements.OrderBy(m => m.Date).Last();
+                        chosen = agreements.OrderBy(m => m.Date).Last();
                         break;
                     }
                 }
             }
             else
             {
-                result1 = agreementInfos.OrderBy(m => m.Date).LastOrDefault();
+                chosen = agreementInfos.OrderBy(m => m.Date).LastOrDefault();
             }
 
 
-            if (result1 != null)
+            if (chosen != null)
             {
                 // A year below MinYear counts as no date, which covers the empty dates stored in
                 // 1C.
-                if (!result1.Date.HasValue || result1.Date.Value.Year < MinYear)
-                    throw new Exception("У договора " + result1.Name + " с Id " + result1.Id + " не проставлена дата");
+                if (!chosen.Date.HasValue || chosen.Date.Value.Year < MinYear)
+                    throw new Exception("У договора " + chosen.Name + " с Id " + chosen.Id + " не проставлена дата");
 
             }
             // Returns null when there are no contracts or no prefix matches.
-            return result1?.Id;
+            return chosen?.Id;
         }
 
 

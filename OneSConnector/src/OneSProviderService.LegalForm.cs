@@ -26,35 +26,35 @@ namespace OneSConnector
 			{
 				return false;
 			}
-			ComObjectAccessor accessor = ComObjectAccessor.With(conn.Connection, null);
-			ComObjectAccessor accessor2 = ComObjectAccessor.With(contractor, "Контрагент");
-			object value = accessor.Get("Перечисления").Get("ЮридическоеФизическоеЛицо").Get(name).Value;
-			bool flag = false;
+			ComObjectAccessor com = ComObjectAccessor.With(conn.Connection, null);
+			ComObjectAccessor card = ComObjectAccessor.With(contractor, "Контрагент");
+			object legalForm = com.Get("Перечисления").Get("ЮридическоеФизическоеЛицо").Get(name).Value;
+			bool changed = false;
 			// Enum values are compared through their XML string form rather than as COM objects,
 			// so an equal stored value causes no write.
-			if (accessor.Call("XMLСтрока", new object[]
+			if (com.Call("XMLСтрока", new object[]
 			{
-			    accessor2.Get("ЮридическоеФизическоеЛицо").Value
-			}).AsString() != accessor.Call("XMLСтрока", new object[]
+			    card.Get("ЮридическоеФизическоеЛицо").Value
+			}).AsString() != com.Call("XMLСтрока", new object[]
 			{
-			    value
+			    legalForm
 			}).AsString())
 			{
-				accessor2.Set("ЮридическоеФизическоеЛицо", value);
-				flag = true;
+				card.Set("ЮридическоеФизическоеЛицо", legalForm);
+				changed = true;
 			}
 			// The sole-trader attribute is touched only when the catalog metadata defines it.
-			bool asBool = !accessor.Get("Метаданные").Get("Справочники").Get("Контрагенты").Get("Реквизиты").Call("Найти", new object[]
+			bool hasProprietorAttribute = !com.Get("Метаданные").Get("Справочники").Get("Контрагенты").Get("Реквизиты").Call("Найти", new object[]
 			{
 			    "ИндивидуальныйПредприниматель"
 			}).IsEmpty;
 			bool beProprietor = type == ContractorType.SoleProprietor;
-			if (asBool && accessor2.Get("ИндивидуальныйПредприниматель").AsBool() != beProprietor)
+			if (hasProprietorAttribute && card.Get("ИндивидуальныйПредприниматель").AsBool() != beProprietor)
 			{
-				accessor2.Set("ИндивидуальныйПредприниматель", beProprietor);
-				flag = true;
+				card.Set("ИндивидуальныйПредприниматель", beProprietor);
+				changed = true;
 			}
-			return flag;
+			return changed;
 		}
 	}
 }

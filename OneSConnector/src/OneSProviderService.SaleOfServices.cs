@@ -184,7 +184,7 @@ namespace OneSConnector
                     // together with the reference it produces, once the work is done.
                     dynamic doc = oneSConn.Connection.Документы.РеализацияТоваровУслуг.СоздатьДокумент()
                                   ?? throw new Exception("Не удалось создать документ 'РеализацияТоваровУслуг'");
-                    dynamic? dialDoc = null;
+                    dynamic? actRef = null;
                     try
                     {
                         step = "operation";
@@ -255,51 +255,51 @@ namespace OneSConnector
                             step = $"[{lineNumber}]: item start";
                             // The line is added before the nomenclature lookup. A failed lookup
                             // throws, and the whole document is abandoned before it is saved.
-                            dynamic doc_item = doc.Услуги.Добавить();
+                            dynamic serviceLine = doc.Услуги.Добавить();
 
                             step = $"[{lineNumber}]: Find Nomenclature";
                             string nomenclatureId = FindNomenclatureCode(oneSConn, item)
                                                     ?? throw new Exception($"Номенклатура '{item.NomenclatureName}' не найдена");
 
                             step = $"[{lineNumber}]: Nomenclature";
-                            doc_item.Номенклатура = oneSConn.Connection.Справочники.Номенклатура.НайтиПоКоду(nomenclatureId);
+                            serviceLine.Номенклатура = oneSConn.Connection.Справочники.Номенклатура.НайтиПоКоду(nomenclatureId);
 
                             step = $"[{lineNumber}]: Description";
-                            doc_item.Содержание = item.Description ?? "";
+                            serviceLine.Содержание = item.Description ?? "";
 
                             step = $"[{lineNumber}]: Quantity";
-                            doc_item.Количество = item.Quantity.GetValueOrDefault();
+                            serviceLine.Количество = item.Quantity.GetValueOrDefault();
 
                             step = $"[{lineNumber}]: Price";
-                            doc_item.Цена = item.Price.GetValueOrDefault();
+                            serviceLine.Цена = item.Price.GetValueOrDefault();
 
                             step = $"[{lineNumber}]: Total";
                             // Total, when given, wins over the computed value. Otherwise a missing
                             // quantity counts as 1 and a missing price as 0: with quantity 3 and
                             // price 150 the total is 450, and with only price 150 it is 150.
-                            doc_item.Сумма = item.Total ?? (item.Quantity ?? 1) * (item.Price ?? 0);
+                            serviceLine.Сумма = item.Total ?? (item.Quantity ?? 1) * (item.Price ?? 0);
 
                             step = $"[{lineNumber}]: NDSRate";
 
-                            doc_item.СтавкаНДС = OneSEnumerations.FindEnumerationByName(oneSConn.Connection.Перечисления.СтавкиНДС,
+                            serviceLine.СтавкаНДС = OneSEnumerations.FindEnumerationByName(oneSConn.Connection.Перечисления.СтавкиНДС,
                                 item.NDSRate ?? WithoutVatRateName);
 
                             step = $"[{lineNumber}]: NDSTotal";
                             // The VAT amount is not computed from the rate. A missing NDSTotal is
                             // written as 0.
-                            doc_item.СуммаНДС = item.NDSTotal ?? 0;
+                            serviceLine.СуммаНДС = item.NDSTotal ?? 0;
 
                             step = $"[{lineNumber}]: NomenclatureGroup";
-                            doc_item.Субконто = oneSConn.Connection.Справочники.НоменклатурныеГруппы.НайтиПоНаименованию(item.NomenclatureGroup);
+                            serviceLine.Субконто = oneSConn.Connection.Справочники.НоменклатурныеГруппы.НайтиПоНаименованию(item.NomenclatureGroup);
 
                             step = $"[{lineNumber}]: IncomeAccount";
-                            doc_item.СчетДоходов = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.IncomeAccount ?? "");
+                            serviceLine.СчетДоходов = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.IncomeAccount ?? "");
 
                             step = $"[{lineNumber}]: ExpenseAccount";
-                            doc_item.СчетРасходов = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.ExpenseAccount ?? "");
+                            serviceLine.СчетРасходов = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.ExpenseAccount ?? "");
 
                             step = $"[{lineNumber}]: NDSAccount";
-                            doc_item.СчетУчетаНДСПоРеализации = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.NDSAccount ?? "");
+                            serviceLine.СчетУчетаНДСПоРеализации = oneSConn.Connection.ПланыСчетов.Хозрасчетный.НайтиПоКоду(item.NDSAccount ?? "");
                             step = $"[{lineNumber}]: item done";
                             lineNumber++;
                         }
@@ -322,7 +322,7 @@ namespace OneSConnector
 
                             result.Error = OneSError.OK;
 
-                            dialDoc = doc.Ссылка;
+                            actRef = doc.Ссылка;
                         }
                         catch (Exception)
                         {
@@ -355,16 +355,16 @@ namespace OneSConnector
 
                             // Both a fresh save and a reused act lead to the same follow-up step,
                             // using that act's reference.
-                            dialDoc = existDoc;
+                            actRef = existDoc;
                         }
 
                         step = nameof(ProcessUpdDocuments);
-                        ProcessUpdDocuments(result, oneSConn, dialDoc, sale);
+                        ProcessUpdDocuments(result, oneSConn, actRef, sale);
                     }
                     finally
                     {
                         doc = null;
-                        dialDoc = null;
+                        actRef = null;
                     }
                 }
                 finally

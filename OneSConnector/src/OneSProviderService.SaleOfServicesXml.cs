@@ -39,13 +39,13 @@ namespace OneSConnector
 
                 // The 1C side expects an array of references, even for a single act; sending
                 // through BS is turned off.
-                dynamic EDORecord = connection.Connection.ИнтерфейсДокументовЭДО.ПодготовитьДанныеДляЗаполненияДокументов(structureForFillingDocuments);
+                dynamic edoData = connection.Connection.ИнтерфейсДокументовЭДО.ПодготовитьДанныеДляЗаполненияДокументов(structureForFillingDocuments);
 
-                dynamic TableEDO = EDORecord.ТаблицаЭД;
-                if (!OneSExtensions.IsNullRef(TableEDO))
+                dynamic edoTable = edoData.ТаблицаЭД;
+                if (!OneSExtensions.IsNullRef(edoTable))
                 {
                     // Only the first row of the table is used; later rows are ignored.
-                    foreach ( var row in TableEDO )
+                    foreach ( var row in edoTable )
                     {
                         SaleOfServicesXMLDocument xmlDoc = EnsureXmlDocument(result);
                         xmlDoc.DataAsZip = connection.Connection.Base64Строка(row.ДвоичныеДанныеПакета);
@@ -57,11 +57,11 @@ namespace OneSConnector
                 // Also covers an empty table or a row without file data, not just a null table.
                 if (string.IsNullOrEmpty(result.XMLDocument?.DataAsXml))
                 {
-                    dynamic errorText = EDORecord.ТекстОшибки?.ToString();
-                    String textError = BuildEdoAddressErrorHint(errorText, actDocument);
+                    dynamic errorText = edoData.ТекстОшибки?.ToString();
+                    String addressHint = BuildEdoAddressErrorHint(errorText, actDocument);
                     // Trailing periods are trimmed so that the optional hint can be appended after
                     // a single period.
-                    FillXMLDocumentWithError(result, String.Format("Произошла ошибка при формировании документа: {0}", (object)errorText?.Trim().TrimEnd('.')) + (textError.Length > 0 ? "." + textError : ""));
+                    FillXMLDocumentWithError(result, String.Format("Произошла ошибка при формировании документа: {0}", (object)errorText?.Trim().TrimEnd('.')) + (addressHint.Length > 0 ? "." + addressHint : ""));
                 }
             }
             catch (Exception e)

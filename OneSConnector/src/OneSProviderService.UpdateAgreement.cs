@@ -23,20 +23,20 @@ namespace OneSConnector
                 if (!string.IsNullOrEmpty(defaultAgreement?.DefOrgFullName))
                 {
                     // Nothing is changed when no person with that full name is found.
-                    dynamic БЧИ = conn.Connection.Справочники.ФизическиеЛица.НайтиПоРеквизиту("ФИО", defaultAgreement.DefOrgFullName);
-                    if (БЧИ != null && !БЧИ.Пустая() && agreement.Руководитель != БЧИ)
+                    dynamic orgManager = conn.Connection.Справочники.ФизическиеЛица.НайтиПоРеквизиту("ФИО", defaultAgreement.DefOrgFullName);
+                    if (orgManager != null && !orgManager.Пустая() && agreement.Руководитель != orgManager)
                     {
-                        agreement.Руководитель = БЧИ;
+                        agreement.Руководитель = orgManager;
                         needSave = true;
                     }
                 } //ДЛЯ Руковоителя
 
                 if (!string.IsNullOrEmpty(defaultAgreement?.DefOrgPostion))
                 {
-                    dynamic ДолжностьБЧИ = conn.Connection.Справочники.Должности.НайтиПоНаименованию(defaultAgreement.DefOrgPostion);
-                    if (ДолжностьБЧИ != null && !ДолжностьБЧИ.Пустая() && agreement.ДолжностьРуководителя != ДолжностьБЧИ)
+                    dynamic orgManagerPosition = conn.Connection.Справочники.Должности.НайтиПоНаименованию(defaultAgreement.DefOrgPostion);
+                    if (orgManagerPosition != null && !orgManagerPosition.Пустая() && agreement.ДолжностьРуководителя != orgManagerPosition)
                     {
-                        agreement.ДолжностьРуководителя = ДолжностьБЧИ;
+                        agreement.ДолжностьРуководителя = orgManagerPosition;
                         needSave = true;
                     }
                 }

@@ -11,51 +11,51 @@ namespace OneSConnector
         /// 1. Обновляет данные контрагента
         /// 2. Обновляет банковские реквизиты
         /// </summary>
-        /// <param name="cont">Контрагент</param>
+        /// <param name="contractor">Контрагент</param>
         /// <param name="param">Параметры</param>
-        internal static void UpdateContractorIfChanged(IOneSConnection conn, dynamic cont, CreateContractorParams param, bool skipBank = false)
+        internal static void UpdateContractorIfChanged(IOneSConnection conn, dynamic contractor, CreateContractorParams param, bool skipBank = false)
         {
             // карточка контрагента
-            var ct = cont.ПолучитьОбъект();
+            var card = contractor.ПолучитьОбъект();
 
             try
             {
                 // обновить реквизиты контрагента, кроме банка
                 // обновляем данные контрагента
-                var updated = ApplyLegalForm(conn, ct, param.ContractorType);
+                var updated = ApplyLegalForm(conn, card, param.ContractorType);
 
                 // Each field is overwritten only when the incoming value is non-null and differs,
                 // so null means keep the current value.
-                if (param.Name != null && ct.Наименование != param.Name)
+                if (param.Name != null && card.Наименование != param.Name)
                 {
-                    ct.Наименование = param.Name;
+                    card.Наименование = param.Name;
                     updated = true;
                 }
 
-                if(param.FullName != null && ct.НаименованиеПолное != param.FullName)
+                if(param.FullName != null && card.НаименованиеПолное != param.FullName)
                 {
-                    ct.НаименованиеПолное = param.FullName;
+                    card.НаименованиеПолное = param.FullName;
                     updated = true;
                 }
 
-                if(param.KPP != null && ct.КПП != param.KPP)
+                if(param.KPP != null && card.КПП != param.KPP)
                 {
-                    ct.КПП = param.KPP;
+                    card.КПП = param.KPP;
                     updated = true;
                 }
 
-                if (param.OGRN != null && ct.РегистрационныйНомер != param.OGRN)
+                if (param.OGRN != null && card.РегистрационныйНомер != param.OGRN)
                 {
-                    ct.РегистрационныйНомер = param.OGRN;
+                    card.РегистрационныйНомер = param.OGRN;
                     updated = true;
                 }
 
                 // A blank or whitespace address never clears the stored legal address.
                 if (!string.IsNullOrWhiteSpace(param.Address))
                 {
-                    if (ContractorLegalAddress.NeedRewrite(conn, ct, param))
+                    if (ContractorLegalAddress.NeedRewrite(conn, card, param))
                     {
-                        ContractorLegalAddress.Write(conn, ct, param);
+                        ContractorLegalAddress.Write(conn, card, param);
                         updated = true;
                     }
                 }
@@ -68,83 +68,83 @@ namespace OneSConnector
                 {
                     // An empty main-account reference leads to creating a new account instead of
                     // editing one.
-                    var bcount = OneSExtensions.IsEmptyRef(ct.ОсновнойБанковскийСчет) ? null : ct.ОсновнойБанковскийСчет.ПолучитьОбъект();
+                    var bankAccount = OneSExtensions.IsEmptyRef(card.ОсновнойБанковскийСчет) ? null : card.ОсновнойБанковскийСчет.ПолучитьОбъект();
 
-                    if (bcount != null)
+                    if (bankAccount != null)
                     {
                         // банк
-                        var bank = OneSExtensions.IsEmptyRef(bcount.Банк) ? null : bcount.Банк.ПолучитьОбъект();
+                        var bank = OneSExtensions.IsEmptyRef(bankAccount.Банк) ? null : bankAccount.Банк.ПолучитьОбъект();
 
                         // A missing bank counts as a change, so an empty bank reference is
                         // replaced by the one found by BIK.
                         if (param.BankBIK != null && (bank == null || bank.Code != param.BankBIK))
                         {
                             bankUpdated = true;
-                            bcount.Банк = conn.Connection.Справочники.Банки.НайтиПоКоду(param.BankBIK);
+                            bankAccount.Банк = conn.Connection.Справочники.Банки.НайтиПоКоду(param.BankBIK);
                         }
 
                         // валюта
-                        var rub = OneSExtensions.IsEmptyRef(bcount.ВалютаДенежныхСредств) ? null : bcount.ВалютаДенежныхСредств.ПолучитьОбъект();
+                        var currency = OneSExtensions.IsEmptyRef(bankAccount.ВалютаДенежныхСредств) ? null : bankAccount.ВалютаДенежныхСредств.ПолучитьОбъект();
 
-                        if (param.AccountNo != null && bcount.НомерСЧета != param.AccountNo)
+                        if (param.AccountNo != null && bankAccount.НомерСЧета != param.AccountNo)
                         {
                             bankUpdated = true;
-                            bcount.НомерСчета = param.AccountNo;
+                            bankAccount.НомерСчета = param.AccountNo;
                         }
 
                         // When no currency is given, code 643 is the default, both for comparison
                         // and for lookup.
-                        if (rub == null || rub.Code != (param.Currency ?? "643"))
+                        if (currency == null || currency.Code != (param.Currency ?? "643"))
                         {
                             // не знаю как по русски будет рубль, по этому проще найти код. В таблице Валюты его не меняют, так что можно такой способ.
                             bankUpdated = true;
-                            bcount.ВалютаДенежныхСредств = conn.Connection.Справочники.Валюты.НайтиПоКоду(param.Currency ?? "643");
+                            bankAccount.ВалютаДенежныхСредств = conn.Connection.Справочники.Валюты.НайтиПоКоду(param.Currency ?? "643");
                         }
 
-                        if (bcount.ВидСчета != "Расчетный")
+                        if (bankAccount.ВидСчета != "Расчетный")
                         {
                             bankUpdated = true;
-                            bcount.ВидСчета = "Расчетный";
+                            bankAccount.ВидСчета = "Расчетный";
                         }
                     }
                     else
                     {
                         // создаем банковский счет
-                        bcount = conn.Connection.Справочники.БанковскиеСчета.СоздатьЭлемент();
-                        bcount.НомерСчета = param.AccountNo;
+                        bankAccount = conn.Connection.Справочники.БанковскиеСчета.СоздатьЭлемент();
+                        bankAccount.НомерСчета = param.AccountNo;
 
                         // находим банк
-                        bcount.Банк = conn.Connection.Справочники.Банки.НайтиПоКоду(param.BankBIK);
+                        bankAccount.Банк = conn.Connection.Справочники.Банки.НайтиПоКоду(param.BankBIK);
 
                         // валюта
-                        bcount.ВалютаДенежныхСредств = conn.Connection.Справочники.Валюты.НайтиПоКоду(param.Currency ?? "643");
+                        bankAccount.ВалютаДенежныхСредств = conn.Connection.Справочники.Валюты.НайтиПоКоду(param.Currency ?? "643");
 
-                        bcount.ВидСчета = "Расчетный";
+                        bankAccount.ВидСчета = "Расчетный";
                         // The owner is looked up by INN rather than taken from the card being
                         // edited.
-                        bcount.Владелец = conn.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", param.INN);
-                        bcount.Записать();
+                        bankAccount.Владелец = conn.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", param.INN);
+                        bankAccount.Записать();
 
                         // The new account is fetched back by its code after Записать so the card
                         // links a reference to the stored element, not to the object being built.
-                        ct.ОсновнойБанковскийСчет = conn.Connection.Справочники.БанковскиеСчета.НайтиПоКоду(bcount.Код);
+                        card.ОсновнойБанковскийСчет = conn.Connection.Справочники.БанковскиеСчета.НайтиПоКоду(bankAccount.Код);
                         updated = true;
                     }
 
                     // Existing accounts are written only when a field differed; a newly created
                     // one is already written above and leaves bankUpdated false.
-                    if (bankUpdated) bcount.Записать();
+                    if (bankUpdated) bankAccount.Записать();
                 }
 
                 // The card is written once, only if something changed, so an unchanged
                 // counterparty is not rewritten; the new-account branch also sets the flag because
                 // it relinks the main account.
-                if (updated) ct.Записать();
+                if (updated) card.Записать();
             }
             finally
             {
                 // The object reference is dropped even when a write throws.
-                ct = null;
+                card = null;
             }
         }
     }

@@ -78,7 +78,7 @@ namespace OneSConnector
           {
             log.AppendLine(string.Format("{0}: Reading first contractor record...", stopwatch.Elapsed));
             var count = 0;
-            var store = 0;
+            var emptyCodeCount = 0;
             
             // The comparison with true is needed because Следующий comes through the dynamic COM
             // binder; the loop ends when the selection is exhausted, so an empty catalog yields an
@@ -89,11 +89,11 @@ namespace OneSConnector
               var name = selection.Наименование;
               var inn = selection.ИНН;
               // A contractor with a blank code gets the XML string of its reference's unique
-              // identifier as Id, so every returned entry has a non-empty Id; store counts how
-              // often this happened for the log.
+              // identifier as Id, so every returned entry has a non-empty Id; emptyCodeCount
+              // counts how often this happened for the log.
               if (string.IsNullOrWhiteSpace(code))
               {
-                store++;
+                emptyCodeCount++;
                 code = connection.Connection.XMLСтрока(selection.Ссылка.УникальныйИдентификатор());
               }
               
@@ -114,7 +114,7 @@ namespace OneSConnector
               code = name = inn = null;
               count++;
             }
-            log.AppendLine(string.Format("{0}: {1} contractors enumerated, {2} added to result ({3} with empty code).", stopwatch.Elapsed, count, contractors.Count, store));
+            log.AppendLine(string.Format("{0}: {1} contractors enumerated, {2} added to result ({3} with empty code).", stopwatch.Elapsed, count, contractors.Count, emptyCodeCount));
             result.Contractors = contractors.ToArray();
             result.Error = OneSError.None;
           }
