@@ -12,7 +12,7 @@ namespace OneSConnector.HRM
         /// </summary>
         public static IDictionary<string, EmployeePosition> GetEmployeesPosition(IOneSConnection connection, DateTime now)
         {
-            var employees = new Dictionary<string, EmployeePosition>();
+            var positions = new Dictionary<string, EmployeePosition>();
             var registerData = connection.Connection.РегистрыСведений.ДанныеДляПодбораСотрудников.Выбрать();
             while (registerData.Следующий() == true)
             {
@@ -22,30 +22,30 @@ namespace OneSConnector.HRM
                 var archive = (bool) registerData.ВАрхиве;
                 if (!deleted && !archive && now >= start && end >= now)
                 {
-                    var employee = new EmployeePosition
+                    var position = new EmployeePosition
                         { Code = registerData.Сотрудник.Код?.Trim() };
-                    employee.PositionFullName = registerData.ДолжностьПоШтатномуРасписанию.Наименование;
-                    employee.Organization = registerData.Организация.Наименование;
-                    employee.Position = registerData.Должность.Наименование;
-                    employee.Department = registerData.Подразделение.Наименование;
+                    position.PositionFullName = registerData.ДолжностьПоШтатномуРасписанию.Наименование;
+                    position.Organization = registerData.Организация.Наименование;
+                    position.Position = registerData.Должность.Наименование;
+                    position.Department = registerData.Подразделение.Наименование;
 
                     // When a code repeats, only the position names are appended to the first
                     // entry; its organization and department stay as first read.
-                    if (employees.TryGetValue(employee.Code, out var emp))
+                    if (positions.TryGetValue(position.Code, out var existing))
                     {
                         // Joined in register order, e.g. "Engineer" then "Lead" gives "Engineer,
                         // Lead".
-                        emp.PositionFullName = $"{emp.PositionFullName}, {employee.PositionFullName}";
-                        emp.Position = $"{emp.Position}, {employee.Position}";
+                        existing.PositionFullName = $"{existing.PositionFullName}, {position.PositionFullName}";
+                        existing.Position = $"{existing.Position}, {position.Position}";
                     }
                     else
                     {
-                        employees[employee.Code] = employee;
+                        positions[position.Code] = position;
                     }
                 }
             }
 
-            return employees;
+            return positions;
         }
     }
 }

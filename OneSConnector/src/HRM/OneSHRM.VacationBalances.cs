@@ -39,11 +39,11 @@ namespace OneSConnector.HRM
 				{
 					// Per-item marker, reset for each item, naming the last step reached before an
 					// exception.
-					var label2 = "employee";
+					var itemLabel = "employee";
 					try
 					{
 						var employee = remain.Сотрудник;
-						label2 = "code";
+						itemLabel = "code";
 						var code = ((string)employee.Код)?.Trim();
 
 						Employee knownEmployee = null;
@@ -51,7 +51,7 @@ namespace OneSConnector.HRM
 						// reject a null key.
 						knownEmployees?.TryGetValue(code ?? string.Empty, out knownEmployee);
 						
-						label2 = "archived";
+						itemLabel = "archived";
 						// Archived staff are skipped only when not already known; a known employee
 						// is kept even if archived.
 						if (knownEmployee == null && (bool) employee.ВАрхиве)
@@ -59,7 +59,7 @@ namespace OneSConnector.HRM
 							continue;
 						}
 
-						label2 = "balance";
+						itemLabel = "balance";
 						var balance = new VacationBalance
 						{
 							Code = code,
@@ -78,9 +78,9 @@ namespace OneSConnector.HRM
 						}
 						else
 						{
-							label2 = "name";
+							itemLabel = "name";
 							balance.Name = employee.Наименование;
-							label2 = "physical-person";
+							itemLabel = "physical-person";
 							var physicalPerson = employee.ФизическоеЛицо;
 							balance.Birthday = DateTimeTools.ToFilled(physicalPerson.ДатаРождения);
 							balance.SNILS = physicalPerson.СтраховойНомерПФР;
@@ -90,7 +90,7 @@ namespace OneSConnector.HRM
 					}
 					catch (Exception ex)
 					{
-						EventLogger.WriteWarning($"Failed to load vacation balance for item.\r\nLabel: {label2}\r\n{ex}");
+						EventLogger.WriteWarning($"Failed to load vacation balance for item.\r\nLabel: {itemLabel}\r\n{ex}");
 						// Rethrown after logging, so the outer handler also logs with label
 						// "loop".
 						throw;

@@ -18,18 +18,18 @@ namespace OneSConnector.HRM
 
             System.Collections.Generic.Dictionary<string, EmployeeWorkSchedule> dictionary = new System.Collections.Generic.Dictionary<string, EmployeeWorkSchedule>();
 
-            var result = connection.Connection.РегистрыСведений.ГрафикРаботыСотрудников.Выбрать();
+            var selection = connection.Connection.РегистрыСведений.ГрафикРаботыСотрудников.Выбрать();
 
             // Each call moves to the next register record and returns false when none remain.
-            while (result.Следующий() == true)
+            while (selection.Следующий() == true)
             {
 
                 var newSchedule = new EmployeeWorkSchedule()
                 {
-                    Code = result.Сотрудник.Код?.Trim(),
-                    Period = result.Период,
-                    WorkScheduleName = result.ГрафикРаботы?.Наименование,
-                    WorkCalendarName = result.ГрафикРаботы?.ПроизводственныйКалендарь?.Наименование
+                    Code = selection.Сотрудник.Код?.Trim(),
+                    Period = selection.Период,
+                    WorkScheduleName = selection.ГрафикРаботы?.Наименование,
+                    WorkCalendarName = selection.ГрафикРаботы?.ПроизводственныйКалендарь?.Наименование
                 };
                 string employeeCode = newSchedule.Code;
                 EmployeeWorkSchedule employeeWorkSchedule;

@@ -26,9 +26,9 @@ namespace OneSConnector.HRM
             var i = 1;
             // The results are keyed, so ordering by Key gives a stable listing before the values
             // are taken.
-            foreach (var obj in OneSHRM.GetEmployeesWorkSchedule(connection).OrderBy(m => m.Key).Select(m => m.Value))
+            foreach (var schedule in OneSHRM.GetEmployeesWorkSchedule(connection).OrderBy(m => m.Key).Select(m => m.Value))
             {
-                Console.WriteLine($"{i++}. [{obj.Code}] {obj.Period} - {obj.WorkScheduleName} / {obj.WorkCalendarName}");
+                Console.WriteLine($"{i++}. [{schedule.Code}] {schedule.Period} - {schedule.WorkScheduleName} / {schedule.WorkCalendarName}");
             }
         }
 
