@@ -39,14 +39,14 @@ namespace OneSConnector.Tools
 
         private void TestInvoice(OneSDataFile dataFile)
         {
-            var args = new CreateVendorInvoiceParams
+            var invoice = new CreateVendorInvoiceParams
             {
                 ContractorId = "99-013056",
                 Description  = "some description",
                 Total        = 100.00M
             };
 
-            CreateVendorInvoiceResult result = providerService.CreateVendorInvoice(dataFile, args);
+            CreateVendorInvoiceResult result = providerService.CreateVendorInvoice(dataFile, invoice);
             // The invoice number is printed only when CheckSuccess accepts the result.
             if (CheckSuccess(result, null))
             {

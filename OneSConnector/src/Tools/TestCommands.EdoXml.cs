@@ -19,11 +19,11 @@ namespace OneSConnector.Tools
             {
                 // The preparation call takes an array of references, so the single document is
                 // wrapped in one.
-                dynamic parameters = conn.Connection.NewObject("Массив");
-                parameters.Добавить(docRef);
+                dynamic refs = conn.Connection.NewObject("Массив");
+                refs.Добавить(docRef);
 
                 dynamic prepParam = conn.Connection.NewObject("Структура");
-                prepParam.Вставить("МассивСсылокНаОбъект", parameters);
+                prepParam.Вставить("МассивСсылокНаОбъект", refs);
                 prepParam.Вставить("ОтправкаЧерезБС", false);
 
                 dynamic prepareResult = conn.Connection.ИнтерфейсДокументовЭДО
@@ -48,17 +48,17 @@ namespace OneSConnector.Tools
                     byte[] zipBytes = Convert.FromBase64String(pkgDataB64);
 
                     string fileDataB64 = conn.Connection.Base64Строка(row.ДвоичныеДанныеФайла);
-                    byte[] zipMetaBytes = Convert.FromBase64String(fileDataB64);
+                    byte[] xmlBytes = Convert.FromBase64String(fileDataB64);
 
                     // The first row gets no suffix and later rows get "-2", "-3" and so on, so
                     // three rows give base, base-2 and base-3, with no "-1".
                     string suffix = count > 1 ? $"-{count}" : "";
                     // Existing files with the same name are overwritten.
                     File.WriteAllBytes(fileBaseName + suffix + ".zip", zipBytes);
-                    File.WriteAllBytes(fileBaseName + suffix + ".xml", zipMetaBytes);
+                    File.WriteAllBytes(fileBaseName + suffix + ".xml", xmlBytes);
 
                     Console.WriteLine($"  Сохранено: {fileBaseName}{suffix}.xml / .zip");
-                    PrintXmlFunction(zipMetaBytes);
+                    PrintXmlFunction(xmlBytes);
                 }
 
                 // A table that exists but has no rows is reported with the same error text.

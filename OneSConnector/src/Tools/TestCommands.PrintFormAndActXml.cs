@@ -153,16 +153,16 @@ namespace OneSConnector.Tools
             Console.WriteLine("TEST: build act XML: " + number + ".");
             using (IOneSConnection conn = providerService.OpenConnection(dataFile))
             {
-                var customer = new CreateSaleOfServicesResult
+                var result = new CreateSaleOfServicesResult
                 {
                     ActCode = number,
                     ActDate = DateTime.Now.AddMonths(-1)
                 };
                 // The XML is only built into the result object here, not sent; errors are reported
                 // through the XMLDocument fields checked below.
-                providerService.FillSaleOfServiceXmlDocument(customer, conn, null);
+                providerService.FillSaleOfServiceXmlDocument(result, conn, null);
 
-                var doc = customer.XMLDocument;
+                var doc = result.XMLDocument;
                 if (doc == null)
                 {
                     Console.WriteLine(" XML processing error");

@@ -24,11 +24,11 @@ namespace OneSConnector.Tools
                 Console.WriteLine(" Файл sale.json не найден — создан шаблон. Заполните его данными своей базы и перезапустите.");
                 return;
             }
-            var p = ConnectorWorker.DeserializeObject<CreateSaleOfServicesParams>(File.ReadAllText("sale.json"));
+            var saleParams = ConnectorWorker.DeserializeObject<CreateSaleOfServicesParams>(File.ReadAllText("sale.json"));
             // This flag is forced off whatever sale.json says, because the XML is built here by
             // BuildAndSaveEdoXml.
-            p.DownloadXML = false;
-            var res = providerService.CreateSaleOfServices(dataFile, p);
+            saleParams.DownloadXML = false;
+            var res = providerService.CreateSaleOfServices(dataFile, saleParams);
             if (!CheckSuccess(res, "CreateSaleOfServices")) return;
             Console.WriteLine($" Акт: номер '{res.ActCode}' от {res.ActDate}, уже существовал: {res.ActAlreadyExists}.");
             using (var conn = providerService.OpenConnection(dataFile))
@@ -49,9 +49,9 @@ namespace OneSConnector.Tools
                 // XMLDocument may be null. DataAsPdf holds the PDF as Base64 text.
                 if (!string.IsNullOrEmpty(res.XMLDocument?.DataAsPdf))
                 {
-                    string pth = Path.GetFullPath("УПД-" + res.ActCode + ".pdf");
-                    File.WriteAllBytes(pth, Convert.FromBase64String(res.XMLDocument.DataAsPdf));
-                    Console.WriteLine(" Сохранено: " + pth);
+                    string pdfPath = Path.GetFullPath("УПД-" + res.ActCode + ".pdf");
+                    File.WriteAllBytes(pdfPath, Convert.FromBase64String(res.XMLDocument.DataAsPdf));
+                    Console.WriteLine(" Сохранено: " + pdfPath);
                 }
                 else Console.WriteLine(" PDF не сформирован. PdfError: '" + (res.XMLDocument?.PdfError ?? "<нет>") + "'");
             }

@@ -77,12 +77,12 @@ namespace OneSConnector.Tools
             Console.OutputEncoding = System.Text.Encoding.GetEncoding(855);
             try
             {
-                var argums = args.ToList();
+                var commandArgs = args.ToList();
                 // Only the first "/test" is removed, so it does not count as a command switch.
-                argums.Remove("/test");
+                commandArgs.Remove("/test");
                 OneSDataFile dataFile = new OneSDataFile();
-                // This loop walks the original array, not argums, so removing entries from argums
-                // inside it does not change the collection being enumerated.
+                // This loop walks the original array, not commandArgs, so removing entries from
+                // commandArgs inside it does not change the collection being enumerated.
                 foreach (var arg in args)
                 {
                     if (arg.StartsWith("/f:"))
@@ -112,18 +112,18 @@ namespace OneSConnector.Tools
                     else
                     {
                         // Switches that are not connection settings skip the removal below and
-                        // stay in argums as commands.
+                        // stay in commandArgs as commands.
                         continue;
                     }
                     // List.Remove drops only the first equal string. If a setting is repeated,
                     // each pass removes one copy, so none are left behind.
-                    argums.Remove(arg);
+                    commandArgs.Remove(arg);
                 }
                 // With no command switches left, the run only checks that the database can be
                 // reached.
-                if (argums.Any())
+                if (commandArgs.Any())
                 {
-                    foreach (var arg in argums)
+                    foreach (var arg in commandArgs)
                     {
                         // Switches are matched by prefix in this order, so "/contractors-catalog"
                         // and "/ipcontractor" must stay above "/contractor", which also matches
@@ -188,8 +188,8 @@ namespace OneSConnector.Tools
                         }
                         else if (arg.StartsWith("/ciinn:"))
                         {
-                            var inn3 = arg.Substring("/ciinn:".Length);
-                            this.DumpContractorContactInfo(dataFile, inn3);
+                            var inn = arg.Substring("/ciinn:".Length);
+                            this.DumpContractorContactInfo(dataFile, inn);
                         }
                         else if (arg.StartsWith("/createinn:"))
                         {
@@ -289,18 +289,18 @@ namespace OneSConnector.Tools
             {
                 // This goes through the dynamic 1C object model with a fixed INN. Member names are
                 // resolved at run time, so a typo fails only when the line runs.
-                var customerGuid = connection.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", "770000000001");
+                var contractor = connection.Connection.Справочники.Контрагенты.НайтиПоРеквизиту("ИНН", "770000000001");
 
                 // The agreement code returned here is used for the catalog lookup by code on the
                 // next line.
-                var customerRef = this.providerService.FindContractorAgreementCode(connection, customerGuid, null);
+                var agreementCode = this.providerService.FindContractorAgreementCode(connection, contractor, null);
 
-                var customer = connection.Connection.Справочники.ДоговорыКонтрагентов.НайтиПоКоду(customerRef).ПолучитьОбъект();
-                customer.РуководительКонтрагента = "Имя Фамилия Отчество";
+                var agreement = connection.Connection.Справочники.ДоговорыКонтрагентов.НайтиПоКоду(agreementCode).ПолучитьОбъект();
+                agreement.РуководительКонтрагента = "Имя Фамилия Отчество";
 
                 // This writes to the connected database, so the manager field stays changed after
                 // the test.
-                customer.Записать();
+                agreement.Записать();
             }
         }
         private void CreateContactorTest(OneSDataFile dataFile)
