@@ -194,8 +194,8 @@ namespace OneSConnector.Tools
                         else if (arg.StartsWith("/createinn:"))
                         {
                             // Any text after "/createinn:" is ignored. The contractor is always
-                            // built from the fixed values in CreateContactorTest.
-                            this.CreateContactorTest(dataFile);
+                            // built from the fixed values in CreateContractorTest.
+                            this.CreateContractorTest(dataFile);
                         }
                         else if (arg.Equals("/hrm-persons-info"))
                         {
@@ -303,7 +303,7 @@ namespace OneSConnector.Tools
                 agreement.Записать();
             }
         }
-        private void CreateContactorTest(OneSDataFile dataFile)
+        private void CreateContractorTest(OneSDataFile dataFile)
         {
             CreateContractorParams createParams = new CreateContractorParams {
                 FullName = "ООО ПРИМЕР",
