@@ -158,8 +158,7 @@ namespace OneSConnector
                     // built above.
                     contractorName = contractor.Наименование?.ToString();
 
-                    string? agreement = null;
-                    agreement = FindContractorAgreementCode(oneSConn, contractor, sale.AgreementPrefix);
+                    string? agreement = FindContractorAgreementCode(oneSConn, contractor, sale.AgreementPrefix);
 
                     // Both branches throw when no agreement is found. Only the non-predefined
                     // branch then updates the agreement found.

@@ -26,8 +26,7 @@ namespace OneSx64Connector
         /// </summary>
         public void Open(string connectionString)
         {
-            var type85 = OneSCom.ComRegistry.GetTypeFromProgID("V85.COMConnector");
-            if (type85 != null)
+            if (OneSCom.ComRegistry.GetTypeFromProgID("V85.COMConnector") != null)
             {
                 // The ProgID only tests registration; the instance is created from the CLSID so
                 // the cast matches the V85 interop type.
@@ -36,8 +35,7 @@ namespace OneSx64Connector
                 return;
             }
 
-            var type83 = OneSCom.ComRegistry.GetTypeFromProgID("V83.COMConnector");
-            if (type83 != null)
+            if (OneSCom.ComRegistry.GetTypeFromProgID("V83.COMConnector") != null)
             {
                 connector_v83 = (Interop64.V83.COMConnector)Activator.CreateInstance(OneSCom.ComRegistry.GetTypeFromCLSID(new Guid("181E893D-73A4-4722-B61D-D604B3D67D47")));
                 Connection = connector_v83.Connect(connectionString);
