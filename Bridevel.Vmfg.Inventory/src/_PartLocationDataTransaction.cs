@@ -123,152 +123,152 @@ namespace Bridevel.Vmfg.Inventory
         /// </summary>
         private void SavePartLocation(DataSet partLocation)
         {
-            Query query = null;
-            Query query2 = null;
-            Query query3 = null;
+            Query locationQuery = null;
+            Query partLocQuery = null;
+            Query warehouseQuery = null;
             foreach (System.Data.DataRow row in partLocation.Tables[0].Select(null, "ENTRY_NO ASC"))
             {
                 DataRow dataRow = (DataRow)row;
                 // AddLocOnTheFly starts from the global setting for each row, so turning it off
                 // for one row never carries over to the next.
                 bool addLocOnTheFly = this.applGlobal.AddLocOnTheFly;
-                string strB = "";
-                string str7 = "";
-                string str = dataRow.ToString("PART_ID");
-                string str2 = dataRow.ToString("WAREHOUSE_ID");
-                string str3 = dataRow.ToString("LOCATION_ID");
-                bool flag2 = dataRow.ToBoolean("NEGATIVE_ALLOWED");
-                string str4 = dataRow.ToString("TRANSACTION_CLASS");
-                string str5 = dataRow.ToString("INSPECTION_REQD");
-                decimal num = dataRow.ToDecimal("STOCK_QTY");
-                string str6 = dataRow.ToString("SITE_ID");
-                bool flag3 = false;
+                string status = "";
+                string transit = "";
+                string partId = dataRow.ToString("PART_ID");
+                string warehouseId = dataRow.ToString("WAREHOUSE_ID");
+                string locationId = dataRow.ToString("LOCATION_ID");
+                bool negativeAllowed = dataRow.ToBoolean("NEGATIVE_ALLOWED");
+                string transactionClass = dataRow.ToString("TRANSACTION_CLASS");
+                string inspectionReqd = dataRow.ToString("INSPECTION_REQD");
+                decimal stockQty = dataRow.ToDecimal("STOCK_QTY");
+                string siteId = dataRow.ToString("SITE_ID");
+                bool partLocFound = false;
                 // Transaction class "T" and rows that need inspection never create locations; a
                 // missing part location for such rows is an error.
-                if (str4 == "T")
+                if (transactionClass == "T")
                 {
                     addLocOnTheFly = false;
                 }
-                if (str5 == "Y")
+                if (inspectionReqd == "Y")
                 {
                     addLocOnTheFly = false;
                 }
-                query2 = base.NewQuery();
-                query2.Prepare("select  PART_ID, WAREHOUSE_ID, LOCATION_ID, " + "STATUS, LOCKED, QTY, TRANSIT " + " from VMFG.PART_LOCATION where " + " PART_ID = ? and " + "WAREHOUSE_ID = ? and " + "LOCATION_ID = ? ");
-                query2.Parameters[0] = str;
-                query2.Parameters[1] = str2;
-                query2.Parameters[2] = str3;
-                query2.Execute();
-                flag3 = query2.Read();
-                if (flag3)
+                partLocQuery = base.NewQuery();
+                partLocQuery.Prepare("select  PART_ID, WAREHOUSE_ID, LOCATION_ID, " + "STATUS, LOCKED, QTY, TRANSIT " + " from VMFG.PART_LOCATION where " + " PART_ID = ? and " + "WAREHOUSE_ID = ? and " + "LOCATION_ID = ? ");
+                partLocQuery.Parameters[0] = partId;
+                partLocQuery.Parameters[1] = warehouseId;
+                partLocQuery.Parameters[2] = locationId;
+                partLocQuery.Execute();
+                partLocFound = partLocQuery.Read();
+                if (partLocFound)
                 {
-                    if (query2.ToString("LOCKED") == "Y")
+                    if (partLocQuery.ToString("LOCKED") == "Y")
                     {
-                        query2.Dispose();
-                        throw new UserException(this, "PartLocationLocked", new object[] { str2, str3, str });
+                        partLocQuery.Dispose();
+                        throw new UserException(this, "PartLocationLocked", new object[] { warehouseId, locationId, partId });
                     }
-                    strB = query2.ToString("STATUS");
+                    status = partLocQuery.ToString("STATUS");
                     // A class "R" row that needs inspection may post only to a part location whose
                     // status is "H"; a class "I" row may post only to status "A". Both cases use
                     // the same on-hold message.
-                    if (((str4 == "R") && (str5 == "Y")) && (strB != "H"))
+                    if (((transactionClass == "R") && (inspectionReqd == "Y")) && (status != "H"))
                     {
-                        query2.Dispose();
-                        throw new UserException(this, "PartLocationOnHold", new object[] { str2, str3, str });
+                        partLocQuery.Dispose();
+                        throw new UserException(this, "PartLocationOnHold", new object[] { warehouseId, locationId, partId });
                     }
-                    if ((str4 == "I") && (strB != "A"))
+                    if ((transactionClass == "I") && (status != "A"))
                     {
-                        query2.Dispose();
-                        throw new UserException(this, "PartLocationOnHold", new object[] { str2, str3, str });
+                        partLocQuery.Dispose();
+                        throw new UserException(this, "PartLocationOnHold", new object[] { warehouseId, locationId, partId });
                     }
-                    str7 = query2.ToString("TRANSIT");
+                    transit = partLocQuery.ToString("TRANSIT");
                     // Transit part locations accept only class "A" transactions.
-                    if ((str4 != "A") && (str7 == "Y"))
+                    if ((transactionClass != "A") && (transit == "Y"))
                     {
-                        query2.Dispose();
-                        throw new UserException(this, "PartLocationTransitOnly", new object[] { str2, str3, str });
+                        partLocQuery.Dispose();
+                        throw new UserException(this, "PartLocationTransitOnly", new object[] { warehouseId, locationId, partId });
                     }
                     // Checks the balance after the adjustment. For example, QTY 5 with STOCK_QTY
                     // -8 gives -3, which is rejected unless NEGATIVE_ALLOWED is set. STOCK_QTY is
                     // a signed delta.
-                    if ((query2.ToDecimal("QTY") + num) < 0M)
+                    if ((partLocQuery.ToDecimal("QTY") + stockQty) < 0M)
                     {
-                        if (!flag2)
+                        if (!negativeAllowed)
                         {
-                            query2.Dispose();
-                            throw new UserException(this, "PartLocationNegativeBalance", new object[] { str2, str3, str });
+                            partLocQuery.Dispose();
+                            throw new UserException(this, "PartLocationNegativeBalance", new object[] { warehouseId, locationId, partId });
                         }
                     }
                 }
                 else
                 {
-                    query2.Dispose();
+                    partLocQuery.Dispose();
                     // A missing part location is an error unless on-the-fly creation is still
                     // allowed for this row.
                     if (!addLocOnTheFly)
                     {
-                        throw new UserException(this, "PartLocationNotFound", new object[] { str2, str3, str });
+                        throw new UserException(this, "PartLocationNotFound", new object[] { warehouseId, locationId, partId });
                     }
                 }
-                if (flag3)
+                if (partLocFound)
                 {
-                    query2.Dispose();
+                    partLocQuery.Dispose();
                 }
                 else
                 {
                     // Creates the parent rows in order: warehouse, then location, then part
                     // location, so each insert finds its parent row.
-                    query3 = base.NewQuery();
+                    warehouseQuery = base.NewQuery();
                     // In multi-site mode the warehouse lookup is scoped to the row's site, so an
                     // ID that exists only at another site still causes an insert here.
                     if (this.applGlobal.MultiSite)
                     {
-                        query3.Prepare("select  ID  from VMFG.WAREHOUSE where " + " ID = ? and " + "SITE_ID = ? ");
-                        query3.Parameters[0] = str2;
-                        query3.Parameters[1] = str6;
+                        warehouseQuery.Prepare("select  ID  from VMFG.WAREHOUSE where " + " ID = ? and " + "SITE_ID = ? ");
+                        warehouseQuery.Parameters[0] = warehouseId;
+                        warehouseQuery.Parameters[1] = siteId;
                     }
                     else
                     {
-                        query3.Prepare("select  ID  from VMFG.WAREHOUSE where " + " ID = ?  ");
-                        query3.Parameters[0] = str2;
+                        warehouseQuery.Prepare("select  ID  from VMFG.WAREHOUSE where " + " ID = ?  ");
+                        warehouseQuery.Parameters[0] = warehouseId;
                     }
-                    query3.Execute();
-                    if (!query3.Read())
+                    warehouseQuery.Execute();
+                    if (!warehouseQuery.Read())
                     {
-                        query3.Dispose();
-                        this.updaterWarehouse.Parameters[0] = str2;
+                        warehouseQuery.Dispose();
+                        this.updaterWarehouse.Parameters[0] = warehouseId;
                         this.updaterWarehouse.Parameters[1] = "Added by inventory adjustment";
                         if (this.applGlobal.MultiSite)
                         {
-                            this.updaterWarehouse.Parameters[2] = str6;
+                            this.updaterWarehouse.Parameters[2] = siteId;
                         }
                         this.updaterWarehouse.Execute();
                     }
                     else
                     {
-                        query3.Dispose();
+                        warehouseQuery.Dispose();
                     }
-                    query = base.NewQuery();
-                    query.Prepare("select WAREHOUSE_ID, ID " + " from VMFG.LOCATION " + "where WAREHOUSE_ID = ? and " + "ID = ?");
-                    query.Parameters[0] = str2;
-                    query.Parameters[1] = str3;
-                    query.Execute();
-                    if (!query.Read())
+                    locationQuery = base.NewQuery();
+                    locationQuery.Prepare("select WAREHOUSE_ID, ID " + " from VMFG.LOCATION " + "where WAREHOUSE_ID = ? and " + "ID = ?");
+                    locationQuery.Parameters[0] = warehouseId;
+                    locationQuery.Parameters[1] = locationId;
+                    locationQuery.Execute();
+                    if (!locationQuery.Read())
                     {
-                        query.Dispose();
-                        this.updaterLocation.Parameters[0] = str2;
-                        this.updaterLocation.Parameters[1] = str3;
+                        locationQuery.Dispose();
+                        this.updaterLocation.Parameters[0] = warehouseId;
+                        this.updaterLocation.Parameters[1] = locationId;
                         this.updaterLocation.Parameters[2] = "R";
                         this.updaterLocation.Parameters[3] = "Added by inventory adjustment";
                         this.updaterLocation.Execute();
                     }
                     else
                     {
-                        query.Dispose();
+                        locationQuery.Dispose();
                     }
-                    this.updaterPartLoc.Parameters[0] = str;
-                    this.updaterPartLoc.Parameters[1] = str2;
-                    this.updaterPartLoc.Parameters[2] = str3;
+                    this.updaterPartLoc.Parameters[0] = partId;
+                    this.updaterPartLoc.Parameters[1] = warehouseId;
+                    this.updaterPartLoc.Parameters[2] = locationId;
                     // A new part location starts active, unlocked and with quantity 0. The
                     // adjustment quantity is not posted here, so the balance check above never
                     // runs for rows created this way.
