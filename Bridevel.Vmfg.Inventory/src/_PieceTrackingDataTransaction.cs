@@ -147,8 +147,7 @@ namespace Bridevel.Vmfg.Inventory
                     {
                         // Inbound rows add to the existing count. For example, 4 existing plus 3
                         // gives an update to 7.
-                        int num3 = existingPieceCount + num;
-                        this.updaterPieceTrack2.Parameters[0] = num3;
+                        this.updaterPieceTrack2.Parameters[0] = existingPieceCount + num;
                         this.updaterPieceTrack2.Parameters[1] = str;
                         this.updaterPieceTrack2.Parameters[2] = str2;
                         this.updaterPieceTrack2.Parameters[3] = str3;
@@ -173,8 +172,7 @@ namespace Bridevel.Vmfg.Inventory
                     }
                     // Taking every piece leaves a count of 0. The row stays until the final
                     // delete.
-                    int num2 = existingPieceCount - num;
-                    this.updaterPieceTrack2.Parameters[0] = num2;
+                    this.updaterPieceTrack2.Parameters[0] = existingPieceCount - num;
                     this.updaterPieceTrack2.Parameters[1] = str;
                     this.updaterPieceTrack2.Parameters[2] = str2;
                     this.updaterPieceTrack2.Parameters[3] = str3;
