@@ -93,10 +93,10 @@ namespace Bridevel.Vmfg.Inventory
             }
             foreach (Bridevel.Data.DataRow row in workDataSet.Tables["INV_PIECES"].Rows)
             {
-                decimal num = row.ToDecimal("LENGTH");
-                decimal num2 = row.ToDecimal("WIDTH");
-                decimal num3 = row.ToDecimal("HEIGHT");
-                if (((num == length) && (num2 == width)) && (num3 == height))
+                decimal rowLength = row.ToDecimal("LENGTH");
+                decimal rowWidth = row.ToDecimal("WIDTH");
+                decimal rowHeight = row.ToDecimal("HEIGHT");
+                if (((rowLength == length) && (rowWidth == width)) && (rowHeight == height))
                 {
                     existingPieceCount = row.ToInt32("QTY");
                     return true;
@@ -110,48 +110,48 @@ namespace Bridevel.Vmfg.Inventory
             foreach (System.Data.DataRow row in pieceTracking.Tables[0].Select(null, "ENTRY_NO ASC"))
             {
                 Bridevel.Data.DataRow dataRow = (Bridevel.Data.DataRow)row;
-                string str = dataRow.ToString("PART_ID");
-                string str2 = dataRow.ToString("WAREHOUSE_ID");
-                string str3 = dataRow.ToString("LOCATION_ID");
+                string partId = dataRow.ToString("PART_ID");
+                string warehouseId = dataRow.ToString("WAREHOUSE_ID");
+                string locationId = dataRow.ToString("LOCATION_ID");
                 decimal length = dataRow.ToDecimal("LENGTH");
                 decimal width = dataRow.ToDecimal("WIDTH");
                 decimal height = dataRow.ToDecimal("HEIGHT");
-                string str4 = dataRow.ToString("DIMENSIONS_UM");
-                int num = dataRow.ToInt32("PIECE_COUNT");
+                string dimensionsUm = dataRow.ToString("DIMENSIONS_UM");
+                int pieceCount = dataRow.ToInt32("PIECE_COUNT");
                 int existingPieceCount = 0;
-                bool flag = dataRow.ToBoolean("OUTBOUND");
+                bool outbound = dataRow.ToBoolean("OUTBOUND");
                 // The work set is cleared before each row, so the match is made only against this
                 // row's part, location and unit.
                 this.workDataSet.Clear();
-                this.pieceTrackQuery.Parameters[0] = str;
-                this.pieceTrackQuery.Parameters[1] = str2;
-                this.pieceTrackQuery.Parameters[2] = str3;
-                this.pieceTrackQuery.Parameters[3] = str4;
+                this.pieceTrackQuery.Parameters[0] = partId;
+                this.pieceTrackQuery.Parameters[1] = warehouseId;
+                this.pieceTrackQuery.Parameters[2] = locationId;
+                this.pieceTrackQuery.Parameters[3] = dimensionsUm;
                 this.pieceTrackQuery.FillDataSet(this.workDataSet, "INV_PIECES");
                 bool piecesExist = this.PiecesExist(this.workDataSet, length, width, height, out existingPieceCount);
-                if (!flag)
+                if (!outbound)
                 {
                     if (!piecesExist)
                     {
-                        this.updaterPieceTrack1.Parameters[0] = str;
+                        this.updaterPieceTrack1.Parameters[0] = partId;
                         this.updaterPieceTrack1.Parameters[1] = length;
                         this.updaterPieceTrack1.Parameters[2] = width;
                         this.updaterPieceTrack1.Parameters[3] = height;
-                        this.updaterPieceTrack1.Parameters[4] = str2;
-                        this.updaterPieceTrack1.Parameters[5] = str3;
-                        this.updaterPieceTrack1.Parameters[6] = str4;
-                        this.updaterPieceTrack1.Parameters[7] = num;
+                        this.updaterPieceTrack1.Parameters[4] = warehouseId;
+                        this.updaterPieceTrack1.Parameters[5] = locationId;
+                        this.updaterPieceTrack1.Parameters[6] = dimensionsUm;
+                        this.updaterPieceTrack1.Parameters[7] = pieceCount;
                         this.updaterPieceTrack1.Execute();
                     }
                     else
                     {
                         // Inbound rows add to the existing count. For example, 4 existing plus 3
                         // gives an update to 7.
-                        this.updaterPieceTrack2.Parameters[0] = existingPieceCount + num;
-                        this.updaterPieceTrack2.Parameters[1] = str;
-                        this.updaterPieceTrack2.Parameters[2] = str2;
-                        this.updaterPieceTrack2.Parameters[3] = str3;
-                        this.updaterPieceTrack2.Parameters[4] = str4;
+                        this.updaterPieceTrack2.Parameters[0] = existingPieceCount + pieceCount;
+                        this.updaterPieceTrack2.Parameters[1] = partId;
+                        this.updaterPieceTrack2.Parameters[2] = warehouseId;
+                        this.updaterPieceTrack2.Parameters[3] = locationId;
+                        this.updaterPieceTrack2.Parameters[4] = dimensionsUm;
                         this.updaterPieceTrack2.Parameters[5] = length;
                         this.updaterPieceTrack2.Parameters[6] = width;
                         this.updaterPieceTrack2.Parameters[7] = height;
@@ -164,19 +164,19 @@ namespace Bridevel.Vmfg.Inventory
                     // For example, 4 existing minus 3 leaves 1, while taking 5 from 4 throws.
                     if (!piecesExist)
                     {
-                        throw new UserException(this, "PieceTrackingNoPiecesFound", new object[] { str2, str3, str, length, width, height });
+                        throw new UserException(this, "PieceTrackingNoPiecesFound", new object[] { warehouseId, locationId, partId, length, width, height });
                     }
-                    if (num > existingPieceCount)
+                    if (pieceCount > existingPieceCount)
                     {
-                        throw new UserException(this, "PieceTrackingNotEnoughPieces", new object[] { str2, str3, str, length, width, height });
+                        throw new UserException(this, "PieceTrackingNotEnoughPieces", new object[] { warehouseId, locationId, partId, length, width, height });
                     }
                     // Taking every piece leaves a count of 0. The row stays until the final
                     // delete.
-                    this.updaterPieceTrack2.Parameters[0] = existingPieceCount - num;
-                    this.updaterPieceTrack2.Parameters[1] = str;
-                    this.updaterPieceTrack2.Parameters[2] = str2;
-                    this.updaterPieceTrack2.Parameters[3] = str3;
-                    this.updaterPieceTrack2.Parameters[4] = str4;
+                    this.updaterPieceTrack2.Parameters[0] = existingPieceCount - pieceCount;
+                    this.updaterPieceTrack2.Parameters[1] = partId;
+                    this.updaterPieceTrack2.Parameters[2] = warehouseId;
+                    this.updaterPieceTrack2.Parameters[3] = locationId;
+                    this.updaterPieceTrack2.Parameters[4] = dimensionsUm;
                     this.updaterPieceTrack2.Parameters[5] = length;
                     this.updaterPieceTrack2.Parameters[6] = width;
                     this.updaterPieceTrack2.Parameters[7] = height;
