@@ -28,21 +28,21 @@ namespace Bridevel.Vmfg.Shared
         // This function is required to resolve this.
         public byte[] ConvertStringToByteArray(string s)
         {
-            System.Text.UTF8Encoding uTF8Encoding1 = new System.Text.UTF8Encoding();
-            Char[] ChararrayConv;
+            System.Text.UTF8Encoding utf8Encoding = new System.Text.UTF8Encoding();
+            Char[] chars;
 
-            byte[] array = null;
+            byte[] bytes = null;
 
             // Throws on a null string; an empty string gives an empty array.
-            ChararrayConv = s.ToCharArray();
+            chars = s.ToCharArray();
 
             // if we convert string to array of bytes the below code helps us to have correct byte array length
-            array = new byte[uTF8Encoding1.GetMaxByteCount(ChararrayConv.Length)];
-            uTF8Encoding1.GetBytes(ChararrayConv, 0, ChararrayConv.Length, array, 0);
+            bytes = new byte[utf8Encoding.GetMaxByteCount(chars.Length)];
+            utf8Encoding.GetBytes(chars, 0, chars.Length, bytes, 0);
 
             // The unused zero bytes at the end of the buffer are removed here, so the returned
             // length matches the encoded text as long as the text has no U+0000 character.
-            return TrimByteArray(array);
+            return TrimByteArray(bytes);
         }
 
         public byte[] ConvertStringToUnicodeByteArray(string s)
