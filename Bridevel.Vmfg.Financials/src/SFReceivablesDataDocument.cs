@@ -790,9 +790,9 @@ namespace Bridevel.Vmfg.Financials
 					changedData = true;
 				}
 
-				object var = dataRow.Table.DataSet.ExtendedProperties["SYNCHRONIZING"];
+				object synchronizing = dataRow.Table.DataSet.ExtendedProperties["SYNCHRONIZING"];
 				// Test if receivable is being synchronized
-				if(var != null && (bool)var )
+				if(synchronizing != null && (bool)synchronizing )
 				{
 					printed = false;
 				}

@@ -64,10 +64,10 @@ namespace Bridevel.Vmfg.Shared
 		{
 			base.OnBeforeSave(dataSet);
 			// global financials installed so disallow change
-			object obj = dataSet.ExtendedProperties["SYNCHRONIZING"];
+			object synchronizing = dataSet.ExtendedProperties["SYNCHRONIZING"];
 			// A save flagged SYNCHRONIZING = true skips this check; any other save fails while
 			// global financials are installed.
-			if (obj == null || !((bool)obj)) // don't check if synchronizing
+			if (synchronizing == null || !((bool)synchronizing)) // don't check if synchronizing
 				if (Helpers.IsGlobalFinancialsInstalled(databaseInstanceName))
 					throw new UserException(this, "GlobalFinInstalledSaveNotAllowed", typeof(Withholding).Name);
 		}
