@@ -188,7 +188,7 @@ namespace Bridevel.Vmfg.Shared
 						parmQuery.Parameters[0] = parmEntityID;
 						parmQuery.Execute();
 						if(parmQuery.Read() == true)
-							exchangeRateLogic = ((object) parmQuery["XCHG_RATE_DATE"]).ToString() == "T";
+							exchangeRateLogic = parmQuery["XCHG_RATE_DATE"].ToString() == "T";
 					}
 					finally
 					{
@@ -507,16 +507,16 @@ namespace Bridevel.Vmfg.Shared
 				// Check for existance of Euro interfaces
 				foreach(DataRow checkRow in currTable.Rows)
 				{
-					string currParticipant = ((object) checkRow["EURO_PARTICIPANT"]).ToString();
+					string currParticipant = checkRow["EURO_PARTICIPANT"].ToString();
 					if(currParticipant != "Y")
 					{
 						continue;
 					}
-					currParticipant = ((object) checkRow["EXCHANGE_RATE"]).ToString();
+					currParticipant = checkRow["EXCHANGE_RATE"].ToString();
 					// Compute interface currency rates and amounts
 					decimal interfaceRate = Convert.ToDecimal(currParticipant);
 					decimal transactionEuroRate = currdr.ToDecimal("EURO_RATE");
-					currParticipant = ((object) checkRow["SELL_RATE"]).ToString();
+					currParticipant = checkRow["SELL_RATE"].ToString();
 					// This is SELL_RATE, which was zeroed for participants above, so BuyRate is 0
 					// here.
 					decimal BuyRate = Convert.ToDecimal(currParticipant);
@@ -529,7 +529,7 @@ namespace Bridevel.Vmfg.Shared
 						checkRow["SELL_RATE"] = transactionEuroRate / interfaceRate;
 						checkRow["BUY_RATE"] = 1 / checkRow.ToDecimal("SELL_RATE");
 					}
-					currParticipant = ((object) checkRow["CURRENCY_ID"]).ToString();
+					currParticipant = checkRow["CURRENCY_ID"].ToString();
 					if(currParticipant.Equals(currdr.ToString("DOCUMENT_CURR_ID")))
 					{
 						// Transaction closed with Euro participant
@@ -604,11 +604,11 @@ namespace Bridevel.Vmfg.Shared
 				foreach(DataRow outRow in currTable.Rows)
 				{
 					// Get current row properties
-					string currRows = ((object) outRow["CURR_DIGITS"]).ToString();
-					string participant = ((object) outRow["EURO_PARTICIPANT"]).ToString();
-					string rowCurrencyID = ((object) outRow["CURRENCY_ID"]).ToString();
+					string currRows = outRow["CURR_DIGITS"].ToString();
+					string participant = outRow["EURO_PARTICIPANT"].ToString();
+					string rowCurrencyID = outRow["CURRENCY_ID"].ToString();
 					int nbrdigits = Convert.ToInt32(currRows);
-					currRows = ((object) outRow["CURRENCY_ID"]).ToString();
+					currRows = outRow["CURRENCY_ID"].ToString();
 					// The system currency is matched first, so when the document and system
 					// currencies are the same, the converted amount is used rather than the raw
 					// document amount.
@@ -633,7 +633,7 @@ namespace Bridevel.Vmfg.Shared
 					else if(participant == "Y")
 					{
 						// EURO
-						currRows = ((object) outRow["EXCHANGE_RATE"]).ToString();
+						currRows = outRow["EXCHANGE_RATE"].ToString();
 						decimal exchangeRate = Convert.ToDecimal(currRows);
 						if(exchangeRate == 0)
 						{
@@ -657,7 +657,7 @@ namespace Bridevel.Vmfg.Shared
 					}
 					else
 					{
-						currRows = ((object) outRow["SELL_RATE"]).ToString();
+						currRows = outRow["SELL_RATE"].ToString();
 						decimal sellRate = Convert.ToDecimal(currRows);
 						if(sellRate == 0)
 						{
