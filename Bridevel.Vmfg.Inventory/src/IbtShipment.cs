@@ -57,7 +57,7 @@ namespace Bridevel.Vmfg.Inventory
 		{
 			// NewRow returns a System.Data.DataRow, so going through object lets this compile
 			// against the DataRow type in scope; the type is checked only at run time.
-			DataRow		ibtShipmentRow		= (DataRow)(object)this.Tables["IBT_SHIPMENT"].NewRow();
+			DataRow		ibtShipmentRow		= (DataRow)this.Tables["IBT_SHIPMENT"].NewRow();
 
 			ibtShipmentRow["IBT_ID"]			= ibtID;
 
@@ -71,7 +71,7 @@ namespace Bridevel.Vmfg.Inventory
 		public virtual DataRow  NewShipmentLineRow(
 			string ibtID, int ibtLineNo)
 		{
-			DataRow		ibtShipmentLineRow		= (DataRow)(object)this.Tables["IBT_SHIPMENT_LINE"].NewRow();
+			DataRow		ibtShipmentLineRow		= (DataRow)this.Tables["IBT_SHIPMENT_LINE"].NewRow();
 
 			ibtShipmentLineRow["IBT_ID"]			= ibtID;
 			ibtShipmentLineRow["IBT_LINE_NO"]		= ibtLineNo;
@@ -84,7 +84,7 @@ namespace Bridevel.Vmfg.Inventory
 		public virtual DataRow  NewShipmentTraceRow(
 			string ibtID, int ibtLineNo, string traceID)
 		{
-			DataRow		traceRow		= (DataRow)(object)this.Tables["TRACE"].NewRow();
+			DataRow		traceRow		= (DataRow)this.Tables["TRACE"].NewRow();
 
 			// The line number ties each trace row to one shipment line under the same IBT_ID.
 			traceRow["IBT_ID"]			= ibtID;

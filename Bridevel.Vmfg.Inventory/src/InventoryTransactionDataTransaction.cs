@@ -2460,12 +2460,12 @@ public class InventoryTransactionDataTransaction : DataTransaction
 			row["SUPPLY_LOT_ID"] = supplyLotID;
 			row["SUPPLY_SPLIT_ID"] = supplySplitID;
 			row["SUPPLY_DATE"] = DateTime.Today;
-			row["ISSUED_QTY"] = (object)linkIssuedQty;
-			row["OPEN_QTY"] = (object)linkOpenQty;
-			row["MATERIAL_COST"] = (object)materialCost;
-			row["LABOR_COST"] = (object)laborCost;
-			row["BURDEN_COST"] = (object)burdenCost;
-			row["SERVICE_COST"] = (object)serviceCost;
+			row["ISSUED_QTY"] = linkIssuedQty;
+			row["OPEN_QTY"] = linkOpenQty;
+			row["MATERIAL_COST"] = materialCost;
+			row["LABOR_COST"] = laborCost;
+			row["BURDEN_COST"] = burdenCost;
+			row["SERVICE_COST"] = serviceCost;
 				
 		}
 
@@ -2582,7 +2582,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 			row["DEMAND_LOT_ID"] = demandLotID;
 			row["DEMAND_SPLIT_ID"] = demandSplitID;
 			row["DEMAND_DATE"] = DateTime.Today;
-			row["ISSUED_QTY"] = (object)issuedQty;
+			row["ISSUED_QTY"] = issuedQty;
 		}
 
 
@@ -2792,7 +2792,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		custOrderQuery.Parameters[0] = inputRow["WORKORDER_BASE_ID"];
 		custOrderQuery.Parameters[1] = inputRow["WORKORDER_LOT_ID"];
 		custOrderQuery.Parameters[2] = inputRow["WORKORDER_SPLIT_ID"];
-		custOrderQuery.Parameters[3] = (object)receiptPartID;
+		custOrderQuery.Parameters[3] = receiptPartID;
 		custOrderQuery.FillDataSet(workDataSet, "CUST_ORDER");
 		if (this.workDataSet.Tables["CUST_ORDER"].Rows.Count != 0)
 		{
@@ -2841,7 +2841,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 				throw new UserException(this, "InventoryTransECNLocked", new object[] {ecnID});
 		}
 
-		inputRow["PART_ID"] = (object)receiptPartID;
+		inputRow["PART_ID"] = receiptPartID;
 		string toWarehouseID = workOrderRow.ToString("WAREHOUSE_ID");
 		
 		// The work order's warehouse is used as the default destination for receipts and as the
@@ -2849,12 +2849,12 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		if (receiptQty > (decimal)0.0)
 		{
 			if (inputRow.IsNull("TO_WAREHOUSE_ID"))
-				inputRow["TO_WAREHOUSE_ID"] = (object)toWarehouseID;
+				inputRow["TO_WAREHOUSE_ID"] = toWarehouseID;
 		}
 		else
 		{
 			if (inputRow.IsNull("FROM_WAREHOUSE_ID"))
-				inputRow["FROM_WAREHOUSE_ID"] = (object)toWarehouseID;
+				inputRow["FROM_WAREHOUSE_ID"] = toWarehouseID;
 		}
 	}
 

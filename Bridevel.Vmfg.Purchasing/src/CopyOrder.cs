@@ -42,7 +42,7 @@ namespace Bridevel.Vmfg.Purchasing {
 
     // this method returns a new input row
     public virtual DataRow NewCopyOrderRow(string sourceOrderID) {
-      DataRow dtRow = (DataRow)(object)Tables["COPY_ORDER"].NewRow();
+      DataRow dtRow = (DataRow)Tables["COPY_ORDER"].NewRow();
       dtRow["SOURCE_ORDER_ID"] = sourceOrderID;
       Tables["COPY_ORDER"].Rows.Add(dtRow);
       return dtRow;

@@ -45,7 +45,7 @@ namespace Bridevel.Vmfg.Purchasing {
     /// set.
     /// </summary>
     public virtual DataRow NewInputRow(string siteID) {
-      DataRow dtRow = (DataRow)(object)Tables["GET_INSPECTION_RECEIVERS"].NewRow();
+      DataRow dtRow = (DataRow)Tables["GET_INSPECTION_RECEIVERS"].NewRow();
       dtRow["SITE_ID"] = siteID;
       Tables["GET_INSPECTION_RECEIVERS"].Rows.Add(dtRow);
       return dtRow;
@@ -156,8 +156,8 @@ namespace Bridevel.Vmfg.Purchasing {
       int poLineNo = dataRow.ToInt32("PURC_ORDER_LINE_NO");
       string receiverID = dataRow.ToString("RECEIVER_ID");
       int receiverLineNo = dataRow.ToInt32("RECEIVER_LINE_NO");
-      Bridevel.Data.DataTable dtInspReceivers = (Bridevel.Data.DataTable)(object) dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS"];
-      Bridevel.Data.DataTable dtInspReceiversTrace = (Bridevel.Data.DataTable)(object) dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS_TRACE"];
+      Bridevel.Data.DataTable dtInspReceivers = (Bridevel.Data.DataTable)dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS"];
+      Bridevel.Data.DataTable dtInspReceiversTrace = (Bridevel.Data.DataTable)dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS_TRACE"];
       DataRow dataRow1;
 
       // Only receiver lines with INSPECT_QTY above zero qualify. The inspection order and part
@@ -214,7 +214,7 @@ namespace Bridevel.Vmfg.Purchasing {
       dsInspectionReceivers.AcceptChanges();
 
       foreach (DataRow row in dsInspectionReceivers.Tables["INSPECTION"].Rows) {
-        dataRow1 = (DataRow)(object)dtInspReceivers.NewRow();
+        dataRow1 = (DataRow)dtInspReceivers.NewRow();
         dataRow1["SITE_ID"] = row["SITE_ID"];
         dataRow1["RECEIVER_ID"] = row["RECEIVER_ID"];
         dataRow1["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
@@ -270,7 +270,7 @@ namespace Bridevel.Vmfg.Purchasing {
             query.Parameters[0] = transactionID;
             query.Execute();
             while (query.Read()) {
-              dataRow1 = (DataRow)(object)dtInspReceiversTrace.NewRow();
+              dataRow1 = (DataRow)dtInspReceiversTrace.NewRow();
               dataRow1["SITE_ID"] = row["SITE_ID"];
               dataRow1["RECEIVER_ID"] = row["RECEIVER_ID"];
               dataRow1["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
