@@ -487,16 +487,16 @@ namespace Bridevel.Vmfg.Inventory
                 /* Build the TRACE, TRACE_INV_TRANS and TRACE_LABOR_TRANS 
                      using the detail times, but the quantities saved in 
                      the transaction dataset. */
-                foreach (DataRow row2 in 
+                foreach (DataRow detailRow in 
                     traceDataSet.Tables["_TRACE_DETAIL"].Select(
                     "ENTRY_NO = " + entryNo.ToString()
                     )
                     )
                 {
-                    traceID         = row2.ToString("TRACE_ID");
-                    decimal qty     = row2.ToDecimal("QTY");
-                    Int32 laborTransactionID = row2.ToInt32("LABOR_TRANSACTION_ID");
-                    Int32 invTransactionID   = row2.ToInt32("INV_TRANSACTION_ID");
+                    traceID         = detailRow.ToString("TRACE_ID");
+                    decimal qty     = detailRow.ToDecimal("QTY");
+                    Int32 laborTransactionID = detailRow.ToInt32("LABOR_TRANSACTION_ID");
+                    Int32 invTransactionID   = detailRow.ToInt32("INV_TRANSACTION_ID");
 
                     // The dataset is cleared again before each detail row, so the TRACE lookup
                     // below sees only this row's trace. The profile row was already captured in
@@ -570,21 +570,21 @@ namespace Bridevel.Vmfg.Inventory
                             updaterTrace1.Parameters[4] = new decimal(0.0);
                             updaterTrace1.Parameters[5] = new decimal(0.0);
                             updaterTrace1.Parameters[6] = new decimal(0.0);
-                            updaterTrace1.Parameters[7] = row2["ALPHA_PROPERTY_1"];
-                            updaterTrace1.Parameters[8] = row2["ALPHA_PROPERTY_2"];
-                            updaterTrace1.Parameters[9] = row2["ALPHA_PROPERTY_3"];
-                            updaterTrace1.Parameters[10] = row2["ALPHA_PROPERTY_4"];
-                            updaterTrace1.Parameters[11] = row2["ALPHA_PROPERTY_5"];
-                            updaterTrace1.Parameters[12] = row2["NUMERIC_PROPERTY_1"];
-                            updaterTrace1.Parameters[13] = row2["NUMERIC_PROPERTY_2"];
-                            updaterTrace1.Parameters[14] = row2["NUMERIC_PROPERTY_3"];
-                            updaterTrace1.Parameters[15] = row2["NUMERIC_PROPERTY_4"];
-                            updaterTrace1.Parameters[16] = row2["NUMERIC_PROPERTY_5"];
-                            updaterTrace1.Parameters[17] = row2["COMMENTS"];
-                            updaterTrace1.Parameters[18] = row2.ToDateTime("EXPIRATION_DATE");
-                            if (!row2.IsNull("DISP_IN_QTY"))
+                            updaterTrace1.Parameters[7] = detailRow["ALPHA_PROPERTY_1"];
+                            updaterTrace1.Parameters[8] = detailRow["ALPHA_PROPERTY_2"];
+                            updaterTrace1.Parameters[9] = detailRow["ALPHA_PROPERTY_3"];
+                            updaterTrace1.Parameters[10] = detailRow["ALPHA_PROPERTY_4"];
+                            updaterTrace1.Parameters[11] = detailRow["ALPHA_PROPERTY_5"];
+                            updaterTrace1.Parameters[12] = detailRow["NUMERIC_PROPERTY_1"];
+                            updaterTrace1.Parameters[13] = detailRow["NUMERIC_PROPERTY_2"];
+                            updaterTrace1.Parameters[14] = detailRow["NUMERIC_PROPERTY_3"];
+                            updaterTrace1.Parameters[15] = detailRow["NUMERIC_PROPERTY_4"];
+                            updaterTrace1.Parameters[16] = detailRow["NUMERIC_PROPERTY_5"];
+                            updaterTrace1.Parameters[17] = detailRow["COMMENTS"];
+                            updaterTrace1.Parameters[18] = detailRow.ToDateTime("EXPIRATION_DATE");
+                            if (!detailRow.IsNull("DISP_IN_QTY"))
                             {
-                                updaterTrace1.Parameters[19] = row2["DISP_IN_QTY"];
+                                updaterTrace1.Parameters[19] = detailRow["DISP_IN_QTY"];
                             }
                             else
                             {
@@ -592,36 +592,36 @@ namespace Bridevel.Vmfg.Inventory
                                 // zero, not null.
                                 updaterTrace1.Parameters[19] = 0;
                             }
-                            if (!row2.IsNull("DISP_OUT_QTY"))
+                            if (!detailRow.IsNull("DISP_OUT_QTY"))
                             {
-                                updaterTrace1.Parameters[20] = row2["DISP_OUT_QTY"];
+                                updaterTrace1.Parameters[20] = detailRow["DISP_OUT_QTY"];
                             }
                             else
                             {
                                 updaterTrace1.Parameters[20] = 0;
                             }
-                            if (!row2.IsNull("UNAVAILABLE_QTY"))
+                            if (!detailRow.IsNull("UNAVAILABLE_QTY"))
                             {
-                                updaterTrace1.Parameters[21] = row2["UNAVAILABLE_QTY"];
+                                updaterTrace1.Parameters[21] = detailRow["UNAVAILABLE_QTY"];
                             }
                             else
                             {
                                 updaterTrace1.Parameters[21] = 0;
                             }
-                            updaterTrace1.Parameters[22] = row2["OWNER_ID"];
-                            updaterTrace1.Parameters[23] = row2["LOT_ID"];
-                            updaterTrace1.Parameters[24] = row2["SERIAL_ID"];
-                            updaterTrace1.Parameters[25] = row2["COMMITTED_QTY"];
-                            updaterTrace1.Parameters[26] = row2.ToDateTime("PRODUCTION_DATE");
-                            updaterTrace1.Parameters[27] = row2.ToDateTime("RECEIVE_BY_DATE");
-                            updaterTrace1.Parameters[28] = row2.ToDateTime("AVAILABLE_DATE");
-                            updaterTrace1.Parameters[29] = row2.ToDateTime("SHIP_BY_DATE");
+                            updaterTrace1.Parameters[22] = detailRow["OWNER_ID"];
+                            updaterTrace1.Parameters[23] = detailRow["LOT_ID"];
+                            updaterTrace1.Parameters[24] = detailRow["SERIAL_ID"];
+                            updaterTrace1.Parameters[25] = detailRow["COMMITTED_QTY"];
+                            updaterTrace1.Parameters[26] = detailRow.ToDateTime("PRODUCTION_DATE");
+                            updaterTrace1.Parameters[27] = detailRow.ToDateTime("RECEIVE_BY_DATE");
+                            updaterTrace1.Parameters[28] = detailRow.ToDateTime("AVAILABLE_DATE");
+                            updaterTrace1.Parameters[29] = detailRow.ToDateTime("SHIP_BY_DATE");
                             // Parameter 30 exists only in the multi-site insert that OnBeforeSave
                             // prepared. The two branches must stay in step with that choice.
                             if (applGlobal.MultiSite)
                             {
                                 updaterTrace1.Parameters[30] = 
-                                    row2.ToString("SITE_ID");
+                                    detailRow.ToString("SITE_ID");
                             }
                             /* Might as well update the qty here. */
                             if (transactionClass == "L")
@@ -649,17 +649,17 @@ namespace Bridevel.Vmfg.Inventory
                             updaterTrace2.Parameters[1] = existingInQty;
                             updaterTrace2.Parameters[2] = existingReportedQty;
                             updaterTrace2.Parameters[3] = existingUnavailableQty;
-                            updaterTrace2.Parameters[4] = row2["ALPHA_PROPERTY_1"];
-                            updaterTrace2.Parameters[5] = row2["ALPHA_PROPERTY_2"];
-                            updaterTrace2.Parameters[6] = row2["ALPHA_PROPERTY_3"];
-                            updaterTrace2.Parameters[7] = row2["ALPHA_PROPERTY_4"];
-                            updaterTrace2.Parameters[8] = row2["ALPHA_PROPERTY_5"];
-                            updaterTrace2.Parameters[9] = row2["NUMERIC_PROPERTY_1"];
-                            updaterTrace2.Parameters[10] = row2["NUMERIC_PROPERTY_2"];
-                            updaterTrace2.Parameters[11] = row2["NUMERIC_PROPERTY_3"];
-                            updaterTrace2.Parameters[12] = row2["NUMERIC_PROPERTY_4"];
-                            updaterTrace2.Parameters[13] = row2["NUMERIC_PROPERTY_5"];
-                            updaterTrace2.Parameters[14] = row2["COMMENTS"];
+                            updaterTrace2.Parameters[4] = detailRow["ALPHA_PROPERTY_1"];
+                            updaterTrace2.Parameters[5] = detailRow["ALPHA_PROPERTY_2"];
+                            updaterTrace2.Parameters[6] = detailRow["ALPHA_PROPERTY_3"];
+                            updaterTrace2.Parameters[7] = detailRow["ALPHA_PROPERTY_4"];
+                            updaterTrace2.Parameters[8] = detailRow["ALPHA_PROPERTY_5"];
+                            updaterTrace2.Parameters[9] = detailRow["NUMERIC_PROPERTY_1"];
+                            updaterTrace2.Parameters[10] = detailRow["NUMERIC_PROPERTY_2"];
+                            updaterTrace2.Parameters[11] = detailRow["NUMERIC_PROPERTY_3"];
+                            updaterTrace2.Parameters[12] = detailRow["NUMERIC_PROPERTY_4"];
+                            updaterTrace2.Parameters[13] = detailRow["NUMERIC_PROPERTY_5"];
+                            updaterTrace2.Parameters[14] = detailRow["COMMENTS"];
                             updaterTrace2.Parameters[15] = traceID;
                             updaterTrace2.Parameters[16] = partID;
 
@@ -668,7 +668,7 @@ namespace Bridevel.Vmfg.Inventory
                             // written back unchanged.
                             if (transactionClass == "L")
                             {
-                                if (row2.ToBoolean("BEGIN_TRACE_ON_OPER"))
+                                if (detailRow.ToBoolean("BEGIN_TRACE_ON_OPER"))
                                 {
                                     existingReportedQty = existingReportedQty + qty;
                                     existingUnavailableQty = existingUnavailableQty + qty;
@@ -704,7 +704,7 @@ namespace Bridevel.Vmfg.Inventory
                     }
 
                     // Optionally write a TRACE_LABOR_TRANS row
-                    if (!row2.IsNull("LABOR_TRANSACTION_ID"))
+                    if (!detailRow.IsNull("LABOR_TRANSACTION_ID"))
                     {
                         updaterTraceLaborTrans.Parameters[0] = partID;
                         updaterTraceLaborTrans.Parameters[1] = traceID;
@@ -714,7 +714,7 @@ namespace Bridevel.Vmfg.Inventory
                     }
 
                     // Optionally write a TRACE_INV_TRANS row
-                    if (!row2.IsNull("INV_TRANSACTION_ID"))
+                    if (!detailRow.IsNull("INV_TRANSACTION_ID"))
                     {
                         updaterTraceInvTrans.Parameters[0] = partID;    
                         updaterTraceInvTrans.Parameters[1] = traceID;
