@@ -203,9 +203,7 @@ namespace ZenleMex.ImportExport
 
         /// <summary>
         /// Prepare form to show error.
-        /// Bugs: #8966: Sync service. Match process. SAP system message
-        /// Changes: #9175: Service -> Show in "System Message" GR messages.
-        /// On meeting #2975 discussed that "System Message" field will be shown to User in all cases.
+        /// GR messages are shown in the "System Message" field too, which is shown to the user in all cases.
         /// </summary>
         /// <param name="message">Error message.</param>
         /// <param name="setGRCheckmark">Write grError flag.</param>
