@@ -131,9 +131,9 @@ namespace ZenleMex
                 // the other bitness's registrations. Any failure yields null.
                 using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, registryView))
                 using (var clsidKey = baseKey?.OpenSubKey("CLSID"))
-                using (var registry = clsidKey?.OpenSubKey(clsid))
-                using (var registry2 = registry?.OpenSubKey("InprocServer32"))
-                    return registry2?.GetValue("")?.ToString();
+                using (var classKey = clsidKey?.OpenSubKey(clsid))
+                using (var inprocServerKey = classKey?.OpenSubKey("InprocServer32"))
+                    return inprocServerKey?.GetValue("")?.ToString();
             }
             catch
             {

@@ -1859,8 +1859,8 @@ namespace ZenleMex
                 using (var file = new FileStream(zipFileFullName, FileMode.CreateNew))
                 using (var zip = new ZipArchive(file, ZipArchiveMode.Create))
                 {
-                    foreach (var file1 in toAdd)
-                        AddFileToArchive(zip, file1.FullName);
+                    foreach (var fileToAdd in toAdd)
+                        AddFileToArchive(zip, fileToAdd.FullName);
 
                     if (excluded.Count > 0)
                     {

@@ -139,7 +139,7 @@ namespace ZenleMex.ImportExport
                             columnsFound = 0;
                             // columnsFound counts matching rows, not columns.
                             // rowAlreadyFoundAtIndex keeps the last matching row of the last pass.
-                            for (var rowId2 = 0; rowId2 < existingRowsAmount; rowId2++)
+                            for (var existingRowIndex = 0; existingRowIndex < existingRowsAmount; existingRowIndex++)
                             {
                                 var allColumnsFound = true;
                                 for (int i = 0; i <= columnToCompareIndex; i++)
@@ -148,7 +148,7 @@ namespace ZenleMex.ImportExport
                                         tablePkMap[i],
                                         GetValue(tablePkMap[i], rowValues),
                                         tableValues,
-                                        rowId2,
+                                        existingRowIndex,
                                         1M))
                                     {
                                         allColumnsFound = false;
@@ -158,7 +158,7 @@ namespace ZenleMex.ImportExport
 
                                 if (allColumnsFound)
                                 {
-                                    rowAlreadyFoundAtIndex = rowId2;
+                                    rowAlreadyFoundAtIndex = existingRowIndex;
                                     columnsFound++;
                                 }
                             }

@@ -485,7 +485,7 @@ namespace ZenleMex.ImportExport
         private async Task<List<FormFieldValue>> ExtractChangesAsync(int taskId, List<ChangesInTask> changesInTask)
         {
             var changes = new List<Tuple<int, FormFieldValue, SyncResult>>();
-            var dict = new Dictionary<int, int>();
+            var rowCountByTable = new Dictionary<int, int>();
             foreach (var itm in changesInTask)
             {
                 foreach (var added in itm.AddedNewRow)
@@ -494,12 +494,12 @@ namespace ZenleMex.ImportExport
                     // The first line seeds the count from its own value, and each later line adds
                     // one. For example, seeds 3 then 3 give counts 3 and 4, so the new rows are
                     // indexes 2 and 3.
-                    if (dict.ContainsKey(tableId))
-                        dict[tableId]++;
+                    if (rowCountByTable.ContainsKey(tableId))
+                        rowCountByTable[tableId]++;
                     else
-                        dict[tableId] = added.Value;
+                        rowCountByTable[tableId] = added.Value;
 
-                    var rowId = dict[tableId] - 1;
+                    var rowId = rowCountByTable[tableId] - 1;
                     // Only changes that already have a RowId are renumbered, and they all point to
                     // the newest row of that table.
                     foreach (var change in itm.Changes.Where(x => x.Item1 == tableId && x.Item2.RowId.HasValue))
@@ -510,14 +510,14 @@ namespace ZenleMex.ImportExport
                 changes.AddRange(itm.Changes.Where(x => x.Item2 != null).Select(x => Tuple.Create(itm.LineNo, x.Item2, itm.SyncResult)));
             }
 
-            foreach (var itm in dict)
+            foreach (var tableRowCount in rowCountByTable)
             {
-                var arr = new RowInfo[itm.Value];
-                for (int i = 0; i < itm.Value; i++)
-                    arr[i] = new RowInfo { Id = i };
+                var rows = new RowInfo[tableRowCount.Value];
+                for (int i = 0; i < tableRowCount.Value; i++)
+                    rows[i] = new RowInfo { Id = i };
                 // One entry per table lists rows 0..count-1. Line -1 and a null SyncResult mark it
                 // as synthetic.
-                changes.Add(new Tuple<int, FormFieldValue, SyncResult>(-1, new FormFieldValue { FieldId = itm.Key, Rows = arr }, null));
+                changes.Add(new Tuple<int, FormFieldValue, SyncResult>(-1, new FormFieldValue { FieldId = tableRowCount.Key, Rows = rows }, null));
             }
 
             // check pk violations

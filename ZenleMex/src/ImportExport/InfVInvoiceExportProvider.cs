@@ -183,12 +183,12 @@ namespace ZenleMex.ImportExport
                         var invoiceItem = new InfVInvoiceItem();
                         // Values are read per row, so each row's cells fill their own invoice
                         // item.
-                        var valuesDic2 = FormHelper.GetFormValues(parentDic, task, table.LocalId, row.Id);
+                        var rowValuesDic = FormHelper.GetFormValues(parentDic, task, table.LocalId, row.Id);
                         foreach (var map in mapping.Where(m => m.Table == "Item"))
                         {
                             var field = form.FirstOrDefault(f => f.LocalId == map.FieldId);
-                            if (field != null && valuesDic2.ContainsKey(map.FieldId))
-                                FillInvoiceItemField(invoiceItem, map.TableField, field.FieldType, valuesDic2[map.FieldId]);
+                            if (field != null && rowValuesDic.ContainsKey(map.FieldId))
+                                FillInvoiceItemField(invoiceItem, map.TableField, field.FieldType, rowValuesDic[map.FieldId]);
                             else if (map.FieldId == 0 && map.ConstantValue != null)
                             {
                                 var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, now, row.Id);

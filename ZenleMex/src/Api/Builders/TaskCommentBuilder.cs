@@ -41,14 +41,14 @@ namespace ZenleMex.Api.Builders
 		{
 			// Approvals must be non-null; one entry per existing step, listing every person in it.
 			var length = _task.Approvals.Length;
-			var array = new int[length][];
+			var removedApprovals = new int[length][];
 			for (var i = 0; i < length; i++)
 			{
 				// A null step becomes an empty array so later indexes stay aligned.
-				array[i] = _task.Approvals[i] != null ? _task.Approvals[i].Select(x => x.Person.Id).ToArray() : new int[] { };
+				removedApprovals[i] = _task.Approvals[i] != null ? _task.Approvals[i].Select(x => x.Person.Id).ToArray() : new int[] { };
 			}
 
-			_result.RemovedApprovals = array;
+			_result.RemovedApprovals = removedApprovals;
 
 			return this;
 		}
@@ -82,19 +82,19 @@ namespace ZenleMex.Api.Builders
 			if (_approvals.Keys.Any())
 			{
 				var max = _approvals.Keys.Max();
-				var array = new int[max + 1][];
+				var addedApprovals = new int[max + 1][];
 				for (var i = 0; i <= max; i++)
 				{
 					if (_approvals.ContainsKey(i))
 					{
-						array[i] = _approvals[i].ToArray();
+						addedApprovals[i] = _approvals[i].ToArray();
 					}
 					else
 					{
-						array[i] = new int[] { };
+						addedApprovals[i] = new int[] { };
 					}
 				}
-				_result.AddedApprovals = array;
+				_result.AddedApprovals = addedApprovals;
 			}
 			return _result;
 		}

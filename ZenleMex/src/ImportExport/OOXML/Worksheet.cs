@@ -241,18 +241,18 @@ namespace ZenleMex.ImportExport.OOXML
             // this sheet's part name.
             var path = string.Format("/xl/worksheets/_rels/sheet{0}.xml.rels", Id);
             var pp = _worksheetPart.Package.CreatePart(path, "application/vnd.openxmlformats-package.relationships+xml");
-            using (var stream1 = pp.GetStream(FileMode.Create, FileAccess.Write))
+            using (var relsStream = pp.GetStream(FileMode.Create, FileAccess.Write))
             {
-                using (var writer1 = XmlWriter.Create(stream1))
+                using (var relsWriter = XmlWriter.Create(relsStream))
                 {
-                    writer1.WriteStartElement("Relationships", "http://schemas.openxmlformats.org/package/2006/relationships");
+                    relsWriter.WriteStartElement("Relationships", "http://schemas.openxmlformats.org/package/2006/relationships");
 
                     foreach (var hyperlink in _hyperlinks)
                     {
-                        hyperlink.Write(writer1);
+                        hyperlink.Write(relsWriter);
                     }
 
-                    writer1.WriteEndElement();
+                    relsWriter.WriteEndElement();
                 }
             }
         }
