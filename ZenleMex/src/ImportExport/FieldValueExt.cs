@@ -32,7 +32,7 @@ namespace ZenleMex.ImportExport
                     // Numbers and money count as equal when they differ by less than eps; with the
                     // default 0.01, 10.004 matches 10.00 but 10.01 does not. The source value must
                     // already be a boxed decimal or the cast throws.
-                    return formValue.Number.HasValue && Math.Abs((decimal)(formValue.Number.Value - (decimal)fieldValue)) < eps;
+                    return formValue.Number.HasValue && Math.Abs(formValue.Number.Value - (decimal)fieldValue) < eps;
 
                 case ColumnType.Date:
                 case ColumnType.Time:
@@ -49,7 +49,7 @@ namespace ZenleMex.ImportExport
                     }
 
                 case ColumnType.Money:
-                    return formValue.Decimal.HasValue && Math.Abs((decimal)(formValue.Decimal.Value - (decimal)fieldValue)) < eps;
+                    return formValue.Decimal.HasValue && Math.Abs(formValue.Decimal.Value - (decimal)fieldValue) < eps;
 
                 case ColumnType.File:
                     // A file matches only if the first attachment has the same name, ignoring

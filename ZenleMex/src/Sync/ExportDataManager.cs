@@ -61,12 +61,12 @@ namespace ZenleMex.Sync
 
         private void ProcessJob(ExportJob job)
         {
-            using (LogContext.PushProperty("CorrelationId", ((BaseSettings)job.Settings).Id))
+            using (LogContext.PushProperty("CorrelationId", job.Settings.Id))
             {
                 // The worker gets a clone, so its changes do not touch the stored job settings.
-                var settingsClone = (ExportSettings)((BaseSettings)job.Settings).Clone();
+                var settingsClone = (ExportSettings)job.Settings.Clone();
 
-                var throttle = _containerManager.Container.ImportExportInfo.GetThrottle((BaseSettings)settingsClone);
+                var throttle = _containerManager.Container.ImportExportInfo.GetThrottle(settingsClone);
 
                 _worker.RunExport(job.FormId, settingsClone, throttle);
                 // Set after RunExport has been called, so the same job is not picked up again on
