@@ -256,8 +256,7 @@ namespace ZenleMex
                 Logger.Error(e);
             }
 
-            var result = GetItems();
-            return result;
+            return GetItems();
         }
         #endregion
 
@@ -475,8 +474,7 @@ namespace ZenleMex
                 // already been stopped.
                 if (string.IsNullOrWhiteSpace(login) || string.IsNullOrWhiteSpace(secretKey))
                 {
-                    var res = new SyncItems { Connected = false, ChangeCredentialsError = ChangeCredentialsErrorCode.EmptyCredentials };
-                    return res;
+                    return new SyncItems { Connected = false, ChangeCredentialsError = ChangeCredentialsErrorCode.EmptyCredentials };
                 }
                 _settings.Read();
                 // Bounds the token request to 40 s. Cancellation surfaces as TaskCanceledException
@@ -708,8 +706,7 @@ namespace ZenleMex
                 Logger.Error(e);
             }
 
-            var items = new SyncItems { Connected = false };
-            return items;
+            return new SyncItems { Connected = false };
         }
 
         public SyncItems StartBackUp(string path, bool withFiles)

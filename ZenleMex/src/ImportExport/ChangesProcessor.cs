@@ -130,8 +130,7 @@ namespace ZenleMex.ImportExport
             {
                 lock (_lockObject)
                 {
-                    var taskCount = _createdTaskIds.Count;
-                    return taskCount;
+                    return _createdTaskIds.Count;
                 }
             }
         }
@@ -145,8 +144,7 @@ namespace ZenleMex.ImportExport
             {
                 lock (_lockObject)
                 {
-                    var taskCount = _updatedTaskIds.Count;
-                    return taskCount;
+                    return _updatedTaskIds.Count;
                 }
             }
         }

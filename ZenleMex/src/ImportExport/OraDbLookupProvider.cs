@@ -390,8 +390,7 @@ namespace ZenleMex.ImportExport
                 }
             }
 
-            var returnValue = rowValues.Any() ? string.Join(",", rowValues.Select(n => "'" + n + "'")) : "null";
-            return returnValue;
+            return rowValues.Any() ? string.Join(",", rowValues.Select(n => "'" + n + "'")) : "null";
         }
 
         private string ToSqlFieldValue(FieldTypeId fieldType, FormValue value)

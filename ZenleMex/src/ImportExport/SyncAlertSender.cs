@@ -215,8 +215,7 @@ namespace ZenleMex.ImportExport
                        "<br/><br/>You may freely change the task's subject." +
                        "<br/><br/>Note that TalroRio may employ throttling to prevent error spam. This task serves as an alert channel rather than a full error log. Check TalroRio logs on the machine for the full error list.";
 
-            var task = await _api.CreateTaskV4Async(new AddTaskParams { Subject = subject, FormattedText = text }).ConfigureAwait(false);
-            return task;
+            return await _api.CreateTaskV4Async(new AddTaskParams { Subject = subject, FormattedText = text }).ConfigureAwait(false);
         }
 
         private async Task CommentOnAlertTask(TaskWithComments task, string errorMessage, int errorsSinceLastReport,
