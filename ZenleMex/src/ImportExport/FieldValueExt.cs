@@ -42,10 +42,10 @@ namespace ZenleMex.ImportExport
                 case ColumnType.Duration:
                 case ColumnType.DueForDate:
                     {
-                        var cv = formValue.GetDateValue();
-                        var v = (DateTime?)fieldValue;
+                        var formDate = formValue.GetDateValue();
+                        var sourceDate = (DateTime?)fieldValue;
                         // Both sides empty is a match; one empty and one set is not.
-                        return cv.HasValue == v.HasValue && (cv.HasValue ? cv.GetValueOrDefault() == v.GetValueOrDefault() : true);
+                        return formDate.HasValue == sourceDate.HasValue && (formDate.HasValue ? formDate.GetValueOrDefault() == sourceDate.GetValueOrDefault() : true);
                     }
 
                 case ColumnType.Money:

@@ -52,16 +52,16 @@ namespace ZenleMex.ImportExport
 
         public static LineNoMarker SplitLineNoMarker(string text)
         {
-            var t = text?.Split(':');
-            if (t != null && t.Length != 0)
+            var parts = text?.Split(':');
+            if (parts != null && parts.Length != 0)
             {
                 // The first part is the line number even when no colon is present, so "12" gives
                 // line 12 with no order id.
-                var lineNo = FormHelper.ConvertToInt(t[0]);
+                var lineNo = FormHelper.ConvertToInt(parts[0]);
                 return new LineNoMarker()
                 {
                     LineNo = lineNo,
-                    PurchaseOrderId = t.Length > 1 ? t[1] : null
+                    PurchaseOrderId = parts.Length > 1 ? parts[1] : null
                 };
             }
             return new LineNoMarker();

@@ -345,12 +345,12 @@ namespace ZenleMex.ImportExport
         }
 
         /// <summary>
-        /// One timestamp, d, is used for every constant template so that all fields of one document
+        /// One timestamp is used for every constant template so that all fields of one document
         /// see the same time.
         /// </summary>
         private CreateSaleOfServicesParams CreateSaleOfServices(IReadOnlyCollection<FieldMetaData> form, TaskWithNotes task, Dictionary<int, FieldMetaData> parentDic, ExternalSourceMapping[] mapping)
         {
-            var d = DateTime.Now;
+            var now = DateTime.Now;
             var parent = FormHelper.GetFormValues(parentDic, task);
 
             var result = new CreateSaleOfServicesParams();
@@ -367,7 +367,7 @@ namespace ZenleMex.ImportExport
                 }
                 else if (map.FieldId == 0 && map.ConstantValue != null)
                 {
-                    var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, d, null);
+                    var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, now, null);
                     FillSaleOfServicesField(result, map.TableField, new FormValue { Field = new FormField { Type = FormFieldType.Text }, Text = value });
                 }
             }
@@ -404,7 +404,7 @@ namespace ZenleMex.ImportExport
                                 {
                                     // The row id is passed so the template can resolve values from
                                     // that row.
-                                    var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, d, row.Id);
+                                    var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, now, row.Id);
                                     FillSaleOfServicesItemField(itemResult, map.TableField, new FormValue { Field = new FormField { Type = FormFieldType.Text }, Text = value });
                                 }
                             }
@@ -431,7 +431,7 @@ namespace ZenleMex.ImportExport
                     }
                     else if (map.FieldId == 0 && map.ConstantValue != null)
                     {
-                        var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, d, null);
+                        var value = TokenStringBuilder.BuildStringForTemplate(map.ConstantValue, task, now, null);
                         FillSaleOfServicesItemField(itemResult, map.TableField, new FormValue { Field = new FormField { Type = FormFieldType.Text }, Text = value });
                     }
                 }

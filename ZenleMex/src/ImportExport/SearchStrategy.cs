@@ -75,12 +75,12 @@ namespace ZenleMex.ImportExport
             FieldMetaData field, CsvRowValues values, ImportRule rule, bool skipFileUpload)
         {
             var map = rule.FindMap(field);
-            var o = values[field];
-            return CreateFormFieldValueAsync(field, o, map, skipFileUpload);
+            var cellValue = values[field];
+            return CreateFormFieldValueAsync(field, cellValue, map, skipFileUpload);
         }
 
         protected async Task<FormFieldValue> CreateFormFieldValueAsync(
-            FieldMetaData field, object o, ColumnMap map, bool skipFileUpload)
+            FieldMetaData field, object cellValue, ColumnMap map, bool skipFileUpload)
         {
             // A null field yields a null value rather than an exception, so callers must tolerate
             // null entries.
@@ -89,7 +89,7 @@ namespace ZenleMex.ImportExport
             var fv = new FormFieldValue { FieldId = field.LocalId, RowId = null };
             // Null cells become an empty string, so text fields get "" and date fields get no
             // date.
-            string text = o?.ToString() ?? "";
+            string text = cellValue?.ToString() ?? "";
 
             switch (field.FieldType)
             {
@@ -100,7 +100,7 @@ namespace ZenleMex.ImportExport
 
                 case FieldTypeId.DateTime:
                 case FieldTypeId.Date:
-                    if (o is DateTime d)
+                    if (cellValue is DateTime d)
                         fv.Date = d;
                     else
                         fv.Date = string.IsNullOrWhiteSpace(text) ? null : (DateTime?)DateTime.Parse(text);
@@ -175,15 +175,15 @@ namespace ZenleMex.ImportExport
                 case FieldTypeId.Person:
                     // Person, Number and Money use "as" casts, so a cell of any other type becomes
                     // null rather than being converted.
-                    fv.PersonId = o as int?;
+                    fv.PersonId = cellValue as int?;
                     break;
 
                 case FieldTypeId.Number:
-                    fv.Number = o as decimal?;
+                    fv.Number = cellValue as decimal?;
                     break;
 
                 case FieldTypeId.Money:
-                    fv.Amount = o as decimal?;
+                    fv.Amount = cellValue as decimal?;
                     break;
 
                 case FieldTypeId.Email:
@@ -195,11 +195,11 @@ namespace ZenleMex.ImportExport
                     break;
 
                 case FieldTypeId.Checkmark:
-                    fv.CheckMark = map.GetCheckmarkValue(o);
+                    fv.CheckMark = map.GetCheckmarkValue(cellValue);
                     break;
 
                 case FieldTypeId.Phone:
-                    fv.Phone = map.GetPhoneValue(o);
+                    fv.Phone = map.GetPhoneValue(cellValue);
                     break;
 
                 default:

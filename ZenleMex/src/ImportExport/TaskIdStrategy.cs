@@ -33,17 +33,17 @@ namespace ZenleMex.ImportExport
                 // Only ApiErrorException is caught below. A reference value that is not a valid
                 // long throws out of this method.
                 GetTaskReponse task = await Api.GetTaskAsync(long.Parse(values[referenceField]?.ToString()), true);
-                TaskWithNotes t = task.TaskWithNotes;
+                TaskWithNotes taskWithNotes = task.TaskWithNotes;
 
                 // A task from another form is not updated; the row falls back to a new entry.
-                if (t.FormTemplateId != _formId)
+                if (taskWithNotes.FormTemplateId != _formId)
                 {
                     await Logger.LogErrorAsync("Task ID " + values[referenceField] + " does not exist in specified form.  Update CSV field " + referenceField?.CsvColumnName);
 
                     return new StrategyTask(_formId, Array.Empty<FormFieldValue>());
                 }
                 // _last is set only on a successful match.
-                _last = new StrategyTask(t);
+                _last = new StrategyTask(taskWithNotes);
                 return _last;
 
             }
