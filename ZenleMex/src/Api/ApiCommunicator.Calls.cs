@@ -211,16 +211,16 @@ namespace ZenleMex.Api
 
         #region Tasks (v3)
 
-        public async Task<GetTaskReponse> GetTaskAsync(long taskId, bool throwOnError = false)
+        public async Task<GetTaskResponse> GetTaskAsync(long taskId, bool throwOnError = false)
         {
             var ep = await GetEndpoints().ConfigureAwait(false);
-            var response = await GetAsync<GetTaskReponse>(ep.V3.GetTaskUrl((int)taskId)).ConfigureAwait(false);
+            var response = await GetAsync<GetTaskResponse>(ep.V3.GetTaskUrl((int)taskId)).ConfigureAwait(false);
             if (throwOnError && response?.ApiError != null)
                 throw new ApiErrorException(response.ApiError);
             return response;
         }
 
-        public async Task<GetTaskReponse> GetTaskOrThrowAsync(int taskId)
+        public async Task<GetTaskResponse> GetTaskOrThrowAsync(int taskId)
         {
             var response = ThrowOnError(await GetTaskAsync(taskId).ConfigureAwait(false));
             if (response?.TaskWithNotes == null)

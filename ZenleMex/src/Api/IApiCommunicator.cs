@@ -24,7 +24,7 @@ namespace ZenleMex.Api
         /// The OrThrow suffix marks calls that raise on failure instead of returning an error
         /// response.
         /// </summary>
-        Task<GetTaskReponse> GetTaskOrThrowAsync(int taskId);
+        Task<GetTaskResponse> GetTaskOrThrowAsync(int taskId);
         Task<TaskResponse> GetTaskV4Async(int taskId);
         /// <summary>
         /// Leaving approvalChoice null and closeTask false makes this a plain field update.
@@ -45,7 +45,7 @@ namespace ZenleMex.Api
         Task<TaskWithComments> CreateTaskV4Async(AddTaskParams taskParams, IWorkerLogger logger = null);
         Task<FormResponse> GetFormV4Async(int formId);
         Task<GetOrgMembersResponse> GetOrgMembersAsync();
-        Task<GetTaskReponse> GetTaskAsync(long taskId, bool throwOnError = false);
+        Task<GetTaskResponse> GetTaskAsync(long taskId, bool throwOnError = false);
         Task<AddTaskResponse> CloseTaskAsync(int taskId);
         Task<string> UploadFileAsync(string path, Func<Exception, System.Threading.Tasks.Task> onError = null);
         Task<string> UploadTextAsFileAsync(string fileName, string text);

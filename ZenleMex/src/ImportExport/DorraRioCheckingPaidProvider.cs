@@ -35,7 +35,7 @@ namespace ZenleMex.ImportExport
             if (IsRealTime && Container.PendingPaidStatusTasks.IsPending(FormId, task.Id))
                 return false;
 
-            GetTaskReponse taskResponse = null;
+            GetTaskResponse taskResponse = null;
             // A failed task lookup is ignored; the approval check below is then skipped and the
             // task is still checked.
             try

@@ -61,7 +61,7 @@ namespace ZenleMex.ImportExport
 					if (_isRealTime && _container.PendingPaidStatusTasks.IsPending(_formId, task.Id))
 						return;
 
-					GetTaskReponse taskResponse = null;
+					GetTaskResponse taskResponse = null;
 
 					try
 					{

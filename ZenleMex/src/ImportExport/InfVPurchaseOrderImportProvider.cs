@@ -59,7 +59,7 @@ namespace ZenleMex.ImportExport
                     TaskWithNotes currentTask = null;
                     try
                     {
-                        GetTaskReponse taskResponse = null;
+                        GetTaskResponse taskResponse = null;
                         try
                         {
                             // Any lookup failure, including a deleted task, is turned into the

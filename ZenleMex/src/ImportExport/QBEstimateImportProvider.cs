@@ -57,7 +57,7 @@ namespace ZenleMex.ImportExport
 						return;
 					}
 
-					GetTaskReponse taskResponse = null;
+					GetTaskResponse taskResponse = null;
 					// A fetch failure of any kind is collapsed into the null check below, so every
 					// cause aborts the job with the same message.
 					try
@@ -208,7 +208,7 @@ namespace ZenleMex.ImportExport
                 // picked up again on a later pass.
                 if (importResult.ErrorCode != QBProcessorError.ConnectionError)
                 {
-                    GetTaskReponse taskResponse = null;
+                    GetTaskResponse taskResponse = null;
                     try
                     {
                         taskResponse = await api.GetTaskOrThrowAsync(importResult.Request.TaskId);

@@ -63,7 +63,7 @@ namespace ZenleMex.ImportExport
 						return;
 					}
 
-					GetTaskReponse taskResponse = null;
+					GetTaskResponse taskResponse = null;
 					try
 					{
 						taskResponse = await _api.GetTaskOrThrowAsync(task.Id);
@@ -233,7 +233,7 @@ namespace ZenleMex.ImportExport
 				if (importResult.ErrorCode != Connector.Interfaces.QBProcessorError.InvalidNetworkObject)
 				{
 					// Get task
-					GetTaskReponse taskResponse = null;
+					GetTaskResponse taskResponse = null;
 					Exception error = null;
 					try
 					{

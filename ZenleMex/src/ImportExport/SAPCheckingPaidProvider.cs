@@ -47,7 +47,7 @@ namespace ZenleMex.ImportExport
             // task is not updated twice concurrently.
             if (IsRealTime && Container.PendingPaidStatusTasks.IsPending(FormId, task.Id))
                 return false;
-            GetTaskReponse taskResponse = null;
+            GetTaskResponse taskResponse = null;
             try
             {
                 // Only retry, cancellation and token errors abort the export; any other failure

@@ -73,7 +73,7 @@ namespace ZenleMex.ImportExport
                 if (searchResponse.TaskList?.Tasks != null)
                     foreach (var taskbase in searchResponse.TaskList.Tasks)
                     {
-                        GetTaskReponse taskResponse = null;
+                        GetTaskResponse taskResponse = null;
                         try
                         {
                             // A task that cannot be fetched is skipped, but retry, cancellation

@@ -22,7 +22,7 @@ namespace ZenleMex.ImportExport
         /// <returns>объект заявки или null, если не найдена</returns>
         public static async Task<TaskWithNotes> ReadTaskAsync(int taskId, ApiCommunicator api, IWorkerLogger logger)
         {
-            GetTaskReponse taskResponse = null;
+            GetTaskResponse taskResponse = null;
 
             try
             {
@@ -145,7 +145,7 @@ namespace ZenleMex.ImportExport
         /// <summary>
         /// The task read by GetTaskAsync, or null when it could not be read.
         /// </summary>
-        public static TaskWithNotes EnshureRead(GetTaskReponse response) => response?.ApiError == null ? response?.TaskWithNotes : null;
+        public static TaskWithNotes EnshureRead(GetTaskResponse response) => response?.ApiError == null ? response?.TaskWithNotes : null;
 
         /// <summary>
         /// Hands a failed task to the error approval person: that person is added as an approver

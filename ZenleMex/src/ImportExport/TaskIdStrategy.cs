@@ -32,7 +32,7 @@ namespace ZenleMex.ImportExport
             {
                 // Only ApiErrorException is caught below. A reference value that is not a valid
                 // long throws out of this method.
-                GetTaskReponse task = await Api.GetTaskAsync(long.Parse(values[referenceField]?.ToString()), true);
+                GetTaskResponse task = await Api.GetTaskAsync(long.Parse(values[referenceField]?.ToString()), true);
                 TaskWithNotes taskWithNotes = task.TaskWithNotes;
 
                 // A task from another form is not updated; the row falls back to a new entry.

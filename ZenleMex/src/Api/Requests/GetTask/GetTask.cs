@@ -100,7 +100,7 @@ namespace ZenleMex.Api.Requests.GetTask
 		public Field[] Cells { get; set; }
 	}
 
-	public class GetTaskReponse : ApiV4ResponseBase
+	public class GetTaskResponse : ApiV4ResponseBase
 	{
 		[JsonProperty("task")]
 		public Task Task { get; set; }

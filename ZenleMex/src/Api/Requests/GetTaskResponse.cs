@@ -7,7 +7,7 @@ namespace ZenleMex.Api.Requests
     /// <summary>
     /// Reply wrapping a single task with its notes.
     /// </summary>
-    public class GetTaskReponse : ApiResponseBase
+    public class GetTaskResponse : ApiResponseBase
     {
         public TaskWithNotes TaskWithNotes { get; set; }
     }
