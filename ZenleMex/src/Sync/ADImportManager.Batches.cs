@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using TalraVan.DataContract;
 using TalraVan.Logging;
 using TalraVan.Models;
+using TalraVan.Utils;
 using ZenleMex.Api.Requests;
 using OrgMember = ZenleMex.Api.Requests.OrgMember;
 
@@ -60,7 +61,7 @@ namespace ZenleMex.Sync
             }
             catch (Exception e)
             {
-                Logger.Error(e, "Error while import active directory users", 1002);
+                Logger.Error(e, "Error while import active directory users", Util.ADUserIntegrationEventId);
             }
         }
 
@@ -81,7 +82,7 @@ namespace ZenleMex.Sync
                 var message = "Change members error: " + (response?.ApiError?.Message ?? "no response");
                 _withErrorCount += users.Count;
                 _syncErrors.Add(message);
-                Logger.Error(message, 1002);
+                Logger.Error(message, Util.ADUserIntegrationEventId);
                 return;
             }
 
@@ -165,7 +166,7 @@ namespace ZenleMex.Sync
                 Logger.Error(response.Error, 10002);
 
             info.Message = $"Added {_addedCount}, changed {_changedCount}, blocked {_blockedCount}, errors {_withErrorCount}; roles added {_rolesAddedCount}, changed {_rolesChangedCount}, blocked {_rolesBlockedCount}, errors {_rolesWithErrorCount}.";
-            Logger.Info("ADImportManager: " + info.Message, 1002);
+            Logger.Info("ADImportManager: " + info.Message, Util.ADUserIntegrationEventId);
             _addedCount = _changedCount = _blockedCount = _withErrorCount = 0;
             _rolesAddedCount = _rolesChangedCount = _rolesBlockedCount = _rolesWithErrorCount = 0;
             _syncErrors.Clear();

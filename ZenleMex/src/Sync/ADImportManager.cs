@@ -113,7 +113,7 @@ namespace ZenleMex.Sync
         {
             _rolesWithErrorCount += count;
             string message = (title == null) ? ex.Message : (title + ": " + ex.Message);
-            Logger.Error(message, 1002);
+            Logger.Error(message, Util.ADUserIntegrationEventId);
             _rolesSyncErrors.Add(message);
             return message;
         }

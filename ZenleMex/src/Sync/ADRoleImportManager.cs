@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using TalraVan.DataContract;
 using TalraVan.Logging;
 using TalraVan.Models;
+using TalraVan.Utils;
 using Serilog.Context;
 
 namespace ZenleMex.Sync
@@ -125,7 +126,7 @@ namespace ZenleMex.Sync
 			}
 			catch (Exception e)
 			{
-				TalraVan.Logging.Logger.Error(e, "Error while import active directory groups", 1003);
+				TalraVan.Logging.Logger.Error(e, "Error while import active directory groups", Util.ADRoleIntegrationEventId);
 			}
 		}
 
@@ -137,7 +138,7 @@ namespace ZenleMex.Sync
 			_withErrorCount += count;
 
 			string errorStr = title != null ? title + ": " + ex.Message : ex.Message;
-			Logger.Error(errorStr, 1003);
+			Logger.Error(errorStr, Util.ADRoleIntegrationEventId);
 			_syncErrors.Add(errorStr);
 
 			return errorStr;

@@ -1723,12 +1723,12 @@ namespace ZenleMex.Sync
         private static void LogInfo(Catalog catalog, string message)
         {
             // Log entries of catalogs without an Id use 1000 as their id.
-            Logger.Info(FormatMessage(catalog, message), catalog.Id ?? 1000);
+            Logger.Info(FormatMessage(catalog, message), catalog.Id ?? Util.DefaultEventId);
         }
 
         private static void LogError(Catalog catalog, string message)
         {
-            Logger.Error(FormatMessage(catalog, message), catalog.Id ?? 1000);
+            Logger.Error(FormatMessage(catalog, message), catalog.Id ?? Util.DefaultEventId);
         }
 
         private static string FormatMessage(Catalog catalog, string message) => string.Format("Catalog {0} '{1}': {2}",
