@@ -484,9 +484,9 @@ namespace ZenleMex.ImportExport
         {
             var changes = new List<Tuple<int, FormFieldValue, SyncResult>>();
             var rowCountByTable = new Dictionary<int, int>();
-            foreach (var itm in changesInTask)
+            foreach (var lineChanges in changesInTask)
             {
-                foreach (var added in itm.AddedNewRow)
+                foreach (var added in lineChanges.AddedNewRow)
                 {
                     var tableId = added.Key;
                     // The first line seeds the count from its own value, and each later line adds
@@ -500,12 +500,12 @@ namespace ZenleMex.ImportExport
                     var rowId = rowCountByTable[tableId] - 1;
                     // Only changes that already have a RowId are renumbered, and they all point to
                     // the newest row of that table.
-                    foreach (var change in itm.Changes.Where(x => x.Item1 == tableId && x.Item2.RowId.HasValue))
+                    foreach (var change in lineChanges.Changes.Where(x => x.Item1 == tableId && x.Item2.RowId.HasValue))
                     {
                         change.Item2.RowId = rowId;
                     }
                 }
-                changes.AddRange(itm.Changes.Where(x => x.Item2 != null).Select(x => Tuple.Create(itm.LineNo, x.Item2, itm.SyncResult)));
+                changes.AddRange(lineChanges.Changes.Where(x => x.Item2 != null).Select(x => Tuple.Create(lineChanges.LineNo, x.Item2, lineChanges.SyncResult)));
             }
 
             foreach (var tableRowCount in rowCountByTable)

@@ -454,12 +454,12 @@ namespace ZenleMex.ImportExport
                 yield return taskValues;
         }
 
-        protected override string GetCatalogValue(ColumnMap itm, FormValue formValue)
+        protected override string GetCatalogValue(ColumnMap columnMap, FormValue formValue)
         {
             // When the skip index is out of range, the map's default value is used, or an empty
             // string if it has none.
-            if (false == formValue.ContainsCatalogValuesIndex((int) itm.SkipCatalogItemCount))
-                return itm.DefaultValue ?? "";
+            if (false == formValue.ContainsCatalogValuesIndex((int) columnMap.SkipCatalogItemCount))
+                return columnMap.DefaultValue ?? "";
             if (formValue.AllCatalogItemsValues != null)
                 return string.Join(CatalogItemsDelimiter, formValue.AllCatalogItemsValues.Select(_Select));
             if (formValue.CatalogItemValues != null)
@@ -470,8 +470,8 @@ namespace ZenleMex.ImportExport
             {
                 // The columns from the skip count onward are joined. For example, with 5 values,
                 // skip 1 and no count set, values 1 through 4 are joined.
-                return string.Join(CatalogItemColumnsDelimiter, values, (int) itm.SkipCatalogItemCount,
-                    (int) (itm.GetCatalogItemCount ?? (values.Length - itm.SkipCatalogItemCount)));
+                return string.Join(CatalogItemColumnsDelimiter, values, (int) columnMap.SkipCatalogItemCount,
+                    (int) (columnMap.GetCatalogItemCount ?? (values.Length - columnMap.SkipCatalogItemCount)));
             }
         }
 

@@ -472,11 +472,11 @@ namespace ZenleMex.ImportExport
 		protected async Task<string> FindValueAsync(int taskId, ColumnMap[] map, string header,
 			Dictionary<int, FormValue> taskValues)
 		{
-			var itm = map.FirstOrDefault(x => x.CsvColumnName == header);
-			if (itm == null)
+			var columnMap = map.FirstOrDefault(x => x.CsvColumnName == header);
+			if (columnMap == null)
 				return "";
 
-			return TransformFieldValue(await GetMapValueAsync(itm, taskId, map, taskValues), itm.Transforms);
+			return TransformFieldValue(await GetMapValueAsync(columnMap, taskId, map, taskValues), columnMap.Transforms);
 		}
 
 		private string TransformFieldValue(string value, FieldValueTransformRule[] transforms)
@@ -490,22 +490,22 @@ namespace ZenleMex.ImportExport
 			return value;
 		}
 
-		private async Task<string> GetMapValueAsync(ColumnMap itm, int taskId, ColumnMap[] map,
+		private async Task<string> GetMapValueAsync(ColumnMap columnMap, int taskId, ColumnMap[] map,
 			Dictionary<int, FormValue> taskValues)
 		{
-			if (itm.Type == ColumnType.UnsupportedType)
+			if (columnMap.Type == ColumnType.UnsupportedType)
 				return SyncText.ExportUnsupportedFieldType;
 
-			if (itm.Type == ColumnType.Const)
-				return await GetConstAsync(taskId, map, taskValues, itm);
+			if (columnMap.Type == ColumnType.Const)
+				return await GetConstAsync(taskId, map, taskValues, columnMap);
 
-			if (itm.Type == ColumnType.TodayDate)
+			if (columnMap.Type == ColumnType.TodayDate)
 				return DateTime.Now.ToString("s");
 
-			if (itm.Type == ColumnType.TodayDateNoTime)
+			if (columnMap.Type == ColumnType.TodayDateNoTime)
 				return DateTime.Now.Date.ToString("yyyy-MM-dd");
 
-			if (itm.Type == ColumnType.LineNumber)
+			if (columnMap.Type == ColumnType.LineNumber)
 			{
 				// The value with field id 0 carries the table row number. Without it, the column
 				// falls through to the normal field lookup.
@@ -516,52 +516,52 @@ namespace ZenleMex.ImportExport
 				}
 			}
 
-			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.LorlerexFieldId).Value;
+			var formValue = taskValues.FirstOrDefault(x => x.Key == columnMap.LorlerexFieldId).Value;
 
 			if (formValue == null)
 				return "";
 
-			switch (itm.Type)
+			switch (columnMap.Type)
 			{
 				case ColumnType.STRING:
-					return FormatStringValue(itm, formValue, string.Empty);
+					return FormatStringValue(columnMap, formValue, string.Empty);
 				case ColumnType.NUMBER:
-					return FindNumberValue(itm, formValue);
+					return FindNumberValue(columnMap, formValue);
 				case ColumnType.TimeOnly:
 					var time = GetTimeValue(formValue);
 					return time.ToShortTimeString();
 				case ColumnType.DDMMYYYY:
-					return GetFormattedDate(formValue, itm, "dd.MM.yyyy");
+					return GetFormattedDate(formValue, columnMap, "dd.MM.yyyy");
 				case ColumnType.YYMMDD:
-					return GetFormattedDate(formValue, itm, "yyyy-MM-dd");
+					return GetFormattedDate(formValue, columnMap, "yyyy-MM-dd");
 				case ColumnType.MMddyy:
-					return GetFormattedDate(formValue, itm, "MM/dd/yy", true);
+					return GetFormattedDate(formValue, columnMap, "MM/dd/yy", true);
 				case ColumnType.MMddyyyy:
-					return GetFormattedDate(formValue, itm, "MM/dd/yyyy", true);
+					return GetFormattedDate(formValue, columnMap, "MM/dd/yyyy", true);
 				case ColumnType.yyyyMMdd:
-					return GetFormattedDate(formValue, itm, "yyyyMMdd");
+					return GetFormattedDate(formValue, columnMap, "yyyyMMdd");
 				case ColumnType.AttachedFile:
-					return await GetFileValueAsync(itm, formValue, Settings.SkipExportFiles);
+					return await GetFileValueAsync(columnMap, formValue, Settings.SkipExportFiles);
 				case ColumnType.CURRENCY:
 					return formValue.Decimal.HasValue
 						? string.Format("{0:#0.00}", formValue.Decimal).Replace(",", ".")
-						: itm.DefaultValue ?? "";
+						: columnMap.DefaultValue ?? "";
 				case ColumnType.Catalog:
-					return GetCatalogValue(itm, formValue);
+					return GetCatalogValue(columnMap, formValue);
 				case ColumnType.CatalogHash:
-					var value = GetCatalogValue(itm, formValue);
+					var value = GetCatalogValue(columnMap, formValue);
 					// A catalog value of "0" exports as empty.
 					return value.Trim() == "0" ? "" : value;
 				case ColumnType.Project:
 					return GetProject(formValue);
 				case ColumnType.yyyymmdd:
-					return GetFormattedDate(formValue, itm, "yyyyMMdd");
+					return GetFormattedDate(formValue, columnMap, "yyyyMMdd");
 				case ColumnType.ddmmyyyyHHmm:
-					return GetFormattedDate(formValue, itm, "dd.MM.yyyy HH:mm");
+					return GetFormattedDate(formValue, columnMap, "dd.MM.yyyy HH:mm");
 				case ColumnType.OwnerName:
-					return formValue.ApprovalPerson?.GetFullName() ?? itm.DefaultValue ?? "";
+					return formValue.ApprovalPerson?.GetFullName() ?? columnMap.DefaultValue ?? "";
 				case ColumnType.mmddyyhhmm:
-					return GetFormattedDate(formValue, itm, "MM/dd/yy HH:mm");
+					return GetFormattedDate(formValue, columnMap, "MM/dd/yy HH:mm");
 				case ColumnType.Checkbox:
 					return FormHelper.IsBoxChecked(formValue) ? SyncText.Yes : SyncText.No;
 				case ColumnType.Seal:
@@ -578,7 +578,7 @@ namespace ZenleMex.ImportExport
 					return formValue.Phone?.Number;
 				default:
 					throw new Exception(string.Format("Could not get value. Unsupported field type '{0}' for export.",
-						itm.Type));
+						columnMap.Type));
 			}
 		}
 
@@ -604,16 +604,16 @@ namespace ZenleMex.ImportExport
 		protected async Task<object> FindValueObjectAsync(int taskId, ColumnMap[] map, string header,
 			Dictionary<int, FormValue> taskValues, bool isTimeToLocal = false)
 		{
-			var itm = map.FirstOrDefault(x => x.CsvColumnName == header);
-			if (itm == null)
+			var columnMap = map.FirstOrDefault(x => x.CsvColumnName == header);
+			if (columnMap == null)
 				return null;
 
-			if (itm.Type == ColumnType.UnsupportedType)
+			if (columnMap.Type == ColumnType.UnsupportedType)
 				return SyncText.ExportUnsupportedFieldType;
 
-			if (itm.Type == ColumnType.Const)
+			if (columnMap.Type == ColumnType.Const)
 			{
-				var cnst = await GetConstAsync(taskId, map, taskValues, itm);
+				var cnst = await GetConstAsync(taskId, map, taskValues, columnMap);
 				// Constants "0" and "0.00" become typed values so numeric columns accept them;
 				// anything else stays a string.
 				if (cnst == "0")
@@ -623,13 +623,13 @@ namespace ZenleMex.ImportExport
 				return cnst;
 			}
 
-			if (itm.Type == ColumnType.TodayDate)
+			if (columnMap.Type == ColumnType.TodayDate)
 				return DateTime.Now;
 
-			if (itm.Type == ColumnType.TodayDateNoTime)
+			if (columnMap.Type == ColumnType.TodayDateNoTime)
 				return DateTime.Now.Date;
 
-			var formValue = taskValues.FirstOrDefault(x => x.Key == itm.LorlerexFieldId).Value;
+			var formValue = taskValues.FirstOrDefault(x => x.Key == columnMap.LorlerexFieldId).Value;
 
 			if (formValue == null)
 				return null;
@@ -637,7 +637,7 @@ namespace ZenleMex.ImportExport
 			DateTime GetDate()
 			{
 				var dt = formValue.GetDateValue();
-				return dt ?? Convert.ToDateTime(itm.DefaultValue);
+				return dt ?? Convert.ToDateTime(columnMap.DefaultValue);
 			}
 
 			DateTime GetLocalDate()
@@ -654,12 +654,12 @@ namespace ZenleMex.ImportExport
 				return GetDate();
 			}
 
-			switch (itm.Type)
+			switch (columnMap.Type)
 			{
 				case ColumnType.STRING:
-					return FormatStringValue(itm, formValue, null);
+					return FormatStringValue(columnMap, formValue, null);
 				case ColumnType.NUMBER:
-					return FindNumberValue(itm, formValue, null);
+					return FindNumberValue(columnMap, formValue, null);
 				case ColumnType.TimeOnly:
 					return GetTimeValue(formValue);
 				case ColumnType.DDMMYYYY:
@@ -669,22 +669,22 @@ namespace ZenleMex.ImportExport
 				case ColumnType.MMddyyyy:
 					return GetLocalDate();
 				case ColumnType.yyyyMMdd:
-					return GetFormattedDate(formValue, itm, "yyyyMMdd");
+					return GetFormattedDate(formValue, columnMap, "yyyyMMdd");
 				case ColumnType.yyyymmdd1:
 					return GetLocalDate().Date;
 				case ColumnType.AttachedFile:
-					return await GetFileValueAsync(itm, formValue, false);
+					return await GetFileValueAsync(columnMap, formValue, false);
 				case ColumnType.CURRENCY:
-					return formValue.Decimal ?? Convert.ToDecimal(itm.DefaultValue);
+					return formValue.Decimal ?? Convert.ToDecimal(columnMap.DefaultValue);
 				case ColumnType.Catalog:
-					return GetCatalogValue(itm, formValue);
+					return GetCatalogValue(columnMap, formValue);
 				case ColumnType.Project:
 					return GetProject(formValue);
 				case ColumnType.ddmmyyyyHHmm:
 				case ColumnType.mmddyyhhmm:
 					return GetDate();
 				case ColumnType.OwnerName:
-					return formValue.ApprovalPerson?.GetFullName() ?? itm.DefaultValue ?? "";
+					return formValue.ApprovalPerson?.GetFullName() ?? columnMap.DefaultValue ?? "";
 				case ColumnType.Checkbox:
 					return FormHelper.IsBoxChecked(formValue) ? SyncText.Yes : SyncText.No;
 				case ColumnType.Seal:
@@ -700,19 +700,19 @@ namespace ZenleMex.ImportExport
 				case ColumnType.Phone:
 					return formValue.Phone?.Number;
 				default:
-					throw new Exception(string.Format("Unsupported field type '{0}' for export.", itm.Type));
+					throw new Exception(string.Format("Unsupported field type '{0}' for export.", columnMap.Type));
 			}
 		}
 
-		protected virtual string GetCatalogValue(ColumnMap itm, FormValue formValue)
+		protected virtual string GetCatalogValue(ColumnMap columnMap, FormValue formValue)
 		{
 			// Joins catalog item values from SkipCatalogItemCount onward. Example: skip 1, with no
 			// count set, over four values joins the last three with " | ". If the skip index is
 			// out of range, the default is used.
-			return !formValue.ContainsCatalogValuesIndex((int) itm.SkipCatalogItemCount)
-				? itm.DefaultValue ?? ""
-				: string.Join(" | ", formValue.CatalogItemValues, (int) itm.SkipCatalogItemCount,
-					(int) (itm.GetCatalogItemCount ?? (formValue.CatalogItemValues.Length - itm.SkipCatalogItemCount)));
+			return !formValue.ContainsCatalogValuesIndex((int) columnMap.SkipCatalogItemCount)
+				? columnMap.DefaultValue ?? ""
+				: string.Join(" | ", formValue.CatalogItemValues, (int) columnMap.SkipCatalogItemCount,
+					(int) (columnMap.GetCatalogItemCount ?? (formValue.CatalogItemValues.Length - columnMap.SkipCatalogItemCount)));
 		}
 
 		protected virtual string GetRadioButtonValue(FormValue formValue)
@@ -727,7 +727,7 @@ namespace ZenleMex.ImportExport
 				: string.Join(" | ", formValue.TaskIds);
 		}
 
-		private string FindNumberValue(ColumnMap itm, FormValue formValue, string defaultValue = "")
+		private string FindNumberValue(ColumnMap columnMap, FormValue formValue, string defaultValue = "")
 		{
 			var fieldMeta = Form?.FirstOrDefault(f => f.LocalId == formValue.Field?.Id);
 			int numberDecimals = fieldMeta?.NumberDecimals ?? 0;
@@ -738,10 +738,10 @@ namespace ZenleMex.ImportExport
 			return formValue.DecimalNumber?.ToString("#0." + new string('0', numberDecimals), CultureInfo.InvariantCulture)
 				?? formValue.Number?.ToString()
 				?? formValue.ApprovalStep?.ToString()
-				?? itm.DefaultValue ?? defaultValue;
+				?? columnMap.DefaultValue ?? defaultValue;
 		}
 
-		private static string FormatStringValue(ColumnMap itm, FormValue formValue, string defaultValue)
+		private static string FormatStringValue(ColumnMap columnMap, FormValue formValue, string defaultValue)
 		{
 			var result = defaultValue;
 			// A phone number takes precedence over text; text is trimmed.
@@ -750,19 +750,19 @@ namespace ZenleMex.ImportExport
 			else if (!string.IsNullOrWhiteSpace(formValue?.Text))
 				result = formValue.Text.Trim();
 
-			return string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(itm.DefaultValue)
-				? itm.DefaultValue
+			return string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(columnMap.DefaultValue)
+				? columnMap.DefaultValue
 				: result;
 		}
 
 		protected async Task<string> GetConstAsync(int taskId, ColumnMap[] map, Dictionary<int, FormValue> taskValues,
-			ColumnMap itm)
+			ColumnMap columnMap)
 		{
 			// Expands placeholders in a constant: $${TaskId}, $${Now} with an optional [format],
 			// and ${name} with an optional [start:end] substring. $${TaskId} is replaced first
 			// because it also matches the generic ${...} pattern.
-			if (!itm.LorlerexColumnName.Contains("$")) return itm.LorlerexColumnName;
-			var sb = new StringBuilder(itm.LorlerexColumnName);
+			if (!columnMap.LorlerexColumnName.Contains("$")) return columnMap.LorlerexColumnName;
+			var sb = new StringBuilder(columnMap.LorlerexColumnName);
 			sb.Replace("$${TaskId}", taskId.ToString());
 			var dateReg = new Regex(@"\$\${Now}(\[.*\])?");
 			var matchDate = dateReg.Match(sb.ToString());
