@@ -27,9 +27,9 @@ namespace ZenleMex.Api
 			// The disposition type passed to the constructor is ignored here; the part name is
 			// always "files".
 			var content = string.Format("form-data; name=\"files\"; filename=\"{0}\"", _fileName);
-			var u = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(content));
+			var utf8Bytes = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(content));
 			var builder = new StringBuilder();
-			foreach (var b in u)
+			foreach (var b in utf8Bytes)
 				builder.Append((char)b);
 
 			return builder.ToString();

@@ -196,9 +196,9 @@ namespace ZenleMex.ImportExport
         {
             if (task == null) throw new LineAbortException("Task is null");
             if (task.Form == null) throw new LineAbortException("Task.Form is null");
-            var dic = FormHelper.GetTableDic(form);
+            var tableDic = FormHelper.GetTableDic(form);
             ExportTaskValues taskValues = null;
-            taskValues = new ExportTaskValues { Header = "", Values = FormHelper.GetFormValues(dic, task) };
+            taskValues = new ExportTaskValues { Header = "", Values = FormHelper.GetFormValues(tableDic, task) };
             // Task-level values go first unless they should be skipped when tables exist; in that
             // case they are held back and emitted at the end only if no table row was produced.
             if (!skipTaskValuesIfTableExists)
@@ -220,7 +220,7 @@ namespace ZenleMex.ImportExport
                         taskValues = null;
                         // tableIndex is 1-based and counts rows in enumeration order, independent
                         // of row ids.
-                        yield return new ExportTaskValues() { Header = table.Name, Values = FormHelper.GetFormValue(dic, task, table.LocalId, row.Id, ++tableIndex)};
+                        yield return new ExportTaskValues() { Header = table.Name, Values = FormHelper.GetFormValue(tableDic, task, table.LocalId, row.Id, ++tableIndex)};
                     }
                 }
 
@@ -234,7 +234,7 @@ namespace ZenleMex.ImportExport
                     {
                         IsTableFooter = true,
                         Header = table.Name,
-                        Values = FormHelper.GetFormValue(dic, task, table.LocalId, maxRowId + 1)
+                        Values = FormHelper.GetFormValue(tableDic, task, table.LocalId, maxRowId + 1)
                     };
                 }
 

@@ -224,12 +224,12 @@ namespace ZenleMex.ImportExport
                 // occurrence.
                 if (keyValuePair.ContainsKey(curValue))
                     continue;
-                var arr = curValue.Split(':');
+                var tokenParts = curValue.Split(':');
                 // Split never returns an empty array, so this check cannot fire.
-                if (arr.Length < 1)
+                if (tokenParts.Length < 1)
                     throw new JobAbortException($"Failed to parse '{curValue}' token from the file name template.", (Exception)null);
-                var identityName = arr[0];
-                var fieldDateTimeFormat = arr.Length > 1 ? arr[1] : null;
+                var identityName = tokenParts[0];
+                var fieldDateTimeFormat = tokenParts.Length > 1 ? tokenParts[1] : null;
                 switch (identityName)
                 {
                     case "DEFAULT":

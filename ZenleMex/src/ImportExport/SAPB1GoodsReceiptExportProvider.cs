@@ -115,15 +115,15 @@ namespace ZenleMex.ImportExport
                     {
                         var resultItem = new SAPB1GoodsReceiptItem();
 
-                        var dict = FormHelper.GetFormValues(parentDic, task, table.LocalId, row.Id);
+                        var rowValuesDic = FormHelper.GetFormValues(parentDic, task, table.LocalId, row.Id);
                         foreach (var map in mapping.Where(m => m.Table == "Item"))
                         {
                             var field = form.FirstOrDefault(f => f.LocalId == map.FieldId);
                             // A mapped field that is on the form but has no value in this row is
                             // left unset. Only ids absent from the form fall through to the
                             // special-field handling.
-                            if (field != null && dict.ContainsKey(map.FieldId))
-                                FillGoodsReceiptItemField(resultItem, map.TableField, field.FieldType, dict[map.FieldId]);
+                            if (field != null && rowValuesDic.ContainsKey(map.FieldId))
+                                FillGoodsReceiptItemField(resultItem, map.TableField, field.FieldType, rowValuesDic[map.FieldId]);
                             // values without current form
                             else if (field == null)
                                 FillGoodsReceiptItemSpecialField(resultItem, map.FieldId);

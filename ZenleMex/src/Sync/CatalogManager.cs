@@ -324,13 +324,13 @@ namespace ZenleMex.Sync
         {
             if (headers.Count == extendColumnsCount)
                 return headers;
-            var ret = new List<string>(headers);
-            for (int j = ret.Count; j < extendColumnsCount; j++)
+            var extendedHeaders = new List<string>(headers);
+            for (int j = extendedHeaders.Count; j < extendColumnsCount; j++)
             {
                 string name = (columns != null && columns.Length > j) ? columns[j] : string.Empty;
-                ret.Add(name);
+                extendedHeaders.Add(name);
             }
-            return ret;
+            return extendedHeaders;
         }
 
         private bool IsNonEmptyQuickBooksOrOtherCatalog(Catalog catalog, CatalogDataResponse data)
