@@ -597,7 +597,7 @@ namespace TalraVan.Models
 				}
 				else
 				{
-                    Logger.Info("No users to sync.", 1002);
+                    Logger.Info("No users to sync.", Util.ADUserIntegrationEventId);
 				}
 			}
         }
@@ -634,7 +634,7 @@ namespace TalraVan.Models
 				else
 				{
 					_orgInfo.ADRolesIntegrationInfo.InProgress = false;
-                    Logger.Info("No roles to sync.", 1003);
+                    Logger.Info("No roles to sync.", Util.ADRoleIntegrationEventId);
 				}
 			}
 		}
