@@ -314,27 +314,27 @@ namespace QBx86Connector
             dataTable.Columns.Add(new DataColumn("Payment Terms", typeof(string)));
             foreach (XElement current in doc.Descendants("VendorRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                string text2 = current.Element("Name")?.Value;
-                XElement xel = current.Element("VendorAddress");
-                string text3 = xel?.Element("Addr1")?.Value ?? string.Empty;
-                string text4 = xel?.Element("Addr2")?.Value ?? string.Empty;
-                string text5 = xel?.Element("Addr3")?.Value ?? string.Empty;
-                string text6 = xel?.Element("Addr4")?.Value ?? string.Empty;
-                string text7 = xel?.Element("Addr5")?.Value ?? string.Empty;
-                string text8 = xel?.Element("City")?.Value ?? string.Empty;
-                string text9 = xel?.Element("State")?.Value ?? string.Empty;
+                string id = current.Element("ListID")?.Value;
+                string name = current.Element("Name")?.Value;
+                XElement vendorAddress = current.Element("VendorAddress");
+                string addr1 = vendorAddress?.Element("Addr1")?.Value ?? string.Empty;
+                string addr2 = vendorAddress?.Element("Addr2")?.Value ?? string.Empty;
+                string addr3 = vendorAddress?.Element("Addr3")?.Value ?? string.Empty;
+                string addr4 = vendorAddress?.Element("Addr4")?.Value ?? string.Empty;
+                string addr5 = vendorAddress?.Element("Addr5")?.Value ?? string.Empty;
+                string city = vendorAddress?.Element("City")?.Value ?? string.Empty;
+                string state = vendorAddress?.Element("State")?.Value ?? string.Empty;
                 // Any missing address part becomes an empty string, so the address columns are
                 // never null.
-                string text10 = ((xel != null) ? xel.Element("PostalCode")?.Value : null) ?? string.Empty;
-                string text11 = current.Element("TermsRef")?.Element("FullName")?.Value ?? string.Empty;
+                string postalCode = ((vendorAddress != null) ? vendorAddress.Element("PostalCode")?.Value : null) ?? string.Empty;
+                string terms = current.Element("TermsRef")?.Element("FullName")?.Value ?? string.Empty;
                 if (partitionName == null)
                 {
-                    dataTable.Rows.Add(text, text2, text3, text4, text5, text6, text7, text8, text9, text10, text11);
+                    dataTable.Rows.Add(id, name, addr1, addr2, addr3, addr4, addr5, city, state, postalCode, terms);
                 }
                 else
                 {
-                    dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName, text3, text4, text5, text6, text7, text8, text9, text10, text11);
+                    dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, partitionName, addr1, addr2, addr3, addr4, addr5, city, state, postalCode, terms);
                 }
             }
             return dataTable;
@@ -365,23 +365,23 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("AccountRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                string text2 = current.Element("FullName")?.Value;
-                string text3 = current.Element("Desc")?.Value;
-                string text4 = current.Element("AccountType")?.Value;
-                string text5 = current.Element("AccountNumber")?.Value;
+                string id = current.Element("ListID")?.Value;
+                string fullName = current.Element("FullName")?.Value;
+                string description = current.Element("Desc")?.Value;
+                string accountType = current.Element("AccountType")?.Value;
+                string accountNumber = current.Element("AccountNumber")?.Value;
                 if (partitionName == null)
                 {
                     // The account number serves as the key when present; the ListID is used
                     // otherwise. For example, account number "4000" gives key "4000", and an empty
                     // number gives the ListID.
-                    dataTable.Rows.Add(string.IsNullOrEmpty(text5) ? text : text5, text2, text3, text4);
+                    dataTable.Rows.Add(string.IsNullOrEmpty(accountNumber) ? id : accountNumber, fullName, description, accountType);
                 }
                 else
                 {
                     // Partitioned rows always key by ListID and keep the account number in its own
                     // GL Code column, even when it is empty.
-                    dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text5, text3, text4, partitionName);
+                    dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), fullName, accountNumber, description, accountType, partitionName);
                 }
             }
             return dataTable;
@@ -410,28 +410,28 @@ namespace QBx86Connector
             dataTable.Columns.Add(new DataColumn("Payment Terms", typeof(string)));
             foreach (XElement current in doc.Descendants("CustomerRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                if (text != null)
+                string id = current.Element("ListID")?.Value;
+                if (id != null)
                 {
-                    string text2 = current.Element("Name")?.Value ?? string.Empty;
-                    string text3 = current.Element("FullName")?.Value ?? string.Empty;
-                    XElement xel = current.Element("BillAddress");
-                    string text4 = xel?.Element("Addr1")?.Value ?? string.Empty;
-                    string text5 = xel?.Element("Addr2")?.Value ?? string.Empty;
-                    string text6 = xel?.Element("Addr3")?.Value ?? string.Empty;
-                    string text7 = xel?.Element("Addr4")?.Value ?? string.Empty;
-                    string text8 = xel?.Element("Addr5")?.Value ?? string.Empty;
-                    string text9 = xel?.Element("City")?.Value ?? string.Empty;
-                    string text10 = xel?.Element("State")?.Value ?? string.Empty;
-                    string text11 = ((xel != null) ? xel.Element("PostalCode")?.Value : null) ?? string.Empty;
-                    string text12 = current.Element("TermsRef")?.Element("FullName")?.Value ?? string.Empty;
+                    string name = current.Element("Name")?.Value ?? string.Empty;
+                    string fullName = current.Element("FullName")?.Value ?? string.Empty;
+                    XElement billAddress = current.Element("BillAddress");
+                    string addr1 = billAddress?.Element("Addr1")?.Value ?? string.Empty;
+                    string addr2 = billAddress?.Element("Addr2")?.Value ?? string.Empty;
+                    string addr3 = billAddress?.Element("Addr3")?.Value ?? string.Empty;
+                    string addr4 = billAddress?.Element("Addr4")?.Value ?? string.Empty;
+                    string addr5 = billAddress?.Element("Addr5")?.Value ?? string.Empty;
+                    string city = billAddress?.Element("City")?.Value ?? string.Empty;
+                    string state = billAddress?.Element("State")?.Value ?? string.Empty;
+                    string postalCode = ((billAddress != null) ? billAddress.Element("PostalCode")?.Value : null) ?? string.Empty;
+                    string terms = current.Element("TermsRef")?.Element("FullName")?.Value ?? string.Empty;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text, text2, text3, text4, text5, text6, text7, text8, text9, text10, text11, text12);
+                        dataTable.Rows.Add(id, name, fullName, addr1, addr2, addr3, addr4, addr5, city, state, postalCode, terms);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text3, partitionName, text4, text5, text6, text7, text8, text9, text10, text11, text12);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, fullName, partitionName, addr1, addr2, addr3, addr4, addr5, city, state, postalCode, terms);
                     }
                 }
             }
@@ -465,24 +465,24 @@ namespace QBx86Connector
                 string id = current.Element("ListID")?.Value;
                 if (id != null)
                 {
-                    string text = current.Element("Name")?.Value ?? string.Empty;
-                    string text2 = current.Element("FullName")?.Value ?? string.Empty;
-                    XElement xel = current.Element("ShipAddress");
-                    string text3 = xel?.Element("Addr1")?.Value ?? string.Empty;
-                    string text4 = xel?.Element("Addr2")?.Value ?? string.Empty;
-                    string text5 = xel?.Element("Addr3")?.Value ?? string.Empty;
-                    string text6 = xel?.Element("Addr4")?.Value ?? string.Empty;
-                    string text7 = xel?.Element("Addr5")?.Value ?? string.Empty;
-                    string text8 = xel?.Element("City")?.Value ?? string.Empty;
-                    string text9 = xel?.Element("State")?.Value ?? string.Empty;
-                    string text10 = ((xel != null) ? xel.Element("PostalCode")?.Value : null) ?? string.Empty;
+                    string name = current.Element("Name")?.Value ?? string.Empty;
+                    string fullName = current.Element("FullName")?.Value ?? string.Empty;
+                    XElement shipAddress = current.Element("ShipAddress");
+                    string addr1 = shipAddress?.Element("Addr1")?.Value ?? string.Empty;
+                    string addr2 = shipAddress?.Element("Addr2")?.Value ?? string.Empty;
+                    string addr3 = shipAddress?.Element("Addr3")?.Value ?? string.Empty;
+                    string addr4 = shipAddress?.Element("Addr4")?.Value ?? string.Empty;
+                    string addr5 = shipAddress?.Element("Addr5")?.Value ?? string.Empty;
+                    string city = shipAddress?.Element("City")?.Value ?? string.Empty;
+                    string state = shipAddress?.Element("State")?.Value ?? string.Empty;
+                    string postalCode = ((shipAddress != null) ? shipAddress.Element("PostalCode")?.Value : null) ?? string.Empty;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(id, text, text2, text3, text4, text5, text6, text7, text8, text9, text10);
+                        dataTable.Rows.Add(id, name, fullName, addr1, addr2, addr3, addr4, addr5, city, state, postalCode);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), text, text2, partitionName, text3, text4, text5, text6, text7, text8, text9, text10);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, fullName, partitionName, addr1, addr2, addr3, addr4, addr5, city, state, postalCode);
                     }
                 }
             }
@@ -508,33 +508,33 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("StandardTermsRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                string text2 = current.Element("Name")?.Value ?? string.Empty;
-                if (!string.IsNullOrEmpty(text2))
+                string id = current.Element("ListID")?.Value;
+                string name = current.Element("Name")?.Value ?? string.Empty;
+                if (!string.IsNullOrEmpty(name))
                 {
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text2);
+                        dataTable.Rows.Add(name);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, partitionName);
                     }
                 }
             }
-            foreach (XElement current2 in doc.Descendants("DateDrivenTermsRet"))
+            foreach (XElement dateDrivenTerms in doc.Descendants("DateDrivenTermsRet"))
             {
-                string text = current2.Element("ListID")?.Value;
-                string text2 = current2.Element("Name")?.Value ?? string.Empty;
-                if (!string.IsNullOrEmpty(text2))
+                string id = dateDrivenTerms.Element("ListID")?.Value;
+                string name = dateDrivenTerms.Element("Name")?.Value ?? string.Empty;
+                if (!string.IsNullOrEmpty(name))
                 {
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text2);
+                        dataTable.Rows.Add(name);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, partitionName);
                     }
                 }
             }
@@ -560,17 +560,17 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("CustomerMsgRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                string text2 = current.Element("Name")?.Value ?? string.Empty;
-                if (!string.IsNullOrEmpty(text2))
+                string id = current.Element("ListID")?.Value;
+                string message = current.Element("Name")?.Value ?? string.Empty;
+                if (!string.IsNullOrEmpty(message))
                 {
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text2);
+                        dataTable.Rows.Add(message);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), message, partitionName);
                     }
                 }
             }
@@ -589,17 +589,17 @@ namespace QBx86Connector
             foreach (XElement current in doc.Descendants("ClassRet"))
             {
                 string id = current.Element("ListID")?.Value;
-                bool flag = ToBoolean(current.Element("IsActive")?.Value);
-                if (id != null && flag)
+                bool isActive = ToBoolean(current.Element("IsActive")?.Value);
+                if (id != null && isActive)
                 {
-                    string text = current.Element("FullName")?.Value ?? string.Empty;
+                    string fullName = current.Element("FullName")?.Value ?? string.Empty;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(id, text);
+                        dataTable.Rows.Add(id, fullName);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), text, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), fullName, partitionName);
                     }
                 }
             }
@@ -625,23 +625,23 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("SalesTaxCodeRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                bool flag = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && flag)
+                string id = current.Element("ListID")?.Value;
+                bool isActive = ToBoolean(current.Element("IsActive")?.Value);
+                if (id != null && isActive)
                 {
-                    string text2 = current.Element("Name")?.Value ?? string.Empty;
-                    string text3 = current.Element("Desc")?.Value ?? string.Empty;
+                    string name = current.Element("Name")?.Value ?? string.Empty;
+                    string description = current.Element("Desc")?.Value ?? string.Empty;
                     bool value;
                     // "true" becomes Taxable and "false" becomes Non-Taxable. A missing or
                     // unparseable value gives an empty string rather than a guess.
-                    string text4 = bool.TryParse(current.Element("IsTaxable")?.Value ?? string.Empty, out value) ? (value ? "Taxable" : "Non-Taxable") : "";
+                    string taxable = bool.TryParse(current.Element("IsTaxable")?.Value ?? string.Empty, out value) ? (value ? "Taxable" : "Non-Taxable") : "";
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text2, text3, text4);
+                        dataTable.Rows.Add(name, description, taxable);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text3, text4, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, description, taxable, partitionName);
                     }
                 }
             }
@@ -669,19 +669,19 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("SalesRepRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                bool flag = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && flag)
+                string id = current.Element("ListID")?.Value;
+                bool isActive = ToBoolean(current.Element("IsActive")?.Value);
+                if (id != null && isActive)
                 {
-                    string text2 = current.Element("Initial")?.Value ?? string.Empty;
-                    string text3 = current.Element("SalesRepEntityRef")?.Element("FullName")?.Value;
+                    string initial = current.Element("Initial")?.Value ?? string.Empty;
+                    string fullName = current.Element("SalesRepEntityRef")?.Element("FullName")?.Value;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text2, text3);
+                        dataTable.Rows.Add(initial, fullName);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text3, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), initial, fullName, partitionName);
                     }
                 }
             }
@@ -854,18 +854,18 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("EmployeeRet"))
             {
-                string text = current.Element("ListID")?.Value;
+                string id = current.Element("ListID")?.Value;
                 bool isActive = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && isActive)
+                if (id != null && isActive)
                 {
-                    string text2 = current.Element("Name")?.Value;
+                    string name = current.Element("Name")?.Value;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text, text2);
+                        dataTable.Rows.Add(id, name);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, partitionName);
                     }
                 }
             }
@@ -883,18 +883,18 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("PayrollItemWageRet"))
             {
-                string text = current.Element("ListID")?.Value;
+                string id = current.Element("ListID")?.Value;
                 bool isActive = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && isActive)
+                if (id != null && isActive)
                 {
-                    string text2 = current.Element("Name")?.Value;
+                    string name = current.Element("Name")?.Value;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text, text2);
+                        dataTable.Rows.Add(id, name);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, partitionName);
                     }
                 }
             }
@@ -913,19 +913,19 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("ItemServiceRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                bool flag = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && flag)
+                string id = current.Element("ListID")?.Value;
+                bool isActive = ToBoolean(current.Element("IsActive")?.Value);
+                if (id != null && isActive)
                 {
-                    string text2 = current.Element("Name")?.Value;
-                    string text3 = current.Element("FullName")?.Value;
+                    string name = current.Element("Name")?.Value;
+                    string fullName = current.Element("FullName")?.Value;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text, text2, text3);
+                        dataTable.Rows.Add(id, name, fullName);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text3, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), name, fullName, partitionName);
                     }
                 }
             }
@@ -951,36 +951,36 @@ namespace QBx86Connector
             }
             foreach (XElement current in doc.Descendants("UnitOfMeasureSetRet"))
             {
-                string text = current.Element("ListID")?.Value;
-                bool flag = ToBoolean(current.Element("IsActive")?.Value);
-                if (text != null && flag)
+                string id = current.Element("ListID")?.Value;
+                bool isActive = ToBoolean(current.Element("IsActive")?.Value);
+                if (id != null && isActive)
                 {
-                    XElement xel = current.Element("BaseUnit");
-                    string text2 = xel?.Element("Name")?.Value;
-                    string text3 = xel?.Element("Abbreviation")?.Value;
+                    XElement baseUnit = current.Element("BaseUnit");
+                    string baseUnitName = baseUnit?.Element("Name")?.Value;
+                    string baseUnitAbbreviation = baseUnit?.Element("Abbreviation")?.Value;
                     if (partitionName == null)
                     {
-                        dataTable.Rows.Add(text, text2, text3, string.Empty);
+                        dataTable.Rows.Add(id, baseUnitName, baseUnitAbbreviation, string.Empty);
                     }
                     else
                     {
-                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text, partitionName), text2, text3, string.Empty, partitionName);
+                        dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(id, partitionName), baseUnitName, baseUnitAbbreviation, string.Empty, partitionName);
                     }
-                    foreach (XElement current2 in current.Elements("RelatedUnit"))
+                    foreach (XElement relatedUnit in current.Elements("RelatedUnit"))
                     {
-                        string text4 = current2.Element("Name")?.Value;
+                        string relatedUnitName = relatedUnit.Element("Name")?.Value;
                         // Related units without a name are skipped, because the name is part of
                         // their Id.
-                        if (text4 != null)
+                        if (relatedUnitName != null)
                         {
-                            string text5 = text + "/" + text4;
+                            string relatedUnitId = id + "/" + relatedUnitName;
                             if (partitionName == null)
                             {
-                                dataTable.Rows.Add(text5, text4, current2.Element("Abbreviation")?.Value, text2);
+                                dataTable.Rows.Add(relatedUnitId, relatedUnitName, relatedUnit.Element("Abbreviation")?.Value, baseUnitName);
                             }
                             else
                             {
-                                dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(text5, partitionName), text4, current2.Element("Abbreviation")?.Value, text2, partitionName);
+                                dataTable.Rows.Add(QBPartitionManager.BuildCatalogKeyForPartition(relatedUnitId, partitionName), relatedUnitName, relatedUnit.Element("Abbreviation")?.Value, baseUnitName, partitionName);
                             }
                         }
                     }
