@@ -122,8 +122,9 @@ namespace Connector.Interfaces
         [EnumMember]
         ConnectorOutOfDate = 24,
 
-        // Other spellings read by the connector (018) and the service (015-017); same values, so
-        // a code sent by the connector reads as the same condition (outside the data contract).
+        // Other spellings read by the connector (QBx86Connector), the service and its client (ZenleMex,
+        // TalraVan, TalroRio); same values, so a code sent by the connector reads as the same condition
+        // (outside the data contract).
         Unknown = Error,
         QuickBooks = Error,
         QBGeneralError = Error,

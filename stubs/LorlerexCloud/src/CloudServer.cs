@@ -1,5 +1,5 @@
 // Stand-in for the Lorlerex cloud API server, for builds and tests here: a small in-memory HTTP server on
-// 127.0.0.1 that answers the calls the service (017 ApiCommunicator) makes, keeps what it is sent and gives
+// 127.0.0.1 that answers the calls the service (ZenleMex's ApiCommunicator) makes, keeps what it is sent and gives
 // it back. Users, forms and catalogs come from a JSON file (see users.example.json); nothing is persisted.
 // Routes: POST api/v4/auth; restapi/* (v3 calls, ApiException errors); v4/* (tasks, forms, register, roles,
 // catalog status, hrm); files/{id} (uploaded files); GET _state (everything stored, for reading back).

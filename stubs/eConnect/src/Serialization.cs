@@ -1,5 +1,5 @@
 // Stand-in for the eConnect serialization types (Microsoft.Dynamics.GP.eConnect.Serialization), for builds and
-// tests here: the document classes the GP helper fills, field for field as 001's GP_* mirrors; *Specified flags
+// tests here: the document classes the GP helper fills, field for field as Connector's GP_* mirrors; *Specified flags
 // decide, as XmlSerializer does for such pairs, whether the optional element is written.
 using System.Xml.Serialization;
 
