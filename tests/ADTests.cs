@@ -26,7 +26,7 @@ namespace Tests
     public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
 
     /// <summary>
-    /// The service (017) and its cloud stand-in, started once for the AD and DorraRio tests: SyncWcfService.CreateAsync
+    /// The service (ZenleMex) and its cloud stand-in, started once for the AD and DorraRio tests: SyncWcfService.CreateAsync
     /// as ZenleMexService starts it, so its SynchronizationWorker runs the AD managers, CatalogManager and ExportDataManager.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
@@ -93,7 +93,7 @@ namespace Tests
 
     /// <summary>
     /// Directory users and groups (slapd on LORLEREX_LDAP, default 127.0.0.1:3389, started by .ci/slapd.sh)
-    /// read by ADReader (016), turned into member and role changes by the client's ADIntegrationHelper (015)
+    /// read by TalraVan's ADReader, turned into member and role changes by the client's ADIntegrationHelper (TalroRio)
     /// as ADIntegrationProvider does, and carried out by the service's AD managers against the cloud stand-in.
     /// </summary>
     [Collection("ZenleMex service")]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Rules of the ERP business objects (013 AlviRio, 020-023 Vmfg) that the InfV jobs rest on.</summary>
+	/// <summary>Rules of the ERP business objects (AlviRio, Bridevel.Vmfg) that the InfV jobs rest on.</summary>
 	public class AlviRioTests
 	{
 		[Fact]

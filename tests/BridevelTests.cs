@@ -8,7 +8,7 @@ using MathExpression = Bridevel.Math.Expression;
 
 namespace Tests
 {
-	/// <summary>Rules of the ERP data layer (012 Bridevel) that the InfV jobs rest on.</summary>
+	/// <summary>Rules of the ERP data layer (Bridevel) that the InfV jobs rest on.</summary>
 	public class BridevelTests
 	{
 		static string[] Tokens(Lex lex)

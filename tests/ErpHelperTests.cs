@@ -106,7 +106,7 @@ namespace Tests
 	}
 
 	/// <summary>
-	/// The Oracle (010), SAP Business One (003) and Dynamics GP (005) helpers, started by ConnectorFactory beside
+	/// The Oracle (ORADBConnector), SAP Business One (SAPB1Connector) and Dynamics GP (GPConnector) helpers, started by ConnectorFactory beside
 	/// Connector.dll, over their stand-ins (stubs/Oracle, stubs/SAPbobsCOM, stubs/eConnect).
 	/// </summary>
 	public class ErpHelperTests : IClassFixture<ErpHelperFixture>

@@ -18,7 +18,7 @@ using ZenleMex.ImportExport;
 using ZenleMex.Sync;
 
 /// <summary>
-/// Exports of a form's tasks (issue 6): through the running service (ServiceHarness: ZenleMex.exe -console,
+/// Exports of a form's tasks: through the running service (ServiceHarness: ZenleMex.exe -console,
 /// the cloud stand-in, the client's WCF channel), and the rules they rest on.
 /// </summary>
 public class ExportTests

@@ -19,7 +19,7 @@ using ZenleMex.Api;
 using ZenleMex.Sync;
 
 /// <summary>
-/// The service's housekeeping jobs (issue 6) through the running service (ServiceHarness): backups, logs,
+/// The service's housekeeping jobs through the running service (ServiceHarness): backups, logs,
 /// updates, proxy settings; and the hung-helper check over ConnectorFactory's live helpers.
 /// </summary>
 public class MaintenanceTests

@@ -12,7 +12,7 @@ using ZenleMex.Sync;
 namespace Tests
 {
     /// <summary>
-    /// Rules of the service's managers (017): what the scheduler queues, which job the import
+    /// Rules of the service's managers (ZenleMex): what the scheduler queues, which job the import
     /// manager runs next, what the 1C HRM sync sends, how QuickBooks catalog keys are split.
     /// </summary>
     public class ServiceTests
