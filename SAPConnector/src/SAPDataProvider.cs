@@ -434,8 +434,7 @@ namespace SAPConnector
                     // returned. The number must therefore be passed padded as stored.
                     if (fieldValues != null && fieldValues.Length >= 2 && fieldValues[0].Equals(vendorNo, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string qsSkzValue = fieldValues[1];
-                        return qsSkzValue;
+                        return fieldValues[1];
                     }
                 }
             }
@@ -538,8 +537,7 @@ namespace SAPConnector
                     // Same exact-match rule as GetVendorWTaxCode; the value returned is ZTERM.
                     if (fieldValues != null && fieldValues.Length >= 2 && fieldValues[0].Equals(vendorNo, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string qsSkzValue = fieldValues[1];
-                        return qsSkzValue;
+                        return fieldValues[1];
                     }
                 }
             }
@@ -2372,8 +2370,7 @@ namespace SAPConnector
             }
             // The first GR row for this PO item is used; its LFBNR is the sheet number.
             var c = items.FirstOrDefault(x => x.POItem?.Equals(poItem.PoItem?.TrimStart('0'), StringComparison.InvariantCultureIgnoreCase) ?? false);
-            string sheetNo = c?.ServiceEnterySheet;
-            return sheetNo;
+            return c?.ServiceEnterySheet;
         }
         private SAP_MaterialDocumentItem GetFirstMaterialInfo(IEnumerable<SAP_MaterialDocumentItem> items, SAP_PurchaseOrderItem poItem)
         {
