@@ -296,8 +296,8 @@ namespace SAPB1Connector
         {
             // The line totals are passed in explicitly and are not computed here: 4 x 123.0 =
             // 492.0 and 1 x 100.0 = 100.0, which add up to 592, not the header Total of 2000.
-            const int X1 = 4;
-            const int X2 = 1;
+            const int FirstItemQty = 4;
+            const int SecondItemQty = 1;
             Console.WriteLine("Test AP Invoice..");
 
             var service = new SAPB1SharedConnectorWorker().GetServiceInstance<Connector.Interfaces.ISAPB1Provider>();
@@ -318,7 +318,7 @@ namespace SAPB1Connector
             {
                 GLAccountId = "11100000-01-001-01",
                 ItemDescription = "first item ddescription",
-                Qty = X1,
+                Qty = FirstItemQty,
                 Price = 123.0M,
                 Total = 492.0M,
                 TaxCode = "EX",
@@ -328,7 +328,7 @@ namespace SAPB1Connector
             {
                 GLAccountId = "11100000-01-001-01",
                 ItemDescription = "second item ddescription",
-                Qty = X2,
+                Qty = SecondItemQty,
                 Price = 100.0M,
                 Total = 100.0M,
                 TaxCode = "EX",
@@ -352,8 +352,8 @@ namespace SAPB1Connector
 
         static void TestAPCreditMemo(string[] args)
         {
-            const int X1 = 4;
-            const int X2 = 3;
+            const int FirstItemQty = 4;
+            const int SecondItemQty = 3;
 
             Console.WriteLine("Test AP Credit memo..");
 
@@ -377,7 +377,7 @@ namespace SAPB1Connector
             {
                 GLAccountId = "11100000-01-001-01",
                 ItemDescription = "some item description",
-                Qty = X1,
+                Qty = FirstItemQty,
                 Price = 123.0M,
                 Total = 492.0M
             });
@@ -386,7 +386,7 @@ namespace SAPB1Connector
             {
                 GLAccountId = "21400000-01-001-01",
                 ItemDescription = "another item",
-                Qty = X2,
+                Qty = SecondItemQty,
                 Price = 100.0M,
                 Total = 300M
             });
@@ -407,13 +407,12 @@ namespace SAPB1Connector
 
         static void TestGoodsReceipt(string[] args)
         {
-            // These comments call X1 the unit price and X2 the quantity, and the assignments below
-            // follow that: the first line is 1 unit at 4 and the second 3 units at 12.
-            const int X1 = 4; // unit price
-            const int X2 = 1;   // quantity in this posting
+            // The first line is 1 unit at 4 and the second 3 units at 12.
+            const int FirstItemUnitPrice = 4; // unit price
+            const int FirstItemQty = 1;   // quantity in this posting
 
-            const int X3 = 12; // unit price
-            const int X4 = 3; // quantity
+            const int SecondItemUnitPrice = 12; // unit price
+            const int SecondItemQty = 3; // quantity
 
             Console.WriteLine("Test Goods Receipt..");
 
@@ -435,10 +434,10 @@ namespace SAPB1Connector
             goodsReceipt.Items.Add(new Connector.Interfaces.SAPB1GoodsReceiptItem
             {
                 ItemName = "2 3/8\" 4.7# Nulock",
-                UnitPrice = X1,
-                UnitPrice_Ft = X1,
-                Qty = X2,
-                Qty_Ft = X2,
+                UnitPrice = FirstItemUnitPrice,
+                UnitPrice_Ft = FirstItemUnitPrice,
+                Qty = FirstItemQty,
+                Qty_Ft = FirstItemQty,
                 WarehouseCode = "01", // "DEFAULT WHOUSE"
 
                 BatchNumberTemplate = "123#-{ItemPart}-345#",
@@ -450,10 +449,10 @@ namespace SAPB1Connector
             {
                 ItemCode = "11424JY",
                 ItemName = "2 3/8\" 4.7# WB P110",
-                UnitPrice = X3,
-                UnitPrice_Ft = X3,
-                Qty = X4,
-                Qty_Ft = X4,
+                UnitPrice = SecondItemUnitPrice,
+                UnitPrice_Ft = SecondItemUnitPrice,
+                Qty = SecondItemQty,
+                Qty_Ft = SecondItemQty,
                 WarehouseCode = "01", // "DEFAULT WHOUSE"
 
                 BatchNumberTemplate = "111-JY-345",
@@ -480,8 +479,8 @@ namespace SAPB1Connector
         {
             // A single line of 1 unit at 15 gives 15, while the header Total is 12; as with the AP
             // sample, the totals are only passed through.
-            const int X1 = 15;
-            const int X2 = 1;
+            const int ItemPrice = 15;
+            const int ItemQty = 1;
             Console.WriteLine("Test A/R Invoice..");
 
             var service = new SAPB1SharedConnectorWorker().GetServiceInstance<Connector.Interfaces.ISAPB1Provider>();
@@ -500,8 +499,8 @@ namespace SAPB1Connector
             invoice.Items.Add(new Connector.Interfaces.SAPB1ARInvoiceItem
             {
                 ItemCode = "11424JY",
-                Price = X1,
-                Qty = X2,
+                Price = ItemPrice,
+                Qty = ItemQty,
                 TaxCode = "0",
                 WarehouseCode = "01", // "DEFAULT WHOUSE"
                 WorkOrder = "345",
