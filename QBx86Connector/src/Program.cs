@@ -17,13 +17,13 @@ namespace QBx86Connector
                 return;
             }
 
-            var utcStartTome = DateTime.UtcNow;
+            var utcStartTime = DateTime.UtcNow;
             EventLogger.WriteInformation("QBConnector started.");
 
             var connectorWorker = new QBConnectorWorker();
             connectorWorker.Run(args);
 
-            EventLogger.WriteInformation($"QBConnector stopped. Start time: '{utcStartTome}' (UTC).");
+            EventLogger.WriteInformation($"QBConnector stopped. Start time: '{utcStartTime}' (UTC).");
         }
 
         private static void LocalTestForCompanyFile(string fileName)

@@ -1453,16 +1453,16 @@ namespace QBx86Connector
                                     info.Expenses.Add(expenseItemInfo);
                                 }
 
-                                foreach (var iteItem in item.Elements("ItemLineRet"))
+                                foreach (var itemLine in item.Elements("ItemLineRet"))
                                 {
-                                    var iteItemInfo = new BillSearchItemInfo();
-                                    iteItemInfo.Name = iteItem.Element("ItemRef")?.Element("FullName")?.Value;
-                                    if (decimal.TryParse(iteItem.Element("Amount")?.Value, DecimalParseStyle, NumberFormatInfo.InvariantInfo, out decimal amount))
+                                    var itemLineInfo = new BillSearchItemInfo();
+                                    itemLineInfo.Name = itemLine.Element("ItemRef")?.Element("FullName")?.Value;
+                                    if (decimal.TryParse(itemLine.Element("Amount")?.Value, DecimalParseStyle, NumberFormatInfo.InvariantInfo, out decimal amount))
                                     {
-                                        iteItemInfo.Amount = amount;
+                                        itemLineInfo.Amount = amount;
                                     }
 
-                                    info.Items.Add(iteItemInfo);
+                                    info.Items.Add(itemLineInfo);
                                 }
 
                                 foreach (var linkedTxn in item.Elements("LinkedTxn"))

@@ -1963,7 +1963,7 @@ namespace SAPConnector
                         // units as empty. Every other category sends the invoice quantity with the
                         // PO units.
                         var isBlankInDesc = (new[] { "D", "9", "B", "1" }).Contains(item_cat);
-                        string quentity = isBlankInDesc ? "0" : item.Qty.ToString();
+                        string quantity = isBlankInDesc ? "0" : item.Qty.ToString();
                         var unit_value = isBlankInDesc ? "" : unit;
                         var poPrUom_value = isBlankInDesc ? "" : poPrUom;
                         items.Rows.Add(
@@ -1976,7 +1976,7 @@ namespace SAPConnector
                                 "",
                                 "",
                                 "",
-                                quentity,
+                                quantity,
                                 unit_value,
                                 poPrUom_value,
                                 "",
@@ -1993,7 +1993,7 @@ namespace SAPConnector
                             NormalizeProfitCenterCode(item.ProfitCenterId) ?? "",
                             "",
                             NormalizeOrderId(orderId) ?? "",
-                            quentity,
+                            quantity,
                             unit_value,
                             poPrUom_value
                         );
@@ -2010,7 +2010,7 @@ namespace SAPConnector
                         }
                         var item_cat = poItem?.Values?.TryGetValue("ITEM_CAT", out var value) == true ? (value?.ToString()?.ToUpper() ?? "") : "";
                         var isBlankInDesc = (new[] { "D", "9", "B", "1" }).Contains(item_cat);
-                        string quentity = isBlankInDesc ? "0" : item.Qty.ToString();
+                        string quantity = isBlankInDesc ? "0" : item.Qty.ToString();
                         var unit_value = isBlankInDesc ? "" : unit;
                         var poPrUom_value = isBlankInDesc ? "" : poPrUom;
 
@@ -2024,7 +2024,7 @@ namespace SAPConnector
                                 "",
                                 "",
                                 "",
-                                quentity,
+                                quantity,
                                 unit_value,
                                 poPrUom_value,
                                 "",
@@ -2041,7 +2041,7 @@ namespace SAPConnector
                             NormalizeProfitCenterCode(item.ProfitCenterId) ?? "",
                             wbs,
                             "",
-                            quentity,
+                            quantity,
                             unit_value,
                             poPrUom_value
                         );

@@ -286,15 +286,15 @@ namespace Connector.Client
 				if (exceptionMessage != null)
 					throw new ConnectorException(exceptionMessage, ConnectorExceptionCode.Fatal, exceptionDetails);
 
-				var problemDescripton = "unknown error";
+				var problemDescription = "unknown error";
 				if (connectorProcess is null)
-					problemDescripton = "process is not started";
+					problemDescription = "process is not started";
 				else if (connectorProcess.HasExited)
-					problemDescripton = "process is not running";
+					problemDescription = "process is not running";
 				else if (connectorProcessStandardInput is null)
-					problemDescripton = "process is not running, connectorProcessStandardInput is null";
+					problemDescription = "process is not running, connectorProcessStandardInput is null";
 
-				throw new ConnectorException("command processing error :" + problemDescripton, ConnectorExceptionCode.Fatal, exceptionDetails);
+				throw new ConnectorException("command processing error :" + problemDescription, ConnectorExceptionCode.Fatal, exceptionDetails);
 			}
 
 			ConnectorCommand resultCommand = ConnectorCommand.Parse(resultHeader);
