@@ -1869,17 +1869,17 @@ namespace SAPConnector
                             "",
                             "X"
                         );
-                        var costDataN = GetAccountAssignments(connection, sheetNo);
-                        if (costDataN.Count == 0)
+                        var sheetAccountAssignments = GetAccountAssignments(connection, sheetNo);
+                        if (sheetAccountAssignments.Count == 0)
                         {
                             // One manual entry
-                            costDataN.Add(new SAP_AccountAssignmentItem()
+                            sheetAccountAssignments.Add(new SAP_AccountAssignmentItem()
                             {
                                 SerialNo = "",
                                 AccountAssignmentValue = item.Total
                             });
                         }
-                        foreach (var costDataItem in costDataN)
+                        foreach (var costDataItem in sheetAccountAssignments)
                         {
                             accountAssignments.Rows.Add(
                                 counter.ToString(),
@@ -2802,12 +2802,12 @@ namespace SAPConnector
 					{
 						po.Values["VEND_BANK_TYPE"] = GetVendorPartnerBank(connection, NormalizeVendorCode(po.VendorId), po.CompanyCode);
 
-						string vendorTerms = po.Values.TryGetValue("PMNTTRMS", out var term)
+						string poTerms = po.Values.TryGetValue("PMNTTRMS", out var term)
 							? (term != null ? term.ToString() : null) : null;
-						string vendorTerms2 = GetVendorPaymentTerms(connection, NormalizeVendorCode(po.VendorId));
+						string vendorMasterTerms = GetVendorPaymentTerms(connection, NormalizeVendorCode(po.VendorId));
 						// PAYMENT_TERMS_OVR is empty when the PO terms equal the vendor master
 						// terms, ignoring case. Otherwise it holds the PO terms.
-						po.Values["PAYMENT_TERMS_OVR"] = (string.Equals(vendorTerms2, vendorTerms, StringComparison.InvariantCultureIgnoreCase)) ? "" : vendorTerms;
+						po.Values["PAYMENT_TERMS_OVR"] = (string.Equals(vendorMasterTerms, poTerms, StringComparison.InvariantCultureIgnoreCase)) ? "" : poTerms;
 					}
 				}
 
