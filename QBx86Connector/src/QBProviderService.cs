@@ -2939,14 +2939,14 @@ namespace QBx86Connector
             }
         }
 
-        public EstimateAddResult AddEstimate(QBEstimateAdd salesOrder, string fileName)
+        public EstimateAddResult AddEstimate(QBEstimateAdd estimate, string fileName)
         {
             return ProcessWithResult<EstimateAddResult>("AddEstimate", (result) =>
             {
                 EnsureProcessorForDataFile(fileName, true);
                 result.CompanyFileOpened = true;
 
-                string requestXml = QBQueryBuilder.BuildEstimateAddXml(salesOrder);
+                string requestXml = QBQueryBuilder.BuildEstimateAddXml(estimate);
                 string resultXml = Processor.ProcessRequest(requestXml);
                 if (!ParseResultXML(resultXml, out XElement resultElement, out var statusCodeParsed, out StatusSeverity statusSeverityParsed, out var statusMessageParsed))
                 {
@@ -2958,9 +2958,9 @@ namespace QBx86Connector
                 // Custom fields are written one by one after the estimate exists, using its new
                 // TxnID. A failure here reports an error even though the estimate has already been
                 // created. Without a TxnID no custom fields are written.
-                if (salesOrder.CustomFields?.Count > 0 && !string.IsNullOrEmpty(result.TxnID))
+                if (estimate.CustomFields?.Count > 0 && !string.IsNullOrEmpty(result.TxnID))
                 {
-                    foreach (var customField in salesOrder.CustomFields)
+                    foreach (var customField in estimate.CustomFields)
                     {
                         string requestXml2 = QBQueryBuilder.BuildDataExtModXml("Estimate", result.TxnID, customField.Name, customField.Value);
                         string resultXml2 = Processor.ProcessRequest(requestXml2);
@@ -3017,7 +3017,7 @@ namespace QBx86Connector
                     throw new QBProcessorException(QBProcessorError.ExceptionWithMessage, $"Error {statusCodeParsed}: {statusMessageParsed}", statusCodeParsed, statusMessageParsed);
                 }
 
-                var salesOrdersInfo = resultElement.Descendants("EstimateRet")
+                var estimatesInfo = resultElement.Descendants("EstimateRet")
                     .Where(m => string.Equals(m.Element("RefNumber")?.Value, refNumber, StringComparison.OrdinalIgnoreCase))
                     .Select(m => new
                     {
@@ -3027,20 +3027,20 @@ namespace QBx86Connector
                 // Exactly one estimate must match the number case-insensitively. The mod request
                 // needs its current EditSequence, which QuickBooks checks against concurrent
                 // edits.
-                if (salesOrdersInfo.Length == 0)
+                if (estimatesInfo.Length == 0)
                 {
                     throw new QBProcessorException(QBProcessorError.Unknown, $"Estimate with number '{refNumber}' not found in QuickBooks.");
                 }
-                if (salesOrdersInfo.Length > 1)
+                if (estimatesInfo.Length > 1)
                 {
                     throw new QBProcessorException(QBProcessorError.Unknown, $"Multiple estimates with number '{refNumber}' found in QuickBooks.");
                 }
-                if (string.IsNullOrEmpty(salesOrdersInfo[0].EditSequence))
+                if (string.IsNullOrEmpty(estimatesInfo[0].EditSequence))
                 {
                     throw new QBProcessorException(QBProcessorError.Unknown, $"Estimate with number '{refNumber}' cannot be modified: edit sequence is not available.");
                 }
 
-                string requestXml2 = QBQueryBuilder.BuildEstimateModXml(salesOrdersInfo[0].TxnID, salesOrdersInfo[0].EditSequence, estimateMod.Memo);
+                string requestXml2 = QBQueryBuilder.BuildEstimateModXml(estimatesInfo[0].TxnID, estimatesInfo[0].EditSequence, estimateMod.Memo);
                 string resultXml2 = Processor.ProcessRequest(requestXml2);
                 if (!ParseResultXML(resultXml2, out XElement resultElement2, out var statusCodeParsed2, out StatusSeverity statusSeverityParsed2, out var statusMessageParsed2))
                 {
