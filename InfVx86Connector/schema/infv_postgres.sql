@@ -1,5 +1,5 @@
 -- The plainest VISUAL (VMFG) database for the InfV helper's jobs, for PostgreSQL reached through the Oracle
--- stand-in (stubs/Oracle). The data layer (012 Bridevel) opens an "ORACLE" provider with a "server/database" data
+-- stand-in (stubs/Oracle). The data layer (Bridevel) opens an "ORACLE" provider with a "server/database" data
 -- source, which is its legacy Oracle mode: it looks the database name up in TNSNAMES.ORA (TNS_ADMIN), writes table
 -- names without owner, lists tables from SYSTABLES, describes them from SYSCOLUMNS (TBCREATOR 'SYSADM'),
 -- USER_INDEXES and USER_IND_COLUMNS (ALL_CONSTRAINTS and ALL_CONS_COLUMNS where a table has no or several unique
