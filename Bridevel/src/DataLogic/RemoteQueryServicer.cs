@@ -12,7 +12,7 @@ namespace Bridevel.DataLogic
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	public sealed partial class RemoteQueryServicer : RemoteServicer, IDataService, IDataQueryService
 	{
-		private IDataQueryService obj;
+		private IDataQueryService dataObject;
 
 		public RemoteQueryServicer()
 		{
@@ -22,16 +22,16 @@ namespace Bridevel.DataLogic
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataQueryService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Execute(instanceArray[1] + ";" + instanceArray[0], dataSet, tableName, sqlCommand, parameterValues, startRecord, maxRecords);
+			dataObject = (IDataQueryService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Execute(instanceArray[1] + ";" + instanceArray[0], dataSet, tableName, sqlCommand, parameterValues, startRecord, maxRecords);
 		}
 
 		public DataSet Execute(string databaseInstanceName, string sqlCommand, int startRecord, int maxRecords)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataQueryService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Execute(instanceArray[1] + ";" + instanceArray[0], sqlCommand, startRecord, maxRecords);
+			dataObject = (IDataQueryService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Execute(instanceArray[1] + ";" + instanceArray[0], sqlCommand, startRecord, maxRecords);
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace Bridevel.DataLogic
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	public sealed class RemoteReportServicer : RemoteServicer, IReportData
 	{
-		private IReportData obj;
+		private IReportData dataObject;
 
 		public RemoteReportServicer()
 		{
@@ -23,16 +23,16 @@ namespace Bridevel.DataLogic
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IReportData)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Execute(instanceArray[1] + ";" + instanceArray[0], reportFilters, reportSortColumns);
+			dataObject = (IReportData)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Execute(instanceArray[1] + ";" + instanceArray[0], reportFilters, reportSortColumns);
 		}
 
 		public DataSet Execute(string databaseInstanceName, ReportFilter[] reportFilters, ReportSortColumn[] reportSortColumns, bool nativeSyntax)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IReportData)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Execute(instanceArray[1] + ";" + instanceArray[0], reportFilters, reportSortColumns, nativeSyntax);
+			dataObject = (IReportData)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Execute(instanceArray[1] + ";" + instanceArray[0], reportFilters, reportSortColumns, nativeSyntax);
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Bridevel.DataLogic
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	public sealed class RemoteServiceServicer : RemoteServicer, IDataService
 	{
-		private IDataService obj;
+		private IDataService dataObject;
 
 		public RemoteServiceServicer()
 		{
@@ -22,32 +22,32 @@ namespace Bridevel.DataLogic
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Prepare(instanceArray[1] + ";" + instanceArray[0], additionalRelatedColumns);
+			dataObject = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Prepare(instanceArray[1] + ";" + instanceArray[0], additionalRelatedColumns);
 		}
 
 		public DataSet Execute(string databaseInstanceName, DataSet inputDataSet)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Execute(instanceArray[1] + ";" + instanceArray[0], inputDataSet);
+			dataObject = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Execute(instanceArray[1] + ";" + instanceArray[0], inputDataSet);
 		}
 
 		public object[] QueryRelatedData(string databaseInstanceName, string tableName, string sqlCommand, string additionalWhereClause, object[] parameters)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.QueryRelatedData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, additionalWhereClause, parameters);
+			dataObject = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.QueryRelatedData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, additionalWhereClause, parameters);
 		}
 
 		public DataSet QueryData(string databaseInstanceName, string tableName, string sqlCommand, object[] parameters, DataSet dataSet)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.QueryData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, parameters, dataSet);
+			dataObject = (IDataService)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.QueryData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, parameters, dataSet);
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Bridevel.DataLogic
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	public sealed class RemoteTransactionServicer : RemoteServicer, IDataTransaction
 	{
-		private IDataTransaction obj;
+		private IDataTransaction dataObject;
 
 		public RemoteTransactionServicer()
 		{
@@ -22,32 +22,32 @@ namespace Bridevel.DataLogic
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Prepare(instanceArray[1] + ";" + instanceArray[0], additionalRelatedColumns);
+			dataObject = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Prepare(instanceArray[1] + ";" + instanceArray[0], additionalRelatedColumns);
 		}
 
 		public DataSet Save(string databaseInstanceName, DataSet inputDataSet)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.Save(instanceArray[1] + ";" + instanceArray[0], inputDataSet);
+			dataObject = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.Save(instanceArray[1] + ";" + instanceArray[0], inputDataSet);
 		}
 
 		public object[] QueryRelatedData(string databaseInstanceName, string tableName, string sqlCommand, string additionalWhereClause, object[] parameters)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.QueryRelatedData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, additionalWhereClause, parameters);
+			dataObject = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.QueryRelatedData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, additionalWhereClause, parameters);
 		}
 
 		public DataSet QueryData(string databaseInstanceName, string tableName, string sqlCommand, object[] parameters, DataSet dataSet)
 		{
 			string[] instanceArray = databaseInstanceName.Split('\t');
 			PreInitialize(instanceArray[0], instanceArray[1]);
-			obj = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
-			return obj.QueryData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, parameters, dataSet);
+			dataObject = (IDataTransaction)DataObject.Create(instanceArray[2], instanceArray[3]);
+			return dataObject.QueryData(instanceArray[1] + ";" + instanceArray[0], tableName, sqlCommand, parameters, dataSet);
 		}
 	}
 }
