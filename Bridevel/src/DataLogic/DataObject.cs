@@ -23,14 +23,12 @@ public class DataObject : IDataObjectEvents {
 
 	public static object Create(string className)
 	{
-		object obj = Bridevel.Data.Dbms.CreateObject(className, null);
-		return obj;
+		return Bridevel.Data.Dbms.CreateObject(className, null);
 	}
 
 	public static object Create(string className, string libraryName)
 	{
-		object obj = Bridevel.Data.Dbms.CreateObject(className, libraryName, null);
-		return obj;
+		return Bridevel.Data.Dbms.CreateObject(className, libraryName, null);
 	}
 
 	public static object Create(Type type)
