@@ -1179,66 +1179,66 @@ public class RangeParser {
 
 	private string GetWherePhrase() {
 		string s = string.Empty;
-		ArrayList arrayList1 = new ArrayList();
+		ArrayList singleValues = new ArrayList();
 
 		foreach (object p in this.arrayList) {
 			if (p is string[]) {
-				string v1 = ((string[])p)[0];
-				string v2 = ((string[])p)[1];
+				string lowerBound = ((string[])p)[0];
+				string upperBound = ((string[])p)[1];
 				// A pair whose two bounds are both empty adds nothing to the phrase.
-				if (v1.Length > 0 && v2.Length > 0) {
+				if (lowerBound.Length > 0 && upperBound.Length > 0) {
 					// Each range is joined to the ones before it with "or". The whole phrase is
 					// wrapped in parentheses below, so the OR-group stays together when the caller
 					// joins it to other conditions with "and".
 					if (s.Length > 0) {
 						s += " or ";
 					}
-					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" between '{0}' and '{1}'", v1, v2);
+					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" between '{0}' and '{1}'", lowerBound, upperBound);
 				} 
-				else if (v2.Length > 0) {
+				else if (upperBound.Length > 0) {
 					if (s.Length > 0) {
 						s += " or ";
 					}
-					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" <= '{0}'", v2 );
+					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" <= '{0}'", upperBound );
 				} 
-				else if (v1.Length > 0) {
+				else if (lowerBound.Length > 0) {
 					if (s.Length > 0) {
 						s += " or ";
 					}
-					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" >= '{0}'", v1 );
+					s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" >= '{0}'", lowerBound );
 				}
 			} 
 			else {
-				arrayList1.Add(p);
+				singleValues.Add(p);
 			}
 		}		
 
 		// When there is exactly one single value, it becomes "like" if it contains the SQL
 		// wildcard characters _ or %, and "=" otherwise. For example with column C, "AB%" gives C
 		// like 'AB%'.
-		if (s.Length > 0 && arrayList1.Count > 0) {
+		if (s.Length > 0 && singleValues.Count > 0) {
 			s += " or ";
 		}
-		if (arrayList1.Count == 1) {
-			string s1 = (string) arrayList1[0];
-			if (s1.IndexOfAny(new char[] { '_', '%' }) >= 0) {
+		if (singleValues.Count == 1) {
+			string value = (string) singleValues[0];
+			if (value.IndexOfAny(new char[] { '_', '%' }) >= 0) {
 				// This line appends the like condition. When ranges and single values are mixed,
 				// the " or " that joins them was added above.
-				s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" like '{0}'", s1);
+				s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" like '{0}'", value);
 			} 
 			else {
-				s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" = '{0}'", s1);
+				s += this.columnName + Bridevel.Data.DataTable.FormatExpression(" = '{0}'", value);
 			}
 		} 
-		else if (arrayList1.Count > 1) {
-			string s1 = string.Empty;
-			foreach (string s2 in arrayList1) {
-				if (s1.Length>0) {
-					s1 += ",";
+		else if (singleValues.Count > 1) {
+			string valueList = string.Empty;
+			foreach (string value in singleValues) {
+				if (valueList.Length>0) {
+					valueList += ",";
 				}
-				s1 += Bridevel.Data.DataTable.FormatExpression("'{0}'", s2);
+				valueList += Bridevel.Data.DataTable.FormatExpression("'{0}'", value);
 			}		
-			s +=  this.columnName + " in (" +  s1 + ")";
+			s +=  this.columnName + " in (" +  valueList + ")";
 		}
 
 		// An empty expression gives an empty phrase, without parentheses. The result starts with a
@@ -1254,7 +1254,7 @@ public class RangeParser {
 		ArrayList bsl = new ArrayList();
 		Lex lex = new Lex(expression);
 		string tok = lex.Next();
-		string s2 = null;
+		string value = null;
 		while (tok != null) {
 			// An expression may not start with a separator, and two separators may not appear in a
 			// row. For example ",A" or "A,,B" throws RangeParserExpressionSyntaxError.
@@ -1262,18 +1262,18 @@ public class RangeParser {
 				throw new Bridevel.Data.DataManagerException ("RangeParserExpressionSyntaxError", expression);
 			}
 
-			s2 = tok;
+			value = tok;
 			tok = lex.Next();
 			// A value with no separator after it is added as a single value. When the lexer
 			// returns null here, the loop also ends.
 			if (tok == null || tok.Length == 0) {
-				bsl.Add(s2);
+				bsl.Add(value);
 
 			} 
 			else if (tok == ",") {
-				bsl.Add(s2);
+				bsl.Add(value);
 				tok = lex.Next();
-				s2 = null;
+				value = null;
 
 			} 
 			else if (tok == "+") { 
@@ -1282,7 +1282,7 @@ public class RangeParser {
 				// expression starts with a plus sign it throws, so there is no "<= B" form through
 				// this path.
 				tok = lex.Next();
-				bsl.Add(new string[] {s2, tok ?? string.Empty});
+				bsl.Add(new string[] {value, tok ?? string.Empty});
 				tok = lex.Next();
 				if (tok == ",") {
 					tok = lex.Next();
