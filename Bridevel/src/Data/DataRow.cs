@@ -98,13 +98,13 @@ public class DataRow : System.Data.DataRow
 							new object[] {relationName, this.Table.TableName});
 		}
 
-		System.Text.StringBuilder  s1 = new System.Text.StringBuilder();
+		System.Text.StringBuilder  childFilter = new System.Text.StringBuilder();
 		DataColumn dataColumn;
 		for ( int i = 0; i < relation.ParentColumns.Length; i++ )
 		{
-		    if ( s1.Length > 0 )
+		    if ( childFilter.Length > 0 )
 		    {
-		        s1.Append(" and ");
+		        childFilter.Append(" and ");
 		    }
 			// The child column's type chooses the literal form: quoted for strings, wrapped in #
 			// for dates, and bare for all others.
@@ -113,7 +113,7 @@ public class DataRow : System.Data.DataRow
 			{
 				// A deleted row has only an Original version, so its key values are read from that
 				// version.
-				s1.Append(dataColumn.ColumnName + 
+				childFilter.Append(dataColumn.ColumnName + 
 					Bridevel.Data.DataTable.FormatExpression(" = '{0}'", 
 											(this.IsDeleted ? this[relation.ParentColumns[i], DataRowVersion.Original].ToString() : this[relation.ParentColumns[i]].ToString())));
 			}
@@ -121,13 +121,13 @@ public class DataRow : System.Data.DataRow
 			{
 				// The date is formatted under the invariant culture, the form a # date literal in
 				// a filter expects.
-				s1.Append(dataColumn.ColumnName + 
+				childFilter.Append(dataColumn.ColumnName + 
 					Bridevel.Data.DataTable.FormatExpression(" = #{0}#",
 											(this.IsDeleted ? this[relation.ParentColumns[i], DataRowVersion.Original] : this[relation.ParentColumns[i]])));
 			}
 			else
 			{
-				s1.Append(dataColumn.ColumnName + " = " + 
+				childFilter.Append(dataColumn.ColumnName + " = " + 
 					(this.IsDeleted ? this[relation.ParentColumns[i], DataRowVersion.Original].ToString() : this[relation.ParentColumns[i]].ToString()));
 			}
 		}
@@ -138,7 +138,7 @@ public class DataRow : System.Data.DataRow
 		{
 			string filter = Bridevel.Data.DataTable.FormatExpression(additionalFilter, 
 															parameters);
-		    s1.Append((" and " + filter));
+		    childFilter.Append((" and " + filter));
 		}
 
 		System.Data.DataRow[] resultDataRows = null;
@@ -146,13 +146,13 @@ public class DataRow : System.Data.DataRow
 		// skips those rows.
 		if ( this.IsDeleted )
 		{
-			resultDataRows = relation.ChildTable.Select(s1.ToString(), 
+			resultDataRows = relation.ChildTable.Select(childFilter.ToString(), 
 														   sort, 
 														   DataViewRowState.Deleted);
 		}
 		else
 		{
-			resultDataRows = relation.ChildTable.Select(s1.ToString(), 
+			resultDataRows = relation.ChildTable.Select(childFilter.ToString(), 
 													    sort);
 		}
 
