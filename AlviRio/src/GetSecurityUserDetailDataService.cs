@@ -10,33 +10,33 @@ namespace AlviRio
     {
         public GetSecurityUserDetailDataService()
         {
-            TableDefinition tableDefinition1 = base.DeclareService("BRIDEVEL", "GET_SECURITY_USER_DETAIL", new string[] { "ENTRY_NO" });
-            tableDefinition1.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition1.AddColumn("USER_EXPR", typeof(string));
-            TableDefinition tableDefinition11 = tableDefinition1.AddChildTable("SECURITY_USER_ROLE", new string[] { "ENTRY_NO", "USER_ID" });
-            tableDefinition11.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition11.AddColumn("USER_ID", typeof(string));
-            tableDefinition11.AddColumn("ROLE_NAME", typeof(string));
-            tableDefinition11.AddColumn("ACCOUNT_DISABLED", typeof(bool));
-            tableDefinition11.AddColumn("SINGLE_SIGN_ON_ENABLED", typeof(bool));
-            tableDefinition11.AddColumn("USER_NAME", typeof(string));
-            tableDefinition11.AddColumn("OPTIONS_STATUS", typeof(bool));
-            tableDefinition11.AddColumn("CUSTOMIZE_STATUS", typeof(bool));
-            tableDefinition11.AddColumn("SET_PERMISSIONS_STATUS", typeof(bool));
-            tableDefinition11.AddColumn("CLEAR_SETTINGS_STATUS", typeof(bool));
-            tableDefinition11.AddColumn("PASSWORD_ALENGTH", typeof(int));
-            tableDefinition11.AddColumn("PASSWORD_NLENGTH", typeof(int));
-            tableDefinition11.AddColumn("PASSWORD_INTERVAL", typeof(int));
-            tableDefinition11.AddColumn("PASSWORD_FAILS", typeof(int));
-            tableDefinition11.AddColumn("PASSWORD_REUSE", typeof(int));
-            tableDefinition11.AddColumn("PASSWORD_SIM", typeof(bool));
-            TableDefinition tableDefinition12 = tableDefinition11.AddChildTable("SECURITY_USER_ROLE_DOMAIN", new string[] { "ENTRY_NO", "USER_ID", "DOMAIN", "INSTANCE_NAME" });
-            tableDefinition12.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition12.AddColumn("USER_ID", typeof(string));
-            tableDefinition12.AddColumn("DOMAIN", typeof(string));
-            tableDefinition12.AddColumn("DOMAIN_DESCRIPTION", typeof(string));
-            tableDefinition12.AddColumn("INSTANCE_TYPE", typeof(string));
-            tableDefinition12.AddColumn("INSTANCE_NAME", typeof(string));
+            TableDefinition services = base.DeclareService("BRIDEVEL", "GET_SECURITY_USER_DETAIL", new string[] { "ENTRY_NO" });
+            services.AddColumn("ENTRY_NO", typeof(int));
+            services.AddColumn("USER_EXPR", typeof(string));
+            TableDefinition userRoles = services.AddChildTable("SECURITY_USER_ROLE", new string[] { "ENTRY_NO", "USER_ID" });
+            userRoles.AddColumn("ENTRY_NO", typeof(int));
+            userRoles.AddColumn("USER_ID", typeof(string));
+            userRoles.AddColumn("ROLE_NAME", typeof(string));
+            userRoles.AddColumn("ACCOUNT_DISABLED", typeof(bool));
+            userRoles.AddColumn("SINGLE_SIGN_ON_ENABLED", typeof(bool));
+            userRoles.AddColumn("USER_NAME", typeof(string));
+            userRoles.AddColumn("OPTIONS_STATUS", typeof(bool));
+            userRoles.AddColumn("CUSTOMIZE_STATUS", typeof(bool));
+            userRoles.AddColumn("SET_PERMISSIONS_STATUS", typeof(bool));
+            userRoles.AddColumn("CLEAR_SETTINGS_STATUS", typeof(bool));
+            userRoles.AddColumn("PASSWORD_ALENGTH", typeof(int));
+            userRoles.AddColumn("PASSWORD_NLENGTH", typeof(int));
+            userRoles.AddColumn("PASSWORD_INTERVAL", typeof(int));
+            userRoles.AddColumn("PASSWORD_FAILS", typeof(int));
+            userRoles.AddColumn("PASSWORD_REUSE", typeof(int));
+            userRoles.AddColumn("PASSWORD_SIM", typeof(bool));
+            TableDefinition domains = userRoles.AddChildTable("SECURITY_USER_ROLE_DOMAIN", new string[] { "ENTRY_NO", "USER_ID", "DOMAIN", "INSTANCE_NAME" });
+            domains.AddColumn("ENTRY_NO", typeof(int));
+            domains.AddColumn("USER_ID", typeof(string));
+            domains.AddColumn("DOMAIN", typeof(string));
+            domains.AddColumn("DOMAIN_DESCRIPTION", typeof(string));
+            domains.AddColumn("INSTANCE_TYPE", typeof(string));
+            domains.AddColumn("INSTANCE_NAME", typeof(string));
             base.InputLevelCount = 1;
         }
         protected override void OnBeforeExecute(DataSet dataSet)
@@ -74,7 +74,7 @@ namespace AlviRio
 
         private void GetSecurityUserDetail(DataRow inputRow)
         {
-            string str = inputRow.ToString("USER_EXPR");
+            string userExpr = inputRow.ToString("USER_EXPR");
             string whereCondition = "";
             int passwordALength = 0;
             int passwordNLength = 0;
@@ -82,13 +82,13 @@ namespace AlviRio
             int passwordFails = 0;
             int passwordReuse = 0;
             bool passwordSIM = false;
-            DataTable table = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER_ROLE"];
-            DataTable table2 = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER_ROLE_DOMAIN"];
-            DataRow row = null;
-            DataRow row2 = null;
-            if (str.Length > 0)
+            DataTable userRoleTable = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER_ROLE"];
+            DataTable domainTable = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER_ROLE_DOMAIN"];
+            DataRow userRoleRow = null;
+            DataRow domainRow = null;
+            if (userExpr.Length > 0)
             {
-                RangeParser parser = new RangeParser("U.USER_ID", str);
+                RangeParser parser = new RangeParser("U.USER_ID", userExpr);
                 whereCondition = " where " + parser.WherePhrase;
             }
             using (Query query = base.NewQuery())
@@ -99,23 +99,23 @@ namespace AlviRio
                     query.Execute();
                     while (query.Read())
                     {
-                        row = (DataRow)table.NewRow();
-                        row["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                        row["USER_ID"] = query["USER_ID"];
-                        row["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
-                        row["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
-                        row["USER_NAME"] = query["USER_NAME"];
-                        row["ROLE_NAME"] = query["ROLE_NAME"];
+                        userRoleRow = (DataRow)userRoleTable.NewRow();
+                        userRoleRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                        userRoleRow["USER_ID"] = query["USER_ID"];
+                        userRoleRow["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
+                        userRoleRow["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
+                        userRoleRow["USER_NAME"] = query["USER_NAME"];
+                        userRoleRow["ROLE_NAME"] = query["ROLE_NAME"];
                         int.TryParse(query["PASSWORD_ALENGTH"].ToString(), out passwordALength);
-                        row["PASSWORD_ALENGTH"] = passwordALength;
+                        userRoleRow["PASSWORD_ALENGTH"] = passwordALength;
                         int.TryParse(query["PASSWORD_NLENGTH"].ToString(), out passwordNLength);
-                        row["PASSWORD_NLENGTH"] = passwordNLength;
+                        userRoleRow["PASSWORD_NLENGTH"] = passwordNLength;
                         int.TryParse(query["PASSWORD_INTERVAL"].ToString(), out passwordInterval);
-                        row["PASSWORD_INTERVAL"] = passwordInterval;
+                        userRoleRow["PASSWORD_INTERVAL"] = passwordInterval;
                         int.TryParse(query["PASSWORD_REUSE"].ToString(), out passwordReuse);
-                        row["PASSWORD_REUSE"] = passwordReuse;
+                        userRoleRow["PASSWORD_REUSE"] = passwordReuse;
                         int.TryParse(query["PASSWORD_FAILS"].ToString(), out passwordFails);
-                        row["PASSWORD_FAILS"] = passwordFails;
+                        userRoleRow["PASSWORD_FAILS"] = passwordFails;
                         try
                         {
                             passwordSIM = Convert.ToBoolean(query["PASSWORD_SIM"]);
@@ -124,8 +124,8 @@ namespace AlviRio
                         {
                             passwordSIM = false;
                         }
-                        row["PASSWORD_SIM"] = passwordSIM;
-                        table.Rows.Add(row);
+                        userRoleRow["PASSWORD_SIM"] = passwordSIM;
+                        userRoleTable.Rows.Add(userRoleRow);
                         query["ROLE_NAME"].ToString();
                         query["USER_ID"].ToString();
                         query["USER_NAME"].ToString();
@@ -154,50 +154,50 @@ namespace AlviRio
                     query.Dispose();
                 }
             }
-            foreach (DataRow row3 in table.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
+            foreach (DataRow roleRow in userRoleTable.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
-                using (Query query2 = base.NewQuery())
+                using (Query permissionQuery = base.NewQuery())
                 {
-                    row3["OPTIONS_STATUS"] = true;
-                    row3["CUSTOMIZE_STATUS"] = true;
-                    row3["SET_PERMISSIONS_STATUS"] = true;
-                    row3["CLEAR_SETTINGS_STATUS"] = true;
+                    roleRow["OPTIONS_STATUS"] = true;
+                    roleRow["CUSTOMIZE_STATUS"] = true;
+                    roleRow["SET_PERMISSIONS_STATUS"] = true;
+                    roleRow["CLEAR_SETTINGS_STATUS"] = true;
                     try
                     {
-                        string str5 = DataTable.FormatExpression(" AND ROLE_NAME = '{0}'", new object[] { row3["ROLE_NAME"].ToString() });
-                        query2.Prepare("select COMMAND_ID, PERMISSION_TYPE from BRIDEVEL.COMMAND_PERMISSION  WHERE COMMAND_ID LIKE 'Tools.%' " + str5 + " order by COMMAND_ID");
-                        query2.Execute();
-                        while (query2.Read())
+                        string roleFilter = DataTable.FormatExpression(" AND ROLE_NAME = '{0}'", new object[] { roleRow["ROLE_NAME"].ToString() });
+                        permissionQuery.Prepare("select COMMAND_ID, PERMISSION_TYPE from BRIDEVEL.COMMAND_PERMISSION  WHERE COMMAND_ID LIKE 'Tools.%' " + roleFilter + " order by COMMAND_ID");
+                        permissionQuery.Execute();
+                        while (permissionQuery.Read())
                         {
-                            string str6 = query2["COMMAND_ID"].ToString();
-                            string str7 = query2["PERMISSION_TYPE"].ToString();
-                            switch (str6)
+                            string commandId = permissionQuery["COMMAND_ID"].ToString();
+                            string permissionType = permissionQuery["PERMISSION_TYPE"].ToString();
+                            switch (commandId)
                             {
                                 case "Tools.Customize":
-                                    if (str7 == "NONE")
+                                    if (permissionType == "NONE")
                                     {
-                                        row3["CUSTOMIZE_STATUS"] = false;
+                                        roleRow["CUSTOMIZE_STATUS"] = false;
                                     }
                                     break;
 
                                 case "Tools.SetPermissions":
-                                    if (str7 == "NONE")
+                                    if (permissionType == "NONE")
                                     {
-                                        row3["SET_PERMISSIONS_STATUS"] = false;
+                                        roleRow["SET_PERMISSIONS_STATUS"] = false;
                                     }
                                     break;
 
                                 case "Tools.Options":
-                                    if (str7 == "NONE")
+                                    if (permissionType == "NONE")
                                     {
-                                        row3["OPTIONS_STATUS"] = false;
+                                        roleRow["OPTIONS_STATUS"] = false;
                                     }
                                     break;
 
                                 case "Tools.ClearSettings":
-                                    if (str7 == "NONE")
+                                    if (permissionType == "NONE")
                                     {
-                                        row3["CLEAR_SETTINGS_STATUS"] = false;
+                                        roleRow["CLEAR_SETTINGS_STATUS"] = false;
                                     }
                                     break;
                             }
@@ -205,48 +205,48 @@ namespace AlviRio
                     }
                     finally
                     {
-                        query2.Dispose();
+                        permissionQuery.Dispose();
                     }
                 }
             }
-            foreach (DataRow row4 in table.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
+            foreach (DataRow roleRow in userRoleTable.Select("ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
-                string str3 = "";
-                using (Query query3 = base.NewQuery())
+                string prevDomain = "";
+                using (Query domainQuery = base.NewQuery())
                 {
                     try
                     {
-                        string str8 = DataTable.FormatExpression("C.ROLE_NAME = '{0}'", new object[] { row4["ROLE_NAME"].ToString() });
-                        query3.Prepare("NATIVE_SYNTAX:select C.DOMAIN_NAME AS DOMAIN_NAME, C.DESCRIPTION AS DESCRIPTION,  I.INSTANCE_NAME AS INSTANCE_NAME, D.INSTANCE_TYPE AS INSTANCE_TYPE  from BRIDEVEL_LOGIN_CONTEXT C left outer join BRIDEVEL_CONTEXT_INSTANCE I  on I.ROLE_NAME = C.ROLE_NAME and I.DOMAIN_NAME = C.DOMAIN_NAME left outer join BRIDEVEL_DATABASE_INSTANCE D  on D.INSTANCE_NAME = I.INSTANCE_NAME  WHERE " + str8 + " order by C.DOMAIN_NAME");
-                        query3.Execute();
-                        while (query3.Read())
+                        string roleFilter = DataTable.FormatExpression("C.ROLE_NAME = '{0}'", new object[] { roleRow["ROLE_NAME"].ToString() });
+                        domainQuery.Prepare("NATIVE_SYNTAX:select C.DOMAIN_NAME AS DOMAIN_NAME, C.DESCRIPTION AS DESCRIPTION,  I.INSTANCE_NAME AS INSTANCE_NAME, D.INSTANCE_TYPE AS INSTANCE_TYPE  from BRIDEVEL_LOGIN_CONTEXT C left outer join BRIDEVEL_CONTEXT_INSTANCE I  on I.ROLE_NAME = C.ROLE_NAME and I.DOMAIN_NAME = C.DOMAIN_NAME left outer join BRIDEVEL_DATABASE_INSTANCE D  on D.INSTANCE_NAME = I.INSTANCE_NAME  WHERE " + roleFilter + " order by C.DOMAIN_NAME");
+                        domainQuery.Execute();
+                        while (domainQuery.Read())
                         {
-                            string str9 = query3["INSTANCE_NAME"].ToString();
-                            string str10 = query3["INSTANCE_TYPE"].ToString();
-                            string str11 = query3["DOMAIN_NAME"].ToString();
-                            string str12 = query3["DESCRIPTION"].ToString();
-                            if (str11 == str3)
+                            string instanceName = domainQuery["INSTANCE_NAME"].ToString();
+                            string instanceType = domainQuery["INSTANCE_TYPE"].ToString();
+                            string domainName = domainQuery["DOMAIN_NAME"].ToString();
+                            string domainDescription = domainQuery["DESCRIPTION"].ToString();
+                            if (domainName == prevDomain)
                             {
-                                str11 = "";
-                                str12 = "";
+                                domainName = "";
+                                domainDescription = "";
                             }
                             else
                             {
-                                str3 = str11;
+                                prevDomain = domainName;
                             }
-                            row2 = (DataRow)table2.NewRow();
-                            row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                            row2["USER_ID"] = row4["USER_ID"].ToString();
-                            row2["INSTANCE_NAME"] = str9;
-                            row2["INSTANCE_TYPE"] = str10;
-                            row2["DOMAIN"] = query3["DOMAIN_NAME"].ToString();
-                            row2["DOMAIN_DESCRIPTION"] = str12;
-                            table2.Rows.Add(row2);
+                            domainRow = (DataRow)domainTable.NewRow();
+                            domainRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                            domainRow["USER_ID"] = roleRow["USER_ID"].ToString();
+                            domainRow["INSTANCE_NAME"] = instanceName;
+                            domainRow["INSTANCE_TYPE"] = instanceType;
+                            domainRow["DOMAIN"] = domainQuery["DOMAIN_NAME"].ToString();
+                            domainRow["DOMAIN_DESCRIPTION"] = domainDescription;
+                            domainTable.Rows.Add(domainRow);
                         }
                     }
                     finally
                     {
-                        query3.Dispose();
+                        domainQuery.Dispose();
                     }
                 }
             }
