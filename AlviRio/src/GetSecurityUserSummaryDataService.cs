@@ -11,23 +11,23 @@ namespace AlviRio
     {
         public GetSecurityUserSummaryDataService()
         {
-            TableDefinition tableDefinition1 = base.DeclareService("BRIDEVEL", "GET_SECURITY_USER_SUMMARY", new string[] { "ENTRY_NO" });
-            tableDefinition1.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition1.AddColumn("USER_ID", typeof(string));
-            tableDefinition1.AddColumn("USER_EXPR", typeof(string));
-            TableDefinition tableDefinition11 = tableDefinition1.AddChildTable("SECURITY_USER", new string[] { "ENTRY_NO", "USER_ID" });
-            tableDefinition11.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition11.AddColumn("USER_ID", typeof(string));
-            TableDefinition tableDefinition12 = tableDefinition11.AddChildTable("SECURITY_USER_DETAIL", new string[] { "ENTRY_NO", "USER_ID", "ROLE_NUMBER" });
-            tableDefinition12.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition12.AddColumn("USER_ID", typeof(string));
-            tableDefinition12.AddColumn("ROLE_NUMBER", typeof(string));
-            tableDefinition12.AddColumn("ROLE_NAME", typeof(string));
-            tableDefinition12.AddColumn("ACCOUNT_DISABLED", typeof(bool));
-            tableDefinition12.AddColumn("SINGLE_SIGN_ON_ENABLED", typeof(bool));
-            tableDefinition12.AddColumn("INSTANCE_TYPE", typeof(string));
-            tableDefinition12.AddColumn("INSTANCE_NAME", typeof(string));
-            tableDefinition12.AddColumn("USER_NAME", typeof(string));
+            TableDefinition services = base.DeclareService("BRIDEVEL", "GET_SECURITY_USER_SUMMARY", new string[] { "ENTRY_NO" });
+            services.AddColumn("ENTRY_NO", typeof(int));
+            services.AddColumn("USER_ID", typeof(string));
+            services.AddColumn("USER_EXPR", typeof(string));
+            TableDefinition users = services.AddChildTable("SECURITY_USER", new string[] { "ENTRY_NO", "USER_ID" });
+            users.AddColumn("ENTRY_NO", typeof(int));
+            users.AddColumn("USER_ID", typeof(string));
+            TableDefinition userDetails = users.AddChildTable("SECURITY_USER_DETAIL", new string[] { "ENTRY_NO", "USER_ID", "ROLE_NUMBER" });
+            userDetails.AddColumn("ENTRY_NO", typeof(int));
+            userDetails.AddColumn("USER_ID", typeof(string));
+            userDetails.AddColumn("ROLE_NUMBER", typeof(string));
+            userDetails.AddColumn("ROLE_NAME", typeof(string));
+            userDetails.AddColumn("ACCOUNT_DISABLED", typeof(bool));
+            userDetails.AddColumn("SINGLE_SIGN_ON_ENABLED", typeof(bool));
+            userDetails.AddColumn("INSTANCE_TYPE", typeof(string));
+            userDetails.AddColumn("INSTANCE_NAME", typeof(string));
+            userDetails.AddColumn("USER_NAME", typeof(string));
             base.InputLevelCount = 1;
         }
         protected override void OnBeforeExecute(DataSet dataSet)
@@ -65,15 +65,15 @@ namespace AlviRio
 
         private void GetSecurityUserSummary(DataRow inputRow)
         {
-            string str = inputRow.ToString("USER_ID");
+            string userId = inputRow.ToString("USER_ID");
             string expressionFuzzy = inputRow.ToString("USER_EXPR");
             string whereCondition = "";
-            string str3 = "";
-            int num = 1;
-            DataTable table = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER"];
-            DataTable table2 = (DataTable) inputRow.Table.DataSet.Tables["SECURITY_USER_DETAIL"];
-            DataRow row = null;
-            DataRow row2 = null;
+            string roleName = "";
+            int roleNumber = 1;
+            DataTable userTable = (DataTable)inputRow.Table.DataSet.Tables["SECURITY_USER"];
+            DataTable detailTable = (DataTable) inputRow.Table.DataSet.Tables["SECURITY_USER_DETAIL"];
+            DataRow userRow = null;
+            DataRow detailRow = null;
             if (expressionFuzzy.Length > 0)
             {
                 RangeParser parser = new RangeParser("USER_ID", expressionFuzzy);
@@ -87,22 +87,22 @@ namespace AlviRio
                     query.Execute();
                     while (query.Read())
                     {
-                        row = (DataRow)table.NewRow();
-                        row["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                        row["USER_ID"] = query["USER_ID"];
-                        table.Rows.Add(row);
-                        row2 = (DataRow)table2.NewRow();
-                        row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                        row2["USER_ID"] = query["USER_ID"];
-                        row2["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
-                        row2["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
-                        row2["USER_NAME"] = query["USER_NAME"];
-                        row2["ROLE_NAME"] = query["ROLE_NAME"];
-                        row2["INSTANCE_NAME"] = "BRIDEVEL";
-                        row2["INSTANCE_TYPE"] = "MASTER";
-                        num = 1;
-                        row2["ROLE_NUMBER"] = num;
-                        table2.Rows.Add(row2);
+                        userRow = (DataRow)userTable.NewRow();
+                        userRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                        userRow["USER_ID"] = query["USER_ID"];
+                        userTable.Rows.Add(userRow);
+                        detailRow = (DataRow)detailTable.NewRow();
+                        detailRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                        detailRow["USER_ID"] = query["USER_ID"];
+                        detailRow["ACCOUNT_DISABLED"] = query["ACCOUNT_DISABLED"];
+                        detailRow["SINGLE_SIGN_ON_ENABLED"] = query["SINGLE_SIGN_ON_ENABLED"];
+                        detailRow["USER_NAME"] = query["USER_NAME"];
+                        detailRow["ROLE_NAME"] = query["ROLE_NAME"];
+                        detailRow["INSTANCE_NAME"] = "BRIDEVEL";
+                        detailRow["INSTANCE_TYPE"] = "MASTER";
+                        roleNumber = 1;
+                        detailRow["ROLE_NUMBER"] = roleNumber;
+                        detailTable.Rows.Add(detailRow);
                     }
                 }
                 catch (Exception)
@@ -114,82 +114,82 @@ namespace AlviRio
                     query.Dispose();
                 }
             }
-            foreach (DataRow row3 in table2.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
+            foreach (DataRow masterRow in detailTable.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
-                str = row3["USER_ID"].ToString();
-                str3 = row3["ROLE_NAME"].ToString();
-                using (Query query2 = base.NewQuery())
+                userId = masterRow["USER_ID"].ToString();
+                roleName = masterRow["ROLE_NAME"].ToString();
+                using (Query vfinInstanceQuery = base.NewQuery())
                 {
                     try
                     {
-                        query2.Prepare("select I.INSTANCE_NAME AS INSTANCE_NAME, I.INSTANCE_TYPE AS INSTANCE_TYPE, C.ROLE_NAME AS ROLE_NAME from BRIDEVEL.DATABASE_INSTANCE I left outer join BRIDEVEL.CONTEXT_INSTANCE C  on I.INSTANCE_NAME = C.INSTANCE_NAME WHERE I.INSTANCE_TYPE = 'VFIN'  and C.ROLE_NAME = '" + str3.Replace("'", "''") + "'  ORDER BY C.ROLE_NAME");
-                        query2.Execute();
-                        while (query2.Read())
+                        vfinInstanceQuery.Prepare("select I.INSTANCE_NAME AS INSTANCE_NAME, I.INSTANCE_TYPE AS INSTANCE_TYPE, C.ROLE_NAME AS ROLE_NAME from BRIDEVEL.DATABASE_INSTANCE I left outer join BRIDEVEL.CONTEXT_INSTANCE C  on I.INSTANCE_NAME = C.INSTANCE_NAME WHERE I.INSTANCE_TYPE = 'VFIN'  and C.ROLE_NAME = '" + roleName.Replace("'", "''") + "'  ORDER BY C.ROLE_NAME");
+                        vfinInstanceQuery.Execute();
+                        while (vfinInstanceQuery.Read())
                         {
-                            string str4 = query2["INSTANCE_NAME"].ToString();
-                            string instanceType = query2["INSTANCE_TYPE"].ToString();
-                            string str6 = LoadAppRole(instanceType, str4, str);
-                            if (str6 != "")
+                            string instanceName = vfinInstanceQuery["INSTANCE_NAME"].ToString();
+                            string instanceType = vfinInstanceQuery["INSTANCE_TYPE"].ToString();
+                            string appRoleName = LoadAppRole(instanceType, instanceName, userId);
+                            if (appRoleName != "")
                             {
-                                row2 = (DataRow)table2.NewRow();
-                                row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                                row2["USER_ID"] = str;
-                                row2["ROLE_NUMBER"] = num += 1;
-                                row2["ACCOUNT_DISABLED"] = row3["ACCOUNT_DISABLED"];
-                                row2["SINGLE_SIGN_ON_ENABLED"] = row3["SINGLE_SIGN_ON_ENABLED"];
-                                row2["USER_NAME"] = row3["USER_NAME"];
-                                row2["ROLE_NAME"] = row3["ROLE_NAME"];
-                                row2["INSTANCE_NAME"] = str4;
-                                row2["INSTANCE_TYPE"] = instanceType;
-                                table2.Rows.Add(row2);
+                                detailRow = (DataRow)detailTable.NewRow();
+                                detailRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                                detailRow["USER_ID"] = userId;
+                                detailRow["ROLE_NUMBER"] = roleNumber += 1;
+                                detailRow["ACCOUNT_DISABLED"] = masterRow["ACCOUNT_DISABLED"];
+                                detailRow["SINGLE_SIGN_ON_ENABLED"] = masterRow["SINGLE_SIGN_ON_ENABLED"];
+                                detailRow["USER_NAME"] = masterRow["USER_NAME"];
+                                detailRow["ROLE_NAME"] = masterRow["ROLE_NAME"];
+                                detailRow["INSTANCE_NAME"] = instanceName;
+                                detailRow["INSTANCE_TYPE"] = instanceType;
+                                detailTable.Rows.Add(detailRow);
                             }
                         }
                     }
                     finally
                     {
-                        query2.Dispose();
+                        vfinInstanceQuery.Dispose();
                     }
                 }
             }
-            table2.DataSet.AcceptChanges();
-            foreach (DataRow row4 in table2.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
+            detailTable.DataSet.AcceptChanges();
+            foreach (DataRow masterRow in detailTable.Select("INSTANCE_TYPE = 'MASTER' AND ENTRY_NO = " + inputRow["ENTRY_NO"]))
             {
-                str = row4["USER_ID"].ToString();
-                str3 = row4["ROLE_NAME"].ToString();
-                using (Query query3 = base.NewQuery())
+                userId = masterRow["USER_ID"].ToString();
+                roleName = masterRow["ROLE_NAME"].ToString();
+                using (Query vtaInstanceQuery = base.NewQuery())
                 {
                     try
                     {
-                        query3.Prepare("select I.INSTANCE_NAME AS INSTANCE_NAME, I.INSTANCE_TYPE AS INSTANCE_TYPE, C.ROLE_NAME AS ROLE_NAME from BRIDEVEL.DATABASE_INSTANCE I left outer join BRIDEVEL.CONTEXT_INSTANCE C  on I.INSTANCE_NAME = C.INSTANCE_NAME WHERE I.INSTANCE_TYPE = 'VTA'  and C.ROLE_NAME = '" + str3.Replace("'", "''") + "'  ORDER BY C.ROLE_NAME");
-                        query3.Execute();
-                        while (query3.Read())
+                        vtaInstanceQuery.Prepare("select I.INSTANCE_NAME AS INSTANCE_NAME, I.INSTANCE_TYPE AS INSTANCE_TYPE, C.ROLE_NAME AS ROLE_NAME from BRIDEVEL.DATABASE_INSTANCE I left outer join BRIDEVEL.CONTEXT_INSTANCE C  on I.INSTANCE_NAME = C.INSTANCE_NAME WHERE I.INSTANCE_TYPE = 'VTA'  and C.ROLE_NAME = '" + roleName.Replace("'", "''") + "'  ORDER BY C.ROLE_NAME");
+                        vtaInstanceQuery.Execute();
+                        while (vtaInstanceQuery.Read())
                         {
-                            string str7 = query3["INSTANCE_NAME"].ToString();
-                            string str8 = query3["INSTANCE_TYPE"].ToString();
-                            string str9 = LoadAppRole(str8, str7, str);
-                            if (str9 != "")
+                            string instanceName = vtaInstanceQuery["INSTANCE_NAME"].ToString();
+                            string instanceType = vtaInstanceQuery["INSTANCE_TYPE"].ToString();
+                            string appRoleName = LoadAppRole(instanceType, instanceName, userId);
+                            if (appRoleName != "")
                             {
-                                row2 = (DataRow)table2.NewRow();
-                                row2["ENTRY_NO"] = inputRow["ENTRY_NO"];
-                                row2["USER_ID"] = str;
-                                row2["ROLE_NUMBER"] = num += 1;
-                                row2["ACCOUNT_DISABLED"] = row4["ACCOUNT_DISABLED"];
-                                row2["SINGLE_SIGN_ON_ENABLED"] = row4["SINGLE_SIGN_ON_ENABLED"];
-                                row2["USER_NAME"] = row4["USER_NAME"];
-                                row2["ROLE_NAME"] = row4["ROLE_NAME"];
-                                row2["INSTANCE_NAME"] = str7;
-                                row2["INSTANCE_TYPE"] = str8;
-                                table2.Rows.Add(row2);
+                                detailRow = (DataRow)detailTable.NewRow();
+                                detailRow["ENTRY_NO"] = inputRow["ENTRY_NO"];
+                                detailRow["USER_ID"] = userId;
+                                detailRow["ROLE_NUMBER"] = roleNumber += 1;
+                                detailRow["ACCOUNT_DISABLED"] = masterRow["ACCOUNT_DISABLED"];
+                                detailRow["SINGLE_SIGN_ON_ENABLED"] = masterRow["SINGLE_SIGN_ON_ENABLED"];
+                                detailRow["USER_NAME"] = masterRow["USER_NAME"];
+                                detailRow["ROLE_NAME"] = masterRow["ROLE_NAME"];
+                                detailRow["INSTANCE_NAME"] = instanceName;
+                                detailRow["INSTANCE_TYPE"] = instanceType;
+                                detailTable.Rows.Add(detailRow);
                             }
                         }
                     }
                     finally
                     {
-                        query3.Dispose();
+                        vtaInstanceQuery.Dispose();
                     }
                 }
             }
-            table2.DataSet.AcceptChanges();
+            detailTable.DataSet.AcceptChanges();
         }
 
         private string LoadAppRole(string instanceType, string instanceName, string userID)
