@@ -29,8 +29,8 @@ namespace AlviRio
 	public class FixExchange105To106DataTransaction : DataTransaction
 	{
 		private StreamWriter writer = null;
-		private Updater updater8 = null;
-		private Updater updater9 = null;
+		private Updater activityUpdater = null;
+		private Updater activityStatsUpdater = null;
 
 		#region Transaction
 		public FixExchange105To106DataTransaction()
@@ -84,8 +84,8 @@ namespace AlviRio
 										"SUB_DOCUMENT_ID " +
 										"from EXCHANGE.SUBSCRIPTION" );
 
-			updater8 = NewUpdater( "ACTIVITY" );
-			updater8.Prepare( "update ACTIVITY set " +
+			activityUpdater = NewUpdater( "ACTIVITY" );
+			activityUpdater.Prepare( "update ACTIVITY set " +
 												"SUBSCRIPTION_ID = ? " +
 												"where " +
 												"PUB_INSTANCE_NAME = ? " +
@@ -93,8 +93,8 @@ namespace AlviRio
 												"and SUB_INSTANCE_NAME = ? " +
 												"and SUB_DOCUMENT_ID = ?" );
 
-			updater9 = NewUpdater( "ACTIVITY_STATS" );
-			updater9.Prepare( "update ACTIVITY_STATS set " +
+			activityStatsUpdater = NewUpdater( "ACTIVITY_STATS" );
+			activityStatsUpdater.Prepare( "update ACTIVITY_STATS set " +
 												"SUBSCRIPTION_ID = ? " +
 												"where " +
 												"PUB_INSTANCE_NAME = ? " +
@@ -118,8 +118,8 @@ namespace AlviRio
 
 			dataSet.Dispose();
 			query.Dispose();
-			updater8.Dispose();
-			updater9.Dispose();
+			activityUpdater.Dispose();
+			activityStatsUpdater.Dispose();
 		}
 
 		private void FillSubscriptionColumn ( object subscriptionID,
@@ -132,14 +132,14 @@ namespace AlviRio
 			{
 				// Both updaters share one parameter order: the new subscription ID first, then the
 				// four match keys in the order of the where clause.
-				updater8.Parameters[0] = updater9.Parameters[0] = subscriptionID;
-				updater8.Parameters[1] = updater9.Parameters[1] = pubInstanceName;
-				updater8.Parameters[2] = updater9.Parameters[2] = pubDocumentID;
-				updater8.Parameters[3] = updater9.Parameters[3] = subInstanceName;
-				updater8.Parameters[4] = updater9.Parameters[4] = subDocumentID;
+				activityUpdater.Parameters[0] = activityStatsUpdater.Parameters[0] = subscriptionID;
+				activityUpdater.Parameters[1] = activityStatsUpdater.Parameters[1] = pubInstanceName;
+				activityUpdater.Parameters[2] = activityStatsUpdater.Parameters[2] = pubDocumentID;
+				activityUpdater.Parameters[3] = activityStatsUpdater.Parameters[3] = subInstanceName;
+				activityUpdater.Parameters[4] = activityStatsUpdater.Parameters[4] = subDocumentID;
 
-				updater8.Execute();
-				updater9.Execute();
+				activityUpdater.Execute();
+				activityStatsUpdater.Execute();
 			}
 			catch ( Exception ex )
 			{
