@@ -108,27 +108,27 @@ namespace AlviRio
 
 			// Dependent tables are repointed before SUBSCRIPTION.ID itself changes, so every
 			// reference follows the key in the same pass.
-			using( Updater updAct8 = base.NewUpdater( "EXCHANGE", "ACTIVITY_STATS" ) )
+			using( Updater activityStatsUpdater = base.NewUpdater( "EXCHANGE", "ACTIVITY_STATS" ) )
 			{
-				updAct8.Prepare ( @"
+				activityStatsUpdater.Prepare ( @"
 					update ACTIVITY_STATS set SUBSCRIPTION_ID = ?
 					where SUBSCRIPTION_ID = ? " );
 
-				using( Updater updAct9 = base.NewUpdater( "EXCHANGE", "ACTIVITY" ) )
+				using( Updater activityUpdater = base.NewUpdater( "EXCHANGE", "ACTIVITY" ) )
 				{
-					updAct9.Prepare ( @"
+					activityUpdater.Prepare ( @"
 						update ACTIVITY set SUBSCRIPTION_ID = ?
 						where SUBSCRIPTION_ID = ? " );
 
-					using( Updater updAct10 = base.NewUpdater( "EXCHANGE", "TASK" ) )
+					using( Updater taskUpdater = base.NewUpdater( "EXCHANGE", "TASK" ) )
 					{
-						updAct10.Prepare ( @"
+						taskUpdater.Prepare ( @"
 							update TASK set SUBSCRIPTION_ID = ?
 							where SUBSCRIPTION_ID = ? " );
 
-						using( Updater updAct11 = base.NewUpdater( "EXCHANGE", "SUBSCRIPTION" ) )
+						using( Updater subscriptionUpdater = base.NewUpdater( "EXCHANGE", "SUBSCRIPTION" ) )
 						{
-							updAct11.Prepare ( @"
+							subscriptionUpdater.Prepare ( @"
 								update SUBSCRIPTION set ID = ?
 								where ID = ? " );
 
@@ -171,21 +171,21 @@ namespace AlviRio
 								// underscores.
 								string newID = string.Format( "{0}_{1}_{2}", pubInst, subInst, docId );
 
-								updAct8.Parameters[ 0 ] = newID;
-								updAct8.Parameters[ 1 ] = oldID;
-								updAct8.Execute();
+								activityStatsUpdater.Parameters[ 0 ] = newID;
+								activityStatsUpdater.Parameters[ 1 ] = oldID;
+								activityStatsUpdater.Execute();
 
-								updAct9.Parameters[ 0 ] = newID;
-								updAct9.Parameters[ 1 ] = oldID;
-								updAct9.Execute();
+								activityUpdater.Parameters[ 0 ] = newID;
+								activityUpdater.Parameters[ 1 ] = oldID;
+								activityUpdater.Execute();
 
-								updAct10.Parameters[ 0 ] = newID;
-								updAct10.Parameters[ 1 ] = oldID;
-								updAct10.Execute();
+								taskUpdater.Parameters[ 0 ] = newID;
+								taskUpdater.Parameters[ 1 ] = oldID;
+								taskUpdater.Execute();
 
-								updAct11.Parameters[ 0 ] = newID;
-								updAct11.Parameters[ 1 ] = oldID;
-								updAct11.Execute();
+								subscriptionUpdater.Parameters[ 0 ] = newID;
+								subscriptionUpdater.Parameters[ 1 ] = oldID;
+								subscriptionUpdater.Execute();
 
 								DataRow logRow = ( DataRow ) dataSet.Tables ["LOG"].NewRow();
 
