@@ -15,7 +15,7 @@ namespace Bridevel.ReportLogic {
 		private string databaseInstanceName;
 		private ReportSchema reportSchema;
 		private Query query;
-		private Query query2;
+		private Query columnQuery;
 		private StringBuilder commandText;
 		private StringBuilder whereClause;
 		private StringBuilder sortClause;
@@ -126,12 +126,12 @@ namespace Bridevel.ReportLogic {
 			dataSet.DataSetName = reportSchema.SchemaName;
 
 			query = Dbms.Query( databaseInstanceName );
-			query2 = Dbms.Query( databaseInstanceName );
+			columnQuery = Dbms.Query( databaseInstanceName );
 
 			DataSet columns_dataset = new DataSet();
-			query2.Prepare( "NATIVE_SYNTAX:select TABLE_NAME, COLUMN_NAME, DATASPACE_NAME, DATA_TYPE from BRIDEVEL_COLUMN " );
-			query2.FillDataSet( columns_dataset, "COLUMNS" );
-			query2.Dispose();
+			columnQuery.Prepare( "NATIVE_SYNTAX:select TABLE_NAME, COLUMN_NAME, DATASPACE_NAME, DATA_TYPE from BRIDEVEL_COLUMN " );
+			columnQuery.FillDataSet( columns_dataset, "COLUMNS" );
+			columnQuery.Dispose();
 
 			foreach ( ReportTable reportTable in reportSchema.ReportTables ) {
 				// determine how many subtables there are including the subtables of the subtable
