@@ -493,16 +493,16 @@ namespace Bridevel.Data
             // Create and populate column definition catalog.
             //
 
-            string a = string.Empty;
-            string b = string.Empty;
+            string lastTable = string.Empty;
+            string currentTable = string.Empty;
             Prepare("insert into BRIDEVEL_COLUMN (dataspace_name, table_name, column_name, domain_name, enum_name, data_type, max_length, numeric_prec, numeric_scale, primary_key, range_low, range_high, default_value, range_list, column_no, not_null, documentation) values (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)");
             foreach (SchemaColumn sc in sp.Columns)
             {
-                b = sc.DataspaceName + "." + sc.TableName;
-                if (a != b)
+                currentTable = sc.DataspaceName + "." + sc.TableName;
+                if (lastTable != currentTable)
                 {
-                    FireProgress("Adding column definitions for table " + b);
-                    a = b;
+                    FireProgress("Adding column definitions for table " + currentTable);
+                    lastTable = currentTable;
                 }
 
                 PutParameter(0, sc.DataspaceName);
@@ -1248,18 +1248,18 @@ namespace Bridevel.Data
 
             // Add column definitions.
 
-            string a = string.Empty;
-            string b = string.Empty;
+            string lastTable = string.Empty;
+            string currentTable = string.Empty;
             Prepare("insert into BRIDEVEL_COLUMN (dataspace_name, table_name, column_name, domain_name, enum_name, data_type, max_length, numeric_prec, numeric_scale, primary_key, range_low, range_high, default_value, range_list, column_no, not_null, documentation) values (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)");
             foreach (SchemaColumn sc in sp.Columns)
             {
                 if (sc.State == SchemaItemState.Added)
                 {
-                    b = sc.DataspaceName + "." + sc.TableName;
-                    if (a != b)
+                    currentTable = sc.DataspaceName + "." + sc.TableName;
+                    if (lastTable != currentTable)
                     {
-                        FireProgress("Adding column definitions for table " + b);
-                        a = b;
+                        FireProgress("Adding column definitions for table " + currentTable);
+                        lastTable = currentTable;
                     }
 
                     PutParameter(0, sc.DataspaceName);
