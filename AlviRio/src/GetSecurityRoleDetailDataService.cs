@@ -130,7 +130,7 @@ namespace AlviRio
 from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 					selectStmt.Execute ();
 					while ( selectStmt.Read () ) {
-						rolesRow = ( Bridevel.Data.DataRow ) ( ( Bridevel.Data.DataTable ) rolesStore ).NewRow ();
+						rolesRow = ( Bridevel.Data.DataRow ) rolesStore.NewRow ();
 						
 						// Only one input entry is handled per call, so every output row is keyed
 						// to the entry of the input row.
@@ -264,7 +264,7 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 							} else {
 								prevDomain = domainName;
 							}
-							domainRow = ( Bridevel.Data.DataRow ) ( ( Bridevel.Data.DataTable ) domainStore ).NewRow ();
+							domainRow = ( Bridevel.Data.DataRow ) domainStore.NewRow ();
 							domainRow [ "ENTRY_NO" ] = entryNo;
 							domainRow [ "ROLE_NUMBER" ] = roleNumber;
 							domainRow [ "INSTANCE_NAME" ] = instanceName;
