@@ -94,8 +94,8 @@ namespace AlviRio
 			string prevDomain = "";
 			string userIdValue = "";
 			string userNameValue = "";
-			int args = 0;
-			int aos = 0;
+			int passwordALength = 0;
+			int passwordNLength = 0;
 			int interval = 0;
 			int failmax = 0;
 			int reuse = 0;
@@ -144,11 +144,11 @@ from BRIDEVEL.ROLE " + wherePhrase + " order by ROLE_NAME" );
 						// When the value does not parse, for example a database null read as an
 						// empty string, TryParse sets the out variable to 0, so the rule is stored
 						// as 0.
-						int.TryParse ( selectStmt [ "PASSWORD_ALENGTH" ].ToString (), out args );
-						rolesRow [ "PASSWORD_ALENGTH" ] = args;
+						int.TryParse ( selectStmt [ "PASSWORD_ALENGTH" ].ToString (), out passwordALength );
+						rolesRow [ "PASSWORD_ALENGTH" ] = passwordALength;
 						
-						int.TryParse ( selectStmt [ "PASSWORD_NLENGTH" ].ToString (), out aos );
-						rolesRow [ "PASSWORD_NLENGTH" ] = aos;
+						int.TryParse ( selectStmt [ "PASSWORD_NLENGTH" ].ToString (), out passwordNLength );
+						rolesRow [ "PASSWORD_NLENGTH" ] = passwordNLength;
 						
 						int.TryParse ( selectStmt [ "PASSWORD_INTERVAL" ].ToString (), out interval );
 						rolesRow [ "PASSWORD_INTERVAL" ] = interval;
