@@ -22,14 +22,14 @@ namespace AlviRio
             base.OnSaveRow(tableName, dataRow);
             if (dataRow.IsDeleted)
             {
-                Updater updater = base.NewUpdater("BRIDEVEL", "COMMAND_PERMISSION");
-                updater.Prepare("delete from COMMAND_PERMISSION where instance_name = ?");
-                updater.Parameters[0] = dataRow.ToOrigObject("INSTANCE_NAME");
-                updater.Execute();
-                Updater updater2 = base.NewUpdater("BRIDEVEL", "CONTEXT_INSTANCE");
-                updater2.Prepare("delete from CONTEXT_INSTANCE where instance_name = ?");
-                updater2.Parameters[0] = dataRow.ToOrigObject("INSTANCE_NAME");
-                updater2.Execute();
+                Updater permissionUpdater = base.NewUpdater("BRIDEVEL", "COMMAND_PERMISSION");
+                permissionUpdater.Prepare("delete from COMMAND_PERMISSION where instance_name = ?");
+                permissionUpdater.Parameters[0] = dataRow.ToOrigObject("INSTANCE_NAME");
+                permissionUpdater.Execute();
+                Updater contextUpdater = base.NewUpdater("BRIDEVEL", "CONTEXT_INSTANCE");
+                contextUpdater.Prepare("delete from CONTEXT_INSTANCE where instance_name = ?");
+                contextUpdater.Parameters[0] = dataRow.ToOrigObject("INSTANCE_NAME");
+                contextUpdater.Execute();
             }
         }
 

@@ -33,20 +33,20 @@ namespace AlviRio
 
         private void Drop(string deletedDatabaseInstanceName)
         {
-            var updater = base.NewUpdater("BRIDEVEL", "DATABASE_INSTANCE");
-            updater.Prepare("delete from DATABASE_INSTANCE where instance_name = ?");
-            updater.Parameters[0] = deletedDatabaseInstanceName;
-            updater.Execute();
+            var instanceUpdater = base.NewUpdater("BRIDEVEL", "DATABASE_INSTANCE");
+            instanceUpdater.Prepare("delete from DATABASE_INSTANCE where instance_name = ?");
+            instanceUpdater.Parameters[0] = deletedDatabaseInstanceName;
+            instanceUpdater.Execute();
 
-            var updater2 = base.NewUpdater("BRIDEVEL", "COMMAND_PERMISSION");
-            updater2.Prepare("delete from COMMAND_PERMISSION where instance_name = ?");
-            updater2.Parameters[0] = deletedDatabaseInstanceName;
-            updater2.Execute();
+            var permissionUpdater = base.NewUpdater("BRIDEVEL", "COMMAND_PERMISSION");
+            permissionUpdater.Prepare("delete from COMMAND_PERMISSION where instance_name = ?");
+            permissionUpdater.Parameters[0] = deletedDatabaseInstanceName;
+            permissionUpdater.Execute();
 
-            var updater3 = base.NewUpdater("BRIDEVEL", "CONTEXT_INSTANCE");
-            updater3.Prepare("delete from CONTEXT_INSTANCE where instance_name = ?");
-            updater3.Parameters[0] = deletedDatabaseInstanceName;
-            updater3.Execute();
+            var contextUpdater = base.NewUpdater("BRIDEVEL", "CONTEXT_INSTANCE");
+            contextUpdater.Prepare("delete from CONTEXT_INSTANCE where instance_name = ?");
+            contextUpdater.Parameters[0] = deletedDatabaseInstanceName;
+            contextUpdater.Execute();
         }
     }
 }

@@ -81,7 +81,7 @@ namespace AlviRio
             var filePath = "";
 
             DataTable detailTable = (DataTable)inputRow.Table.DataSet.Tables["LOG_FILES"];
-            DataTable detailTable2 = (DataTable)inputRow.Table.DataSet.Tables["LOG_FILES_TEMP"];
+            DataTable tempDetailTable = (DataTable)inputRow.Table.DataSet.Tables["LOG_FILES_TEMP"];
 
 		    switch (instanceType)
 		    {
@@ -132,7 +132,7 @@ namespace AlviRio
                         if (!file.Extension.ToUpperInvariant().Contains(".LOG")) continue;
                     }
 
-                    var newRow = (DataRow)detailTable2.NewRow();
+                    var newRow = (DataRow)tempDetailTable.NewRow();
 
                     newRow["INSTANCE_NAME"] = instanceName;
                     newRow["SEQ_NO"] = ++seqNo;
@@ -145,12 +145,12 @@ namespace AlviRio
                     }
                     newRow["FILE_SIZE"] = fileSize;
                     
-                    detailTable2.Rows.Add(newRow);
+                    tempDetailTable.Rows.Add(newRow);
                 }
-                detailTable2.DataSet.AcceptChanges();
+                tempDetailTable.DataSet.AcceptChanges();
                 
                 string filter = inputRow.ToString("FILTER");
-                foreach (var file in detailTable2.DataSet.Tables[2].Select(filter, "FILE_DATE DESC"))
+                foreach (var file in tempDetailTable.DataSet.Tables[2].Select(filter, "FILE_DATE DESC"))
                 {
                     if (!Equals(file["INSTANCE_NAME"], instanceName)) continue;
                     var newRow = (DataRow)detailTable.NewRow();

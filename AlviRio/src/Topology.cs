@@ -99,9 +99,9 @@ namespace AlviRio
 			query.Prepare("select INSTANCE_NAME, INSTANCE_TYPE, PROVIDER, DRIVER, DATASOURCE from BRIDEVEL.DATABASE_INSTANCE where INSTANCE_TYPE = 'VMFG'");
 			query.Execute();
 			
-			DataSet dataSet2 = new DataSet(this.DatabaseInstanceName);
-			query.FillDataSet(dataSet2, "DATABASE_INSTANCE", 0, 0);
-			DataTable CdsTable = (DataTable) dataSet2.Tables["DATABASE_INSTANCE"];
+			DataSet instanceDataSet = new DataSet(this.DatabaseInstanceName);
+			query.FillDataSet(instanceDataSet, "DATABASE_INSTANCE", 0, 0);
+			DataTable CdsTable = (DataTable) instanceDataSet.Tables["DATABASE_INSTANCE"];
 
 			foreach(DataRow CdsRow in CdsTable.Rows)
 			{
