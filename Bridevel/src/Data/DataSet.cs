@@ -121,20 +121,20 @@
             /// 
             protected virtual void InitFromSerialization(SerializationInfo info, StreamingContext context)
             {
-                XmlTextReader reader = new XmlTextReader(new StringReader((string)info.GetValue("BridevelSchema", typeof(string))));
+                XmlTextReader schemaReader = new XmlTextReader(new StringReader((string)info.GetValue("BridevelSchema", typeof(string))));
                 // With the resolver set to null, no external entities or DTDs are fetched while
                 // the serialized XML is parsed.
-                reader.XmlResolver = null;
-                ReadBridevelSchema(reader);
-                reader.Close();
-                XmlTextReader reader2 = new XmlTextReader(new StringReader((string)info.GetValue("BridevelData", typeof(string))));
-                reader2.XmlResolver = null;
+                schemaReader.XmlResolver = null;
+                ReadBridevelSchema(schemaReader);
+                schemaReader.Close();
+                XmlTextReader dataReader = new XmlTextReader(new StringReader((string)info.GetValue("BridevelData", typeof(string))));
+                dataReader.XmlResolver = null;
                 // Deleted rows come back too, children of deleted parents among them, so
                 // foreign keys are checked only once all rows are in.
                 this.EnforceConstraints = false;
-                ReadBridevelData(reader2);
+                ReadBridevelData(dataReader);
                 this.EnforceConstraints = true;
-                reader2.Close();
+                dataReader.Close();
             }
 
             /// <summary>
