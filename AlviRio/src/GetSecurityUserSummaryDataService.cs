@@ -212,7 +212,7 @@ namespace AlviRio
             {
                 if (generalQuery != null)
                 {
-                    ((IDisposable)generalQuery).Dispose();
+                    generalQuery.Dispose();
                 }
             }
             return string.Empty;
