@@ -161,7 +161,7 @@ namespace Tests
 
         #endregion
 
-        #region the client's part (as 015 ADIntegrationProvider.DoSynchronizationAsync does it)
+        #region the client's part (as TalroRio's ADIntegrationProvider.DoSynchronizationAsync does it)
 
         private ADIntegrationInfo StoreSettings(params string[] filterGroups)
         {
