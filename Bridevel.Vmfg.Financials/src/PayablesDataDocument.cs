@@ -1009,8 +1009,8 @@ namespace Bridevel.Vmfg.Financials
           query.FillDataSet(dataSet, "GL_INTERFACE_ACCT");
           if (dataSet.Tables["GL_INTERFACE_ACCT"].Rows.Count != 0)
           {
-            DataRow dataRow2 = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
-            dataRow["PAYB_GL_ACCT_ID"] = dataRow2["GL_ACCOUNT_ID"];
+            DataRow glInterfaceRow = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
+            dataRow["PAYB_GL_ACCT_ID"] = glInterfaceRow["GL_ACCOUNT_ID"];
           }
         }
 
@@ -1267,8 +1267,8 @@ namespace Bridevel.Vmfg.Financials
               query.FillDataSet(dataSet, "GL_INTERFACE_ACCT");
               if (dataSet.Tables["GL_INTERFACE_ACCT"].Rows.Count != 0)
               {
-                DataRow dataRow2 = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
-                dataRow["GL_ACCOUNT_ID"] = dataRow2[0];
+                DataRow glInterfaceRow = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
+                dataRow["GL_ACCOUNT_ID"] = glInterfaceRow[0];
               }
             }
 
@@ -1285,8 +1285,8 @@ namespace Bridevel.Vmfg.Financials
               query.FillDataSet(dataSet, "GL_INTERFACE_ACCT");
               if (dataSet.Tables["GL_INTERFACE_ACCT"].Rows.Count != 0)
               {
-                DataRow dataRow2 = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
-                dataRow["PO_GL_ACCOUNT_ID"] = dataRow2[0];
+                DataRow glInterfaceRow = (DataRow)dataSet.Tables["GL_INTERFACE_ACCT"].Rows[0];
+                dataRow["PO_GL_ACCOUNT_ID"] = glInterfaceRow[0];
               }
             }
 
@@ -1471,32 +1471,32 @@ namespace Bridevel.Vmfg.Financials
             distNo = 1;
           }
         }
-        foreach (DataRow dataRow2 in dataRow.GetChildRows("PAYABLE_LINE"))
+        foreach (DataRow payableLine in dataRow.GetChildRows("PAYABLE_LINE"))
         {
-          dataRow2.ToInt32("LINE_NO");
+          payableLine.ToInt32("LINE_NO");
 
-          string accountID = dataRow2.ToString("GL_ACCOUNT_ID");
+          string accountID = payableLine.ToString("GL_ACCOUNT_ID");
           if (accountID.Length == 0)
           {
-            dataRow2["GL_ACCOUNT_ID"] = this.glInterface.POAccrualAcctID;
+            payableLine["GL_ACCOUNT_ID"] = this.glInterface.POAccrualAcctID;
             accountID = this.glInterface.POAccrualAcctID;
           }
 
-          decimal fixedCharge = dataRow2.ToDecimal("FIXED_CHARGE");
-          decimal amount = dataRow2.ToDecimal("AMOUNT") + fixedCharge;
-          decimal dutyAmount = dataRow2.ToDecimal("DUTY_AMOUNT");
+          decimal fixedCharge = payableLine.ToDecimal("FIXED_CHARGE");
+          decimal amount = payableLine.ToDecimal("AMOUNT") + fixedCharge;
+          decimal dutyAmount = payableLine.ToDecimal("DUTY_AMOUNT");
 
           decimal receivedQty = (decimal)0.0M;
           decimal poUnitPrice = (decimal)0.0M;
           decimal poDiscPct = (decimal)0.0M;
-          String poID = dataRow2.ToString("PURC_ORDER_ID");
-          String receiverID = dataRow2.ToString("RECEIVER_ID");
-          int poLine = dataRow2.ToInt32("PURC_ORDER_LINE_NO");
-          decimal vatAmount = dataRow2.ToDecimal("VAT_AMOUNT");
-          String vatAcctID = dataRow2.ToString("VAT_GL_ACCT_ID");
-          String dutyAcctID = dataRow2.ToString("DUTY_GL_ACCT_ID");
-          String vatRcvAcctID = dataRow2.ToString("VAT_RCV_GL_ACCT_ID");
-          decimal vatRcvAmount = dataRow2.ToDecimal("VAT_RCV_AMOUNT");
+          String poID = payableLine.ToString("PURC_ORDER_ID");
+          String receiverID = payableLine.ToString("RECEIVER_ID");
+          int poLine = payableLine.ToInt32("PURC_ORDER_LINE_NO");
+          decimal vatAmount = payableLine.ToDecimal("VAT_AMOUNT");
+          String vatAcctID = payableLine.ToString("VAT_GL_ACCT_ID");
+          String dutyAcctID = payableLine.ToString("DUTY_GL_ACCT_ID");
+          String vatRcvAcctID = payableLine.ToString("VAT_RCV_GL_ACCT_ID");
+          decimal vatRcvAmount = payableLine.ToDecimal("VAT_RCV_AMOUNT");
           bool poLineFound = false;
           bool costAdjusted = false;
           decimal poFixedCharge = 0.00M;
@@ -1518,14 +1518,14 @@ namespace Bridevel.Vmfg.Financials
              query.FillDataSet(dataSet, "PURC_ORDER_LINE");
              if (dataSet.Tables["PURC_ORDER_LINE"].Rows.Count != 0)
              {
-               DataRow dataRow3 = (DataRow)dataSet.Tables["PURC_ORDER_LINE"].Rows[0];
+               DataRow poLineRow = (DataRow)dataSet.Tables["PURC_ORDER_LINE"].Rows[0];
 
-               glExpenseAcctID = dataRow3.ToString("GL_EXPENSE_ACCT_ID");
-               serviceID = dataRow3.ToString("SERVICE_ID");
-               poFixedCharge = dataRow3.ToDecimal("FIXED_CHARGE");
-               receivedQty = dataRow3.ToDecimal("TOTAL_RECEIVED_QTY");
-               poUnitPrice = dataRow3.ToDecimal("UNIT_PRICE");
-               poDiscPct = dataRow3.ToDecimal("TRADE_DISC_PERCENT");
+               glExpenseAcctID = poLineRow.ToString("GL_EXPENSE_ACCT_ID");
+               serviceID = poLineRow.ToString("SERVICE_ID");
+               poFixedCharge = poLineRow.ToDecimal("FIXED_CHARGE");
+               receivedQty = poLineRow.ToDecimal("TOTAL_RECEIVED_QTY");
+               poUnitPrice = poLineRow.ToDecimal("UNIT_PRICE");
+               poDiscPct = poLineRow.ToDecimal("TRADE_DISC_PERCENT");
                poLineFound = true;
 
                if (this.applGlobal.StandardCosting || (this.applGlobal.ActualCosting && this.applGlobal.POCostingSource))
@@ -1565,9 +1565,9 @@ namespace Bridevel.Vmfg.Financials
                     query.FillDataSet(dataSet, "SERVICE");
                     if (dataSet.Tables["SERVICE"].Rows.Count != 0)
                     {
-                      DataRow dataRow3 = (DataRow)dataSet.Tables["SERVICE"].Rows[0];
-                      runCostPerUnit = dataRow3.ToDecimal("RUN_COST_PER_UNIT");
-                      serviceLabor = dataRow3.ToDecimal("SERVICE_BASE_CHG");
+                      DataRow serviceRow = (DataRow)dataSet.Tables["SERVICE"].Rows[0];
+                      runCostPerUnit = serviceRow.ToDecimal("RUN_COST_PER_UNIT");
+                      serviceLabor = serviceRow.ToDecimal("SERVICE_BASE_CHG");
                       // Example of standard costing on a service: 10 received × 3.00 run cost +
                       // 4.00 base charge = 34.00.
                       totalCost = receivedQty * runCostPerUnit + serviceLabor;
@@ -1641,9 +1641,9 @@ namespace Bridevel.Vmfg.Financials
                   query.FillDataSet(dataSet, "SERVICE");
                   if (dataSet.Tables["SERVICE"].Rows.Count != 0)
                   {
-                    DataRow dataRow3 = (DataRow)dataSet.Tables["SERVICE"].Rows[0];
-                    runCostPerUnit = dataRow3.ToDecimal("RUN_COST_PER_UNIT");
-                    serviceLabor = dataRow3.ToDecimal("SERVICE_BASE_CHG");
+                    DataRow serviceRow = (DataRow)dataSet.Tables["SERVICE"].Rows[0];
+                    runCostPerUnit = serviceRow.ToDecimal("RUN_COST_PER_UNIT");
+                    serviceLabor = serviceRow.ToDecimal("SERVICE_BASE_CHG");
                     totalCost = receivedQty * runCostPerUnit + serviceLabor;
                   }
                 }
@@ -1693,12 +1693,12 @@ namespace Bridevel.Vmfg.Financials
               }
               else
               {
-                accountID = dataRow2.ToString("GL_ACCOUNT_ID");
+                accountID = payableLine.ToString("GL_ACCOUNT_ID");
               }
 
               this.FindOrAdd(payableDist, accountID, voucherID, nativeCurrId, entitySiteID, "DR", amount, distNo);
 
-              if (poLineFound && !dataRow2.ToString("GL_ACCOUNT_ID").Equals(this.glInterface.POAccrualAcctID))
+              if (poLineFound && !payableLine.ToString("GL_ACCOUNT_ID").Equals(this.glInterface.POAccrualAcctID))
               {
                 if (glExpenseAcctID.Length == 0)
                 {
@@ -1706,7 +1706,7 @@ namespace Bridevel.Vmfg.Financials
                 }
                 else
                 {
-                  this.FindOrAdd(payableDist, dataRow2.ToString("GL_ACCOUNT_ID"), voucherID, nativeCurrId, entitySiteID, "DR", amount, distNo);
+                  this.FindOrAdd(payableDist, payableLine.ToString("GL_ACCOUNT_ID"), voucherID, nativeCurrId, entitySiteID, "DR", amount, distNo);
                   this.FindOrAdd(payableDist, glExpenseAcctID, voucherID, nativeCurrId, entitySiteID, "CR", amount, distNo);
                 }
               }
@@ -1759,17 +1759,17 @@ namespace Bridevel.Vmfg.Financials
         );
         query.Parameters[0] = dataRow["VOUCHER_ID"];
         query.FillDataSet(dataSet, "PAYABLE_DIST2");
-        foreach (DataRow dataRow6 in dataSet.Tables["PAYABLE_DIST2"].Rows)
+        foreach (DataRow postedDist in dataSet.Tables["PAYABLE_DIST2"].Rows)
         {
-          decimal amount = dataRow6.ToDecimal("AMOUNT");
+          decimal amount = postedDist.ToDecimal("AMOUNT");
 
           // Reverse the debit-credit
           amount *= (decimal)(-1.0M);
 
-          string amountType = dataRow6.ToString("AMOUNT_TYPE");
-          string accountId = dataRow6.ToString("GL_ACCOUNT_ID");
-          string siteEntityId = dataRow6.ToString(this.siteEntityColName);
-          String currId = dataRow6.ToString("CURRENCY_ID");
+          string amountType = postedDist.ToString("AMOUNT_TYPE");
+          string accountId = postedDist.ToString("GL_ACCOUNT_ID");
+          string siteEntityId = postedDist.ToString(this.siteEntityColName);
+          String currId = postedDist.ToString("CURRENCY_ID");
           this.FindOrAdd(payableDist, accountId, voucherID, currId, siteEntityId, amountType, amount, distNo);
         }
       }
