@@ -591,32 +591,32 @@ namespace Bridevel.Vmfg.Financials
             }
 
             // Put in the currency scale
-            foreach (DataRow dataRow2 in currencyDataSet.Tables[0].Rows)
+            foreach (DataRow currencyRow in currencyDataSet.Tables[0].Rows)
             {
                 using (Currency currency = new Currency(databaseInstanceName))
                 {
-                    currency.Load(dataRow2.ToString("CURRENCY_ID"));
+                    currency.Load(currencyRow.ToString("CURRENCY_ID"));
                     // If the currency is not found, defaults of 2 digits and non-native are used.
                     // NATIVE becomes 'Y' only for the payable currency.
-                    dataRow2["CURR_DIGITS"] = 2;
-                    dataRow2["EURO_PARTICIPANT"] = "N";
-                    dataRow2["NATIVE"] = "N";
+                    currencyRow["CURR_DIGITS"] = 2;
+                    currencyRow["EURO_PARTICIPANT"] = "N";
+                    currencyRow["NATIVE"] = "N";
                     if (currency.DataSet.Tables[0].Rows.Count > 0)
                     {
-                        dataRow2["CURR_DIGITS"] = currency.DataSet.Tables[0].Rows[0]["I_CURR_DIGITS"];
-                        dataRow2["EURO_PARTICIPANT"] = currency.DataSet.Tables[0].Rows[0]["EURO_PARTICIPANT"];
+                        currencyRow["CURR_DIGITS"] = currency.DataSet.Tables[0].Rows[0]["I_CURR_DIGITS"];
+                        currencyRow["EURO_PARTICIPANT"] = currency.DataSet.Tables[0].Rows[0]["EURO_PARTICIPANT"];
 
-                        if (dataRow2.ToString("CURRENCY_ID") == transactionCurrencyID)
+                        if (currencyRow.ToString("CURRENCY_ID") == transactionCurrencyID)
                         {
-                            dataRow2["NATIVE"] = "Y";
+                            currencyRow["NATIVE"] = "Y";
                         }
                     }
                 }
 
-                dataRow2["SELL_RATE"] = 1;
-                dataRow2["BUY_RATE"] = 1;
+                currencyRow["SELL_RATE"] = 1;
+                currencyRow["BUY_RATE"] = 1;
 
-                dataRow2["CONVERSION_FACTOR"] = 1;
+                currencyRow["CONVERSION_FACTOR"] = 1;
                 // A foreign payable currency gets a conversion factor equal to its sell rate at
                 // the latest effective date on or before the invoice date. A payable in the system
                 // currency keeps a factor of 1.
@@ -634,7 +634,7 @@ namespace Bridevel.Vmfg.Financials
                         query.Execute();
                         if (query.Read())
                         {
-                            dataRow2["CONVERSION_FACTOR"] = query["SELL_RATE"];
+                            currencyRow["CONVERSION_FACTOR"] = query["SELL_RATE"];
                         }
                     }
                 }
@@ -646,7 +646,7 @@ namespace Bridevel.Vmfg.Financials
                         "where CURRENCY_ID = ? and EFFECTIVE_DATE <= ? and ENTITY_ID = ? " +
                         "order by EFFECTIVE_DATE DESC");
 
-                    query.Parameters[0] = dataRow2["CURRENCY_ID"];
+                    query.Parameters[0] = currencyRow["CURRENCY_ID"];
                     query.Parameters[1] = invoiceDate;
                     query.Parameters[2] = entityID;
                     query.Execute();
@@ -654,8 +654,8 @@ namespace Bridevel.Vmfg.Financials
                     // With no rate on file it stays 1. SELL_RATE is set to 1 either way.
                     if (query.Read())
                     {
-                        dataRow2["SELL_RATE"] = 1;
-                        dataRow2["BUY_RATE"] = query["BUY_RATE"];
+                        currencyRow["SELL_RATE"] = 1;
+                        currencyRow["BUY_RATE"] = query["BUY_RATE"];
                     }
                 }
             }
@@ -2172,11 +2172,11 @@ namespace Bridevel.Vmfg.Financials
                             // Only the CURRENCY_ENTITY row for this payable's entity is used. If
                             // that row has no rounding account, saving stops with an error instead
                             // of leaving the entries unbalanced.
-                            foreach (Bridevel.Data.DataRow dataRow2 in currency.Tables["CURRENCY_ENTITY"].Rows)
+                            foreach (Bridevel.Data.DataRow currencyEntity in currency.Tables["CURRENCY_ENTITY"].Rows)
                             {
-                                if (dataRow2.ToString("ENTITY_ID") == entityID)
+                                if (currencyEntity.ToString("ENTITY_ID") == entityID)
                                 {
-                                    string roundAccountID = dataRow2.ToString("RND_ACCT_ID");
+                                    string roundAccountID = currencyEntity.ToString("RND_ACCT_ID");
                                     if (roundAccountID.Length > 0)
                                     {
                                         // Whichever side is short gets an entry for the

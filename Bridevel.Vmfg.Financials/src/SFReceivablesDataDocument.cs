@@ -438,7 +438,7 @@ namespace Bridevel.Vmfg.Financials
 			}
 			else
 			{
-				using(Updater updater2 = this.NewUpdater("RECEIVABLE_CURR"))
+				using(Updater updater = this.NewUpdater("RECEIVABLE_CURR"))
 				{
 					int digits = currencyRow.ToInt32("CURR_DIGITS");
 					decimal sellRate = currencyRow.ToDecimal("SELL_RATE");
@@ -454,13 +454,13 @@ namespace Bridevel.Vmfg.Financials
 					string stmt = "update RECEIVABLE_CURR " + 
 						" set AMOUNT = ?, SELL_RATE = ?, BUY_RATE = ? " +
 						" where CURRENCY_ID = ? AND INVOICE_ID = ?";
-					updater2.Prepare(stmt);
-					updater2.Parameters[0] = amount;
-					updater2.Parameters[1] = sellRate;
-					updater2.Parameters[2] = buyRate;
-					updater2.Parameters[3] = currencyRow["CURRENCY_ID"];
-					updater2.Parameters[4] = invoiceRow["INVOICE_ID"];
-					updater2.Execute();
+					updater.Prepare(stmt);
+					updater.Parameters[0] = amount;
+					updater.Parameters[1] = sellRate;
+					updater.Parameters[2] = buyRate;
+					updater.Parameters[3] = currencyRow["CURRENCY_ID"];
+					updater.Parameters[4] = invoiceRow["INVOICE_ID"];
+					updater.Execute();
 				}
 			}
 		}
