@@ -158,7 +158,7 @@ namespace Bridevel.Vmfg.Purchasing {
       int receiverLineNo = dataRow.ToInt32("RECEIVER_LINE_NO");
       Bridevel.Data.DataTable dtInspReceivers = (Bridevel.Data.DataTable)dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS"];
       Bridevel.Data.DataTable dtInspReceiversTrace = (Bridevel.Data.DataTable)dataRow.Table.DataSet.Tables["INSPECTION_RECEIVERS_TRACE"];
-      DataRow dataRow1;
+      DataRow newRow;
 
       // Only receiver lines with INSPECT_QTY above zero qualify. The inspection order and part
       // joins are outer, so a line with no inspection order yet still appears, with null
@@ -214,49 +214,49 @@ namespace Bridevel.Vmfg.Purchasing {
       dsInspectionReceivers.AcceptChanges();
 
       foreach (DataRow row in dsInspectionReceivers.Tables["INSPECTION"].Rows) {
-        dataRow1 = (DataRow)dtInspReceivers.NewRow();
-        dataRow1["SITE_ID"] = row["SITE_ID"];
-        dataRow1["RECEIVER_ID"] = row["RECEIVER_ID"];
-        dataRow1["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
-        dataRow1["PURC_ORDER_ID"] = row["PURC_ORDER_ID"];
-        dataRow1["PURC_ORDER_LINE_NO"] = row["PURC_ORDER_LINE_NO"];
-        dataRow1["PART_ID"] = row["PART_ID"];
-        dataRow1["INSP_REASON_CODE"] = row["INSP_REASON_CODE"];
-        dataRow1["DATA_COLL_COMPLETE"] = row["DATA_COLL_COMPLETE"];
-        dataRow1["TRANSACTION_DATE"] = row["TRANSACTION_DATE"];
-        dataRow1["VENDOR_ID"] = row["VENDOR_ID"];
-        dataRow1["INSPECTION_ID"] = row["INSPECTION_ID"];
-        dataRow1["INSPECTION_DOC_ID"] = row["INSPECTION_DOC_ID"];
-        dataRow1["STATUS"] = row["STATUS"];
+        newRow = (DataRow)dtInspReceivers.NewRow();
+        newRow["SITE_ID"] = row["SITE_ID"];
+        newRow["RECEIVER_ID"] = row["RECEIVER_ID"];
+        newRow["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
+        newRow["PURC_ORDER_ID"] = row["PURC_ORDER_ID"];
+        newRow["PURC_ORDER_LINE_NO"] = row["PURC_ORDER_LINE_NO"];
+        newRow["PART_ID"] = row["PART_ID"];
+        newRow["INSP_REASON_CODE"] = row["INSP_REASON_CODE"];
+        newRow["DATA_COLL_COMPLETE"] = row["DATA_COLL_COMPLETE"];
+        newRow["TRANSACTION_DATE"] = row["TRANSACTION_DATE"];
+        newRow["VENDOR_ID"] = row["VENDOR_ID"];
+        newRow["INSPECTION_ID"] = row["INSPECTION_ID"];
+        newRow["INSPECTION_DOC_ID"] = row["INSPECTION_DOC_ID"];
+        newRow["STATUS"] = row["STATUS"];
         // Quantities go through ToDecimal, so a line with no inspection order yet gets a numeric
         // value here instead of a null.
-        dataRow1["QTY_RECEIVED"] = row.ToDecimal("QTY_RECEIVED");
-        dataRow1["QTY_ACCEPTED"] = row.ToDecimal("QTY_ACCEPTED");
-        dataRow1["QTY_REJECTED"] = row.ToDecimal("QTY_REJECTED");
-        dataRow1["PURCHASE_UM"] = row["PURCHASE_UM"];
-        dataRow1["STOCK_UM"] = row["STOCK_UM"];
-        dataRow1["PIECE_TRACKED"] = row["PIECE_TRACKED"];
+        newRow["QTY_RECEIVED"] = row.ToDecimal("QTY_RECEIVED");
+        newRow["QTY_ACCEPTED"] = row.ToDecimal("QTY_ACCEPTED");
+        newRow["QTY_REJECTED"] = row.ToDecimal("QTY_REJECTED");
+        newRow["PURCHASE_UM"] = row["PURCHASE_UM"];
+        newRow["STOCK_UM"] = row["STOCK_UM"];
+        newRow["PIECE_TRACKED"] = row["PIECE_TRACKED"];
         // Keeps the inventory transaction ID so trace rows can be fetched below. The column is
         // declared decimal and read back with ToInt32.
-        dataRow1["INV_TRANS_ID"] = row["TRANSACTION_ID"];
+        newRow["INV_TRANS_ID"] = row["TRANSACTION_ID"];
         // A missing dimension defaults to 1 rather than null or zero. For example, a line with
         // only LENGTH 2.5 yields 2.5 x 1 x 1, so a product of the dimensions keeps its value.
         if (row.IsNull("LENGTH"))
-          dataRow1["LENGTH"] = 1;
+          newRow["LENGTH"] = 1;
         else
-          dataRow1["LENGTH"] = row["LENGTH"];
+          newRow["LENGTH"] = row["LENGTH"];
 
         if (row.IsNull("WIDTH"))
-          dataRow1["WIDTH"] = 1;
+          newRow["WIDTH"] = 1;
         else
-          dataRow1["WIDTH"] = row["WIDTH"];
+          newRow["WIDTH"] = row["WIDTH"];
 
         if (row.IsNull("HEIGHT"))
-          dataRow1["HEIGHT"] = 1;
+          newRow["HEIGHT"] = 1;
         else
-          dataRow1["HEIGHT"] = row["HEIGHT"];
+          newRow["HEIGHT"] = row["HEIGHT"];
 
-        dtInspReceivers.Rows.Add(dataRow1);
+        dtInspReceivers.Rows.Add(newRow);
       }
 
       // Walks every row in the output table, including rows left by earlier input rows in the same
@@ -270,13 +270,13 @@ namespace Bridevel.Vmfg.Purchasing {
             query.Parameters[0] = transactionID;
             query.Execute();
             while (query.Read()) {
-              dataRow1 = (DataRow)dtInspReceiversTrace.NewRow();
-              dataRow1["SITE_ID"] = row["SITE_ID"];
-              dataRow1["RECEIVER_ID"] = row["RECEIVER_ID"];
-              dataRow1["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
-              dataRow1["QTY"] = query["QTY"];                 
-              dataRow1["TRACE_ID"] = query["TRACE_ID"];
-              dtInspReceiversTrace.Rows.Add(dataRow1);
+              newRow = (DataRow)dtInspReceiversTrace.NewRow();
+              newRow["SITE_ID"] = row["SITE_ID"];
+              newRow["RECEIVER_ID"] = row["RECEIVER_ID"];
+              newRow["RECEIVER_LINE_NO"] = row["RECEIVER_LINE_NO"];
+              newRow["QTY"] = query["QTY"];                 
+              newRow["TRACE_ID"] = query["TRACE_ID"];
+              dtInspReceiversTrace.Rows.Add(newRow);
 
             }
           }
