@@ -37,12 +37,12 @@ namespace Bridevel.Vmfg.Purchasing
             relationDefinition.NotFoundErrorMessageName = "InspectionReasonNotFound";
             tableDefinition.AddColumn("DATA_COLLECTION_COMPLETE", typeof(bool));
 
-            TableDefinition tableDefinition2 = tableDefinition.AddChildTable("TRACE", new string[] {"RECEIVER_ID", "RECEIVER_LINE_NO", "TRACE_ID"});
-            tableDefinition2.AddColumn("RECEIVER_ID", typeof(string));
-            tableDefinition2.AddColumn("RECEIVER_LINE_NO", typeof(int));
-            tableDefinition2.AddColumn("TRACE_ID", typeof(string));
-            tableDefinition2.AddColumn("QTY_RELEASED", typeof(decimal));
-            tableDefinition2.AddColumn("QTY_REJECTED", typeof(decimal));
+            TableDefinition traceDefinition = tableDefinition.AddChildTable("TRACE", new string[] {"RECEIVER_ID", "RECEIVER_LINE_NO", "TRACE_ID"});
+            traceDefinition.AddColumn("RECEIVER_ID", typeof(string));
+            traceDefinition.AddColumn("RECEIVER_LINE_NO", typeof(int));
+            traceDefinition.AddColumn("TRACE_ID", typeof(string));
+            traceDefinition.AddColumn("QTY_RELEASED", typeof(decimal));
+            traceDefinition.AddColumn("QTY_REJECTED", typeof(decimal));
         }
 
 		/// <summary>
@@ -261,9 +261,9 @@ namespace Bridevel.Vmfg.Purchasing
                     inputRow["SITE_ID"] = siteID;
                     inputRow["REQUESTED_STATUS"] = "A";
                     getPartDefaultWhseLoc.Execute();
-                    DataRow row1 = (DataRow)getPartDefaultWhseLoc.Tables["GET_DEF_WHSE_LOC_RESULT"].Rows[0];
-                    warehouseID = row1.ToString("WAREHOUSE_ID");
-                    locationID = row1.ToString("LOCATION_ID");
+                    DataRow defaultLocationRow = (DataRow)getPartDefaultWhseLoc.Tables["GET_DEF_WHSE_LOC_RESULT"].Rows[0];
+                    warehouseID = defaultLocationRow.ToString("WAREHOUSE_ID");
+                    locationID = defaultLocationRow.ToString("LOCATION_ID");
 
                     row["RELEASE_TO_WAREHOUSE_ID"] = this.warehouseID;
                     row["RELEASE_TO_LOCATION_ID"] = this.locationID;
@@ -459,13 +459,13 @@ namespace Bridevel.Vmfg.Purchasing
                         "      AND RL.INSPECT_QTY > 0 " +
                         "  ORDER BY " +
                         " RL.PURC_ORDER_LINE_NO";
-			using (Query query1 = NewQuery())
+			using (Query receiverLineQuery = NewQuery())
 			{
-				query1.Prepare(query);
-				query1.Parameters[0] = receiverID;
-				query1.Parameters[1] = receiverLineNo;
+				receiverLineQuery.Prepare(query);
+				receiverLineQuery.Parameters[0] = receiverID;
+				receiverLineQuery.Parameters[1] = receiverLineNo;
 
-				query1.FillDataSet(dataSet, "hSql1");
+				receiverLineQuery.FillDataSet(dataSet, "hSql1");
 
 				if (dataSet.Tables["hSql1"].Rows.Count == 0)
 					return;
@@ -477,7 +477,7 @@ namespace Bridevel.Vmfg.Purchasing
                 this.inspReceiverRow.ToString("STOCK_UM");
                 
 
-				using (Query query1 = NewQuery())
+				using (Query linkedDemandQuery = NewQuery())
 				{
                     // Adds up how much the linked, non-cancelled work order requirements still
                     // need. Any query failure counts as nothing outstanding, so the whole release
@@ -495,12 +495,12 @@ namespace Bridevel.Vmfg.Purchasing
                                   " AND L.DEMAND_SEQ_NO = R.OPERATION_SEQ_NO " +
                                   " AND L.DEMAND_NO = R.PIECE_NO" +
                                   " AND R.STATUS != 'X' ";
-					query1.Prepare(querystring);
-					query1.Parameters[0] = (string)dataSet.Tables["hSql1"].Rows[i]["sPurcOrderID"].ToString();
-					query1.Parameters[1] = (string)dataSet.Tables["hSql1"].Rows[i]["nLINE_NO"].ToString();
+					linkedDemandQuery.Prepare(querystring);
+					linkedDemandQuery.Parameters[0] = (string)dataSet.Tables["hSql1"].Rows[i]["sPurcOrderID"].ToString();
+					linkedDemandQuery.Parameters[1] = (string)dataSet.Tables["hSql1"].Rows[i]["nLINE_NO"].ToString();
 					try
 					{
-						query1.FillDataSet(dataSet, "DSL");
+						linkedDemandQuery.FillDataSet(dataSet, "DSL");
 
 						if (dataSet.Tables["DSL"].Rows.Count > 0)
 						{
@@ -626,12 +626,12 @@ namespace Bridevel.Vmfg.Purchasing
                                                " AND L.DEMAND_SEQ_NO = R.OPERATION_SEQ_NO " +
                                                " AND L.DEMAND_NO = R.PIECE_NO" +
                                                " AND R.STATUS NOT IN ('X')";
-						using (Query query1 = NewQuery())
+						using (Query woLinkQuery = NewQuery())
 						{
-							query1.Prepare(lc_oap_lntype_part_flag);
-							query1.Parameters[0] = (string)dataSet.Tables["hSql1"].Rows[i]["sPurcOrderID"].ToString();
-                            query1.Parameters[1] = (string)dataSet.Tables["hSql1"].Rows[i]["nLINE_NO"].ToString();
-							query1.FillDataSet(dataSet, "woLink");
+							woLinkQuery.Prepare(lc_oap_lntype_part_flag);
+							woLinkQuery.Parameters[0] = (string)dataSet.Tables["hSql1"].Rows[i]["sPurcOrderID"].ToString();
+                            woLinkQuery.Parameters[1] = (string)dataSet.Tables["hSql1"].Rows[i]["nLINE_NO"].ToString();
+							woLinkQuery.FillDataSet(dataSet, "woLink");
 							// The link rows are copied into a field so that
 							// ReturnReceiverTransactions can later reverse issues against the same
 							// demand-supply links.
@@ -1008,13 +1008,13 @@ namespace Bridevel.Vmfg.Purchasing
 											   " ON IT.TRANSACTION_ID = L.TRANSACTION_ID WHERE L.RECEIVER_ID = ? AND" +
 											   " l.LINE_NO = ?" +
 											   " AND L.INSPECT_QTY > 0 ORDER BY L.PURC_ORDER_LINE_NO";
-			using (Query query1 = NewQuery())
+			using (Query receiverLineQuery = NewQuery())
 			{
-				query1.Prepare(query);
-				query1.Parameters[0] = receiverID;
-				query1.Parameters[1] = receiverLineNo;
+				receiverLineQuery.Prepare(query);
+				receiverLineQuery.Parameters[0] = receiverID;
+				receiverLineQuery.Parameters[1] = receiverLineNo;
 
-				query1.FillDataSet(dataSet, "hSql2");
+				receiverLineQuery.FillDataSet(dataSet, "hSql2");
 
 				if (dataSet.Tables["hSql2"].Rows.Count == 0)
 					return;
@@ -1054,7 +1054,7 @@ namespace Bridevel.Vmfg.Purchasing
 				using (Query invTransQuery = NewQuery())
 					invTransID = GetNextInvTransID(invTransQuery, "select MAX(TRANSACTION_ID) as MAX_ID from VMFG.INVENTORY_TRANS");
 
-				string query1 = "INSERT INTO INVENTORY_TRANS (TRANSACTION_ID,  PURC_ORDER_ID, " +
+				string inventoryTransInsert = "INSERT INTO INVENTORY_TRANS (TRANSACTION_ID,  PURC_ORDER_ID, " +
 											" PURC_ORDER_LINE_NO,  TYPE, CLASS, QTY,  TRANSACTION_DATE,  PART_ID, " +
 											" WAREHOUSE_ID,  LOCATION_ID, ACT_MATERIAL_COST,  ACT_LABOR_COST, ACT_BURDEN_COST, " +
 											" ACT_SERVICE_COST, USER_ID,  POSTING_CANDIDATE,  PIECE_COUNT,  LENGTH,  WIDTH,  HEIGHT," +
@@ -1065,7 +1065,7 @@ namespace Bridevel.Vmfg.Purchasing
 					// VTIM2017021540002 -Start
 					// prepare once before the while loop to save time
 
-					updaterInventory.Prepare(query1);
+					updaterInventory.Prepare(inventoryTransInsert);
 
 					updaterInventory.Parameters[0] = invTransID;
 					updaterInventory.Parameters[1] = dataSet.Tables["hSql2"].Rows[i]["sPurcOrderID"].ToString();
@@ -1125,7 +1125,7 @@ namespace Bridevel.Vmfg.Purchasing
 					// VTIM2017021540002 - End
 				}
 
-				string q = "INSERT INTO RECEIVER_LINE (RECEIVER_ID,LINE_NO, PURC_ORDER_ID, PURC_ORDER_LINE_NO, RECEIVED_QTY, "+
+				string receiverLineInsert = "INSERT INTO RECEIVER_LINE (RECEIVER_ID,LINE_NO, PURC_ORDER_ID, PURC_ORDER_LINE_NO, RECEIVED_QTY, "+
 											" USER_RECEIVED_QTY, "+
 											" INSPECT_QTY, "+
 											" ACT_FREIGHT, WAREHOUSE_ID, "+
@@ -1134,7 +1134,7 @@ namespace Bridevel.Vmfg.Purchasing
 
 				using (Updater updaterRcvrLine = NewUpdater("RECEIVER_LINE"))
 				{
-					updaterRcvrLine.Prepare(q);
+					updaterRcvrLine.Prepare(receiverLineInsert);
 
 					updaterRcvrLine.Parameters[0] = newReceiverID;
 					updaterRcvrLine.Parameters[1] = i + 1;
@@ -1162,19 +1162,19 @@ namespace Bridevel.Vmfg.Purchasing
 
 				// A return reopens the whole order (status 'R') and the line (status 'A'), so the
 				// rejected quantity can be received again.
-				string query5 = "update PURCHASE_ORDER set status = 'R'" +
+				string purchaseOrderReopen = "update PURCHASE_ORDER set status = 'R'" +
 								 "\twhere id = ?";
 				using (Updater updaterPurchaseOrder = NewUpdater("PURCHASE_ORDER"))
 				{
-					updaterPurchaseOrder.Prepare(query5);
+					updaterPurchaseOrder.Prepare(purchaseOrderReopen);
 					updaterPurchaseOrder.Parameters[0] = dataSet.Tables["hSql2"].Rows[i]["sPurcOrderID"];
 					updaterPurchaseOrder.Execute();
 				}
-				string query3 = "update PURC_ORDER_LINE set LINE_STATUS = 'A'" +
+				string poLineReopen = "update PURC_ORDER_LINE set LINE_STATUS = 'A'" +
 						 "\twhere PURC_ORDER_ID = ? and LINE_NO = ?";
 				using (Updater updaterPurchaseOrderLine = NewUpdater("PURC_ORDER_LINE"))
 				{
-					updaterPurchaseOrderLine.Prepare(query3);
+					updaterPurchaseOrderLine.Prepare(poLineReopen);
 					updaterPurchaseOrderLine.Parameters[0] = dataSet.Tables["hSql2"].Rows[i]["sPurcOrderID"];
 					updaterPurchaseOrderLine.Parameters[1] = dataSet.Tables["hSql2"].Rows[i]["nLINE_NO"];
 					updaterPurchaseOrderLine.Execute();
@@ -1198,11 +1198,11 @@ namespace Bridevel.Vmfg.Purchasing
 					issueQty = System.Math.Min(row.ToDecimal("nISSUED_QTY"), returnQty);
 					if (issueQty > 0)
 					{
-						string q4 = "INSERT INTO INV_RECEIPT_DIST (INV_TRANS_ID, DEMAND_SUPPLY_ID, QTY)";
+						string receiptDistInsert = "INSERT INTO INV_RECEIPT_DIST (INV_TRANS_ID, DEMAND_SUPPLY_ID, QTY)";
 
 						using (Updater updaterInvReceiptDist = NewUpdater("INV_RECEIPT_DIST"))
 						{
-							updaterInvReceiptDist.Prepare(q4);
+							updaterInvReceiptDist.Prepare(receiptDistInsert);
 							updaterInvReceiptDist.Parameters[0] = lastIssueTransID;
 							updaterInvReceiptDist.Parameters[1] = row["nDSL_ID"];
 							updaterInvReceiptDist.Parameters[2] = issueQty * -1;
