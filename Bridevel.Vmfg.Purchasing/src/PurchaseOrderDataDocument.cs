@@ -517,13 +517,13 @@ public class PurchaseOrderDataDocument : DataDocument
         decimal purcOrderLinesTotal = 0;
 
         //Delete all existing lines for this po
-        using (Updater updater6 = NewUpdater("VMFG", "PURC_ORDER_CURR"))
+        using (Updater poCurrencyDelete = NewUpdater("VMFG", "PURC_ORDER_CURR"))
         {
             // All rows for this order are removed and rebuilt on every save, so PURC_ORDER_CURR
             // follows the current lines and rates and does not accumulate.
-            updater6.Prepare("delete from PURC_ORDER_CURR where PURC_ORDER_ID = ? ");
-            updater6.Parameters[0] = poID;
-            updater6.Execute();
+            poCurrencyDelete.Prepare("delete from PURC_ORDER_CURR where PURC_ORDER_ID = ? ");
+            poCurrencyDelete.Parameters[0] = poID;
+            poCurrencyDelete.Execute();
         }
 
         //Get the purchase order line total in document currency
@@ -564,17 +564,17 @@ public class PurchaseOrderDataDocument : DataDocument
         DataTable dt = null;
         DataTable selectedDT = null;
         //Get the exchange rates for Non-Tracking currencies (if any)
-        using (Query query1 = NewQuery())
+        using (Query nonTrackingRateQuery = NewQuery())
         {
             // The EFFECTIVE_DATE <= ? condition drops rows where the outer join found no rate. A
             // non-tracking document currency with no rate on or before the order date therefore
             // returns nothing and gets no PURC_ORDER_CURR row. Rows come newest first, so row 0
             // holds the rate in force on the order date.
-            query1.Prepare("select CE.CURRENCY_ID as CURRENCY_ID, ISNULL(CEX.BUY_RATE, 1.0) AS BUY_RATE, ISNULL(CEX.SELL_RATE, 1.0) AS SELL_RATE,   CEX.SELL_RATE AS CONVERTED_AMT,  CEX.EFFECTIVE_DATE AS EFFECTIVE_DATE  from VMFG.CURRENCY_ENTITY CE  left outer join VMFG.CURRENCY_EXCHANGE CEX  ON CE.CURRENCY_ID = CEX.CURRENCY_ID and Ce.ENTITY_ID = CEX.ENTITY_ID  where TRACKING_CURRENCY = 'N' and CE.CURRENCY_ID = ? and CE.ENTITY_ID = ? and  CEX.EFFECTIVE_DATE <= ?  ORDER BY CEX.EFFECTIVE_DATE DESC");
-            query1.Parameters[0] = docCurr;
-            query1.Parameters[1] = accountingEntity;
-            query1.Parameters[2] = docDate;
-            query1.FillDataSet(currencyDataSet, "CURRENCY_NON_TRACKING");
+            nonTrackingRateQuery.Prepare("select CE.CURRENCY_ID as CURRENCY_ID, ISNULL(CEX.BUY_RATE, 1.0) AS BUY_RATE, ISNULL(CEX.SELL_RATE, 1.0) AS SELL_RATE,   CEX.SELL_RATE AS CONVERTED_AMT,  CEX.EFFECTIVE_DATE AS EFFECTIVE_DATE  from VMFG.CURRENCY_ENTITY CE  left outer join VMFG.CURRENCY_EXCHANGE CEX  ON CE.CURRENCY_ID = CEX.CURRENCY_ID and Ce.ENTITY_ID = CEX.ENTITY_ID  where TRACKING_CURRENCY = 'N' and CE.CURRENCY_ID = ? and CE.ENTITY_ID = ? and  CEX.EFFECTIVE_DATE <= ?  ORDER BY CEX.EFFECTIVE_DATE DESC");
+            nonTrackingRateQuery.Parameters[0] = docCurr;
+            nonTrackingRateQuery.Parameters[1] = accountingEntity;
+            nonTrackingRateQuery.Parameters[2] = docDate;
+            nonTrackingRateQuery.FillDataSet(currencyDataSet, "CURRENCY_NON_TRACKING");
             if (currencyDataSet.Tables.Contains("CURRENCY_NON_TRACKING")
                 && currencyDataSet.Tables["CURRENCY_NON_TRACKING"].Rows.Count > 0)
             {
@@ -604,11 +604,11 @@ public class PurchaseOrderDataDocument : DataDocument
             selectedDT.AcceptChanges();
         }
 
-        using (Query query2 = NewQuery())
+        using (Query trackingCurrencyQuery = NewQuery())
         {
-            query2.Prepare("select distinct CE.CURRENCY_ID as CURRENCY_ID  from VMFG.CURRENCY_ENTITY CE  where TRACKING_CURRENCY = 'Y'  and CE.ENTITY_ID = ?   ORDER BY CE.CURRENCY_ID");
-            query2.Parameters[0] = accountingEntity;
-            query2.FillDataSet(currencyDataSet, "CURRENCIES");
+            trackingCurrencyQuery.Prepare("select distinct CE.CURRENCY_ID as CURRENCY_ID  from VMFG.CURRENCY_ENTITY CE  where TRACKING_CURRENCY = 'Y'  and CE.ENTITY_ID = ?   ORDER BY CE.CURRENCY_ID");
+            trackingCurrencyQuery.Parameters[0] = accountingEntity;
+            trackingCurrencyQuery.FillDataSet(currencyDataSet, "CURRENCIES");
         }
 
         foreach (DataRow currenciesRow in currencyDataSet.Tables["CURRENCIES"].Rows)
@@ -616,16 +616,16 @@ public class PurchaseOrderDataDocument : DataDocument
             string currCurrenyID = (String)currenciesRow.ToString("CURRENCY_ID");
 
             //Now go and retrieve all the exchange rates for the tracking document currencies
-            using (Query query3 = NewQuery())
+            using (Query trackingRateQuery = NewQuery())
             {
                 // Unlike the non-tracking query, this one also accepts a null EFFECTIVE_DATE. A
                 // tracking currency with no exchange row still comes back, with BUY_RATE and
                 // SELL_RATE set to 1.0 by ISNULL, so its amount equals the functional total.
-                query3.Prepare(" select CE.CURRENCY_ID as CURRENCY_ID, ISNULL(CEX.BUY_RATE, 1.0) AS BUY_RATE, ISNULL(CEX.SELL_RATE, 1.0) AS SELL_RATE, CEX.EFFECTIVE_DATE,  CEX.SELL_RATE AS CONVERTED_AMT   from VMFG.CURRENCY_ENTITY CE  left outer join VMFG.CURRENCY_EXCHANGE CEX  ON CE.CURRENCY_ID = CEX.CURRENCY_ID and Ce.ENTITY_ID = CEX.ENTITY_ID  where TRACKING_CURRENCY = 'Y' and CE.CURRENCY_ID = ? and CE.ENTITY_ID = ?  and  (CEX.EFFECTIVE_DATE <= ? or  CEX.EFFECTIVE_DATE is null) order by CE.CURRENCY_ID, CEX.EFFECTIVE_DATE DESC");
-                query3.Parameters[0] = currCurrenyID;
-                query3.Parameters[1] = accountingEntity;
-                query3.Parameters[2] = docDate;
-                query3.FillDataSet(currencyDataSet, "CURRENCY_TRACKING");
+                trackingRateQuery.Prepare(" select CE.CURRENCY_ID as CURRENCY_ID, ISNULL(CEX.BUY_RATE, 1.0) AS BUY_RATE, ISNULL(CEX.SELL_RATE, 1.0) AS SELL_RATE, CEX.EFFECTIVE_DATE,  CEX.SELL_RATE AS CONVERTED_AMT   from VMFG.CURRENCY_ENTITY CE  left outer join VMFG.CURRENCY_EXCHANGE CEX  ON CE.CURRENCY_ID = CEX.CURRENCY_ID and Ce.ENTITY_ID = CEX.ENTITY_ID  where TRACKING_CURRENCY = 'Y' and CE.CURRENCY_ID = ? and CE.ENTITY_ID = ?  and  (CEX.EFFECTIVE_DATE <= ? or  CEX.EFFECTIVE_DATE is null) order by CE.CURRENCY_ID, CEX.EFFECTIVE_DATE DESC");
+                trackingRateQuery.Parameters[0] = currCurrenyID;
+                trackingRateQuery.Parameters[1] = accountingEntity;
+                trackingRateQuery.Parameters[2] = docDate;
+                trackingRateQuery.FillDataSet(currencyDataSet, "CURRENCY_TRACKING");
                 if (currencyDataSet.Tables.Contains("CURRENCY_TRACKING") 
                     && currencyDataSet.Tables["CURRENCY_TRACKING"].Rows.Count > 0)
                 {
@@ -669,9 +669,9 @@ public class PurchaseOrderDataDocument : DataDocument
         }
 
         //Now, store the converted results in the table
-        using (Updater updater7 = NewUpdater("PURC_ORDER_CURR"))
+        using (Updater poCurrencyInsert = NewUpdater("PURC_ORDER_CURR"))
         {
-            updater7.Prepare("insert into PURC_ORDER_CURR " +
+            poCurrencyInsert.Prepare("insert into PURC_ORDER_CURR " +
                 " (PURC_ORDER_ID, CURRENCY_ID, AMOUNT, SELL_RATE, BUY_RATE) ");
             //Store the PO currency which is non-tracking
             if (selectedDT != null)
@@ -680,12 +680,12 @@ public class PurchaseOrderDataDocument : DataDocument
                 for (int i = 0; i < rows.Length; i++)
                 {
                     DataRow currencyRow = rows[i];
-                    updater7.Parameters[0] = poID;
-                    updater7.Parameters[1] = currencyRow["CURRENCY_ID"];
-                    updater7.Parameters[2] = currencyRow["CONVERTED_AMT"];
-                    updater7.Parameters[3] = currencyRow["SELL_RATE"];
-                    updater7.Parameters[4] = currencyRow["BUY_RATE"];
-                    updater7.Execute();
+                    poCurrencyInsert.Parameters[0] = poID;
+                    poCurrencyInsert.Parameters[1] = currencyRow["CURRENCY_ID"];
+                    poCurrencyInsert.Parameters[2] = currencyRow["CONVERTED_AMT"];
+                    poCurrencyInsert.Parameters[3] = currencyRow["SELL_RATE"];
+                    poCurrencyInsert.Parameters[4] = currencyRow["BUY_RATE"];
+                    poCurrencyInsert.Execute();
 
                     break;
                 }
@@ -696,12 +696,12 @@ public class PurchaseOrderDataDocument : DataDocument
             {
                 foreach (DataRow currencyRow in dt.Rows)
                 {
-                    updater7.Parameters[0] = poID;
-                    updater7.Parameters[1] = currencyRow["CURRENCY_ID"];
-                    updater7.Parameters[2] = currencyRow["CONVERTED_AMT"];
-                    updater7.Parameters[3] = currencyRow["SELL_RATE"];
-                    updater7.Parameters[4] = currencyRow["BUY_RATE"];
-                    updater7.Execute();
+                    poCurrencyInsert.Parameters[0] = poID;
+                    poCurrencyInsert.Parameters[1] = currencyRow["CURRENCY_ID"];
+                    poCurrencyInsert.Parameters[2] = currencyRow["CONVERTED_AMT"];
+                    poCurrencyInsert.Parameters[3] = currencyRow["SELL_RATE"];
+                    poCurrencyInsert.Parameters[4] = currencyRow["BUY_RATE"];
+                    poCurrencyInsert.Execute();
                 }
             }
         }
