@@ -461,25 +461,25 @@ namespace Bridevel.Vmfg.Purchasing
 				int purcOrderLineNo = dataRow.ToInt32("SUPPLY_SEQ_NO");
 
 				// The DataSet can be reused, but the Query must be another instance
-				Query query2 = NewQuery();
+				Query poLineQuery = NewQuery();
 				dataSet.Clear();
 
 				// Check for matching purchase order line.
-				query2.Prepare(" select SERVICE_ID from VMFG.PURC_ORDER_LINE " +
+				poLineQuery.Prepare(" select SERVICE_ID from VMFG.PURC_ORDER_LINE " +
 					" where PURC_ORDER_ID = ? " +
 					" and LINE_NO = ? and SERVICE_ID = ? ");
 
-				query2.Parameters[0] = purcOrderID;
-				query2.Parameters[1] = purcOrderLineNo;
-				query2.Parameters[2] = serviceID;
+				poLineQuery.Parameters[0] = purcOrderID;
+				poLineQuery.Parameters[1] = purcOrderLineNo;
+				poLineQuery.Parameters[2] = serviceID;
 
-				query2.FillDataSet(dataSet, "PURC_ORDER_LINE");
+				poLineQuery.FillDataSet(dataSet, "PURC_ORDER_LINE");
 
 				// The purchase order line must exist and have the same service as the operation.
 				if (dataSet.Tables["PURC_ORDER_LINE"].Rows.Count == 0)
 					throw new UserException(this, "DemandSuppLinkInvalidPOLinkForOp2", purcOrderID, purcOrderLineNo);
 
-				query2.Dispose();
+				poLineQuery.Dispose();
 			}
 			finally
 			{

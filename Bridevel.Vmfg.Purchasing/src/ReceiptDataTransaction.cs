@@ -480,9 +480,9 @@ namespace Bridevel.Vmfg.Purchasing {
 
 			decimal totalUserRcvdQty;
             this.lineTotReceivedHash.Clear();
-			foreach (DataRow dataRow1 in this.purcOrderDataSet.Tables["PURC_ORDER_LINE"].Rows) {
-				int lineNo = dataRow1.ToInt32("LINE_NO");
-				totalUserRcvdQty = dataRow1.ToDecimal("TOTAL_RECEIVED_QTY");
+			foreach (DataRow poLine in this.purcOrderDataSet.Tables["PURC_ORDER_LINE"].Rows) {
+				int lineNo = poLine.ToInt32("LINE_NO");
+				totalUserRcvdQty = poLine.ToDecimal("TOTAL_RECEIVED_QTY");
 				this.lineTotReceivedHash.Add(lineNo, totalUserRcvdQty);
 			}
 		}
@@ -619,13 +619,13 @@ namespace Bridevel.Vmfg.Purchasing {
 				}
 			}
 
-			foreach (DataRow dataRow1 in inputRow.GetChildRows("RECEIPT_LINE")) {
+			foreach (DataRow receiptLine in inputRow.GetChildRows("RECEIPT_LINE")) {
 				decimal length = 1.0M;
 				decimal width = 1.0M;
 				decimal height = 1.0M;
 				bool pieceTrack = false;
 
-				int lineNo = dataRow1.ToInt32("PURC_ORDER_LINE_NO");
+				int lineNo = receiptLine.ToInt32("PURC_ORDER_LINE_NO");
 				System.Data.DataRow[] rows = this.purcOrderDataSet.Tables["PURC_ORDER_LINE"].Select("LINE_NO = " + lineNo.ToString());
 				if (rows.Length == 0) {
 					throw new UserException(this,"PurcOrderLineNotFound", new object[] {inputRow.ToString("PURC_ORDER_ID") + "/" + lineNo.ToString()});
@@ -636,26 +636,26 @@ namespace Bridevel.Vmfg.Purchasing {
 				if (!dataRow.IsNull("PART_ID")
                     && dataRow.ToString("VMFG:PART:PIECE_TRACKED").Equals("Y")
                     && dataRow.ToString("VMFG:PART:LENGTH_REQD").Equals("Y")) {
-					if (dataRow1.IsNull("LENGTH")) {
+					if (receiptLine.IsNull("LENGTH")) {
 						throw new UserException(this,"LengthRequired", new object[] {});
 					} else {
-						length = dataRow1.ToDecimal("LENGTH");
+						length = receiptLine.ToDecimal("LENGTH");
 					}
-					if (dataRow1.IsNull("WIDTH")) {
+					if (receiptLine.IsNull("WIDTH")) {
 						throw new UserException(this,"WidthRequired", new object[] {});
 					} else {
-						width = dataRow1.ToDecimal("WIDTH");
+						width = receiptLine.ToDecimal("WIDTH");
 					}
-					if (dataRow1.IsNull("HEIGHT")) {
+					if (receiptLine.IsNull("HEIGHT")) {
 						throw new UserException(this,"HeightRequired", new object[] {});
 					} else {
-						height = dataRow1.ToDecimal("HEIGHT");
+						height = receiptLine.ToDecimal("HEIGHT");
 					}
 					pieceTrack = true;
-					dataRow1["USER_QTY"] = ConvertDimUM(dataRow,(dataRow1.ToInt32("PIECE_COUNT") * length * width * height));
+					receiptLine["USER_QTY"] = ConvertDimUM(dataRow,(receiptLine.ToInt32("PIECE_COUNT") * length * width * height));
 				}
 				if (this.orderHasDelSched) {
-					if (OrderLineHasDelSched(dataRow1)) {
+					if (OrderLineHasDelSched(receiptLine)) {
 						bool delSchedLineExists = false;
 						decimal userQty = 0;
 						decimal stockQty = 0;
@@ -663,7 +663,7 @@ namespace Bridevel.Vmfg.Purchasing {
 						// Schedule rows replace the line's quantity with their sum. Piece-tracked
 						// rows must each carry a piece count. A scheduled line with no schedule
 						// rows is rejected.
-						foreach (DataRow drow in dataRow1.GetChildRows("DEL_SCHED_LINE")) {
+						foreach (DataRow drow in receiptLine.GetChildRows("DEL_SCHED_LINE")) {
 							delSchedLineExists = true;
 							if (pieceTrack) {
 								if (drow.IsNull("PIECE_COUNT")) {
@@ -679,23 +679,23 @@ namespace Bridevel.Vmfg.Purchasing {
 							}
 						}
 						if (!delSchedLineExists) {
-							throw new UserException(this,"PurcOrderDelSchedLineReqd", new object[] {dataRow1.ToString("PURC_ORDER_ID"),dataRow1.ToString("PURC_ORDER_LINE_NO") });
+							throw new UserException(this,"PurcOrderDelSchedLineReqd", new object[] {receiptLine.ToString("PURC_ORDER_ID"),receiptLine.ToString("PURC_ORDER_LINE_NO") });
 						}
 						if (pieceTrack) {
-							dataRow1["PIECE_COUNT"] = totalPieceCount;
-							dataRow1["USER_QTY"] = ConvertDimUM(dataRow, (totalPieceCount * length * width * height));
-							dataRow1["STOCK_QTY"] = ConvertUM(dataRow,dataRow1.ToDecimal("USER_QTY"));
+							receiptLine["PIECE_COUNT"] = totalPieceCount;
+							receiptLine["USER_QTY"] = ConvertDimUM(dataRow, (totalPieceCount * length * width * height));
+							receiptLine["STOCK_QTY"] = ConvertUM(dataRow,receiptLine.ToDecimal("USER_QTY"));
 						} else {
-							dataRow1["USER_QTY"] = userQty;
-							dataRow1["STOCK_QTY"] = ConvertUM(dataRow,dataRow1.ToDecimal("USER_QTY"));
+							receiptLine["USER_QTY"] = userQty;
+							receiptLine["STOCK_QTY"] = ConvertUM(dataRow,receiptLine.ToDecimal("USER_QTY"));
 						}
 					} else {
-						dataRow1["STOCK_QTY"] = ConvertUM(dataRow,dataRow1.ToDecimal("USER_QTY"));
+						receiptLine["STOCK_QTY"] = ConvertUM(dataRow,receiptLine.ToDecimal("USER_QTY"));
 					}
 				} else {
-					dataRow1["STOCK_QTY"] = ConvertUM(dataRow,dataRow1.ToDecimal("USER_QTY"));
+					receiptLine["STOCK_QTY"] = ConvertUM(dataRow,receiptLine.ToDecimal("USER_QTY"));
 				}
-				decimal currentRcvdQty = dataRow1.ToDecimal("USER_QTY");
+				decimal currentRcvdQty = receiptLine.ToDecimal("USER_QTY");
 				decimal totalRcvdQty = System.Convert.ToDecimal(rows[0]["TOTAL_RECEIVED_QTY"].ToString());
 				string stts = rows[0]["LINE_STATUS"].ToString();
 			}
