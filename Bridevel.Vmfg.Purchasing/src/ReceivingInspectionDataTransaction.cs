@@ -722,7 +722,6 @@ namespace Bridevel.Vmfg.Purchasing
 
 							using (Updater updaterInventory = NewUpdater("INVENTORY_TRANS"))
 							{
-								// VTIM2017021540002 -Start
 								// prepare once before the while loop to save time
 								updaterInventory.Prepare(lc_iu_wo_inv);
 
@@ -763,7 +762,6 @@ namespace Bridevel.Vmfg.Purchasing
 									transactionID++;
 									updaterInventory.Parameters[0] = transactionID;
 								}
-								// VTIM2017021540002 -End
 								thisissueqty += ln_issue_qty;
 								ln_recv_len -= ln_issue_qty;
 								row["nISSUED_QTY"] = ln_issue_qty;
@@ -861,7 +859,6 @@ namespace Bridevel.Vmfg.Purchasing
 
 					using (Updater updaterInventory = NewUpdater("INVENTORY_TRANS"))
 					{
-						// VTIM2017021540002 -Start
 						// prepare once before the while loop to save time
 						updaterInventory.Prepare(lc_iu_inv);
 
@@ -973,7 +970,6 @@ namespace Bridevel.Vmfg.Purchasing
 							ln_recv_lenrem -= cqty;
 							if (ln_recv_lenrem <= 0) break;
 						}
-						// VTIM2017021540002 - End
 					}
 				}
 			}
@@ -1062,7 +1058,6 @@ namespace Bridevel.Vmfg.Purchasing
 
 				using (Updater updaterInventory = NewUpdater("INVENTORY_TRANS"))
 				{
-					// VTIM2017021540002 -Start
 					// prepare once before the while loop to save time
 
 					updaterInventory.Prepare(inventoryTransInsert);
@@ -1122,7 +1117,6 @@ namespace Bridevel.Vmfg.Purchasing
 						ln_recv_lenrem -= cqty;
 						if (ln_recv_lenrem <= 0) break;
 					}
-					// VTIM2017021540002 - End
 				}
 
 				string receiverLineInsert = "INSERT INTO RECEIVER_LINE (RECEIVER_ID,LINE_NO, PURC_ORDER_ID, PURC_ORDER_LINE_NO, RECEIVED_QTY, "+

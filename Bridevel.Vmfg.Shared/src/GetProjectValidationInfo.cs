@@ -294,7 +294,6 @@ namespace Bridevel.Vmfg.Shared
 						dataRow["PROJECT_ID"] = dataRow["WO_BASE_ID"]; //set project to WORK_ORDER.BASE_ID
 					}
 				}
-				//[FIN010396]        
 				if (!dataRow.IsNull("PROJECT_ID"))
 				{
 					q.Prepare("select CC.ID"
