@@ -371,7 +371,7 @@ namespace Bridevel.Vmfg.Financials
             DateTime checkDate = dataRow.ToDateTime("CHECK_DATE");
 
             // Get currency ids to display currency detail
-            // FSTUK-541 Multicurrency support
+            // Multicurrency support
             using (Query query = this.NewQuery()) {
                 query.Prepare(
                     " select CURRENCY_ID "
@@ -446,7 +446,7 @@ namespace Bridevel.Vmfg.Financials
                     }
                 }
                 
-                // FSTUK-541 Multicurrency support
+                // Multicurrency support
                 using (Query query = this.NewQuery()) {
                     query.Prepare(
                                 "select CURRENCY_ID, BUY_RATE, SELL_RATE, EFFECTIVE_DATE "
@@ -963,7 +963,7 @@ namespace Bridevel.Vmfg.Financials
                 FindOrAdd (this.finDistDetail, "ARC", bankAccountArGlAcctID, sourceID, transCurrency, siteID,
                     "DR", amount, maxDistNo, -1, entryNumber);
 
-                // FSTUK-541 Multicurrency support
+                // Multicurrency support
                 foreach (Bridevel.Data.DataRow drCurr in ((DataTable)currencyDataSet.Tables[0]).Select ("CURRENCY_ID <> '{0}'", "", transCurrency)) {
                     int decimals = drCurr.ToInt32 ("CURR_DIGITS");
                     string curr = drCurr.ToString ("CURRENCY_ID");
@@ -1009,7 +1009,7 @@ namespace Bridevel.Vmfg.Financials
                                       arDistCurrID, arDistSiteID,
                                       arDistAmountType, arDistAmount, maxDistNo, arDistAmount, out entryNumber);
 
-                    // FSTUK-541 Multicurrency support
+                    // Multicurrency support
                     foreach (Bridevel.Data.DataRow drCurr in ((DataTable)currencyDataSet.Tables[0]).Select ("CURRENCY_ID <> '{0}'", "", transCurrency)) {
                         int decimals = drCurr.ToInt32 ("CURR_DIGITS");
                         string curr = drCurr.ToString ("CURRENCY_ID");
@@ -1076,7 +1076,7 @@ namespace Bridevel.Vmfg.Financials
                                            apDistAmountType,
                                            apDistAmount, postedDistNo, sourceLineNo, entryNumber);
 
-                    // FSTUK-541 Multicurrency support
+                    // Multicurrency support
                     foreach (Bridevel.Data.DataRow drCurr in ((DataTable)currencyDataSet.Tables[0]).Select ("CURRENCY_ID <> '{0}'", "", transCurrency)) {
                         int decimals = drCurr.ToInt32 ("CURR_DIGITS");
                         string curr = drCurr.ToString ("CURRENCY_ID");
