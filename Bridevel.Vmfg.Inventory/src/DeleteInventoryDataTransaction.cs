@@ -81,9 +81,9 @@ namespace Bridevel.Vmfg.Inventory
                 "from VMFG.INVENTORY_TRANS where TRANSACTION_ID = ? or TRANSFER_TRANS_ID = ?");
 
             // Loop thru all rows saved
-            foreach (DataRow dr in dataSet.Tables[0].Select(null, "TRANSACTION_ID ASC"))
+            foreach (DataRow savedRow in dataSet.Tables[0].Select(null, "TRANSACTION_ID ASC"))
             {
-                DataRow dataRow = (DataRow)dr;
+                DataRow dataRow = (DataRow)savedRow;
 
                 // Clear work dataset of extra rows
                 workDataSet.Clear();
@@ -101,52 +101,52 @@ namespace Bridevel.Vmfg.Inventory
                 }
 
                 // Loop thru the datarows returned
-                foreach (DataRow dr2 in ((DataTable)workDataSet.Tables["INVENTORY_TRANS"]).Rows)
+                foreach (DataRow returnedRow in ((DataTable)workDataSet.Tables["INVENTORY_TRANS"]).Rows)
                 {
-                    DataRow dataRow2 = (DataRow)dr2;
+                    DataRow inventoryTransRow = (DataRow)returnedRow;
 
                     // Each returned row is validated just before it is deleted. If a later row
                     // fails, the rows already processed are only kept or discarded according to
                     // the surrounding transaction.
-                    ValidateDelete(dataRow2);
-                    PreparePieceTracking(dataRow2);
-                    BackoutTrace(dataRow2);
+                    ValidateDelete(inventoryTransRow);
+                    PreparePieceTracking(inventoryTransRow);
+                    BackoutTrace(inventoryTransRow);
 
                     // Reverse req cant_issue qty adjustment on supply link for the material issue requirement (specific to this issue trans)
-                    if (dataRow2.ToString("CLASS").Equals("I") &&
-                        dataRow2.ToString("TYPE").Equals("O") &&
-                        !dataRow2.IsNull("REQ_PIECE_NO"))
+                    if (inventoryTransRow.ToString("CLASS").Equals("I") &&
+                        inventoryTransRow.ToString("TYPE").Equals("O") &&
+                        !inventoryTransRow.IsNull("REQ_PIECE_NO"))
                     {
-                        decimal qty = dataRow2.ToDecimal("QTY");
+                        decimal qty = inventoryTransRow.ToDecimal("QTY");
                         decimal issuedQty = 0;
-                        Query query94 = NewQuery();
-                        query94.Prepare("select ISSUED_QTY from VMFG.DEMAND_SUPPLY_LINK where DEMAND_BASE_ID = ? and DEMAND_LOT_ID = ? and DEMAND_SPLIT_ID = ? and DEMAND_SUB_ID = ? and DEMAND_SEQ_NO = ? and DEMAND_NO = ?");
-                        query94.Parameters[0] = dataRow2["WORKORDER_BASE_ID"];
-                        query94.Parameters[1] = dataRow2["WORKORDER_LOT_ID"];
-                        query94.Parameters[2] = dataRow2["WORKORDER_SPLIT_ID"];
-                        query94.Parameters[3] = dataRow2["WORKORDER_SUB_ID"];
-                        query94.Parameters[4] = dataRow2["OPERATION_SEQ_NO"];
-                        query94.Parameters[5] = dataRow2["REQ_PIECE_NO"];
-                        query94.Execute();
-                        if (query94.Read())
+                        Query supplyLinkQuery = NewQuery();
+                        supplyLinkQuery.Prepare("select ISSUED_QTY from VMFG.DEMAND_SUPPLY_LINK where DEMAND_BASE_ID = ? and DEMAND_LOT_ID = ? and DEMAND_SPLIT_ID = ? and DEMAND_SUB_ID = ? and DEMAND_SEQ_NO = ? and DEMAND_NO = ?");
+                        supplyLinkQuery.Parameters[0] = inventoryTransRow["WORKORDER_BASE_ID"];
+                        supplyLinkQuery.Parameters[1] = inventoryTransRow["WORKORDER_LOT_ID"];
+                        supplyLinkQuery.Parameters[2] = inventoryTransRow["WORKORDER_SPLIT_ID"];
+                        supplyLinkQuery.Parameters[3] = inventoryTransRow["WORKORDER_SUB_ID"];
+                        supplyLinkQuery.Parameters[4] = inventoryTransRow["OPERATION_SEQ_NO"];
+                        supplyLinkQuery.Parameters[5] = inventoryTransRow["REQ_PIECE_NO"];
+                        supplyLinkQuery.Execute();
+                        if (supplyLinkQuery.Read())
                         {
-                            issuedQty = query94.ToDecimal("ISSUED_QTY");
+                            issuedQty = supplyLinkQuery.ToDecimal("ISSUED_QTY");
                         }
-                        query94.Dispose();
+                        supplyLinkQuery.Dispose();
                         updater = NewUpdater("VMFG", "DEMAND_SUPPLY_LINK");
                         updater.Prepare("update DEMAND_SUPPLY_LINK set ISSUED_QTY = ? where DEMAND_BASE_ID = ? and DEMAND_LOT_ID = ? and DEMAND_SPLIT_ID = ? and DEMAND_SUB_ID = ? and DEMAND_SEQ_NO = ? and DEMAND_NO = ?");
                         updater.Parameters[0] = issuedQty - qty;
-                        updater.Parameters[1] = dataRow2["WORKORDER_BASE_ID"];
-                        updater.Parameters[2] = dataRow2["WORKORDER_LOT_ID"];
-                        updater.Parameters[3] = dataRow2["WORKORDER_SPLIT_ID"];
-                        updater.Parameters[4] = dataRow2["WORKORDER_SUB_ID"];
-                        updater.Parameters[5] = dataRow2["OPERATION_SEQ_NO"];
-                        updater.Parameters[6] = dataRow2["REQ_PIECE_NO"];
+                        updater.Parameters[1] = inventoryTransRow["WORKORDER_BASE_ID"];
+                        updater.Parameters[2] = inventoryTransRow["WORKORDER_LOT_ID"];
+                        updater.Parameters[3] = inventoryTransRow["WORKORDER_SPLIT_ID"];
+                        updater.Parameters[4] = inventoryTransRow["WORKORDER_SUB_ID"];
+                        updater.Parameters[5] = inventoryTransRow["OPERATION_SEQ_NO"];
+                        updater.Parameters[6] = inventoryTransRow["REQ_PIECE_NO"];
                         updater.Execute();
                         updater.Close();
                     }
 
-                    Delete(dataRow2);
+                    Delete(inventoryTransRow);
                 }
             }
 
