@@ -537,7 +537,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 	void Transact(DataSet dataSet)
 	{
 		Query query = this.NewQuery();
-		Query query1 = this.NewQuery();
+		Query traceProfileQuery = this.NewQuery();
 
 		foreach (DataRow inputRow in dataSet.Tables[0].Select(null, "ENTRY_NO ASC"))
 		{
@@ -998,37 +998,37 @@ public class InventoryTransactionDataTransaction : DataTransaction
 			if (inputRow.ToDecimal("QTY") != 0 &&
 				transactionType != "AUTO_ISSUE")
 			{
-				string query2 = "select PART_ID from VMFG.TRACE_PROFILE where PART_ID = ?";
+				string traceProfileSql = "select PART_ID from VMFG.TRACE_PROFILE where PART_ID = ?";
 			    if (this.CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
 			    {
-			        query2 = query2 + " and SITE_ID = ?";
+			        traceProfileSql = traceProfileSql + " and SITE_ID = ?";
 			    }
                 if (transactionType == "ADJUST_IN" || transactionType == "RECEIPT" || transactionType == "TRANSFER")
 				{
-					query2 = query2 +  " and APPLY_TO_REC = 'Y'";
+					traceProfileSql = traceProfileSql +  " and APPLY_TO_REC = 'Y'";
 				}
 				else if (transactionType == "ADJUST_OUT" || transactionType == "ISSUE")
 				{
-					query2 = query2 +  " and APPLY_TO_ISSUE = 'Y'";
+					traceProfileSql = traceProfileSql +  " and APPLY_TO_ISSUE = 'Y'";
 				}
 
-				query1.Prepare(query2);
-				query1.Parameters[0] = partID;
+				traceProfileQuery.Prepare(traceProfileSql);
+				traceProfileQuery.Parameters[0] = partID;
 			    if (this.CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
 			    {
-                    query1.Parameters[1] = siteID;    
+                    traceProfileQuery.Parameters[1] = siteID;    
 			    }
-				query1.Execute();
-				if (query1.Read())
+				traceProfileQuery.Execute();
+				if (traceProfileQuery.Read())
 				{
 					// Checks that the batch has any trace row at all, not that this entry has one.
 					if (dataSet.Tables["TRACE"].Rows.Count <= 0)
 					{
-						query1.CloseReader();
+						traceProfileQuery.CloseReader();
 						throw new UserException(this, "InventoryTraceRequired", new object[] {});
 					}
 				}
-				query1.CloseReader();
+				traceProfileQuery.CloseReader();
 			}
 			
 			switch (transactionType)
@@ -1062,7 +1062,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		}
 
 		query.Dispose();
-		query1.Dispose();
+		traceProfileQuery.Dispose();
 
 	}
 	#endregion
