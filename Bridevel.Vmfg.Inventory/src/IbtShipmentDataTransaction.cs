@@ -903,19 +903,19 @@ namespace Bridevel.Vmfg.Inventory
 		/// </summary>
 		private void LinkInventory()
 		{
-			Bridevel.Data.Updater updater1 = NewUpdater("INVENTORY_TRANS");
-			updater1.Prepare("update INVENTORY_TRANS set TRANSFER_TRANS_ID = ? where TRANSACTION_ID = ?");
-			updater1.Parameters[0] = this.inTransID;
-			updater1.Parameters[1] = this.outTransID;
-			updater1.Execute();
-			updater1.Dispose();
+			Bridevel.Data.Updater outTransUpdater = NewUpdater("INVENTORY_TRANS");
+			outTransUpdater.Prepare("update INVENTORY_TRANS set TRANSFER_TRANS_ID = ? where TRANSACTION_ID = ?");
+			outTransUpdater.Parameters[0] = this.inTransID;
+			outTransUpdater.Parameters[1] = this.outTransID;
+			outTransUpdater.Execute();
+			outTransUpdater.Dispose();
 
-			Bridevel.Data.Updater updater2 = NewUpdater("INVENTORY_TRANS");
-			updater2.Prepare("update INVENTORY_TRANS set TRANSFER_TRANS_ID = ? where TRANSACTION_ID = ?");
-			updater2.Parameters[0] = this.outTransID;
-			updater2.Parameters[1] = this.inTransID;
-			updater2.Execute();
-			updater2.Dispose();
+			Bridevel.Data.Updater inTransUpdater = NewUpdater("INVENTORY_TRANS");
+			inTransUpdater.Prepare("update INVENTORY_TRANS set TRANSFER_TRANS_ID = ? where TRANSACTION_ID = ?");
+			inTransUpdater.Parameters[0] = this.outTransID;
+			inTransUpdater.Parameters[1] = this.inTransID;
+			inTransUpdater.Execute();
+			inTransUpdater.Dispose();
 
 		}
 		
@@ -967,21 +967,21 @@ namespace Bridevel.Vmfg.Inventory
 			decimal transQty = shipQty;
 
 			string filter = "";
-			string filter2 = " and";
+			string applyToFilter = " and";
 
 			string fieldFilter = "";
 
 			if (transClass.Equals("R"))
 			{
-				filter2 = filter2 + " APPLY_TO_REC = 'Y' ";
+				applyToFilter = applyToFilter + " APPLY_TO_REC = 'Y' ";
 			}
 			else if (transClass.Equals("I"))
 			{
-				filter2 = filter2 + " APPLY_TO_ISSUE = 'Y' ";
+				applyToFilter = applyToFilter + " APPLY_TO_ISSUE = 'Y' ";
 			}
 			else if (transClass.Equals("A"))
 			{
-				filter2 = filter2 + " (APPLY_TO_ISSUE = 'Y' OR APPLY_TO_REC = 'Y') ";
+				applyToFilter = applyToFilter + " (APPLY_TO_ISSUE = 'Y' OR APPLY_TO_REC = 'Y') ";
 			}
 
 			filter = "select PART_ID,NUMBERING_ID,APPLY_TO_REC,APPLY_TO_ISSUE,APPLY_TO_ADJ, " 
@@ -992,7 +992,7 @@ namespace Bridevel.Vmfg.Inventory
 				+	" from VMFG.TRACE_PROFILE " 
 				+	" where PART_ID = ?";
 
-			filter = filter + filter2;
+			filter = filter + applyToFilter;
 
 			traceProfileQuery.Prepare(filter);
 
