@@ -654,14 +654,14 @@ namespace Bridevel.Vmfg.Inventory
             string whseStatus = string.Empty;
             foreach (DataRow childRow in dtDemandlinks.Select("ENTRY_NO = " + lineNo.ToString() + " and LINK_RECEIVED_QTY > 0 and ASSIGN_QTY > 0"))
             {
-                Updater upd1 = NewUpdater("INV_TRANS_DIST");
-                upd1.Prepare("insert into  INV_TRANS_DIST (IN_TRANS_ID, OUT_TRANS_ID, DIST_QTY, DEMAND_SUPPLY_ID))");
-                upd1.Parameters[0] = inTransID;
-                upd1.Parameters[1] = outTransID;
-                upd1.Parameters[2] = qtyToReceive;
-                upd1.Parameters[3] = whseStatus;
-                upd1.Execute();
-                upd1.Dispose();
+                Updater distUpdater = NewUpdater("INV_TRANS_DIST");
+                distUpdater.Prepare("insert into  INV_TRANS_DIST (IN_TRANS_ID, OUT_TRANS_ID, DIST_QTY, DEMAND_SUPPLY_ID))");
+                distUpdater.Parameters[0] = inTransID;
+                distUpdater.Parameters[1] = outTransID;
+                distUpdater.Parameters[2] = qtyToReceive;
+                distUpdater.Parameters[3] = whseStatus;
+                distUpdater.Execute();
+                distUpdater.Dispose();
             }
         }
 
@@ -882,7 +882,7 @@ namespace Bridevel.Vmfg.Inventory
             entryNum = 0;
             for (int i = 0; i < rows.Length; i++)
             {
-                DataRow row1 = (DataRow)rows[i];
+                DataRow traceRow = (DataRow)rows[i];
                 // A single trace entry, number 1, is created per call and holds all the detail
                 // rows for the line.
                 if (i == 0)
@@ -900,7 +900,7 @@ namespace Bridevel.Vmfg.Inventory
                 {
                     break;
                 }
-                string traceID = row1.ToString("TRACE_ID");
+                string traceID = traceRow.ToString("TRACE_ID");
                 Query query = NewQuery();
                 query.Prepare("select ID, SITE_ID from VMFG.TRACE where PART_ID = ? and ID = ?");
                 query.Parameters[0] = partID;
@@ -920,7 +920,7 @@ namespace Bridevel.Vmfg.Inventory
                 DataRow detailRow = trace.NewDetailRow(entryNum, traceID);
                 detailRow["BASE_DOCUMENT_ID"] = baseID;
                 detailRow["BASE_DOCUMENT_LINE_NO"] = childID;
-                decimal traceQty = row1.ToDecimal("QTY");
+                decimal traceQty = traceRow.ToDecimal("QTY");
                 //Fix overcommitted quantity in Trace
                 if (traceQty > qtyRemaining)
                 {
