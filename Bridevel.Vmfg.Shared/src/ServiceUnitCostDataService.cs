@@ -33,20 +33,20 @@ namespace Bridevel.Vmfg.Shared
          tableDefinition.AddColumn("QTY", typeof(Decimal));
          tableDefinition.AddColumn("TO_UM", typeof(string));
 						
-         TableDefinition relatedTableDefinition0 = tableDefinition.AddChildTable
+         TableDefinition resultTableDefinition = tableDefinition.AddChildTable
             ("SERVICE_UNIT_COST_RESULT", new string[]{
                        "ENTRY_NO", "SERVICE_ID"});
-         relatedTableDefinition0.AddColumn("ENTRY_NO", 
+         resultTableDefinition.AddColumn("ENTRY_NO", 
             typeof(int));
-         relatedTableDefinition0.AddColumn("SERVICE_ID", 
+         resultTableDefinition.AddColumn("SERVICE_ID", 
             typeof(string));
-         relatedTableDefinition0.AddColumn("UNIT_COST", 
+         resultTableDefinition.AddColumn("UNIT_COST", 
             typeof(Decimal));
-         relatedTableDefinition0.AddColumn("BASE_CHARGE", 
+         resultTableDefinition.AddColumn("BASE_CHARGE", 
             typeof(Decimal));
-         relatedTableDefinition0.AddColumn("MIN_CHARGE", 
+         resultTableDefinition.AddColumn("MIN_CHARGE", 
             typeof(Decimal));
-         relatedTableDefinition0.AddColumn("PURCHASE_QTY", 
+         resultTableDefinition.AddColumn("PURCHASE_QTY", 
             typeof(Decimal));
       }
 
@@ -105,7 +105,7 @@ namespace Bridevel.Vmfg.Shared
 	 bool blnSrvOperFound = false;
 
 	 DataTable serviceUnitCostRsltTable = (DataTable) dataRow.Table.DataSet.Tables["SERVICE_UNIT_COST_RESULT"];
-	 DataRow dataRow1;
+	 DataRow resultRow;
 
 	 //Read Operation Services
 	 if ((strType.Length + strBaseId.Length + strLotId.Length + strSplitId.Length +
@@ -173,15 +173,15 @@ namespace Bridevel.Vmfg.Shared
 	 // the unconverted QTY.
 	 if (blnSrvOperFound)
 	 {
-            dataRow1 = (DataRow) serviceUnitCostRsltTable.NewRow();
-	    dataRow1["ENTRY_NO"] = nEntryNo;
-	    dataRow1["SERVICE_ID"] = strServiceId;
-	    serviceUnitCostRsltTable.Rows.Add (dataRow1);
+            resultRow = (DataRow) serviceUnitCostRsltTable.NewRow();
+	    resultRow["ENTRY_NO"] = nEntryNo;
+	    resultRow["SERVICE_ID"] = strServiceId;
+	    serviceUnitCostRsltTable.Rows.Add (resultRow);
 
-	    dataRow1["UNIT_COST"] = decUnitCost;
-	    dataRow1["BASE_CHARGE"] = decBaseCharge;
-	    dataRow1["MIN_CHARGE"] = decMinCharge;
-	    dataRow1["PURCHASE_QTY"] = decQty;
+	    resultRow["UNIT_COST"] = decUnitCost;
+	    resultRow["BASE_CHARGE"] = decBaseCharge;
+	    resultRow["MIN_CHARGE"] = decMinCharge;
+	    resultRow["PURCHASE_QTY"] = decQty;
 
 	    return;
 	 }
@@ -341,15 +341,15 @@ namespace Bridevel.Vmfg.Shared
 	    }
 	 }
 	 if (blnSrvOperFound){
-            dataRow1 = (DataRow) serviceUnitCostRsltTable.NewRow();
-	    dataRow1["ENTRY_NO"] = nEntryNo;
-	    dataRow1["SERVICE_ID"] = strServiceId;
-	    serviceUnitCostRsltTable.Rows.Add (dataRow1);
+            resultRow = (DataRow) serviceUnitCostRsltTable.NewRow();
+	    resultRow["ENTRY_NO"] = nEntryNo;
+	    resultRow["SERVICE_ID"] = strServiceId;
+	    serviceUnitCostRsltTable.Rows.Add (resultRow);
 
-	    dataRow1["UNIT_COST"] = decUnitCost;
-	    dataRow1["BASE_CHARGE"] = decBaseCharge;
-       dataRow1["MIN_CHARGE"] = decMinCharge;
- 		 dataRow1["PURCHASE_QTY"] = decPurchaseQty;
+	    resultRow["UNIT_COST"] = decUnitCost;
+	    resultRow["BASE_CHARGE"] = decBaseCharge;
+       resultRow["MIN_CHARGE"] = decMinCharge;
+ 		 resultRow["PURCHASE_QTY"] = decPurchaseQty;
  	}
       }
    }
