@@ -21,16 +21,16 @@ namespace Bridevel.Vmfg.Shared
          tableDefinition.AddColumn("FROM_UM", typeof(string));
          tableDefinition.AddColumn("TO_UM", typeof(string));
 						
-         TableDefinition relatedTableDefinition0 = tableDefinition.AddChildTable
+         TableDefinition resultTableDefinition = tableDefinition.AddChildTable
             ("CONVERT_UM_RESULT", new string[]{
                        "ENTRY_NO", "SERVICE_ID","TO_UM"});
-         relatedTableDefinition0.AddColumn("ENTRY_NO", 
+         resultTableDefinition.AddColumn("ENTRY_NO", 
             typeof(int));
-         relatedTableDefinition0.AddColumn("TO_UM", 
+         resultTableDefinition.AddColumn("TO_UM", 
             typeof(string));
-         relatedTableDefinition0.AddColumn("TO_QTY", 
+         resultTableDefinition.AddColumn("TO_QTY", 
             typeof(Decimal));
-         relatedTableDefinition0.AddColumn("SERVICE_ID", 
+         resultTableDefinition.AddColumn("SERVICE_ID", 
             typeof(string));
       }
 
@@ -85,7 +85,7 @@ namespace Bridevel.Vmfg.Shared
 	   blnConversionNeeded = false;
 	
 	 DataTable serviceUoMConvRsltTable = (DataTable) dataRow.Table.DataSet.Tables["CONVERT_UM_RESULT"];
-	 DataRow dataRow1;
+	 DataRow resultRow;
 	 
 	 if (!blnConversionNeeded)
 	   decFactor = 1;
@@ -196,13 +196,13 @@ namespace Bridevel.Vmfg.Shared
 	     decToConvQty = decToConvQty / (decimal)dvFactor;
 	 }
 	
-         dataRow1 = (DataRow) serviceUoMConvRsltTable.NewRow();
+         resultRow = (DataRow) serviceUoMConvRsltTable.NewRow();
 
-	 dataRow1["ENTRY_NO"] = nEntryNo;
-	 dataRow1["SERVICE_ID"] = strServiceId;
-	 dataRow1["TO_UM"] = strToUm;
-	 dataRow1["TO_QTY"] = decToConvQty;
-         serviceUoMConvRsltTable.Rows.Add (dataRow1);
+	 resultRow["ENTRY_NO"] = nEntryNo;
+	 resultRow["SERVICE_ID"] = strServiceId;
+	 resultRow["TO_UM"] = strToUm;
+	 resultRow["TO_QTY"] = decToConvQty;
+         serviceUoMConvRsltTable.Rows.Add (resultRow);
 	                 
       } 
    }
