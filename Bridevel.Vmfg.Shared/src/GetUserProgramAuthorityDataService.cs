@@ -27,13 +27,13 @@ namespace Bridevel.Vmfg.Shared
     tableDefinition.AddColumn("PROGRAM_ID", typeof(System.String));
     tableDefinition.AddColumn("PROGRAM_COMPONENT", typeof(System.String));
 
-     TableDefinition tableDefinition1 = tableDefinition.AddChildTable("USER_PGM_AUTHORITY_RESULT", "ENTRY_NO", "USER_ID", "PROGRAM_ID", "PROGRAM_COMPONENT");
-      tableDefinition1.AddColumn("ENTRY_NO", typeof(System.Int32));
-      tableDefinition1.AddColumn("USER_ID", typeof(System.String));
-      tableDefinition1.AddColumn("PROGRAM_ID", typeof(System.String));
-      tableDefinition1.AddColumn("PROGRAM_COMPONENT", typeof(System.String));
-      tableDefinition1.AddColumn("PERMISSION", typeof(System.String));
-      tableDefinition1.AddColumn("PROFILE_STRING", typeof(System.String));
+     TableDefinition resultTableDefinition = tableDefinition.AddChildTable("USER_PGM_AUTHORITY_RESULT", "ENTRY_NO", "USER_ID", "PROGRAM_ID", "PROGRAM_COMPONENT");
+      resultTableDefinition.AddColumn("ENTRY_NO", typeof(System.Int32));
+      resultTableDefinition.AddColumn("USER_ID", typeof(System.String));
+      resultTableDefinition.AddColumn("PROGRAM_ID", typeof(System.String));
+      resultTableDefinition.AddColumn("PROGRAM_COMPONENT", typeof(System.String));
+      resultTableDefinition.AddColumn("PERMISSION", typeof(System.String));
+      resultTableDefinition.AddColumn("PROFILE_STRING", typeof(System.String));
   }
 
   #region protected virtual void OnBeforeExecute(DataSet dataSet)

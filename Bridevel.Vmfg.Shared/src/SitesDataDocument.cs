@@ -15,8 +15,8 @@ namespace Bridevel.Vmfg.Shared
 
    tableDefinition = DeclareTable("VMFG", "SITE", "ID");
 
-    RelatedTableDefinition tableDefinition1 = tableDefinition.AddRelatedTable(null, "VMFG", "ACCOUNTING_ENTITY", "ENTITY_ID", "ID");
-    tableDefinition1.NotFoundErrorMessageName = "EntityNotFound";
+    RelatedTableDefinition entityTableDefinition = tableDefinition.AddRelatedTable(null, "VMFG", "ACCOUNTING_ENTITY", "ENTITY_ID", "ID");
+    entityTableDefinition.NotFoundErrorMessageName = "EntityNotFound";
 
     tableDefinition.AddChildTable("USER_SITE", "SITE_ID", "USER_ID");
   }
