@@ -19,8 +19,8 @@ namespace Bridevel.Vmfg.Shared
    tableDefinition = DeclareTable("VMFG", "COR_OUTBOX_ENTRY", "C_ID");
    tableDefinition.UsePrimaryKey = false;
 
-    TableDefinition tableDefinition1 = tableDefinition.AddChildTable("COR_OUTBOX_HEADERS", "C_OUTBOX_ID", "C_ID");
-    tableDefinition1.UsePrimaryKey = false;
+    TableDefinition headersTableDefinition = tableDefinition.AddChildTable("COR_OUTBOX_HEADERS", "C_OUTBOX_ID", "C_ID");
+    headersTableDefinition.UsePrimaryKey = false;
   }
 
   #region protected virtual void OnBeforeAll()

@@ -28,9 +28,9 @@ namespace Bridevel.Vmfg.Shared
    TableDefinition tableDefinition = base.DeclareTable("VMFG", "CURRENCY", "ID");
     if(this.CompareDataspaceVersions(applGlobal.DataspaceVersion, "7.1.0") >= 0)
     {
-     TableDefinition tableDefinition1 = tableDefinition.AddChildTable("CURRENCY_ENTITY", "CURRENCY_ID", "ENTITY_ID");
+     TableDefinition currencyEntityTableDefinition = tableDefinition.AddChildTable("CURRENCY_ENTITY", "CURRENCY_ID", "ENTITY_ID");
 
-      TableDefinition tableDefinition2 = tableDefinition1.AddChildTable("CURRENCY_EXCHANGE", "CURRENCY_ID", "ENTITY_ID", "EFFECTIVE_DATE");
+      TableDefinition exchangeTableDefinition = currencyEntityTableDefinition.AddChildTable("CURRENCY_EXCHANGE", "CURRENCY_ID", "ENTITY_ID", "EFFECTIVE_DATE");
     }
    else
     {
