@@ -18,73 +18,73 @@ namespace AlviRio
     {
         public GetAuditDataByUserDataService()
         {
-            TableDefinition tableDefinition0, tableDefinition1, tableDefinition2,
-							tableDefinition3, tableDefinition4, tableDefinition5;
+            TableDefinition inputTableDefinition, instanceTableDefinition, roleTableDefinition,
+							userTableDefinition, tableTableDefinition, columnTableDefinition;
 
             #region GET_AUDIT_DATA
 
-            tableDefinition0 = this.DeclareService("BRIDEVEL", "GET_AUDIT_DATA", new string[] { "ENTRY_NO" });
-            tableDefinition0.AddColumn("ENTRY_NO", typeof(int));
-            tableDefinition0.AddColumn("GET_AUDIT_DATA_BY_TABLE", typeof(bool));
-			tableDefinition0.AddColumn("INSTANCE_FILTER", typeof(string));
-			tableDefinition0.AddColumn("USER_ID", typeof(string));
-			tableDefinition0.AddColumn("USER_PASSWORD", typeof(string));
-			tableDefinition0.AddColumn("ROLE_NAME", typeof(string));
-			tableDefinition0.AddColumn("DOMAIN_NAME", typeof(string));
-			tableDefinition0.AddColumn("START_DATE", typeof(DateTime));
-            tableDefinition0.AddColumn("END_DATE", typeof(DateTime));
-			tableDefinition0.AddColumn("FILTER_TYPE", typeof(string));
-            tableDefinition0.AddColumn("FILTER", typeof(string));
-            tableDefinition0.AddColumn("ORDER_BY", typeof(string));
-            tableDefinition0.AddColumn("ACTION", typeof(AuditAction));
+            inputTableDefinition = this.DeclareService("BRIDEVEL", "GET_AUDIT_DATA", new string[] { "ENTRY_NO" });
+            inputTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+            inputTableDefinition.AddColumn("GET_AUDIT_DATA_BY_TABLE", typeof(bool));
+			inputTableDefinition.AddColumn("INSTANCE_FILTER", typeof(string));
+			inputTableDefinition.AddColumn("USER_ID", typeof(string));
+			inputTableDefinition.AddColumn("USER_PASSWORD", typeof(string));
+			inputTableDefinition.AddColumn("ROLE_NAME", typeof(string));
+			inputTableDefinition.AddColumn("DOMAIN_NAME", typeof(string));
+			inputTableDefinition.AddColumn("START_DATE", typeof(DateTime));
+            inputTableDefinition.AddColumn("END_DATE", typeof(DateTime));
+			inputTableDefinition.AddColumn("FILTER_TYPE", typeof(string));
+            inputTableDefinition.AddColumn("FILTER", typeof(string));
+            inputTableDefinition.AddColumn("ORDER_BY", typeof(string));
+            inputTableDefinition.AddColumn("ACTION", typeof(AuditAction));
 
             // Every child key repeats ENTRY_NO, so rows from several input requests can share
             // these tables without colliding.
-            tableDefinition1 = tableDefinition0.AddChildTable("AUDIT_DATA_INSTANCE", new string[] { "ENTRY_NO", "INSTANCE_NAME" });
-			tableDefinition1.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition1.AddColumn("INSTANCE_NAME", typeof(string));
+            instanceTableDefinition = inputTableDefinition.AddChildTable("AUDIT_DATA_INSTANCE", new string[] { "ENTRY_NO", "INSTANCE_NAME" });
+			instanceTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			instanceTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
 
-			tableDefinition2 = tableDefinition1.AddChildTable("AUDIT_DATA_ROLE", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME" });
-			tableDefinition2.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition2.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition2.AddColumn("ROLE_NAME", typeof(string));
+			roleTableDefinition = instanceTableDefinition.AddChildTable("AUDIT_DATA_ROLE", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME" });
+			roleTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			roleTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			roleTableDefinition.AddColumn("ROLE_NAME", typeof(string));
 
-			tableDefinition3 = tableDefinition2.AddChildTable("AUDIT_DATA_USER", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID" });
-			tableDefinition3.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition3.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition3.AddColumn("ROLE_NAME", typeof(string));
-			tableDefinition3.AddColumn("USER_ID", typeof(string));
-			tableDefinition3.AddColumn("DOMAIN_NAME", typeof(string));
+			userTableDefinition = roleTableDefinition.AddChildTable("AUDIT_DATA_USER", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID" });
+			userTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			userTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			userTableDefinition.AddColumn("ROLE_NAME", typeof(string));
+			userTableDefinition.AddColumn("USER_ID", typeof(string));
+			userTableDefinition.AddColumn("DOMAIN_NAME", typeof(string));
 
             // This level has no DOMAIN_NAME column, unlike the user level above it.
-            tableDefinition4 = tableDefinition3.AddChildTable("AUDIT_DATA_TABLE", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME" });
-			tableDefinition4.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition4.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition4.AddColumn("USER_ID", typeof(string));
-			tableDefinition4.AddColumn("ROLE_NAME", typeof(string));
-			tableDefinition4.AddColumn("TABLE_NAME", typeof(string));
+            tableTableDefinition = userTableDefinition.AddChildTable("AUDIT_DATA_TABLE", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME" });
+			tableTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			tableTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			tableTableDefinition.AddColumn("USER_ID", typeof(string));
+			tableTableDefinition.AddColumn("ROLE_NAME", typeof(string));
+			tableTableDefinition.AddColumn("TABLE_NAME", typeof(string));
 
-			tableDefinition5 = tableDefinition4.AddChildTable("AUDIT_DATA_COLUMN", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME", "COLUMN_NAME" });
-			tableDefinition5.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition5.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition5.AddColumn("ROLE_NAME", typeof(string));
-			tableDefinition5.AddColumn("USER_ID", typeof(string));
-			tableDefinition5.AddColumn("TABLE_NAME", typeof(string));
-			tableDefinition5.AddColumn("COLUMN_NAME", typeof(string));
+			columnTableDefinition = tableTableDefinition.AddChildTable("AUDIT_DATA_COLUMN", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME", "COLUMN_NAME" });
+			columnTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			columnTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			columnTableDefinition.AddColumn("ROLE_NAME", typeof(string));
+			columnTableDefinition.AddColumn("USER_ID", typeof(string));
+			columnTableDefinition.AddColumn("TABLE_NAME", typeof(string));
+			columnTableDefinition.AddColumn("COLUMN_NAME", typeof(string));
 
-			TableDefinition tableDefinition6 = tableDefinition5.AddChildTable("AUDIT_DATA_ENTRY", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME", "COLUMN_NAME", "AUDIT_RECORD_NO" });
-			tableDefinition6.AddColumn("ENTRY_NO", typeof(int));
-			tableDefinition6.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition6.AddColumn("ROLE_NAME", typeof(string));
-			tableDefinition6.AddColumn("USER_ID", typeof(string));
-			tableDefinition6.AddColumn("TABLE_NAME", typeof(string));
-			tableDefinition6.AddColumn("COLUMN_NAME", typeof(string));
-			tableDefinition6.AddColumn("AUDIT_RECORD_NO", typeof(int));
-			tableDefinition6.AddColumn("PRIMARY_KEY", typeof(string));
-			tableDefinition6.AddColumn("CREATE_DATE", typeof(DateTime));
-			tableDefinition6.AddColumn("ACTION", typeof(string));
-			tableDefinition6.AddColumn("OLD_VALUE", typeof(string));
-			tableDefinition6.AddColumn("NEW_VALUE", typeof(string));
+			TableDefinition entryTableDefinition = columnTableDefinition.AddChildTable("AUDIT_DATA_ENTRY", new string[] { "ENTRY_NO", "INSTANCE_NAME", "ROLE_NAME", "USER_ID", "TABLE_NAME", "COLUMN_NAME", "AUDIT_RECORD_NO" });
+			entryTableDefinition.AddColumn("ENTRY_NO", typeof(int));
+			entryTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			entryTableDefinition.AddColumn("ROLE_NAME", typeof(string));
+			entryTableDefinition.AddColumn("USER_ID", typeof(string));
+			entryTableDefinition.AddColumn("TABLE_NAME", typeof(string));
+			entryTableDefinition.AddColumn("COLUMN_NAME", typeof(string));
+			entryTableDefinition.AddColumn("AUDIT_RECORD_NO", typeof(int));
+			entryTableDefinition.AddColumn("PRIMARY_KEY", typeof(string));
+			entryTableDefinition.AddColumn("CREATE_DATE", typeof(DateTime));
+			entryTableDefinition.AddColumn("ACTION", typeof(string));
+			entryTableDefinition.AddColumn("OLD_VALUE", typeof(string));
+			entryTableDefinition.AddColumn("NEW_VALUE", typeof(string));
 			
 			// Only GET_AUDIT_DATA is input; the six child tables are filled by GetAuditData during
 			// execution.
@@ -152,18 +152,18 @@ namespace AlviRio
 			{
 				businessObject.Prepare();
 				
-				Bridevel.Data.DataRow inputRow1 = businessObject.NewInputRow(1);
-				inputRow1["INSTANCE_FILTER"]	= instanceFilter;
-				inputRow1["ROLE_NAME"]			= roleName;
-				inputRow1["DOMAIN_NAME"]		= domainName;
-				inputRow1["USER_ID"]			= userId;
-				inputRow1["USER_PASSWORD"]		= userPassword;
-				inputRow1["START_DATE"]			= startDate;
-				inputRow1["END_DATE"]			= endDate;
-				inputRow1["FILTER_TYPE"]		= filterType;
-				inputRow1["FILTER"]				= filter;
-				inputRow1["ORDER_BY"]			= orderBy;
-				inputRow1["ACTION"]				= action;
+				Bridevel.Data.DataRow auditDataInputRow = businessObject.NewInputRow(1);
+				auditDataInputRow["INSTANCE_FILTER"]	= instanceFilter;
+				auditDataInputRow["ROLE_NAME"]			= roleName;
+				auditDataInputRow["DOMAIN_NAME"]		= domainName;
+				auditDataInputRow["USER_ID"]			= userId;
+				auditDataInputRow["USER_PASSWORD"]		= userPassword;
+				auditDataInputRow["START_DATE"]			= startDate;
+				auditDataInputRow["END_DATE"]			= endDate;
+				auditDataInputRow["FILTER_TYPE"]		= filterType;
+				auditDataInputRow["FILTER"]				= filter;
+				auditDataInputRow["ORDER_BY"]			= orderBy;
+				auditDataInputRow["ACTION"]				= action;
 
 				businessObject.Execute();
 
