@@ -88,28 +88,28 @@ namespace AlviRio
 
         public GetScriptDataService()
         {
-            TableDefinition tableDefinition0, tableDefinition1;
+            TableDefinition inputTableDefinition, scriptTableDefinition;
 
             #region GET_SCRIPT
 
-            tableDefinition0 = this.DeclareService("BRIDEVEL", "GET_SCRIPT", new string[] { "CLASS_NAME", "EVENT_NAME" });
-            tableDefinition0.AddColumn("CLASS_NAME", typeof(string));
-			tableDefinition0.AddColumn("EVENT_NAME", typeof(string));
-			tableDefinition0.AddColumn("USER_ID", typeof(string));
-			tableDefinition0.AddColumn("INSTANCE_NAME", typeof(string));
-			tableDefinition0.AddColumn("LOAD_DEFAULT", typeof(bool));
-			tableDefinition0.AddColumn("SCRIPT_NAME", typeof(string));
-			tableDefinition0.AddColumn("OTHER_USER_COUNT", typeof(int));
+            inputTableDefinition = this.DeclareService("BRIDEVEL", "GET_SCRIPT", new string[] { "CLASS_NAME", "EVENT_NAME" });
+            inputTableDefinition.AddColumn("CLASS_NAME", typeof(string));
+			inputTableDefinition.AddColumn("EVENT_NAME", typeof(string));
+			inputTableDefinition.AddColumn("USER_ID", typeof(string));
+			inputTableDefinition.AddColumn("INSTANCE_NAME", typeof(string));
+			inputTableDefinition.AddColumn("LOAD_DEFAULT", typeof(bool));
+			inputTableDefinition.AddColumn("SCRIPT_NAME", typeof(string));
+			inputTableDefinition.AddColumn("OTHER_USER_COUNT", typeof(int));
 
-            tableDefinition1 = tableDefinition0.AddChildTable("SCRIPT", new string[] { "CLASS_NAME", "EVENT_NAME", "SCRIPT_NAME" });
-			tableDefinition1.AddColumn("CLASS_NAME", typeof(string));
-			tableDefinition1.AddColumn("EVENT_NAME", typeof(string));
-			tableDefinition1.AddColumn("SCRIPT_NAME", typeof(string));
-			tableDefinition1.AddColumn("SCRIPT_TEXT", typeof(string));
-			tableDefinition1.AddColumn("DEFAULT_SCRIPT_TEXT", typeof(string));
-			tableDefinition1.AddColumn("IS_PRIVATE", typeof(bool));
-			tableDefinition1.AddColumn("IS_DEFAULT", typeof(bool));
-			tableDefinition1.AddColumn("IS_ACTIVATED", typeof(bool));
+            scriptTableDefinition = inputTableDefinition.AddChildTable("SCRIPT", new string[] { "CLASS_NAME", "EVENT_NAME", "SCRIPT_NAME" });
+			scriptTableDefinition.AddColumn("CLASS_NAME", typeof(string));
+			scriptTableDefinition.AddColumn("EVENT_NAME", typeof(string));
+			scriptTableDefinition.AddColumn("SCRIPT_NAME", typeof(string));
+			scriptTableDefinition.AddColumn("SCRIPT_TEXT", typeof(string));
+			scriptTableDefinition.AddColumn("DEFAULT_SCRIPT_TEXT", typeof(string));
+			scriptTableDefinition.AddColumn("IS_PRIVATE", typeof(bool));
+			scriptTableDefinition.AddColumn("IS_DEFAULT", typeof(bool));
+			scriptTableDefinition.AddColumn("IS_ACTIVATED", typeof(bool));
 
 			this.InputLevelCount = 1;
 
@@ -325,10 +325,10 @@ namespace AlviRio
 		/// </summary>
 		private void GetDefaultScript(Bridevel.Data.DataRow inputRow)
 		{
-            System.Reflection.Assembly a;
+            System.Reflection.Assembly assembly;
             System.IO.Stream source = null;
             string txtScript = "";
-            string agtName = "";
+            string relativeName = "";
             string className	= inputRow.ToString("CLASS_NAME");
             string eventName	= inputRow.ToString("EVENT_NAME");
             string scriptName = "";
@@ -338,16 +338,16 @@ namespace AlviRio
                 scriptName = "AlviRio." + "Vta" + "_" + eventName + ".Py";
             try
             {
-				a = Assembly.GetExecutingAssembly();
-                foreach (string resourceName in a.GetManifestResourceNames()) 
+				assembly = Assembly.GetExecutingAssembly();
+                foreach (string resourceName in assembly.GetManifestResourceNames()) 
                 {
                     txtScript = "";
                     if (resourceName.ToUpper() == scriptName.ToUpper())
                     {
-                        agtName = resourceName.Replace("AlviRio.", "");
+                        relativeName = resourceName.Replace("AlviRio.", "");
                         // The name is loaded relative to this type's namespace, so the
                         // "AlviRio." prefix is removed first.
-                        source = a.GetManifestResourceStream(this.GetType(), agtName);
+                        source = assembly.GetManifestResourceStream(this.GetType(), relativeName);
                         if (source != null)
                         {
                             source.Position = 0;
@@ -397,22 +397,22 @@ namespace AlviRio
 		private void GetSampleScript(Bridevel.Data.DataRow inputRow)
 		{
 
-            System.Reflection.Assembly a;
+            System.Reflection.Assembly assembly;
             System.IO.Stream source = null;
             
             string scriptName = "AlviRio." + inputRow.ToString("SCRIPT_NAME");
             string txtScript = "";
             try
             {
-				a = Assembly.GetExecutingAssembly();
+				assembly = Assembly.GetExecutingAssembly();
 
-                foreach (string resourceName in a.GetManifestResourceNames())
+                foreach (string resourceName in assembly.GetManifestResourceNames())
                 {
                     txtScript = "";
                     if (resourceName.ToUpper() == scriptName.ToUpper())
                     {
-                        string resourceName1 = resourceName.Replace("AlviRio.", "");
-                        source = a.GetManifestResourceStream(this.GetType(), resourceName1);
+                        string relativeName = resourceName.Replace("AlviRio.", "");
+                        source = assembly.GetManifestResourceStream(this.GetType(), relativeName);
                         if (source != null)
                         {
                             source.Position = 0;
