@@ -50,15 +50,15 @@ namespace AlviRio
             if (tableName == "GET_SECURITY_USER_DETAIL")
             {
                 GetSecurityUserDetail(dataRow);
-                foreach (DataRow row in dataRow.Table.DataSet.Tables["SECURITY_USER_ROLE"].Rows)
+                foreach (DataRow userRoleRow in dataRow.Table.DataSet.Tables["SECURITY_USER_ROLE"].Rows)
                 {
-                    foreach (object obj in row.Table.Columns)
+                    foreach (object obj in userRoleRow.Table.Columns)
                     {
                         DataColumn column = (DataColumn)obj;
                     }
-                    foreach (DataRow row2 in row.GetChildRows("SECURITY_USER_ROLE_DOMAIN"))
+                    foreach (DataRow domainRow in userRoleRow.GetChildRows("SECURITY_USER_ROLE_DOMAIN"))
                     {
-                        foreach (object obj in row2.Table.Columns)
+                        foreach (object obj in domainRow.Table.Columns)
                         {
                             DataColumn column = (DataColumn)obj;
                         }

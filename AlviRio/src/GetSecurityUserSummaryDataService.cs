@@ -41,15 +41,15 @@ namespace AlviRio
             if (tableName == "GET_SECURITY_USER_SUMMARY")
             {
                 GetSecurityUserSummary(dataRow);
-                foreach (DataRow row in dataRow.Table.DataSet.Tables[1].Rows)
+                foreach (DataRow userRow in dataRow.Table.DataSet.Tables[1].Rows)
                 {
-                    foreach (object obj in row.Table.Columns)
+                    foreach (object obj in userRow.Table.Columns)
                     {
                         DataColumn column = (DataColumn)obj;
                     }
-                    foreach (DataRow row2 in row.GetChildRows("SECURITY_USER_DETAIL"))
+                    foreach (DataRow detailRow in userRow.GetChildRows("SECURITY_USER_DETAIL"))
                     {
-                        foreach (object obj in row2.Table.Columns)
+                        foreach (object obj in detailRow.Table.Columns)
                         {
                             DataColumn column = (DataColumn)obj;
                         }
