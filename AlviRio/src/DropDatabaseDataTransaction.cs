@@ -11,8 +11,8 @@ namespace AlviRio
     {
         public DropDatabaseDataTransaction()
         {
-            TableDefinition tableDefinition1 = base.DeclareTransaction("SHARED", "DROP_DATABASE", new string[] { "DELETED_DATABASE_INSTANCE_NAME" });
-            tableDefinition1.AddColumn("DELETED_DATABASE_INSTANCE_NAME", typeof(string));
+            TableDefinition dropDatabaseTableDefinition = base.DeclareTransaction("SHARED", "DROP_DATABASE", new string[] { "DELETED_DATABASE_INSTANCE_NAME" });
+            dropDatabaseTableDefinition.AddColumn("DELETED_DATABASE_INSTANCE_NAME", typeof(string));
         }
 
         protected override void OnBeforeSave(DataSet dataSet)
