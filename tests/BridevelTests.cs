@@ -120,6 +120,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ExchangeQueryManagerRaisesAFailedQueryInsteadOfReturningAnEmptyTable()
+		{
+			// An ORACLE instance goes through the Oracle stand-in to the PostgreSQL database postgres at localhost;
+			// an Oracle home without TNSNAMES.ORA keeps the data source as given.
+			string oracleHome = Environment.GetEnvironmentVariable("ORACLE_HOME");
+			Environment.SetEnvironmentVariable("ORACLE_HOME", System.IO.Path.GetTempPath());
+			try
+			{
+				Dbms.OpenDirect("EXCHANGE_QUERY_TEST", "ORACLE", "", "127.0.0.1/postgres", "postgres", "");
+				using (var qm = new Bridevel.DataLogic.ExchangeQueryManager("EXCHANGE_QUERY_TEST", "", ""))
+				{
+					Assert.Equal(1, qm.GetTable("NATIVE_SYNTAX:select 1 as ONE").Rows.Count);
+					Assert.ThrowsAny<System.Data.Common.DbException>(() => qm.GetTable("NATIVE_SYNTAX:select ID from NO_SUCH_TABLE"));
+				}
+			}
+			finally
+			{
+				Dbms.Close("EXCHANGE_QUERY_TEST");
+				Environment.SetEnvironmentVariable("ORACLE_HOME", oracleHome);
+			}
+		}
+
+		[Fact]
 		public void CatalogTypesBindAsMatchingParameterTypes()
 		{
 			Assert.Equal(System.Data.DbType.Int64, Domain.ToDbType(DataType.Bigint));

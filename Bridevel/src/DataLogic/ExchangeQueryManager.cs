@@ -599,16 +599,15 @@ namespace Bridevel.DataLogic
 		private DataTable GetResult(string queryName, int start, int max, params object[] parameters)
 		{
 			// An unknown query name raises a UserException; once past this check, failures during
-			// execution do not propagate.
+			// execution or reading propagate to the caller.
 			if (!queries.Contains(queryName))
 			{
 				throw new UserException(this,"ExchangeQueryManager_QueryNotFound",new object[] { queryName });
 			}
 
 			Query query = (Query)queries[queryName];
-			// The table is created before the try, so a table is returned even when execution or
-			// reading fails; it then holds whatever columns and rows were loaded before the
-			// failure.
+			// The table is created before the try and is returned only when execution and reading
+			// succeed; a failure is raised rather than returning a partly loaded table.
 			DataTable table = new DataTable();
 			try
 			{
@@ -662,7 +661,6 @@ namespace Bridevel.DataLogic
 						}
 					}
 				}
-				catch(Exception){}
 				finally
 				{
 					// Load mode is ended in finally so the table leaves it even if reading stops
@@ -670,7 +668,6 @@ namespace Bridevel.DataLogic
 					table.EndLoadData();
 				}
 			}
-			catch(Exception){}
 			finally
 			{
 				// The reader is always closed, so the same prepared query can run again after
