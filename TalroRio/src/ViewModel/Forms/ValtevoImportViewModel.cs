@@ -27,12 +27,6 @@ namespace TalroRio.ViewModel.Forms
 
         public ValtevoImportViewModel(FormViewModel parent, string name) : base(parent, name)
         {
-
-        }
-
-        public ValtevoImportViewModel(FormViewModel parent)
-            : base(parent, "Valtevo Docs Import")
-        {
             // The leading empty entry in the tag list lets a field stay unmapped; Union also
             // removes duplicate display names.
             ListViewModel = new FieldsMappingListViewModel(parent.Model.Fields,
@@ -48,6 +42,11 @@ namespace TalroRio.ViewModel.Forms
             AddedMappings = new List<Mapping>();
 
             _model = parent.Model;
+        }
+
+        public ValtevoImportViewModel(FormViewModel parent)
+            : this(parent, "Valtevo Docs Import")
+        {
         }
 
         public ObservableCollection<string> AddedPaths { get; }

@@ -9,8 +9,8 @@ namespace TalroRio.ViewModel.Forms
     class XmlImportViewModel : ValtevoImportViewModel
     {
         /// <summary>
-        /// This constructor leaves ListViewModel, AddedPaths and AddedMappings null and sets no
-        /// _model, so members that use them depend on those values.
+        /// The named base constructor sets up the mapping list, the paths and the model just as
+        /// the Valtevo import does.
         /// </summary>
         public XmlImportViewModel(FormViewModel parent) : base(parent, "XML file import")
         {
