@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Connector.Client;
 using Connector.Interfaces;
 using Xunit;
@@ -298,6 +301,43 @@ namespace Tests
 				var result = helper.Connector.GetPaymentStatus(Settings(), "5100000007", "10' OR '1' = '1");
 				Assert.Null(result.ErrorMessage);
 				Assert.False(result.IsDocumentFound);
+			}
+		}
+
+		[Fact]
+		public void Transaction_Rollback_DropsThePostingWaitingForCommit()
+		{
+			// The connector library the helper runs, driven here directly: a posting in a session, then a rollback.
+			var sap = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(SAPTests).Assembly.Location), "SAPConnector.dll"));
+			object New(string type, params object[] args) => Activator.CreateInstance(sap.GetType("SAPConnector." + type, true), args);
+			void Call(object target, string method) => target.GetType().GetMethod(method, Type.EmptyTypes).Invoke(target, null);
+			DataTable Table(string columns, params object[][] rows)
+			{
+				var table = new DataTable();
+				foreach (var name in columns.Split(',')) table.Columns.Add(name, typeof(object));
+				foreach (var row in rows) table.Rows.Add(row);
+				return table;
+			}
+
+			var connection = New("SapConnection", new Dictionary<string, string> { ["ASHOST"] = database, ["SYSNR"] = "00", ["CLIENT"] = "100", ["USER"] = "rfcuser", ["PASSWD"] = "secret", ["SYSID"] = "DEV" });
+			Call(connection, "Open");
+			Call(New("SapSession", connection), "StartSession");
+			var post = New("SapCommand", "BAPI_ACC_DOCUMENT_POST", connection);
+			var parameters = (IList)post.GetType().GetProperty("Parameters").GetValue(post);
+			parameters.Add(New("SapParameter", "DOCUMENTHEADER", new Dictionary<string, object> { ["COMP_CODE"] = "1000", ["PSTNG_DATE"] = "20240312", ["DOC_TYPE"] = "SA" }));
+			parameters.Add(New("SapParameter", "ACCOUNTGL", Table("ITEMNO_ACC,GL_ACCOUNT", new object[] { "1", "0000400000" }, new object[] { "2", "0000410000" })));
+			parameters.Add(New("SapParameter", "CURRENCYAMOUNT", Table("ITEMNO_ACC,AMT_DOCCUR", new object[] { "1", "100.00" }, new object[] { "2", "-100.00" })));
+			Call(post, "ExecuteDataSet");
+
+			Call(New("SapTransaction", connection), "Rollback");
+
+			var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+			using (var db = (DbConnection)Activator.CreateInstance(type, "Data Source=" + database))
+			using (var command = db.CreateCommand())
+			{
+				db.Open();
+				command.CommandText = "SELECT count(*) FROM BKPF";
+				Assert.Equal(0L, Convert.ToInt64(command.ExecuteScalar()));
 			}
 		}
 	}

@@ -32,11 +32,16 @@ namespace SAPConnector
                 _connection.CurrentTransaction = null;
             }
         }
+
+        /// <summary>
+        /// Ends the destination's session context, which drops the postings still waiting for a
+        /// commit, and wraps any failure in SAPConnectorException.
+        /// </summary>
         public void Rollback()
         {
             try
             {
-                base.Commit(_connection.Destination);
+                RfcSessionManager.EndContext(_connection.Destination);
             }
             catch (Exception ex)
             {
