@@ -233,5 +233,86 @@ namespace Tests
 			Assert.Equal(new DateTime(2026, 1, 5), dated["EFFECTIVE_DATE"]);
 			Assert.Equal(DateTime.Today, undated["EFFECTIVE_DATE"]);
 		}
+
+		/// <summary>The employee photo save and load rules, on EMPLOYEE and EMPLOYEE_BINARY tables made here, below dataspace 6.5.4.</summary>
+		class EmployeePhotoRules : Bridevel.Vmfg.Shared.EmployeesDataDocument
+		{
+			class OldApplGlobal : Bridevel.Vmfg.Shared.ApplGlobal
+			{
+				protected override void LoadDefaultSchema()
+				{
+					dataSet = new DataSet();
+					dataSet.DataspaceVersion = "6.5.0";
+				}
+			}
+
+			readonly DataSet data = new DataSet();
+
+			public EmployeePhotoRules()
+			{
+				typeof(Bridevel.Vmfg.Shared.EmployeesDataDocument).GetField("applGlobal", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, new OldApplGlobal());
+				DataTable employee = new DataTable("EMPLOYEE");
+				employee.Columns.Add(new DataColumn("TYPE", typeof(string)));
+				employee.Columns.Add(new DataColumn("ACTIVE", typeof(string)));
+				data.Tables.Add(employee);
+				DataTable binary = new DataTable("EMPLOYEE_BINARY");
+				binary.Columns.Add(new DataColumn("EMPLOYEE_ID", typeof(string)));
+				binary.Columns.Add(new DataColumn("TYPE", typeof(string)));
+				binary.Columns.Add(new DataColumn("BITS", typeof(byte[])));
+				data.Tables.Add(binary);
+			}
+
+			public DataRow StoredPhoto(string employeeId, byte[] bits)
+			{
+				DataRow row = (DataRow)data.Tables["EMPLOYEE_BINARY"].NewRow();
+				row["EMPLOYEE_ID"] = employeeId;
+				row["TYPE"] = "B";
+				row["BITS"] = bits == null ? (object)DBNull.Value : bits;
+				data.Tables["EMPLOYEE_BINARY"].Rows.Add(row);
+				row.AcceptChanges();
+				return row;
+			}
+
+			public void BeforeSave() => OnBeforeSave(data);
+			public void AfterLoad() => OnAfterLoad(data, new object[0]);
+		}
+
+		static byte[] Picture(System.Drawing.Imaging.ImageFormat format)
+		{
+			using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(2, 2))
+			using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+			{
+				image.Save(stream, format);
+				return stream.ToArray();
+			}
+		}
+
+		[Fact]
+		public void AnUploadedPhotoIsWrappedAndAClearedOneDroppedBeforeTheRowsAreWritten()
+		{
+			EmployeePhotoRules rules = new EmployeePhotoRules();
+			byte[] photo = Picture(System.Drawing.Imaging.ImageFormat.Bmp);
+			DataRow uploaded = rules.StoredPhoto("E1", null);
+			uploaded["BITS"] = photo;
+			DataRow cleared = rules.StoredPhoto("E2", photo);
+			cleared["BITS"] = DBNull.Value;
+			rules.BeforeSave();
+			Assert.StartsWith("GUPTA:BMP", System.Text.Encoding.ASCII.GetString((byte[])uploaded["BITS"]));
+			Assert.Equal(photo.Length + 18, ((byte[])uploaded["BITS"]).Length);
+			Assert.Equal(System.Data.DataRowState.Deleted, cleared.RowState);
+		}
+
+		[Fact]
+		public void APhotoStoredUnderTheBareTagLoadsBackAsTheUploadedPicture()
+		{
+			EmployeePhotoRules rules = new EmployeePhotoRules();
+			byte[] photo = Picture(System.Drawing.Imaging.ImageFormat.Png);
+			DataRow row = rules.StoredPhoto("E1", null);
+			row["BITS"] = photo;
+			rules.BeforeSave();
+			row.AcceptChanges();
+			rules.AfterLoad();
+			Assert.Equal(photo, (byte[])row["BITS"]);
+		}
 	}
 }

@@ -95,7 +95,7 @@ namespace Bridevel.Vmfg.Shared
                     RedactionCheck(dataSet);
 			}
 			// Stored photos are stripped of their legacy header after load;
-			// FormatEmployeeBinaryData puts the header back after save.
+			// FormatEmployeeBinaryData puts the header back before save.
 			this.ReformatEmployeeBinaryBits((Bridevel.Data.DataTable)dataSet.Tables["EMPLOYEE_BINARY"]);
 		}
 
@@ -114,6 +114,7 @@ namespace Bridevel.Vmfg.Shared
 						if(Helpers.DocumentIsModifed(dataRow))
 							dataRow["BOD_REQD"] = true;
 			}
+			this.FormatEmployeeBinaryData((Bridevel.Data.DataTable)dataSet.Tables["EMPLOYEE_BINARY"]);
 		}
 
 		protected override void OnSaveRow(string tableName, Bridevel.Data.DataRow dataRow)
@@ -155,7 +156,6 @@ namespace Bridevel.Vmfg.Shared
 						Helpers.CreateBod(this.databaseInstanceName, "Personnel", "Employee", dataRow.IsNew ? "Add" : "Replace", new object[]{dataRow.ToString("ID")});
 				}
 			}
-			this.FormatEmployeeBinaryData((Bridevel.Data.DataTable)dataSet.Tables["EMPLOYEE_BINARY"]);
 		}
 
 		/// <summary>
@@ -440,6 +440,10 @@ namespace Bridevel.Vmfg.Shared
 				} else if (holder.StartsWith("GUPTA:PICTURE")) {
 					fileType = "wmf";
 					strLength = 14;
+				} else if (holder.StartsWith("GUPTA:")) {
+					// The bare tag FormatEmployeeBinaryData gives any other image format
+					fileType = "img";
+					strLength = 18;
 				} else {
 					fileType = "txt";
 					strLength = 0;
