@@ -314,5 +314,14 @@ namespace Tests
 			rules.AfterLoad();
 			Assert.Equal(photo, (byte[])row["BITS"]);
 		}
+
+		[Fact]
+		public void AnEmployeeWithAStoredPhotoRowWithoutBytesLoads()
+		{
+			EmployeePhotoRules rules = new EmployeePhotoRules();
+			DataRow row = rules.StoredPhoto("E1", null);
+			rules.AfterLoad();
+			Assert.True(row.IsNull("BITS"));
+		}
 	}
 }

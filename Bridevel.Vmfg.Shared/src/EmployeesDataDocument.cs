@@ -403,8 +403,9 @@ namespace Bridevel.Vmfg.Shared
 			// they'll get transformed back into VISION format.
 			
 			foreach(DataRow dataRow in employeeBinaryTable.Select("TYPE = 'B'")) {
-				// The BITS column is cast without a null check, so each TYPE 'B' row is expected
-				// to hold bytes.
+				// A stored photo row without bytes (a cleared photo) has nothing to strip.
+				if (dataRow.IsNull("BITS"))
+					continue;
 				byte[] bits = (Byte[]) dataRow["BITS"];
 				string holder = System.Text.Encoding.Default.GetString(bits);
 				// Header length to skip per tag; for example "GUPTA:JPEG" (10 chars) is followed
