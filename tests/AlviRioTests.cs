@@ -81,6 +81,34 @@ namespace Tests
 			}
 		}
 
+		/// <summary>A document over a KEYED table made here; its type name has fewer than four dotted parts.</summary>
+		class InMemoryKeyedDocument : Bridevel.BusinessLogic.BusinessDocument
+		{
+			protected override void LoadDefaultSchema()
+			{
+				dataSet = new DataSet();
+				DataTable table = new DataTable("KEYED");
+				table.Columns.Add(new DataColumn("ID", typeof(string)));
+				table.Columns.Add(new DataColumn("NAME", typeof(string)));
+				table.PrimaryKey = new System.Data.DataColumn[] { table.Columns["ID"] };
+				dataSet.Tables.Add(table);
+			}
+		}
+
+		[Fact]
+		public void AMailTakesADocumentWhoseTypeNameHasFewerThanFourParts()
+		{
+			using (InMemoryKeyedDocument document = new InMemoryKeyedDocument())
+			using (AlviRio.OutgoingMail mail = new AlviRio.OutgoingMail())
+			{
+				document.Tables["KEYED"].Rows.Add("K1", "Key one");
+				mail.Document = document;
+				Assert.Equal(typeof(InMemoryKeyedDocument).FullName, mail.DocumentTypeName);
+				Assert.Equal(new object[] { "K1" }, mail.DocumentKey.ToArray());
+				Assert.Equal("Key one", mail.DocumentDescription);
+			}
+		}
+
 		/// <summary>A vendor with VENDOR_CONTACT and VEND_CONTACT children made here instead of read from a database.</summary>
 		class InMemoryVendor : Bridevel.Vmfg.Purchasing.Vendor
 		{

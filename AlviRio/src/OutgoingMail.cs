@@ -162,10 +162,11 @@ namespace AlviRio
 
 				string[] t = documentTypeName.Split('.');
 				// Rebuilt from the type name on every send, so a value set through FormTypeName is
-				// replaced here. The type name needs at least four dot-separated parts or indexing
-				// throws, and parts after the fourth are dropped: "A.B.C.Order" gives
-				// "A.B.C.Forms.OrderForm".
-				formTypeName = t[0] + "." + t[1] + "." + t[2] + ".Forms." + t[3] + "Form";
+				// replaced here when the type name has at least four dot-separated parts; parts
+				// after the fourth are dropped: "A.B.C.Order" gives "A.B.C.Forms.OrderForm". A
+				// shorter type name keeps the form type name as it is.
+				if ( t.Length >= 4 )
+					formTypeName = t[0] + "." + t[1] + "." + t[2] + ".Forms." + t[3] + "Form";
 				email.Headers.Add( "X-BRIDEVEL-FORM", @"'" + this.formTypeName + @"'" );
 
 				if ( this.documentDescription != null && this.documentDescription.Length > 0 ) email.Headers.Add( "X-BRIDEVEL-DESCR", @"'" + this.documentDescription + @"'" );
@@ -308,7 +309,8 @@ namespace AlviRio
 
 					string[] t = documentTypeName.Split('.');
 					// Same derivation as in Send, and with the same four-part minimum.
-					formTypeName = t[0] + "." + t[1] + "." + t[2] + ".Forms." + t[3] + "Form";
+					if ( t.Length >= 4 )
+						formTypeName = t[0] + "." + t[1] + "." + t[2] + ".Forms." + t[3] + "Form";
 
 					// Get the document description
 
