@@ -159,6 +159,8 @@ namespace AlviRio
 
 			string selectClause = "";
 			string whereClause = "";
+			// The USER, TABLE or ROLE filter value, bound as the only parameter of the audit query.
+			string filterParameter = null;
 
 			try
 			{
@@ -206,17 +208,20 @@ namespace AlviRio
 				if (filterType == "USER")
 				{
 					whereClause += (whereClause.Length > 0 ? " and" : " where");
-					whereClause += DataTable.FormatExpression(" A.USER_ID " + filter);
+					whereClause += " A.USER_ID = ?";
+					filterParameter = filter;
 				}
 				else if (filterType == "TABLE")
 				{
 					whereClause += (whereClause.Length > 0 ? " and" : " where");
-					whereClause += DataTable.FormatExpression(" A.TABLE_NAME " + filter);
+					whereClause += " A.TABLE_NAME = ?";
+					filterParameter = filter;
 				}
 				else if (filterType == "ROLE")
 				{
 					whereClause += (whereClause.Length > 0 ? " and" : " where");
-					whereClause += DataTable.FormatExpression(" U.ROLE_NAME " + filter);
+					whereClause += " U.ROLE_NAME = ?";
+					filterParameter = filter;
 				}
 
 				string actionList = "";
@@ -297,6 +302,8 @@ namespace AlviRio
 
 							query.Prepare(
 								"select U.ROLE_NAME, A.USER_ID, A.TABLE_NAME, A.COLUMN_NAME, A.CREATE_DATE, A.PRIMARY_KEY, A.ACTION, A.OLD_VALUE, A.NEW_VALUE from BRIDEVEL.AUDIT_DATA A" + selectClause + " left outer join BRIDEVEL.USER U on A.USER_ID = U.USER_ID " + whereClause + " order by TABLE_NAME, COLUMN_NAME, CREATE_DATE");
+							if (filterParameter != null)
+								query.Parameters[0] = filterParameter;
 							query.Execute();
 
 							while (query.Read())
