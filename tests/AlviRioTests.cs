@@ -351,5 +351,75 @@ namespace Tests
 			rules.AfterLoad();
 			Assert.True(row.IsNull("BITS"));
 		}
+
+		/// <summary>Sets a private field of an ERP object, found on its own class or a base class.</summary>
+		static void SetErpField(object target, string name, object value)
+		{
+			for (Type type = target.GetType(); type != null; type = type.BaseType)
+			{
+				FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+				if (field != null)
+				{
+					field.SetValue(target, value);
+					return;
+				}
+			}
+			throw new MissingFieldException(target.GetType().Name, name);
+		}
+
+		/// <summary>The receipt check of an inventory transaction, with its work order and engineering change queries on a test database.</summary>
+		[Fact]
+		public void AReceiptIsNotRefusedForAPendingEngineeringChangeThatLocksNothing()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner, "ALTER TABLE work_order ADD part_id varchar(30), ADD desired_qty numeric(20,8), ADD received_qty numeric(20,8), ADD warehouse_id varchar(30)",
+					"CREATE TABLE ecn (id varchar(30) PRIMARY KEY, workorder_type varchar(1), workorder_base_id varchar(30), workorder_lot_id varchar(3), workorder_split_id varchar(3), workorder_sub_id varchar(3), status varchar(1))",
+					"CREATE TABLE ecn_detail (ecn_id varchar(30), workorder_sub_id varchar(3), operation_seq_no integer, piece_no integer, lock_notify varchar(1))",
+					"CREATE TABLE demand_supply_link (id integer PRIMARY KEY, supply_type varchar(2), supply_base_id varchar(30), supply_lot_id varchar(3), supply_split_id varchar(3), supply_sub_id varchar(3), supply_part_id varchar(30), demand_type varchar(2), allocated_qty numeric(20,8), issued_qty numeric(20,8))",
+					"INSERT INTO work_order (type, base_id, lot_id, split_id, sub_id, part_id, desired_qty, received_qty, warehouse_id) VALUES ('W', 'WO1', '1', '0', '0', 'P1', 10, 0, 'MAIN')",
+					"INSERT INTO ecn VALUES ('E1', 'W', 'WO1', '1', '0', '0', 'P')",
+					"INSERT INTO ecn_detail VALUES ('E1', '0', 10, 1, 'N')");
+				var settings = db.Settings();
+				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
+				try
+				{
+					var transaction = new Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction();
+					SetErpField(transaction, "databaseInstanceName", settings.DatabaseName);
+					SetErpField(transaction, "workDataSet", new DataSet());
+					Query workOrder = transaction.NewQuery(), ecn = transaction.NewQuery(), ecnDetail = transaction.NewQuery();
+					workOrder.Prepare("select PART_ID, DESIRED_QTY, RECEIVED_QTY, WAREHOUSE_ID from VMFG.WORK_ORDER where TYPE = 'W' and BASE_ID = ? and LOT_ID = ? and SPLIT_ID = ? and SUB_ID = '0'");
+					ecn.Prepare("select ID from VMFG.ECN where WORKORDER_TYPE = ? and WORKORDER_BASE_ID = ? and WORKORDER_LOT_ID = ? and WORKORDER_SPLIT_ID = ? and WORKORDER_SUB_ID = '0' and STATUS = 'P'");
+					ecnDetail.Prepare("select ECN_ID from VMFG.ECN_DETAIL where ECN_ID = ? and WORKORDER_SUB_ID = ? and OPERATION_SEQ_NO = ? and PIECE_NO = ? and LOCK_NOTIFY = 'Y'");
+					SetErpField(transaction, "workOrderQuery", workOrder);
+					SetErpField(transaction, "ecnQuery", ecn);
+					SetErpField(transaction, "ecnDetailQuery", ecnDetail);
+
+					DataTable input = new DataTable("INVENTORY_TRANS");
+					foreach (string column in new[] { "WORKORDER_BASE_ID", "WORKORDER_LOT_ID", "WORKORDER_SPLIT_ID", "WORKORDER_SUB_ID", "PART_ID", "TO_WAREHOUSE_ID" })
+						input.Columns.Add(new DataColumn(column, typeof(string)));
+					input.Columns.Add(new DataColumn("OPERATION_SEQ_NO", typeof(int)));
+					input.Columns.Add(new DataColumn("REQ_PIECE_NO", typeof(int)));
+					input.Columns.Add(new DataColumn("QTY", typeof(decimal)));
+					DataRow receipt = (DataRow)input.NewRow();
+					receipt["WORKORDER_BASE_ID"] = "WO1";
+					receipt["WORKORDER_LOT_ID"] = "1";
+					receipt["WORKORDER_SPLIT_ID"] = "0";
+					receipt["WORKORDER_SUB_ID"] = "0";
+					receipt["OPERATION_SEQ_NO"] = 10;
+					receipt["REQ_PIECE_NO"] = 1;
+					receipt["QTY"] = 4m;
+					input.Rows.Add(receipt);
+
+					typeof(Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction).GetMethod("ValidateReceipt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transaction, new object[] { receipt });
+					Assert.Equal("P1", receipt.ToString("PART_ID"));
+					Assert.Equal("MAIN", receipt.ToString("TO_WAREHOUSE_ID"));
+				}
+				finally
+				{
+					Dbms.Close(settings.DatabaseName);
+				}
+			}
+		}
 	}
 }

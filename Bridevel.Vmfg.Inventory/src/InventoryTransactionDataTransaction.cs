@@ -2836,7 +2836,10 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		{
 			string ecnID = dataRow.ToString("ID");
 			this.ecnDetailQuery.Parameters[0] = ecnID;
-			this.ecnQuery.FillDataSet(workDataSet, "ECN_DETAIL");
+			this.ecnDetailQuery.Parameters[1] = inputRow["WORKORDER_SUB_ID"];
+			this.ecnDetailQuery.Parameters[2] = inputRow["OPERATION_SEQ_NO"];
+			this.ecnDetailQuery.Parameters[3] = inputRow["REQ_PIECE_NO"];
+			this.ecnDetailQuery.FillDataSet(workDataSet, "ECN_DETAIL");
 			if (this.workDataSet.Tables["ECN_DETAIL"].Rows.Count != 0)
 				throw new UserException(this, "InventoryTransECNLocked", new object[] {ecnID});
 		}
