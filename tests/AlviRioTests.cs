@@ -421,5 +421,35 @@ namespace Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void AWarehouseServiceRowTakesAnyServiceOfTheServiceTable()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"CREATE TABLE warehouse (id varchar(30) PRIMARY KEY, site_id varchar(30), region_id varchar(30), country_id varchar(30), customer_id varchar(30), vendor_id varchar(30), def_lbl_format_id varchar(30), independent varchar(1), vdw_installed varchar(1), inv_not_shared varchar(1), mrp_exempt varchar(1), wip_vas varchar(1), consigned_type varchar(1))",
+					"CREATE TABLE location (warehouse_id varchar(30), id varchar(30), type varchar(1), customer_id varchar(30), vendor_id varchar(30), PRIMARY KEY (warehouse_id, id))",
+					"CREATE TABLE transit_time (from_warehouse_id varchar(30), to_warehouse_id varchar(30), days integer, PRIMARY KEY (from_warehouse_id, to_warehouse_id))",
+					"CREATE TABLE warehouse_wip_vas (warehouse_id varchar(30), part_id varchar(30), wip_vas_id varchar(30), unit_price numeric(20,8), PRIMARY KEY (warehouse_id, part_id, wip_vas_id))",
+					"CREATE TABLE region (id varchar(30) PRIMARY KEY)",
+					"CREATE TABLE country (id varchar(30) PRIMARY KEY)",
+					"INSERT INTO warehouse (id, site_id) VALUES ('W1', 'S1')",
+					"INSERT INTO service (id, description) VALUES ('PAINT', 'Painting')");
+				var settings = db.Settings();
+				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
+				try
+				{
+					var warehouse = new Bridevel.Vmfg.Inventory.Warehouse(settings.DatabaseName);
+					warehouse.Load("W1");
+					Assert.Equal("PAINT", warehouse.NewWarehouseWipVasRow("W1", "P1", "PAINT").ToString("WIP_VAS_ID"));
+					Assert.Equal("WipVasIDNotFound", Assert.Throws<UserException>(() => warehouse.NewWarehouseWipVasRow("W1", "P1", "NOPE")).MessageName);
+				}
+				finally
+				{
+					Dbms.Close(settings.DatabaseName);
+				}
+			}
+		}
 	}
 }

@@ -174,10 +174,10 @@ namespace Bridevel.Vmfg.Inventory
 				"VMFG", "VENDOR", "VENDOR_ID", "ID").
 				NotFoundErrorMessageName = "VendorNotFound";
 
-			// Each service ID on a child row must match a WIP_VAS_ID already in WAREHOUSE_WIP_VAS,
-			// or WipVasIDNotFound is raised.
+			// Each service ID on a child row must match the ID of a service in SERVICE, or
+			// WipVasIDNotFound is raised.
 			warehouseWipVasTable.AddRelatedTable("WH_WIP_VAS", 
-				"VMFG", "WAREHOUSE_WIP_VAS", "WIP_VAS_ID", "WIP_VAS_ID").
+				"VMFG", "SERVICE", "WIP_VAS_ID", "ID").
 				NotFoundErrorMessageName = "WipVasIDNotFound";
 
 			// Each warehouse reference to site, region, country, customer, vendor and label format
