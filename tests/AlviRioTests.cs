@@ -451,5 +451,53 @@ namespace Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void AWorkOrderReceiptIsDistributedToTheDemandLinksItSupplies()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"CREATE TABLE demand_supply_link (id integer PRIMARY KEY, supply_type varchar(2), supply_base_id varchar(30), supply_lot_id varchar(3), supply_split_id varchar(3), supply_sub_id varchar(3), supply_part_id varchar(30), supply_mode varchar(1), demand_type varchar(2), demand_base_id varchar(30), demand_lot_id varchar(3), demand_split_id varchar(3), demand_sub_id varchar(3), demand_seq_no integer, demand_no integer, demand_part_id varchar(30), allocated_qty numeric(20,8), received_qty numeric(20,8), issued_qty numeric(20,8))",
+					"CREATE TABLE requirement (workorder_type varchar(1), workorder_base_id varchar(30), workorder_lot_id varchar(3), workorder_split_id varchar(3), workorder_sub_id varchar(3), operation_seq_no integer, piece_no integer, required_date timestamp, warehouse_id varchar(30), length numeric(20,8), width numeric(20,8), height numeric(20,8), calc_qty numeric(20,8), issued_qty numeric(20,8), allocated_qty numeric(20,8), fulfilled_qty numeric(20,8), part_id varchar(30), status varchar(1))",
+					"CREATE TABLE operation (workorder_type varchar(1), workorder_base_id varchar(30), workorder_lot_id varchar(3), workorder_split_id varchar(3), workorder_sub_id varchar(3), sequence_no integer, sched_finish_date timestamp, calc_end_qty numeric(20,8), completed_qty numeric(20,8), allocated_qty numeric(20,8), fulfilled_qty numeric(20,8), service_part_id varchar(30), status varchar(1))",
+					"CREATE TABLE customer_order (id varchar(30) PRIMARY KEY, desired_ship_date timestamp)",
+					"CREATE TABLE cust_order_line (cust_order_id varchar(30), line_no integer, desired_ship_date timestamp, order_qty numeric(20,8), total_shipped_qty numeric(20,8), allocated_qty numeric(20,8), fulfilled_qty numeric(20,8), line_status varchar(1), part_id varchar(30))",
+					"CREATE TABLE cust_line_del (cust_order_id varchar(30), cust_order_line_no integer, del_sched_line_no integer, desired_ship_date timestamp, order_qty numeric(20,8), shipped_qty numeric(20,8), allocated_qty numeric(20,8), fulfilled_qty numeric(20,8))",
+					"CREATE TABLE ibt (id varchar(30) PRIMARY KEY, desired_recv_date timestamp)",
+					"CREATE TABLE ibt_line (ibt_id varchar(30), line_no integer, order_qty numeric(20,8), received_qty numeric(20,8), dem_allocated_qty numeric(20,8), dem_fulfilled_qty numeric(20,8), line_status varchar(1), part_id varchar(30))",
+					"ALTER TABLE part_warehouse ADD available_qty numeric(20,8), ADD committed_co numeric(20,8), ADD committed_ibt numeric(20,8), ADD committed_req numeric(20,8)",
+					"CREATE TABLE inv_receipt_dist (inv_trans_id integer, demand_supply_id integer, qty numeric(20,8))",
+					"INSERT INTO requirement (workorder_type, workorder_base_id, workorder_lot_id, workorder_split_id, workorder_sub_id, operation_seq_no, piece_no, required_date, part_id, status) VALUES ('W', 'WO2', '1', '0', '0', 10, 1, '2026-02-01', 'P1', 'R')",
+					"INSERT INTO demand_supply_link VALUES (5, 'WO', 'WO1', '1', '0', '0', 'P1', 'A', 'RQ', 'WO2', '1', '0', '0', 10, 1, 'P1', 6, 0, 0)");
+				var settings = db.Settings();
+				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
+				try
+				{
+					var transaction = new Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction();
+					SetErpField(transaction, "databaseInstanceName", settings.DatabaseName);
+					var links = new Bridevel.Vmfg.Shared._DemandSupplyLink(settings.DatabaseName);
+					links.Prepare();
+					SetErpField(transaction, "dsl", links);
+					Updater receiptDist = Dbms.Updater(settings.DatabaseName, "VMFG", "INV_RECEIPT_DIST");
+					receiptDist.Prepare("insert into INV_RECEIPT_DIST (INV_TRANS_ID,DEMAND_SUPPLY_ID, QTY)");
+					SetErpField(transaction, "updaterInvReceiptDist", receiptDist);
+
+					DataTable inventory = new DataTable("_INVENTORY");
+					foreach (string column in new[] { "WORKORDER_BASE_ID", "WORKORDER_LOT_ID", "WORKORDER_SPLIT_ID", "WORKORDER_SUB_ID" })
+						inventory.Columns.Add(new DataColumn(column, typeof(string)));
+					inventory.Columns.Add(new DataColumn("QTY", typeof(decimal)));
+					inventory.Columns.Add(new DataColumn("TRANSACTION_ID", typeof(int)));
+					inventory.Rows.Add("WO1", "1", "0", "0", 4m, 77);
+
+					typeof(Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction).GetMethod("UpdateDemandSupplyLinkReceipt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transaction, new object[] { inventory.Rows[0] });
+					Assert.Equal("77 5 4", string.Join(" ", Assert.Single(db.Rows("SELECT inv_trans_id, demand_supply_id, qty::int FROM inv_receipt_dist"))));
+				}
+				finally
+				{
+					Dbms.Close(settings.DatabaseName);
+				}
+			}
+		}
 	}
 }

@@ -2565,7 +2565,7 @@ public class InventoryTransactionDataTransaction : DataTransaction
 		foreach (DataRow supplyLinkRow in table.Select("ALLOCATED_QTY > RECEIVED_QTY",
 				"DEMAND_REQUIRED_DATE, DSL_ID"))
 		{
-			dslID = supplyLinkRow.ToInt32("ID");
+			dslID = supplyLinkRow.ToInt32("DSL_ID");
 			demandType = supplyLinkRow.ToString("DEMAND_TYPE");
 			demandBaseID = supplyLinkRow.ToString("DEMAND_BASE_ID");
 			demandLotID = supplyLinkRow.ToString("DEMAND_LOT_ID");
