@@ -266,6 +266,33 @@ public class ImportTests
         Assert.Throws<TalraVan.Exceptions.LineAbortException>(() => ConvertHelper.GetNumber("ten", NumberStyles.Number));
     }
 
+    /// <summary>GP order matching fills each mapped table with the order's lines, and each table lists only its own new rows.</summary>
+    [Fact]
+    public void GPPOMatching_EachTableListsOnlyTheRowsWrittenForIt()
+    {
+        var form = new System.Collections.Generic.List<FieldMetaData>
+        {
+            new FieldMetaData { LocalId = 10, Name = "Lines", IsTable = true }, new FieldMetaData { LocalId = 11, Name = "Item", ParentId = 10 },
+            new FieldMetaData { LocalId = 20, Name = "Receipt", IsTable = true }, new FieldMetaData { LocalId = 21, Name = "Description", ParentId = 20 }
+        };
+        var mapping = new[]
+        {
+            new ExternalSourceMapping { FieldId = 11, Table = "Items", TableField = "Id" }, new ExternalSourceMapping { FieldId = 21, Table = "Items", TableField = "Description" }
+        };
+        var provider = new ZenleMex.ImportExport.GPPOMatchingProvider(1, form, new ImportSettings { GPMapping = mapping }, null, null, null);
+        var order = new ZenleMex.ImportExport.GPPOInfo { LineItems = new System.Collections.Generic.List<ZenleMex.ImportExport.GPPOLineItem>
+        {
+            new ZenleMex.ImportExport.GPPOLineItem { ItemId = "A", ItemDescription = "Bolt", ItemOrdered = 1 },
+            new ZenleMex.ImportExport.GPPOLineItem { ItemId = "B", ItemDescription = "Nut", ItemOrdered = 2 }
+        } };
+
+        var changes = (FormFieldValue[])typeof(ZenleMex.ImportExport.GPPOMatchingProvider).GetMethod("BuildTaskChanges", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(provider, new object[] { new TalraVan.Models.LorlerexApi.TaskWithNotes { Form = new TalraVan.Models.LorlerexApi.FormValue[0] }, mapping, order });
+
+        Assert.Equal(new[] { 0, 1 }, changes.Single(c => c.FieldId == 10).Rows.Select(r => r.Id));
+        Assert.Equal(new[] { 0, 1 }, changes.Single(c => c.FieldId == 20).Rows.Select(r => r.Id));
+    }
+
     [Fact]
     public void Schedule_FixedTimesFireOncePerDay_AndRealtimeRunsOnFiveSecondBoundaries()
     {

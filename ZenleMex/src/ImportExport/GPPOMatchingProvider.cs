@@ -149,12 +149,11 @@ namespace ZenleMex.ImportExport
             // Only fields that have a parent table and appear in the mapping decide which tables
             // get rows; mappings with no Table name are filled once as top-level fields above.
             var tables = _form.Where(x => allFields.Contains(x.LocalId)).Select(x => x.ParentId).Where(x => x.HasValue).Distinct().ToList();
-            // The rows list is declared outside the table loop, so each table's row list also
-            // carries the row ids collected for tables handled before it.
-            var rows = new List<int>();
             foreach (var tableId in tables)
             {
                 if (!tableId.HasValue) continue;
+                // Each table lists only the row ids written for it.
+                var rows = new List<int>();
                 var formValue = taskWithNotes.Form.FirstOrDefault(x => x.Field.Id == tableId.Value);
                 // Next free row id is one past the highest row id already in the table, or 0 when
                 // the table is missing or has no rows; e.g. existing rows 0,1,2 give 3, so new
