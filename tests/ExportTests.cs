@@ -277,6 +277,30 @@ public class ExportTests
         }
     }
 
+    /// <summary>A timesheet export with no saved mapping maps the form's fields by the timesheet fields of its format, and keeps that mapping.</summary>
+    [Fact]
+    public async Task TimesheetExport_WithoutASavedMapping_MapsByTheTimesheetFields()
+    {
+        var form = new[] { new FieldMetaData { LocalId = 1, Name = "Note", Code = "Note" }, new FieldMetaData { LocalId = 2, Name = "Invoice Date", Code = "Invoice Date" } };
+        var settings = new ExportSettings { Name = "Timesheets", TimesheetFormat = 1 };
+        var task = new TaskWithNotes { Id = 1, Form = new[] { new FormValue { Field = new FormField { Id = 1, Type = FormFieldType.Text }, Text = "on site" } } };
+
+        // the single-activity fields have no code for the date, so the task still needs a mapping for it
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new TimesheetProbe(form, settings).Export(task));
+        Assert.Equal(new[] { "|Note|1" }, settings.QBMapping.Select(m => $"{m.Table}|{m.TableField}|{m.FieldId}"));
+    }
+
+    /// <summary>Builds the timesheets of one task the way the QuickBooks timesheet export does.</summary>
+    private sealed class TimesheetProbe : QBTimesheetExportProvider
+    {
+        public TimesheetProbe(IReadOnlyCollection<FieldMetaData> form, ExportSettings settings)
+            : base(ExportTests.FormId, form, settings, null, null, new WorkerLogger(), false, null)
+        {
+        }
+
+        public Task<bool> Export(TaskWithNotes task) => ExportTaskAsync(task);
+    }
+
     /// <summary>Reads one mapped value the way the CSV export does.</summary>
     private sealed class ValueProbe : CsvExportProvider
     {

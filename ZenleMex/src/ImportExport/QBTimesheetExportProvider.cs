@@ -58,9 +58,10 @@ namespace ZenleMex.ImportExport
                     Logger.Log($"Export task #{request.TaskId} using '{request.FileName}' company file.");
             }
 
-            // With no saved mapping, one is built from the form fields and stored on the settings,
-            // so later tasks reuse it.
-            if (Settings.QBMapping == null) Settings.QBMapping = BaseSettings.BuildMappingForFormFields(Form, QBFields.Bill_Fields);
+            // With no saved mapping, one is built from the form fields with the timesheet fields of
+            // the format and stored on the settings, so later tasks reuse it.
+            if (Settings.QBMapping == null) Settings.QBMapping = BaseSettings.BuildMappingForFormFields(Form,
+                Settings.TimesheetFormat == 1 ? QBFields.Timesheet_SingleActivity_Fields : QBFields.Timesheet_Weekly_Fields);
             request.ExportType = QBExportType.QBExportTimesheet;
             request.Timesheets = CreateTimesheets(Form, task, parentDic, Settings.QBMapping, Settings.TimesheetFormat);
 
