@@ -364,6 +364,25 @@ namespace Tests
         }
 
         [Fact]
+        public void A_queued_role_change_finds_its_role_past_the_first_page_of_roles()
+        {
+            var tag = Tag;
+            var api = new ZenleMex.Api.ApiCommunicator(null, new Settings { Server = _fx.Cloud.BaseUrl, Login = "sync@lorlerex.test", SecretKey = "key" });
+            Assert.True(api.CreateOrgRolesAsync(Enumerable.Range(0, 101).Select(i => new ZenleMex.Api.Requests.OrgRoleCreate { Name = $"Page {i} {tag}", ExternalId = $"page{i}-{tag}" }).ToArray()).Result.IsSuccessResponse);
+
+            _fx.Wcf.StartADRolesIntegration(new ADRolesIntegrationInfo { LdapPath = $"{Ldap}/{_ou}" }, new SyncOrgRolesParam
+            {
+                SyncRoles = new[] { new SyncOrgRoleInfo { SyncAction = SyncOrgRoleAction.Change, Role = new OrgRole { Name = "Last page " + tag, ExternalId = "page100-" + tag } } }
+            });
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (_fx.Wcf.GetOrgRolesAsync().Roles.Single(r => r.ExternalId == "page100-" + tag).Name != "Last page " + tag)
+            {
+                Assert.True(DateTime.UtcNow < until, "role was not renamed");
+                Thread.Sleep(200);
+            }
+        }
+
+        [Fact]
         public void Cancel_stops_a_running_user_import_and_the_sync_switch_is_kept()
         {
             var info = StoreSettings();

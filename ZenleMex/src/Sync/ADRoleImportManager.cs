@@ -85,10 +85,15 @@ namespace ZenleMex.Sync
 				// At most one role is updated per pass.
 				if (info.UpdateQueue.TryDequeue(out var item))
 				{
-					// Only the first page of up to 100 roles is searched. A match is by external
-					// id or by name.
-					var orgRoles = await _api.GetOrgRolesAsync(1, 100);
-					var role = orgRoles.Roles.FirstOrDefault(m => m.ExternalId == item.Role.ExternalId || m.Name == item.Role.Name);
+					// Roles are searched page by page, 100 at a time, until a match or a short
+					// page. A match is by external id or by name.
+					ZenleMex.Api.Requests.OrgRole role = null;
+					for (int page = 1, count = 100; role == null && count == 100; page++)
+					{
+						var orgRoles = await _api.GetOrgRolesAsync(page, 100);
+						role = orgRoles.Roles.FirstOrDefault(m => m.ExternalId == item.Role.ExternalId || m.Name == item.Role.Name);
+						count = orgRoles.Roles.Length;
+					}
 					if (role != null)
 					{
 						var updateRoleResp = await _api.UpdateOrgRoleAsync(new OrgRoleUpdate

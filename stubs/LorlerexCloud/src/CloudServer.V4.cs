@@ -8,7 +8,7 @@ namespace LorlerexCloud
 {
     public sealed partial class CloudServer
     {
-        private Reply RouteV4(string method, string[] p, byte[] body, JObject user)
+        private Reply RouteV4(string method, string[] p, System.Net.HttpListenerRequest request, byte[] body, JObject user)
         {
             var n = p.Length;
             if (n == 2 && p[0] == "tasks" && method == "GET")
@@ -24,7 +24,12 @@ namespace LorlerexCloud
             if (n == 3 && p[0] == "forms" && p[2] == "register")
                 return Register(int.Parse(p[1]), ParseBody(body));
             if (n == 1 && p[0] == "roles" && method == "GET")
-                return Json(new JObject { ["roles"] = new JArray(_roles.Values) });
+            {
+                // Pages of "limit" roles when the caller asks for them, else all roles.
+                var limit = int.Parse(request.QueryString["limit"] ?? _roles.Count.ToString());
+                var skip = (int.Parse(request.QueryString["page"] ?? "1") - 1) * limit;
+                return Json(new JObject { ["roles"] = new JArray(_roles.Values.Skip(skip).Take(limit)) });
+            }
             if (n == 2 && p[0] == "roles" && p[1] == "bulk")
                 return CreateRoles(ParseBody(body));
             if (n == 2 && p[0] == "roles" && (method == "PUT" || method == "POST"))

@@ -143,7 +143,7 @@ namespace LorlerexCloud
             if (parts[0] == "restapi")
                 return RouteV3(method, parts.Skip(1).ToArray(), request, body, user);
             if (parts[0] == "v4")
-                return RouteV4(method, parts.Skip(1).ToArray(), body, user);
+                return RouteV4(method, parts.Skip(1).ToArray(), request, body, user);
             if (parts[0] == "files" && parts.Length == 2 && method == "GET")
                 return DownloadFile(parts[1]);
             return V4Error("not_found", $"No route for {method} /{path}.", 404);
