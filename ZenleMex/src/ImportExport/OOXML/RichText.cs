@@ -78,8 +78,9 @@ namespace ZenleMex.ImportExport.OOXML
 			}
 
 			st.Append("</rPr>");
-			// Text is inserted as stored. RichTextCollection.Add stores it already escaped.
-			st.AppendFormat("<t>{0}</t>", Text);
+			// RichTextCollection.Add only drops characters XML cannot hold, so the text is escaped
+			// here as markup.
+			st.AppendFormat("<t>{0}</t>", System.Security.SecurityElement.Escape(Text));
 			st.Append("</r>");
 			return st.ToString();
 		}
