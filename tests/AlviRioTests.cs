@@ -367,6 +367,21 @@ namespace Tests
 			throw new MissingFieldException(target.GetType().Name, name);
 		}
 
+		/// <summary>Opens the test database as the ORACLE instance of its name, runs the test on it and closes it.</summary>
+		static void OnVmfgInstance(InfVDatabase db, Action<string> test)
+		{
+			var settings = db.Settings();
+			Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
+			try
+			{
+				test(settings.DatabaseName);
+			}
+			finally
+			{
+				Dbms.Close(settings.DatabaseName);
+			}
+		}
+
 		/// <summary>The receipt check of an inventory transaction, with its work order and engineering change queries on a test database.</summary>
 		[Fact]
 		public void AReceiptIsNotRefusedForAPendingEngineeringChangeThatLocksNothing()
@@ -380,12 +395,10 @@ namespace Tests
 					"INSERT INTO work_order (type, base_id, lot_id, split_id, sub_id, part_id, desired_qty, received_qty, warehouse_id) VALUES ('W', 'WO1', '1', '0', '0', 'P1', 10, 0, 'MAIN')",
 					"INSERT INTO ecn VALUES ('E1', 'W', 'WO1', '1', '0', '0', 'P')",
 					"INSERT INTO ecn_detail VALUES ('E1', '0', 10, 1, 'N')");
-				var settings = db.Settings();
-				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
-				try
+				OnVmfgInstance(db, instance =>
 				{
 					var transaction = new Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction();
-					SetErpField(transaction, "databaseInstanceName", settings.DatabaseName);
+					SetErpField(transaction, "databaseInstanceName", instance);
 					SetErpField(transaction, "workDataSet", new DataSet());
 					Query workOrder = transaction.NewQuery(), ecn = transaction.NewQuery(), ecnDetail = transaction.NewQuery();
 					workOrder.Prepare("select PART_ID, DESIRED_QTY, RECEIVED_QTY, WAREHOUSE_ID from VMFG.WORK_ORDER where TYPE = 'W' and BASE_ID = ? and LOT_ID = ? and SPLIT_ID = ? and SUB_ID = '0'");
@@ -414,11 +427,7 @@ namespace Tests
 					typeof(Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction).GetMethod("ValidateReceipt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transaction, new object[] { receipt });
 					Assert.Equal("P1", receipt.ToString("PART_ID"));
 					Assert.Equal("MAIN", receipt.ToString("TO_WAREHOUSE_ID"));
-				}
-				finally
-				{
-					Dbms.Close(settings.DatabaseName);
-				}
+				});
 			}
 		}
 
@@ -436,19 +445,13 @@ namespace Tests
 					"CREATE TABLE country (id varchar(30) PRIMARY KEY)",
 					"INSERT INTO warehouse (id, site_id) VALUES ('W1', 'S1')",
 					"INSERT INTO service (id, description) VALUES ('PAINT', 'Painting')");
-				var settings = db.Settings();
-				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
-				try
+				OnVmfgInstance(db, instance =>
 				{
-					var warehouse = new Bridevel.Vmfg.Inventory.Warehouse(settings.DatabaseName);
+					var warehouse = new Bridevel.Vmfg.Inventory.Warehouse(instance);
 					warehouse.Load("W1");
 					Assert.Equal("PAINT", warehouse.NewWarehouseWipVasRow("W1", "P1", "PAINT").ToString("WIP_VAS_ID"));
 					Assert.Equal("WipVasIDNotFound", Assert.Throws<UserException>(() => warehouse.NewWarehouseWipVasRow("W1", "P1", "NOPE")).MessageName);
-				}
-				finally
-				{
-					Dbms.Close(settings.DatabaseName);
-				}
+				});
 			}
 		}
 
@@ -470,16 +473,14 @@ namespace Tests
 					"CREATE TABLE inv_receipt_dist (inv_trans_id integer, demand_supply_id integer, qty numeric(20,8))",
 					"INSERT INTO requirement (workorder_type, workorder_base_id, workorder_lot_id, workorder_split_id, workorder_sub_id, operation_seq_no, piece_no, required_date, part_id, status) VALUES ('W', 'WO2', '1', '0', '0', 10, 1, '2026-02-01', 'P1', 'R')",
 					"INSERT INTO demand_supply_link VALUES (5, 'WO', 'WO1', '1', '0', '0', 'P1', 'A', 'RQ', 'WO2', '1', '0', '0', 10, 1, 'P1', 6, 0, 0)");
-				var settings = db.Settings();
-				Dbms.OpenDirect(settings.DatabaseName, "ORACLE", "", settings.Server + "/" + settings.DatabaseName, settings.OwnerUser, settings.OwnerPassword);
-				try
+				OnVmfgInstance(db, instance =>
 				{
 					var transaction = new Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction();
-					SetErpField(transaction, "databaseInstanceName", settings.DatabaseName);
-					var links = new Bridevel.Vmfg.Shared._DemandSupplyLink(settings.DatabaseName);
+					SetErpField(transaction, "databaseInstanceName", instance);
+					var links = new Bridevel.Vmfg.Shared._DemandSupplyLink(instance);
 					links.Prepare();
 					SetErpField(transaction, "dsl", links);
-					Updater receiptDist = Dbms.Updater(settings.DatabaseName, "VMFG", "INV_RECEIPT_DIST");
+					Updater receiptDist = Dbms.Updater(instance, "VMFG", "INV_RECEIPT_DIST");
 					receiptDist.Prepare("insert into INV_RECEIPT_DIST (INV_TRANS_ID,DEMAND_SUPPLY_ID, QTY)");
 					SetErpField(transaction, "updaterInvReceiptDist", receiptDist);
 
@@ -492,11 +493,7 @@ namespace Tests
 
 					typeof(Bridevel.Vmfg.Inventory.InventoryTransactionDataTransaction).GetMethod("UpdateDemandSupplyLinkReceipt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transaction, new object[] { inventory.Rows[0] });
 					Assert.Equal("77 5 4", string.Join(" ", Assert.Single(db.Rows("SELECT inv_trans_id, demand_supply_id, qty::int FROM inv_receipt_dist"))));
-				}
-				finally
-				{
-					Dbms.Close(settings.DatabaseName);
-				}
+				});
 			}
 		}
 	}

@@ -2,13 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Newtonsoft.Json.Linq;
 
 namespace LorlerexCloud
 {
     public sealed partial class CloudServer
     {
-        private Reply RouteV4(string method, string[] p, System.Net.HttpListenerRequest request, byte[] body, JObject user)
+        private Reply RouteV4(string method, string[] p, HttpListenerRequest request, byte[] body, JObject user)
         {
             var n = p.Length;
             if (n == 2 && p[0] == "tasks" && method == "GET")
