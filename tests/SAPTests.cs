@@ -210,6 +210,11 @@ namespace Tests
 				Assert.True(helper.Connector.GetPaymentStatus(Settings(), posted.DocumentNumber, "1000").IsDocumentFound);
 
 				Assert.Contains("Duplicate document found #1900000001", helper.Connector.PostInvoice(Settings(), invoice, false).ErrorMessage);
+				// the library's own duplicate check reports it too
+				var sap = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(SAPTests).Assembly.Location), "SAPConnector.dll"));
+				var service = Activator.CreateInstance(sap.GetType("SAPConnector.SAPSharedProviderService", true));
+				var checkedInvoice = (SAP_PostInvoiceResult)service.GetType().GetMethod("InvoiceDuplicateCheck").Invoke(service, new object[] { Settings(), invoice });
+				Assert.Contains("Duplicate document found #1900000001", checkedInvoice.ErrorMessage);
 			}
 		}
 

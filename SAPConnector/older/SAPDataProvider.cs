@@ -1229,7 +1229,7 @@ namespace SAPConnector {
 
         /// <summary>
         /// Runs both duplicate checks on their own. Every failure, including "Duplicate document
-        /// found", is written to the console and swallowed, so callers see no error.
+        /// found", is written to the console and raised to the caller.
         /// </summary>
         public void CheckInvoiceDeduplication(SAPInvoice invoice) {
             if (invoice == null) {
@@ -1248,6 +1248,7 @@ namespace SAPConnector {
                 }
             } catch (Exception ex) {
                 Console.WriteLine("Caught exception:\r\n" + ex.Message);
+                throw;
             }
         }
 

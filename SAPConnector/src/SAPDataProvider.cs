@@ -1338,9 +1338,10 @@ namespace SAPConnector
             }
             catch (Exception ex)
             {
-                // Any failure, including a duplicate found, is only written to the console.
-                // Callers cannot tell from this method whether a duplicate exists.
+                // Any failure, including a duplicate found, is written to the console and raised
+                // to the caller.
                 Console.WriteLine("Caught exception:\r\n" + ex.Message);
+                throw;
             }
         }
         public PostInvoiceResult PostInvoice_KRKG(SAPInvoice invoice, bool requestLogging)
