@@ -496,5 +496,43 @@ namespace Tests
 				});
 			}
 		}
+
+		[Fact]
+		public void AnIbtShipmentDistributesToEachSupplyLinkItsAssignedQuantity()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"ALTER TABLE work_order ADD sched_finish_date timestamp, ADD desired_want_date timestamp, ADD part_id varchar(30), ADD desired_qty numeric(20,8), ADD received_qty numeric(20,8), ADD allocated_qty numeric(20,8), ADD fulfilled_qty numeric(20,8)",
+					"CREATE TABLE co_product (workorder_type varchar(1), workorder_base_id varchar(30), workorder_lot_id varchar(3), workorder_split_id varchar(3), workorder_sub_id varchar(3), part_id varchar(30), desired_qty numeric(20,8), received_qty numeric(20,8), allocated_qty numeric(20,8), fulfilled_qty numeric(20,8), line_status varchar(1))",
+					"ALTER TABLE purc_order_line ADD desired_recv_date timestamp, ADD allocated_qty numeric(20,8), ADD fulfilled_qty numeric(20,8)",
+					"ALTER TABLE purc_line_del ADD desired_recv_date timestamp, ADD order_qty numeric(20,8), ADD received_qty numeric(20,8), ADD allocated_qty numeric(20,8), ADD fulfilled_qty numeric(20,8)",
+					"CREATE TABLE ibt (id varchar(30) PRIMARY KEY, from_whse_id varchar(30), desired_recv_date timestamp)",
+					"CREATE TABLE ibt_line (ibt_id varchar(30), line_no integer, part_id varchar(30), order_qty numeric(20,8), received_qty numeric(20,8), sup_allocated_qty numeric(20,8), sup_fulfilled_qty numeric(20,8), line_status varchar(1))",
+					"ALTER TABLE part_warehouse ADD available_qty numeric(20,8), ADD committed_co numeric(20,8), ADD committed_req numeric(20,8), ADD committed_ibt numeric(20,8)",
+					"CREATE TABLE demand_supply_link (id integer PRIMARY KEY, supply_type varchar(2), supply_base_id varchar(30), supply_lot_id varchar(3), supply_split_id varchar(3), supply_sub_id varchar(3), supply_seq_no integer, supply_no integer, supply_part_id varchar(30), demand_type varchar(2), demand_base_id varchar(30), demand_seq_no integer, allocated_qty numeric(20,8), received_qty numeric(20,8), issued_qty numeric(20,8))",
+					"CREATE TABLE inv_trans_dist (in_trans_id integer, out_trans_id integer, dist_qty numeric(20,8), demand_supply_id integer)",
+					"INSERT INTO part_warehouse (part_id, warehouse_id, available_qty) VALUES ('P1', 'W1', 5)",
+					"INSERT INTO demand_supply_link (id, supply_type, supply_base_id, supply_part_id, demand_type, demand_base_id, demand_seq_no, allocated_qty, received_qty, issued_qty) VALUES (7, 'I', 'W1', 'P1', 'WH', 'T1', 1, 5, 5, 0)");
+				OnVmfgInstance(db, instance =>
+				{
+					var transaction = new Bridevel.Vmfg.Inventory.IbtShipmentDataTransaction();
+					SetErpField(transaction, "databaseInstanceName", instance);
+					SetErpField(transaction, "inTransID", 21);
+					SetErpField(transaction, "outTransID", 20);
+
+					// One row serves as both the shipment line (IBT_LINE_NO, STOCK_QTY) and its IBT line (LINE_NO).
+					DataTable line = new DataTable("IBT_SHIPMENT_LINE");
+					line.Columns.Add(new DataColumn("IBT_ID", typeof(string)));
+					line.Columns.Add(new DataColumn("IBT_LINE_NO", typeof(int)));
+					line.Columns.Add(new DataColumn("LINE_NO", typeof(int)));
+					line.Columns.Add(new DataColumn("STOCK_QTY", typeof(decimal)));
+					line.Rows.Add("T1", 1, 1, 3m);
+
+					typeof(Bridevel.Vmfg.Inventory.IbtShipmentDataTransaction).GetMethod("DoDemandSupplyLink", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transaction, new object[] { line.Rows[0], line.Rows[0] });
+					Assert.Equal("21 20 3 7", string.Join(" ", Assert.Single(db.Rows("SELECT in_trans_id, out_trans_id, dist_qty::int, demand_supply_id FROM inv_trans_dist"))));
+				});
+			}
+		}
 	}
 }

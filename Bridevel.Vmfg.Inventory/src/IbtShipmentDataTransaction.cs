@@ -784,11 +784,8 @@ namespace Bridevel.Vmfg.Inventory
 			this.dtSupplyLinks = GetSupplyLinks(shipperLineRow, "WH");
 			int lineNo = ibtLineRow.ToInt32("LINE_NO");
 
-			decimal entryNo = 0.0M;
-			string demandSupply = string.Empty;
 			// One INV_TRANS_DIST row is inserted for each supply link with positive received and
-			// assigned quantities. Its quantity and demand-supply fields always get 0 and an empty
-			// string.
+			// assigned quantities. It records the quantity assigned to that link and the link's ID.
 			foreach (DataRow supplyLinkRow in dtSupplyLinks.Select("ENTRY_NO = " + lineNo.ToString() + " and LINK_RECEIVED_QTY > 0 and ASSIGN_QTY > 0"))
 			{
 				Bridevel.Data.Updater updaterDist = NewUpdater("INV_TRANS_DIST");
@@ -796,8 +793,8 @@ namespace Bridevel.Vmfg.Inventory
 					+ "(IN_TRANS_ID, OUT_TRANS_ID, DIST_QTY, DEMAND_SUPPLY_ID)");
 				updaterDist.Parameters[0] = this.inTransID;
 				updaterDist.Parameters[1] = this.outTransID;
-				updaterDist.Parameters[2] = entryNo;
-				updaterDist.Parameters[3] = demandSupply;
+				updaterDist.Parameters[2] = supplyLinkRow["ASSIGN_QTY"];
+				updaterDist.Parameters[3] = supplyLinkRow["DSL_ID"];
 				updaterDist.Execute();
 				updaterDist.Dispose();
 			}
