@@ -534,5 +534,30 @@ namespace Tests
 				});
 			}
 		}
+
+		[Fact]
+		public void DeletingAnIbtTraceabilityRowKeepsTheSourcingLinksOfItsLine()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"CREATE TABLE demand_supply_link (id integer PRIMARY KEY, supply_type varchar(2), supply_base_id varchar(30), supply_seq_no integer, demand_type varchar(2), demand_base_id varchar(30), demand_seq_no integer)",
+					"INSERT INTO demand_supply_link VALUES (7, 'I', 'W1', null, 'WH', 'T1', 1)");
+				OnVmfgInstance(db, instance =>
+				{
+					var document = new Bridevel.Vmfg.Inventory.IbtDataDocument();
+					SetErpField(document, "databaseInstanceName", instance);
+					DataTable traceability = new DataTable("IBT_LINE_TRC_CTL");
+					traceability.Columns.Add(new DataColumn("IBT_ID", typeof(string)));
+					traceability.Columns.Add(new DataColumn("IBT_LINE_NO", typeof(int)));
+					traceability.Rows.Add("T1", 1);
+					traceability.AcceptChanges();
+					traceability.Rows[0].Delete();
+
+					typeof(Bridevel.Vmfg.Inventory.IbtDataDocument).GetMethod("OnSaveRow", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(document, new object[] { "IBT_LINE_TRC_CTL", traceability.Rows[0] });
+					Assert.Single(db.Rows("SELECT id FROM demand_supply_link"));
+				});
+			}
+		}
 	}
 }

@@ -354,10 +354,6 @@ namespace Bridevel.Vmfg.Inventory
                     {
                         FinalizeIbtLineTrcCtl(dataRow);
                     }
-                    else if (dataRow.IsDeleted)
-                    {
-                        DeleteIbtLine(dataRow);
-                    }
                     break;
                 case "IBT_BINARY":
                     if (dataRow.IsNewOrModified)
