@@ -559,5 +559,32 @@ namespace Tests
 				});
 			}
 		}
+
+		/// <summary>A currency profile save of an order in the system currency, which its entity tracks.</summary>
+		[Fact]
+		public void ACurrencyProfileRebuildsTheDetailOfAnOrderFromTheCurrenciesOfItsEntity()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"CREATE TABLE cust_order_curr (cust_order_id varchar(30), currency_id varchar(30), sell_rate numeric(20,8), buy_rate numeric(20,8), amount numeric(20,8))",
+					"CREATE TABLE currency_exchange (currency_id varchar(30), effective_date timestamp, sell_rate numeric(20,8), buy_rate numeric(20,8))",
+					"INSERT INTO currency_entity VALUES ('US', 'E1', 'Y')");
+				OnVmfgInstance(db, instance =>
+				{
+					var profile = new Bridevel.Vmfg.Shared._CurrencyProfile(instance);
+					profile.Prepare();
+					DataRow entry = profile.NewInputRow(1);
+					entry["DOCUMENT_TYPE"] = "CUSTOMER_ORDER";
+					entry["DOCUMENT_ID"] = "CO1";
+					entry["DOCUMENT_CURR_ID"] = "US";
+					entry["DOCUMENT_DATE"] = new DateTime(2026, 1, 10);
+					entry["DOCUMENT_AMOUNT"] = 100m;
+					entry["ENTITY_ID"] = "E1";
+					profile.Save();
+					Assert.Equal("US 100", string.Join(" ", Assert.Single(db.Rows("SELECT currency_id, amount::int FROM cust_order_curr WHERE cust_order_id = 'CO1'"))));
+				});
+			}
+		}
 	}
 }

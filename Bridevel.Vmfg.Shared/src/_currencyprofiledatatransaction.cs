@@ -211,7 +211,7 @@ namespace Bridevel.Vmfg.Shared
 					" select C.ID, CE.TRACKING_CURRENCY, C.I_CURR_DIGITS " +
 					" from VMFG.CURRENCY C " +
 					"inner join VMFG.CURRENCY_ENTITY CE on C.ID = CE.CURRENCY_ID and CE.ENTITY_ID = ? " +
-					"where TRACKING_CURRENCY = 'Y' or ID = ? or ID = ? order by ID");
+					"where CE.TRACKING_CURRENCY = 'Y' or ID = ? or ID = ? order by ID");
 			}
 			else
 				q1.Prepare(
