@@ -270,8 +270,8 @@ namespace Bridevel.Vmfg.Shared
 
 				// Delete existing data
 				Updater parmDelete = this.NewUpdater(tableName);
-				// The delete runs before rates are resolved, so an early return below leaves the
-				// document with no currency detail at all.
+				// The delete runs before rates are resolved; an entry whose currencies are not found
+				// fails the save below, which rolls the delete back.
 				string deleteCommand = "delete from " + tableName + whereClause;
 				parmDelete.Prepare(deleteCommand);
 				parmDelete.Parameters[0] = id;
@@ -306,11 +306,10 @@ namespace Bridevel.Vmfg.Shared
 				// Get number of rows for loop
 				int nbrRows = ds.Tables["CURRENCIES"].Rows.Count;
 				// Check for zero rows
-				if(nbrRows == 0) // Can't happen
+				if(nbrRows == 0) // e.g. the entity has no linked currencies
 				{
-					// This return ends processing for every remaining entry, not just the current
-					// one.
-					return;
+					// Fails the save, so the delete above is rolled back with it.
+					throw new UserException(this, "CurrencyNotFound", new object[] {docCurrencyID});
 				}
 				int loopItem = 0;
 
