@@ -143,6 +143,28 @@ namespace Tests
 		}
 
 		[Fact]
+		public void OpenDbAsRemoteOutsideAComPlusContextWorksAsTheDbUser()
+		{
+			string oracleHome = Environment.GetEnvironmentVariable("ORACLE_HOME");
+			string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RemoteOpenTest");
+			System.IO.Directory.CreateDirectory(folder);
+			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Database.config"), "<Configuration><InstanceGroup name=\"_default\"><Instance name=\"REMOTE_TEST\" provider=\"ORACLE\" driver=\"\" datasource=\"127.0.0.1/postgres\" user=\"postgres\" password=\"\" /></InstanceGroup></Configuration>");
+			Environment.SetEnvironmentVariable("ORACLE_HOME", System.IO.Path.GetTempPath());
+			Instance instance = new Instance("REMOTE_TEST", folder);
+			try
+			{
+				instance.OpenDbAsRemote();
+				Assert.Equal("postgres", instance.LocalUserID);
+			}
+			finally
+			{
+				instance.CloseDb();
+				Environment.SetEnvironmentVariable("ORACLE_HOME", oracleHome);
+				System.IO.Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
 		public void CatalogTypesBindAsMatchingParameterTypes()
 		{
 			Assert.Equal(System.Data.DbType.Int64, Domain.ToDbType(DataType.Bigint));

@@ -1633,7 +1633,7 @@ namespace Bridevel.Data
 					connection = new System.Data.OleDb.OleDbConnection(cnString);
 				}
 				connection.Open();
-				if (System.EnterpriseServices.ContextUtil.IsSecurityEnabled)
+				if (Instance.IsContextPresent && System.EnterpriseServices.ContextUtil.IsSecurityEnabled)
 				{
 					localUserID = System.EnterpriseServices.SecurityCallContext.CurrentCall.OriginalCaller.AccountName;
 				}
