@@ -216,6 +216,25 @@ public class ImportTests
     }
 
     [Fact]
+    public void CsvImport_WhoseFormCatalogTheCloudCannotGive_IsRetriedWithoutTouchingTasks()
+    {
+        var csv = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "import-catalog-" + Guid.NewGuid().ToString("N"))).FullName, "bills.csv");
+        File.WriteAllText(csv, "No;Amount;Due\nC-1;7;03/01/2024\n");
+        var seed = Seed();
+        ((JArray)seed["forms"].Single(f => (int)f["id"] == FormId)["fields"]).Add(JObject.Parse(@"{ ""LocalId"": 5, ""Name"": ""Vendor"", ""Code"": ""Vendor"", ""FieldType"": ""Catalog"", ""CatalogId"": 9999 }"));
+        using (var h = new ServiceHarness(seed))
+        {
+            var json = new JsonSettings { Id = "csv-catalog", Name = "CSV with catalog", Path = csv, Delimiter = ";",
+                ImportSettings = new JsonImportSettings { PkFields = new[] { "No" }, ImportRules = new[] { new JsonImportRule { ColumnMap = BillMap() } } } };
+
+            h.Service.StartImport(new ImportJob { FormId = FormId, Settings = json.GetImportSettings() });
+            Assert.True(ServiceHarness.WaitFor(() => Finished(h, "CSV with catalog", 1), 60));
+            Assert.Contains("Failed to load catalog 9999 from Lorlerex.", h.ServiceLog());
+            Assert.Empty(Bills(h));
+        }
+    }
+
+    [Fact]
     public void StartQueryInfo_OnASlowQuery_IsPolledWithCheckQueryInfoStatus_UntilItsColumnsCome()
     {
         var pg = Database(Pg, "import_slow");

@@ -553,13 +553,18 @@ namespace ZenleMex.ImportExport
                 CatalogDataResponse catalogResponse = null;
                 try
                 {
-                    // A failed catalog load is swallowed and stored as an empty catalog. Lookups
-                    // against it then find nothing.
                     catalogResponse = await Api.GetCatalogDataAsync(catalogField.First().CatalogId, null, 3);
                 }
                 catch (Exception)
                 {
                     // NOP
+                }
+
+                // A failed catalog load, like a failed contacts load, becomes a retry of the whole
+                // job rather than an empty catalog.
+                if (catalogResponse == null)
+                {
+                    throw new JobRetryException($"Failed to load catalog {catalogField.First().CatalogId} from Lorlerex.", (Exception)null);
                 }
 
                 var catalogItems = catalogResponse?.CatalogData?.Data ?? Array.Empty<CatalogItem>();
