@@ -286,6 +286,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CreateInvoice_KeepsTheGLAccountGivenOnAPurchaseOrderLine()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1)",
+					"INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0)",
+					"INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08')",
+					"INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)");
+				var linked = Invoice("PO-INV", 100m, ("5200", 100m));
+				linked.Items[0].PurchaseOrderID = "PO1";
+				linked.Items[0].PurchaseOrderLineNo = 1;
+				linked.Items[0].ReceiverID = "RC1";
+				linked.Items[0].ReceiverLineNo = 1;
+				Assert.Null(Call(c => c.CreateInvoice(linked, true, db.Settings())).ErrorMessage);
+				Assert.Equal("5200", db.Rows("SELECT gl_account_id FROM payable_line").Single()[0]);
+			}
+		}
+
+		[Fact]
 		public void TestSwitches_RunInOrderWithTheirFixedSettings_UntilOneThrows()
 		{
 			// The switches use fixed SQL Server settings (database SAMPLEDB), which cannot be reached here: each job reports

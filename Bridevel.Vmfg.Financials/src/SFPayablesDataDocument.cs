@@ -1022,9 +1022,9 @@ namespace Bridevel.Vmfg.Financials
                         siteID = payableRow.ToString("SITE_ID");
                     }
                     
-                    // When no PO GL account is set, the PO_ACCRUAL interface account is put into
-                    // GL_ACCOUNT_ID, not into PO_GL_ACCOUNT_ID.
-                    if (dataRow.IsNull("PO_GL_ACCOUNT_ID"))
+                    // A line with no GL account gets the PO_ACCRUAL interface account; a GL
+                    // account given on the line is kept.
+                    if (dataRow.IsNull("GL_ACCOUNT_ID"))
                     {
                         query.Prepare(@" select AI.GL_ACCOUNT_ID, A.DESCRIPTION " +
                             @" from VMFG.GL_INTERFACE AS I, VMFG.GL_INTERFACE_ACCT AS AI, VMFG.ACCOUNT AS A " +
