@@ -612,5 +612,38 @@ namespace Tests
 				});
 			}
 		}
+
+		[Fact]
+		public void AForeignPayableForReportingIsRefusedWithoutARateOnOrBeforeItsInvoiceDate()
+		{
+			using (var db = new InfVDatabase())
+			{
+				db.Run("SET ROLE " + InfVDatabase.Owner,
+					"CREATE TABLE currency_exchange (currency_id varchar(30), entity_id varchar(30), effective_date timestamp, buy_rate numeric(20,8), sell_rate numeric(20,8))",
+					"INSERT INTO currency_exchange VALUES ('EUR', 'E1', '2026-03-01', 1.1, 1.1)");
+				OnVmfgInstance(db, instance =>
+				{
+					Type type = typeof(SFPayables).Assembly.GetType("Bridevel.Vmfg.Financials.VrPayableDataDocument");
+					var document = (DataDocument)Activator.CreateInstance(type);
+					SetErpField(document, "databaseInstanceName", instance);
+					var applGlobal = new Bridevel.Vmfg.Shared.ApplGlobal(instance);
+					applGlobal.Load();
+					SetErpField(document, "applGlobal", applGlobal);
+					Query rates = document.NewQuery();
+					rates.Prepare("select SELL_RATE from VMFG.CURRENCY_EXCHANGE where CURRENCY_ID = ? and EFFECTIVE_DATE <= ? and ENTITY_ID = ? order by EFFECTIVE_DATE DESC");
+					SetErpField(document, "convToSysCurrQuery", rates);
+
+					DataTable header = new DataTable("VR_PAYABLE_HDR");
+					header.Columns.Add(new DataColumn("CURRENCY_ID", typeof(string)));
+					header.Columns.Add(new DataColumn("INVOICE_DATE", typeof(DateTime)));
+					header.Columns.Add(new DataColumn("ENTITY_ID", typeof(string)));
+					header.Columns.Add(new DataColumn("SELL_RATE", typeof(decimal)));
+					header.Rows.Add("EUR", new DateTime(2026, 2, 1), "E1", 1m);
+
+					var error = Assert.Throws<TargetInvocationException>(() => type.GetMethod("LookupSellRate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(document, new object[] { header.Rows[0] }));
+					Assert.Equal("VrPayable_ExchangeRateNotFound", Assert.IsType<UserException>(error.InnerException).MessageName);
+				});
+			}
+		}
 	}
 }

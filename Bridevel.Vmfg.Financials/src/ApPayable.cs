@@ -418,6 +418,8 @@ namespace Bridevel.Vmfg.Financials
 			
 				if (convToSysCurrQuery.Read())
 					dataRow["SELL_RATE"] = convToSysCurrQuery.ToDecimal("SELL_RATE");
+				else
+					throw new BridevelDataLogic.UserException(this, "VrPayable_ExchangeRateNotFound", currencyID, dt.ToShortDateString());
 			}
 			finally
 			{
