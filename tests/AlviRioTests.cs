@@ -613,8 +613,10 @@ namespace Tests
 			}
 		}
 
-		[Fact]
-		public void AForeignPayableForReportingIsRefusedWithoutARateOnOrBeforeItsInvoiceDate()
+		[Theory]
+		[InlineData("VrPayable")]
+		[InlineData("VrReceivable")]
+		public void AForeignInvoiceForReportingIsRefusedWithoutARateOnOrBeforeItsInvoiceDate(string document)
 		{
 			using (var db = new InfVDatabase())
 			{
@@ -623,15 +625,15 @@ namespace Tests
 					"INSERT INTO currency_exchange VALUES ('EUR', 'E1', '2026-03-01', 1.1, 1.1)");
 				OnVmfgInstance(db, instance =>
 				{
-					Type type = typeof(SFPayables).Assembly.GetType("Bridevel.Vmfg.Financials.VrPayableDataDocument");
-					var document = (DataDocument)Activator.CreateInstance(type);
-					SetErpField(document, "databaseInstanceName", instance);
+					Type type = typeof(SFPayables).Assembly.GetType("Bridevel.Vmfg.Financials." + document + "DataDocument");
+					var rules = (DataDocument)Activator.CreateInstance(type);
+					SetErpField(rules, "databaseInstanceName", instance);
 					var applGlobal = new Bridevel.Vmfg.Shared.ApplGlobal(instance);
 					applGlobal.Load();
-					SetErpField(document, "applGlobal", applGlobal);
-					Query rates = document.NewQuery();
+					SetErpField(rules, "applGlobal", applGlobal);
+					Query rates = rules.NewQuery();
 					rates.Prepare("select SELL_RATE from VMFG.CURRENCY_EXCHANGE where CURRENCY_ID = ? and EFFECTIVE_DATE <= ? and ENTITY_ID = ? order by EFFECTIVE_DATE DESC");
-					SetErpField(document, "convToSysCurrQuery", rates);
+					SetErpField(rules, "convToSysCurrQuery", rates);
 
 					DataTable header = new DataTable("VR_PAYABLE_HDR");
 					header.Columns.Add(new DataColumn("CURRENCY_ID", typeof(string)));
@@ -640,8 +642,8 @@ namespace Tests
 					header.Columns.Add(new DataColumn("SELL_RATE", typeof(decimal)));
 					header.Rows.Add("EUR", new DateTime(2026, 2, 1), "E1", 1m);
 
-					var error = Assert.Throws<TargetInvocationException>(() => type.GetMethod("LookupSellRate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(document, new object[] { header.Rows[0] }));
-					Assert.Equal("VrPayable_ExchangeRateNotFound", Assert.IsType<UserException>(error.InnerException).MessageName);
+					var error = Assert.Throws<TargetInvocationException>(() => type.GetMethod("LookupSellRate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rules, new object[] { header.Rows[0] }));
+					Assert.Equal(document + "_ExchangeRateNotFound", Assert.IsType<UserException>(error.InnerException).MessageName);
 				});
 			}
 		}

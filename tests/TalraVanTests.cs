@@ -277,8 +277,9 @@ namespace Tests
                 "VatCodeNotFound:1 VatGLAcctIDInvalid:1 VatGLAcctIDNotFound:1 VatRcvGLAcctIDInvalid:1 " +
                 "VatRcvGLAcctIDNotFound:1 VendorNotFound:1 VoucherNotFound:1 VrPayable_CancelledNotAllowed:1 " +
                 "VrPayable_CannotFindHeaderRow:3 VrPayable_ExchangeRateNotFound:2 VrPayable_InvalidInvoiceStyle:1 " +
-                "VrPayable_InvalidPayStatus:1 VrPayable_TableNotFound:1 VrReceivable_InvalidInvoiceStyle:1 " +
-                "VrReceivable_TableNotFound:1 WithholdingCodeNotFound:1 WorkOrderInvalid:4 WorkOrderNotFound:4"),
+                "VrPayable_InvalidPayStatus:1 VrPayable_TableNotFound:1 VrReceivable_ExchangeRateNotFound:2 " +
+                "VrReceivable_InvalidInvoiceStyle:1 VrReceivable_TableNotFound:1 WithholdingCodeNotFound:1 " +
+                "WorkOrderInvalid:4 WorkOrderNotFound:4"),
             ("VmfgInventory", "Bridevel.Vmfg.Inventory.Messages",
                 "_PartLocation_LocationIDRequired:0 _PartLocation_PartIDRequired:0 _PartLocation_SiteIDRequired:0 " +
                 "_PartLocation_StockQtyRequired:0 _PartLocation_WarehouseIDRequired:0 AdjustmentReasonNotFound:1 " +

@@ -272,8 +272,7 @@ namespace Bridevel.Vmfg.Financials
 			// currency, so the row is stored in system-currency amounts.
 			if (dataRow.ToString("CURRENCY_ID") != sysCurrencyID)
 			{
-				// If no rate row exists on or before the invoice date, SELL_RATE keeps its
-				// incoming value, which is 1 when it was zero.
+				// If no rate row exists on or before the invoice date, the save is refused.
 				LookupSellRate(dataRow);
 				dataRow["CURRENCY_ID"] = sysCurrencyID;
 			}
@@ -324,6 +323,8 @@ namespace Bridevel.Vmfg.Financials
 			
 				if (convToSysCurrQuery.Read())
 					dataRow["SELL_RATE"] = convToSysCurrQuery.ToDecimal("SELL_RATE");
+				else
+					throw new BridevelDataLogic.UserException(this, "VrReceivable_ExchangeRateNotFound", currencyID, dt.ToShortDateString());
 			}
 			finally
 			{
