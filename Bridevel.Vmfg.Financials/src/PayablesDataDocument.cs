@@ -1250,9 +1250,9 @@ namespace Bridevel.Vmfg.Financials
               }
             }
 
-            // When PO_GL_ACCOUNT_ID is empty, the PO_ACCRUAL account goes into GL_ACCOUNT_ID and
-            // PO_VARIANCE goes into PO_GL_ACCOUNT_ID.
-            if (dataRow.IsNull("PO_GL_ACCOUNT_ID"))
+            // When GL_ACCOUNT_ID is empty, the PO_ACCRUAL account goes into it; a line still
+            // without one gets PO_VARIANCE in PO_GL_ACCOUNT_ID.
+            if (dataRow.IsNull("GL_ACCOUNT_ID"))
             {
               query.Prepare("select AI.GL_ACCOUNT_ID, A.DESCRIPTION " +
                 " from VMFG.GL_INTERFACE AS I, VMFG.GL_INTERFACE_ACCT AS AI, VMFG.ACCOUNT AS A " +
