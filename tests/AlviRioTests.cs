@@ -560,55 +560,38 @@ namespace Tests
 			}
 		}
 
-		/// <summary>A currency profile save of an order in the system currency, which its entity tracks.</summary>
+		/// <summary>Currency profile saves of an order in the system currency: without a currency linked to its entity, then with it tracked.</summary>
 		[Fact]
-		public void ACurrencyProfileRebuildsTheDetailOfAnOrderFromTheCurrenciesOfItsEntity()
+		public void ACurrencyProfileRebuildsTheDetailOfAnOrderFromTheCurrenciesOfItsEntityAndFailsWithoutThem()
 		{
 			using (var db = new InfVDatabase())
 			{
 				db.Run("SET ROLE " + InfVDatabase.Owner,
 					"CREATE TABLE cust_order_curr (cust_order_id varchar(30), currency_id varchar(30), sell_rate numeric(20,8), buy_rate numeric(20,8), amount numeric(20,8))",
 					"CREATE TABLE currency_exchange (currency_id varchar(30), effective_date timestamp, sell_rate numeric(20,8), buy_rate numeric(20,8))",
-					"INSERT INTO currency_entity VALUES ('US', 'E1', 'Y')");
+					"INSERT INTO cust_order_curr VALUES ('CO1', 'US', 1, 1, 50)");
 				OnVmfgInstance(db, instance =>
 				{
-					var profile = new Bridevel.Vmfg.Shared._CurrencyProfile(instance);
-					profile.Prepare();
-					DataRow entry = profile.NewInputRow(1);
-					entry["DOCUMENT_TYPE"] = "CUSTOMER_ORDER";
-					entry["DOCUMENT_ID"] = "CO1";
-					entry["DOCUMENT_CURR_ID"] = "US";
-					entry["DOCUMENT_DATE"] = new DateTime(2026, 1, 10);
-					entry["DOCUMENT_AMOUNT"] = 100m;
-					entry["ENTITY_ID"] = "E1";
-					profile.Save();
-					Assert.Equal("US 100", string.Join(" ", Assert.Single(db.Rows("SELECT currency_id, amount::int FROM cust_order_curr WHERE cust_order_id = 'CO1'"))));
-				});
-			}
-		}
+					void Save()
+					{
+						var profile = new Bridevel.Vmfg.Shared._CurrencyProfile(instance);
+						profile.Prepare();
+						DataRow entry = profile.NewInputRow(1);
+						entry["DOCUMENT_TYPE"] = "CUSTOMER_ORDER";
+						entry["DOCUMENT_ID"] = "CO1";
+						entry["DOCUMENT_CURR_ID"] = "US";
+						entry["DOCUMENT_DATE"] = new DateTime(2026, 1, 10);
+						entry["DOCUMENT_AMOUNT"] = 100m;
+						entry["ENTITY_ID"] = "E1";
+						profile.Save();
+					}
+					string Detail() => string.Join(" ", Assert.Single(db.Rows("SELECT currency_id, amount::int FROM cust_order_curr WHERE cust_order_id = 'CO1'")));
 
-		/// <summary>A currency profile save for an entity with no linked currencies, over an order whose currency detail is stored.</summary>
-		[Fact]
-		public void ACurrencyProfileWithNoCurrencyOfItsEntityFailsAndKeepsTheStoredDetail()
-		{
-			using (var db = new InfVDatabase())
-			{
-				db.Run("SET ROLE " + InfVDatabase.Owner,
-					"CREATE TABLE cust_order_curr (cust_order_id varchar(30), currency_id varchar(30), sell_rate numeric(20,8), buy_rate numeric(20,8), amount numeric(20,8))",
-					"INSERT INTO cust_order_curr VALUES ('CO1', 'US', 1, 1, 100)");
-				OnVmfgInstance(db, instance =>
-				{
-					var profile = new Bridevel.Vmfg.Shared._CurrencyProfile(instance);
-					profile.Prepare();
-					DataRow entry = profile.NewInputRow(1);
-					entry["DOCUMENT_TYPE"] = "CUSTOMER_ORDER";
-					entry["DOCUMENT_ID"] = "CO1";
-					entry["DOCUMENT_CURR_ID"] = "US";
-					entry["DOCUMENT_DATE"] = new DateTime(2026, 1, 10);
-					entry["DOCUMENT_AMOUNT"] = 100m;
-					entry["ENTITY_ID"] = "E1";
-					Assert.Equal("CurrencyNotFound", Assert.Throws<UserException>(() => profile.Save()).MessageName);
-					Assert.Single(db.Rows("SELECT * FROM cust_order_curr WHERE cust_order_id = 'CO1'"));
+					Assert.Equal("CurrencyNotFound", Assert.Throws<UserException>(() => Save()).MessageName);
+					Assert.Equal("US 50", Detail());
+					db.Run("INSERT INTO currency_entity VALUES ('US', 'E1', 'Y')");
+					Save();
+					Assert.Equal("US 100", Detail());
 				});
 			}
 		}
