@@ -636,11 +636,8 @@ namespace Tests
 		{
 			using (var db = new InfVDatabase())
 			{
-				db.Run("SET ROLE " + InfVDatabase.Owner, "ALTER TABLE payable_line ADD po_recv_qty numeric(20,8), ADD po_unit_price numeric(20,8), ADD po_disc_percent numeric(20,8)",
-					"INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1)",
-					"INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0)",
-					"INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08')",
-					"INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)");
+				db.Run("SET ROLE " + InfVDatabase.Owner, "ALTER TABLE payable_line ADD po_recv_qty numeric(20,8), ADD po_unit_price numeric(20,8), ADD po_disc_percent numeric(20,8)");
+				db.Run(InfVTests.ReceivedPurchaseOrderLine);
 				OnVmfgInstance(db, instance =>
 				{
 					var payables = (Bridevel.BusinessLogic.BusinessDocument)Dbms.CreateObject("Bridevel.Vmfg.Financials.Payables", new object[] { instance });

@@ -258,18 +258,26 @@ namespace Tests
 			}
 		}
 
+		/// <summary>Purchase order PO1 of vendor V1 with line 1 (GL expense account 5200), received in full on receiver RC1.</summary>
+		internal static readonly string[] ReceivedPurchaseOrderLine =
+		{
+			"INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1)",
+			"INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0)",
+			"INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08')",
+			"INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)"
+		};
+
 		[Fact]
 		public void FindPurchaseOrder_ReturnsLinesWithParts_ReceiverLines_AndTheInvoiceLinesMatchedToThem()
 		{
 			using (var db = new InfVDatabase())
 			{
-				db.Run("INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1)",
-					"INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0)",
-					"INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08')",
-					"INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)");
+				db.Run(ReceivedPurchaseOrderLine);
 				var linked = new InfVInvoice { VendorID = "V1", InvoiceID = "PO-INV", Total = 100m, PayableAccount = "2000", PostingDate = new DateTime(2026, 1, 12) };
 				linked.Items.Add(new InfVInvoiceItem { Reference = "rod", Amount = 100m, GLAccountID = "5200", PurchaseOrderID = "PO1", PurchaseOrderLineNo = 1, ReceiverID = "RC1", ReceiverLineNo = 1, Qty = 10 });
 				Assert.Null(Call(c => c.CreateInvoice(linked, false, db.Settings())).ErrorMessage);
+				// the GL account given on the PO line is kept, not replaced by the PO accrual account
+				Assert.Equal("5200", db.Rows("SELECT gl_account_id FROM payable_line").Single()[0]);
 
 				var found = Call(c => c.FindPurchaseOrder(new InfVFindPurchaseOrderRequest { PurchaseOrderID = "PO1", LoadPurchaseReceipts = true, LoadInvoicesLines = true }, db.Settings()));
 				Assert.Null(found.ErrorMessage);
@@ -282,25 +290,6 @@ namespace Tests
 				Assert.Equal(("V000001", "PO-INV", "RC1", 100m), (invoiced.VoucherID, invoiced.InvoiceID, invoiced.ReceiverID, invoiced.Amount.Value));
 
 				Assert.True(Call(c => c.FindPurchaseOrder(new InfVFindPurchaseOrderRequest { PurchaseOrderID = "PO9" }, db.Settings())).NotFound);
-			}
-		}
-
-		[Fact]
-		public void CreateInvoice_KeepsTheGLAccountGivenOnAPurchaseOrderLine()
-		{
-			using (var db = new InfVDatabase())
-			{
-				db.Run("INSERT INTO purchase_order (id, vendor_id, site_id, currency_id, order_date, status, terms_id, total_amt_ordered, sell_rate) VALUES ('PO1', 'V1', 'S1', 'US', '2026-01-05', 'R', 'N30', 100, 1)",
-					"INSERT INTO purc_order_line (purc_order_id, line_no, part_id, order_qty, total_received_qty, unit_price, line_status, site_id, gl_expense_acct_id, fixed_charge, trade_disc_percent) VALUES ('PO1', 1, 'P1', 10, 10, 10, 'A', 'S1', '5200', 0, 0)",
-					"INSERT INTO receiver (id, purc_order_id, site_id, received_date) VALUES ('RC1', 'PO1', 'S1', '2026-01-08')",
-					"INSERT INTO receiver_line (receiver_id, line_no, purc_order_id, purc_order_line_no, received_qty, user_received_qty, unit_price, transaction_id) VALUES ('RC1', 1, 'PO1', 1, 10, 10, 10, 501)");
-				var linked = Invoice("PO-INV", 100m, ("5200", 100m));
-				linked.Items[0].PurchaseOrderID = "PO1";
-				linked.Items[0].PurchaseOrderLineNo = 1;
-				linked.Items[0].ReceiverID = "RC1";
-				linked.Items[0].ReceiverLineNo = 1;
-				Assert.Null(Call(c => c.CreateInvoice(linked, true, db.Settings())).ErrorMessage);
-				Assert.Equal("5200", db.Rows("SELECT gl_account_id FROM payable_line").Single()[0]);
 			}
 		}
 
